@@ -1,0 +1,15 @@
+using miniDBACommon;
+using miniDBACommon.Model;
+using miniDBACommon.Utility;
+
+namespace quateRo.View
+{
+    /// <summary>
+    /// Standard is 0, the value an unset field of this type holds.
+    /// </summary>
+    public enum LogReaderType
+    {
+        Standard,
+        Connectivity
+    }
+}

@@ -1,0 +1,69 @@
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using Infragistics.Windows.DataPresenter;
+using quateRo.ViewModel.Pg;
+using miniDBACommon;
+using NLog;
+
+namespace quateRo.View.Pg;
+
+public partial class PgServerIo : IExcelExportable
+{
+    private PgServerIoVmDt _vm;
+
+    public PgServerIo()
+    {
+        InitializeComponent();
+    }
+
+    public void ExportExcel()
+    {
+    }
+
+    /// <summary>
+    /// async void fits the routed event handler signature; Refresh returns Task so other callers
+    /// can await it.
+    /// </summary>
+    private async void Refresh_Click(object sender, RoutedEventArgs e)
+    {
+        await Refresh();
+    }
+
+    public async Task Refresh()
+    {
+    }
+
+
+    private void dataGridIo_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+    {
+    }
+
+    private void dataGridIo_KeyDown(object sender, KeyEventArgs e)
+    {
+    }
+
+    private void dataGridIo_MouseMove(object sender, MouseEventArgs e)
+    {
+    }
+
+    private void dataGridIo_MouseLeave(object sender, MouseEventArgs e)
+    {
+    }
+
+    /// <summary>
+    /// Explicit implementation maps the interface's Visibility onto the UserControl's own property,
+    /// so setting it through IExcelExportable shows or hides the whole panel.
+    /// </summary>
+    Visibility IExcelExportable.Visibility
+
+    {
+        get => Visibility;
+        set => Visibility = value;
+    }
+
+    private void dataGridIo_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+    {
+    }
+}

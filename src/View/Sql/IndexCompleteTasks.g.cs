@@ -1,0 +1,40 @@
+#pragma warning disable CS1591
+
+namespace quateRo.View.Sql {
+    
+    
+    /// <summary>
+    /// IndexCompleteTasks
+    /// </summary>
+    public partial class IndexCompleteTasks : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector {
+        private bool _contentLoaded;
+
+        /// <summary>
+        /// InitializeComponent
+        /// </summary>
+        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
+        public void InitializeComponent() {
+            if (_contentLoaded) {
+                return;
+            }
+            _contentLoaded = true;
+            System.Uri resourceLocater = new System.Uri("/quateRo;component/view/sql/indexcompletetasks.xaml", System.UriKind.Relative);
+            
+            #line 1 "..\..\..\..\View\Sql\IndexCompleteTasks.xaml"
+            System.Windows.Application.LoadComponent(this, resourceLocater);
+            
+            #line default
+            #line hidden
+        }
+        
+        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
+        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
+        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
+            this._contentLoaded = true;
+        }
+    }
+}
+
+#pragma warning restore CS1591

@@ -1,0 +1,339 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Navigation;
+using Infragistics.Controls.Charts;
+using Infragistics.Controls.Grids;
+using Infragistics.Collections;
+using miniDBACommon;
+using miniDBACommon.Model.Sql;
+using miniDBACommon.Model;
+using System.Windows.Input;
+using DataPoint = quateRo.ViewModel.DataPoint;
+using quateRo.ViewModel.Sql;
+using quateRo.ViewModel;
+using quateRo.Properties;
+using NLog;
+using System.Drawing;
+
+namespace quateRo.View.Sql
+{
+	/// <summary>
+	/// Interaction logic for SqlServerCpu.xaml
+	/// </summary>
+	public partial class SqlServerCpu : UserControl, IExcelExportable
+	{
+		private static Logger logger = LogManager.GetCurrentClassLogger();
+
+		System.Windows.Visibility IExcelExportable.Visibility
+		{
+			get { return base.Visibility; }
+			set { base.Visibility = value; }
+		}
+
+		private BackgroundWorker _bw_buffers = new BackgroundWorker();
+		private BackgroundWorker bgwRefresh = new BackgroundWorker();
+
+		private List<miniDBACommon.DTO.ServerProcess> ListServerProcesses = new List<miniDBACommon.DTO.ServerProcess>();
+
+		public SqlServerCpu()
+		{
+			InitializeComponent();
+
+			bgwRefresh.DoWork += BgwRefresh_DoWork;
+			bgwRefresh.RunWorkerCompleted += BgwRefresh_RunWorkerCompleted;
+
+			testList.Add(new TestDataPoint() { Id = "0", PcProcessorTime = 20});
+			testList.Add(new TestDataPoint() { Id = "1", PcProcessorTime = 90 });
+			testList.Add(new TestDataPoint() { Id = "2", PcProcessorTime = 45 });
+
+			if (App.IsAppWhiteLabel)
+				WmiDocTextLink.Visibility = Visibility.Collapsed;
+		}
+
+		private bool _persistedLayoutLoaded;
+
+		public void RefreshWmi()
+		{
+			if (bgwRefresh.IsBusy)
+				return;
+
+#if DEBUG
+			System.Diagnostics.Debug.WriteLine("Open perfmon window using VM: " + this.DataContext.GetHashCode().ToString() + ", " + this.TabMain.GetHashCode().ToString());
+#endif
+			var ssCpu = (SqlServerCpuVM)this.DataContext;
+
+			bgwRefresh.RunWorkerAsync(ssCpu);
+		}
+
+		public void UnbindControls()
+		{
+			var items = UIHelper.GetChildren(this, true);
+			foreach (var infControl in items)
+				UIHelper.UnbindGraphItemSource(infControl);
+
+			dataGridProcesses.ItemsSource = null;
+
+			if (null != this.DataContext)
+			{
+				var cpuModel = (SqlServerCpuVM)this.DataContext;
+				if (cpuModel.SqlServerVM?.ServerModel != null)
+					cpuModel.SqlServerVM.ServerModel.DataRefreshed -= this.HandleSqlServerRefresh;
+
+				if (cpuModel.Processes != null)
+					cpuModel.Processes.ExceptionEmitted -= App.HandleExceptionsEmitted;
+			}
+			this.DataContext = null;
+		}
+
+		private void BgwRefresh_DoWork(object sender, DoWorkEventArgs e)
+		{
+			var cpuModel = (SqlServerCpuVM)e.Argument;
+
+			var isConnectedToMds = App.IsConnectedToMiniDbaService;
+			if (isConnectedToMds)
+			{
+				try
+				{
+					cpuModel.SqlServerVM.ServerModel.ListServerProcesses = App.MiniDbaServerProxy.Service.RequestCpuProcesses(cpuModel.SqlServerVM.ServerModel.Name);
+				}
+				catch(Exception ex)
+				{
+					logger.Error(ex);
+				}
+			}
+			else
+			{
+				cpuModel.Processes.SetIncludeCpuData(true);
+				cpuModel.Processes.Refresh();
+			}
+		}
+
+		private void BgwRefresh_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+		{
+			UpdateYAxis();
+		}
+
+		public async void HandleSqlServerRefresh(object sender, EventArgs e)
+		{
+			if (this.IsVisible)
+				UpdateYAxis();
+
+			try
+			{
+				await this.Dispatcher.BeginInvoke(new Action(() =>
+				{
+					var cpuModel = (SqlServerCpuVM)this.DataContext;
+					if (cpuModel == null)
+						return;
+
+					var server = cpuModel.SqlServerVM.ServerModel;
+
+					if (server.ExecuteEveryMinuteQueries)
+						SetExecuteProcessesRefresh();
+
+					if (cpuModel.HasRefreshedExtraCpuMetrics)
+					{
+						BusyIndicatorGraphs.IsBusy = false;
+					}
+
+
+				}));
+			}
+			catch(Exception ex)
+			{
+				logger.Error(ex);
+			}
+		}
+
+		public void SetProcessTabPermError(bool flag)
+		{
+			if (flag)
+			{
+				ProcessesPermError.Visibility = Visibility.Visible;
+				BusyIndicatorProcesses.IsBusy = false;
+			}
+			else
+				ProcessesPermError.Visibility = Visibility.Collapsed;
+		}
+
+		public async Task UpdateYAxis()
+		{
+			try
+			{
+#if DEBUG
+				System.Diagnostics.Debug.WriteLine("cpu UpdateYAxis");
+#endif
+				await this.Dispatcher.BeginInvoke(new Action(ApplyYAxisRanges));
+			}
+			catch (Exception ex)
+			{
+				App.EnqueueException(ex, "CPU UpdateYAxis() outter");
+				logger.Error(ex);
+			}
+		}
+
+		private void TabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
+		{
+		}
+
+		public void ExportExcel()
+		{
+		}
+
+		public void SetExecuteProcessesRefresh()
+		{
+			var vmCpu = (SqlServerCpuVM)this.DataContext;
+			if(vmCpu != null && vmCpu.SqlServerVM != null && vmCpu.SqlServerVM.Name != null)
+			{
+				if (this.IsVisible)
+				{
+					var isConnectedToMds = App.IsConnectedToMiniDbaService;
+					if (isConnectedToMds)
+						Task.Run(() =>
+						{
+							App.MiniDbaServerProxy.Service.SetFlagIncludeCpuData(vmCpu.SqlServerVM.Name, true);
+						});
+
+					if (vmCpu.Processes != null)
+						vmCpu.Processes.SetIncludeCpuData(true);
+
+				}
+				else
+				{
+					if (vmCpu.Processes != null)
+						vmCpu.Processes.SetIncludeCpuData(false);
+				}
+			}
+		}
+
+		private void UserControl_Loaded(object sender, RoutedEventArgs e)
+		{
+		}
+
+		private void PerfmonErrorMessage_Click(object sender, RoutedEventArgs e)
+		{
+			App.ShowPerfmonConnectionAdvice();
+		}
+
+		private List<TestDataPoint> testList = new List<TestDataPoint>();
+
+		private void DataGridProcesses_OnLoadingRow(object sender, DataGridRowEventArgs e)
+		{
+			BusyIndicatorProcesses.IsBusy = false;
+
+			var rv = e.Row;
+
+			string procName = string.Empty;
+
+			var isConnectedToMds = App.IsConnectedToMiniDbaService;
+			if (isConnectedToMds)
+			{
+				var proc = rv.Item as miniDBACommon.DTO.ServerProcess;
+				procName = proc.ProcessName;
+			}
+			else
+			{
+				var proc = rv.Item as miniDBACommon.Model.ServerProcess;
+				if (proc != null)
+					procName = proc.ProcessName;
+			}
+			
+			if (procName.Contains("sqlserv") || procName.Contains("msmdsrv"))
+				e.Row.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 255, 185));
+			else
+				e.Row.Background = new SolidColorBrush(System.Windows.Media.Colors.White);
+		}
+
+		private void SqlServerCpu_OnSizeChanged(object sender, SizeChangedEventArgs e)
+		{
+			Debug.WriteLine("sql server dash size change - width: " + this.ActualWidth + ", height: " + this.ActualHeight);
+
+			var marginBase = new Thickness(0, 2, 2, 2);
+			var paddingBase = new Thickness(10, 10, 2, 8);
+
+		}
+
+		private void ServerNameText_MouseDown(object sender, MouseButtonEventArgs e)
+		{
+			var vm = (SqlServerCpuVM)this.DataContext;
+			if (vm != null)
+			{
+				var vmDt = vm.SqlServerVM;
+				vmDt.IsSelected = true;
+			}
+		}
+
+		private void DataGrid_Copy_Click(object sender, EventArgs e)
+		{
+			UIHelper.CopyGridToClipboard(sender, GridClipboardCopyOptions.ExcludeHeaders, App.GridCopyType);
+		}
+
+		private void DataGrid_CopyWithHeaders_Click(object sender, EventArgs e)
+		{
+			UIHelper.CopyGridToClipboard(sender, GridClipboardCopyOptions.IncludeHeaders, App.GridCopyType);
+		}
+
+		private void DataGrid_SelectAll_Click(object sender, EventArgs e)
+		{
+			App.GridCopyType = UIHelper.GridSelectAll(sender);
+		}
+
+		private void DataGrid_CSV_Click(object sender, EventArgs e)
+		{
+			UIHelper.CopyGridToCsvFile(sender, "CPU", "csv");
+		}
+
+		private void DataGrid_Excel_Click(object sender, EventArgs e)
+		{
+			UIHelper.CopyGridToCsvFile(sender, "CPU", "xlsx");
+		}
+
+		private void dataGridProcesses_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+		{
+			App.GridCopyType = GridClipboardCopyType.SelectedCells;
+		}
+
+		private void DataGrid_ExportFolder_Click(object sender, EventArgs e)
+		{
+			Helper.ViewExportFileFolder();
+		}
+
+		private void Hyperlink_RequestNavigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
+		{
+			System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(e.Uri.AbsoluteUri));
+			e.Handled = true;
+		}
+
+		public void LoadUi()
+		{
+			if (this._persistedLayoutLoaded || !Settings.Default.PersistGridUi)
+			{
+				return;
+			}
+			this._persistedLayoutLoaded = true;
+			App.LoadDataGridSettings(this.dataGridProcesses, "cpu-processes");
+		}
+
+		internal void PersistUi()
+		{
+			App.SaveDataGridSettings(this.dataGridProcesses, "cpu-processes");
+		}
+	}
+
+
+	public class TestDataPoint
+	{
+
+		public string Id { get; set; }
+
+		public double PcProcessorTime { get; set; }
+		public double RingBufferSchedulerMonitorKeyValueHits { get; set; }
+	}
+}

@@ -1,0 +1,25 @@
+using miniDBACommon;
+using miniDBACommon.Model.Pg;
+using miniDBACommon.Vm;
+using System.Xml.Linq;
+using miniDBACommon.Vm.MySql;
+
+namespace quateRo.ViewModel.MySql
+{
+    /// <summary>
+    /// Alerts node for a MySQL server, using the shared desktop alerter.
+    /// </summary>
+    public class MySqlServerAlertsVmDt : DesktopAlerterVM
+    {
+        public MySqlServerAlertsVmDt(MySqlServerVm parent, XElement serverConfigXml) 
+            : base(InstanceType.MySql, parent.ServerModel, parent.ServerModel.Name, serverConfigXml)
+        {
+            // Hooks the base handler to every data refresh of the server model.
+            parent.ServerModel.DataRefreshed += Model_DataRefreshed;
+
+            IconPath = _enabledIconPath;
+            if (App.IsLiteModeEnabled)
+                IconPath = _disabledIconPath;
+        }
+    }
+}

@@ -1,0 +1,24 @@
+using System.Dynamic;
+using System.Runtime.CompilerServices;
+using System.Windows;
+using CommunityToolkit.Mvvm.Input;
+using miniDBACommon.DTO;
+using miniDBACommon.Helper;
+using miniDBACommon.Model;
+using miniDBACommon.Util;
+using quateRo.Commands;
+using quateRo.Helper;
+using quateRo.ViewModel.MariaDb;
+using quateRo.ViewModel.MySql;
+
+namespace quateRo.ViewModel.PerfTuning;
+
+/// <summary>
+/// MariaDB uses the MySQL perf-tuning behaviour unchanged. Only the server VM type differs.
+/// </summary>
+public class PerfTuningMariaDbServerNodeVM : PerfTuningMySqlServerNodeVM
+{
+    public PerfTuningMariaDbServerNodeVM(MariaDbServerVmDt mySqlServerVm) : base(mySqlServerVm)
+    {
+    }
+}

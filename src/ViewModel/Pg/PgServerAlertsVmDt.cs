@@ -1,0 +1,20 @@
+using System.Xml.Linq;
+using miniDBACommon;
+using miniDBACommon.Vm;
+using miniDBACommon.Vm.Pg;
+
+namespace quateRo.ViewModel.Pg
+{
+    public class PgServerAlertsVmDt : DesktopAlerterVM
+    {
+        /// <summary>
+        /// Postgres alerter keyed by the server name. The base handler is hooked to the parent's
+        /// DataRefreshed event.
+        /// </summary>
+        public PgServerAlertsVmDt(PgServerVm parent, XElement serverConfigXml)
+            : base(miniDBACommon.InstanceType.Postgres, parent.ServerModel, parent.ServerModel.Name, serverConfigXml)
+        {
+            parent.DataRefreshed += Model_DataRefreshed;
+        }
+    }
+}

@@ -1,0 +1,62 @@
+using miniDBACommon.Model.Sql;
+
+namespace quateRo.ViewModel
+{
+    /// <summary>
+    /// Plots this server's wait times against the inherited averages across all servers, with each
+    /// global average fixed at 100 as the reference.
+    /// </summary>
+    public class RadarChartWaitStat : WaitStatInfo
+    {
+        public string Metric { get; set; }
+
+        public double GlobalAvgWaitTimePc
+        {
+            get
+            {
+                return 100.0;
+            }
+        }
+        public double GlobalAvgResourceWaitTimePc
+        {
+            get
+            {
+                return 100.0;
+            }
+        }
+        public double GlobalAvgSignalWaitTimePc
+        {
+            get
+            {
+                return 100.0;
+            }
+        }
+
+        public double ThisServerAvgWaitTime { get; set; }
+        public double ThisServerPcOfGlobalAvgWaitTime
+        {
+            get
+            {
+                // A wait of 30 against an average of 20 plots at 150. A zero average yields NaN or
+                // infinity.
+                return ((double)ThisServerAvgWaitTime / (double)AvgWaitTime) * 100.0;
+            }
+        }
+        public double ThisServerAvgResourceWaitTime { get; set; }
+        public double ThisServerPcOfGlobalAvgResourceWaitTime
+        {
+            get
+            {
+                return ((double)ThisServerAvgResourceWaitTime / (double)AvgResourceWaitTime) * 100.0;
+            }
+        }
+        public double ThisServerAvgSignalWaitTime { get; set; }
+        public double ThisServerPcOfGlobalAvgSignalWaitTime
+        {
+            get
+            {
+                return ((double)ThisServerAvgSignalWaitTime / (double)AvgSignalWaitTime) * 100.0;
+            }
+        }
+    }
+}
