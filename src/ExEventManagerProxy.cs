@@ -1,14 +1,13 @@
-using miniDBACommon.Model;
-using MyWpfExtensions;
+using priteZaCommon.Model;
 using NLog;
 using System;
 using System.Collections.Generic;
 using System.ServiceModel;
 using System.Threading.Tasks;
 using System.Windows;
-using IExEventManager = miniDBACommon.IExEventManager;
-using miniDBACommon.Args;
-using miniDBACommon.Model.Sql;
+using IExEventManager = priteZaCommon.IExEventManager;
+using priteZaCommon.Args;
+using priteZaCommon.Model.Sql;
 
 namespace quateRo
     {
@@ -27,9 +26,9 @@ namespace quateRo
             if (exEvents is null) return null;
             try
                 {
-                return await Task.Run(() => App.MiniDbaServerProxy.Service.GetSessionEvents(exEvents.ExEventsProducer?.Name, sessionName));
+                return await Task.Run(() => App.PriteZaServerProxy.Service.GetSessionEvents(exEvents.ExEventsProducer?.Name, sessionName));
                 }
-            catch (FaultException<miniDBACommon.MyException> ex)
+            catch (FaultException<priteZaCommon.MyException> ex)
                 {
                 // Only service faults carrying MyException are logged here; any other exception
                 // reaches the caller.
@@ -45,9 +44,9 @@ namespace quateRo
             if (exEvents is null) return null;
             try
                 {
-                return await Task.Run(() => App.MiniDbaServerProxy.Service.SaveSessionEvent(exEvents.ExEventsProducer?.Name, SessionEvent));
+                return await Task.Run(() => App.PriteZaServerProxy.Service.SaveSessionEvent(exEvents.ExEventsProducer?.Name, SessionEvent));
                 }
-            catch (FaultException<miniDBACommon.MyException> ex)
+            catch (FaultException<priteZaCommon.MyException> ex)
                 {
                 _logger.Error(ex);
                 }
@@ -58,9 +57,9 @@ namespace quateRo
             {
             try
                 {
-                App.MiniDbaServerProxy.Service.SaveExEventSessionDuration(exEvents.ExEventsProducer?.Name, sessionName, microseconds);
+                App.PriteZaServerProxy.Service.SaveExEventSessionDuration(exEvents.ExEventsProducer?.Name, sessionName, microseconds);
                 }
-            catch (FaultException<miniDBACommon.MyException> ex)
+            catch (FaultException<priteZaCommon.MyException> ex)
                 {
                 _logger.Error(ex);
                 }
@@ -71,7 +70,7 @@ namespace quateRo
             if (exEvents is null) return;
             try
                 {
-                var serverExSessions = await Task.Run(() => App.MiniDbaServerProxy.Service.SyncServerExEventSessions(exEvents.ExEventsProducer?.Name));
+                var serverExSessions = await Task.Run(() => App.PriteZaServerProxy.Service.SyncServerExEventSessions(exEvents.ExEventsProducer?.Name));
                 // The list is cleared only after the service call has returned, so a fault keeps
                 // the sessions already shown instead of leaving an empty list.
                 exEvents.ExSessionsCollection.Clear();
@@ -81,7 +80,7 @@ namespace quateRo
                     exEvents.ExSessionsCollection.Add(exSession);
                     }
                 }
-            catch (FaultException<miniDBACommon.MyException> ex)
+            catch (FaultException<priteZaCommon.MyException> ex)
                 {
                 _logger.Error(ex);
                 }
@@ -94,9 +93,9 @@ namespace quateRo
                 {
                 // The service call already returns a task, so it is awaited directly rather than
                 // wrapped in Task.Run.
-                await App.MiniDbaServerProxy.Service.ConnectExEventSession(exEvents.ExEventsProducer?.Name, sessionName);
+                await App.PriteZaServerProxy.Service.ConnectExEventSession(exEvents.ExEventsProducer?.Name, sessionName);
                 }
-            catch (FaultException<miniDBACommon.MyException> ex)
+            catch (FaultException<priteZaCommon.MyException> ex)
                 {
                 _logger.Error(ex);
                 }
@@ -112,9 +111,9 @@ namespace quateRo
             try
                 {
                 // If the proxy or its Service is null, nothing is sent and nothing is thrown.
-                App.MiniDbaServerProxy?.Service?.DisConnectExEventSession(exEvents.ExEventsProducer?.Name, sessionName);
+                App.PriteZaServerProxy?.Service?.DisConnectExEventSession(exEvents.ExEventsProducer?.Name, sessionName);
                 }
-            catch (FaultException<miniDBACommon.MyException> ex)
+            catch (FaultException<priteZaCommon.MyException> ex)
                 {
                 _logger.Error(ex);
                 }

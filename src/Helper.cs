@@ -4,12 +4,12 @@ using Infragistics.Controls.Menus;
 using Infragistics.Controls.Schedules;
 using Infragistics.Documents.Parsing;
 using Microsoft.Win32;
-using miniDBACommon;
-using miniDBACommon.DTO.Lite;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model.MySql;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.DTO.Lite;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model.MySql;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Vm;
 using quateRo.ViewModel;
 using quateRo.ViewModel.Azure;
 using quateRo.ViewModel.MySql;
@@ -329,16 +329,16 @@ namespace quateRo
                 var destDir_src = App.LocalAppDataFolder + "/QueryPlan/src/";
                 Directory.CreateDirectory(destDir_src);
 
-                string sourceFile = miniDBACommon.Helper.GetTemplateFilePath(@"queryplan\css\qp.css");
+                string sourceFile = priteZaCommon.Helper.GetTemplateFilePath(@"queryplan\css\qp.css");
                 File.Copy(sourceFile, destDir_css + "/qp.css", true);
 
-                sourceFile = miniDBACommon.Helper.GetTemplateFilePath(@"queryplan\css\qp_icons.png");
+                sourceFile = priteZaCommon.Helper.GetTemplateFilePath(@"queryplan\css\qp_icons.png");
                 File.Copy(sourceFile, destDir_css + "/qp_icons.png", true);
 
-                sourceFile = miniDBACommon.Helper.GetTemplateFilePath(@"queryplan\lib\qp.js");
+                sourceFile = priteZaCommon.Helper.GetTemplateFilePath(@"queryplan\lib\qp.js");
                 File.Copy(sourceFile, destDir_lib + "/qp.js", true);
 
-                sourceFile = miniDBACommon.Helper.GetTemplateFilePath(@"queryplan\src\qp.xslt");
+                sourceFile = priteZaCommon.Helper.GetTemplateFilePath(@"queryplan\src\qp.xslt");
                 File.Copy(sourceFile, destDir_src + "/qp.xslt", true);
 
             }
@@ -401,7 +401,7 @@ namespace quateRo
         public static Dictionary<string, string> GetDefaultAIProperties()
         {
             var props = new Dictionary<string, string>();
-            props.Add("ConnectionMode", App.IsConnectedToMiniDbaService ? "Server" : "Direct");
+            props.Add("ConnectionMode", App.IsConnectedToPriteZaService ? "Server" : "Direct");
             props.Add("Licensee", App.Licensee);
             props.Add("Build", Assembly.GetEntryAssembly().GetName().Version.ToString());
             props.Add("InstallationId", quateRo.Properties.Settings.Default.InstallationId);
@@ -411,7 +411,7 @@ namespace quateRo
         public static Dictionary<string, double> GetDefaultAIMetrics()
         {
             var metrics = new Dictionary<string, double>();
-            metrics.Add("MemoryMb", double.Parse(miniDBACommon.Helper.GetCurrentMb()));
+            metrics.Add("MemoryMb", double.Parse(priteZaCommon.Helper.GetCurrentMb()));
 
             return metrics;
         }
@@ -429,7 +429,7 @@ namespace quateRo
         {
             if (version == App.EngineVersionEnum.Demo
                 || version == App.EngineVersionEnum.Enterprise
-                || App.IsConnectedToMiniDbaService)
+                || App.IsConnectedToPriteZaService)
             {
                 return true;
             }
@@ -582,7 +582,7 @@ namespace quateRo
                 {
                     // Deletes at most one file per call, so a large excess takes several calls to
                     // clear. Only *.db files count toward the total.
-                    var file = miniDBACommon.Helper.GetOldestLogDbName(App.LogFolder);
+                    var file = priteZaCommon.Helper.GetOldestLogDbName(App.LogFolder);
                     if (file != null)
                     {
                         logger.Info($"Deleting oldest log ({file}) as combined logs larger than max logs size option ({Properties.Settings.Default.TotalLogsMaxSizeMb.ToString()})");
@@ -593,7 +593,7 @@ namespace quateRo
             }
             catch (Exception exc)
             {
-                logger.Error(miniDBACommon.Helper.GetFormattedExceptionString(exc));
+                logger.Error(priteZaCommon.Helper.GetFormattedExceptionString(exc));
                 App.EnqueueException(exc, "Cleaning up old logs");
             }
         }
@@ -729,7 +729,7 @@ namespace quateRo
             }
             catch (Exception e)
             {
-                logger.Error(miniDBACommon.Helper.GetFormattedExceptionString(e));
+                logger.Error(priteZaCommon.Helper.GetFormattedExceptionString(e));
                 App.EnqueueException(e, "AddWinStartup");
             }
         }
@@ -881,7 +881,7 @@ namespace quateRo
 
                         // In service mode the XML is saved only through the service, and only when
                         // saveService is set. Otherwise it is written to the local servers file.
-                        if (App.IsConnectedToMiniDbaService)
+                        if (App.IsConnectedToPriteZaService)
                         {
                             if (saveService)
                             {
@@ -912,8 +912,8 @@ namespace quateRo
             {
                 // The instance name is split into its server and database parts. Only servers of
                 // type "azure" are searched.
-                var ser = miniDBACommon.Helpers.TVIHelper.GetAzServerNameFromInstance(instanceName);
-                var dbName = miniDBACommon.Helpers.TVIHelper.GetAzDbNameFromInstance(instanceName);
+                var ser = priteZaCommon.Helpers.TVIHelper.GetAzServerNameFromInstance(instanceName);
+                var dbName = priteZaCommon.Helpers.TVIHelper.GetAzDbNameFromInstance(instanceName);
                 var xml = App.ServersXMLFile;
                 var theSer =
                         App.ServersXMLFile.Descendants("Server")
@@ -958,7 +958,7 @@ namespace quateRo
                         Console.WriteLine(theDb.Name);
                         theDb.SetAttributeValue(attributeName, value);
 
-                        if (App.IsConnectedToMiniDbaService)
+                        if (App.IsConnectedToPriteZaService)
                         {
                             if (saveService)
                             {
@@ -999,7 +999,7 @@ namespace quateRo
                     }
                     catch (Exception e)
                     {
-                        logger.Error(miniDBACommon.Helper.GetFormattedExceptionString(e));
+                        logger.Error(priteZaCommon.Helper.GetFormattedExceptionString(e));
                         App.EnqueueException(e, "SetBindableDataSeriesBindings");
                     }
                 }
@@ -1018,7 +1018,7 @@ namespace quateRo
                 }
                 catch (Exception e)
                 {
-                    logger.Error(miniDBACommon.Helper.GetFormattedExceptionString(e));
+                    logger.Error(priteZaCommon.Helper.GetFormattedExceptionString(e));
                     App.EnqueueException(e, "UnSetBindableDataSeriesBindings");
                 }
             }
@@ -1202,7 +1202,7 @@ namespace quateRo
             }
             catch (CryptographicException e)
             {
-                logger.Error(miniDBACommon.Helper.GetFormattedExceptionString(e));
+                logger.Error(priteZaCommon.Helper.GetFormattedExceptionString(e));
                 App.EnqueueException(e, "ProtectPw");
                 return null;
             }

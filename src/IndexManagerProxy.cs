@@ -1,10 +1,10 @@
-using miniDBACommon;
-using miniDBACommon.DTO;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Interfaces;
-using miniDBACommon.Model;
-using miniDBACommon.Model.Azure;
-using miniDBACommon.Model.Sql;
+using priteZaCommon;
+using priteZaCommon.DTO;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Interfaces;
+using priteZaCommon.Model;
+using priteZaCommon.Model.Azure;
+using priteZaCommon.Model.Sql;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -15,7 +15,7 @@ namespace quateRo
 {
     /// <summary>
     /// Desktop-side IIndexManager that forwards each request to the background service through
-    /// App.MiniDbaServerProxy. Failures are logged and never rethrown, so callers get a default
+    /// App.PriteZaServerProxy. Failures are logged and never rethrown, so callers get a default
     /// value (null, an empty list or nothing) instead of an exception.
     /// </summary>
     public class IndexManagerProxy : IIndexManager, IDisposable
@@ -81,7 +81,7 @@ namespace quateRo
         {
             try
             {
-                App.MiniDbaServerProxy.Service.CancelIndexManagerQueries();
+                App.PriteZaServerProxy.Service.CancelIndexManagerQueries();
             }
             catch (Exception ex)
             {
@@ -95,7 +95,7 @@ namespace quateRo
 
             // The timeout is a setting on the shared proxy, so it applies to every call made
             // through it until the finally block puts it back to the one-minute value.
-            App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 5, 0));
+            App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 5, 0));
 
             try
             {
@@ -103,7 +103,7 @@ namespace quateRo
                 // part of the proxy call doesn't block the calling thread.
                 returnList = await Task.Run(async () =>
                 {
-                    return await App.MiniDbaServerProxy.Service.GetIndexSchemas();
+                    return await App.PriteZaServerProxy.Service.GetIndexSchemas();
                 });
             }
             catch (Exception ex)
@@ -112,7 +112,7 @@ namespace quateRo
             }
             finally
             {
-                App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
+                App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
             }
 
             // Stays an empty list when the call fails, so callers cannot tell a failure from a
@@ -131,13 +131,13 @@ namespace quateRo
         {
             // TimeSpan(0, 120, 0) means 120 minutes, stored as 2 hours. Analysis can run that long
             // before the call times out.
-            App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 120, 0));
+            App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 120, 0));
 
             try
             {
                 var result = await Task.Run(async () =>
                 {
-                    return await App.MiniDbaServerProxy.Service.AnalIndex(index, jobId);
+                    return await App.PriteZaServerProxy.Service.AnalIndex(index, jobId);
                 });
 
                 return result;
@@ -150,7 +150,7 @@ namespace quateRo
             {
                 // Restores the one-minute timeout whether the analysis succeeded or threw, so
                 // later short calls don't inherit the two-hour limit.
-                App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
+                App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
             }
 
             // Reached only after a logged failure. Callers must treat null as "analysis failed",
@@ -160,13 +160,13 @@ namespace quateRo
 
         public async Task<FragmentIndex> DefragmentSqlServerIndex(FragmentIndex index, DefragActionType defragType)
         {
-            App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 120, 0));
+            App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 120, 0));
 
             try
             {
                 var result = await Task.Run(async () =>
                 {
-                    return await App.MiniDbaServerProxy.Service.DefragmentIndex(index, defragType);
+                    return await App.PriteZaServerProxy.Service.DefragmentIndex(index, defragType);
                 });
 
                 return result;
@@ -177,7 +177,7 @@ namespace quateRo
             }
             finally
             {
-                App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
+                App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
             }
 
             return null;
@@ -191,13 +191,13 @@ namespace quateRo
 
         public async Task<FragmentIndex> ManualDefragSqlServerIndex(FragmentIndex index, IndexJobState state)
         {
-            App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 120, 0));
+            App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 120, 0));
 
             try
             {
                 var result = await Task.Run(async () =>
                 {
-                    return await App.MiniDbaServerProxy.Service.ManualDefragIndex(index, state);
+                    return await App.PriteZaServerProxy.Service.ManualDefragIndex(index, state);
                 });
 
                 return result;
@@ -208,7 +208,7 @@ namespace quateRo
             }
             finally
             {
-                App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
+                App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
             }
 
             return null;
@@ -222,7 +222,7 @@ namespace quateRo
         {
             try
             {
-                App.MiniDbaServerProxy.Service.StopManualDefragIndex(jobId);
+                App.PriteZaServerProxy.Service.StopManualDefragIndex(jobId);
             }
             catch (Exception ex)
             {
@@ -234,7 +234,7 @@ namespace quateRo
         {
             try
             {
-                App.MiniDbaServerProxy.Service.RequestStopAnal(jobId);
+                App.PriteZaServerProxy.Service.RequestStopAnal(jobId);
             }
             catch (Exception ex)
             {
@@ -251,7 +251,7 @@ namespace quateRo
 
             try
             {
-                returnList = App.MiniDbaServerProxy.Service.LoadIndexJobs();
+                returnList = App.PriteZaServerProxy.Service.LoadIndexJobs();
             }
             catch (Exception ex)
             {
@@ -270,7 +270,7 @@ namespace quateRo
 
             try
             {
-                returnJob = App.MiniDbaServerProxy.Service.LoadJobHistory(job);
+                returnJob = App.PriteZaServerProxy.Service.LoadJobHistory(job);
             }
             catch (Exception ex)
             {
@@ -289,7 +289,7 @@ namespace quateRo
 
             try
             {
-                returnContent = App.MiniDbaServerProxy.Service.GetIndexJobExecutionLogContent(jobId, fileName);
+                returnContent = App.PriteZaServerProxy.Service.GetIndexJobExecutionLogContent(jobId, fileName);
             }
             catch (Exception ex)
             {
@@ -307,7 +307,7 @@ namespace quateRo
         {
             try
             {
-                App.MiniDbaServerProxy.Service.DeleteJob(job);
+                App.PriteZaServerProxy.Service.DeleteJob(job);
             }
             catch (Exception ex)
             {
@@ -319,7 +319,7 @@ namespace quateRo
         {
             try
             {
-                App.MiniDbaServerProxy.Service.RunJob(job);
+                App.PriteZaServerProxy.Service.RunJob(job);
             }
             catch (Exception ex)
             {
@@ -331,7 +331,7 @@ namespace quateRo
         {
             try
             {
-                App.MiniDbaServerProxy.Service.CancelJob(job);
+                App.PriteZaServerProxy.Service.CancelJob(job);
             }
             catch (Exception ex)
             {
@@ -343,7 +343,7 @@ namespace quateRo
         {
             try
             {
-                App.MiniDbaServerProxy.Service.SaveJob(job);
+                App.PriteZaServerProxy.Service.SaveJob(job);
             }
             catch (Exception ex)
             {
@@ -376,13 +376,13 @@ namespace quateRo
         {
         }
 
-        public async Task<List<IndexUsageStat>> GetSqlServerIndexCurrentUsageAsync(string server, string db, SqlIndexes indexes, miniDBACommon.InstanceType logInstanceType = miniDBACommon.InstanceType.SqlServer)
+        public async Task<List<IndexUsageStat>> GetSqlServerIndexCurrentUsageAsync(string server, string db, SqlIndexes indexes, priteZaCommon.InstanceType logInstanceType = priteZaCommon.InstanceType.SqlServer)
         {
             try
             {
                 return await Task.Run(async () =>
                 {
-                    return await App.MiniDbaServerProxy.Service.GetIndexCurrentUsageAsync(server, db, logInstanceType);
+                    return await App.PriteZaServerProxy.Service.GetIndexCurrentUsageAsync(server, db, logInstanceType);
                 });
             }
             catch (Exception ex)
@@ -395,17 +395,17 @@ namespace quateRo
             return null;
         }
 
-        public async Task<List<IndexUsageStat>> GetSqlServerIndexTotalUsageAsync(string server, string db, SqlIndexes indexes, miniDBACommon.InstanceType logInstanceType = miniDBACommon.InstanceType.SqlServer)
+        public async Task<List<IndexUsageStat>> GetSqlServerIndexTotalUsageAsync(string server, string db, SqlIndexes indexes, priteZaCommon.InstanceType logInstanceType = priteZaCommon.InstanceType.SqlServer)
         {
             List<IndexUsageStat> returnList = new List<IndexUsageStat>();
 
             try
             {
-                App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 3, 0));
+                App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 3, 0));
 
                 returnList = await Task.Run(async () =>
                 {
-                    return await App.MiniDbaServerProxy.Service.GetIndexTotalUsageAsync(server, db, logInstanceType);
+                    return await App.PriteZaServerProxy.Service.GetIndexTotalUsageAsync(server, db, logInstanceType);
                 });
             }
             catch (Exception ex)
@@ -415,22 +415,22 @@ namespace quateRo
 
             // This reset is outside any finally, but the catch above takes every exception, so it
             // still runs on both success and failure.
-            App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
+            App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
 
             return returnList;
         }
 
-        public async Task<List<FragmentIndex>> GetSqlServerIndexPartitionsListAsync(string server, string db, SqlIndexes indexes, miniDBACommon.InstanceType logInstanceType = miniDBACommon.InstanceType.SqlServer)
+        public async Task<List<FragmentIndex>> GetSqlServerIndexPartitionsListAsync(string server, string db, SqlIndexes indexes, priteZaCommon.InstanceType logInstanceType = priteZaCommon.InstanceType.SqlServer)
         {
             List<FragmentIndex> returnList = new List<FragmentIndex>();
 
             try
             {
-                App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 3, 0));
+                App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 3, 0));
 
                 returnList = await Task.Run(async () =>
                 {
-                    return await App.MiniDbaServerProxy.Service.GetIndexPartitionsListAsync(server, db, logInstanceType);
+                    return await App.PriteZaServerProxy.Service.GetIndexPartitionsListAsync(server, db, logInstanceType);
                 });
             }
             catch (Exception ex)
@@ -438,18 +438,18 @@ namespace quateRo
                 _logger.Error(ex);
             }
 
-            App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
+            App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
 
             return returnList;
         }
 
-        public async Task<List<IndexMissing>> GetSqlServerIndexMissingAsync(string server, string db, SqlIndexes indexes, miniDBACommon.InstanceType logInstanceType = miniDBACommon.InstanceType.SqlServer)
+        public async Task<List<IndexMissing>> GetSqlServerIndexMissingAsync(string server, string db, SqlIndexes indexes, priteZaCommon.InstanceType logInstanceType = priteZaCommon.InstanceType.SqlServer)
         {
             try
             {
                 return await Task.Run(async () =>
                 {
-                    return await App.MiniDbaServerProxy.Service.GetIndexMissingAsync(server, db, logInstanceType);
+                    return await App.PriteZaServerProxy.Service.GetIndexMissingAsync(server, db, logInstanceType);
                 });
             }
             catch (Exception ex)
@@ -460,13 +460,13 @@ namespace quateRo
             return null;
         }
 
-        public async Task<List<IndexUnused>> GetSqlServerIndexUnusedAsync(string server, string db, SqlIndexes indexes, miniDBACommon.InstanceType logInstanceType = miniDBACommon.InstanceType.SqlServer)
+        public async Task<List<IndexUnused>> GetSqlServerIndexUnusedAsync(string server, string db, SqlIndexes indexes, priteZaCommon.InstanceType logInstanceType = priteZaCommon.InstanceType.SqlServer)
         {
             try
             {
                 return await Task.Run(async () =>
                 {
-                    return await App.MiniDbaServerProxy.Service.GetIndexUnusedAsync(server, db, logInstanceType);
+                    return await App.PriteZaServerProxy.Service.GetIndexUnusedAsync(server, db, logInstanceType);
                 });
             }
             catch (Exception ex)
@@ -485,7 +485,7 @@ namespace quateRo
                 {
                     // A null sqlServer throws inside the lambda. The catch below logs it and the
                     // method returns null.
-                    return await App.MiniDbaServerProxy.Service.GetSqlServerMissingIndexDbCounts(sqlServer.DisplayName);
+                    return await App.PriteZaServerProxy.Service.GetSqlServerMissingIndexDbCounts(sqlServer.DisplayName);
                 });
             }
             catch (Exception ex)
@@ -504,7 +504,7 @@ namespace quateRo
                 {
                     // Unlike the missing-index version, a null sqlServer forwards a null name to
                     // the service rather than throwing here.
-                    return await App.MiniDbaServerProxy.Service.GetSqlServerUnusedIndexDbCounts(sqlServer?.DisplayName);
+                    return await App.PriteZaServerProxy.Service.GetSqlServerUnusedIndexDbCounts(sqlServer?.DisplayName);
                 });
             }
             catch (Exception ex)
@@ -521,7 +521,7 @@ namespace quateRo
             {
                 // Fire-and-forget request. No result comes back through this method, and a failure
                 // is only logged.
-                App.MiniDbaServerProxy.Service.GetSqlServerIndexes(ss?.Name);
+                App.PriteZaServerProxy.Service.GetSqlServerIndexes(ss?.Name);
             }
             catch (Exception ex)
             {
@@ -533,11 +533,11 @@ namespace quateRo
         /// Completes when the service call returns. The schema itself arrives separately through
         /// GotDbSchema and OnGotDbSchema.
         /// </summary>
-        public async Task GetSqlServerDbSchema(string connString, string dbName, string serverName, miniDBACommon.InstanceType instanceType)
+        public async Task GetSqlServerDbSchema(string connString, string dbName, string serverName, priteZaCommon.InstanceType instanceType)
         {
             try
             {
-                await App.MiniDbaServerProxy.Service.GetSqlDbSchema(serverName, dbName, instanceType);
+                await App.PriteZaServerProxy.Service.GetSqlDbSchema(serverName, dbName, instanceType);
             }
             catch (Exception ex)
             {
@@ -549,7 +549,7 @@ namespace quateRo
         {
             try
             {
-                await App.MiniDbaServerProxy.Service.GetMySqlDbSchema(serverName, dbName);
+                await App.PriteZaServerProxy.Service.GetMySqlDbSchema(serverName, dbName);
             }
             catch (Exception ex)
             {
@@ -563,7 +563,7 @@ namespace quateRo
             {
                 return await Task.Run(async () =>
                 {
-                    return await App.MiniDbaServerProxy.Service.GetSqlServerTopMissingIndexSummary(sqlServer.DisplayName);
+                    return await App.PriteZaServerProxy.Service.GetSqlServerTopMissingIndexSummary(sqlServer.DisplayName);
                 });
             }
             catch (Exception ex)
@@ -580,7 +580,7 @@ namespace quateRo
             {
                 // Awaited directly without Task.Run, so the synchronous part of the proxy call
                 // runs on the caller's thread.
-                return await App.MiniDbaServerProxy.Service.GetSqlServerTopMissingIndexes(sqlServer.DisplayName);
+                return await App.PriteZaServerProxy.Service.GetSqlServerTopMissingIndexes(sqlServer.DisplayName);
             }
             catch (Exception ex)
             {

@@ -1,6 +1,6 @@
-using miniDBACommon;
-using miniDBACommon.Model;
-using miniDBACommon.Model.Sql;
+using priteZaCommon;
+using priteZaCommon.Model;
+using priteZaCommon.Model.Sql;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -12,7 +12,7 @@ namespace quateRo
 {
     /// <summary>
     /// Client side of IQueryStoreManager that forwards each request to the central monitoring
-    /// service through App.MiniDbaServerProxy. Service faults of type MyException are logged and
+    /// service through App.PriteZaServerProxy. Service faults of type MyException are logged and
     /// never reach the caller.
     /// </summary>
     public class QueryStoreManagerProxy : IQueryStoreManager
@@ -25,7 +25,7 @@ namespace quateRo
             {
                 // Task.Run keeps the service call off the UI thread. The result does not need the
                 // UI context, so ConfigureAwait(false) is used.
-                return await Task.Run(async () => await App.MiniDbaServerProxy.Service.QsRefreshTopResources(serverName, dbName, startTime, endTime).ConfigureAwait(false));
+                return await Task.Run(async () => await App.PriteZaServerProxy.Service.QsRefreshTopResources(serverName, dbName, startTime, endTime).ConfigureAwait(false));
             }
             catch (FaultException<MyException> ex)
             {
@@ -39,7 +39,7 @@ namespace quateRo
         {
             try
             {
-                return await Task.Run(async () => await App.MiniDbaServerProxy.Service.QsRefreshQueryPlanBuckets(serverName, dbName, queryId, startTime, endTime).ConfigureAwait(false));
+                return await Task.Run(async () => await App.PriteZaServerProxy.Service.QsRefreshQueryPlanBuckets(serverName, dbName, queryId, startTime, endTime).ConfigureAwait(false));
             }
             catch (FaultException<MyException> ex)
             {
@@ -52,7 +52,7 @@ namespace quateRo
         {
             try
             {
-                return await Task.Run(async () => await App.MiniDbaServerProxy.Service.QsGetExePlan(serverName, dbName, queryId, planId).ConfigureAwait(false));
+                return await Task.Run(async () => await App.PriteZaServerProxy.Service.QsGetExePlan(serverName, dbName, queryId, planId).ConfigureAwait(false));
             }
             catch (FaultException<MyException> ex)
             {
@@ -65,7 +65,7 @@ namespace quateRo
         {
             try
             {
-                return await Task.Run(async () => await App.MiniDbaServerProxy.Service.QsGetPlanHistory(serverName, dbName, planHash, startTime, endTime).ConfigureAwait(false));
+                return await Task.Run(async () => await App.PriteZaServerProxy.Service.QsGetPlanHistory(serverName, dbName, planHash, startTime, endTime).ConfigureAwait(false));
             }
             catch (FaultException<MyException> ex)
             {
@@ -78,7 +78,7 @@ namespace quateRo
         {
             try
             {
-                return await Task.Run(async () => await App.MiniDbaServerProxy.Service.QsGetQueryStoreProperties(serverName, dbName).ConfigureAwait(false));
+                return await Task.Run(async () => await App.PriteZaServerProxy.Service.QsGetQueryStoreProperties(serverName, dbName).ConfigureAwait(false));
             }
             catch (FaultException<MyException> ex)
             {
@@ -97,8 +97,8 @@ namespace quateRo
                 _logger.Info("Refreshing top resources for server {0}", sqlServer.Name);
                 // A server-wide refresh can take far longer than the one-minute default, so the
                 // proxy timeout is raised to 30 minutes for this call.
-                App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 30, 0));
-                queries = await Task.Run(async () => await App.MiniDbaServerProxy.Service.QsRefreshServerTopResources(sqlServer.Name, startTime, endTime).ConfigureAwait(false));
+                App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 30, 0));
+                queries = await Task.Run(async () => await App.PriteZaServerProxy.Service.QsRefreshServerTopResources(sqlServer.Name, startTime, endTime).ConfigureAwait(false));
             }
             catch (FaultException<MyException> ex)
             {
@@ -106,7 +106,7 @@ namespace quateRo
             }
             // Put the timeout back to one minute after a result or a logged fault, so later calls
             // keep the short limit.
-            App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
+            App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
             _logger.Info("Refreshed top resources for server {0} found {1} queries.", sqlServer.Name, queries.Count);
 
             return queries;
@@ -117,14 +117,14 @@ namespace quateRo
             try
             {
                 _logger.Info("Cancelling Refreshing top resources for server {0}", sqlServer.Name);
-                App.MiniDbaServerProxy.Service.QsCancelRefreshServerTopResources(sqlServer.Name);
+                App.PriteZaServerProxy.Service.QsCancelRefreshServerTopResources(sqlServer.Name);
             }
             catch (FaultException<MyException> ex)
             {
                 _logger.Error(ex);
             }
             // Reset the timeout here too, because a cancelled refresh may not reach its own reset.
-            App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
+            App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
             _logger.Info("Cancelled Refreshing top resources for server {0}.", sqlServer.Name);
         }
 
@@ -132,7 +132,7 @@ namespace quateRo
         {
             try
             {
-                return await Task.Run(async () => await App.MiniDbaServerProxy.Service.QsGetServerQueryStoreProperties(sqlServer.Name));
+                return await Task.Run(async () => await App.PriteZaServerProxy.Service.QsGetServerQueryStoreProperties(sqlServer.Name));
             }
             catch (FaultException<MyException> ex)
             {
@@ -145,7 +145,7 @@ namespace quateRo
         {
             try
             {
-                return await Task.Run(async () => await App.MiniDbaServerProxy.Service.QsGetSpBlitz(serverName, dbName, startTime, endTime).ConfigureAwait(false));
+                return await Task.Run(async () => await App.PriteZaServerProxy.Service.QsGetSpBlitz(serverName, dbName, startTime, endTime).ConfigureAwait(false));
             }
             catch (FaultException<MyException> ex)
             {
@@ -160,7 +160,7 @@ namespace quateRo
             {
                 // Fire and forget, so the caller does not wait on the service for the cancel to
                 // finish.
-                Task.Run(() => { App.MiniDbaServerProxy.Service.QsCancelServerQueries(sqlServer.Name); });
+                Task.Run(() => { App.PriteZaServerProxy.Service.QsCancelServerQueries(sqlServer.Name); });
             }
             catch (FaultException<MyException> ex)
             {

@@ -21,7 +21,7 @@ using Infragistics.Controls.Charts;
 using Infragistics.Controls.Grids;
 using Infragistics.Controls.Menus;
 using Infragistics.Windows.DataPresenter;
-using miniDBACommon;
+using priteZaCommon;
 using quateRo.Properties;
 using Microsoft.Win32;
 using PixelFormat = System.Drawing.Imaging.PixelFormat;

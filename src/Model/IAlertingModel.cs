@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using miniDBACommon;
+using priteZaCommon;
 
 namespace quateRo.Model
 {

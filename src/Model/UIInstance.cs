@@ -1,5 +1,5 @@
 using System;
-using miniDBACommon;
+using priteZaCommon;
 
 namespace quateRo.Model
 {

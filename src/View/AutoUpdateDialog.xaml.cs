@@ -1,10 +1,6 @@
-using KdSoft.Data;
 using quateRo;
-using quateRo.Controller;
-using quateRo.MyDb;
 using quateRo.Properties;
 using quateRo.ViewModel;
-using quateRo.ViewModel.AppData;
 using NLog;
 using System;
 using System.Collections.Generic;

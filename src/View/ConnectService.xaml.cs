@@ -5,7 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using miniDBACommon;
+using priteZaCommon;
 using NLog;
 
 namespace quateRo.View
@@ -182,7 +182,7 @@ namespace quateRo.View
 
             if (!string.IsNullOrEmpty(this.Password.Password))
             {
-                ret = miniDBACommon.Helper.StringEncode(this.Password.Password);
+                ret = priteZaCommon.Helper.StringEncode(this.Password.Password);
             }
 
             return ret;

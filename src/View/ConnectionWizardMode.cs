@@ -1,5 +1,5 @@
-using miniDBACommon;
-using miniDBACommon.Model;
+using priteZaCommon;
+using priteZaCommon.Model;
 
 namespace quateRo.View
 {

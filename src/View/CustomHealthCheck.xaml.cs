@@ -3,9 +3,9 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using Infragistics.Documents;
-using miniDBACommon;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Vm;
 using quateRo.ViewModel.Sql;
 
 namespace quateRo.View
@@ -194,9 +194,9 @@ namespace quateRo.View
 
                 // When connected, the check is saved through the service. Otherwise it is written
                 // to the local TriggerDb.
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
-                    App.MiniDbaServerProxy.Service.WriteCustomHealthCheck(healthcheckToSave);
+                    App.PriteZaServerProxy.Service.WriteCustomHealthCheck(healthcheckToSave);
                 }
                 else
                 {
@@ -244,9 +244,9 @@ namespace quateRo.View
                     }
                 }
 
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
-                    App.MiniDbaServerProxy.Service.WriteCustomHealthCheck(healthcheckToSave);
+                    App.PriteZaServerProxy.Service.WriteCustomHealthCheck(healthcheckToSave);
                 }
                 else
                 {
@@ -279,9 +279,9 @@ namespace quateRo.View
                 string delName = this.NameText.Text;
                 if (!string.IsNullOrEmpty(delName))
                 {
-                    if (App.IsConnectedToMiniDbaService)
+                    if (App.IsConnectedToPriteZaService)
                     {
-                        App.MiniDbaServerProxy.Service.DeleteCustomHealthCheck(delName);
+                        App.PriteZaServerProxy.Service.DeleteCustomHealthCheck(delName);
                     }
                     else
                     {
@@ -301,9 +301,9 @@ namespace quateRo.View
                 // Same as above, but for a Db
                 if (!string.IsNullOrEmpty(this.NameText.Text))
                 {
-                    if (App.IsConnectedToMiniDbaService)
+                    if (App.IsConnectedToPriteZaService)
                     {
-                        App.MiniDbaServerProxy.Service.DeleteCustomDbHealthCheck(this.NameText.Text);
+                        App.PriteZaServerProxy.Service.DeleteCustomDbHealthCheck(this.NameText.Text);
                     }
                     else
                     {

@@ -16,11 +16,11 @@ using Infragistics.Controls.Layouts;
 using Infragistics.Controls.Menus;
 using Infragistics.Persistence;
 using Infragistics.Windows.DataPresenter;
-using miniDBACommon;
+using priteZaCommon;
 using quateRo.ViewModel;
 using quateRo.ViewModel.Azure.AzureDbActivity;
 using quateRo.ViewModel.Sql;
-using Trigger = miniDBACommon.DTO.Trigger;
+using Trigger = priteZaCommon.DTO.Trigger;
 
 namespace quateRo.View
 {
@@ -453,7 +453,7 @@ namespace quateRo.View
             {
                 // The Comments box is bound two-way, so once it loses focus the alert already
                 // holds the edited text when it is saved.
-                if (HistoricAlertPropertyGrid.DataContext.GetType().ToString() == "miniDBACommon.Alert")
+                if (HistoricAlertPropertyGrid.DataContext.GetType().ToString() == "priteZaCommon.Alert")
                 {
                     Alert al = (Alert)HistoricAlertPropertyGrid.DataContext;
                     SaveAlert(al);
@@ -477,7 +477,7 @@ namespace quateRo.View
             App.AddFeatureUse("HistAlConfCli");
             if (HistoricAlertPropertyGrid.DataContext != null)
             {
-                if (HistoricAlertPropertyGrid.DataContext.GetType().ToString() == "miniDBACommon.Alert")
+                if (HistoricAlertPropertyGrid.DataContext.GetType().ToString() == "priteZaCommon.Alert")
                 {
                     Alert al = (Alert)HistoricAlertPropertyGrid.DataContext;
                     App.Mw.ShowTriggerConfigForAlert(al);
@@ -490,7 +490,7 @@ namespace quateRo.View
             App.AddFeatureUse("HistAlFilter");
             if (HistoricAlertPropertyGrid.DataContext != null)
             {
-                if (HistoricAlertPropertyGrid.DataContext.GetType().ToString() == "miniDBACommon.Alert")
+                if (HistoricAlertPropertyGrid.DataContext.GetType().ToString() == "priteZaCommon.Alert")
                 {
                     Alert al = (Alert)HistoricAlertPropertyGrid.DataContext;
                 }
@@ -625,7 +625,7 @@ namespace quateRo.View
         {
             if (CurrentAlertPropertyGrid.DataContext != null)
             {
-                if (CurrentAlertPropertyGrid.DataContext.GetType().ToString() == "miniDBACommon.Alert")
+                if (CurrentAlertPropertyGrid.DataContext.GetType().ToString() == "priteZaCommon.Alert")
                 {
                     App.Mw.ShowTriggerConfigForAlert((Alert)CurrentAlertPropertyGrid.DataContext);
                 }
@@ -651,7 +651,7 @@ namespace quateRo.View
                 App.AddFeatureUse("EntUnclOccCli");
                 if (InboxAlertPropertyGrid.DataContext != null)
                 {
-                    if (InboxAlertPropertyGrid.DataContext.GetType().ToString() == "miniDBACommon.Alert")
+                    if (InboxAlertPropertyGrid.DataContext.GetType().ToString() == "priteZaCommon.Alert")
                     {
                         Alert al = (Alert)InboxAlertPropertyGrid.DataContext;
                     }
@@ -754,7 +754,7 @@ namespace quateRo.View
             App.AddFeatureUse("EntAlCommentSave");
             if (InboxAlertPropertyGrid.DataContext != null)
             {
-                if (InboxAlertPropertyGrid.DataContext.GetType().ToString() == "miniDBACommon.Alert")
+                if (InboxAlertPropertyGrid.DataContext.GetType().ToString() == "priteZaCommon.Alert")
                 {
                     Alert al = (Alert)InboxAlertPropertyGrid.DataContext;
                     SaveAlert(al);
@@ -783,7 +783,7 @@ namespace quateRo.View
         {
             if (InboxAlertPropertyGrid.DataContext != null)
             {
-                if (InboxAlertPropertyGrid.DataContext.GetType().ToString() == "miniDBACommon.Alert")
+                if (InboxAlertPropertyGrid.DataContext.GetType().ToString() == "priteZaCommon.Alert")
                 {
                     Alert al = (Alert)InboxAlertPropertyGrid.DataContext;
                     App.Mw.ShowTriggerConfigForAlert(al);
@@ -796,8 +796,8 @@ namespace quateRo.View
             if (grid.DataContext != null)
             {
                 // The full type name is compared, so only an object whose exact type is
-                // miniDBACommon.Alert passes. A type derived from Alert does not.
-                if (grid.DataContext.GetType().ToString() == "miniDBACommon.Alert")
+                // priteZaCommon.Alert passes. A type derived from Alert does not.
+                if (grid.DataContext.GetType().ToString() == "priteZaCommon.Alert")
                 {
                     Alert al = (Alert)grid.DataContext;
                     ShowPerfDataFromAlert(al);
@@ -957,7 +957,7 @@ namespace quateRo.View
         {
             if (CurrentAlertPropertyGrid.DataContext != null)
             {
-                if (CurrentAlertPropertyGrid.DataContext.GetType().ToString() == "miniDBACommon.Alert")
+                if (CurrentAlertPropertyGrid.DataContext.GetType().ToString() == "priteZaCommon.Alert")
                 {
                     Alert al = (Alert)CurrentAlertPropertyGrid.DataContext;
                     App.Mw.ShowTriggerConfigForAlert(al);
@@ -980,7 +980,7 @@ namespace quateRo.View
             App.AddFeatureUse("CurrAlOccuraCli");
             if (CurrentAlertPropertyGrid.DataContext != null)
             {
-                if (CurrentAlertPropertyGrid.DataContext.GetType().ToString() == "miniDBACommon.Alert")
+                if (CurrentAlertPropertyGrid.DataContext.GetType().ToString() == "priteZaCommon.Alert")
                 {
                     Alert al = (Alert)CurrentAlertPropertyGrid.DataContext;
                 }

@@ -14,26 +14,25 @@ using Infragistics.Controls.Grids;
 using Infragistics.Controls.Menus;
 using Infragistics.Windows.Editors;
 using System.Windows.Shapes;
-using miniDBACommon.Util;
-using miniDBACommon.Vm;
+using priteZaCommon.Util;
+using priteZaCommon.Vm;
 using quateRo.ViewModel.Sql;
-using miniDBACommon.Vm.Azure;
-using quateRo.ViewModel.AzureSql;
+using priteZaCommon.Vm.Azure;
 
 namespace quateRo.View
 {
     /// <summary>
     /// Interaction logic for HealthChecks.xaml
     /// </summary>
-    public partial class HealthChecks : miniDBAUserControl
+    public partial class HealthChecks : priteZaUserControl
     {
         private static NLog.Logger _logger = NLog.LogManager.GetCurrentClassLogger();
 
-        private miniDBACommon.Vm.HealthCheckBaseVM _vm;
+        private priteZaCommon.Vm.HealthCheckBaseVM _vm;
 
         private CustomHealthCheck _customHealthCheckWindow;
 
-        private miniDBACommon.DTO.Sql.HealthCheck _rightClickEventHealthCheck;
+        private priteZaCommon.DTO.Sql.HealthCheck _rightClickEventHealthCheck;
 
         public HealthChecks()
         {
@@ -83,7 +82,7 @@ namespace quateRo.View
         /// </summary>
         private void UpdateSampleTextBoxes()
         {
-            var hc = (miniDBACommon.DTO.Sql.HealthCheck)dataGridServerHealthchecks.ActiveItem;
+            var hc = (priteZaCommon.DTO.Sql.HealthCheck)dataGridServerHealthchecks.ActiveItem;
             if (hc != null)
             {
                 App.AddFeatureUse(@"SvrHealthChkClik:" + hc.Name);
@@ -160,7 +159,7 @@ namespace quateRo.View
         private void DataGridServerHealthchecks_OnLoadingRow(object sender, DataGridRowEventArgs e)
         {
             var row = e.Row;
-            var hc = row.Item as miniDBACommon.DTO.Sql.HealthCheck;
+            var hc = row.Item as priteZaCommon.DTO.Sql.HealthCheck;
             if (hc.Result == "High")
             {
                 e.Row.Background = new SolidColorBrush(Color.FromRgb(255, 255, 185));
@@ -226,7 +225,7 @@ namespace quateRo.View
             var activeitem = dataGridServerHealthchecks.ActiveItem;
 
             //see if the active health check is Custom
-            if (activeitem != null && ((miniDBACommon.DTO.Sql.HealthCheck)activeitem).IsCustom)
+            if (activeitem != null && ((priteZaCommon.DTO.Sql.HealthCheck)activeitem).IsCustom)
             {
                 EditCustom_Click(sender, e);
             }
@@ -248,24 +247,24 @@ namespace quateRo.View
             App.AddFeatureUse(@"HealthChkRightClickGrd");
             try
             {
-                miniDBACommon.DTO.Sql.HealthCheck hc = null;
+                priteZaCommon.DTO.Sql.HealthCheck hc = null;
 
                 if (e.OriginalSource is TextBlock)
                 {
                     var tb = (TextBlock)e.OriginalSource;
-                    hc = (miniDBACommon.DTO.Sql.HealthCheck)tb.DataContext;
+                    hc = (priteZaCommon.DTO.Sql.HealthCheck)tb.DataContext;
                 }
 
                 if (e.OriginalSource is Rectangle)
                 {
                     var r = (Rectangle)e.OriginalSource;
-                    hc = (miniDBACommon.DTO.Sql.HealthCheck)r.DataContext;
+                    hc = (priteZaCommon.DTO.Sql.HealthCheck)r.DataContext;
                 }
 
                 if (e.OriginalSource is Border)
                 {
                     var b = (Border)e.OriginalSource;
-                    hc = (miniDBACommon.DTO.Sql.HealthCheck)b.DataContext;
+                    hc = (priteZaCommon.DTO.Sql.HealthCheck)b.DataContext;
                 }
 
                 dataGridServerHealthchecks.ActiveItem = hc;
@@ -358,7 +357,7 @@ namespace quateRo.View
         private void UpdateUiForCustom()
         {
             //if it is a custom health check, then let them edit it
-            var hc = (miniDBACommon.DTO.Sql.HealthCheck)dataGridServerHealthchecks.ActiveItem;
+            var hc = (priteZaCommon.DTO.Sql.HealthCheck)dataGridServerHealthchecks.ActiveItem;
             if (hc != null && (hc.IsCustom && !App.ServiceRoleIsReader))
             {
                 CustomEditContextItem.Visibility = Visibility.Visible;
@@ -406,7 +405,7 @@ namespace quateRo.View
             }
             else
             {
-                _customHealthCheckWindow.SetExistingHealthCheck((miniDBACommon.DTO.Sql.HealthCheck)dataGridServerHealthchecks.ActiveItem);
+                _customHealthCheckWindow.SetExistingHealthCheck((priteZaCommon.DTO.Sql.HealthCheck)dataGridServerHealthchecks.ActiveItem);
             }
             _customHealthCheckWindow.UpdateUi();
             _customHealthCheckWindow.ShowDialog();

@@ -1,4 +1,4 @@
-using miniDBACommon;
+using priteZaCommon;
 using System;
 
 namespace quateRo.View

@@ -16,10 +16,10 @@ using Infragistics.Windows.Menus;
 using Infragistics.Windows.OutlookBar;
 using Infragistics.Windows.Themes;
 using Microsoft.Win32;
-using miniDBACommon;
-using miniDBACommon.Service;
-using miniDBACommon.Service.Clr;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.Service;
+using priteZaCommon.Service.Clr;
+using priteZaCommon.Vm;
 using quateRo.Infrastructure;
 using quateRo.ViewModel;
 using quateRo.ViewModel.Azure;
@@ -131,7 +131,7 @@ public partial class MainWindow : INotifyPropertyChanged
                         await BindSqlServerVmToDashboard((SqlServerVMDt)selectedItem);
                         break;
                     default:
-                        if (!App.IsConnectedToMiniDbaService)
+                        if (!App.IsConnectedToPriteZaService)
                         {
                             ShowLiteAlert();
                         }
@@ -472,9 +472,9 @@ public partial class MainWindow : INotifyPropertyChanged
                     // server model and, when connected, also on the service, keyed by server name.
                     // Nothing here clears it.
                     tranLog.SqlDb.ParentSqlServer.IncludeDriveCounters = true;
-                    if (App.IsConnectedToMiniDbaService)
+                    if (App.IsConnectedToPriteZaService)
                     {
-                        App.MiniDbaServerProxy.Service.SetFlagIncludeDriveCounters(
+                        App.PriteZaServerProxy.Service.SetFlagIncludeDriveCounters(
                             tranLog.SqlDb.ParentSqlServer.Name, true);
                     }
 
@@ -797,7 +797,7 @@ public partial class MainWindow : INotifyPropertyChanged
                     // Query waits stay switched on for this server once the node has been opened.
                     // The service flag is sent only when connected.
                     waitsVm.SqlServerVM.ServerModel.IncludeQueryWaits = true;
-                    if (App.IsConnectedToMiniDbaService)
+                    if (App.IsConnectedToPriteZaService)
                     {
                         waitsVm.SetServerWaitsFlag();
                     }

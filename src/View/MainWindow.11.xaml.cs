@@ -9,7 +9,7 @@ using System.Windows;
 using System.Windows.Data;
 using System.Windows.Input;
 using Infragistics.Controls.Charts;
-using miniDBACommon;
+using priteZaCommon;
 using quateRo.ViewModel;
 using quateRo.ViewModel.Azure;
 using MessageBox = System.Windows.MessageBox;
@@ -45,14 +45,14 @@ namespace quateRo.View
 				else
 				{
 					var dbVm = (IControllableServerObjectVm) TreeViewDbExplorer.SelectedItems[0];
-					selectedName = miniDBACommon.Helper.MapServerNameToFileName(dbVm.Name);
+					selectedName = priteZaCommon.Helper.MapServerNameToFileName(dbVm.Name);
 				}
 
 				// When connected, the service supplies the log text. Otherwise the log is looked
 				// up under the local app data folder.
-				if (App.IsConnectedToMiniDbaService)
+				if (App.IsConnectedToPriteZaService)
 				{
-					_serverLogContent = await App.MiniDbaServerProxy.Service.RequestConnectivityLog(selectedName);
+					_serverLogContent = await App.PriteZaServerProxy.Service.RequestConnectivityLog(selectedName);
 					// One reader window is created lazily and reused for later requests, so its
 					// text is replaced rather than a second window opened.
 					if (_logWindow == null)

@@ -7,9 +7,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
-using miniDBACommon.Model.Azure;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Vm;
+using priteZaCommon.Model.Azure;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Vm;
 using quateRo.Model.Sql;
 using quateRo.Properties;
 using quateRo.View.Sql;
@@ -38,7 +38,7 @@ namespace quateRo.View
             }            
             // With an empty tree and no service connection, the choice page is shown so the user
             // can pick direct or service mode before adding a server.
-            if (EnvVm.ServerVmsMasterList.Count == 0 && !App.IsConnectedToMiniDbaService)
+            if (EnvVm.ServerVmsMasterList.Count == 0 && !App.IsConnectedToPriteZaService)
             {
                 ShowConnectionWizard(ConnectionWizardMode.Choice);
                 return;
@@ -51,14 +51,14 @@ namespace quateRo.View
         {
             // Only direct mode is limited here. When the count equals the limit, the licence
             // dialog is shown instead of the wizard. Service mode skips the check.
-            if (!App.IsConnectedToMiniDbaService && App.CurrentConnections == App.ConcurrentConnectionsLimit)
+            if (!App.IsConnectedToPriteZaService && App.CurrentConnections == App.ConcurrentConnectionsLimit)
             {
                 var sl = new LicenseLimit();
                 sl.ShowDialog();
                 return;
             }
 
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 ShowConnectionWizard(ConnectionWizardMode.DirectForService, serverName, serverType);
             }
@@ -217,7 +217,7 @@ namespace quateRo.View
                         if (server is SqlServerVMDt)
                         {
                             var sqlServerVm = (SqlServerVMDt)server;
-                            if (App.IsConnectedToMiniDbaService)
+                            if (App.IsConnectedToPriteZaService)
                             {
                                 sqlServerVm.DisplayBusyIndicator = true;
                                 sqlServerVm.Connect();
@@ -240,7 +240,7 @@ namespace quateRo.View
                         if (server is DesktopAzureServerVM)
                         {
                             var azureServerVm = (DesktopAzureServerVM)server;
-                            if (App.IsConnectedToMiniDbaService)
+                            if (App.IsConnectedToPriteZaService)
                             {
                                 // Only the Azure connect is awaited inside the task. The Pg and
                                 // MySql connects below are called without awaiting.
@@ -256,7 +256,7 @@ namespace quateRo.View
                         if (server is PgServerVmDt)
                         {
                             var pgServerVm = (PgServerVmDt)server;
-                            if (App.IsConnectedToMiniDbaService)
+                            if (App.IsConnectedToPriteZaService)
                             {
                                 pgServerVm.Connect();
                             }
@@ -269,7 +269,7 @@ namespace quateRo.View
                         if (server is MySqlServerVmDt)
                         {
                             var mySqlServerVm = (MySqlServerVmDt)server;
-                            if (App.IsConnectedToMiniDbaService)
+                            if (App.IsConnectedToPriteZaService)
                             {
                                 mySqlServerVm.Connect();
                             }
@@ -342,7 +342,7 @@ namespace quateRo.View
                     PopulateTreeViewFromLocalXml();
                     SetTitle("DIRECT SQL");
 
-                    if (Settings.Default.ShowStartupTipsBox && App.IsConnectedToMiniDbaService)
+                    if (Settings.Default.ShowStartupTipsBox && App.IsConnectedToPriteZaService)
                     {
                         // This return also skips the alerts button setup, the enterprise refresh,
                         // dashboard binding and the update check.
@@ -450,7 +450,7 @@ namespace quateRo.View
             SqlDbSummary1.LoadUi();
             // A second collection update runs after the UI loads, but only once the service has
             // delivered data.
-            if (sqlDbSummaryVM.HasEverRefreshedService && App.IsConnectedToMiniDbaService)
+            if (sqlDbSummaryVM.HasEverRefreshedService && App.IsConnectedToPriteZaService)
                 sqlDbSummaryVM.UpdateCollections();
 
             Cursor = Cursors.Arrow;
@@ -934,7 +934,7 @@ namespace quateRo.View
             // The fragmentation refresh runs only on its tab, when that refresh has not run yet,
             // is not already running, and the service role and server settings allow it.
             if (!Indexes1.Vm.IsRefreshingFrag && Indexes1.tabFrag.IsSelected && !indexesVm.HasRefreshedFragmentation 
-                && App.ServiceRoleIsReader && App.IsConnectedToMiniDbaService && indexesVm.ParentSqlServerVM.AllowClientHeavyServiceQueries)
+                && App.ServiceRoleIsReader && App.IsConnectedToPriteZaService && indexesVm.ParentSqlServerVM.AllowClientHeavyServiceQueries)
             {
                 await Indexes1.RefreshFragmentationAsync();
             } 

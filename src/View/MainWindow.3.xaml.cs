@@ -20,32 +20,30 @@ using Infragistics.Controls.Charts;
 using Infragistics.Windows.DataPresenter;
 using Infragistics.Windows.DockManager;
 using MahApps.Metro.Controls;
-using miniDBACommon;
-using miniDBACommon.DTO;
-using miniDBACommon.Report;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.DTO;
+using priteZaCommon.Report;
+using priteZaCommon.Vm;
 using quateRo.View.Alerts;
 using quateRo.View.Settings;
 using quateRo.View.Sql;
 using quateRo.ViewModel;
 using quateRo.ViewModel.Azure;
 using quateRo.ViewModel.Pg;
-using quateRo.ViewModel.Settings;
 using quateRo.ViewModel.Sql;
 using NLog;
 using Hardcodet.Wpf.TaskbarNotification;
 using Infragistics.Windows.Reporting;
 using Infragistics.Windows.Reports;
-using static miniDBACommon.Models.DataModel;
-using DbQuery = miniDBACommon.Models.DataModel.DbQuery;
-using miniDBACommon.Html;
-using miniDBACommon.Models;
-using miniDBACommon.Pg;
+using static priteZaCommon.Models.DataModel;
+using DbQuery = priteZaCommon.Models.DataModel.DbQuery;
+using priteZaCommon.Html;
+using priteZaCommon.Models;
+using priteZaCommon.Pg;
 using Path = System.IO.Path;
 using quateRo.View.Pg;
-using quateRo.View.Mysql;
-using miniDBACommon.Mysql;
-using miniDBACommon.Pg.Pg;
+using priteZaCommon.Mysql;
+using priteZaCommon.Pg.Pg;
 
 namespace quateRo.View
 {
@@ -503,7 +501,7 @@ namespace quateRo.View
                 try
                 {
                     var name = ListInstances.SelectedItem.ToString();
-                    var instanceType = miniDBACommon.Helper.GetInstanceTypeFromInstanceName(name);
+                    var instanceType = priteZaCommon.Helper.GetInstanceTypeFromInstanceName(name);
                     await SqlServerHistory1.LoadLogDbAsync(name, instanceType, selectedItems, PerfHistoryRequestedStart, PerfHistoryRequestedEnd, PerfHistoryRequestedAlertTime);
                     // The requested range is cleared only after a successful load, so later loads
                     // use just the ticked days. After an exception it stays set.
@@ -629,7 +627,7 @@ namespace quateRo.View
                         var i = (HistoryInstanceDate)item;
                         // Six zeros are appended as the hhmmss part so the logged day parses as a
                         // timestamp at midnight.
-                        var datetimeLog = miniDBACommon.Helper.GetDateTimeFromIsoString(i.LogDate + "000000");
+                        var datetimeLog = priteZaCommon.Helper.GetDateTimeFromIsoString(i.LogDate + "000000");
                         var timeRequested = PerfHistoryRequestedStart.Value;
 
                         // Only days whose midnight falls strictly after the requested start are
@@ -673,7 +671,7 @@ namespace quateRo.View
         {
             // A new LogManager is built on each call, so the size and threshold settings are
             // re-read every time.
-            _logManager = new LogManager(App.LogFolder, miniDBACommon.Helper.GetTemplateFilePath("logtemplate.db"), quateRo.Properties.Settings.Default.TotalLogsMaxSizeMb, quateRo.Properties.Settings.Default.IndividualLogMaxSizeMb, quateRo.Properties.Settings.Default.LogExePlanThresholdSeconds, App.AITelemetry);
+            _logManager = new LogManager(App.LogFolder, priteZaCommon.Helper.GetTemplateFilePath("logtemplate.db"), quateRo.Properties.Settings.Default.TotalLogsMaxSizeMb, quateRo.Properties.Settings.Default.IndividualLogMaxSizeMb, quateRo.Properties.Settings.Default.LogExePlanThresholdSeconds, App.AITelemetry);
             _logManager.PopulateAvailableLogs();
             _logs = _logManager.LogDbs;
             _listLoggedInstances = _logManager.InstanceNames;
@@ -684,7 +682,7 @@ namespace quateRo.View
         {
             // When connected to the service, the days come from _serviceHistoryAvailable. If that
             // is null or lacks the instance, InstanceLoggedDaysList keeps its previous value.
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 if(_serviceHistoryAvailable != null)
                 {

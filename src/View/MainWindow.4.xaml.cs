@@ -14,28 +14,19 @@ using Infragistics.Controls.Menus;
 using Infragistics.Windows.Editors;
 using MahApps.Metro.Controls;
 using NLog;
-using StatusNotification;
-using miniDBACommon;
-using miniDBACommon.MySql;
-using miniDBACommon.Sql;
-using miniDBACommon.Vm;
-using quateRo.View.Admin;
+using priteZaCommon;
+using priteZaCommon.MySql;
+using priteZaCommon.Sql;
+using priteZaCommon.Vm;
 using quateRo.View.Alerts;
 using quateRo.View.Azure;
-using quateRo.View.Logging;
 using quateRo.View.MySql;
-using quateRo.View.MySql.Security;
 using quateRo.View.Sql;
-using quateRo.View.Sql.Security;
 using quateRo.ViewModel;
 using quateRo.ViewModel.Azure;
 using quateRo.ViewModel.MySql;
-using quateRo.ViewModel.MySql.Security;
 using quateRo.ViewModel.Sql;
-using quateRo.ViewModel.Sql.Security;
 using Microsoft.ApplicationInsights.Extensibility;
-using OutlookBarLib;
-using WPFToolkit.Controls;
 using Process = System.Diagnostics.Process;
 using Task = System.Threading.Tasks.Task;
 
@@ -57,7 +48,7 @@ namespace quateRo.View
             ConnectingIndicator.IsBusy = true;
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     foreach (TreeViewItemVM vm in EnvVm.ServerVmsMasterList)
                     {
@@ -74,7 +65,7 @@ namespace quateRo.View
                                 // vm is the foreach variable, which C# scopes per iteration, so
                                 // each worker captures its own server.
                                 var temVm = vm as SqlServerVMDt;
-                                App.MiniDbaServerProxy.Service.RequestStartServer(temVm.Name, InstanceType.SqlServer);
+                                App.PriteZaServerProxy.Service.RequestStartServer(temVm.Name, InstanceType.SqlServer);
                             };
                             bw.RunWorkerAsync(vm);
                         }
@@ -119,7 +110,7 @@ namespace quateRo.View
             if (EnvVm == null)
                 return;
 
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 if (App.ServiceRoleIsReader)
                 {
@@ -189,7 +180,7 @@ namespace quateRo.View
         /// </summary>
         private void StopAll_Executed(object sender, ExecutedRoutedEventArgs e)
         {
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 foreach (TreeViewItemVM folder in EnvVm.ServerVmsMasterList)
                 {
@@ -199,7 +190,7 @@ namespace quateRo.View
                         bw.DoWork += (s, args) =>
                         {
                             var temVm = vm as SqlServerVMDt;
-                            App.MiniDbaServerProxy.Service.RequestStopServer(temVm.Name, InstanceType.SqlServer);
+                            App.PriteZaServerProxy.Service.RequestStopServer(temVm.Name, InstanceType.SqlServer);
                         };
                         bw.RunWorkerAsync(vm);
                     }
@@ -234,7 +225,7 @@ namespace quateRo.View
 
         private void DisConnectService_CanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 e.CanExecute = true;
                 return;
@@ -244,7 +235,7 @@ namespace quateRo.View
 
         private void ConnectService_CanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 e.CanExecute = false;
                 return;
@@ -266,17 +257,17 @@ namespace quateRo.View
         public async Task DisconnectWcfProxy()
         {
             logger.Info("Disconnecting proxy @ " + DateTime.Now.ToShortTimeString());
-            if (App.MiniDbaServerProxy == null) return;
+            if (App.PriteZaServerProxy == null) return;
             try
             {
                 try
                 {
-                    App.MiniDbaServerProxy.IsClosingDown = true; //supress any warnings when server nornally closes connection
+                    App.PriteZaServerProxy.IsClosingDown = true; //supress any warnings when server nornally closes connection
                     // Detached before the channel is closed, so the close that follows does not
                     // run HandleServiceFaulted.
-                    App.MiniDbaServerProxy.InternalProxy.Faulted -= HandleServiceFaulted;
-                    App.MiniDbaServerProxy.SqlServerStopped -= HandleServiceSqlServerStopped;
-                    App.MiniDbaServerProxy.SqlServerStarted -= HandleServiceSqlServerStarted;
+                    App.PriteZaServerProxy.InternalProxy.Faulted -= HandleServiceFaulted;
+                    App.PriteZaServerProxy.SqlServerStopped -= HandleServiceSqlServerStopped;
+                    App.PriteZaServerProxy.SqlServerStarted -= HandleServiceSqlServerStarted;
                 }
                 catch (Exception ex)
                 {
@@ -287,8 +278,8 @@ namespace quateRo.View
                 {
                     // Unsubscribe is a call over the channel itself, so it is only sent while the
                     // channel is Opened; on a faulted or closed channel it would throw.
-                    if (App.MiniDbaServerProxy?.InternalProxy?.State == CommunicationState.Opened)
-                        App.MiniDbaServerProxy.Service.Unsubscribe();
+                    if (App.PriteZaServerProxy?.InternalProxy?.State == CommunicationState.Opened)
+                        App.PriteZaServerProxy.Service.Unsubscribe();
                 }
                 catch (Exception ex)
                 {
@@ -299,12 +290,12 @@ namespace quateRo.View
                 {
                     // Close is only tried on an Opened channel. If Close throws, Abort releases
                     // the channel without the graceful close handshake.
-                    if (App.MiniDbaServerProxy.InternalProxy.State == CommunicationState.Opened)
-                        App.MiniDbaServerProxy.InternalProxy.Close();
+                    if (App.PriteZaServerProxy.InternalProxy.State == CommunicationState.Opened)
+                        App.PriteZaServerProxy.InternalProxy.Close();
                 }
                 catch (Exception ex)
                 {
-                    App.MiniDbaServerProxy.InternalProxy.Abort();
+                    App.PriteZaServerProxy.InternalProxy.Abort();
                     logger.Error(ex);
                 }
             }
@@ -315,10 +306,10 @@ namespace quateRo.View
             }
             finally
             {
-                // Runs on every path, so App.MiniDbaServerProxy is always disposed and null when
+                // Runs on every path, so App.PriteZaServerProxy is always disposed and null when
                 // this method returns, even if closing threw.
-                App.MiniDbaServerProxy.Dispose();
-                App.MiniDbaServerProxy = null;
+                App.PriteZaServerProxy.Dispose();
+                App.PriteZaServerProxy = null;
             }
         }
 
@@ -329,9 +320,9 @@ namespace quateRo.View
         /// </summary>
         public async void DisConnectMiniDbAServer()
         {
-            if (App.MiniDbaServerProxy != null)
+            if (App.PriteZaServerProxy != null)
                 await DisconnectWcfProxy();
-            App.SetDisconnectedFromMinidbaServer(null);
+            App.SetDisconnectedFromPritezaServer(null);
             SetTitle("DIRECT SQL");
             ServiceLogsMenuItem.IsEnabled = false;
             ConnectionModeCombo.SelectedIndex = 0;
@@ -346,7 +337,7 @@ namespace quateRo.View
             ClearTreeView();
             PopulateTreeViewFromLocalXml();
             // If no servers are registered locally, the user is taken straight to registering one.
-            if (EnvVm.ServerVmsMasterList.Count == 0 && !App.IsConnectedToMiniDbaService) RegisterServer();
+            if (EnvVm.ServerVmsMasterList.Count == 0 && !App.IsConnectedToPriteZaService) RegisterServer();
             UpdateNonLiteEditionUi();
             // IndexDash1 only exists once the index dashboard has been opened.
             if (IndexDash1 != null)
@@ -359,13 +350,13 @@ namespace quateRo.View
         /// </summary>
         private void ConnectServiceFromMenuEvent()
         {
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 DisConnectMiniDbAServer();
             }
-            else if (!App.IsConnectedToMiniDbaService)
+            else if (!App.IsConnectedToPriteZaService)
             {
-                ShowConnectToMiniDbaService();
+                ShowConnectToPriteZaService();
             }
         }
 
@@ -380,9 +371,9 @@ namespace quateRo.View
             {
                 DisConnectMiniDbAServer();
             }
-            else if (!App.IsConnectedToMiniDbaService)
+            else if (!App.IsConnectedToPriteZaService)
             {
-                ShowConnectToMiniDbaService();
+                ShowConnectToPriteZaService();
             }
         }
 
@@ -426,7 +417,7 @@ namespace quateRo.View
         /// </summary>
         private void History_CanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 e.CanExecute = true;
             }
@@ -911,18 +902,18 @@ namespace quateRo.View
 
             IControllableServerObjectVm sqlServerVm = (IControllableServerObjectVm)TreeViewDbExplorer.SelectedItems[0];
 
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 if (sqlServerVm.IsStoppedByUser || sqlServerVm.ServerStatus == "Stopped")
                 {
                     // The busy indicator is shown only for starts.
                     sqlServerVm.DisplayBusyIndicator = true;
-                    App.MiniDbaServerProxy.Service.RequestStartServer(sqlServerVm.Name, sqlServerVm.InstanceType);
+                    App.PriteZaServerProxy.Service.RequestStartServer(sqlServerVm.Name, sqlServerVm.InstanceType);
                     sqlServerVm.IsStoppedByUser = false;
                 }
                 else
                 {
-                    App.MiniDbaServerProxy.Service.RequestStopServer(sqlServerVm.Name, sqlServerVm.InstanceType);
+                    App.PriteZaServerProxy.Service.RequestStopServer(sqlServerVm.Name, sqlServerVm.InstanceType);
                     // IsStoppedByUser is set as soon as the request is sent, not when the service
                     // confirms it.
                     sqlServerVm.IsStoppedByUser = true;
@@ -1013,7 +1004,7 @@ namespace quateRo.View
         /// </summary>
         private void ServerPermissions_CanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 if (App.ServiceRoleIsReader)
                 {

@@ -1,18 +1,16 @@
 using FontAwesome.WPF;
 using Infragistics.Windows.DataPresenter.Events;
-using miniDBACommon;
-using miniDBACommon.Azure.View;
-using miniDBACommon.Controls;
-using miniDBACommon.DTO;
-using miniDBACommon.Model;
-using miniDBACommon.MsSqlHelpers;
-using miniDBACommon.Vm;
-using miniDBACommon.Vm.Azure;
-using miniDBACommon.Vm.MySql;
-using miniDBACommon.Vm.Pg;
-using quateRo.UserControls;
+using priteZaCommon;
+using priteZaCommon.Azure.View;
+using priteZaCommon.Controls;
+using priteZaCommon.DTO;
+using priteZaCommon.Model;
+using priteZaCommon.MsSqlHelpers;
+using priteZaCommon.Vm;
+using priteZaCommon.Vm.Azure;
+using priteZaCommon.Vm.MySql;
+using priteZaCommon.Vm.Pg;
 using quateRo.ViewModel;
-using quateRo.ViewModel.Alerting;
 using quateRo.ViewModel.Azure;
 using quateRo.ViewModel.MySql;
 using quateRo.ViewModel.Pg;
@@ -33,9 +31,9 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Xml.Linq;
-using static miniDBACommon.Environment;
-using static miniDBACommon.JsonEncoder;
-using static miniDBACommon.SmoApplication;
+using static priteZaCommon.Environment;
+using static priteZaCommon.JsonEncoder;
+using static priteZaCommon.SmoApplication;
 
 namespace quateRo.View
 {
@@ -222,9 +220,9 @@ namespace quateRo.View
             // removed from the UI.
             sqlVm.Disconnect();
 
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
-               App.MiniDbaServerProxy.Service.RequestDisconnectServer(sqlVm.Name, sqlVm.InstanceType);
+               App.PriteZaServerProxy.Service.RequestDisconnectServer(sqlVm.Name, sqlVm.InstanceType);
             }
             else
             {
@@ -424,9 +422,9 @@ namespace quateRo.View
       private void MenuItemServerOptions_Click(object sender, EventArgs e)
       {
          // Does nothing when not connected to the service.
-         if (App.IsConnectedToMiniDbaService)
+         if (App.IsConnectedToPriteZaService)
          {
-            var so = new Sql.ServiceOptions { Owner = this };
+            var so = new Popups.ServiceOptions { Owner = this };
             so.SetUi();
             so.ShowDialog();
          }
@@ -455,7 +453,7 @@ namespace quateRo.View
          }
 
          // The email settings title depends on the connection mode.
-         if (App.IsConnectedToMiniDbaService)
+         if (App.IsConnectedToPriteZaService)
          {
             AddSettingControlToContainer(DesktopEmail1, $"Email ({App.AppTitleShort} Server)");
          }

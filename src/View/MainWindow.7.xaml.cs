@@ -10,23 +10,20 @@ using Infragistics.Windows.Controls;
 using Infragistics.Windows.DataPresenter;
 using Infragistics.Windows.OutlookBar;
 using Infragistics.Windows.Themes;
-using miniDBACommon;
-using miniDBACommon.Informant;
-using miniDBACommon.db;
-using miniDBACommon.model;
-using miniDBACommon.Vm;
-using miniDBACommon.Vm.Azure;
+using priteZaCommon;
+using priteZaCommon.Informant;
+using priteZaCommon.db;
+using priteZaCommon.model;
+using priteZaCommon.Vm;
+using priteZaCommon.Vm.Azure;
 using quateRo.ViewModel;
 using quateRo.ViewModel.Azure;
-using quateRo.ViewModel.monitor;
 using quateRo.ViewModel.MySql;
 using quateRo.ViewModel.Pg;
-using quateRo.ViewModel.sql;
 using quateRo.ViewModel.Sql;
-using quateRo.ViewModel.template;
 using NLog;
-using HistoryInstanceDate = miniDBACommon.DTO.HistoryInstanceDate;
-using ServerGroup = miniDBACommon.ViewModel.server.ServerGroup;
+using HistoryInstanceDate = priteZaCommon.DTO.HistoryInstanceDate;
+using ServerGroup = priteZaCommon.ViewModel.server.ServerGroup;
 
 namespace quateRo.View
 {

@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using System.Timers;
 using System.Windows.Input;
-using miniDBACommon.Vm;
+using priteZaCommon.Vm;
 using static quateRo.App;
 
 namespace quateRo.View
@@ -16,7 +16,7 @@ namespace quateRo.View
             // Re-entrancy guard: the flag is set before the first await, so a timer tick or second
             // call arriving mid-load returns here instead of clearing and refilling the tree
             // twice.
-            if (!App.IsConnectedToMiniDbaService || _isBusyPopulatingTreeviewFromService )
+            if (!App.IsConnectedToPriteZaService || _isBusyPopulatingTreeviewFromService )
             {
                 return;
             }
@@ -29,7 +29,7 @@ namespace quateRo.View
             try
             {
                 var start = DateTime.Now;
-                var servers = await App.MiniDbaServerProxy.Service.RequestServers();
+                var servers = await App.PriteZaServerProxy.Service.RequestServers();
 
                 App.ServersXMLFile = servers.ServersXMLFile;
                 App.AddOperationTime("Service.RequestServers()", start );
@@ -38,17 +38,17 @@ namespace quateRo.View
                 {
                     // Readers get only the SQL Server statuses for their Windows principals; other
                     // roles pass null. The other server kinds are requested the same way for both.
-                    currentServiceSqlServerStatuses = await App.MiniDbaServerProxy.Service.RequestAllCurrentSqlServerStatuses(App.WinPrincipals ); //only those assigned to the reader
-                    currentServiceAzureServerStatuses = await App.MiniDbaServerProxy.Service.RequestAllCurrentAzureServerStatuses();
-                    currentServicePgServerStatuses = await App.MiniDbaServerProxy.Service.RequestAllCurrentPgServerStatuses();
-                    currentServiceMySqlServerStatuses= await App.MiniDbaServerProxy.Service.RequestAllCurrentMySqlServerStatuses();
+                    currentServiceSqlServerStatuses = await App.PriteZaServerProxy.Service.RequestAllCurrentSqlServerStatuses(App.WinPrincipals ); //only those assigned to the reader
+                    currentServiceAzureServerStatuses = await App.PriteZaServerProxy.Service.RequestAllCurrentAzureServerStatuses();
+                    currentServicePgServerStatuses = await App.PriteZaServerProxy.Service.RequestAllCurrentPgServerStatuses();
+                    currentServiceMySqlServerStatuses= await App.PriteZaServerProxy.Service.RequestAllCurrentMySqlServerStatuses();
                 }
                 else
                 {
-                    currentServiceSqlServerStatuses = await App.MiniDbaServerProxy.Service.RequestAllCurrentSqlServerStatuses(null);
-                    currentServiceAzureServerStatuses = await App.MiniDbaServerProxy.Service.RequestAllCurrentAzureServerStatuses();
-                    currentServicePgServerStatuses = await App.MiniDbaServerProxy.Service.RequestAllCurrentPgServerStatuses();
-                    currentServiceMySqlServerStatuses = await App.MiniDbaServerProxy.Service.RequestAllCurrentMySqlServerStatuses();
+                    currentServiceSqlServerStatuses = await App.PriteZaServerProxy.Service.RequestAllCurrentSqlServerStatuses(null);
+                    currentServiceAzureServerStatuses = await App.PriteZaServerProxy.Service.RequestAllCurrentAzureServerStatuses();
+                    currentServicePgServerStatuses = await App.PriteZaServerProxy.Service.RequestAllCurrentPgServerStatuses();
+                    currentServiceMySqlServerStatuses = await App.PriteZaServerProxy.Service.RequestAllCurrentMySqlServerStatuses();
                 }
                 App.AddOperationTime("Service.RequestAllCurrentStatuses()", start );
 
@@ -82,14 +82,14 @@ namespace quateRo.View
 
             catch (System.ServiceModel.ActionNotSupportedException ex)
             {
-                App.SetDisconnectedFromMinidbaServer(ex.Message);
+                App.SetDisconnectedFromPritezaServer(ex.Message);
                 App.EnqueueException(ex, $"Error conecting to service - Suspected wrong version of the server!" );
                 logger.Info("Error conecting to service - Suspected wrong version of the server!" + "\n" + $"{ex}");
 
             }
             catch (Exception ex)
             {
-                App.SetDisconnectedFromMinidbaServer(ex.Message);
+                App.SetDisconnectedFromPritezaServer(ex.Message);
                 App.EnqueueException(ex, $"error conecting to service");
                 logger.Info("error conecting to service: \n" + $"{ex}");
 

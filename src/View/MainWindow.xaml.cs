@@ -7,19 +7,14 @@ using System.Windows;
 using System.Windows.Threading;
 using System.Xml.Linq;
 using LogicNP.CryptoLicensing;
-using miniDBACommon;
-using miniDBACommon.DTO;
-using miniDBACommon.DTO.MySql;
-using miniDBACommon.DTO.Pg;
-using miniDBACommon.Vm;
-using quateRo.Communication;
+using priteZaCommon;
+using priteZaCommon.DTO;
+using priteZaCommon.DTO.MySql;
+using priteZaCommon.DTO.Pg;
+using priteZaCommon.Vm;
 using quateRo.Model.Sql;
-using quateRo.Service.Mvvm;
-using quateRo.Service.Navigation;
-using quateRo.View.HelperWindows;
 using quateRo.ViewModel;
 using quateRo.ViewModel.Azure;
-using quateRo.ViewModel.Main;
 using quateRo.ViewModel.MariaDb;
 using quateRo.ViewModel.MySql;
 using quateRo.ViewModel.Pg;
@@ -56,7 +51,7 @@ namespace quateRo.View
                 // Direct mode: the desktop connects itself, so credentials and settings come from
                 // the config entry. Service mode (else branch) takes licence and live status from
                 // the background service and decrypts no credentials.
-                if (!App.IsConnectedToMiniDbaService)
+                if (!App.IsConnectedToPriteZaService)
                 {
                     var username = server.Attribute("Username").Value;
                     var pw = server.Attribute("Hash").Value;
@@ -66,7 +61,7 @@ namespace quateRo.View
                     vm = new SqlServerVMDt(serverName, server.Attribute("Guid").Value,
                         username,
                         pw,                        
-                        refreshInterval, App.MiniDbaServerProxy, server, IsLicenseValidForNewServer());
+                        refreshInterval, App.PriteZaServerProxy, server, IsLicenseValidForNewServer());
                     // Without enterprise features the WriteToLog attribute is not read and the vm
                     // keeps its own default.
                     if (Helper.HasEnterpriseFeatures(App.EngineVersion))
@@ -76,11 +71,11 @@ namespace quateRo.View
 
                     vm.QueryTimeoutSeconds = int.Parse(server.Attribute("QueryTimeoutSeconds").Value);
                     vm.RetryConnectionMinutes = int.Parse(server.Attribute("RetryConnectionMinutes").Value);
-                    vm.PerfmonInstanceOveride = miniDBACommon.Helper.TryReadServerAttribute(server, "PerfmonInstanceOveride", "");
+                    vm.PerfmonInstanceOveride = priteZaCommon.Helper.TryReadServerAttribute(server, "PerfmonInstanceOveride", "");
 
                     // A missing attribute counts as "true", and any casing of "true" is accepted.
                     // Every other value turns detection off.
-                    vm.DetectDeadlockDetails = miniDBACommon.Helper.TryReadServerAttribute(server, "DetectDeadlockDetails", "true").ToUpper()=="TRUE";
+                    vm.DetectDeadlockDetails = priteZaCommon.Helper.TryReadServerAttribute(server, "DetectDeadlockDetails", "true").ToUpper()=="TRUE";
 
                     vm.BackgroundSamplingIntervalMinutes = int.Parse(server.Attribute("BackgroundSamplingIntervalMinutes").Value);
                     // Blocks until the group name arrives. A null result places the server in the
@@ -100,12 +95,12 @@ namespace quateRo.View
                     // First throws when the service sent no licence state for this name and type.
                     // The catch below then logs it and the server is not added.
                     var isLicensed = _serviceServerLicenseStates.First(x => x.ServerName == serverName && x.InstanceType == InstanceType.SqlServer).IsLicensed;
-                    vm = new SqlServerVMDt(serverName, "Guid1234Sample!", "", "", refreshInterval, App.MiniDbaServerProxy, server, isLicensed);
+                    vm = new SqlServerVMDt(serverName, "Guid1234Sample!", "", "", refreshInterval, App.PriteZaServerProxy, server, isLicensed);
                     vm.WriteToLog = false; //misleading here - service handles own data recording.
                     // Hooks the vm to the proxy so that stops and starts made through the service
                     // are reflected in this vm.
-                    App.MiniDbaServerProxy.SqlServerStopped += vm.HandleServiceStoppedByUser;
-                    App.MiniDbaServerProxy.SqlServerStarted += vm.HandleServiceStartedByUser;
+                    App.PriteZaServerProxy.SqlServerStopped += vm.HandleServiceStoppedByUser;
+                    App.PriteZaServerProxy.SqlServerStarted += vm.HandleServiceStartedByUser;
 
                     // When the status list is null, no UI state is set here. When the list exists
                     // but has no entry for this server, the UI is enabled only for a licensed vm.
@@ -198,7 +193,7 @@ namespace quateRo.View
                 refreshInterval = 5;
                 DesktopAzureServerVM vm;
 
-                if (!App.IsConnectedToMiniDbaService)
+                if (!App.IsConnectedToPriteZaService)
                 {
                     var username = server.Attribute("Username").Value;
                     var pw = server.Attribute("Hash").Value;
@@ -243,8 +238,8 @@ namespace quateRo.View
                     // catch then skips the server.
                     var isLicensed = _serviceServerLicenseStates.First(x => x.ServerName == serverName && x.InstanceType == InstanceType.AzureSqlServer).IsLicensed;
                     vm = new DesktopAzureServerVM(serverName, "", "", refreshInterval, server, isLicensed);                    
-                    App.MiniDbaServerProxy.AzureServerStopped += vm.HandleServiceStoppedByUser;
-                    App.MiniDbaServerProxy.AzureServerStarted += vm.HandleServiceStartedByUser;
+                    App.PriteZaServerProxy.AzureServerStopped += vm.HandleServiceStoppedByUser;
+                    App.PriteZaServerProxy.AzureServerStarted += vm.HandleServiceStartedByUser;
                     vm.WriteToLog = false; //misleading here - service handles own data recording.
 
                     // A null status list enables the UI right away. A list with no entry for this
@@ -333,7 +328,7 @@ namespace quateRo.View
 
                PgServerVmDt vm;
 
-                if (!App.IsConnectedToMiniDbaService)
+                if (!App.IsConnectedToPriteZaService)
                 {
                     var username = server.Attribute("Username").Value;
                     var pw = server.Attribute("Hash").Value;
@@ -357,8 +352,8 @@ namespace quateRo.View
                     // catch then skips the server.
                     var isLicensed = _serviceServerLicenseStates.First(x => x.ServerName == serverName && x.InstanceType == InstanceType.Postgres).IsLicensed;
                     vm = new PgServerVmDt(serverName, "", "", "", "", refreshInterval, server, false, isLicensed);
-                    App.MiniDbaServerProxy.PgServerStopped += vm.HandleServiceStoppedByUser;
-                    App.MiniDbaServerProxy.PgServerStarted += vm.HandleServiceStartedByUser;
+                    App.PriteZaServerProxy.PgServerStopped += vm.HandleServiceStoppedByUser;
+                    App.PriteZaServerProxy.PgServerStarted += vm.HandleServiceStartedByUser;
                     vm.WriteToLog = false; //misleading here - service handles own data recording.
 
                     // A null status list enables the UI. An existing list with no entry for this
@@ -418,7 +413,7 @@ namespace quateRo.View
 
                 MariaDbServerVmDt vm;
 
-                if (!App.IsConnectedToMiniDbaService)
+                if (!App.IsConnectedToPriteZaService)
                 {
                     var username = server.Attribute("Username").Value;
                     var pw = server.Attribute("Hash").Value;
@@ -439,8 +434,8 @@ namespace quateRo.View
                     vm =  new MariaDbServerVmDt(serverName, "", "", "", "", refreshInterval, server,false, isLicensed);
                     // The MariaDB vm subscribes to the same MySql stop and start events as MySQL
                     // vms.
-                    App.MiniDbaServerProxy.MySqlServerStopped += vm.HandleServiceStoppedByUser;
-                    App.MiniDbaServerProxy.MySqlServerStarted += vm.HandleServiceStartedByUser;
+                    App.PriteZaServerProxy.MySqlServerStopped += vm.HandleServiceStoppedByUser;
+                    App.PriteZaServerProxy.MySqlServerStarted += vm.HandleServiceStartedByUser;
                     vm.WriteToLog = false; //misleading here - service handles own data recording.
 
                     if (currentServiceMySqlServerStatuses != null)
@@ -497,7 +492,7 @@ namespace quateRo.View
 
                 MySqlServerVmDt vm;
 
-                if (!App.IsConnectedToMiniDbaService)
+                if (!App.IsConnectedToPriteZaService)
                 {
                     var username = server.Attribute("Username").Value;
                     var pw = server.Attribute("Hash").Value;
@@ -530,8 +525,8 @@ namespace quateRo.View
                     // catch then skips the server.
                     var isLicensed = _serviceServerLicenseStates.First(x => x.ServerName == serverName && x.InstanceType == InstanceType.MySql).IsLicensed;
                     vm = new MySqlServerVmDt(serverName, username, "", "", "", refreshInterval, server, false, isLicensed);
-                    App.MiniDbaServerProxy.MySqlServerStopped += vm.HandleServiceStoppedByUser;
-                    App.MiniDbaServerProxy.MySqlServerStarted += vm.HandleServiceStartedByUser;
+                    App.PriteZaServerProxy.MySqlServerStopped += vm.HandleServiceStoppedByUser;
+                    App.PriteZaServerProxy.MySqlServerStarted += vm.HandleServiceStartedByUser;
                     vm.WriteToLog = false; //misleading here - service handles own data recording.
 
                     if (currentServiceMySqlServerStatuses != null)

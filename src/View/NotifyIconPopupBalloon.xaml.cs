@@ -1,4 +1,3 @@
-using quateRo.Class;
 using quateRo.View;
 using System;
 using System.Windows;

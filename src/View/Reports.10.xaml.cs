@@ -10,15 +10,13 @@ using System.Windows.Media.Imaging;
 using System.Windows.Media;
 using System.Windows.Controls.Primitives;
 using Microsoft.Win32;
-using miniDBACommon;
-using miniDBACommon.DTO.MySql;
-using miniDBACommon.DTO.Pg;
-using miniDBACommon.Model.DbWait;
-using miniDBACommon.Model.Pg;
+using priteZaCommon;
+using priteZaCommon.DTO.MySql;
+using priteZaCommon.DTO.Pg;
+using priteZaCommon.Model.DbWait;
+using priteZaCommon.Model.Pg;
 using quateRo.Model;
 using NLog;
-using quateRo.View.ReportOutput;
-using quateRo.View.UserControls;
 using System.Threading.Tasks;
 
 namespace quateRo.View
@@ -371,7 +369,7 @@ namespace quateRo.View
                 if (InstanceCombo.Text != "All")
                 {
                     instanceTypeFilter =
-                        miniDBACommon.Helper.GetInstanceTypeFromInstanceName(InstanceCombo.Text);
+                        priteZaCommon.Helper.GetInstanceTypeFromInstanceName(InstanceCombo.Text);
                 }
 
                 SetUiBusy();

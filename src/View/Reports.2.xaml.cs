@@ -11,13 +11,11 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Infragistics.Documents.Excel;
 using Infragistics.Windows.DataPresenter;
-using InformationTypes;
-using miniDBACommon;
-using miniDBACommon.CollectorService;
-using miniDBACommon.DTO;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.DTO.Tables;
-using Model;
+using priteZaCommon;
+using priteZaCommon.CollectorService;
+using priteZaCommon.DTO;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.DTO.Tables;
 using NLog;
 namespace quateRo.View
 {

@@ -3,7 +3,7 @@ using Infragistics.Controls.Charts;
 using Infragistics.Controls.Editors;
 using Infragistics.Controls.Grids;
 using Infragistics.Documents.Excel;
-using miniDBACommon;
+using priteZaCommon;
 using quateRo.ViewModel;
 using quateRo.ViewModel.Azure;
 using quateRo.ViewModel.MySql;

@@ -12,22 +12,20 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using Infragistics.Documents.Excel;
-using KdSoft.MailSlotListener;
-using miniDBACommon.Model;
-using miniDBACommon.BLL.Sql;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Model.Source;
+using priteZaCommon.Model;
+using priteZaCommon.BLL.Sql;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Model.Source;
 using quateRo.Model.Sql;
 using Path = System.IO.Path;
 using System.Runtime.CompilerServices;
-using miniDBACommon.DTO.Client;
+using priteZaCommon.DTO.Client;
 using quateRo.Model.Server;
-using miniDBACommon.BLL;
-using miniDBACommon.BLL.Azure;
-using miniDBACommon.Model.Azure;
+using priteZaCommon.BLL;
+using priteZaCommon.BLL.Azure;
+using priteZaCommon.Model.Azure;
 using quateRo.ViewModel.Azure;
-using quateRo.ViewModel.Common;
 using quateRo.ViewModel.Sql;
 
 namespace quateRo.View
@@ -53,7 +51,7 @@ namespace quateRo.View
 				// whatever data its view model already holds.
 				if (targetInstance is SqlServerVMDt vm1)
 				{
-					if (App.IsConnectedToMiniDbaService)
+					if (App.IsConnectedToPriteZaService)
 					{
 						
 						// Read on the UI thread before Task.Run, because the lambda runs on a
@@ -62,7 +60,7 @@ namespace quateRo.View
 						await Task.Run(async () =>
 						{
 							var svr = vm1.ServerModel as SqlServer;
-							svr.SessionRequests = await App.MiniDbaServerProxy.Service.RefreshSqlSessions(instanceName);
+							svr.SessionRequests = await App.PriteZaServerProxy.Service.RefreshSqlSessions(instanceName);
 
 						});
 						// Derives the request lists from the SessionRequests just replaced, so it

@@ -5,8 +5,7 @@ using System.Windows.Controls;
 using Infragistics.Documents.Excel;
 using quateRo.ViewModel.MySql;
 using NLog;
-using miniDBACommon.Code;
-using quateRo.Code;
+using priteZaCommon.Code;
 using System.Drawing;
 
 namespace quateRo.View
@@ -39,7 +38,7 @@ namespace quateRo.View
                 logger.Info("RunPerformanceSnapshotReport() 2");
 
                 Workbook wbSnapshot = new Workbook(_workBookFormat);
-                miniDBACommon.Model.MySql.MySqlServer.MySqlServer mySqlServer = vm.ServerModel;
+                priteZaCommon.Model.MySql.MySqlServer.MySqlServer mySqlServer = vm.ServerModel;
                 System.Drawing.Color countersBackground = System.Drawing.Color.LightGray;
 
                 Worksheet wsCounters = wbSnapshot.Worksheets.Add("Counters");
@@ -152,7 +151,7 @@ namespace quateRo.View
                 wsDatabases.Rows[rowCounter].Cells[7].CellFormat.Alignment = HorizontalCellAlignment.Right;
                 wsDatabases.Rows[rowCounter].Cells[8].Value = "Tables";
                 wsDatabases.Rows[rowCounter].Cells[8].CellFormat.Alignment = HorizontalCellAlignment.Right;
-                foreach (miniDBACommon.Model.MySql.Db.MySqlDb db in vm.ServerModel.ChildDbs)
+                foreach (priteZaCommon.Model.MySql.Db.MySqlDb db in vm.ServerModel.ChildDbs)
                 {
                     rowCounter++;
 
@@ -232,7 +231,7 @@ namespace quateRo.View
                         // placed by the increments around them.
                         WriteMySqlSessionsHeaderRow(wsSessions);
 
-                        foreach (miniDBACommon.Model.MySql.MySqlSession d in mySqlServer.Sessions.BlockingSessions)
+                        foreach (priteZaCommon.Model.MySql.MySqlSession d in mySqlServer.Sessions.BlockingSessions)
                         {
                             WriteMySqlSession(_rowHeight, wsSessions, d);
                         }
@@ -256,7 +255,7 @@ namespace quateRo.View
                         rowCounter++;
                         WriteMySqlSessionsHeaderRow(wsSessions);
 
-                        foreach (miniDBACommon.Model.MySql.MySqlSession d in mySqlServer.Sessions.BlockedSessions)
+                        foreach (priteZaCommon.Model.MySql.MySqlSession d in mySqlServer.Sessions.BlockedSessions)
                         {
                             WriteMySqlSession(_rowHeight, wsSessions, d);
                         }
@@ -277,7 +276,7 @@ namespace quateRo.View
                         rowCounter++;
                         WriteMySqlSessionsHeaderRow(wsSessions);
 
-                        foreach (miniDBACommon.Model.MySql.MySqlSession d in mySqlServer.Sessions.ActiveSessions)
+                        foreach (priteZaCommon.Model.MySql.MySqlSession d in mySqlServer.Sessions.ActiveSessions)
                         {
                             WriteMySqlSession(_rowHeight, wsSessions, d);
                         }
@@ -294,7 +293,7 @@ namespace quateRo.View
                 rowCounter++;
                 WriteMySqlSessionsHeaderRow(wsSessions);
 
-                foreach (miniDBACommon.Model.MySql.MySqlSession d in mySqlServer.Sessions.IdleSessions)
+                foreach (priteZaCommon.Model.MySql.MySqlSession d in mySqlServer.Sessions.IdleSessions)
                 {
                     WriteMySqlSession(_rowHeight, wsSessions, d);
                 }

@@ -5,15 +5,15 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
-using miniDBACommon;
+using priteZaCommon;
 using System.Drawing;
 using Infragistics.Documents.Excel;
 using Infragistics.Controls.Grids;
 using NLog;
 using quateRo.ViewModel.Pg;
-using miniDBACommon.Model.Pg;
-using miniDBACommon.Model.Pg.PgServer;
-using miniDBACommon.Model.Pg.Db;
+using priteZaCommon.Model.Pg;
+using priteZaCommon.Model.Pg.PgServer;
+using priteZaCommon.Model.Pg.Db;
 
 namespace quateRo.View
 {

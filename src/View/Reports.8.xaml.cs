@@ -1,8 +1,8 @@
 using Infragistics.Documents.Excel;
-using miniDBACommon.Service.Ag;
-using miniDBACommon.DTO;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Vm;
+using priteZaCommon.Service.Ag;
+using priteZaCommon.DTO;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Vm;
 using quateRo.ViewModel.Azure;
 using quateRo.ViewModel.MySql;
 using quateRo.ViewModel.Pg;

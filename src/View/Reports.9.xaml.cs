@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Infragistics.Documents.Excel;
-using miniDBACommon.DTO.Sql;
+using priteZaCommon.DTO.Sql;
 using Microsoft.Win32;
 using NLog;
 using quateRo.Properties;
@@ -118,7 +118,7 @@ namespace quateRo.View
         /// <summary>
         /// Writes seven columns, from conn_id to last_statement.
         /// </summary>
-        private void WriteMySqlBlockingSession(int rowHeight, Worksheet wsSess, miniDBACommon.Model.MySql.MySqlSession session)
+        private void WriteMySqlBlockingSession(int rowHeight, Worksheet wsSess, priteZaCommon.Model.MySql.MySqlSession session)
         {
             rowCounter++;
             wsSess.Rows[rowCounter].Height = rowHeight;
@@ -290,7 +290,7 @@ namespace quateRo.View
         /// in place of text. The others are either strings passed as they are or values converted
         /// with ToString.
         /// </summary>
-        private void WritePgSession(int rowHeight, Worksheet wsSess, miniDBACommon.Model.Pg.PgStatActivity session)
+        private void WritePgSession(int rowHeight, Worksheet wsSess, priteZaCommon.Model.Pg.PgStatActivity session)
         {
             rowCounter++;
             wsSess.Rows[rowCounter].Height = rowHeight;
@@ -316,7 +316,7 @@ namespace quateRo.View
         /// <summary>
         /// waiting_pid may be null and is passed on as null. The string fields go in unconverted.
         /// </summary>
-        private void WriteMySqlSession(int rowHeight, Worksheet wsSess, miniDBACommon.Model.MySql.MySqlSession session)
+        private void WriteMySqlSession(int rowHeight, Worksheet wsSess, priteZaCommon.Model.MySql.MySqlSession session)
         {
             rowCounter++;
             wsSess.Rows[rowCounter].Height = rowHeight;

@@ -12,9 +12,9 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Data.SqlClient;
 using System.Threading.Tasks;
-using miniDBACommon;
-using miniDBACommon.DTO.MySql;
-using miniDBACommon.DTO.Sql;
+using priteZaCommon;
+using priteZaCommon.DTO.MySql;
+using priteZaCommon.DTO.Sql;
 using quateRo.Model;
 using quateRo.ViewModel;
 using quateRo.ViewModel.Sql;
@@ -29,7 +29,7 @@ using Infragistics.Windows.Helpers;
 using Infragistics.Windows.DataPresenter;
 using Infragistics.Controls.Grids;
 using Infragistics.Documents.Excel;
-using miniDBACommon.DTO.Pg;
+using priteZaCommon.DTO.Pg;
 
 namespace quateRo.View
 {
@@ -313,21 +313,21 @@ AddDataGridToWorkBook(XamDataGrid grid, string gridName)
                 {
                     var vm = (SqlServerVMDt)object1;
                     DataSet ds = null;
-                    if (App.IsConnectedToMiniDbaService)
+                    if (App.IsConnectedToPriteZaService)
                     {
                         // A BPA run can take far longer than ordinary service calls, so the proxy
                         // timeout is raised to 60 minutes for this one call. It is set back to 5
                         // minutes afterwards.
-                        App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 60, 0));
+                        App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 60, 0));
                         // Task.Run moves the service call off the UI thread while the screen
                         // awaits the result.
                         string resultXml = await Task.Run(async () =>
                         {
                             string result =
-                                await App.MiniDbaServerProxy.Service.GetBpaChecks(vm.ServerModel.Name);
+                                await App.PriteZaServerProxy.Service.GetBpaChecks(vm.ServerModel.Name);
                             return result;
                         });
-                        App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 5, 0));
+                        App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 5, 0));
                         ds = new DataSet();
                         // The service returns the check results as DataSet XML, while the local
                         // path below returns a DataSet directly. Both end up in the same ds.
@@ -477,7 +477,7 @@ AddDataGridToWorkBook(XamDataGrid grid, string gridName)
                 logger.Error(ex);
             }
 
-            App.TrackEvent("Complete-BestPractiseReport", null, miniDBACommon.Helper.GetMetricsDic(sw));
+            App.TrackEvent("Complete-BestPractiseReport", null, priteZaCommon.Helper.GetMetricsDic(sw));
         }
 
 

@@ -9,8 +9,8 @@ using System.Windows.Input;
 using System.Xml.Linq;
 using NLog;
 
-using miniDBACommon;
-using miniDBACommon.DTO;
+using priteZaCommon;
+using priteZaCommon.DTO;
 using quateRo.ViewModel.Sql;
 
 using MahApps.Metro.Controls;
@@ -26,7 +26,7 @@ namespace quateRo.View
         /// Matched against each Server's Type attribute and passed to every attribute write, so
         /// both sides use the same string.
         /// </summary>
-        private readonly string _instanceTypeString = miniDBACommon.InstanceType.SqlServer.ToString();
+        private readonly string _instanceTypeString = priteZaCommon.InstanceType.SqlServer.ToString();
         private XElement _settingServerElement;
         #region Constructors and Destructors
             private static NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
@@ -66,7 +66,7 @@ namespace quateRo.View
             try
             {
                 Cursor = Cursors.Wait;
-                ServersMeta servers = await App.MiniDbaServerProxy.Service.RequestServers();
+                ServersMeta servers = await App.PriteZaServerProxy.Service.RequestServers();
                 // Replaces the app-wide servers document with the service's copy before it is
                 // searched.
                 App.ServersXMLFile = servers.ServersXMLFile;
@@ -116,7 +116,7 @@ namespace quateRo.View
             ComboBoxSampleSeconds.ItemsSource = SampleFrequencyValues;
 
             // The heavy-queries option is shown and loaded only while connected to the service.
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 checkServiceHeavyQueries.Visibility = Visibility.Visible;
                 labelServiceHeavyQueries.Visibility = Visibility.Visible;

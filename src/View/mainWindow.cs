@@ -304,7 +304,7 @@ public async Task ConnectToWcf(string ip, string u, string encodedPassword)
                 Properties.Settings.Default.ServicePw = _serviceUserEncodedPWord;
                 Properties.Settings.Default.Save();
 
-                await PopulateTreeviewFromPriteZaService();
+                await InitializeMinidbaServiceWhereEnabled();
                 if (EnvVm.EntVm != null)
                     {
                     await EnvVm.EntVm.GetAlertsHistory();

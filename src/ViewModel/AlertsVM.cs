@@ -11,15 +11,15 @@ using System.Windows.Threading;
 using System.Xml.Linq;
 using Ab2d;
 using Infragistics.Controls.Grids;
-using miniDBACommon;
-using miniDBACommon.DTO;
-using miniDBACommon.Interfaces;
-using miniDBACommon.Model;
-using miniDBACommon.ServerProxy;
-using miniDBACommon.Vm;
-using miniDBACommon.Helpers;
+using priteZaCommon;
+using priteZaCommon.DTO;
+using priteZaCommon.Interfaces;
+using priteZaCommon.Model;
+using priteZaCommon.ServerProxy;
+using priteZaCommon.Vm;
+using priteZaCommon.Helpers;
 using quateRo.ViewModel;
-using Trigger = miniDBACommon.DTO.Trigger;
+using Trigger = priteZaCommon.DTO.Trigger;
 
 namespace quateRo.ViewModel
 {
@@ -30,7 +30,7 @@ namespace quateRo.ViewModel
     public class AlertEmailVM
     {
         protected Trigger Trigger;
-        protected miniDBACommon.Model.AlertPriority AlertPriority;
+        protected priteZaCommon.Model.AlertPriority AlertPriority;
         public event MyEventHandler OnRecipientSelectionChange;
         public ItemsChangeObservableCollection<SelectedRecipient> SelectableRecipients { get; set; }
         public ItemsChangeObservableCollection<SelectedRecipient> SelectableRecipientGroups { get; set; }
@@ -51,7 +51,7 @@ namespace quateRo.ViewModel
         /// lists. A recipient or group starts selected when its Id is in that list. A later entry
         /// whose Email matches an earlier one is skipped, so the first one wins.
         /// </summary>
-        public AlertEmailVM(Trigger trigger, miniDBACommon.Model.AlertPriority priority, List<RecipientGroup> recipientGroups, List<Recipient> recipients)
+        public AlertEmailVM(Trigger trigger, priteZaCommon.Model.AlertPriority priority, List<RecipientGroup> recipientGroups, List<Recipient> recipients)
         {
             Trigger = trigger;
             AlertPriority = priority;
@@ -66,7 +66,7 @@ namespace quateRo.ViewModel
                 var sr = new SelectedRecipient();
                 sr.Recipient = r;
                 var rList = Trigger.MajorRecipients;
-                if (AlertPriority == miniDBACommon.Model.AlertPriority.Minor)
+                if (AlertPriority == priteZaCommon.Model.AlertPriority.Minor)
                 {
                     rList = Trigger.MinorRecipients;                    
                     if (Trigger.Name == "Instance Cpu %")
@@ -95,7 +95,7 @@ namespace quateRo.ViewModel
                 var sr = new SelectedRecipient();
                 sr.RecipientGroup = g;
                 var rList = Trigger.MajorRecipientGroups;
-                if (AlertPriority == miniDBACommon.Model.AlertPriority.Minor)
+                if (AlertPriority == priteZaCommon.Model.AlertPriority.Minor)
                 {
                     rList = Trigger.MinorRecipientGroups;
                 }
@@ -135,7 +135,7 @@ namespace quateRo.ViewModel
         private void SyncRecipientModelSelection()
         {
             var rList = Trigger.MajorRecipients;
-            if (AlertPriority == miniDBACommon.Model.AlertPriority.Minor)
+            if (AlertPriority == priteZaCommon.Model.AlertPriority.Minor)
             {
                 rList = Trigger.MinorRecipients;
             }
@@ -148,7 +148,7 @@ namespace quateRo.ViewModel
             }));
 
             var gList = Trigger.MajorRecipientGroups;
-            if (AlertPriority == miniDBACommon.Model.AlertPriority.Minor)
+            if (AlertPriority == priteZaCommon.Model.AlertPriority.Minor)
             {
                 gList = Trigger.MinorRecipientGroups;
             }
@@ -209,7 +209,7 @@ namespace quateRo.ViewModel
             _bgwSendAlertUpdatesToServer.DoWork += _bgwSendAlertUpdatesToServer_DoWork;
 
             // Skip opening local alert files when using the server (no longer needed - Items/*.json replace AlertsDb and TriggerDb)
-            if (!App.IsConnectedToMiniDbaService)
+            if (!App.IsConnectedToPriteZaService)
             {
                 // Started without awaiting, so the files may still be unopened when first used.
                 // Callers therefore check AlertsDb and TriggerDb for null and open them on demand.
@@ -254,7 +254,7 @@ namespace quateRo.ViewModel
             await Task.Run(async () =>
             {
                 await GetTriggerData();
-                if (!App.IsConnectedToMiniDbaService) //if connected, the server will be taking care of the trigger loading
+                if (!App.IsConnectedToPriteZaService) //if connected, the server will be taking care of the trigger loading
                 {
                     if (InstanceName != null)
                     {
@@ -293,7 +293,7 @@ namespace quateRo.ViewModel
                         this.CreateNewAlerts = true;
                     }
 
-                    if (App.IsConnectedToMiniDbaService)
+                    if (App.IsConnectedToPriteZaService)
                     {
                         Alerts.InjectCurrentDisplayedAlerts(DbModel?.CurrentlyDisplayedAlerts);
                         // Pending updates are sent only when at least one is queued.
@@ -386,7 +386,7 @@ namespace quateRo.ViewModel
             Task.Run(() =>
             {
                 GetTriggerData();
-                if (!App.IsConnectedToMiniDbaService) //if connected, the server will be taking care of the trigger loading
+                if (!App.IsConnectedToPriteZaService) //if connected, the server will be taking care of the trigger loading
                 {
                     if (InstanceName != null)
                     {
@@ -398,7 +398,7 @@ namespace quateRo.ViewModel
             // Event-log writing is on only in local mode with a named instance.
             WriteToEventLogFlag = false;
 
-            if (!App.IsConnectedToMiniDbaService)
+            if (!App.IsConnectedToPriteZaService)
             {
                 if (InstanceName != null)
                 {
@@ -423,7 +423,7 @@ namespace quateRo.ViewModel
             try
             {
                 DateTime st = DateTime.Now;
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     await GetAlertsHistoryFromService(startTime, endTime);
                     _logger.Info($"Get {_listAlertHistory.Count} historic alerts from service");
@@ -446,7 +446,7 @@ namespace quateRo.ViewModel
 
             UpdateUi();
 
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 return _listAlertHistory;
             }
@@ -459,12 +459,12 @@ namespace quateRo.ViewModel
         /// </summary>
         public async Task GetAlertsHistoryFromService(DateTime? startTime, DateTime? endTime)
         {
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 this.IsBusy = true;
                 _listAlertHistory = await Task.Run(async () =>
                 {
-                    var list = await App.MiniDbaServerProxy.Service.RequestAlertsHistory(InstanceName, startTime, endTime, InstanceType);
+                    var list = await App.PriteZaServerProxy.Service.RequestAlertsHistory(InstanceName, startTime, endTime, InstanceType);
                     return list;
                 });
                 Debug.WriteLine("GOT alert history from service");
@@ -493,9 +493,9 @@ namespace quateRo.ViewModel
         /// </summary>
         public override void ClearAllEnterpriseAlerts()
         {
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
-                App.MiniDbaServerProxy.Service.ClearAllEnterpriseAlerts();
+                App.PriteZaServerProxy.Service.ClearAllEnterpriseAlerts();
             }
             else
             {
@@ -524,7 +524,7 @@ namespace quateRo.ViewModel
             _updatingUi = true;
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     foreach (var alert in Alerts.CurrentDisplayedAlerts)
                     {
@@ -624,9 +624,9 @@ namespace quateRo.ViewModel
         /// </summary>
         public override void ClearAllAlerts()
         {
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
-                App.MiniDbaServerProxy.Service.ClearAllAlerts(InstanceName, InstanceType);
+                App.PriteZaServerProxy.Service.ClearAllAlerts(InstanceName, InstanceType);
             }
             else
             {
@@ -668,12 +668,12 @@ namespace quateRo.ViewModel
             Stopwatch sw = Stopwatch.StartNew();
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     // Replaces the whole trigger list with the service's result.
                     Triggers.ListTriggers = await Task.Run(async () =>
                     {
-                        var l =  await App.MiniDbaServerProxy.Service.RequestTriggers(InstanceName, InstanceType);
+                        var l =  await App.PriteZaServerProxy.Service.RequestTriggers(InstanceName, InstanceType);
 
                         return l;
                     });
@@ -707,7 +707,7 @@ namespace quateRo.ViewModel
         /// </summary>
         private void _bgwSendAlertUpdatesToServer_DoWork(object sender, DoWorkEventArgs e)
         {
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 try
                 {
@@ -722,7 +722,7 @@ namespace quateRo.ViewModel
                     {
                         ListAlertsToUpdateOnServer.Clear();
 
-                        App.MiniDbaServerProxy.Service.SaveUpdatedAlerts(InstanceName, InstanceType, als);
+                        App.PriteZaServerProxy.Service.SaveUpdatedAlerts(InstanceName, InstanceType, als);
                     }
                 }
                 catch (Exception ex)
@@ -740,7 +740,7 @@ namespace quateRo.ViewModel
         /// </summary>
         public void AddAlertToUpdateList(Alert al)
         {
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 this.ListAlertsToUpdateOnServer.Add(al);
             }
@@ -757,7 +757,7 @@ namespace quateRo.ViewModel
         public void FlushAlertUpdates()
         {
             DateTime start = System.DateTime.Now;
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 SendAlertUpdatesToServer();
             }
@@ -775,12 +775,12 @@ namespace quateRo.ViewModel
         /// </summary>
         public async Task CopyConfigFromServer(string sourceInstanceName)
         {
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
-                App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 0, 10));
+                App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 0, 10));
                 try
                 {
-                    await App.MiniDbaServerProxy.Service.CopyConfigFromServer(sourceInstanceName, this.InstanceName, this.InstanceType);
+                    await App.PriteZaServerProxy.Service.CopyConfigFromServer(sourceInstanceName, this.InstanceName, this.InstanceType);
                 }
                 catch (Exception ex)
                 {
@@ -788,7 +788,7 @@ namespace quateRo.ViewModel
                 }
                 finally
                 {
-                    App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
+                    App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
                 }
                 await GetTriggerData();
             }
@@ -804,13 +804,13 @@ namespace quateRo.ViewModel
         /// </summary>
         public async Task CopyConfigFromTriggers(List<Trigger> triggers)
         {
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 try
                 {
                     await Task.Run(async () =>
                     {
-                        await App.MiniDbaServerProxy.Service.CopyConfigFromTriggers(triggers, this.InstanceName, this.InstanceType);
+                        await App.PriteZaServerProxy.Service.CopyConfigFromTriggers(triggers, this.InstanceName, this.InstanceType);
                     });
                 }
                 catch (Exception ex)
@@ -831,14 +831,14 @@ namespace quateRo.ViewModel
         /// </summary>
         public async Task CopyConfigToServers(List<String> serverNames)
         {
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
-                App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 0, 10));
+                App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 0, 10));
                 try
                 {
                     await Task.Run(async () =>
                     {
-                        await App.MiniDbaServerProxy.Service.CopyConfigToServers(InstanceName, serverNames, InstanceType);
+                        await App.PriteZaServerProxy.Service.CopyConfigToServers(InstanceName, serverNames, InstanceType);
                     });
                 }
                 catch (Exception ex)
@@ -847,7 +847,7 @@ namespace quateRo.ViewModel
                 }
                 finally
                 {
-                    App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
+                    App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
                 }
                 await GetTriggerData();
             }

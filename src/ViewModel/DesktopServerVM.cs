@@ -1,5 +1,5 @@
-using miniDBACommon;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.Vm;
 
 namespace quateRo.ViewModel;
 

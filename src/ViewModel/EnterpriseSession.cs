@@ -1,13 +1,13 @@
 using System.Windows;
-using miniDBACommon.Vm;
-using miniDBACommon.Vm.Azure;
+using priteZaCommon.Vm;
+using priteZaCommon.Vm.Azure;
 
 namespace quateRo.ViewModel
 {
     /// <summary>
     /// A View Model for tracking specific SQL Server instances connected.
     /// </summary>
-    public class EnterpriseSession : miniDBACommon.DTO.Sql.Connection
+    public class EnterpriseSession : priteZaCommon.DTO.Sql.Connection
     {
         public EnterpriseSession()
         {          

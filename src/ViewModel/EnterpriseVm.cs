@@ -9,14 +9,14 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
-using miniDBACommon;
-using miniDBACommon.DTO;
-using miniDBACommon.Helpers;
-using miniDBACommon.Interfaces;
-using miniDBACommon.Model;
-using miniDBACommon.Model.AWS;
-using miniDBACommon.Model.Azure;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.DTO;
+using priteZaCommon.Helpers;
+using priteZaCommon.Interfaces;
+using priteZaCommon.Model;
+using priteZaCommon.Model.AWS;
+using priteZaCommon.Model.Azure;
+using priteZaCommon.Vm;
 using quateRo.Properties;
 using NLog;
 
@@ -46,7 +46,7 @@ namespace quateRo.ViewModel
         private DateTime _lastGraphRefreshTime;
         private bool _isRefreshingAlerts;
         private List<Alert> _listAlertHistory;
-        private ObservableCollection<miniDBACommon.DTO.Trigger> _triggersList;
+        private ObservableCollection<priteZaCommon.DTO.Trigger> _triggersList;
         public List<KeyValuePair<DateTime, double>> ListCpuHistory1;
         public List<InstanceAlerts> ListInstanceAlerts;
         private DateTime _lastThreadReportTime;
@@ -1150,10 +1150,10 @@ namespace quateRo.ViewModel
             _isRefreshing = true;
             try
             {
-                if (App.MiniDbaServerProxy != null)
-                    MiniDBAServerMemoryMb = App.MiniDbaServerProxy.MiniDBAServerMemoryMb + "Mb";
+                if (App.PriteZaServerProxy != null)
+                    MiniDBAServerMemoryMb = App.PriteZaServerProxy.PriteZaServerMemoryMb + "Mb";
                 //get aws metrics
-                if (!App.IsConnectedToMiniDbaService)
+                if (!App.IsConnectedToPriteZaService)
                 {
                     // AWS and Azure metrics are gathered here only when not connected to the
                     // service.
@@ -1300,7 +1300,7 @@ namespace quateRo.ViewModel
 
                     try
                     {
-                        if (App.IsConnectedToMiniDbaService)
+                        if (App.IsConnectedToPriteZaService)
                         {
                             ShowConnectedText = true;
                             ShowDisconnectedText = false;
@@ -1391,7 +1391,7 @@ namespace quateRo.ViewModel
                                         // Local alert history is read only without the service.
                                         // When connected, failed jobs come from
                                         // AlertHistoryCollection, which GetAlertsHistory fills.
-                                        if (!App.IsConnectedToMiniDbaService)
+                                        if (!App.IsConnectedToPriteZaService)
                                         {
                                             // Take(100) runs before the sort, so only the first
                                             // 100 entries in the history's stored order are
@@ -1471,7 +1471,7 @@ namespace quateRo.ViewModel
 
                                     lock (instanceVm.ServerModel.ChildDbsLock)
                                     {
-                                        foreach (miniDBACommon.Model.Sql.SqlDb rdr in instanceVm.ServerModel.ChildSqlDbs)
+                                        foreach (priteZaCommon.Model.Sql.SqlDb rdr in instanceVm.ServerModel.ChildSqlDbs)
                                         {
                                             ++dbsTotalCount;
                                             if (rdr.IsOnLine)
@@ -1720,7 +1720,7 @@ namespace quateRo.ViewModel
                                     //do db things
                                     lock (instanceVm.ServerModel.ChildDbsLock)
                                     {
-                                        foreach (miniDBACommon.Model.MySql.Db.MySqlDb rdr in instanceVm.ServerModel.ChildDbs)
+                                        foreach (priteZaCommon.Model.MySql.Db.MySqlDb rdr in instanceVm.ServerModel.ChildDbs)
                                         {
                                             // System schemas are left out of the totals, and every
                                             // other database counts as online; no offline state is
@@ -1821,7 +1821,7 @@ namespace quateRo.ViewModel
                                     //do db things
                                     lock (instanceVm.ServerModel.ChildDbsLock)
                                     {
-                                        foreach (miniDBACommon.Model.Pg.Db.PgDb rdr in instanceVm.ServerModel.ChildDbs)
+                                        foreach (priteZaCommon.Model.Pg.Db.PgDb rdr in instanceVm.ServerModel.ChildDbs)
                                         {
                                             // information_schema and postgres are left out of the
                                             // totals, and every other database counts as online.
@@ -1885,7 +1885,7 @@ namespace quateRo.ViewModel
                                 ListEnterpriseInstances.Add(newInstance);
                         }
 
-                        if (App.IsConnectedToMiniDbaService)
+                        if (App.IsConnectedToPriteZaService)
                         {
                             DateTime dtNow = DateTime.Now;
                             DateTime dtOneHourAgo = dtNow.AddHours(-1);
@@ -2109,9 +2109,9 @@ namespace quateRo.ViewModel
         /// other instances are not merged in. The collection returned is that VM's own, not a copy.
         /// A new empty collection is returned when none is found.
         /// </summary>
-        public ObservableCollection<miniDBACommon.DTO.Trigger> GetDistinctTriggers()
+        public ObservableCollection<priteZaCommon.DTO.Trigger> GetDistinctTriggers()
         {
-            ObservableCollection<miniDBACommon.DTO.Trigger> result = new ObservableCollection<miniDBACommon.DTO.Trigger>();
+            ObservableCollection<priteZaCommon.DTO.Trigger> result = new ObservableCollection<priteZaCommon.DTO.Trigger>();
             foreach (TreeViewItemVM child in Children)
             {
                 EnterpriseInstance instance = new EnterpriseInstance();
@@ -2181,9 +2181,9 @@ namespace quateRo.ViewModel
 
                 Debug.WriteLine("Service.RequestEnterpriseAlertsHistory()...");
 
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
-                    _listAlertHistory = await App.MiniDbaServerProxy.Service.RequestEnterpriseAlertsHistory();
+                    _listAlertHistory = await App.PriteZaServerProxy.Service.RequestEnterpriseAlertsHistory();
                 }
                 else
                 {

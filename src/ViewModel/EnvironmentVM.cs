@@ -3,12 +3,12 @@ using quateRo.ViewModel.MySql;
 using quateRo.ViewModel.Pg;
 using quateRo.ViewModel.Sql;
 using quateRo.ViewModel.Azure;
-using miniDBACommon;
-using miniDBACommon.Helpers;
-using miniDBACommon.Model;
-using miniDBACommon.Model.MySql;
-using miniDBACommon.Vm;
-using miniDBACommon.Vm.Azure;
+using priteZaCommon;
+using priteZaCommon.Helpers;
+using priteZaCommon.Model;
+using priteZaCommon.Model.MySql;
+using priteZaCommon.Vm;
+using priteZaCommon.Vm.Azure;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -233,7 +233,7 @@ namespace quateRo.ViewModel
             }
         }
 
-        public AlerterVM GetAlerterVmFromInstance(string instanceName, miniDBACommon.InstanceType instanceType)
+        public AlerterVM GetAlerterVmFromInstance(string instanceName, priteZaCommon.InstanceType instanceType)
         {
             try
             {
@@ -252,7 +252,7 @@ namespace quateRo.ViewModel
                     }
                 }
 
-                if (instanceType == miniDBACommon.InstanceType.AzureSql)
+                if (instanceType == priteZaCommon.InstanceType.AzureSql)
                 {
                     AzureDbVM azureDbVm = TVIHelper.GetAzureDbVm(TVIHelper.GetAzServerNameFromInstance(instanceName), TVIHelper.GetAzDbNameFromInstance(instanceName), ServerVmsMasterList.ToList());
                     if (azureDbVm == null)
@@ -272,13 +272,13 @@ namespace quateRo.ViewModel
         }
 
 
-        public IControllableServerObjectVm GetControllableServerVmFromInstance(string instanceName, miniDBACommon.InstanceType instanceType)
+        public IControllableServerObjectVm GetControllableServerVmFromInstance(string instanceName, priteZaCommon.InstanceType instanceType)
         {
             try
             {
                 // For Azure SQL this returns the database node, located by the server and database
                 // names parsed from instanceName.
-                if (instanceType == miniDBACommon.InstanceType.AzureSql)
+                if (instanceType == priteZaCommon.InstanceType.AzureSql)
                 {
                     AzureDbVM azureDbVm = TVIHelper.GetAzureDbVm(TVIHelper.GetAzServerNameFromInstance(instanceName), TVIHelper.GetAzDbNameFromInstance(instanceName), ServerVmsMasterList.ToList());
                     return azureDbVm;
@@ -328,7 +328,7 @@ namespace quateRo.ViewModel
             // Forced full (generation 2) collection. The stopwatch times only this call, because
             // ElapsedMilliseconds is read right after it.
             GC.Collect(2, GCCollectionMode.Forced);
-            string gcMessage = "Garbage collected in ms: " + sw.ElapsedMilliseconds.ToString() + ", Memory: " + miniDBACommon.Helper.GetCurrentMb() + " Mb";
+            string gcMessage = "Garbage collected in ms: " + sw.ElapsedMilliseconds.ToString() + ", Memory: " + priteZaCommon.Helper.GetCurrentMb() + " Mb";
             // The timing and memory line is logged only when the LogFirstChangeExceptions setting
             // is on.
             if (quateRo.Properties.Settings.Default.LogFirstChangeExceptions)

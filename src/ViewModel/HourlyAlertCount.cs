@@ -2,8 +2,8 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using NLog;
-using miniDBACommon.Model;
-using miniDBACommon;
+using priteZaCommon.Model;
+using priteZaCommon;
 
 namespace quateRo.ViewModel
 {

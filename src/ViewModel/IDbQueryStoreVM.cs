@@ -1,6 +1,6 @@
-using miniDBACommon;
-using miniDBACommon.Model;
-using miniDBACommon.Utility;
+using priteZaCommon;
+using priteZaCommon.Model;
+using priteZaCommon.Utility;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Threading.Tasks;

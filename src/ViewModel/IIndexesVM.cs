@@ -1,6 +1,6 @@
-using miniDBACommon;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model;
+using priteZaCommon;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 

@@ -1,4 +1,4 @@
-using miniDBACommon.DTO.Sql;
+using priteZaCommon.DTO.Sql;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;

@@ -1,7 +1,7 @@
-using miniDBACommon;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model;
-using miniDBACommon.Model.Sql;
+using priteZaCommon;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model;
+using priteZaCommon.Model.Sql;
 using quateRo.ViewModel.Sql;
 using System;
 using System.Collections.Generic;

@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using miniDBACommon;
-using miniDBACommon.DTO;
-using miniDBACommon.Model;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.DTO;
+using priteZaCommon.Model;
+using priteZaCommon.Vm;
 using quateRo.ViewModel.Azure;
 using quateRo.ViewModel.MySql;
 using quateRo.ViewModel.Pg;
@@ -412,13 +412,13 @@ namespace quateRo.ViewModel
         public List<IndexServerVM> JobServersVmsList { get; set; } = new List<IndexServerVM>();
 
         private List<FragmentIndex> _rawIndexList = new List<FragmentIndex>();
-        private List<miniDBACommon.Model.Pg.PgIndex> _rawPgIndexList = new List<miniDBACommon.Model.Pg.PgIndex>();
+        private List<priteZaCommon.Model.Pg.PgIndex> _rawPgIndexList = new List<priteZaCommon.Model.Pg.PgIndex>();
         /// <summary>
         /// These public fields hold deferred queries assigned by the Set*DetailsList methods, not
         /// materialised lists.
         /// </summary>
         public IEnumerable<FragmentIndex> CurrentDetailsList = new List<FragmentIndex>();
-        public IEnumerable<miniDBACommon.Model.Pg.PgIndex> CurrentPgDetailsList = new List<miniDBACommon.Model.Pg.PgIndex>();
+        public IEnumerable<priteZaCommon.Model.Pg.PgIndex> CurrentPgDetailsList = new List<priteZaCommon.Model.Pg.PgIndex>();
         public AsyncObservableCollection<FragmentIndex> CurrentFragmentedList { get; set; } =
             new AsyncObservableCollection<FragmentIndex>();
 
@@ -1384,7 +1384,7 @@ namespace quateRo.ViewModel
             }
         }
 
-        public void AddPgDbSchemas(List<miniDBACommon.Model.Pg.PgIndex> indexList)
+        public void AddPgDbSchemas(List<priteZaCommon.Model.Pg.PgIndex> indexList)
         {
 
             foreach (var ind in indexList)

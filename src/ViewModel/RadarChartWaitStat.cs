@@ -1,4 +1,4 @@
-using miniDBACommon.Model.Sql;
+using priteZaCommon.Model.Sql;
 
 namespace quateRo.ViewModel
 {

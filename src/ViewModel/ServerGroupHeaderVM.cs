@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using Atlassian.Jira;
-using miniDBACommon;
-using miniDBACommon.DTO;
-using miniDBACommon.Enums;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.DTO;
+using priteZaCommon.Enums;
+using priteZaCommon.Vm;
 
 namespace quateRo.ViewModel
 {

@@ -4,9 +4,9 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using miniDBACommon;
-using miniDBACommon.DTO;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.DTO;
+using priteZaCommon.Vm;
 
 namespace quateRo.ViewModel
 {
@@ -60,7 +60,7 @@ namespace quateRo.ViewModel
             _isLoading = true;
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {              
                     await App.Mw.GetServerOptions();
                     if (App.ServiceOptionsData == null)
@@ -388,7 +388,7 @@ namespace quateRo.ViewModel
                 return;
             }
 
-            if (App.IsConnectedToMiniDbaService == false)
+            if (App.IsConnectedToPriteZaService == false)
             {
                 return;
             }
@@ -397,7 +397,7 @@ namespace quateRo.ViewModel
             {
                 // Writes into the shared App.ServiceOptionsData before sending it.
                 App.ServiceOptionsData.RequireExplicitGroupMembership = RequireExplicitGroupMembership;
-                App.MiniDbaServerProxy.Service.SaveServiceOptions(App.ServiceOptionsData);
+                App.PriteZaServerProxy.Service.SaveServiceOptions(App.ServiceOptionsData);
 
             }
             catch (Exception ex)

@@ -3,11 +3,10 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using miniDBACommon;
-using miniDBACommon.Vm;
-using miniDBACommon.Vm.Azure;
+using priteZaCommon;
+using priteZaCommon.Vm;
+using priteZaCommon.Vm.Azure;
 using quateRo.ViewModel.Azure;
-using quateRo.ViewModel.SqlServer;
 
 namespace quateRo.ViewModel
 {
@@ -135,7 +134,7 @@ namespace quateRo.ViewModel
                     return;
                 }
 
-                await App.TriggerManager.UpsertServerGroup(new miniDBACommon.DTO.ServerGroup()
+                await App.TriggerManager.UpsertServerGroup(new priteZaCommon.DTO.ServerGroup()
                 {
                     id = dbRecord.id
                     ,name = newName

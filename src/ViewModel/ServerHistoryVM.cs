@@ -12,19 +12,19 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
-using miniDBACommon;
-using miniDBACommon.DTO;
-using miniDBACommon.DTO.Azure;
-using miniDBACommon.DTO.MySql;
-using miniDBACommon.DTO.Pg;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model;
-using miniDBACommon.Model.MySql;
+using priteZaCommon;
+using priteZaCommon.DTO;
+using priteZaCommon.DTO.Azure;
+using priteZaCommon.DTO.MySql;
+using priteZaCommon.DTO.Pg;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model;
+using priteZaCommon.Model.MySql;
 using quateRo.ViewModel.Azure;
 using quateRo.ViewModel.Sql;
 using NLog;
-using File = miniDBACommon.DTO.Sql.File;
-using SqlHistory = miniDBACommon.DTO.Sql.SqlServerHistory;
+using File = priteZaCommon.DTO.Sql.File;
+using SqlHistory = priteZaCommon.DTO.Sql.SqlServerHistory;
 
 namespace quateRo.ViewModel
 {
@@ -264,7 +264,7 @@ namespace quateRo.ViewModel
         public string BlockingSqlTabHeader;
         public List<string> SqlStatementMasterList;
         public Dictionary<string, List<KeyValuePair<DateTime, double>>> Waits;
-        public miniDBACommon.LogManager LogManager;
+        public priteZaCommon.LogManager LogManager;
         protected Logger _logger = NLog.LogManager.GetCurrentClassLogger();
 
         private bool displayBusyIndicator;
@@ -288,8 +288,8 @@ namespace quateRo.ViewModel
 
             // Log storage limits and the execution plan threshold come from user settings at
             // construction time. Later setting changes do not reach this instance.
-            LogManager = new miniDBACommon.LogManager(App.LogFolder,
-                miniDBACommon.Helper.GetTemplateFilePath("logtemplate.db"),
+            LogManager = new priteZaCommon.LogManager(App.LogFolder,
+                priteZaCommon.Helper.GetTemplateFilePath("logtemplate.db"),
                 Properties.Settings.Default.TotalLogsMaxSizeMb,
                 Properties.Settings.Default.IndividualLogMaxSizeMb,
                 Properties.Settings.Default.LogExePlanThresholdSeconds,
@@ -503,7 +503,7 @@ namespace quateRo.ViewModel
                 var s = new MySqlSession();
                 // When connected to the service no lookup is made. The session is then given the
                 // plan tree of a fresh MySqlSession.
-                if (!App.IsConnectedToMiniDbaService)
+                if (!App.IsConnectedToPriteZaService)
                 {
                     var data = await LogManager.GetMySqlSessionExecutionPlan(serverName, session);
                     s = data;
@@ -532,11 +532,11 @@ namespace quateRo.ViewModel
                 // The history request can be large, so the proxy timeout is raised for it. It is
                 // set back to one minute below, which also happens after a failure because that
                 // line follows the catch.
-                App.MiniDbaServerProxy.SetProxyTimeout(TimeSpan.FromMinutes(10));
+                App.PriteZaServerProxy.SetProxyTimeout(TimeSpan.FromMinutes(10));
 
                 if (instanceType == InstanceType.SqlServer)
                 {
-                    var data = await App.MiniDbaServerProxy.Service.RequestHistoryData(instanceName, instanceType,
+                    var data = await App.PriteZaServerProxy.Service.RequestHistoryData(instanceName, instanceType,
                         requiredDates,
                         startTime, endTime, alertTime);
 
@@ -547,7 +547,7 @@ namespace quateRo.ViewModel
 
                 if (instanceType == InstanceType.AzureSql)
                 {
-                    var data = await App.MiniDbaServerProxy.Service.RequestHistoryData(instanceName, instanceType,
+                    var data = await App.PriteZaServerProxy.Service.RequestHistoryData(instanceName, instanceType,
                         requiredDates,
                         startTime, endTime, alertTime);
                     SqlHistoryData = (SqlHistory)data;
@@ -555,7 +555,7 @@ namespace quateRo.ViewModel
                 }
                 else if (instanceType == InstanceType.MySql)
                 {
-                    var data = await App.MiniDbaServerProxy.Service.RequestHistoryData(instanceName, instanceType,
+                    var data = await App.PriteZaServerProxy.Service.RequestHistoryData(instanceName, instanceType,
                         requiredDates,
                         startTime, endTime, alertTime);
                     MySqlHistoryData = (MySqlHistory)data;
@@ -563,7 +563,7 @@ namespace quateRo.ViewModel
                 }
                 else if (instanceType == InstanceType.Postgres)
                 {
-                    var data = await App.MiniDbaServerProxy.Service.RequestHistoryData(instanceName, instanceType,
+                    var data = await App.PriteZaServerProxy.Service.RequestHistoryData(instanceName, instanceType,
                         requiredDates,
                         startTime, endTime, alertTime);
                     PgHistoryData = (PgHistory)data;
@@ -583,7 +583,7 @@ namespace quateRo.ViewModel
                 App.EnqueueException(e, "Error getting sql history from serice");
             }
 
-            App.MiniDbaServerProxy.SetProxyTimeout(TimeSpan.FromMinutes(1));
+            App.PriteZaServerProxy.SetProxyTimeout(TimeSpan.FromMinutes(1));
             DisplayBusyIndicator = false;
         }
 
@@ -645,7 +645,7 @@ namespace quateRo.ViewModel
                 await Task.Run(async () =>
                 {
                     FetchedExePlansByTime.Add(new KeyValuePair<DateTime, List<SessionExePlan>>(sampleTime,
-                        await App.MiniDbaServerProxy.Service.RequestExePlansByTimeAsync(instanceName, sampleTime)));
+                        await App.PriteZaServerProxy.Service.RequestExePlansByTimeAsync(instanceName, sampleTime)));
                 });
             }
             catch (Exception e)
@@ -665,9 +665,9 @@ namespace quateRo.ViewModel
             AlertTime = alertTime;
             try
             {
-                var channel = App.MiniDbaServerProxy.Service as IClientChannel;
-                App.MiniDbaServerProxy.SetProxyTimeout(TimeSpan.FromMinutes(4));
-                App.MiniDbaServerProxy.SetProxyTimeout(TimeSpan.FromMinutes(1));
+                var channel = App.PriteZaServerProxy.Service as IClientChannel;
+                App.PriteZaServerProxy.SetProxyTimeout(TimeSpan.FromMinutes(4));
+                App.PriteZaServerProxy.SetProxyTimeout(TimeSpan.FromMinutes(1));
                 FinaliseLogDaysLoading();
             }
             catch (Exception e)
@@ -1086,7 +1086,7 @@ namespace quateRo.ViewModel
                 await Task.Run(async () =>
                 {
                     return ListFileIo =
-                        await App.MiniDbaServerProxy.Service.RequestDrivesFileIoSnapshot(instanceName, sampleTime,
+                        await App.PriteZaServerProxy.Service.RequestDrivesFileIoSnapshot(instanceName, sampleTime,
                             drive);
                 });
             }

@@ -4,15 +4,15 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows;
-using miniDBACommon;
-using miniDBACommon.DTO;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Startup;
-using miniDBACommon.Util;
+using priteZaCommon;
+using priteZaCommon.DTO;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Startup;
+using priteZaCommon.Util;
 using NLog;
-using Ex = miniDBACommon.Model.Ex;
-using Wait = miniDBACommon.Model.Sql.Wait;
+using Ex = priteZaCommon.Model.Ex;
+using Wait = priteZaCommon.Model.Sql.Wait;
 using System.Runtime.Serialization;
 using System.ServiceModel;
 
@@ -22,7 +22,7 @@ namespace quateRo.Model.Azure
     /// Desktop-side Azure database. Applies status snapshots pushed by the monitoring service onto
     /// the inherited settings, permissions, lists and counters.
     /// </summary>
-    public class AzureDb: miniDBACommon.Model.Azure.AzureDb
+    public class AzureDb: priteZaCommon.Model.Azure.AzureDb
     {
         
         /// <summary>
@@ -356,14 +356,14 @@ namespace quateRo.Model.Azure
         public void Dispose()
         {
             base.Dispose();
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 try
                 {
-                    App.MiniDbaServerProxy.AzureDbRefreshed -=
+                    App.PriteZaServerProxy.AzureDbRefreshed -=
                         new WcfProxy<IWcfService>.AzureDbStatusResponseHandler(OnRefreshServiceData);
                     if (ExEvents != null)
-                        App.MiniDbaServerProxy.ExEventRaised -= new WcfProxy<IWcfService>.ExEventRaisedHandler(ExEvents.OnExEventReceived);
+                        App.PriteZaServerProxy.ExEventRaised -= new WcfProxy<IWcfService>.ExEventRaisedHandler(ExEvents.OnExEventReceived);
                 }
                 catch
                 {

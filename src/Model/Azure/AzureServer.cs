@@ -2,15 +2,15 @@ using System;
 using System.Diagnostics;
 using System.Windows;
 using System.ComponentModel;
-using miniDBACommon.DTO;
-using miniDBACommon.DTO.Sql;
+using priteZaCommon.DTO;
+using priteZaCommon.DTO.Sql;
 
 namespace quateRo.Model.Azure
 {
     /// <summary>
     /// Desktop-side Azure server. Snapshots are applied on a background worker.
     /// </summary>
-    public class AzureServer : miniDBACommon.Model.Azure.AzureServer
+    public class AzureServer : priteZaCommon.Model.Azure.AzureServer
     {
         public AzureServerStatusResponse ServerResponse;
 

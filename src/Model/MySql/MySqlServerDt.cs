@@ -1,9 +1,9 @@
 using System;
 using System.Linq;
-using miniDBACommon.DTO.MySql;
-using miniDBACommon.Model.HostOs.Linux;
-using miniDBACommon.Model.MySql.Db;
-using miniDBACommon.Model.MySql.MySqlServer;
+using priteZaCommon.DTO.MySql;
+using priteZaCommon.Model.HostOs.Linux;
+using priteZaCommon.Model.MySql.Db;
+using priteZaCommon.Model.MySql.MySqlServer;
 
 namespace quateRo.Model.MySql;
 

@@ -1,10 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
-using miniDBACommon.DTO.Pg;
-using miniDBACommon.Model.HostOs.Linux;
-using miniDBACommon.Model.Pg.Db;
-using miniDBACommon.Model.Pg.PgServer;
+using priteZaCommon.DTO.Pg;
+using priteZaCommon.Model.HostOs.Linux;
+using priteZaCommon.Model.Pg.Db;
+using priteZaCommon.Model.Pg.PgServer;
 
 namespace quateRo.Model.Pg;
 

@@ -1,4 +1,4 @@
-using miniDBACommon.DTO.Sql;
+using priteZaCommon.DTO.Sql;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -90,6 +90,6 @@ namespace quateRo.Model.Sql
         /// <summary>
         /// Not set by the group copy, so it stays null after construction.
         /// </summary>
-        public miniDBACommon.Model.Sql.SqlDb SourceSqlDb { get; set; }
+        public priteZaCommon.Model.Sql.SqlDb SourceSqlDb { get; set; }
     }
 }

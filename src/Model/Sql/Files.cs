@@ -1,14 +1,13 @@
 using System.Collections.Generic;
 using System.Windows;
-using miniDBACommon.Model.Sql;
-using miniDBACommon;
-using miniDBACommon.DTO.Sql;
-using DatabaseConnections.SqlServer;
-using miniDBACommon.CustomAttributes;
+using priteZaCommon.Model.Sql;
+using priteZaCommon;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.CustomAttributes;
 
 namespace quateRo.Model.Sql
 {
-    public class Files:miniDBACommon.Model.Sql.Files
+    public class Files:priteZaCommon.Model.Sql.Files
     {
         public Files(SqlDb sqlDb): base(sqlDb)
         {

@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
-using miniDBACommon;
+using priteZaCommon;
 using System.Xml.Linq;
 using System.Linq;
-using DatabaseConnections.Azure;
-using DatabaseConnections.SqlServer;
-using miniDBACommon.CustomAttributes;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model.Sql;
+using priteZaCommon.CustomAttributes;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model.Sql;
 
 namespace quateRo.Model.Sql
 {

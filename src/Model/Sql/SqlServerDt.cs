@@ -1,9 +1,9 @@
-using miniDBACommon;
-using miniDBACommon.DTO;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Properties;
+using priteZaCommon;
+using priteZaCommon.DTO;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Properties;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -13,13 +13,12 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Threading.Tasks;
-using miniDBACommon.DTO.Messages;
-using quateRo.Views;
-using File = miniDBACommon.DTO.Sql.File;
+using priteZaCommon.DTO.Messages;
+using File = priteZaCommon.DTO.Sql.File;
 
 namespace quateRo.Model.Sql
 {
-    public class SqlServerDt : miniDBACommon.Model.Sql.SqlServer
+    public class SqlServerDt : priteZaCommon.Model.Sql.SqlServer
     {
         public DateTime ModelCreatedTime;
         public bool UpdatingFromServerSuspendReUpdating;
@@ -37,14 +36,14 @@ namespace quateRo.Model.Sql
         public override void Dispose()
         {
             base.Dispose();
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 try
                 {
-                    App.MiniDbaServerProxy.SqlServerRefreshed -= OnRefreshServiceData;
+                    App.PriteZaServerProxy.SqlServerRefreshed -= OnRefreshServiceData;
                     // ExEvents may be null, and its handler is detached only when it exists.
                     if (ExEvents != null)
-                        App.MiniDbaServerProxy.ExEventRaised -= ExEvents.OnExEventReceived;
+                        App.PriteZaServerProxy.ExEventRaised -= ExEvents.OnExEventReceived;
                 }
                 catch
                 {
@@ -71,7 +70,7 @@ namespace quateRo.Model.Sql
         public override async Task RefreshSqlData(bool addDataPoints = true)
         {
             // Allow data collection from client when service not active...
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 return;
             }

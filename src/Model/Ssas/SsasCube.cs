@@ -1,7 +1,7 @@
 using System.ComponentModel;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.DTO.Sql;
-using DTO = miniDBACommon.DTO;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.DTO.Sql;
+using DTO = priteZaCommon.DTO;
 
 namespace quateRo.Model.Ssas
 {

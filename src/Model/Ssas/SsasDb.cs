@@ -4,9 +4,8 @@ using System.Data;
 using System.Diagnostics;
 using System.Linq;
 using NLog;
-using miniDBACommon;
+using priteZaCommon;
 
-using quateRo.ModelHelpers;
 using System.ComponentModel;
 
 namespace quateRo.Model.Ssas

@@ -1,5 +1,5 @@
 using System.ComponentModel;
-using DTO = miniDBACommon.DTO;
+using DTO = priteZaCommon.DTO;
 
 namespace quateRo.Model.Ssas
 {

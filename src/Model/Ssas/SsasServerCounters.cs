@@ -6,10 +6,10 @@ using System.Data;
 using System.Threading;
 using System.Windows;
 using System.Diagnostics;
-using miniDBACommon.Model;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.DTO.Sql;
-using DTO = miniDBACommon.DTO;
+using priteZaCommon.Model;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.DTO.Sql;
+using DTO = priteZaCommon.DTO;
 
 namespace quateRo.Model.Ssas
 {

@@ -8,11 +8,11 @@ using System.Windows;
 using System.Windows.Controls;
 using Infragistics.Controls.Grids;
 using Microsoft.Win32;
-using miniDBACommon;
-using miniDBACommon.Model.Azure;
-using miniDBACommon.Vm.Azure;
+using priteZaCommon;
+using priteZaCommon.Model.Azure;
+using priteZaCommon.Vm.Azure;
 using MahApps.Metro.Controls;
-using miniDBACommon.Vm;
+using priteZaCommon.Vm;
 using quateRo.ViewModel.Sql;
 using NLog;
 
@@ -126,8 +126,8 @@ public partial class AlertConfigCopy
             if (RBFile.IsChecked.GetValueOrDefault())
             {
                 var triggers = await _triggerDb.GetTriggers(AlertCopyInstances.SelectedValue.ToString(), _logInstanceType);
-                Task<List<miniDBACommon.DTO.Recipient>> recipients = _triggerDb.GetRecipients();
-                Task<List<miniDBACommon.DTO.RecipientGroup>> recipientgroups = _triggerDb.GetRecipientGroups();
+                Task<List<priteZaCommon.DTO.Recipient>> recipients = _triggerDb.GetRecipients();
+                Task<List<priteZaCommon.DTO.RecipientGroup>> recipientgroups = _triggerDb.GetRecipientGroups();
                 await _alertsWindow.CopyConfigFromTriggers(triggers.ToList());
             }
             else

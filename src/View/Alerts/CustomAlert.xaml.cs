@@ -2,11 +2,11 @@ using System;
 using System.Linq;
 using System.Windows;
 using MahApps.Metro.Controls;
-using miniDBACommon.DTO;
+using priteZaCommon.DTO;
 using quateRo.ViewModel;
 using quateRo.ViewModel.Azure;
 using quateRo.ViewModel.Sql;
-using Trigger = miniDBACommon.DTO.Trigger;
+using Trigger = priteZaCommon.DTO.Trigger;
 
 namespace quateRo.View.Alerts
 {
@@ -262,9 +262,9 @@ namespace quateRo.View.Alerts
             }
             // The trigger is saved to the monitoring service when connected, otherwise to the
             // local trigger store.
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
-                App.MiniDbaServerProxy.Service.SaveTrigger(Vm.InstanceName, Vm.InstanceType, trigger1);
+                App.PriteZaServerProxy.Service.SaveTrigger(Vm.InstanceName, Vm.InstanceType, trigger1);
             }
             else
             {
@@ -313,10 +313,10 @@ namespace quateRo.View.Alerts
             {
                 Vm.Triggers.ListTriggers.Remove(existingTrigger);                
                 //Call the service to delete the corresponding trigger              
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     // The service and the local store both delete by instance and name.
-                    App.MiniDbaServerProxy.Service.DeleteTrigger(Vm.InstanceName, Vm.InstanceType, NameText.Text);
+                    App.PriteZaServerProxy.Service.DeleteTrigger(Vm.InstanceName, Vm.InstanceType, NameText.Text);
                 }
                 else
                 {

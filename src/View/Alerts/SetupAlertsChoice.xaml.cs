@@ -3,8 +3,8 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows;
 using MahApps.Metro.Controls;
-using miniDBACommon;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.Vm;
 using quateRo.ViewModel;
 using quateRo.ViewModel.Sql;
 

@@ -1,9 +1,8 @@
 using CommunityToolkit.Mvvm.Messaging;
 using Infragistics.Controls.Charts;
 using LogicNP;
-using miniDBACommon;
-using miniDBACommon.AzureSql;
-using quateRo.Sql;
+using priteZaCommon;
+using priteZaCommon.AzureSql;
 using quateRo.ViewModel.Azure;
 using NLog;
 using System;
@@ -177,22 +176,22 @@ namespace quateRo.View.Azure
         /// </summary>
         private void MenuItemSessionsHour_Click(object sender, EventArgs e)
         {
-            App.Mw.ShowLastHour((miniDBACommon.Vm.IHistoryLogger)DataContext, HistoryTab.Queries);
+            App.Mw.ShowLastHour((priteZaCommon.Vm.IHistoryLogger)DataContext, HistoryTab.Queries);
         }
 
         private void MenuItemSessions12_Click(object sender, EventArgs e)
         {
-            App.Mw.ShowLast12Hours((miniDBACommon.Vm.IHistoryLogger)DataContext, HistoryTab.Queries);
+            App.Mw.ShowLast12Hours((priteZaCommon.Vm.IHistoryLogger)DataContext, HistoryTab.Queries);
         }
 
         private void MenuItemSessionsDay_Click(object sender, EventArgs e)
         {
-            App.Mw.ShowLastDay((miniDBACommon.Vm.IHistoryLogger)DataContext, HistoryTab.Queries);
+            App.Mw.ShowLastDay((priteZaCommon.Vm.IHistoryLogger)DataContext, HistoryTab.Queries);
         }
 
         private void MenuItemSessionsWeek_Click(object sender, EventArgs e)
         {
-            App.Mw.ShowLastWeek((miniDBACommon.Vm.IHistoryLogger)DataContext, HistoryTab.Queries);
+            App.Mw.ShowLastWeek((priteZaCommon.Vm.IHistoryLogger)DataContext, HistoryTab.Queries);
         }
 
         private void MenuItemMaxSessionConfig_Click(object sender, EventArgs e)
@@ -315,22 +314,22 @@ namespace quateRo.View.Azure
 
         private void MenuItemDashboardHour_Click(object sender, EventArgs e)
         {
-            App.Mw.ShowLastHour((miniDBACommon.Vm.IHistoryLogger)DataContext, HistoryTab.Server);
+            App.Mw.ShowLastHour((priteZaCommon.Vm.IHistoryLogger)DataContext, HistoryTab.Server);
         }
 
         private void MenuItemDashboard12_Click(object sender, EventArgs e)
         {
-            App.Mw.ShowLast12Hours((miniDBACommon.Vm.IHistoryLogger)DataContext, HistoryTab.Server);
+            App.Mw.ShowLast12Hours((priteZaCommon.Vm.IHistoryLogger)DataContext, HistoryTab.Server);
         }
 
         private void MenuItemDashboardDay_Click(object sender, EventArgs e)
         {
-            App.Mw.ShowLastDay((miniDBACommon.Vm.IHistoryLogger)DataContext, HistoryTab.Server);
+            App.Mw.ShowLastDay((priteZaCommon.Vm.IHistoryLogger)DataContext, HistoryTab.Server);
         }
 
         private void MenuItemDashboardWeek_Click(object sender, EventArgs e)
         {
-            App.Mw.ShowLastWeek((miniDBACommon.Vm.IHistoryLogger)DataContext, HistoryTab.Server);
+            App.Mw.ShowLastWeek((priteZaCommon.Vm.IHistoryLogger)DataContext, HistoryTab.Server);
         }
 
         /// <summary>
@@ -413,22 +412,22 @@ namespace quateRo.View.Azure
 
         private void MenuItemDeadlockHour_Click(object sender, EventArgs e)
         {
-            App.Mw.ShowLastHour((miniDBACommon.Vm.IHistoryLogger)DataContext, HistoryTab.Deadlocks);
+            App.Mw.ShowLastHour((priteZaCommon.Vm.IHistoryLogger)DataContext, HistoryTab.Deadlocks);
         }
 
         private void MenuItemDeadlock12_Click(object sender, EventArgs e)
         {
-            App.Mw.ShowLast12Hours((miniDBACommon.Vm.IHistoryLogger)DataContext, HistoryTab.Deadlocks);
+            App.Mw.ShowLast12Hours((priteZaCommon.Vm.IHistoryLogger)DataContext, HistoryTab.Deadlocks);
         }
 
         private void MenuItemDeadlockDay_Click(object sender, EventArgs e)
         {
-            App.Mw.ShowLastDay((miniDBACommon.Vm.IHistoryLogger)DataContext, HistoryTab.Deadlocks);
+            App.Mw.ShowLastDay((priteZaCommon.Vm.IHistoryLogger)DataContext, HistoryTab.Deadlocks);
         }
 
         private void MenuItemDeadlockWeek_Click(object sender, EventArgs e)
         {
-            App.Mw.ShowLastWeek((miniDBACommon.Vm.IHistoryLogger)DataContext, HistoryTab.Deadlocks);
+            App.Mw.ShowLastWeek((priteZaCommon.Vm.IHistoryLogger)DataContext, HistoryTab.Deadlocks);
         }
 
         private void MenuItemMaxCpuDtuConfig_Click(object sender, EventArgs e)
@@ -473,42 +472,42 @@ namespace quateRo.View.Azure
 
         private void MenuItemMemoryWeek_Click(object sender, EventArgs e)
         {
-            App.Mw.ShowLastWeek((miniDBACommon.Vm.IHistoryLogger)DataContext, HistoryTab.Memory);
+            App.Mw.ShowLastWeek((priteZaCommon.Vm.IHistoryLogger)DataContext, HistoryTab.Memory);
         }
 
         private void MenuItemMemoryDay_Click(object sender, EventArgs e)
         {
-            App.Mw.ShowLastDay((miniDBACommon.Vm.IHistoryLogger)DataContext, HistoryTab.Memory);
+            App.Mw.ShowLastDay((priteZaCommon.Vm.IHistoryLogger)DataContext, HistoryTab.Memory);
         }
 
         private void MenuItemMemory12_Click(object sender, EventArgs e)
         {
-            App.Mw.ShowLast12Hours((miniDBACommon.Vm.IHistoryLogger)DataContext, HistoryTab.Memory);
+            App.Mw.ShowLast12Hours((priteZaCommon.Vm.IHistoryLogger)DataContext, HistoryTab.Memory);
         }
 
         private void MenuItemMemoryHour_Click(object sender, EventArgs e)
         {
-            App.Mw.ShowLastHour((miniDBACommon.Vm.IHistoryLogger)DataContext, HistoryTab.Memory);
+            App.Mw.ShowLastHour((priteZaCommon.Vm.IHistoryLogger)DataContext, HistoryTab.Memory);
         }
 
         private void MenuItemWaitsHour_Click(object sender, EventArgs e)
         {
-            App.Mw.ShowLastHour((miniDBACommon.Vm.IHistoryLogger)DataContext, HistoryTab.Waits);
+            App.Mw.ShowLastHour((priteZaCommon.Vm.IHistoryLogger)DataContext, HistoryTab.Waits);
         }
 
         private void MenuItemWaits12_Click(object sender, EventArgs e)
         {
-            App.Mw.ShowLast12Hours((miniDBACommon.Vm.IHistoryLogger)DataContext, HistoryTab.Waits);
+            App.Mw.ShowLast12Hours((priteZaCommon.Vm.IHistoryLogger)DataContext, HistoryTab.Waits);
         }
 
         private void MenuItemWaitsDay_Click(object sender, EventArgs e)
         {
-            App.Mw.ShowLastDay((miniDBACommon.Vm.IHistoryLogger)DataContext, HistoryTab.Waits);
+            App.Mw.ShowLastDay((priteZaCommon.Vm.IHistoryLogger)DataContext, HistoryTab.Waits);
         }
 
         private void MenuItemWaitsWeek_Click(object sender, EventArgs e)
         {
-            App.Mw.ShowLastWeek((miniDBACommon.Vm.IHistoryLogger)DataContext, HistoryTab.Waits);
+            App.Mw.ShowLastWeek((priteZaCommon.Vm.IHistoryLogger)DataContext, HistoryTab.Waits);
         }
 
         /// <summary>

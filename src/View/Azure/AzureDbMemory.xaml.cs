@@ -7,9 +7,8 @@ using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Navigation;
 using MahApps.Metro.Controls;
-using quateRo.Helpers;
 using Infragistics.Controls.Grids;
-using miniDBACommon.Models;
+using priteZaCommon.Models;
 using quateRo.ViewModel.Azure;
 
 namespace quateRo.View.Azure
@@ -162,7 +161,7 @@ namespace quateRo.View.Azure
         private void bw_Buffers_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             AzureDbMemoryDesktopVM vm = (AzureDbMemoryDesktopVM)DataContext;
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
             }
             // RunWorkerCompleted is raised after cancellation or an exception too, so the

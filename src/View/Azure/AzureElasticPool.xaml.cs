@@ -4,8 +4,7 @@ using System.Windows.Input;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using quateRo.Utility;
-using miniDBACommon.Model.Azure;
+using priteZaCommon.Model.Azure;
 using System.Threading.Tasks;
 
 namespace quateRo.View.Azure

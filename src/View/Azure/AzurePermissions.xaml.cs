@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Media;
 using MahApps.Metro.Controls;
-using miniDBACommon.Vm.Azure;
+using priteZaCommon.Vm.Azure;
 using System;
 using Microsoft.Data.SqlClient;
 using Infragistics.Controls.Interactions;
@@ -11,8 +11,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Windows.Navigation;
 using System.Windows.Controls;
-using quateRo.Utility;
-using miniDBACommon.DataServices;
+using priteZaCommon.DataServices;
 
 namespace quateRo.View.Azure
 {
@@ -183,13 +182,13 @@ namespace quateRo.View.Azure
                 // Slot 1 holds an empty placeholder task, so WhenAll always waits on two tasks.
                 var taskArray = new Task[2];
 
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     //SERVICE START
 
                     taskArray[0] = Task.Run(async () =>
                     {
-                        var dic = await App.MiniDbaServerProxy.Service.GetAzureDbPerms(_azServerVm.Name, _azDbVm.DbName);
+                        var dic = await App.PriteZaServerProxy.Service.GetAzureDbPerms(_azServerVm.Name, _azDbVm.DbName);
                         // Writes the flags into the view models before WhenAll completes, so
                         // UpdateUi below reads the values returned by the service.
                         InjectPermissions(dic);

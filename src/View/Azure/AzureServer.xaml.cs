@@ -1,5 +1,4 @@
 using quateRo.Model;
-using quateRo.Theme;
 using quateRo.ViewModel.Azure;
 using System.Collections.Generic;
 using System;
@@ -9,8 +8,8 @@ using System.Windows.Input;
 using System.Windows.Navigation;
 using System.Diagnostics;
 using System.Windows.Media;
-using miniDBACommon.Model;
-using miniDBACommon.Model.Azure;
+using priteZaCommon.Model;
+using priteZaCommon.Model.Azure;
 using System.Windows.Markup;
 using Infragistics.Controls.Charts;
 
@@ -38,7 +37,7 @@ namespace quateRo.View.Azure
             // at the cast above.
             if (vm == null || vm.AzureServer == null) return;
 
-            miniDBACommon.Model.Azure.AzureServer s = vm.AzureServer;
+            priteZaCommon.Model.Azure.AzureServer s = vm.AzureServer;
 
             // Clearing ItemsSource first makes the grid reload even when DbMetaDataList is the
             // same list instance, because setting an equal value raises no change.
@@ -83,7 +82,7 @@ namespace quateRo.View.Azure
                         // chart keeps the previous item source.
                         UnbindGraphs();
                         BindControls();
-                        miniDBACommon.Model.Azure.AzureServer azureServer = vm.AzureServer;
+                        priteZaCommon.Model.Azure.AzureServer azureServer = vm.AzureServer;
 
 
                         if (azureServer != null)

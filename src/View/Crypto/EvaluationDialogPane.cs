@@ -1,5 +1,5 @@
 using LogicNP.CryptoLicensing;
-using miniDBACommon;
+using priteZaCommon;
 using System.Windows;
 
 namespace quateRo.View.Crypto

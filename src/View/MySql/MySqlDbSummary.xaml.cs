@@ -4,11 +4,10 @@ using System.Windows.Threading;
 using quateRo.ViewModel.Sql;
 using System.Windows.Markup;
 using System.Windows.Ink;
-using miniDBACommon.Model;
+using priteZaCommon.Model;
 using quateRo.ViewModel.MySql;
-using quateRo.ViewModel.Interface;
-using miniDBACommon.Model.MySql;
-using miniDBACommon.Util;
+using priteZaCommon.Model.MySql;
+using priteZaCommon.Util;
 
 
 namespace quateRo.View.MySql

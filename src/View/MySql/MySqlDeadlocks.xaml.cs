@@ -1,8 +1,8 @@
 using Infragistics.Controls.Grids;
 using Infragistics.Controls.Menus;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model.MySql;
-using miniDBACommon.Model.Sql;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model.MySql;
+using priteZaCommon.Model.Sql;
 using quateRo.ViewModel.MySql;
 using quateRo.ViewModel.Sql;
 using NLog;

@@ -9,13 +9,13 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using MahApps.Metro.Controls;
-using miniDBACommon.Model;
-using miniDBACommon.Model.Sql;
+using priteZaCommon.Model;
+using priteZaCommon.Model.Sql;
 using Microsoft.ApplicationInsights;
 using quateRo.ViewModel.Sql;
 using System.Diagnostics;
 using quateRo.ViewModel.MySql;
-using miniDBACommon.Model.MySql;
+using priteZaCommon.Model.MySql;
 using System.Windows.Navigation;
 
 namespace quateRo.View.MySql
@@ -263,12 +263,12 @@ namespace quateRo.View.MySql
 
                 // Through the service, the returned dictionary replaces the model's permissions.
                 // Otherwise the model queries the server itself.
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     Task t1 = System.Threading.Tasks.Task.Run(async () =>
                     {
                         //////LIVE PERM/////////
-                        var perms = await App.MiniDbaServerProxy.Service.GetMySqlServerPerms(_serverVm.Name);
+                        var perms = await App.PriteZaServerProxy.Service.GetMySqlServerPerms(_serverVm.Name);
                         
                         InjectPermissions(perms);
                     });
@@ -440,7 +440,7 @@ namespace quateRo.View.MySql
                 OsTestResultTest.Text = "Testing...";
 
                 string result = "";
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
 
                     // The password travels as Base64 of its UTF-8 bytes, for example "ab" becomes
@@ -448,7 +448,7 @@ namespace quateRo.View.MySql
                     byte[] pwd = Encoding.UTF8.GetBytes(OSPasswordText.Password);
                     string encPwd = Convert.ToBase64String(pwd);
 
-                    result = await App.MiniDbaServerProxy.Service.TestMySqlOSLogin(_serverVm.Name, OSUserNameText.Text, encPwd);
+                    result = await App.PriteZaServerProxy.Service.TestMySqlOSLogin(_serverVm.Name, OSUserNameText.Text, encPwd);
 
                     
                 }

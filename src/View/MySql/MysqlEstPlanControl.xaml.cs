@@ -1,8 +1,8 @@
 using Infragistics.Controls.Grids;
 using Infragistics.Documents.Excel;
-using miniDBACommon;
-using miniDBACommon.Model;
-using miniDBACommon.Model.MySql;
+using priteZaCommon;
+using priteZaCommon.Model;
+using priteZaCommon.Model.MySql;
 using quateRo.Model.Sql;
 using System;
 using System.Collections.Generic;
@@ -21,7 +21,7 @@ using Infragistics.Controls.Interactions;
 using Infragistics.Controls.Menus;
 using quateRo.Model;
 using NLog;
-using static miniDBACommon.Enums;
+using static priteZaCommon.Enums;
 
 #pragma warning disable 649
 
@@ -217,7 +217,7 @@ namespace quateRo.View.MySql
 
             var sw = new Stopwatch();
             sw.Start();
-            Debug.WriteLine("PopulateGraphicalPlan starting, Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
+            Debug.WriteLine("PopulateGraphicalPlan starting, Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
 
             // Creates QueryPlan and Pg if they are missing, and does nothing if they exist.
             Directory.CreateDirectory($"{App.LocalAppDataFolder}/QueryPlan/Pg/");
@@ -285,7 +285,7 @@ namespace quateRo.View.MySql
                 App.EnqueueException(e, "History graphical display");
                 _logger.Error(e);
             }
-            Debug.WriteLine("PopulateGraphicalPlan done in " + sw.ElapsedMilliseconds + ", Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
+            Debug.WriteLine("PopulateGraphicalPlan done in " + sw.ElapsedMilliseconds + ", Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
         }
         private void BindControls()
         {
@@ -408,7 +408,7 @@ namespace quateRo.View.MySql
             var sw = new Stopwatch();
             sw.Start();
 
-            Debug.WriteLine("Starting GetStatementsFromExePlanString(), Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
+            Debug.WriteLine("Starting GetStatementsFromExePlanString(), Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
             var newRequests = new List<SqlExecutionPlanStatement>();
 
             // Null or empty input returns an empty list without parsing.
@@ -746,7 +746,7 @@ namespace quateRo.View.MySql
                     r.CostRelToBatch = r.TotalCost/batchCost;
                 }
 
-                Debug.WriteLine("done GetStatementsFromExePlanString in " + sw.ElapsedMilliseconds + " , Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
+                Debug.WriteLine("done GetStatementsFromExePlanString in " + sw.ElapsedMilliseconds + " , Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
             }
             catch (Exception e)
             {

@@ -1,6 +1,6 @@
 using Infragistics.Controls.Charts;
 using quateRo.ViewModel.Pg;
-using miniDBACommon.Vm;
+using priteZaCommon.Vm;
 using quateRo;
 using NLog;
 using System;
@@ -249,7 +249,7 @@ namespace quateRo.View.Oracle
                     // view opens.
                     App.Mw.SelectedSqlHistoryTimeFrame = item.Content.ToString();
                     App.Mw.SelectedSqlHistoryTimeFrameIndex = TimeViewSelectionCombo.SelectedIndex;
-                    var iType = miniDBACommon.InstanceType.AzureSql;
+                    var iType = priteZaCommon.InstanceType.AzureSql;
                     var serverName = Vm.ServerModel.Name;
 
                     // Matched against the ComboBoxItem text in the XAML. Text that matches no case

@@ -4,15 +4,14 @@ using System.Windows;
 using System.Collections.Generic;
 using System.Windows.Input;
 using System.Windows.Navigation;
-using miniDBACommon.Model.Pg;
+using priteZaCommon.Model.Pg;
 using Infragistics.Controls.Grids;
-using miniDBACommon.Model;
+using priteZaCommon.Model;
 using System.ComponentModel;
 using System.Threading.Tasks;
-using quateRo.View.PopOut;
 using quateRo.ViewModel.Pg;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.View;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.View;
 
 namespace quateRo.View.Pg
 {
@@ -196,7 +195,7 @@ namespace quateRo.View.Pg
         public void UnRequestQueryText()
         {
             // Nothing to undo unless connected to the service and a text request is outstanding.
-            if (!App.IsConnectedToMiniDbaService || !_currentlyRequestingText)
+            if (!App.IsConnectedToPriteZaService || !_currentlyRequestingText)
             {
                 return;
             }
@@ -208,8 +207,8 @@ namespace quateRo.View.Pg
                 // The service call runs on a pool thread so the UI does not wait for it.
                 Task.Run(() =>
                 {
-                    App.MiniDbaServerProxy.Service.SetFlagIncludeQueryFullQueryText(this._vm.ServerModel.Name,
-                        false, miniDBACommon.InstanceType.SqlServer);
+                    App.PriteZaServerProxy.Service.SetFlagIncludeQueryFullQueryText(this._vm.ServerModel.Name,
+                        false, priteZaCommon.InstanceType.SqlServer);
                 });
             }
             catch (Exception e)
@@ -932,7 +931,7 @@ namespace quateRo.View.Pg
 
             App.AddFeatureUse("KillAzureSession");
             // The reader role is only enforced when connected to the service.
-            if (App.IsConnectedToMiniDbaService && App.ServiceRoleIsReader)
+            if (App.IsConnectedToPriteZaService && App.ServiceRoleIsReader)
             {
                 MessageBox.Show("You must be a " + App.AppTitleShort +
                                 " Administrator to kill sessions - you are logged in, in the Reader role.",

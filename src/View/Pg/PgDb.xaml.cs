@@ -1,7 +1,7 @@
 using Infragistics.Controls.Charts;
 using Infragistics.Windows.Controls;
-using miniDBACommon.Util;
-using miniDBACommon.Vm;
+using priteZaCommon.Util;
+using priteZaCommon.Vm;
 using quateRo.ViewModel;
 using NLog;
 using System;

@@ -14,7 +14,7 @@ using Infragistics.Windows.Editors;
 using Infragistics.Windows.Editors.Events;
 using Infragistics.Windows.Helpers;
 using quateRo.ViewModel.Pg;
-using miniDBACommon.Model.Pg.PgServer;
+using priteZaCommon.Model.Pg.PgServer;
 using NLog;
 using static quateRo.App;
 using Application = System.Windows.Application;

@@ -1,6 +1,6 @@
 using Infragistics.Controls.Grids;
 using Infragistics.Controls.Interactions;
-using miniDBACommon;
+using priteZaCommon;
 using quateRo.Model.Sql;
 using System;
 using System.Collections.Generic;
@@ -181,10 +181,10 @@ namespace quateRo.View.Pg
             }
 
             Debug.WriteLine("EstPlan.LoadPlan @ " + DateTime.Now.ToLongTimeString() + " xmlplan length: "
-                            + xmlPlan.Length + ", Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
+                            + xmlPlan.Length + ", Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
 
             Debug.WriteLine("EstPlan.LoadPlan Setting BusyIndicator @ " + DateTime.Now.ToLongTimeString() + " xmlplan length: "
-                            + xmlPlan.Length + ", Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
+                            + xmlPlan.Length + ", Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
 
             if (xmlPlan.Length > 4000000)
             {
@@ -208,7 +208,7 @@ namespace quateRo.View.Pg
                 var sw = new Stopwatch();
                 sw.Start();
 
-                Debug.WriteLine("EstPlan.BgwLoadPlan_RunWorkerCompleted starting, Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
+                Debug.WriteLine("EstPlan.BgwLoadPlan_RunWorkerCompleted starting, Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
 
                 EstPlanBusyIndicator.IsBusy = false;
                 PlanTextBox.Text = strPlan;
@@ -220,7 +220,7 @@ namespace quateRo.View.Pg
 
 
                 Debug.WriteLine("EstPlan.BgwLoadPlan_RunWorkerCompleted done in " + sw.ElapsedMilliseconds +
-                                    ", Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
+                                    ", Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
 
             }
             catch (Exception ex)
@@ -289,7 +289,7 @@ namespace quateRo.View.Pg
 
             var sw = new Stopwatch();
             sw.Start();
-            Debug.WriteLine("PopulateGraphicalPlan starting, Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
+            Debug.WriteLine("PopulateGraphicalPlan starting, Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
 
 
             // CreateDirectory also creates every missing parent, including QueryPlan itself, and
@@ -379,7 +379,7 @@ namespace quateRo.View.Pg
             }
 
             Debug.WriteLine("PopulateGraphicalPlan done in " + sw.ElapsedMilliseconds +
-                                ", Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
+                                ", Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
         }
 
 
@@ -545,7 +545,7 @@ namespace quateRo.View.Pg
             var sw = new Stopwatch();
             sw.Start();
 
-            Debug.WriteLine("Starting GetStatementsFromExePlanString(), Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
+            Debug.WriteLine("Starting GetStatementsFromExePlanString(), Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
             var stmts = new List<SqlExecutionPlanStatement>();
 
             // A null or empty plan gives an empty list.
@@ -1001,7 +1001,7 @@ namespace quateRo.View.Pg
                 }
 
                 Debug.WriteLine("done GetStatementsFromExePlanString in " + sw.ElapsedMilliseconds +
-                                    " , Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
+                                    " , Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
             }
             catch (Exception e)
             {

@@ -1,4 +1,4 @@
-using miniDBACommon.Model;
+using priteZaCommon.Model;
 
 namespace quateRo.View.Pg
 {

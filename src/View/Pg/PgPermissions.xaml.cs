@@ -11,7 +11,7 @@ using System.Windows.Navigation;
 using quateRo.ViewModel.Pg;
 using quateRo.ViewModel.Sql;
 using NLog;
-using miniDBACommon.Model.Pg.PgServer;
+using priteZaCommon.Model.Pg.PgServer;
 using static quateRo.App;
 using static quateRo.Helper;
 
@@ -315,14 +315,14 @@ namespace quateRo.View.Pg
 
                 // Permissions come through the service when it is connected; otherwise they come
                 // straight from the server model.
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     tasks = new List<Task>();
 
                     // DB STuff
                     tasks.Add(Task.Run(async () =>
                     {
-                        var dic = await App.MiniDbaServerProxy.Service.GetPgServerPerms(ServerVm.Name);
+                        var dic = await App.PriteZaServerProxy.Service.GetPgServerPerms(ServerVm.Name);
                         // Runs on a thread-pool thread, so anything added to InjectPermissions
                         // that touches controls must go through the Dispatcher.
                         InjectPermissions(dic);
@@ -492,7 +492,7 @@ namespace quateRo.View.Pg
                 var testing = "";
 
                 // mini dbaservice
-                if (IsConnectedToMiniDbaService)
+                if (IsConnectedToPriteZaService)
                 {
                     // encode the clear text , this is a bad part of json encoding and we are working around it by encoding the pw in base64 whic for some reasion will get through, when clear text wont
                     var ba = System.Text.Encoding.UTF8.GetBytes(OSPasswordText.Password);
@@ -500,7 +500,7 @@ namespace quateRo.View.Pg
 
                     // The service gets the password as UTF-8 bytes in base64. For example, "ab"
                     // becomes "YWI=".
-                    var t = await App.MiniDbaServerProxy.Service.TestPgOSLogin(ServerVm.Name,OSUserNameText.Text, encodedString);
+                    var t = await App.PriteZaServerProxy.Service.TestPgOSLogin(ServerVm.Name,OSUserNameText.Text, encodedString);
                     testing = t;
 
                 }

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Infragistics.Windows.DataPresenter;
 using quateRo.ViewModel.Pg;
-using miniDBACommon;
+using priteZaCommon;
 using NLog;
 
 namespace quateRo.View.Pg;

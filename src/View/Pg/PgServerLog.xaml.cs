@@ -5,7 +5,7 @@
 #region using
 
 using Infragistics.Controls.Grids;
-using miniDBACommon.Model.Pg;
+using priteZaCommon.Model.Pg;
 using quateRo.ViewModel.Pg;
 using NLog;
 using System;

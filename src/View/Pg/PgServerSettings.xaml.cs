@@ -1,6 +1,6 @@
 #nullable disable
 using Infragistics.Controls.Grids;
-using miniDBACommon.Model.Pg;
+using priteZaCommon.Model.Pg;
 using quateRo.ViewModel.Pg;
 using System;
 using System.Threading.Tasks;

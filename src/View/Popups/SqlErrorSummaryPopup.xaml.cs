@@ -1,5 +1,5 @@
 using MahApps.Metro.Controls;
-using miniDBACommon.Model;
+using priteZaCommon.Model;
 using System.Collections.Generic;
 using System.Windows;
 

@@ -3,8 +3,8 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
 using System.Windows.Controls;
-using miniDBACommon;
-using miniDBACommon.Helpers;
+using priteZaCommon;
+using priteZaCommon.Helpers;
 using NLog;
 using Button = System.Windows.Controls.Button;
 using TextBox = System.Windows.Controls.TextBox;
@@ -54,7 +54,7 @@ namespace quateRo.View.Settings
             App.AddFeatureUse("CloudSetngsSve");
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     var data = App.ServiceOptionsData;
                     data.AWSKey = AWSKey.Text;
@@ -72,7 +72,7 @@ namespace quateRo.View.Settings
                     data.AzureClientSecretHash = AzureSecret.Password.Length > 0 ? Helper.ProtectPw(AzureSecret.Password) : null;
                     data.AzureTenantId = AzureTenantId.Text;
 
-                    var svc = App.MiniDbaServerProxy.Service;
+                    var svc = App.PriteZaServerProxy.Service;
                     svc.SaveServiceOptions(App.ServiceOptionsData);
                 }
                 else
@@ -121,7 +121,7 @@ namespace quateRo.View.Settings
             try
             {
 
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     await App.Mw.GetServerOptions();
 
@@ -212,9 +212,9 @@ namespace quateRo.View.Settings
                 if (AzureClientId.Text.Length > 0 && AzureSecret.Password.Length > 0 && AzureTenantId.Text.Length > 0)
                 {
                     var success = false;
-                    if (App.IsConnectedToMiniDbaService)
+                    if (App.IsConnectedToPriteZaService)
                     {
-                        success = await App.MiniDbaServerProxy.Service.TestAzureConnectionAsync(AzureClientId.Text, AzureSecret.Password, AzureTenantId.Text);
+                        success = await App.PriteZaServerProxy.Service.TestAzureConnectionAsync(AzureClientId.Text, AzureSecret.Password, AzureTenantId.Text);
                     }
                     else
                     {
@@ -232,9 +232,9 @@ namespace quateRo.View.Settings
                 if (AWSKey.Text.Length > 0 && AWSSecret.Password.Length > 0 && AWSRegion.Text.Length > 0)
                 {
 
-                    if (App.IsConnectedToMiniDbaService)
+                    if (App.IsConnectedToPriteZaService)
                     {
-                        var success = await App.MiniDbaServerProxy.Service.TestAWSConnectionAsync(AWSKey.Text, AWSSecret.Password, AWSRegion.Text);
+                        var success = await App.PriteZaServerProxy.Service.TestAWSConnectionAsync(AWSKey.Text, AWSSecret.Password, AWSRegion.Text);
                         resultText += success ? "AWS connection successful." : "AWS connection failed.";
                     }
                     else

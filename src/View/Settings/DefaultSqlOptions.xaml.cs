@@ -1,5 +1,5 @@
 using quateRo.Properties;
-using miniDBACommon;
+using priteZaCommon;
 using System.Windows.Controls;
 using System.Windows;
 

@@ -1,5 +1,5 @@
 using quateRo.Properties;
-using miniDBACommon;
+using priteZaCommon;
 using System.Windows;
 using System.Windows.Controls;
 

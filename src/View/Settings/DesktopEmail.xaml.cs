@@ -8,7 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Infragistics.Controls.Interactions;
-using miniDBACommon;
+using priteZaCommon;
 
 namespace quateRo.View.Settings
 {
@@ -40,7 +40,7 @@ namespace quateRo.View.Settings
             {
                 args.EmailFrom = "minidba@yourcompany.com";
             }
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 try
                 {
@@ -50,11 +50,11 @@ namespace quateRo.View.Settings
                     SaveServerOptions();
                     // Timeout is shortened to 25 seconds for the test call, then set back to one
                     // minute.
-                    App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 0, 25));
+                    App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 0, 25));
                     Debug.WriteLine("calling service TestEmail");
-                    _emailTestError = App.MiniDbaServerProxy.Service.RequestTestEmail(App.ServiceOptionsData);
+                    _emailTestError = App.PriteZaServerProxy.Service.RequestTestEmail(App.ServiceOptionsData);
                     Debug.WriteLine("Received msg back from server TestEmail!!");
-                    App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
+                    App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
                 }
                 catch (Exception ex)
                 {
@@ -173,7 +173,7 @@ namespace quateRo.View.Settings
             isGettingOptions = true;
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     // need to copy server options
                     await App.Mw.GetServerOptions();
@@ -297,7 +297,7 @@ namespace quateRo.View.Settings
         /// </summary>
         private void CopyOptionsToApp()
         {
-            if (!App.IsConnectedToMiniDbaService)
+            if (!App.IsConnectedToPriteZaService)
             {
                 return;
             }
@@ -321,7 +321,7 @@ namespace quateRo.View.Settings
             try
             {
 
-                App.MiniDbaServerProxy.Service.SaveServiceOptions(App.ServiceOptionsData);
+                App.PriteZaServerProxy.Service.SaveServiceOptions(App.ServiceOptionsData);
             }
             catch (Exception ex)
             {
@@ -333,7 +333,7 @@ namespace quateRo.View.Settings
         private async void Save_Click(object sender, RoutedEventArgs e)
         {
             App.AddFeatureUse("EmailSetngsSve");
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 CopyOptionsToApp();
                 // Runs the blocking service call off the UI thread.

@@ -5,9 +5,9 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using Infragistics.Windows.DataPresenter;
 using Infragistics.Windows.Controls;
-using miniDBACommon.DTO;
-using miniDBACommon.Service;
-using miniDBACommon;
+using priteZaCommon.DTO;
+using priteZaCommon.Service;
+using priteZaCommon;
 using System.Diagnostics;
 using System.Net.Mail;
 using System.Collections.Generic;
@@ -16,10 +16,8 @@ using Infragistics.Documents.Excel;
 using System.Management;
 using Infragistics.Collections;
 using System.Threading.Tasks;
-using quateRo.ViewModels;
 using PlantUml.Net;
-using miniDBACommon.TeamsMessages;
-using quateRo.View.Windows;
+using priteZaCommon.TeamsMessages;
 
 namespace quateRo.View.Settings
 {
@@ -112,7 +110,7 @@ namespace quateRo.View.Settings
 
                 // When connected to the service, the setting comes from the service options;
                 // otherwise from local user settings.
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     await App.Mw.GetServerOptions();
                     if (App.ServiceOptionsData != null)
@@ -804,12 +802,12 @@ namespace quateRo.View.Settings
             if (this.isBusyPopulateData)
                 return;
 
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 // Changes the shared options object, then sends the whole object to the service.
                 ServiceOptions o = App.ServiceOptionsData;
                 o.GroupAlertsEmail = this.GroupEmailAlertsCheck.IsChecked.Value;
-                App.MiniDbaServerProxy.Service.SaveServiceOptions(App.ServiceOptionsData);
+                App.PriteZaServerProxy.Service.SaveServiceOptions(App.ServiceOptionsData);
             }
             else
             {

@@ -1,5 +1,5 @@
 using Infragistics.Controls.Interactions;
-using miniDBACommon.DTO;
+using priteZaCommon.DTO;
 using quateRo.Properties;
 using System;
 using System.Diagnostics;
@@ -35,7 +35,7 @@ public partial class JiraSettings : UserControl, IDisposable
     
         _isLoadingOptions = true;
         try {
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 await App.Mw.GetServerOptions();
                 // With no options data, the fields keep whatever they showed before.
@@ -91,7 +91,7 @@ public partial class JiraSettings : UserControl, IDisposable
 
             
         App.AddFeatureUse("SlackSetngsSve");
-        if (App.IsConnectedToMiniDbaService)
+        if (App.IsConnectedToPriteZaService)
         {
             // This edits the shared App.ServiceOptionsData in place and sends the whole object.
             // Values that other settings pages put there are saved along with it.
@@ -102,7 +102,7 @@ public partial class JiraSettings : UserControl, IDisposable
             options.JiraUser = JiraUser.Text;
             options.JiraIssueType = JiraIssueTypeCombo.Text;
             options.JiraAutoComplete = JiraAutoCompleteCheckbox.IsChecked.Value;
-            App.MiniDbaServerProxy.Service.SaveServiceOptions(App.ServiceOptionsData);
+            App.PriteZaServerProxy.Service.SaveServiceOptions(App.ServiceOptionsData);
         }
         else
         {

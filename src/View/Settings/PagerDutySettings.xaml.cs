@@ -2,15 +2,15 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using miniDBACommon;
+using priteZaCommon;
 using System.Diagnostics;
 using quateRo.Properties;
-using miniDBACommon.DTO;
+using priteZaCommon.DTO;
 using static System.Int32;
 using System.DirectoryServices.ActiveDirectory;
-using miniDBACommon.Models;
+using priteZaCommon.Models;
 using Xceed.Wpf.Toolkit;
-using miniDBACommon.Sql;
+using priteZaCommon.Sql;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Security;
@@ -50,7 +50,7 @@ namespace quateRo.View.Settings
             _isLoadingOptions = true;
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     await App.Mw.GetServerOptions();
                     if (App.ServiceOptionsData != null)
@@ -86,12 +86,12 @@ namespace quateRo.View.Settings
                 return;
             }
             App.AddFeatureUse("SlackSetngsSve");
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 var options = App.ServiceOptionsData;
                 options.PagerDutyIntegrationKey = PagerDutyIntegrationKey.Text;
                 // The whole App.ServiceOptionsData object is sent, not only the key.
-                App.MiniDbaServerProxy.Service.SaveServiceOptions(App.ServiceOptionsData);
+                App.PriteZaServerProxy.Service.SaveServiceOptions(App.ServiceOptionsData);
             }
             else
             {

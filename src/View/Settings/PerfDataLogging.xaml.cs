@@ -33,7 +33,7 @@ namespace quateRo.View.Settings
 			_isLoadingOptions = true;
 			try
 			{
-				if (App.IsConnectedToMiniDbaService)
+				if (App.IsConnectedToPriteZaService)
 				{
 					await App.Mw.GetServerOptions();
 					if (App.ServiceOptionsData != null)
@@ -72,7 +72,7 @@ namespace quateRo.View.Settings
 		{
 			if (_loadingControls) return;
 			App.AddFeatureUse("SlackSetngsSve");
-			if (App.IsConnectedToMiniDbaService)
+			if (App.IsConnectedToPriteZaService)
 			{
 				var data = App.ServiceOptionsData;
 				// Both pickers must hold a value, because .Value on an empty IntegerUpDown throws.
@@ -80,7 +80,7 @@ namespace quateRo.View.Settings
 				data.LogExePlanThresholdSeconds = exePlanQuerySecondsPicker.Value.Value;
 				data.TotalLogsMaxSizeMb = maxTotalLogsMbPicker.Value.Value;
 				data.LogFolder = LogFolder.Text;
-				App.MiniDbaServerProxy.Service.SaveServiceOptions(App.ServiceOptionsData);
+				App.PriteZaServerProxy.Service.SaveServiceOptions(App.ServiceOptionsData);
 			}
 			else
 			{

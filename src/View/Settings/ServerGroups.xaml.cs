@@ -2,7 +2,7 @@ using Infragistics.Controls.Interactions;
 using Infragistics.Controls.Menus;
 using Infragistics.Controls.Primitives;
 using Infragistics.Windows.DataPresenter.Events;
-using miniDBACommon.DTO;
+using priteZaCommon.DTO;
 using quateRo.ViewModel;
 using System;
 using System.Windows;

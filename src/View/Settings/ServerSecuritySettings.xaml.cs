@@ -1,15 +1,15 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using miniDBACommon;
+using priteZaCommon;
 using System.Diagnostics;
 using quateRo.Properties;
-using miniDBACommon.DTO;
+using priteZaCommon.DTO;
 using static System.Int32;
 using System.DirectoryServices.ActiveDirectory;
-using miniDBACommon.Models;
+using priteZaCommon.Models;
 using Xceed.Wpf.Toolkit;
-using miniDBACommon.Sql;
+using priteZaCommon.Sql;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Security;
@@ -46,7 +46,7 @@ namespace quateRo.View.Settings
             _isLoadingOptions = true;
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     await App.Mw.GetServerOptions();
 
@@ -82,7 +82,7 @@ namespace quateRo.View.Settings
                 return;
             }
             // These passwords are kept only on the service and have no local fallback.
-            if (!App.IsConnectedToMiniDbaService)
+            if (!App.IsConnectedToPriteZaService)
             {
                 return;
             }
@@ -131,7 +131,7 @@ namespace quateRo.View.Settings
                 }
 
 
-                App.MiniDbaServerProxy.Service.SaveServiceOptions(App.ServiceOptionsData);
+                App.PriteZaServerProxy.Service.SaveServiceOptions(App.ServiceOptionsData);
             }
             catch (Exception err)
             {

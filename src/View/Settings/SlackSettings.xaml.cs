@@ -32,7 +32,7 @@ namespace quateRo.View.Settings
             _isLoadingOptions = true;
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     await App.Mw.GetServerOptions();
                     if (App.ServiceOptionsData != null)
@@ -75,7 +75,7 @@ namespace quateRo.View.Settings
         {
             if (_loadingControls) return;
             App.AddFeatureUse("SlackSetngsSve");
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 // Fields are written into the shared options object and the whole object is sent,
                 // so settings held for other panels go with it.
@@ -86,7 +86,7 @@ namespace quateRo.View.Settings
                 // IsThreeState is not set on these boxes, so IsChecked is never null.
                 data.SlackIncludeMinor = SlackIncludeMinorCheck.IsChecked.Value;
                 data.SlackSendSummary = SlackSendSummary.IsChecked.Value;
-                App.MiniDbaServerProxy.Service.SaveServiceOptions(App.ServiceOptionsData);
+                App.PriteZaServerProxy.Service.SaveServiceOptions(App.ServiceOptionsData);
             }
             else
             {

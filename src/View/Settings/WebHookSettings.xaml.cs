@@ -35,7 +35,7 @@ public partial class WebHookSettings : UserControl
     
         _isLoadingOptions = true;
         try {
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 await App.Mw.GetServerOptions();
                 if (null != App.ServiceOptionsData)
@@ -75,7 +75,7 @@ public partial class WebHookSettings : UserControl
 
             
         App.AddFeatureUse("SlackSetngsSve");
-        if (App.IsConnectedToMiniDbaService)
+        if (App.IsConnectedToPriteZaService)
         {
 
             
@@ -84,7 +84,7 @@ public partial class WebHookSettings : UserControl
             var opts = App.ServiceOptionsData;
             opts.TeamsMajorAlertWebHookUrl = MajorAlertWebHookUrl.Text;
             opts.TeamsMinorAlertWebHookUrl = MinorAlertWebHookUrl.Text;
-            App.MiniDbaServerProxy.Service.SaveServiceOptions(App.ServiceOptionsData);
+            App.PriteZaServerProxy.Service.SaveServiceOptions(App.ServiceOptionsData);
         }
         else
         {

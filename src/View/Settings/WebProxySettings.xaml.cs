@@ -29,7 +29,7 @@ namespace quateRo.View.Settings
             _isLoadingOptions = true;
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     await App.Mw.GetServerOptions();
                     if (App.ServiceOptionsData != null)
@@ -68,7 +68,7 @@ namespace quateRo.View.Settings
         {
             if (_loadingControls) return;
             App.AddFeatureUse("ProxySetngsSve");
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 // Fields are written into the shared options object and the whole object is sent,
                 // so values held for other panels are sent again too.
@@ -76,7 +76,7 @@ namespace quateRo.View.Settings
                 data.WebProxyUrl = WebProxyUrl.Text;
                 data.WebProxyUserName = WebProxyUserName.Text;
                 data.WebProxyPassword = WebProxyPassword.Password;
-                App.MiniDbaServerProxy.Service.SaveServiceOptions(App.ServiceOptionsData);
+                App.PriteZaServerProxy.Service.SaveServiceOptions(App.ServiceOptionsData);
             }
             else
             {

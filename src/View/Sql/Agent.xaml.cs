@@ -5,10 +5,10 @@ using Infragistics.Controls.Grids.Primitives;
 using Infragistics.Controls.Schedules;
 using Infragistics.Documents;
 using Infragistics.Documents.Parsing;
-using miniDBACommon.DTO;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model;
-using miniDBACommon.Model.Sql;
+using priteZaCommon.DTO;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model;
+using priteZaCommon.Model.Sql;
 using quateRo.ViewModel.Sql;
 using NLog;
 using System;
@@ -28,7 +28,7 @@ namespace quateRo.View.Sql
     /// <summary>
     /// Interaction logic for Agent.xaml
     /// </summary>
-    public partial class Agent : miniDBAUserControl
+    public partial class Agent : priteZaUserControl
     {
         #region Fields
 
@@ -1157,10 +1157,10 @@ namespace quateRo.View.Sql
                 // Active jobs come straight from the server, or from the monitoring service by
                 // server name when the app is connected to it. Both run on a pool thread. The
                 // await resumes on the UI thread, so the grid can be touched afterwards.
-                if (!App.IsConnectedToMiniDbaService)
+                if (!App.IsConnectedToPriteZaService)
                     await Task.Run(() => vm.SqlServer.GetActiveJobs(true));
                 else
-                    await Task.Run(async () => vm.SqlServer.ActiveJobs = await App.MiniDbaServerProxy.Service.RequestAgentActiveJobs(vm.SqlServer.Name));
+                    await Task.Run(async () => vm.SqlServer.ActiveJobs = await App.PriteZaServerProxy.Service.RequestAgentActiveJobs(vm.SqlServer.Name));
 
                 // Setting null first makes the grid rebind even when ActiveJobs is the same
                 // collection instance as before.
@@ -1257,7 +1257,7 @@ namespace quateRo.View.Sql
 
             // Reloads only when querying the server directly. Through the service, the existing
             // ActiveJobs list is rebound as it is.
-            if (!App.IsConnectedToMiniDbaService)
+            if (!App.IsConnectedToPriteZaService)
                 await Task.Run(() => vm.SqlServer.GetActiveJobs(true));
 
             DgJobActive.ItemsSource = null;

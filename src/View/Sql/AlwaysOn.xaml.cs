@@ -18,21 +18,21 @@ using Infragistics.Controls.Editors;
 using Infragistics.Controls.Charts;
 using Infragistics.Windows.Tiles;
 
-using miniDBACommon.Model.Sql;
+using priteZaCommon.Model.Sql;
 
 using quateRo.Model.Sql;
 using quateRo.ViewModel.Sql;
 
 using NLog;
-using miniDBACommon.Vm;
-using miniDBACommon.DTO.Sql;
+using priteZaCommon.Vm;
+using priteZaCommon.DTO.Sql;
 
 namespace quateRo.View.Sql
 {
     /// <summary>
     /// Interaction logic for AlwaysOn.xaml
     /// </summary>
-    public partial class AlwaysOn : miniDBAUserControl
+    public partial class AlwaysOn : priteZaUserControl
     {
         /// <summary>
         /// Set only from DataContextChanged when the new value is an AlwaysOnVM; a null DataContext

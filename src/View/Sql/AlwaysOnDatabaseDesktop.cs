@@ -1,5 +1,5 @@
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Mvvm;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Mvvm;
 using System.Linq;
 
 namespace quateRo.View.Sql

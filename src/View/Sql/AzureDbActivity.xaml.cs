@@ -2,15 +2,15 @@ using Infragistics.Controls.Charts;
 using Infragistics.Controls.Grids;
 using Infragistics.Documents;
 using Infragistics.Documents.Parsing;
-using miniDBACommon;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Extensions;
-using miniDBACommon.LiveExecutionPlan;
-using miniDBACommon.Model;
-using miniDBACommon.MsSqlExecutionPlan;
-using miniDBACommon.Slack;
-using miniDBACommon.View;
-using miniDBACommon.WaitStats;
+using priteZaCommon;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Extensions;
+using priteZaCommon.LiveExecutionPlan;
+using priteZaCommon.Model;
+using priteZaCommon.MsSqlExecutionPlan;
+using priteZaCommon.Slack;
+using priteZaCommon.View;
+using priteZaCommon.WaitStats;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -412,7 +412,7 @@ namespace quateRo.View.Sql
 
     public void UnRequestQueryText()
     {
-      if (App.IsConnectedToMiniDbaService)
+      if (App.IsConnectedToPriteZaService)
       {
         if (_currentlyRequestingText)
         {
@@ -421,7 +421,7 @@ namespace quateRo.View.Sql
             Debug.WriteLine("UnRequestQueryText az db activity @ " + DateTime.Now);
             Task.Run(() =>
             {
-              App.MiniDbaServerProxy.Service.SetFlagIncludeQueryFullQueryText(_vm.Name, false, InstanceType.SqlServer);
+              App.PriteZaServerProxy.Service.SetFlagIncludeQueryFullQueryText(_vm.Name, false, InstanceType.SqlServer);
             });
           }
           catch (Exception ex)
@@ -436,7 +436,7 @@ namespace quateRo.View.Sql
     }
     public void RequestQueryText()
     {
-      if (App.IsConnectedToMiniDbaService)
+      if (App.IsConnectedToPriteZaService)
       {
 
         try
@@ -1323,7 +1323,7 @@ namespace quateRo.View.Sql
 
       App.AddFeatureUse("KillAzureSession");
 
-      if ((App.IsConnectedToMiniDbaService) && (App.ServiceRoleIsReader))
+      if ((App.IsConnectedToPriteZaService) && (App.ServiceRoleIsReader))
       {
         MessageBox.Show("You must be a " + App.AppTitleShort + " Administrator to kill sessions - you are logged in, in the Reader role.", "Permission Error", MessageBoxButton.OK);
       }
@@ -1334,11 +1334,11 @@ namespace quateRo.View.Sql
         try
         {
 
-          if (App.IsConnectedToMiniDbaService)
+          if (App.IsConnectedToPriteZaService)
           {
             var result = await Task.Run(async () =>
             {
-              var res = await App.MiniDbaServerProxy.Service.KillSession(_vm.AzureDbVM.ParentAzureServerVM.Name, _vm.AzureDb.Name, spids);
+              var res = await App.PriteZaServerProxy.Service.KillSession(_vm.AzureDbVM.ParentAzureServerVM.Name, _vm.AzureDb.Name, spids);
               return res;
             });
 

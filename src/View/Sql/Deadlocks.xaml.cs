@@ -1,5 +1,5 @@
 using Infragistics.Controls.Grids;
-using miniDBACommon.Vm;
+using priteZaCommon.Vm;
 using quateRo.ViewModel.Azure;
 using System;
 using System.Diagnostics;
@@ -8,8 +8,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Xml;
 using System.Xml.Linq;
-using miniDBACommon;
-using miniDBACommon.DTO.Sql;
+using priteZaCommon;
+using priteZaCommon.DTO.Sql;
 using quateRo.ViewModel;
 using NLog;
 
@@ -227,7 +227,7 @@ namespace quateRo.View.Sql
             {
                 // No history change is asked for until a server name is known.
                 if (string.IsNullOrEmpty(vm.ServerName)) return;
-                App.Mw.HistoricComboSelectionChange(sender, HistoryTab.Deadlocks, vm.ServerName, miniDBACommon.InstanceType.SqlServer);
+                App.Mw.HistoricComboSelectionChange(sender, HistoryTab.Deadlocks, vm.ServerName, priteZaCommon.InstanceType.SqlServer);
             }
         }
 

@@ -1,6 +1,6 @@
 using Infragistics.Controls.Grids;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model.Sql;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model.Sql;
 using quateRo.Properties;
 using quateRo.ViewModel.Sql;
 using NLog;
@@ -101,7 +101,7 @@ namespace quateRo.View.Sql
             ErrorLogsListBox.ItemsSource = null;
 
             // Service security checks    
-            if (App.ServiceRoleIsReader && App.IsConnectedToMiniDbaService && !vm.SqlServerVm.AllowClientHeavyServiceQueries)
+            if (App.ServiceRoleIsReader && App.IsConnectedToPriteZaService && !vm.SqlServerVm.AllowClientHeavyServiceQueries)
             {
                 // Reader-role service connections that disallow heavy client queries get no
                 // archive list and no search.
@@ -197,7 +197,7 @@ namespace quateRo.View.Sql
                 vm.ErrorLogData?.Errors?.Clear();
             dataGridErrorLog.ItemsSource = null;
             GC.Collect();
-            miniDBACommon.Model.Sql.SqlServer currentSqlServer = vm.SqlServer;
+            priteZaCommon.Model.Sql.SqlServer currentSqlServer = vm.SqlServer;
             // Without the XP_READERRORLOG permission no query starts. The message box shows the
             // GRANT statement for the current login instead.
             if (currentSqlServer.HasReadErrorLog) // check permission

@@ -1,7 +1,7 @@
 using FontAwesome.WPF;
 using Infragistics.Controls.Editors;
 using Infragistics.Controls.Grids;
-using miniDBACommon;
+using priteZaCommon;
 using quateRo.Model.Sql;
 using NLog;
 using System;
@@ -138,8 +138,8 @@ namespace quateRo.View.Sql
 
             HideNoPlanWarning();
 
-            Debug.WriteLine("EstPlan.LoadPlan @ " + DateTime.Now.ToLongTimeString() + " xmlplan length: " + xmlPlan.Length + ", Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
-            Debug.WriteLine("EstPlan.LoadPlan Setting BusyIndicator @ " + DateTime.Now.ToLongTimeString() + " xmlplan length: " + xmlPlan.Length + ", Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
+            Debug.WriteLine("EstPlan.LoadPlan @ " + DateTime.Now.ToLongTimeString() + " xmlplan length: " + xmlPlan.Length + ", Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
+            Debug.WriteLine("EstPlan.LoadPlan Setting BusyIndicator @ " + DateTime.Now.ToLongTimeString() + " xmlplan length: " + xmlPlan.Length + ", Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
             // Plans over 4,000,000 characters are only noted in debug output; they are parsed the
             // same way as smaller ones.
             if (xmlPlan.Length > 4000000)
@@ -161,11 +161,11 @@ namespace quateRo.View.Sql
                 _planHtml = "";
                 Stopwatch sw = new Stopwatch();
                 sw.Start();
-                Debug.WriteLine("EstPlan.BgwLoadPlan_RunWorkerCompleted starting, Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
+                Debug.WriteLine("EstPlan.BgwLoadPlan_RunWorkerCompleted starting, Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
 
                 EstPlanBusyIndicator.IsBusy = false;
                 BindControls();
-                Debug.WriteLine("EstPlan.BgwLoadPlan_RunWorkerCompleted done in " + sw.ElapsedMilliseconds + ", Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
+                Debug.WriteLine("EstPlan.BgwLoadPlan_RunWorkerCompleted done in " + sw.ElapsedMilliseconds + ", Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
             }
             catch (Exception ex)
             {
@@ -236,7 +236,7 @@ namespace quateRo.View.Sql
 
             Stopwatch sw = new Stopwatch();
             sw.Start();
-            Debug.WriteLine("PopulateGraphicalPlan starting, Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
+            Debug.WriteLine("PopulateGraphicalPlan starting, Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
 
             string filePath = App.LocalAppDataFolder + "/QueryPlan/" + fileName;
             filePath = filePath.Replace('\\', '/');
@@ -273,7 +273,7 @@ namespace quateRo.View.Sql
                 _logger.Error(ex);
             }
 
-            Debug.WriteLine("PopulateGraphicalPlan done in " + sw.ElapsedMilliseconds + ", Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
+            Debug.WriteLine("PopulateGraphicalPlan done in " + sw.ElapsedMilliseconds + ", Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
         }
 
         private void BindControls()
@@ -761,7 +761,7 @@ namespace quateRo.View.Sql
         {
             Stopwatch sw = new Stopwatch();
             sw.Start();
-            Debug.WriteLine("Starting GetStatementsFromExePlanString(), Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
+            Debug.WriteLine("Starting GetStatementsFromExePlanString(), Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
             var sqlListSorted = new List<SqlExecutionPlanStatement>();
 
             // Null or empty input returns an empty list.
@@ -1160,7 +1160,7 @@ namespace quateRo.View.Sql
                     sql.CostRelToBatch = sql.TotalCost / batchTotalCost;
                 }
 
-                Debug.WriteLine("done GetStatementsFromExePlanString in " + sw.ElapsedMilliseconds + " , Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
+                Debug.WriteLine("done GetStatementsFromExePlanString in " + sw.ElapsedMilliseconds + " , Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
             }
             catch (Exception ex)
             {

@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 
-using miniDBACommon.Exceptions;
+using priteZaCommon.Exceptions;
 
 namespace quateRo.View.Sql
 {

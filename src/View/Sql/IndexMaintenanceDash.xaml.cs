@@ -16,19 +16,17 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Threading;
-using miniDBACommon;
-using miniDBACommon.DTO;
-using miniDBACommon.Indexes;
-using miniDBACommon.MsSqlInstanceManagement;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.DTO;
+using priteZaCommon.Indexes;
+using priteZaCommon.MsSqlInstanceManagement;
+using priteZaCommon.Vm;
 using quateRo.ViewModel;
 using MessageBox = System.Windows.MessageBox;
 using Size = System.Windows.Size;
 using TextBox = System.Windows.Controls.TextBox;
 using UserControl = System.Windows.Controls.UserControl;
-using miniDBACommon.Model;
-using quateRo.Helpers;
-using quateRo.View.Perf;
+using priteZaCommon.Model;
 using Xceed.Wpf.Toolkit;
 
 namespace quateRo.View.Sql
@@ -112,7 +110,7 @@ namespace quateRo.View.Sql
 			// When the jobs worker is already busy, this load is skipped.
 			if (!_bwJobs.IsBusy) _bwJobs.RunWorkerAsync();
 
-			if (App.IsConnectedToMiniDbaService)
+			if (App.IsConnectedToPriteZaService)
 			{
 				if (App.ServiceRoleIsReader)
 				{
@@ -1441,7 +1439,7 @@ namespace quateRo.View.Sql
 			{
 				if (dataGridJobHistory.ActiveItem == null) return;
 				var jobExe = (IndexJobExecution)dataGridJobHistory.ActiveItem;
-				if (App.IsConnectedToMiniDbaService)
+				if (App.IsConnectedToPriteZaService)
 				{
 					var t = new Thread(() =>
 					{

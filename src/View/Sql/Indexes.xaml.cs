@@ -8,9 +8,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Infragistics.Controls.Charts;
 using Infragistics.Controls.Grids;
-using miniDBACommon;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model;
+using priteZaCommon;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model;
 using quateRo.Properties;
 using quateRo.ViewModel;
 using quateRo.ViewModel.Sql;
@@ -70,7 +70,7 @@ namespace quateRo.View.Sql
 
             // Performance - check if readonly
             if (App.ServiceRoleIsReader
-                && App.IsConnectedToMiniDbaService 
+                && App.IsConnectedToPriteZaService 
                 && !vm.IsHeavyServiceQueryingAllowed())
             {
                 // Hidden only when all three conditions hold. Short-circuiting means
@@ -974,7 +974,7 @@ namespace quateRo.View.Sql
                 if (!Vm.HasRefreshedFragmentation)
                 {
                     // Without the service connection there is no role to check.
-                    if (!App.IsConnectedToMiniDbaService)
+                    if (!App.IsConnectedToPriteZaService)
                     {
                         await RefreshFragmentationAsync();
                     }

@@ -1,5 +1,5 @@
 using Infragistics.Controls.Schedules;
-using miniDBACommon.DTO;
+using priteZaCommon.DTO;
 
 namespace quateRo.View.Sql
 {

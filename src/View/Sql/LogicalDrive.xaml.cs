@@ -1,8 +1,7 @@
 using Infragistics.Controls.Charts;
 using Infragistics.Controls.Schedules;
-using miniDBACommon.Helper;
-using miniDBACommon.Model.Sql;
-using quateRo.View.Base;
+using priteZaCommon.Helper;
+using priteZaCommon.Model.Sql;
 using quateRo.ViewModel.Sql;
 using NLog;
 using System;
@@ -59,7 +58,7 @@ public partial class LogicalDrive : UserControl
 
             // While connected to the service, the live lists on the view model are charted and
             // DriveCounterInfo is ignored, even when it is set.
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 /* fetch the data to the local instance */
                 ChartLogicalRW.Series[0].DataSeries = Helper.ListToSeries(driveVm.ListDiskReadsSec);

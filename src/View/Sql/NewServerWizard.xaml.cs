@@ -8,11 +8,11 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Xml.Linq;
 using Infragistics.Controls.Interactions;
-using miniDBACommon;
-using miniDBACommon.DTO;
-using miniDBACommon.Profiler;
-using miniDBACommon.Vm;
-using miniDBACommon.Vm.Azure;
+using priteZaCommon;
+using priteZaCommon.DTO;
+using priteZaCommon.Profiler;
+using priteZaCommon.Vm;
+using priteZaCommon.Vm.Azure;
 using quateRo.Properties;
 using quateRo.View.Alerts;
 using Application = System.Windows.Application;
@@ -277,9 +277,9 @@ namespace quateRo.View.Sql
                     {
                         _connectionErrorMessage = "Server registered already!";
                     }
-                    else if (App.IsConnectedToMiniDbaService)
+                    else if (App.IsConnectedToPriteZaService)
                     {
-                        _connectionErrorMessage = await App.MiniDbaServerProxy.Service.RequestConnectSqlServer(loginparams["server"], loginparams["username"], loginparams["password"]);
+                        _connectionErrorMessage = await App.PriteZaServerProxy.Service.RequestConnectSqlServer(loginparams["server"], loginparams["username"], loginparams["password"]);
                     }
                     else
                     {
@@ -304,9 +304,9 @@ namespace quateRo.View.Sql
 
                 if (connectionType.Contains("Azure SQL Database"))
                 {
-                    if (App.IsConnectedToMiniDbaService)
+                    if (App.IsConnectedToPriteZaService)
                     {
-                        _connectionErrorMessage = await App.MiniDbaServerProxy.Service.RequestConnectAzureServer(loginparams["server"], loginparams["username"], loginparams["password"]);
+                        _connectionErrorMessage = await App.PriteZaServerProxy.Service.RequestConnectAzureServer(loginparams["server"], loginparams["username"], loginparams["password"]);
                     }   
                     else
                     {
@@ -316,25 +316,25 @@ namespace quateRo.View.Sql
 
                 if (connectionType.Contains("PostgreSQL"))
                 {
-                    if (App.IsConnectedToMiniDbaService)
+                    if (App.IsConnectedToPriteZaService)
                     {
-                        _connectionErrorMessage = await App.MiniDbaServerProxy.Service.RequestConnectPgServer(loginparams["server"], loginparams["username"], loginparams["password"]);
+                        _connectionErrorMessage = await App.PriteZaServerProxy.Service.RequestConnectPgServer(loginparams["server"], loginparams["username"], loginparams["password"]);
                     }
                     else
                     {
-                        _connectionErrorMessage = await miniDBACommon.Helpers.PgDataAccess.VerifyConnectionAsync(loginparams["server"], loginparams["username"], loginparams["password"]);
+                        _connectionErrorMessage = await priteZaCommon.Helpers.PgDataAccess.VerifyConnectionAsync(loginparams["server"], loginparams["username"], loginparams["password"]);
                     }
                 }
 
                 if (connectionType.Contains("MySQL") || connectionType.Contains("MariaDB"))
                 {
-                    if (App.IsConnectedToMiniDbaService)
+                    if (App.IsConnectedToPriteZaService)
                     {
-                        _connectionErrorMessage = await App.MiniDbaServerProxy.Service.RequestConnectMySqlServer(loginparams["server"], loginparams["username"], loginparams["password"]);
+                        _connectionErrorMessage = await App.PriteZaServerProxy.Service.RequestConnectMySqlServer(loginparams["server"], loginparams["username"], loginparams["password"]);
                     }
                     else
                     {
-                        _connectionErrorMessage = await miniDBACommon.Helpers.MySqlDataAccess.VerifyConnectionAsync(loginparams["server"], loginparams["username"], loginparams["password"]);
+                        _connectionErrorMessage = await priteZaCommon.Helpers.MySqlDataAccess.VerifyConnectionAsync(loginparams["server"], loginparams["username"], loginparams["password"]);
                     }
 
                 }
@@ -367,13 +367,13 @@ namespace quateRo.View.Sql
                 }
                 // In service mode nothing is written locally. The server list is fetched from the
                 // service, and the tree is rebuilt from it.
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     // The request runs on a pool thread. Because the await resumes on the UI
                     // thread, the assignments below can touch App state and the main window.
                     ServersMeta serversMeta = await Task.Run(async () =>
                     {
-                        var data = await App.MiniDbaServerProxy.Service.RequestServers();
+                        var data = await App.PriteZaServerProxy.Service.RequestServers();
                         return data;
                     });
 
@@ -485,7 +485,7 @@ namespace quateRo.View.Sql
             var sqlServerVm = new quateRo.ViewModel.Sql.SqlServerVMDt(serverNameTextBox.Text,  guid, 
                 userNameTextBox.Text, passwordTextBox.Password,
                 Settings.Default.DefaultRefreshInterval,
-                App.MiniDbaServerProxy, serverConfigXml, true);
+                App.PriteZaServerProxy, serverConfigXml, true);
             // The pickers override the defaults passed to the constructor.
             sqlServerVm.QueryTimeoutSeconds = (int) queryTimeoutSecondsPicker.Value;
             sqlServerVm.RefreshIntervalSecs = (int) refreshIntervalSeconds.Value;
@@ -505,7 +505,7 @@ namespace quateRo.View.Sql
 
             // The alert setup dialog is modal, so this method returns only after the user closes
             // it.
-            if (!App.IsConnectedToMiniDbaService)
+            if (!App.IsConnectedToPriteZaService)
             {
                 var ai = new SetupAlertsChoice(sqlServerVm);
                 ai.ShowDialog();
@@ -553,7 +553,7 @@ namespace quateRo.View.Sql
                         userNameTextBox.Text, passwordTextBox.Password, "",
                         "", Settings.Default.DefaultRefreshInterval,
                         null,
-                        !App.IsConnectedToMiniDbaService, true);
+                        !App.IsConnectedToPriteZaService, true);
                     break;
                 case InstanceType.MySql:
                     serverVm = new quateRo.ViewModel.MySql.MySqlServerVmDt(
@@ -561,14 +561,14 @@ namespace quateRo.View.Sql
                         userNameTextBox.Text, passwordTextBox.Password, "",
                         "", Settings.Default.DefaultRefreshInterval,
                         null,
-                        !App.IsConnectedToMiniDbaService, true);
+                        !App.IsConnectedToPriteZaService, true);
                     break;
                 case InstanceType.MariaDb:
                     serverVm = new quateRo.ViewModel.MariaDb.MariaDbServerVmDt(
                         serverNameTextBox.Text,
                         userNameTextBox.Text, passwordTextBox.Password, "", "",
                         Settings.Default.DefaultRefreshInterval, null,
-                        !App.IsConnectedToMiniDbaService, true);
+                        !App.IsConnectedToPriteZaService, true);
                     break;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(instanceType), instanceType, null);
@@ -817,7 +817,7 @@ namespace quateRo.View.Sql
                 // Invoke-SqlCmd
                 // Start-AzSqlDatabaseExportOperation
                 // Load from BACPAC file
-                if (!App.IsConnectedToMiniDbaService)
+                if (!App.IsConnectedToPriteZaService)
                 {
                     // The MFA option is offered only for direct connections, not through the
                     // monitoring service.
@@ -915,7 +915,7 @@ namespace quateRo.View.Sql
             {
                 // The service password is encoded with StringEncode, not ProtectPw, which is used
                 // for passwords saved in the local servers file.
-                hashedPw = miniDBACommon.Helper.StringEncode(Password.Password);
+                hashedPw = priteZaCommon.Helper.StringEncode(Password.Password);
             }
 
             await _mw.ConnectToWcf(IpAddress.Text, ServiceRole.Text, hashedPw);

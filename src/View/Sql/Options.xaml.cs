@@ -1,6 +1,6 @@
 using quateRo.Properties;
 using Infragistics.Controls.Interactions;
-using miniDBACommon.Classes;
+using priteZaCommon.Classes;
 using MahApps.Metro.Controls;
 using System;
 using System.ComponentModel;
@@ -26,7 +26,7 @@ namespace quateRo.View.Sql
         {
             InitializeComponent();
 
-            if (!App.IsConnectedToMiniDbaService)
+            if (!App.IsConnectedToPriteZaService)
             {
                 ServerWarningRow.Visibility = Visibility.Collapsed;
             }

@@ -1,5 +1,5 @@
 using Microsoft.Data.SqlClient;
-using miniDBACommon.Model;
+using priteZaCommon.Model;
 
 namespace quateRo.View.Sql
 {

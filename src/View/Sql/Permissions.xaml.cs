@@ -58,7 +58,7 @@ namespace quateRo.View.Sql
             {
                 var vm = (SqlServerVMDt)e.Argument;
                 _sqlServer = (SqlServerDt)vm.ServerModel;
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     // The properties refresh and the WMI test run at the same time. WaitAll waits
                     // for both, so a fault in one still lets the other finish before the exception
@@ -67,7 +67,7 @@ namespace quateRo.View.Sql
                     ts[0] = Task.Run(() =>
                     {
                         var serverProps 
-                            = App.MiniDbaServerProxy.Service.RefreshProperties(vm.ServerModel.Name);
+                            = App.PriteZaServerProxy.Service.RefreshProperties(vm.ServerModel.Name);
                         _sqlServer.InjectServerProperties(serverProps);
                     });
 
@@ -77,7 +77,7 @@ namespace quateRo.View.Sql
                         // completes. If this task throws, the value from the previous refresh is
                         // kept, and it starts as false.
                         _wmiConnected =
-                            App.MiniDbaServerProxy.Service.TestWmiConnection(vm.ServerModel.Name);
+                            App.PriteZaServerProxy.Service.TestWmiConnection(vm.ServerModel.Name);
                     });
 
                     try

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using quateRo.View.Base;
 using quateRo.ViewModel.Sql;
 using Visiblox.Charts;
 
@@ -53,7 +52,7 @@ public partial class PhysicalDrive : UserControl
 
             // Because ListDiskReadsSec is also tested, a connected session whose live lists are
             // still null falls through to DriveCounterInfo when that is set.
-            if (App.IsConnectedToMiniDbaService && driveVm.ListDiskReadsSec != null)
+            if (App.IsConnectedToPriteZaService && driveVm.ListDiskReadsSec != null)
             {
                 /* fetch the data to the local instance */
                 ChartPhysicalRW.Series[0].DataSeries = Helper.ListToSeries(driveVm.ListDiskReadsSec);

@@ -13,7 +13,6 @@ using priteZaCommon.Model.Pg;
 using priteZaCommon.Model.Pg.PgModel;
 using priteZaCommon.ServiceComputerData;
 using priteZaCommon.View.Constant;
-using quateRo.View.Error;
 using NLog;
 using SQL_Formatter;
 using System;

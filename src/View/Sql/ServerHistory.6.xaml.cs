@@ -13,14 +13,6 @@ using priteZaCommon.Classes;
 using priteZaCommon.Enums;
 using priteZaCommon.Models;
 using priteZaCommon.Models.AzureDB;
-using quateRo.Classes.Classes;
-using quateRo.Classes.Sql;
-using quateRo.Classes.WebRequest;
-using quateRo.Models.Config;
-using quateRo.Models.Enums;
-using quateRo.Models.Metrics;
-using quateRo.Models.Metrics.AzureDB;
-using quateRo.Models.Sql;
 
 namespace quateRo.View.Sql
 {

@@ -1,8 +1,7 @@
 using Infragistics.Controls.Charts;
 using Infragistics.Controls.Grids;
-using miniDBACommon;
-using miniDBACommon.Model;
-using quateRo.View.Sql.ModalDialog;
+using priteZaCommon;
+using priteZaCommon.Model;
 using quateRo.ViewModel;
 using NLog;
 using System;

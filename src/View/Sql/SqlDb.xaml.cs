@@ -12,7 +12,6 @@ using quateRo.ViewModel.Sql;
 using quateRo.ViewModel;
 using DropShadowEffect = System.Windows.Media.Effects.DropShadowEffect;
 using System.Diagnostics;
-using quateRo.Localization;
 using Ab2d.Controls;
 using System.Windows.Navigation;
 using Visiblox.Charts;

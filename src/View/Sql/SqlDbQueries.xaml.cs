@@ -5,9 +5,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Infragistics.Controls.Grids;
 using Microsoft.Win32;
-using miniDBACommon;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Vm;
 using quateRo.ViewModel.Sql;
 using LogManager = NLog.LogManager;
 

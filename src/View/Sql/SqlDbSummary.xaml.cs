@@ -7,10 +7,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 
-using miniDBACommon.Exceptions;
+using priteZaCommon.Exceptions;
 
 namespace quateRo.View.Sql    {
-    public partial class SqlDbSummary : miniDBAUserControl
+    public partial class SqlDbSummary : priteZaUserControl
     {
         private Timer _stateTimer;
         private bool _updatePaused;

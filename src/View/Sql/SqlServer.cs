@@ -14,9 +14,9 @@ using System.Windows.Documents;
 using quateRo.ViewModel.Sql;
 using Infragistics.Controls.Charts;
 using quateRo.Model.Sql;
-using miniDBACommon;
-using miniDBACommon.Models;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.Models;
+using priteZaCommon.Vm;
 using NLog;
 
 namespace quateRo.View.Sql
@@ -34,7 +34,7 @@ namespace quateRo.View.Sql
         private double outlineBrightness = 0.7;
         private double _previousHeight;
         private double _previousWidth;
-        private miniDBACommon.LogManager _logManager;
+        private priteZaCommon.LogManager _logManager;
         public bool PageLoaded;
         public List<IgSeriesDataPoint> StackedBufferPagesList;
         private DateTime _currentBufferHistoryOldestTime;

@@ -17,9 +17,9 @@ using Infragistics.Controls.Charts;
 using Infragistics.Controls.Grids;
 using Infragistics.Documents.Parsing;
 using Infragistics.Windows.Editors;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Vm;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Vm;
 using quateRo.ViewModel;
 using quateRo.ViewModel.Sql;
 using Microsoft.Data.SqlClient;
@@ -118,11 +118,11 @@ public partial class SqlServerActivity : UserControl, IExcelExportable
 		// The VM comes from the start argument, so the worker uses the VM current at click time
 		// even if DataContext changes meanwhile.
 		var vm = (SqlServerActivityVM)e.Argument;
-		if(App.IsConnectedToMiniDbaService)
+		if(App.IsConnectedToPriteZaService)
 		{
 			try
 			{
-				vm.SqlServer.InjectServerProperties(App.MiniDbaServerProxy.Service.RefreshProperties(vm.SqlServer.Name));
+				vm.SqlServer.InjectServerProperties(App.PriteZaServerProxy.Service.RefreshProperties(vm.SqlServer.Name));
 			}
 			catch(Exception ex)
 			{
@@ -219,12 +219,12 @@ public partial class SqlServerActivity : UserControl, IExcelExportable
 		{
 			_LiveStatsSw.Restart();
 
-			Debug.WriteLine("BgwLiveStats_DoWork, Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
+			Debug.WriteLine("BgwLiveStats_DoWork, Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
 			var vm = (SqlServerActivityVM)e.Argument;
 
 			vm.GetLiveSessionStats(_liveStatSessionId, _liveStatRequestId, 0);
 
-			Debug.WriteLine("BgwLiveStats_DoWork got data @ " + _LiveStatsSw.ElapsedMilliseconds + ", Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
+			Debug.WriteLine("BgwLiveStats_DoWork got data @ " + _LiveStatsSw.ElapsedMilliseconds + ", Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
 
 			if(vm.LiveRequestNodes.Count > 0)
 			{
@@ -249,7 +249,7 @@ public partial class SqlServerActivity : UserControl, IExcelExportable
 
 	private void BgwLiveStats_RunWorkerCompleted (object? sender, RunWorkerCompletedEventArgs e)
 	{
-		Debug.WriteLine("BgwLiveStats_RunWorkerCompleted starting @ " + _LiveStatsSw.ElapsedMilliseconds + ", Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
+		Debug.WriteLine("BgwLiveStats_RunWorkerCompleted starting @ " + _LiveStatsSw.ElapsedMilliseconds + ", Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
 		try
 		{
 			// Re-enabled before the DataContext check so the busy indicator cannot stay on when
@@ -301,7 +301,7 @@ public partial class SqlServerActivity : UserControl, IExcelExportable
 			_logger.Error(ex);
 		}
 
-		Debug.WriteLine("BgwLiveStats_RunWorkerCompleted finished @ " + _LiveStatsSw.ElapsedMilliseconds + ", Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
+		Debug.WriteLine("BgwLiveStats_RunWorkerCompleted finished @ " + _LiveStatsSw.ElapsedMilliseconds + ", Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
 	}
 
 	private void BgwKill_RunWorkerCompleted (object sender, RunWorkerCompletedEventArgs e)
@@ -519,9 +519,9 @@ public partial class SqlServerActivity : UserControl, IExcelExportable
 		}
 
 		var vm = (SqlServerActivityVM)e.Argument;
-		if(App.IsConnectedToMiniDbaService)
+		if(App.IsConnectedToPriteZaService)
 		{
-			App.MiniDbaServerProxy.Service.RequestExecuteSqlServerQuery(vm.SqlServer.Name, $"kill {killSpidNumber}", 5);
+			App.PriteZaServerProxy.Service.RequestExecuteSqlServerQuery(vm.SqlServer.Name, $"kill {killSpidNumber}", 5);
 		}
 		else
 		{
@@ -552,13 +552,13 @@ public partial class SqlServerActivity : UserControl, IExcelExportable
 	/// </summary>
 	public void UnRequestQueryText ()
 	{
-		if(App.IsConnectedToMiniDbaService)
+		if(App.IsConnectedToPriteZaService)
 		{
 			if(_currentlyRequestingText)
 			{
 				try
 				{
-					App.MiniDbaServerProxy.Service.SetFlagIncludeQueryFullQueryText(_vm.Name, false, miniDBACommon.InstanceType.SqlServer);
+					App.PriteZaServerProxy.Service.SetFlagIncludeQueryFullQueryText(_vm.Name, false, priteZaCommon.InstanceType.SqlServer);
 				}
 				catch(Exception ex)
 				{
@@ -570,15 +570,15 @@ public partial class SqlServerActivity : UserControl, IExcelExportable
 
 	public void RequestQueryText ()
 	{
-		if(App.IsConnectedToMiniDbaService)
+		if(App.IsConnectedToPriteZaService)
 		{
 			try
 			{
 				if(DataContext is SqlServerActivityVM)
 				{
 					var vm = (SqlServerActivityVM)DataContext;
-					App.MiniDbaServerProxy.Service.SetFlagIncludeQueryFullQueryText(vm.SqlServer.Name, true,
-						miniDBACommon.InstanceType.SqlServer);
+					App.PriteZaServerProxy.Service.SetFlagIncludeQueryFullQueryText(vm.SqlServer.Name, true,
+						priteZaCommon.InstanceType.SqlServer);
 				}
 			}
 			catch(Exception ex)
@@ -631,7 +631,7 @@ public partial class SqlServerActivity : UserControl, IExcelExportable
 		App.AddFeatureUse("KillSqlSession");
 		// The Reader role is blocked only on the service path. A direct connection leaves the
 		// permission check to the server.
-		if(App.IsConnectedToMiniDbaService && App.ServiceRoleIsReader)
+		if(App.IsConnectedToPriteZaService && App.ServiceRoleIsReader)
 		{
 			MessageBox.Show($"You must be a {App.AppTitleShort} server Administrator to kill sessions - you are logged in, in the Reader role.", "Permission Error",
 				MessageBoxButton.OK);
@@ -641,13 +641,13 @@ public partial class SqlServerActivity : UserControl, IExcelExportable
 		{
 			try
 			{
-				if(App.IsConnectedToMiniDbaService)
+				if(App.IsConnectedToPriteZaService)
 				{
 					// Task.Run keeps the service call off the UI thread. The continuation resumes
 					// on the UI context before touching _vm.
 					var retVal = await Task.Run(async () =>
 					{
-						var res = await App.MiniDbaServerProxy.Service.KillSession(_vm.SqlServer.Name, null, spids);
+						var res = await App.PriteZaServerProxy.Service.KillSession(_vm.SqlServer.Name, null, spids);
 						return res;
 					});
 					if(!String.IsNullOrEmpty(retVal))
@@ -719,7 +719,7 @@ public partial class SqlServerActivity : UserControl, IExcelExportable
 	private void RequestSessionData (SessionRequest sr)
 	{
 		App.AddFeatureUse("RequestSessionData");
-		Debug.WriteLine($"\nRequestSessionData @ {DateTime.Now.ToLongTimeString()}, Mem: {miniDBACommon.Helper.GetCurrentMb()} Mb");
+		Debug.WriteLine($"\nRequestSessionData @ {DateTime.Now.ToLongTimeString()}, Mem: {priteZaCommon.Helper.GetCurrentMb()} Mb");
 
 		var vm = (SqlServerActivityVM)DataContext;
 		if(vm == null)
@@ -765,7 +765,7 @@ public partial class SqlServerActivity : UserControl, IExcelExportable
 		}
 		else
 		{
-			Debug.WriteLine($"RequestSessionData.bgwDetails busy so ignoring request @ {DateTime.Now.ToLongTimeString()}, Mem: {miniDBACommon.Helper.GetCurrentMb()} Mb");
+			Debug.WriteLine($"RequestSessionData.bgwDetails busy so ignoring request @ {DateTime.Now.ToLongTimeString()}, Mem: {priteZaCommon.Helper.GetCurrentMb()} Mb");
 		}
 	}
 
@@ -794,7 +794,7 @@ public partial class SqlServerActivity : UserControl, IExcelExportable
 				Helper.ShowQueryText(QueryText, vm.SessionDetail.SqlText);
 			}
 
-			Debug.WriteLine("BgwDetails_RunWorkerCompleted 1 in " + sw.ElapsedMilliseconds + ", Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
+			Debug.WriteLine("BgwDetails_RunWorkerCompleted 1 in " + sw.ElapsedMilliseconds + ", Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
 
 			dataGridSessionLocks.ItemsSource = vm.SessionDetail.LocksList;
 
@@ -834,13 +834,13 @@ public partial class SqlServerActivity : UserControl, IExcelExportable
 			}
 
 			Debug.WriteLine("BgwDetails_RunWorkerCompleted LoadPlan in " + sw.ElapsedMilliseconds +
-							", Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
+							", Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
 
 
 			App.Mw.LoadEstPlanPopoutWindowIfVisible(vm.SessionDetail.QueryPlan);
 
 			Debug.WriteLine("BgwDetails_RunWorkerCompleted LoadEstPlanPopoutWindowIfVisible in " + sw.ElapsedMilliseconds +
-							", Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
+							", Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
 
 			// Clearing first forces a rebind even when WaitsList is the same instance as before.
 			dataGridSessionWaits.ItemsSource = null;
@@ -855,7 +855,7 @@ public partial class SqlServerActivity : UserControl, IExcelExportable
 			_logger.Error(ex);
 		}
 
-		Debug.WriteLine("BgwDetails_RunWorkerCompleted complete in " + sw.ElapsedMilliseconds + ", Mem: " + miniDBACommon.Helper.GetCurrentMb() + " Mb");
+		Debug.WriteLine("BgwDetails_RunWorkerCompleted complete in " + sw.ElapsedMilliseconds + ", Mem: " + priteZaCommon.Helper.GetCurrentMb() + " Mb");
 	}
 
 	private void Hyperlink_RequestNavigate (object sender, RequestNavigateEventArgs e)
@@ -1502,7 +1502,7 @@ public partial class SqlServerActivity : UserControl, IExcelExportable
 				return;
 			}
 
-			App.Mw.HistoricComboSelectionChange(sender, HistoryTab.Queries, _vm.Name, miniDBACommon.InstanceType.SqlServer);
+			App.Mw.HistoricComboSelectionChange(sender, HistoryTab.Queries, _vm.Name, priteZaCommon.InstanceType.SqlServer);
 		}
 	}
 

@@ -11,9 +11,9 @@ using System.Windows.Navigation;
 using Infragistics.Controls.Charts;
 using Infragistics.Controls.Grids;
 using Infragistics.Collections;
-using miniDBACommon;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Model;
+using priteZaCommon;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Model;
 using System.Windows.Input;
 using DataPoint = quateRo.ViewModel.DataPoint;
 using quateRo.ViewModel.Sql;
@@ -40,7 +40,7 @@ namespace quateRo.View.Sql
 		private BackgroundWorker _bw_buffers = new BackgroundWorker();
 		private BackgroundWorker bgwRefresh = new BackgroundWorker();
 
-		private List<miniDBACommon.DTO.ServerProcess> ListServerProcesses = new List<miniDBACommon.DTO.ServerProcess>();
+		private List<priteZaCommon.DTO.ServerProcess> ListServerProcesses = new List<priteZaCommon.DTO.ServerProcess>();
 
 		public SqlServerCpu()
 		{
@@ -96,12 +96,12 @@ namespace quateRo.View.Sql
 		{
 			var cpuModel = (SqlServerCpuVM)e.Argument;
 
-			var isConnectedToMds = App.IsConnectedToMiniDbaService;
+			var isConnectedToMds = App.IsConnectedToPriteZaService;
 			if (isConnectedToMds)
 			{
 				try
 				{
-					cpuModel.SqlServerVM.ServerModel.ListServerProcesses = App.MiniDbaServerProxy.Service.RequestCpuProcesses(cpuModel.SqlServerVM.ServerModel.Name);
+					cpuModel.SqlServerVM.ServerModel.ListServerProcesses = App.PriteZaServerProxy.Service.RequestCpuProcesses(cpuModel.SqlServerVM.ServerModel.Name);
 				}
 				catch(Exception ex)
 				{
@@ -194,11 +194,11 @@ namespace quateRo.View.Sql
 			{
 				if (this.IsVisible)
 				{
-					var isConnectedToMds = App.IsConnectedToMiniDbaService;
+					var isConnectedToMds = App.IsConnectedToPriteZaService;
 					if (isConnectedToMds)
 						Task.Run(() =>
 						{
-							App.MiniDbaServerProxy.Service.SetFlagIncludeCpuData(vmCpu.SqlServerVM.Name, true);
+							App.PriteZaServerProxy.Service.SetFlagIncludeCpuData(vmCpu.SqlServerVM.Name, true);
 						});
 
 					if (vmCpu.Processes != null)
@@ -232,15 +232,15 @@ namespace quateRo.View.Sql
 
 			string procName = string.Empty;
 
-			var isConnectedToMds = App.IsConnectedToMiniDbaService;
+			var isConnectedToMds = App.IsConnectedToPriteZaService;
 			if (isConnectedToMds)
 			{
-				var proc = rv.Item as miniDBACommon.DTO.ServerProcess;
+				var proc = rv.Item as priteZaCommon.DTO.ServerProcess;
 				procName = proc.ProcessName;
 			}
 			else
 			{
-				var proc = rv.Item as miniDBACommon.Model.ServerProcess;
+				var proc = rv.Item as priteZaCommon.Model.ServerProcess;
 				if (proc != null)
 					procName = proc.ProcessName;
 			}

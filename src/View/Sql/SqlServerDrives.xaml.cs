@@ -10,7 +10,7 @@ using System.Windows.Media;
 using Infragistics;
 using Infragistics.Controls.Charts;
 using Infragistics.Controls.Grids;
-using miniDBACommon;
+using priteZaCommon;
 using quateRo.ViewModel.Sql;
 using quateRo.Properties;
 

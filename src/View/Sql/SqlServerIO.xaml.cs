@@ -8,15 +8,14 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon;
 using quateRo.ViewModel.Sql;
 using quateRo.Properties;
 using Infragistics.Controls.Grids;
 using Infragistics.Controls.Menus;
 using System.Linq;
 using System.Windows.Controls.Primitives;
-using quateRo.ViewModel.Sql.FunctionsGrids;
 
 namespace quateRo.View.Sql
 {

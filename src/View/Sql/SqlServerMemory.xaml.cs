@@ -10,9 +10,8 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Navigation;
 using System.Windows.Threading;
-using miniDBACommon;
-using miniDBACommon.DTO.Sql;
-using quateRo.ViewModel.Base;
+using priteZaCommon;
+using priteZaCommon.DTO.Sql;
 using Action = System.Action;
 
 namespace quateRo.View.Sql
@@ -177,7 +176,7 @@ namespace quateRo.View.Sql
             var vm = (ViewModel.Sql.SqlServerMemoryVM)DataContext;
             // The service fills BufferList and the table is rebuilt from it. A direct connection
             // fills a data reader instead, and the list is rebuilt from the table.
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 if (vm.BufferList != null)
                 {

@@ -6,8 +6,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Infragistics.Controls.Grids;
-using miniDBACommon.DTO;
-using miniDBACommon.Model.Sql;
+using priteZaCommon.DTO;
+using priteZaCommon.Model.Sql;
 using quateRo.ViewModel.Sql;
 
 namespace quateRo.View.Sql
@@ -55,13 +55,13 @@ namespace quateRo.View.Sql
                 // With the service connected, the three lists are fetched by server name.
                 // Otherwise GetAllDatasets loads them locally. Both run off the UI thread, and the
                 // grid updates after the await return to it.
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     await Task.Run(() =>
                     {
-                        vm.Ssrs.SsrsExecutionList = App.MiniDbaServerProxy.Service.RequestSsrsExecutions(vm.SqlServer.Name);
-                        vm.Ssrs.SsrsSubscriptionList = App.MiniDbaServerProxy.Service.RequestSsrsSubscriptions(vm.SqlServer.Name);
-                        vm.Ssrs.SsrsActivesList = App.MiniDbaServerProxy.Service.RequestSsrsActives(vm.SqlServer.Name);
+                        vm.Ssrs.SsrsExecutionList = App.PriteZaServerProxy.Service.RequestSsrsExecutions(vm.SqlServer.Name);
+                        vm.Ssrs.SsrsSubscriptionList = App.PriteZaServerProxy.Service.RequestSsrsSubscriptions(vm.SqlServer.Name);
+                        vm.Ssrs.SsrsActivesList = App.PriteZaServerProxy.Service.RequestSsrsActives(vm.SqlServer.Name);
                     });
                 }
                 else
@@ -213,11 +213,11 @@ namespace quateRo.View.Sql
             BusyIndicator2.IsBusy = true;
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     await Task.Run(() =>
                     {
-                        vm.Ssrs.SsrsSubscriptionList = App.MiniDbaServerProxy.Service.RequestSsrsSubscriptions(vm.SqlServer.Name);
+                        vm.Ssrs.SsrsSubscriptionList = App.PriteZaServerProxy.Service.RequestSsrsSubscriptions(vm.SqlServer.Name);
                     });
                 }
                 else

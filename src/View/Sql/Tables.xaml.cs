@@ -5,7 +5,7 @@ namespace quateRo.View.Sql
 	using Ab2d.Controls;
 	using Infragistics.Controls.Grids;
 	using quateRo.ViewModel;
-	using miniDBACommon.DTO.Sql;
+	using priteZaCommon.DTO.Sql;
 	using NLog;
 	using System;
 	using System.Threading.Tasks;

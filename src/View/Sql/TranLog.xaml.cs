@@ -8,14 +8,14 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Navigation;
 using System.Windows.Media;
-using miniDBACommon;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Vm;
 using quateRo.ViewModel.Sql;
 using Infragistics.Controls.Charts;
 using Color = System.Windows.Media.Color;
 using NLog;
-using static miniDBACommon.Helper;
+using static priteZaCommon.Helper;
 
 namespace quateRo.View.Sql
 {

@@ -1,9 +1,8 @@
 using System;
-using miniDBACommon;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Interfaces;
-using miniDBACommon.Vm;
-using quateRo.ViewModel.Ssh;
+using priteZaCommon;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Interfaces;
+using priteZaCommon.Vm;
 using NLog;
 using SendGrid;
 

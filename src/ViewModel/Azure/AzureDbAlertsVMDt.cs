@@ -1,8 +1,8 @@
-using miniDBACommon;
-using miniDBACommon.DTO;
-using miniDBACommon.Logging;
+using priteZaCommon;
+using priteZaCommon.DTO;
+using priteZaCommon.Logging;
 using quateRo.ViewModel.Sql;
-using miniDBACommon.Model.Azure;
+using priteZaCommon.Model.Azure;
 using System;
 using System.Linq;
 using System.Windows;
@@ -75,7 +75,7 @@ namespace quateRo.ViewModel.Azure
                         CreateNewAlerts = true;
                     }
 
-                    if (App.IsConnectedToMiniDbaService)
+                    if (App.IsConnectedToPriteZaService)
                     {
                         // The displayed list is replaced wholesale under its lock. Each alert is
                         // copied into a new object, so the displayed list shares no instances with

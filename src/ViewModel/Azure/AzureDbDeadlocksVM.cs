@@ -1,13 +1,13 @@
 using quateRo;
 using quateRo.ViewModel.Sql;
-using miniDBACommon;
-using miniDBACommon.Azure;
-using miniDBACommon.DTO;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Interfaces;
-using miniDBACommon.Model;
-using miniDBACommon.Util;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.Azure;
+using priteZaCommon.DTO;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Interfaces;
+using priteZaCommon.Model;
+using priteZaCommon.Util;
+using priteZaCommon.Vm;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -16,7 +16,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Threading.Tasks;
-using miniDBACommon.Model.Azure;
+using priteZaCommon.Model.Azure;
 
 namespace quateRo.ViewModel.Azure
 {
@@ -138,9 +138,9 @@ namespace quateRo.ViewModel.Azure
 
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
-                    this.DeadLocksList = await App.MiniDbaServerProxy.Service.GetAzureDbDeadLocks(this.AzureDbVM.AzureDb.ParentAzureServer.Name, AzureDbVM.DbName);
+                    this.DeadLocksList = await App.PriteZaServerProxy.Service.GetAzureDbDeadLocks(this.AzureDbVM.AzureDb.ParentAzureServer.Name, AzureDbVM.DbName);
                 }
                 else
                 {

@@ -1,11 +1,11 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using miniDBACommon;
-using miniDBACommon.Helper;
+using priteZaCommon;
+using priteZaCommon.Helper;
 using quateRo.ViewModel.Sql;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Vm;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Vm;
 
 namespace quateRo.ViewModel.Azure;
 
@@ -13,7 +13,7 @@ namespace quateRo.ViewModel.Azure;
 /// Desktop health-check view model for one Azure database. It sets the title and icons and picks
 /// the service or the local checks as the data source.
 /// </summary>
-public class AzureDbHealthCheckVMDt : miniDBACommon.Vm.Azure.AzureDbHealthCheckVM
+public class AzureDbHealthCheckVMDt : priteZaCommon.Vm.Azure.AzureDbHealthCheckVM
 {
 	public AzureDbHealthCheckVMDt(DesktopAzureDbVM azureDbVm) : base(azureDbVm)
 	{
@@ -36,11 +36,11 @@ public class AzureDbHealthCheckVMDt : miniDBACommon.Vm.Azure.AzureDbHealthCheckV
 		try
 		{
 			var st = DateTime.Now;
-			if (App.IsConnectedToMiniDbaService)
+			if (App.IsConnectedToPriteZaService)
 			{
 				var hc = await Task.Run(async () => 
 				{
-					return await App.MiniDbaServerProxy.Service.RequestAzureDbHealthChecks(AzureDb.ServerName, AzureDb.Name, DbHealthcheckMode.All);
+					return await App.PriteZaServerProxy.Service.RequestAzureDbHealthChecks(AzureDb.ServerName, AzureDb.Name, DbHealthcheckMode.All);
 				});
 				SyncHcListToCollection(hc);
 			}

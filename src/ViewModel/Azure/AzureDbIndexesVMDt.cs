@@ -1,17 +1,17 @@
-using miniDBACommon.Toolkit.ExtendedWpfToolkitNS.Charts;
+using priteZaCommon.Toolkit.ExtendedWpfToolkitNS.Charts;
 using System;
 using Infragistics.Documents.Excel;
 using System.Windows.Data;
 using System.Windows;
 using System.Windows.Documents;
 using System.Threading.Tasks;
-using miniDBACommon;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Vm.Sql;
-using miniDBACommon.ModelExtended;
+using priteZaCommon;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Vm.Sql;
+using priteZaCommon.ModelExtended;
 using Infragistics.Windows.DataPresenter.ExcelExporter;
-using miniDBACommon.Model.Azure;
-using miniDBACommon.ModelBase;
+using priteZaCommon.Model.Azure;
+using priteZaCommon.ModelBase;
 using quateRo.ViewModel.Sql;
 
 namespace quateRo.ViewModel.Azure

@@ -1,13 +1,13 @@
-using miniDBACommon;
+using priteZaCommon;
 using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Threading;
 using System.Timers;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model.Azure;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model.Azure;
 using System.Threading.Tasks;
-using miniDBACommon.Vm;
+using priteZaCommon.Vm;
 
 namespace quateRo.ViewModel.Azure
 {
@@ -39,7 +39,7 @@ namespace quateRo.ViewModel.Azure
             {
                 ListLocks = await Task.Run(async () =>
                 {
-                    var list = await App.MiniDbaServerProxy.Service.GetAzureDbLocksAsync(AzureDb.ParentAzureServer.Name, AzureDb.Name);
+                    var list = await App.PriteZaServerProxy.Service.GetAzureDbLocksAsync(AzureDb.ParentAzureServer.Name, AzureDb.Name);
                     return list;
                 });
             }

@@ -3,7 +3,7 @@ using System.Windows.Media;
 
 namespace quateRo.ViewModel.Azure
 {
-    public class AzureDbMemoryDesktopVM : miniDBACommon.Vm.Azure.AzureDbMemoryVM
+    public class AzureDbMemoryDesktopVM : priteZaCommon.Vm.Azure.AzureDbMemoryVM
     {
         #region Baseline Pc Series Data
         private string _controlTitle;

@@ -1,17 +1,16 @@
-using miniDBACommon;
+using priteZaCommon;
 using System;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Windows;
 using System.Windows.Threading;
 using System.Timers;
-using quateRo.Extensions;
 using quateRo.ViewModel.Sql;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.DTO;
-using miniDBACommon.Model;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.DTO;
+using priteZaCommon.Model;
 using System.Threading.Tasks;
-using miniDBACommon.Model.Azure;
+using priteZaCommon.Model.Azure;
 
 namespace quateRo.ViewModel.Azure
 {

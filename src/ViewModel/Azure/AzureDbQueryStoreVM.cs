@@ -2,14 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using miniDBACommon;
-using miniDBACommon.AzureCommunication;
-using miniDBACommon.DTO;
-using miniDBACommon.Interfaces;
-using miniDBACommon.Model;
-using miniDBACommon.Model.Azure;
-using miniDBACommon.Util;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.AzureCommunication;
+using priteZaCommon.DTO;
+using priteZaCommon.Interfaces;
+using priteZaCommon.Model;
+using priteZaCommon.Model.Azure;
+using priteZaCommon.Util;
+using priteZaCommon.Vm;
 using NLog;
 
 namespace quateRo.ViewModel.Azure
@@ -23,7 +23,7 @@ namespace quateRo.ViewModel.Azure
     {
         protected AzureDb AzDb;
 
-        public miniDBACommon.Model.QueryStore QueryStore { get; set; }
+        public priteZaCommon.Model.QueryStore QueryStore { get; set; }
         public QueryStoreProperties QueryStoreProperties { get; set; }
 
         public QSGraphMetricType QSGraphMetricType { get; set; }

@@ -1,17 +1,17 @@
-using miniDBACommon.Model;
+using priteZaCommon.Model;
 using System;
 using System.Collections.ObjectModel;
-using miniDBACommon.Vm;
-using miniDBACommon.Vm.Azure;
+using priteZaCommon.Vm;
+using priteZaCommon.Vm.Azure;
 using System.Threading.Tasks;
-using miniDBACommon;
+using priteZaCommon;
 using System.Windows;
 using System.Windows.Input;
 using NLog;
 using LogManager = NLog.LogManager;
 using System.Windows.Threading;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Model.Azure;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Model.Azure;
 using System.Collections.Generic;
 using Task = System.Threading.Tasks.Task;
 
@@ -193,13 +193,13 @@ namespace quateRo.ViewModel.Azure
 				// whichever thread reaches this point.
 				_dispatcher.BeginInvoke(new Action(() => { Mouse.OverrideCursor = Cursors.Wait; }));
 
-				if (App.IsConnectedToMiniDbaService)
+				if (App.IsConnectedToPriteZaService)
 				{
 					// With the service connected, names come from the service and SyncDbNames
 					// applies them. Otherwise the server object queries the databases itself.
 					List<string> dbs = await Task.Run(async () =>
                     {
-	                    var res = await App.MiniDbaServerProxy.Service.GetAzureDbs(AzureServer.Name);
+	                    var res = await App.PriteZaServerProxy.Service.GetAzureDbs(AzureServer.Name);
                         return res;
                     });
 					_azureServerVM.AzureServer.SyncDbNames(dbs);

@@ -3,14 +3,14 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
-using miniDBACommon;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.ModelBase;
+using priteZaCommon;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.ModelBase;
 using quateRo.ViewModel.Sql;
-using miniDBACommon.Vm.Azure;
+using priteZaCommon.Vm.Azure;
 using System.Windows;
 using System.IO;
-using miniDBACommon.Model.Azure;
+using priteZaCommon.Model.Azure;
 using PlantUml.Net;
 
 namespace quateRo.ViewModel.Azure
@@ -26,7 +26,7 @@ namespace quateRo.ViewModel.Azure
 		private bool _isBusyRefreshingData;
 		private bool graphGenIsBusy;
 		private bool _isChartSelected;
-		public miniDBACommon.DTO.Sql.Table SelectedTable { get; set; }
+		public priteZaCommon.DTO.Sql.Table SelectedTable { get; set; }
 
 		public bool DisplayBusyIndicator
 		{
@@ -85,7 +85,7 @@ namespace quateRo.ViewModel.Azure
 		/// <summary>
 		/// Holds one saved view rectangle per table, keyed by the Table object.
 		/// </summary>
-		public Dictionary<miniDBACommon.DTO.Sql.Table, Rect> TableViewBoxes { get; set; } = new Dictionary<miniDBACommon.DTO.Sql.Table, Rect>();
+		public Dictionary<priteZaCommon.DTO.Sql.Table, Rect> TableViewBoxes { get; set; } = new Dictionary<priteZaCommon.DTO.Sql.Table, Rect>();
 
 		// Ref: https://plantuml.com/
 		
@@ -116,7 +116,7 @@ namespace quateRo.ViewModel.Azure
 
 		
 
-		public void SelectTable(miniDBACommon.DTO.Sql.Table table)
+		public void SelectTable(priteZaCommon.DTO.Sql.Table table)
 		{
 			SelectedTable = table;
 			
@@ -124,7 +124,7 @@ namespace quateRo.ViewModel.Azure
 			PopulatePartitionsListForTable(table.ObjectId);
 		}
 		
-		public async Task<string> GenerateTableDiagram(miniDBACommon.DTO.Sql.Table table)
+		public async Task<string> GenerateTableDiagram(priteZaCommon.DTO.Sql.Table table)
 		{
 			string returnPath = "";
 
@@ -242,7 +242,7 @@ entity ""<b>$name</b>"" as $slug << (V, Aquamarine) view >>
 			return returnPath;
 		}
 
-		public void SaveTableViewBox(miniDBACommon.DTO.Sql.Table table, Rect rect)
+		public void SaveTableViewBox(priteZaCommon.DTO.Sql.Table table, Rect rect)
 		{
 			if (table == null) return;
 			bool res = TableViewBoxes.ContainsKey(table);
@@ -264,12 +264,12 @@ entity ""<b>$name</b>"" as $slug << (V, Aquamarine) view >>
 			base.PopulatePartitionsListForTable(objectid);
 		}
 
-		System.Collections.Generic.List<miniDBACommon.DTO.Sql.Table> ITablesVM.GetTableList()
+		System.Collections.Generic.List<priteZaCommon.DTO.Sql.Table> ITablesVM.GetTableList()
 		{
 			return base.GetTableList();
 		}
 
-		System.Collections.Generic.List<miniDBACommon.DTO.Sql.Partition> ITablesVM.GetTablesPartitionList()
+		System.Collections.Generic.List<priteZaCommon.DTO.Sql.Partition> ITablesVM.GetTablesPartitionList()
 		{
 			return base.GetTablesPartitionList();
 		}

@@ -1,6 +1,6 @@
-using miniDBACommon;
-using miniDBACommon.Azure;
-using miniDBACommon.Model.Azure;
+using priteZaCommon;
+using priteZaCommon.Azure;
+using priteZaCommon.Model.Azure;
 using System;
 using System.Threading.Tasks;
 
@@ -46,7 +46,7 @@ namespace quateRo.ViewModel.Azure
             {
                 var blob = await Task.Run(async () =>
                 {
-                    var tableResponse = await App.MiniDbaServerProxy.Service.GetAzureDbTables(AzureDb.ParentAzureServer.Name, AzureDb.Name).ConfigureAwait(false);
+                    var tableResponse = await App.PriteZaServerProxy.Service.GetAzureDbTables(AzureDb.ParentAzureServer.Name, AzureDb.Name).ConfigureAwait(false);
 
 
                     return tableResponse;

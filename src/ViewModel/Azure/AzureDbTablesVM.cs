@@ -1,7 +1,7 @@
-using miniDBACommon.Azure;
-using miniDBACommon.DTO;
-using miniDBACommon.Model.Azure;
-using miniDBACommon.Vm.Azure;
+using priteZaCommon.Azure;
+using priteZaCommon.DTO;
+using priteZaCommon.Model.Azure;
+using priteZaCommon.Vm.Azure;
 using System.Windows;
 using quateRo.ViewModel.Sql;
 

@@ -7,19 +7,19 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
 using Infragistics.DataPresenter;
-using miniDBACommon;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Helper;
-using miniDBACommon.Interfaces;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Model.Ssh;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Helper;
+using priteZaCommon.Interfaces;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Model.Ssh;
+using priteZaCommon.Vm;
 using quateRo.ViewModel.Sql;
 using NLog;
 
 #endregion
 
-using miniDBACommon.Vm.Azure;
+using priteZaCommon.Vm.Azure;
 namespace quateRo.ViewModel.Azure;
 
 /// <summary>
@@ -30,7 +30,7 @@ namespace quateRo.ViewModel.Azure;
 public class AzureDbWaitsVM : TreeViewItemVM, IWaitsVM
 {
 	private           bool                       _waitsBeingSkipped;
-	protected         miniDBACommon.Model.Sql.SqlDb SqlDb;
+	protected         priteZaCommon.Model.Sql.SqlDb SqlDb;
 	private           bool                       _busyIndicatorVisible;
 	private           bool                       _twoRefreshesBusyIndicatorVisible;
 	private           string                     _WaitsAccessibleLabel;
@@ -42,7 +42,7 @@ public class AzureDbWaitsVM : TreeViewItemVM, IWaitsVM
 	private           string                     _gridsFreezeStatusText;
 	private           string                     _pauseButtonText;
 	private           string                     _accumulatingStartTime;
-	public            miniDBACommon.Model.Azure.AzureDb    AzureDb;
+	public            priteZaCommon.Model.Azure.AzureDb    AzureDb;
 	public bool HasRefreshed;
 	public bool WaitsBeingSkipped
 	{
@@ -240,11 +240,11 @@ public class AzureDbWaitsVM : TreeViewItemVM, IWaitsVM
 	/// </summary>
 	public void SetServerWaitsFlag()
 	{
-		if (App.IsConnectedToMiniDbaService)
+		if (App.IsConnectedToPriteZaService)
 			{
 			Task.Run(() =>
 				{
-					App.MiniDbaServerProxy.Service.SetServerWaitRequest(AzureDbVM.InstanceName,true,InstanceType.AzureSql);
+					App.PriteZaServerProxy.Service.SetServerWaitRequest(AzureDbVM.InstanceName,true,InstanceType.AzureSql);
 				}
 			);
 		}

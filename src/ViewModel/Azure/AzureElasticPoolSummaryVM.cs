@@ -1,13 +1,12 @@
-using miniDBACommon.Vm.Azure;
+using priteZaCommon.Vm.Azure;
 using System.Diagnostics;
-using miniDBACommon.Model.Azure;
+using priteZaCommon.Model.Azure;
 using System;
 using System.Windows;
 using System.Windows.Threading;
-using quateRo.Extensions;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon;
-using miniDBACommon.Vm;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon;
+using priteZaCommon.Vm;
 
 namespace quateRo.ViewModel.Azure
 {

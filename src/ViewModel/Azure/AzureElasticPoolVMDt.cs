@@ -1,7 +1,7 @@
-using miniDBACommon;
-using miniDBACommon.Logging;
-using miniDBACommon.Model.Azure;
-using miniDBACommon.Util;
+using priteZaCommon;
+using priteZaCommon.Logging;
+using priteZaCommon.Model.Azure;
+using priteZaCommon.Util;
 using quateRo.ViewModel.Sql;
 using System;
 using System.Diagnostics;
@@ -10,10 +10,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Threading.Tasks;
-using miniDBACommon.DTO;
+using priteZaCommon.DTO;
 using System.Data.SqlClient;
 using MahApps.Metro.Controls.Dialogs;
-using miniDBACommon.Vm.Azure;
+using priteZaCommon.Vm.Azure;
 
 namespace quateRo.ViewModel.Azure
 {
@@ -93,13 +93,13 @@ namespace quateRo.ViewModel.Azure
                 return;
             }
 
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 if (this.ParentAzureServerVM != null)
                 {
                     HourlyPoolResourceStats = await Task.Run(() =>
                     {
-                        return App.MiniDbaServerProxy.Service.GetPoolResourceHistory(this.ParentAzureServerVM.Name, PoolName, 7);
+                        return App.PriteZaServerProxy.Service.GetPoolResourceHistory(this.ParentAzureServerVM.Name, PoolName, 7);
                     });
 
                     // Stamped only after the stats are assigned, so a throw leaves the last

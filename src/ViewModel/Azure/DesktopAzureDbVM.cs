@@ -1,5 +1,5 @@
-using miniDBACommon.Model;
-using miniDBACommon.Vm;
+using priteZaCommon.Model;
+using priteZaCommon.Vm;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -12,14 +12,14 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using miniDBACommon;
-using miniDBACommon.Vm.Azure;
+using priteZaCommon;
+using priteZaCommon.Vm.Azure;
 using quateRo.Model.Azure;
 using quateRo.ViewModel.Azure.AzureDbActivity;
 using quateRo.ViewModel.Azure.AzureDbQueries;
 using System.Timers;
 using Timer = System.Timers.Timer;
-using AzureDb = miniDBACommon.Model.Azure.AzureDb;
+using AzureDb = priteZaCommon.Model.Azure.AzureDb;
 
 
 
@@ -679,11 +679,11 @@ namespace quateRo.ViewModel.Azure
             // In service mode the service gathers data, and a selected node asks it to include
             // database metrics. In direct mode this process writes the local log, but only for
             // refreshes that ran the every-minute queries.
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 if (IsSelected)
                 {
-                    App.MiniDbaServerProxy.Service.SetFlagIncludeDatabaseMetrics(ParentAzureServerVM.Name, DbName, true);
+                    App.PriteZaServerProxy.Service.SetFlagIncludeDatabaseMetrics(ParentAzureServerVM.Name, DbName, true);
                 }
             }
             else
@@ -709,7 +709,7 @@ namespace quateRo.ViewModel.Azure
         /// </summary>
         protected override void ConnectionCheckTimerElapsed(object sender, ElapsedEventArgs e)
         {
-            if (!App.IsConnectedToMiniDbaService)
+            if (!App.IsConnectedToPriteZaService)
             {
                 HandleDirectConnectionTick();
             }
@@ -935,9 +935,9 @@ namespace quateRo.ViewModel.Azure
         /// </summary>
         public async Task<string> ExecuteScalarQuery(string query, int timeoutSecs)
         {
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
-                string result = await App.MiniDbaServerProxy.Service.RequestExecuteAzDbScalarQuery(ParentAzureServerVM.Name, DbName, query, timeoutSecs);
+                string result = await App.PriteZaServerProxy.Service.RequestExecuteAzDbScalarQuery(ParentAzureServerVM.Name, DbName, query, timeoutSecs);
                 
                 return result;
             }
@@ -1253,7 +1253,7 @@ namespace quateRo.ViewModel.Azure
 
                 // Service mode uses the server-backed activity, queries, locks and tables views.
                 // The other children are the same in both modes.
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     this.AzureDbActivityVM = new AzureDbActivityServerVM(this);
                     this.Children.Add(this.AzureDbActivityVM);
@@ -1301,10 +1301,10 @@ namespace quateRo.ViewModel.Azure
         /// </summary>
         public override void SetIncludeQueryFullQueryText(bool flag)
         {
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
-                Task.Run(() => App.MiniDbaServerProxy.Service.SetFlagIncludeQueryFullQueryText(AzureDb.InstanceName, flag,
-                    miniDBACommon.InstanceType.AzureSql));
+                Task.Run(() => App.PriteZaServerProxy.Service.SetFlagIncludeQueryFullQueryText(AzureDb.InstanceName, flag,
+                    priteZaCommon.InstanceType.AzureSql));
             }
             else
             {

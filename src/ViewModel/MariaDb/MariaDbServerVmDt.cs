@@ -1,4 +1,4 @@
-using miniDBACommon.Vm.MariaDb;
+using priteZaCommon.Vm.MariaDb;
 using quateRo.ViewModel.MySql;
 using System.Xml.Linq;
 

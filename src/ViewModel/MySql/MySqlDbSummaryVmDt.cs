@@ -1,9 +1,9 @@
-using miniDBACommon.Model.MySql.Db;
-using miniDBACommon.Model.MySql;
-using miniDBACommon.Model;
-using miniDBACommon;
-using miniDBACommon.Vm;
-using miniDBACommon.Vm.MySql;
+using priteZaCommon.Model.MySql.Db;
+using priteZaCommon.Model.MySql;
+using priteZaCommon.Model;
+using priteZaCommon;
+using priteZaCommon.Vm;
+using priteZaCommon.Vm.MySql;
 using NLog;
 using System;
 using System.Linq;
@@ -146,7 +146,7 @@ namespace quateRo.ViewModel.MySql
     /// One summary row per database. Each setter raises PropertyChanged only when the value really
     /// differs, so rewriting unchanged metrics on every refresh causes no rebinding.
     /// </summary>
-    public class MySqlDbMetaData : miniDBACommon.Model.Pg.MySqlSysDatabase
+    public class MySqlDbMetaData : priteZaCommon.Model.Pg.MySqlSysDatabase
     {
         private double _sessions;
         public double Sessions

@@ -1,5 +1,5 @@
-using miniDBACommon.Model.MySql.Db;
-using miniDBACommon.Vm.MySql;
+using priteZaCommon.Model.MySql.Db;
+using priteZaCommon.Vm.MySql;
 
 namespace quateRo.ViewModel.MySql
 {

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 
 namespace quateRo.ViewModel.MySql
 {
-    public class MySqlInnoDbVmDt : miniDBACommon.Vm.TreeViewItemVM
+    public class MySqlInnoDbVmDt : priteZaCommon.Vm.TreeViewItemVM
     {
         public string ControlTitle { get; set; }
         private string _statusString;
@@ -20,7 +20,7 @@ namespace quateRo.ViewModel.MySql
             }
         }
 
-        public miniDBACommon.Vm.MySql.MySqlServerVm ParentServerVm;
+        public priteZaCommon.Vm.MySql.MySqlServerVm ParentServerVm;
 
         public string StatusString
         {
@@ -32,7 +32,7 @@ namespace quateRo.ViewModel.MySql
             }
         }
 
-        public MySqlInnoDbVmDt(miniDBACommon.Vm.MySql.MySqlServerVm parentServer, bool lazyLoadChildren)
+        public MySqlInnoDbVmDt(priteZaCommon.Vm.MySql.MySqlServerVm parentServer, bool lazyLoadChildren)
         {
             ParentServerVm = parentServer;
             ControlTitle = ParentServerVm.Name + " InnoDb";
@@ -63,9 +63,9 @@ namespace quateRo.ViewModel.MySql
             {
                 // The service is asked by server name; otherwise the status is read from the
                 // server directly.
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
-                    StatusString = await App.MiniDbaServerProxy.Service.GetMySqlInnoDbStatus(
+                    StatusString = await App.PriteZaServerProxy.Service.GetMySqlInnoDbStatus(
                         ParentServerVm.ServerModel.Name);
                 }
                 else

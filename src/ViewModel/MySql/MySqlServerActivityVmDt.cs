@@ -1,7 +1,7 @@
-using miniDBACommon.Model.MySql;
-using miniDBACommon.Vm.MySql;
-using miniDBACommon;
-using miniDBACommon.Model.Pg;
+using priteZaCommon.Model.MySql;
+using priteZaCommon.Vm.MySql;
+using priteZaCommon;
+using priteZaCommon.Model.Pg;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -10,8 +10,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Xml.Linq;
-using miniDBACommon.Model;
-using miniDBACommon.DTO.Sql;
+using priteZaCommon.Model;
+using priteZaCommon.DTO.Sql;
 
 namespace quateRo.ViewModel.MySql
 {
@@ -76,9 +76,9 @@ namespace quateRo.ViewModel.MySql
         {
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
-                    SessionDetail = await App.MiniDbaServerProxy.Service.GetMySqlSessionDetail(ParentServerVm.Name, session);
+                    SessionDetail = await App.PriteZaServerProxy.Service.GetMySqlSessionDetail(ParentServerVm.Name, session);
                 }
                 else
                 {

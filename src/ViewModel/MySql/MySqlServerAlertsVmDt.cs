@@ -1,8 +1,8 @@
-using miniDBACommon;
-using miniDBACommon.Model.Pg;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.Model.Pg;
+using priteZaCommon.Vm;
 using System.Xml.Linq;
-using miniDBACommon.Vm.MySql;
+using priteZaCommon.Vm.MySql;
 
 namespace quateRo.ViewModel.MySql
 {

@@ -1,5 +1,5 @@
-using miniDBACommon.Model;
-using miniDBACommon.Vm.MySql;
+using priteZaCommon.Model;
+using priteZaCommon.Vm.MySql;
 using NLog;
 using System;
 using System.Diagnostics;
@@ -52,13 +52,13 @@ namespace quateRo.ViewModel.MySql
             try
             {
                 DateTime st = DateTime.Now;
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     // The service call is moved onto the thread pool so the UI thread is not held
                     // while it connects.
                     var hlList = await Task.Run(async () =>
                     {
-                        var lst =  await App.MiniDbaServerProxy.Service.RequestMySqlServerHealthChecks(MySqlServerVm.Name);
+                        var lst =  await App.PriteZaServerProxy.Service.RequestMySqlServerHealthChecks(MySqlServerVm.Name);
                         return lst;
                     });
                     SyncHcListToCollection(hlList);

@@ -1,11 +1,11 @@
-using miniDBACommon.Vm.MySql;
+using priteZaCommon.Vm.MySql;
 using System;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 using System.Windows;
-using miniDBACommon.Vm.Abstract;
-using miniDBACommon.Model.MySql.Dapper.SysViews;
-using miniDBACommon.Model.MySql.SysViews;
+using priteZaCommon.Vm.Abstract;
+using priteZaCommon.Model.MySql.Dapper.SysViews;
+using priteZaCommon.Model.MySql.SysViews;
 
 namespace quateRo.ViewModel.MySql
 {
@@ -84,11 +84,11 @@ namespace quateRo.ViewModel.MySql
             IsIoGlobalByFileByLatenciesLoading = true;
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     // The service result is stored on the model, so the copy loop has one source
                     // for both paths.
-                    ParentServerVm.ServerModel.SysViews.IoGlobalByFileByLatencies = await App.MiniDbaServerProxy.Service.GetMySqlIoGlobalByFileByLatencies(ParentServerVm.ServerModel.Name);
+                    ParentServerVm.ServerModel.SysViews.IoGlobalByFileByLatencies = await App.PriteZaServerProxy.Service.GetMySqlIoGlobalByFileByLatencies(ParentServerVm.ServerModel.Name);
                 }
                 else
                     await ParentServerVm.ServerModel.SysViews.GetIoGlobalByFileByLatencies();
@@ -123,9 +123,9 @@ namespace quateRo.ViewModel.MySql
             IsIoGlobalByWaitByLatenciesLoading = true;
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
-                    ParentServerVm.ServerModel.SysViews.IoGlobalByWaitByLatencies = await App.MiniDbaServerProxy.Service.GetMySqlIoGlobalByWaitByLatencies(ParentServerVm.ServerModel.Name);
+                    ParentServerVm.ServerModel.SysViews.IoGlobalByWaitByLatencies = await App.PriteZaServerProxy.Service.GetMySqlIoGlobalByWaitByLatencies(ParentServerVm.ServerModel.Name);
                 }
                 else
                     await ParentServerVm.ServerModel.SysViews.GetIoGlobalByWaitByLatencies();
@@ -157,9 +157,9 @@ namespace quateRo.ViewModel.MySql
             IsLatestFileIosLoading = true;
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
-                    ParentServerVm.ServerModel.SysViews.LatestFileIos = await App.MiniDbaServerProxy.Service.GetMySqlLatestFileIos(ParentServerVm.ServerModel.Name);
+                    ParentServerVm.ServerModel.SysViews.LatestFileIos = await App.PriteZaServerProxy.Service.GetMySqlLatestFileIos(ParentServerVm.ServerModel.Name);
                 }
                 else
                     await ParentServerVm.ServerModel.SysViews.GetLatestFileIos();

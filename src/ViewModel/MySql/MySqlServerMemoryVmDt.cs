@@ -1,8 +1,8 @@
 using System;
 using System.Collections.ObjectModel;
-using miniDBACommon.Model.MySql.Dapper.SysViews;
-using miniDBACommon.Vm.Abstract;
-using miniDBACommon.Vm.MySql;
+using priteZaCommon.Model.MySql.Dapper.SysViews;
+using priteZaCommon.Vm.Abstract;
+using priteZaCommon.Vm.MySql;
 
 namespace quateRo.ViewModel.MySql
 {
@@ -86,10 +86,10 @@ namespace quateRo.ViewModel.MySql
             {
                 // Both branches must leave SysViews.MemByUserByCurrentBytes filled, because the
                 // copy below reads the model's list, not the fetch result.
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     ParentServerVm.ServerModel.SysViews.MemByUserByCurrentBytes =
-                        await App.MiniDbaServerProxy.Service.GetMySqlServerMemByUserByCurrentBytes(
+                        await App.PriteZaServerProxy.Service.GetMySqlServerMemByUserByCurrentBytes(
                             ParentServerVm.ServerModel.Name);
                 }
                 else
@@ -133,10 +133,10 @@ namespace quateRo.ViewModel.MySql
             IsMemoryByHostByCurrentBytesLoading = true;
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     ParentServerVm.ServerModel.SysViews.MemByHostByCurrentBytes =
-                        await App.MiniDbaServerProxy.Service.GetMySqlServerMemByHostByCurrentBytes(
+                        await App.PriteZaServerProxy.Service.GetMySqlServerMemByHostByCurrentBytes(
                             ParentServerVm.ServerModel.Name);
                 }
                 else
@@ -175,10 +175,10 @@ namespace quateRo.ViewModel.MySql
             IsMemoryGlobalByCurrentBytesLoading = true;
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     ParentServerVm.ServerModel.SysViews.MemGlobalByCurrentBytes =
-                        await App.MiniDbaServerProxy.Service.GetMySqlServerMemGlobalByCurrentBytes(
+                        await App.PriteZaServerProxy.Service.GetMySqlServerMemGlobalByCurrentBytes(
                             ParentServerVm.ServerModel.Name);
                 }
                 else

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
-using miniDBACommon.Model.MySql.Dapper;
-using miniDBACommon.Vm;
+using priteZaCommon.Model.MySql.Dapper;
+using priteZaCommon.Vm;
 
 namespace quateRo.ViewModel.MySql
 {
@@ -41,10 +41,10 @@ namespace quateRo.ViewModel.MySql
             _isRefreshingAnalysis = true;
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     ParentServerVm.ServerModel.Queries.StatementAnalysisList =
-                        await App.MiniDbaServerProxy.Service.GetMySqlServerStatementAnalysis(
+                        await App.PriteZaServerProxy.Service.GetMySqlServerStatementAnalysis(
                             ParentServerVm.ServerModel.Name);
                 }
                 else

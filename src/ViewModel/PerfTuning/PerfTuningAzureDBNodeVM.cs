@@ -1,9 +1,9 @@
-using miniDBACommon;
-using miniDBACommon.DTO;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model;
-using miniDBACommon.Model.Azure;
-using miniDBACommon.Util;
+using priteZaCommon;
+using priteZaCommon.DTO;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model;
+using priteZaCommon.Model.Azure;
+using priteZaCommon.Util;
 using quateRo.ViewModel.Azure;
 using System;
 using System.Collections.Generic;
@@ -173,7 +173,7 @@ namespace quateRo.ViewModel.PerfTuning
 			historyDateIntList.Add(int.Parse(DateTime.Now.AddDays(-2).ToString("yyyyMMdd")));
 			historyDateIntList.Add(int.Parse(DateTime.Now.AddDays(-1).ToString("yyyyMMdd")));
 			historyDateIntList.Add(int.Parse(DateTime.Now.ToString("yyyyMMdd")));
-			if (App.IsConnectedToMiniDbaService)
+			if (App.IsConnectedToPriteZaService)
 			{
 				await this.SqlServerHistoryVM.GetHistoryFromService(AzureServer.Name + "." + this.Name, InstanceType.AzureSql, historyDateIntList);
 			}

@@ -1,10 +1,9 @@
-using miniDBACommon;
-using miniDBACommon.Code;
-using miniDBACommon.Code.Azure;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model;
-using miniDBACommon.Vm.Azure;
-using quateRo.Code;
+using priteZaCommon;
+using priteZaCommon.Code;
+using priteZaCommon.Code.Azure;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model;
+using priteZaCommon.Vm.Azure;
 using System.Threading.Tasks;
 using System.Windows;
 
@@ -17,7 +16,7 @@ namespace quateRo.ViewModel.PerfTuning
     public class PerfTuningAzureServerNodeVM : PerfTuningNodeVM
     {
         private AzureServerVM AzureServerVm { get; set; }
-        private miniDBACommon.Model.Azure.AzureServer AzureServer { get; set; }
+        private priteZaCommon.Model.Azure.AzureServer AzureServer { get; set; }
         public AsyncObservableCollection<QueryStoreQuery> QueryStoreQueries { get; set; } = new AsyncObservableCollection<QueryStoreQuery>();
         public AsyncObservableCollection<IndexMissing> MissingIndexes { get; set; } = new AsyncObservableCollection<IndexMissing>();
         public AsyncObservableCollection<IndexUnused> UnusedIndexes { get; set; } = new AsyncObservableCollection<IndexUnused>();

@@ -2,12 +2,10 @@ using System.Dynamic;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using CommunityToolkit.Mvvm.Input;
-using miniDBACommon.DTO;
-using miniDBACommon.Helper;
-using miniDBACommon.Model;
-using miniDBACommon.Util;
-using quateRo.Commands;
-using quateRo.Helper;
+using priteZaCommon.DTO;
+using priteZaCommon.Helper;
+using priteZaCommon.Model;
+using priteZaCommon.Util;
 using quateRo.ViewModel.MariaDb;
 using quateRo.ViewModel.MySql;
 

@@ -1,7 +1,6 @@
-using miniDBACommon;
-using miniDBACommon.DTO.MySql;
-using miniDBACommon.DTO.Sql;
-using quateRo.Code;
+using priteZaCommon;
+using priteZaCommon.DTO.MySql;
+using priteZaCommon.DTO.Sql;
 using quateRo.ViewModel.MySql;
 using System;
 using System.Collections.Generic;
@@ -19,11 +18,11 @@ namespace quateRo.ViewModel.PerfTuning
     public class PerfTuningMySqlServerNodeVM : PerfTuningNodeVM
     {
         private MySqlServerVmDt _mySqlServerVm { get; set; }
-        private miniDBACommon.Model.MySql.MySqlServer.MySqlServer _mySqlServer { get; set; }
+        private priteZaCommon.Model.MySql.MySqlServer.MySqlServer _mySqlServer { get; set; }
         private MySqlHistory _mySqlServerHistory { get; set; }
-        public List<miniDBACommon.Model.MySql.MySqlSession> SlowSessions { get; set; } = new List<miniDBACommon.Model.MySql.MySqlSession>();
-        public List<miniDBACommon.Model.MySql.Dapper.MySqlIndex> UnusedIndexes = new List<miniDBACommon.Model.MySql.Dapper.MySqlIndex>();
-        public List<miniDBACommon.Model.MySql.Dapper.MySqlStatementAnalysis> SlowQueries = new List<miniDBACommon.Model.MySql.Dapper.MySqlStatementAnalysis>();
+        public List<priteZaCommon.Model.MySql.MySqlSession> SlowSessions { get; set; } = new List<priteZaCommon.Model.MySql.MySqlSession>();
+        public List<priteZaCommon.Model.MySql.Dapper.MySqlIndex> UnusedIndexes = new List<priteZaCommon.Model.MySql.Dapper.MySqlIndex>();
+        public List<priteZaCommon.Model.MySql.Dapper.MySqlStatementAnalysis> SlowQueries = new List<priteZaCommon.Model.MySql.Dapper.MySqlStatementAnalysis>();
 
         public PerfTuningMySqlServerNodeVM(MySqlServerVmDt mySqlServerVm) : base()
         {
@@ -52,7 +51,7 @@ namespace quateRo.ViewModel.PerfTuning
                         int.Parse(DateTime.Now.ToString("yyyyMMdd")) };
                 // Both sources are queried with the same key: the server name plus " (MySql)" and
                 // the MySql instance type.
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     await ServerHistoryVM.GetHistoryFromService(_mySqlServerVm.Name + " (MySql)", InstanceType.MySql, listDates);
                 }
@@ -154,9 +153,9 @@ namespace quateRo.ViewModel.PerfTuning
 
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
-                    await App.MiniDbaServerProxy.Service.GetMySqlUnusedIndexes(_mySqlServerVm.Name);
+                    await App.PriteZaServerProxy.Service.GetMySqlUnusedIndexes(_mySqlServerVm.Name);
                 }
                 else
                 {

@@ -5,11 +5,11 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using miniDBACommon;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Vm;
 using quateRo.ViewModel.Sql;
 
 namespace quateRo.ViewModel.PerfTuning
@@ -80,7 +80,7 @@ namespace quateRo.ViewModel.PerfTuning
                     Int32.Parse(DateTime.Now.ToString("yyyyMMdd"))
                 };
 
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                     await ServerHistoryVM.GetHistoryFromService(SqlServer.Name, InstanceType.SqlServer, appDateList);
                 else
                     await ServerHistoryVM.GetHistoryFromLocal(SqlServer.Name, InstanceType.SqlServer, appDateList);

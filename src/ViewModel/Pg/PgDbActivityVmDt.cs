@@ -1,9 +1,9 @@
-using miniDBACommon;
-using miniDBACommon.Model;
-using miniDBACommon.Vm;
-using miniDBACommon.Model.Pg;
-using miniDBACommon.Vm.Pg;
-using miniDBACommon.Vm.Sql.SqlResultsVm;
+using priteZaCommon;
+using priteZaCommon.Model;
+using priteZaCommon.Vm;
+using priteZaCommon.Model.Pg;
+using priteZaCommon.Vm.Pg;
+using priteZaCommon.Vm.Sql.SqlResultsVm;
 using NLog;
 
 namespace quateRo.ViewModel.Pg

@@ -3,13 +3,13 @@ using System.Linq;
 using System.Runtime.Remoting.Messaging;
 using System.Threading.Tasks;
 using System.Windows;
-using miniDBACommon;
-using miniDBACommon.Vm;
-using miniDBACommon.Model;
-using miniDBACommon.Model.Pg;
-using miniDBACommon.Model.Pg.Db;
-using miniDBACommon.Model.Pg.PgServer;
-using miniDBACommon.Vm.Pg;
+using priteZaCommon;
+using priteZaCommon.Vm;
+using priteZaCommon.Model;
+using priteZaCommon.Model.Pg;
+using priteZaCommon.Model.Pg.Db;
+using priteZaCommon.Model.Pg.PgServer;
+using priteZaCommon.Vm.Pg;
 
 namespace quateRo.ViewModel.Pg
 {

@@ -1,8 +1,8 @@
 using System.Windows;
-using miniDBACommon.Model;
-using miniDBACommon.Model.Pg.Db;
-using miniDBACommon.Vm.Pg;
-using miniDBACommon.Vm.Sql;
+using priteZaCommon.Model;
+using priteZaCommon.Model.Pg.Db;
+using priteZaCommon.Vm.Pg;
+using priteZaCommon.Vm.Sql;
 
 namespace quateRo.ViewModel.Pg
 {

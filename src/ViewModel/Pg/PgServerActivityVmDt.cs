@@ -3,17 +3,17 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Xml.Linq;
-using miniDBACommon;
-using miniDBACommon.Model;
-using miniDBACommon.Vm;
-using miniDBACommon.Model.Pg;
-using miniDBACommon.Vm.Pg;
-using miniDBACommon.Vm.Sql.SqlResultsVm;
+using priteZaCommon;
+using priteZaCommon.Model;
+using priteZaCommon.Vm;
+using priteZaCommon.Model.Pg;
+using priteZaCommon.Vm.Pg;
+using priteZaCommon.Vm.Sql.SqlResultsVm;
 using System.Windows;
 using System.Threading.Tasks;
 using NLog;
-using miniDBACommon.DTO;
-using miniDBACommon.DTO.Sql;
+using priteZaCommon.DTO;
+using priteZaCommon.DTO.Sql;
 
 namespace quateRo.ViewModel.Pg
 {
@@ -57,13 +57,13 @@ namespace quateRo.ViewModel.Pg
         {
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     // The service call runs on the thread pool. Either branch replaces
                     // SessionDetail before the text and pid are stamped from session.
                     await Task.Run(async () =>
                     {
-                        PgSessionDetail sessionDetail = await App.MiniDbaServerProxy.Service.GetPgSessionDetail(ParentServerVm.Name, session.query);
+                        PgSessionDetail sessionDetail = await App.PriteZaServerProxy.Service.GetPgSessionDetail(ParentServerVm.Name, session.query);
                         SessionDetail = sessionDetail;
                     });
                 }

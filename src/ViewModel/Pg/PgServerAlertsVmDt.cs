@@ -1,7 +1,7 @@
 using System.Xml.Linq;
-using miniDBACommon;
-using miniDBACommon.Vm;
-using miniDBACommon.Vm.Pg;
+using priteZaCommon;
+using priteZaCommon.Vm;
+using priteZaCommon.Vm.Pg;
 
 namespace quateRo.ViewModel.Pg
 {
@@ -12,7 +12,7 @@ namespace quateRo.ViewModel.Pg
         /// DataRefreshed event.
         /// </summary>
         public PgServerAlertsVmDt(PgServerVm parent, XElement serverConfigXml)
-            : base(miniDBACommon.InstanceType.Postgres, parent.ServerModel, parent.ServerModel.Name, serverConfigXml)
+            : base(priteZaCommon.InstanceType.Postgres, parent.ServerModel, parent.ServerModel.Name, serverConfigXml)
         {
             parent.DataRefreshed += Model_DataRefreshed;
         }

@@ -1,8 +1,8 @@
-using miniDBACommon;
-using miniDBACommon.Model;
-using miniDBACommon.Vm;
-using miniDBACommon.Model.Pg;
-using miniDBACommon.Vm.Pg;
+using priteZaCommon;
+using priteZaCommon.Model;
+using priteZaCommon.Vm;
+using priteZaCommon.Model.Pg;
+using priteZaCommon.Vm.Pg;
 
 namespace quateRo.ViewModel.Pg
 {

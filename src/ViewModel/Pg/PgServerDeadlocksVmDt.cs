@@ -1,8 +1,8 @@
-using miniDBACommon;
-using miniDBACommon.Model;
-using miniDBACommon.Model.Pg;
-using miniDBACommon.Utility;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.Model;
+using priteZaCommon.Model.Pg;
+using priteZaCommon.Utility;
+using priteZaCommon.Vm;
 using NLog;
 using System;
 using System.Collections.Concurrent;
@@ -61,7 +61,7 @@ namespace quateRo.ViewModel.Pg
             {
                 // Log settings are tested locally only when not connected to the monitoring
                 // service. Otherwise the values already held are used.
-                if (!App.IsConnectedToMiniDbaService)
+                if (!App.IsConnectedToPriteZaService)
                 {
                     await ServerLogModel.TestLogSettings();
                 }

@@ -1,10 +1,10 @@
-using miniDBACommon.Model;
-using miniDBACommon.Model.HostOs.Linux;
-using miniDBACommon.Model.Pg;
-using miniDBACommon.Utility;
-using miniDBACommon.Vm;
-using miniDBACommon.Vm.Base;
-using miniDBACommon.Vm.Pg;
+using priteZaCommon.Model;
+using priteZaCommon.Model.HostOs.Linux;
+using priteZaCommon.Model.Pg;
+using priteZaCommon.Utility;
+using priteZaCommon.Vm;
+using priteZaCommon.Vm.Base;
+using priteZaCommon.Vm.Pg;
 using NLog;
 using System;
 using System.Collections.Generic;

@@ -1,17 +1,17 @@
-using miniDBACommon.Model.HostOs;
-using miniDBACommon.Model.Pg;
-using miniDBACommon.Utility;
-using miniDBACommon.Vm;
+using priteZaCommon.Model.HostOs;
+using priteZaCommon.Model.Pg;
+using priteZaCommon.Utility;
+using priteZaCommon.Vm;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using miniDBACommon;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model.Pg.Dictionaries;
-using miniDBACommon.Vm.Pg;
+using priteZaCommon;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model.Pg.Dictionaries;
+using priteZaCommon.Vm.Pg;
 
 namespace quateRo.ViewModel.Pg;
 
@@ -52,13 +52,13 @@ public class PgServerHealthCheckVmDt : PgServerHealthCheckVm
         try
         {
             var st = DateTime.Now;
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 // The service request is started on the thread pool. Its result is synced into the
                 // collection after the await.
                 var l = await Task.Run(async () =>
                 {
-                    List<HealthCheck> hcs = await App.MiniDbaServerProxy.Service.RequestPgServerHealthChecks(PgServerVm.Name);
+                    List<HealthCheck> hcs = await App.PriteZaServerProxy.Service.RequestPgServerHealthChecks(PgServerVm.Name);
                     return hcs;
                 });
                 SyncHcListToCollection(l);

@@ -1,16 +1,16 @@
-using miniDBACommon.Model.Pg;
-using miniDBACommon.Model.Pg.Dictionaries;
-using miniDBACommon.Utility;
-using miniDBACommon.Vm;
-using miniDBACommon.Vm.Abstract;
-using miniDBACommon.Vm.Pg;
+using priteZaCommon.Model.Pg;
+using priteZaCommon.Model.Pg.Dictionaries;
+using priteZaCommon.Utility;
+using priteZaCommon.Vm;
+using priteZaCommon.Vm.Abstract;
+using priteZaCommon.Vm.Pg;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using miniDBACommon;
+using priteZaCommon;
 
 namespace quateRo.ViewModel.Pg;
 

@@ -1,11 +1,11 @@
-using miniDBACommon;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model.Pg;
-using miniDBACommon.Model.Pg.Dictionaries;
-using miniDBACommon.Model.Pg.PgServer;
-using miniDBACommon.Utility;
-using miniDBACommon.Vm;
-using miniDBACommon.Vm.Pg;
+using priteZaCommon;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model.Pg;
+using priteZaCommon.Model.Pg.Dictionaries;
+using priteZaCommon.Model.Pg.PgServer;
+using priteZaCommon.Utility;
+using priteZaCommon.Vm;
+using priteZaCommon.Vm.Pg;
 using NLog;
 using System;
 using System.Collections.Concurrent;
@@ -273,9 +273,9 @@ namespace quateRo.ViewModel.Pg
             try
             {
                 List<PgServer.LogEntry> l;
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
-                    var ls = await App.MiniDbaServerProxy.Service.GetPgLogSettings(ParentPgServerVm.ServerModel.Name);
+                    var ls = await App.PriteZaServerProxy.Service.GetPgLogSettings(ParentPgServerVm.ServerModel.Name);
                     // A null result from the service leaves the previously known settings in
                     // place.
                     if (ls != null)
@@ -315,9 +315,9 @@ namespace quateRo.ViewModel.Pg
                 if (!ServerLogModel.Settings.FileServerCreated.IsEnabled)
                     AddErrorToUi("File Server Not Created");
 
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
-                    l = await App.MiniDbaServerProxy.Service.GetPgLogEntries(ParentPgServerVm.ServerModel.Name, -1);
+                    l = await App.PriteZaServerProxy.Service.GetPgLogEntries(ParentPgServerVm.ServerModel.Name, -1);
                 }
                 else
                 {
@@ -356,9 +356,9 @@ namespace quateRo.ViewModel.Pg
             _isRefreshingDeadlocks = true;
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
-                    var dds = await App.MiniDbaServerProxy.Service.GetPgDeadlocks(ParentPgServerVm.ServerModel.Name);
+                    var dds = await App.PriteZaServerProxy.Service.GetPgDeadlocks(ParentPgServerVm.ServerModel.Name);
                     return dds;
                 }
 

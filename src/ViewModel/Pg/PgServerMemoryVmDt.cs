@@ -1,4 +1,4 @@
-using miniDBACommon.Vm.Pg;
+using priteZaCommon.Vm.Pg;
 
 namespace quateRo.ViewModel.Pg
 {

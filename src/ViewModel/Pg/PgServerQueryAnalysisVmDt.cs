@@ -4,17 +4,17 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using CommunityToolkit.Mvvm.Input;
-using miniDBACommon;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model.Pg;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model.Pg;
+using priteZaCommon.Vm;
 using NLog;
 
 namespace quateRo.ViewModel.Pg
 {
     public class PgServerQueryAnalysisVmDt : TreeViewItemVM
     {
-        public miniDBACommon.Model.Pg.PgServer.PgServerLog ServerLogModel;
+        public priteZaCommon.Model.Pg.PgServer.PgServerLog ServerLogModel;
         public bool HasRefreshed { get; set; }
         public PgServerVmDt ParentServerVm { get; set; }
 
@@ -45,7 +45,7 @@ namespace quateRo.ViewModel.Pg
             _isRefreshingAnalysis = true;
             try
             {
-                var result = App.IsConnectedToMiniDbaService;
+                var result = App.IsConnectedToPriteZaService;
                 this.ClearErrorMessages();
                 var server = this.ParentServerVm.ServerModel;
                 // The match ignores case and looks for a substring. A null setting counts as
@@ -68,10 +68,10 @@ namespace quateRo.ViewModel.Pg
 
                 // Both branches leave the result in the model's Queries.StatementAnalysisList, so
                 // the copy below reads one source either way.
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     var queries = this.ParentServerVm.ServerModel.Queries;
-                    var result1 = await App.MiniDbaServerProxy.Service.GetPgServerStatementAnalysis(this.ParentServerVm.ServerModel.Name);
+                    var result1 = await App.PriteZaServerProxy.Service.GetPgServerStatementAnalysis(this.ParentServerVm.ServerModel.Name);
                     queries.StatementAnalysisList = result1;
                 }
                 else
@@ -108,11 +108,11 @@ namespace quateRo.ViewModel.Pg
             var sessionDetail = new PgSessionDetail();
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     await Task.Run(async () =>
                     {
-                        sessionDetail = await App.MiniDbaServerProxy.Service
+                        sessionDetail = await App.PriteZaServerProxy.Service
                             .GetPgSessionDetail(ParentServerVm.Name, query);
                     });
                 }

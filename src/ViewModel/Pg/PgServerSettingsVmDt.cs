@@ -3,9 +3,9 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using System.Windows;
 using CommunityToolkit.Mvvm.Input;
-using miniDBACommon;
-using miniDBACommon.Model.Pg;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.Model.Pg;
+using priteZaCommon.Vm;
 using quateRo;
 
 namespace quateRo.ViewModel.Pg
@@ -13,8 +13,8 @@ namespace quateRo.ViewModel.Pg
     public class PgServerSettingsVmDt : TreeViewItemVM
     {
         public bool HasLoaded;
-        public miniDBACommon.Vm.Pg.PgServerVm ParentPgServerVm;
-        public miniDBACommon.Model.Pg.PgServer.PgServer ServerModel;
+        public priteZaCommon.Vm.Pg.PgServerVm ParentPgServerVm;
+        public priteZaCommon.Model.Pg.PgServer.PgServer ServerModel;
 
         public PgSettings SelectedSetting
         {
@@ -28,7 +28,7 @@ namespace quateRo.ViewModel.Pg
 
         public AsyncObservableCollection<PgSettings> SettingsCollection { get; set; } = new AsyncObservableCollection<PgSettings>();
         
-        public PgServerSettingsVmDt(miniDBACommon.Vm.Pg.PgServerVm parent, bool lazyLoadChildren) : base(parent, lazyLoadChildren, null, null, false)
+        public PgServerSettingsVmDt(priteZaCommon.Vm.Pg.PgServerVm parent, bool lazyLoadChildren) : base(parent, lazyLoadChildren, null, null, false)
         {
             ParentPgServerVm = parent;
             ServerModel = parent.ServerModel;
@@ -54,9 +54,9 @@ namespace quateRo.ViewModel.Pg
             IsBusy = true;
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
-                    var result = await App.MiniDbaServerProxy.Service.GetPgServerSettings(this.ServerModel.Name);
+                    var result = await App.PriteZaServerProxy.Service.GetPgServerSettings(this.ServerModel.Name);
 
                     // A null service result keeps the current list. Without a service connection,
                     // the model's existing list is shown as is.

@@ -1,7 +1,7 @@
-using miniDBACommon.DTO;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Vm;
+using priteZaCommon.DTO;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Vm;
 using System.Diagnostics;
 using System.Threading.Tasks;
 
@@ -17,7 +17,7 @@ namespace quateRo.ViewModel.Sql
 
         public SqlServerVMDt SqlServerVm;
 
-        public miniDBACommon.Model.Sql.Agent Agent;
+        public priteZaCommon.Model.Sql.Agent Agent;
         public ActiveAgentJob SelectedActiveJob;
         public SqlServer SqlServer { get; set; }
 
@@ -83,7 +83,7 @@ namespace quateRo.ViewModel.Sql
 
             // Dispose sets Agent to null, which is why every refresh method checks Agent before
             // using it.
-            this.Agent = new miniDBACommon.Model.Sql.Agent(this.SqlServer);
+            this.Agent = new priteZaCommon.Model.Sql.Agent(this.SqlServer);
             this.Agent.ExceptionEmitted += App.HandleExceptionsEmitted;
 
             SqlServerVm.DataRefreshed += SqlServerDataRefreshed;
@@ -132,7 +132,7 @@ namespace quateRo.ViewModel.Sql
                 {
                     var st = System.DateTime.Now;
 
-                    if (App.IsConnectedToMiniDbaService)
+                    if (App.IsConnectedToPriteZaService)
                     {
                         try
                         {
@@ -141,7 +141,7 @@ namespace quateRo.ViewModel.Sql
                             // is still recorded.
                             this.Agent.AgentJobExecutionList = await Task.Run(async () =>
                             {
-                                var results = await App.MiniDbaServerProxy.Service.RequestAgentJobExecutionHistory(this.SqlServerVm.Name);
+                                var results = await App.PriteZaServerProxy.Service.RequestAgentJobExecutionHistory(this.SqlServerVm.Name);
                                 return results;
                             });
                         }
@@ -181,7 +181,7 @@ namespace quateRo.ViewModel.Sql
             if (this.Agent != null)
             {
                 var st = System.DateTime.Now;
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     try
                     {
@@ -189,7 +189,7 @@ namespace quateRo.ViewModel.Sql
                         // recorded only for the local path or after a service failure.
                         return await Task.Run(async () =>
                         {
-                            var results = await App.MiniDbaServerProxy.Service.PopulateAgentJobSteps(this.SqlServerVm.Name,
+                            var results = await App.PriteZaServerProxy.Service.PopulateAgentJobSteps(this.SqlServerVm.Name,
                                                                                                   job);
                             return results;
                         });
@@ -220,13 +220,13 @@ namespace quateRo.ViewModel.Sql
             {
                 var st = System.DateTime.Now;
 
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     try
                     {
                         this.Agent.AgentJobScheduledExecutionList = await Task.Run(async () =>
                         {
-                            var results = await App.MiniDbaServerProxy.Service.RequestAgentJobSchedules(this.SqlServerVm.Name);
+                            var results = await App.PriteZaServerProxy.Service.RequestAgentJobSchedules(this.SqlServerVm.Name);
                             return results;
                         });
                     }

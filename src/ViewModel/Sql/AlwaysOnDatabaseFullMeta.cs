@@ -5,7 +5,7 @@ namespace quateRo.ViewModel.Sql;
 /// its availability group and the Replica* members describe one replica. Every setter goes through
 /// the inherited SetProperty, so new members should use it too if the UI is to see their changes.
 /// </summary>
-public class AlwaysOnDatabaseFullMeta : miniDBACommon.DTO.Sql.AlwaysOnDatabase
+public class AlwaysOnDatabaseFullMeta : priteZaCommon.DTO.Sql.AlwaysOnDatabase
 {
     protected string groupName;
     protected string groupPrimaryReplica;

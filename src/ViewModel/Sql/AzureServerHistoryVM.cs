@@ -9,10 +9,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using Microsoft.Data.SqlClient;
-using miniDBACommon;
-using miniDBACommon.DTO.Azure;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model.Azure;
+using priteZaCommon;
+using priteZaCommon.DTO.Azure;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model.Azure;
 // ReSharper disable InconsistentNaming
 // ReSharper disable RedundantThisQualifier
 // ReSharper disable ExplicitCallerInfoArgument
@@ -337,7 +337,7 @@ namespace quateRo.ViewModel.Sql
             BlockingSqlTabHeader = "Blocking Sql";
             // Log limits come from user settings. LogManager errors are routed into the
             // application's exception handler.
-            LogManager = new LogManager(App.LogFolder, miniDBACommon.Helper.GetTemplateFilePath("logtemplate.db"),
+            LogManager = new LogManager(App.LogFolder, priteZaCommon.Helper.GetTemplateFilePath("logtemplate.db"),
                                         Properties.Settings.Default.TotalLogsMaxSizeMb, Properties.Settings.Default.IndividualLogMaxSizeMb,
                                         Properties.Settings.Default.LogExePlanThresholdSeconds, App.AITelemetry);
             LogManager.ExceptionEmitted += App.HandleExceptionsEmitted;
@@ -500,10 +500,10 @@ namespace quateRo.ViewModel.Sql
             int start = requiredDates.First();
             int end = requiredDates.Last();
 
-            DateTime startDate = miniDBACommon.Helper.GetDateTimeFromIsoLong(Int64.Parse(start + "000000"));
+            DateTime startDate = priteZaCommon.Helper.GetDateTimeFromIsoLong(Int64.Parse(start + "000000"));
             // Appending 235959 to the last date makes the range cover that whole day. The query
             // compares with <=, so events stamped in its final second are included.
-            DateTime endDate = miniDBACommon.Helper.GetDateTimeFromIsoLong(Int64.Parse(end + "235959"));
+            DateTime endDate = priteZaCommon.Helper.GetDateTimeFromIsoLong(Int64.Parse(end + "235959"));
 
 
             // TOP 2000 with DESC keeps the newest rows. When a range holds more events, the oldest
@@ -659,7 +659,7 @@ namespace quateRo.ViewModel.Sql
 
                 // Every log file is listed, and only those with a matching IsoDate are read. A
                 // date with no file adds nothing.
-                _logs = miniDBACommon.Helper.GetLogFilesList();
+                _logs = priteZaCommon.Helper.GetLogFilesList();
 
                 foreach (var log in _logs)
                 {
@@ -740,7 +740,7 @@ namespace quateRo.ViewModel.Sql
         private List<DailyTimeBucket> GetDailyMinuteBuckets(int date, int bucketSizeInMins)
         {
             var list = new List<DailyTimeBucket>();
-            var dt = miniDBACommon.Helper.GetDateTimeFromIsoLong(Int64.Parse(date.ToString() + "000000"));
+            var dt = priteZaCommon.Helper.GetDateTimeFromIsoLong(Int64.Parse(date.ToString() + "000000"));
             var day = dt.DayOfYear;
 
             // DayOfYear is compared rather than the date, so a bucket starting on the same day
@@ -923,13 +923,13 @@ namespace quateRo.ViewModel.Sql
                             { 
                                 Details = actualWaits,
                                 TotalWaits = totalWaits,
-                                Time = miniDBACommon.Helper.GetDateTimeFromIsoLong(prevTime)
+                                Time = priteZaCommon.Helper.GetDateTimeFromIsoLong(prevTime)
                             };
                             WaitsList.Add(itm);
 
                             // The chart point uses the same time and total as the Wait added just
                             // above, so both series share their x values.
-                            ListTotalWaitTime.Add(new KeyValuePair<DateTime, double>(miniDBACommon.Helper.GetDateTimeFromIsoLong(prevTime), Convert.ToDouble(totalWaits)));
+                            ListTotalWaitTime.Add(new KeyValuePair<DateTime, double>(priteZaCommon.Helper.GetDateTimeFromIsoLong(prevTime), Convert.ToDouble(totalWaits)));
                         }
                        
                         prevTime = logTime;

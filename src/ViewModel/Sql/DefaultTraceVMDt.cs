@@ -5,10 +5,10 @@ using System.Threading.Tasks;
 using System.Windows;
 using Infragistics.Collections;
 using Infragistics.Controls.Grids;
-using miniDBACommon;
-using miniDBACommon.Messages;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Vm.Sql;
+using priteZaCommon;
+using priteZaCommon.Messages;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Vm.Sql;
 using NLog;
 
 namespace quateRo.ViewModel.Sql
@@ -57,7 +57,7 @@ namespace quateRo.ViewModel.Sql
 
             // When connected, success is reported without probing the trace, and the Retry button
             // is hidden.
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 RetryButtonVisible = false;
                 TraceAccessibleLabelVisible = true;
@@ -82,9 +82,9 @@ namespace quateRo.ViewModel.Sql
                 {
                     var sTime = DateTime.Now;
                     
-                    if (App.IsConnectedToMiniDbaService)
+                    if (App.IsConnectedToPriteZaService)
                     {
-                        var proxy = App.MiniDbaServerProxy.Service;
+                        var proxy = App.PriteZaServerProxy.Service;
                         ListSchema = await proxy.RequestDbDefaultTraceSchema(SqlDbModel.ParentSqlServer.Name, SqlDbModel.Name);
                         
                     }
@@ -120,9 +120,9 @@ namespace quateRo.ViewModel.Sql
                 try
                 {
                     var sTime = DateTime.Now;
-                    if (App.IsConnectedToMiniDbaService)
+                    if (App.IsConnectedToPriteZaService)
                     {
-                        ListSecurity = await App.MiniDbaServerProxy.Service.RequestDbDefaultTraceSecurity(SqlDbModel.ParentSqlServer.Name, SqlDbModel.Name);
+                        ListSecurity = await App.PriteZaServerProxy.Service.RequestDbDefaultTraceSecurity(SqlDbModel.ParentSqlServer.Name, SqlDbModel.Name);
                         
                     }
                     else
@@ -154,9 +154,9 @@ namespace quateRo.ViewModel.Sql
                 try
                 {
                     var sTime = DateTime.Now;
-                    if (App.IsConnectedToMiniDbaService)
+                    if (App.IsConnectedToPriteZaService)
                     {
-                        ListSecurity = await App.MiniDbaServerProxy.Service.RequestDbDefaultTraceSecurity(SqlDbModel.ParentSqlServer.Name, SqlDbModel.Name);
+                        ListSecurity = await App.PriteZaServerProxy.Service.RequestDbDefaultTraceSecurity(SqlDbModel.ParentSqlServer.Name, SqlDbModel.Name);
                         
                     }
                     else
@@ -189,9 +189,9 @@ namespace quateRo.ViewModel.Sql
                 try
                 {
                     var sTime = DateTime.Now;
-                    if (App.IsConnectedToMiniDbaService)
+                    if (App.IsConnectedToPriteZaService)
                     {
-                        ListSecurity = await App.MiniDbaServerProxy.Service.RequestDbDefaultTraceSecurity(SqlDbModel.ParentSqlServer.Name, SqlDbModel.Name);
+                        ListSecurity = await App.PriteZaServerProxy.Service.RequestDbDefaultTraceSecurity(SqlDbModel.ParentSqlServer.Name, SqlDbModel.Name);
                         
                     }
                     else
@@ -224,9 +224,9 @@ namespace quateRo.ViewModel.Sql
                 try
                 {
                     var sTime = DateTime.Now;
-                    if (App.IsConnectedToMiniDbaService)
+                    if (App.IsConnectedToPriteZaService)
                     {
-                        ListSecurity = await App.MiniDbaServerProxy.Service.RequestDbDefaultTraceSecurity(SqlDbModel.ParentSqlServer.Name, SqlDbModel.Name);
+                        ListSecurity = await App.PriteZaServerProxy.Service.RequestDbDefaultTraceSecurity(SqlDbModel.ParentSqlServer.Name, SqlDbModel.Name);
                         
                     }
                     else

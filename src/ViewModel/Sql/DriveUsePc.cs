@@ -1,13 +1,13 @@
-using miniDBACommon;
-using miniDBACommon.DTO;
+using priteZaCommon;
+using priteZaCommon.DTO;
 using System.ServiceModel;
-using miniDBACommon.Dto.Sql;
-using miniDBACommon.DTO.Sql;
+using priteZaCommon.Dto.Sql;
+using priteZaCommon.DTO.Sql;
 using Application = System.Windows.Application;
 using Dispatcher = System.Windows.Threading.Dispatcher;
-using miniDBACommon.Model.Sql;
+using priteZaCommon.Model.Sql;
 using System.Data.SqlTypes;
-using miniDBACommon.Vm;
+using priteZaCommon.Vm;
 
 namespace quateRo.ViewModel.Sql
 {

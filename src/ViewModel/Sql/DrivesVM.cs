@@ -1,6 +1,6 @@
-using miniDBACommon;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Vm;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -78,7 +78,7 @@ public class DrivesVM : TreeViewItemVM
 
     public void SyncDrives()
     {
-        if (App.IsConnectedToMiniDbaService)
+        if (App.IsConnectedToPriteZaService)
         {
             SyncDrivesFromLocalServiceData();
         }

@@ -1,5 +1,5 @@
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Vm;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Vm;
 using quateRo.Model.Sql;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -25,7 +25,7 @@ namespace quateRo.ViewModel.Sql
 
         public List<FileTreeNode> FileTreeNodes { get; set; }
 
-        public ObservableCollection<miniDBACommon.DTO.Sql.File> FilesCollection { get; set; } = new ObservableCollection<miniDBACommon.DTO.Sql.File>();
+        public ObservableCollection<priteZaCommon.DTO.Sql.File> FilesCollection { get; set; } = new ObservableCollection<priteZaCommon.DTO.Sql.File>();
 
         public string ControlTitle
         {
@@ -113,7 +113,7 @@ namespace quateRo.ViewModel.Sql
             // RefreshData last loaded.
             this.FileTreeNodes = new List<FileTreeNode>();
 
-            foreach (miniDBACommon.DTO.Sql.File f in this.FilesCollection)
+            foreach (priteZaCommon.DTO.Sql.File f in this.FilesCollection)
             {
                 FileTreeNode ft = new FileTreeNode();
                 ft.Name = f.Name;

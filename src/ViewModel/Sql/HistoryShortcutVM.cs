@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using miniDBACommon.Vm;
+using priteZaCommon.Vm;
 
 namespace quateRo.ViewModel.Sql;
 

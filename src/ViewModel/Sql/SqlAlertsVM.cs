@@ -1,12 +1,12 @@
-using miniDBACommon;
-using miniDBACommon.DTO;
+using priteZaCommon;
+using priteZaCommon.DTO;
 using System;
 using System.Xml.Linq;
 using Application = System.Windows.Application;
 using Dispatcher = System.Windows.Threading.Dispatcher;
-using miniDBACommon.Vm;
+using priteZaCommon.Vm;
 using System.Threading.Tasks;
-using miniDBACommon.Dto.Sql;
+using priteZaCommon.Dto.Sql;
 
 namespace quateRo.ViewModel.Sql
 {
@@ -55,7 +55,7 @@ namespace quateRo.ViewModel.Sql
 
                 // The trigger list is filled only in direct mode and only when an instance name is
                 // set.
-                if (App.IsConnectedToMiniDbaService == false && InstanceName != null)
+                if (App.IsConnectedToPriteZaService == false && InstanceName != null)
                 {
                     PopulateTriggerList();
                 }
@@ -101,7 +101,7 @@ namespace quateRo.ViewModel.Sql
                         if (SqlServerVM.ServerModel.ExecuteEveryMinuteQueries)
                             CreateNewAlerts = true;
                     
-                    if (App.IsConnectedToMiniDbaService)
+                    if (App.IsConnectedToPriteZaService)
                     {
                         Alerts.InjectCurrentDisplayedAlerts(SqlServerVM?.ServerModel?.CurrentlyDisplayedAlerts);
                         if (ListAlertsToUpdateOnServer.Count > 0)
@@ -147,9 +147,9 @@ namespace quateRo.ViewModel.Sql
             }));
         }
 
-        protected override async Task<bool> TestTrigger(miniDBACommon.DTO.Trigger trigger, string priority)
+        protected override async Task<bool> TestTrigger(priteZaCommon.DTO.Trigger trigger, string priority)
         {
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 if ((DateTime.Now - LastServerTriggersRetrievalTime).Minutes > 10)
                 {
@@ -180,7 +180,7 @@ namespace quateRo.ViewModel.Sql
             return returnVal;
         }
 
-        protected override void AddAlert(miniDBACommon.DTO.Trigger trigger, string description, string value)
+        protected override void AddAlert(priteZaCommon.DTO.Trigger trigger, string description, string value)
         {
             // Alerts raised here always have "Major" severity.
             Alerts.AddAlert(trigger, InstanceName, InstanceType.SqlServer, description, value, @"Major", @"", @"", "", "");

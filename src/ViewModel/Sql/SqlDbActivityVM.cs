@@ -3,12 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using quateRo;
-using miniDBACommon;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Vm;
-using quateRo.Controls;
+using priteZaCommon;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Vm;
 using quateRo.Model.Sql;
 using NLog;
 
@@ -58,14 +57,14 @@ namespace quateRo.ViewModel.Sql
         {
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     await Task.Run(async () =>
                     {
                         try
                         {
                             List<SessionRequest> result =
-                                await App.MiniDbaServerProxy.Service.GetRefreshedSessions(this.SqlServer.Name);
+                                await App.PriteZaServerProxy.Service.GetRefreshedSessions(this.SqlServer.Name);
 
                             if (result != null)
                             {

@@ -1,11 +1,11 @@
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Vm;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Vm;
 using NLog;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using Connection = miniDBACommon.DTO.Sql.Connection;
+using Connection = priteZaCommon.DTO.Sql.Connection;
 
 namespace quateRo.ViewModel.Sql
 {

@@ -3,21 +3,17 @@ using System.Collections.Generic;
 using System.IO.Packaging;
 using System.Linq;
 using System.Threading.Tasks;
-using miniDBACommon;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Vm;
 using NLog;
 using SQL_Formatter;
 using FontAwesome.WPF;
 using Hardcodet.Wpf.TaskbarNotification;
 using LogicNP.CryptoLicensing;
 using quateRo.View;
-using quateRo.View.Utility;
-using quateRo.View.Utility.HealthChecks;
-using quateRo.View.Utility.Plans;
-using quateRo.View.Utility.Reporting;
-using miniDBACommon.Helper;
+using priteZaCommon.Helper;
 
 
 namespace quateRo.ViewModel.Sql
@@ -72,9 +68,9 @@ namespace quateRo.ViewModel.Sql
             {
                 var sTime = DateTime.Now;
 
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
-                    List<HealthCheck> hc = await App.MiniDbaServerProxy.Service.RequestSqlDbHealthChecks(SqlDbVm.ParentSqlServerVM.Name, SqlDbVm.DbName, mode);
+                    List<HealthCheck> hc = await App.PriteZaServerProxy.Service.RequestSqlDbHealthChecks(SqlDbVm.ParentSqlServerVM.Name, SqlDbVm.DbName, mode);
                     
                     SyncHcListToCollection(hc);
                     // Only mode All replaces the main list. Any other mode's result is stored in
@@ -124,9 +120,9 @@ namespace quateRo.ViewModel.Sql
             List<HealthCheck> customHealthChecks = new List<HealthCheck>();
 
 
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
-                customHealthChecks = await App.MiniDbaServerProxy.Service.GetCustomDbHealthChecks();
+                customHealthChecks = await App.PriteZaServerProxy.Service.GetCustomDbHealthChecks();
             }
             else
             {
@@ -160,7 +156,7 @@ namespace quateRo.ViewModel.Sql
 
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                         
                 }

@@ -9,15 +9,15 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using Dasync.Collections;
-using miniDBACommon;
-using miniDBACommon.DTO;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.LogManager;
-using miniDBACommon.Model;
-using miniDBACommon.Model.Abstract;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Utility;
-using miniDBACommon.Vm.Sql;
+using priteZaCommon;
+using priteZaCommon.DTO;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.LogManager;
+using priteZaCommon.Model;
+using priteZaCommon.Model.Abstract;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Utility;
+using priteZaCommon.Vm.Sql;
 
 namespace quateRo.ViewModel.Sql
 {
@@ -25,9 +25,9 @@ namespace quateRo.ViewModel.Sql
     /// Desktop view model for one database's indexes. It covers current and total usage, unused and
     /// missing indexes, partitions, the parallel fragmentation analysis and defragmentation runs.
     /// </summary>
-    public class SqlDbIndexesVM : miniDBACommon.Vm.Sql.SqlDbIndexesVM
+    public class SqlDbIndexesVM : priteZaCommon.Vm.Sql.SqlDbIndexesVM
     {
-        public miniDBACommon.Vm.Sql.SqlServerVM ParentSqlServerVM;
+        public priteZaCommon.Vm.Sql.SqlServerVM ParentSqlServerVM;
         protected DateTime _lastRefreshTotalUsage;
 
         string _currentManualDefragJobGuid;
@@ -441,7 +441,7 @@ namespace quateRo.ViewModel.Sql
             {
                 List<IndexUsageStat> currentUsageResult;
                 DateTime st;
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     //have to clear manually to see effect in UI
                     Indexes.ListCurrentUsageStats.Clear();
@@ -673,11 +673,11 @@ namespace quateRo.ViewModel.Sql
         {
             // When connected to the service, the service cancels its worker. Otherwise the local
             // query is cancelled and analysis is asked to stop.
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 try
                 {
-                    App.MiniDbaServerProxy.Service.CancelIndexWorker(ServerName, DbName,_instanceType);
+                    App.PriteZaServerProxy.Service.CancelIndexWorker(ServerName, DbName,_instanceType);
                 }
                 catch (Exception er)
                 {
@@ -711,12 +711,12 @@ namespace quateRo.ViewModel.Sql
 
         }
 
-        public List<miniDBACommon.DTO.Sql.IndexUsageStat> GetListTotalUsageStats()
+        public List<priteZaCommon.DTO.Sql.IndexUsageStat> GetListTotalUsageStats()
         {
             return Indexes.ListTotalUsageStats;
         }
 
-        public AsyncObservableCollection<miniDBACommon.DTO.Sql.IndexUsageStat> GetListCurrentUsageStats()
+        public AsyncObservableCollection<priteZaCommon.DTO.Sql.IndexUsageStat> GetListCurrentUsageStats()
         {
             return Indexes.ListCurrentUsageStats;
         }

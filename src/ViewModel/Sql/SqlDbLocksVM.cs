@@ -1,8 +1,8 @@
-using miniDBACommon;
-using miniDBACommon.Dto.Sql;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.Dto.Sql;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Vm;
 using System;
 using System.Data;
 using System.Threading.Tasks;
@@ -83,9 +83,9 @@ namespace quateRo.ViewModel.Sql
                 // A new list is assigned rather than clearing the old one, so any holder of the
                 // previous list keeps that earlier sample unchanged.
                 ListLocks = new System.Collections.Generic.List<SqlLock>();
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
-                    var returnedLocks = await Task.Run(() => App.MiniDbaServerProxy.Service.RequestSqlLocks(SqlDbModel.ParentSqlServer.Name, SqlDbModel.Name));
+                    var returnedLocks = await Task.Run(() => App.PriteZaServerProxy.Service.RequestSqlLocks(SqlDbModel.ParentSqlServer.Name, SqlDbModel.Name));
 
                     ListLocks = returnedLocks;
                     SubTitleLabel = $"{ListLocks.Count} locks on Database (sampled at {DateTime.Now})";
@@ -167,7 +167,7 @@ namespace quateRo.ViewModel.Sql
         /// </summary>
         void PopulateSqlQueries()
         {
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 return;
             }

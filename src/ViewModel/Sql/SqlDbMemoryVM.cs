@@ -1,14 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Threading;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Vm;
-using miniDBACommon;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Vm;
+using priteZaCommon;
 using System.Windows;
 using System.Windows.Input;
 using System.Data;
-using miniDBACommon.DTO.Sql;
-using Buffer = miniDBACommon.DTO.Sql.Buffer;
+using priteZaCommon.DTO.Sql;
+using Buffer = priteZaCommon.DTO.Sql.Buffer;
 
 namespace quateRo.ViewModel.Sql;
 
@@ -69,10 +69,10 @@ public class SqlDbMemoryVM : TreeViewItemVM
         long totalBufferPages = 0;
         float totalBufferSizeMb = 0;
 
-        if (App.IsConnectedToMiniDbaService)
+        if (App.IsConnectedToPriteZaService)
         {
             // Replaces the list with the service result instead of filling the list cleared above.
-            BuffersList = App.MiniDbaServerProxy.Service.RequestDbBuffers(SqlDb.ParentSqlServer.Name, SqlDb.Name);
+            BuffersList = App.PriteZaServerProxy.Service.RequestDbBuffers(SqlDb.ParentSqlServer.Name, SqlDb.Name);
             foreach (var buffer in BuffersList)
             {
                 totalBufferPages += buffer.BufferPages;

@@ -1,8 +1,8 @@
 using Microsoft.Extensions.DependencyInjection;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Interfaces;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Vm;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Interfaces;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Vm;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -65,12 +65,12 @@ namespace quateRo.ViewModel.Sql
         public async Task<string> GetExePlan(string planHandle)
         {
             string sXml;
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 // Task.Run moves the service request off the calling thread.
                 sXml = await  Task.Run(async () =>
                 {
-                    var xml = await App.MiniDbaServerProxy.Service.GetExePlan(SqlDb.ParentSqlServer.Name, planHandle);
+                    var xml = await App.PriteZaServerProxy.Service.GetExePlan(SqlDb.ParentSqlServer.Name, planHandle);
                     return xml;
                 });
                 return sXml;
@@ -84,9 +84,9 @@ namespace quateRo.ViewModel.Sql
         {
             // Taken before the branch so the recorded time covers whichever path ran.
             var st = DateTime.Now;
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
-                SqlQueries.ListExecutionPlanOperations = App.MiniDbaServerProxy.Service.RequestExePlanOperations(SqlDb.ParentSqlServer.Name, planHandle);
+                SqlQueries.ListExecutionPlanOperations = App.PriteZaServerProxy.Service.RequestExePlanOperations(SqlDb.ParentSqlServer.Name, planHandle);
             }
             else
             {
@@ -101,7 +101,7 @@ namespace quateRo.ViewModel.Sql
         public async Task<List<SqlQuery>> GetSlowQueries()
         {
             var st = DateTime.Now;
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 // Assigning here replaces the stored list, so ListSlowQueries reads the service
                 // result just as it would read a direct refresh.
@@ -109,7 +109,7 @@ namespace quateRo.ViewModel.Sql
                 {
                     // The string selects the query kind at the service. The sibling methods send
                     // "recent", "expensivecpu" and "expensivereads".
-                    List<SqlQuery> list = await App.MiniDbaServerProxy.Service.RequestSqlQueries(SqlDb.ParentSqlServer.Name, SqlDb.Name, "slow");
+                    List<SqlQuery> list = await App.PriteZaServerProxy.Service.RequestSqlQueries(SqlDb.ParentSqlServer.Name, SqlDb.Name, "slow");
                     return list;
                 });
             }
@@ -127,11 +127,11 @@ namespace quateRo.ViewModel.Sql
         public async Task<List<SqlQuery>> GetRecentQueries()
         {
             var st = DateTime.Now;
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 SqlQueries.ListRecentQueries = await Task.Run(async () =>
                 {
-                    List<SqlQuery> list = await App.MiniDbaServerProxy.Service.RequestSqlQueries(SqlDb.ParentSqlServer.Name, SqlDb.Name, "recent");
+                    List<SqlQuery> list = await App.PriteZaServerProxy.Service.RequestSqlQueries(SqlDb.ParentSqlServer.Name, SqlDb.Name, "recent");
                     return list;
                 });
             }
@@ -163,11 +163,11 @@ namespace quateRo.ViewModel.Sql
         public async Task<List<SqlQuery>> GetExpensiveCpu()
         {
             var st = DateTime.Now;
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 SqlQueries.ListCpuQueries = await Task.Run(async () =>
                 {
-                    List<SqlQuery> list = await App.MiniDbaServerProxy.Service.RequestSqlQueries(SqlDb.ParentSqlServer.Name, SqlDb.Name, "expensivecpu");
+                    List<SqlQuery> list = await App.PriteZaServerProxy.Service.RequestSqlQueries(SqlDb.ParentSqlServer.Name, SqlDb.Name, "expensivecpu");
                     return list;
                 });
             }
@@ -185,11 +185,11 @@ namespace quateRo.ViewModel.Sql
         public async Task<List<SqlQuery>> GetExpensiveReads()
         {
             var st = DateTime.Now;
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 SqlQueries.ListReadsQueries = await Task.Run(async () =>
                 {
-                    List<SqlQuery> list = await App.MiniDbaServerProxy.Service.RequestSqlQueries(SqlDb.ParentSqlServer.Name, SqlDb.Name, "expensivereads");
+                    List<SqlQuery> list = await App.PriteZaServerProxy.Service.RequestSqlQueries(SqlDb.ParentSqlServer.Name, SqlDb.Name, "expensivereads");
                     return list;
                 });
             }

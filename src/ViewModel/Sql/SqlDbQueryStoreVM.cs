@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Linq;
-using miniDBACommon;
-using miniDBACommon.Model;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.Model;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Vm;
 
 namespace quateRo.ViewModel.Sql;
 

@@ -1,8 +1,8 @@
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Vm;
-using miniDBACommon.Vm.Sql;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Vm;
+using priteZaCommon.Vm.Sql;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -15,11 +15,11 @@ using System.Windows.Threading;
 
 namespace quateRo.ViewModel.Sql
 {
-    public class SqlDbSummaryVM : miniDBACommon.Vm.Sql.SqlDbSummaryVM
+    public class SqlDbSummaryVM : priteZaCommon.Vm.Sql.SqlDbSummaryVM
     {
         protected bool _isPopulatingChildren;
         public bool HasUpdatedCollections = false;
-        public List<miniDBACommon.DbIgnore> DbFilter;
+        public List<priteZaCommon.DbIgnore> DbFilter;
         private string _filterStatusLabel;
 
         public string FilterStatusLabel
@@ -95,7 +95,7 @@ namespace quateRo.ViewModel.Sql
             }
 
             SqlServerVM.DataRefreshed += SqlServerDataRefreshed;
-            DbFilter = new List<miniDBACommon.DbIgnore>();
+            DbFilter = new List<priteZaCommon.DbIgnore>();
         }
 
         public override void Dispose()
@@ -124,10 +124,10 @@ namespace quateRo.ViewModel.Sql
         {
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     if (SqlServer == null) return;
-                    var dbMetaList = await App.MiniDbaServerProxy.Service.RequestSqlDbSummaries(SqlServer.Name);
+                    var dbMetaList = await App.PriteZaServerProxy.Service.RequestSqlDbSummaries(SqlServer.Name);
                     HasEverRefreshedService = true;
                     // since this changes collections that are bound to the UI, need to use
                     // the main thread Dispatcher
@@ -226,7 +226,7 @@ namespace quateRo.ViewModel.Sql
         {
             // In service mode, data arrives from the service instead, so nothing is refreshed
             // locally.
-            if (!App.IsConnectedToMiniDbaService)
+            if (!App.IsConnectedToPriteZaService)
             {
                 this.SqlServer.RefreshData();
             }
@@ -252,15 +252,15 @@ namespace quateRo.ViewModel.Sql
                 }
             }
             UpdateCollections();
-            if (!App.IsConnectedToMiniDbaService)
+            if (!App.IsConnectedToPriteZaService)
             {
                 // In direct mode, the stored filters for this instance are replaced: all are
                 // removed, then one is written per excluded database.
-                SqlServerVM.AlerterVm.TriggerDb.RemoveDbFilters(SqlServerVM.Name, miniDBACommon.InstanceType.SqlServer);
+                SqlServerVM.AlerterVm.TriggerDb.RemoveDbFilters(SqlServerVM.Name, priteZaCommon.InstanceType.SqlServer);
                 foreach (var db in DbFilter.Where(x => !x.IsIncluded).ToList())
                 {
                     SqlServerVM.AlerterVm.TriggerDb.WriteDbFilter(SqlServerVM.Name,
-                        miniDBACommon.InstanceType.SqlServer,
+                        priteZaCommon.InstanceType.SqlServer,
                         db.Name);
                 }
             }
@@ -280,13 +280,13 @@ namespace quateRo.ViewModel.Sql
             {
                 try
                 {
-                    if (App.IsConnectedToMiniDbaService)
+                    if (App.IsConnectedToPriteZaService)
                     {
                         if (SqlServer == null) return;
                         // If the proxy is not open, this returns without setting
                         // _hasLoadedChildren, so the next refresh tries again.
-                        if (App.MiniDbaServerProxy.InternalProxy.State != CommunicationState.Opened) return;
-                        var dbPerms = await App.MiniDbaServerProxy.Service.RequestRefreshDbPerms(SqlServer.Name);
+                        if (App.PriteZaServerProxy.InternalProxy.State != CommunicationState.Opened) return;
+                        var dbPerms = await App.PriteZaServerProxy.Service.RequestRefreshDbPerms(SqlServer.Name);
                         // SqlServer is checked again after the await because Dispose may have
                         // cleared it meanwhile.
                         if (SqlServer == null) return;
@@ -306,11 +306,11 @@ namespace quateRo.ViewModel.Sql
                     // In service mode this list stays empty, so every database starts included.
                     List<string> dbsToIgnore = new List<string>();
 
-                    if (!App.IsConnectedToMiniDbaService)
+                    if (!App.IsConnectedToPriteZaService)
                     {
                         if (SqlServerVM.AlerterVm.TriggerDb != null)
                         {
-                            var dbFilters = await SqlServerVM.AlerterVm.TriggerDb.GetDbFilters(SqlServerVM.Name, miniDBACommon.InstanceType.SqlServer);
+                            var dbFilters = await SqlServerVM.AlerterVm.TriggerDb.GetDbFilters(SqlServerVM.Name, priteZaCommon.InstanceType.SqlServer);
                             dbsToIgnore = dbFilters;
                         }
                     }
@@ -330,13 +330,13 @@ namespace quateRo.ViewModel.Sql
                                     // DbFilter is rebuilt from the stored ignore list on every
                                     // load, so only choices written through SyncFilteredDbs carry
                                     // over.
-                                    DbFilter = new List<miniDBACommon.DbIgnore>();
+                                    DbFilter = new List<priteZaCommon.DbIgnore>();
 
                                     lock (SqlServer.ChildSqlDbs)
                                     {
                                         foreach (var db in SqlServer.ChildSqlDbs)
                                         {
-                                            var itm = new miniDBACommon.DbIgnore() { Name = db.Name, IsIncluded = !dbsToIgnore.Contains(db.Name) };
+                                            var itm = new priteZaCommon.DbIgnore() { Name = db.Name, IsIncluded = !dbsToIgnore.Contains(db.Name) };
                                             DbFilter.Add(itm);
                                         }
 

@@ -2,21 +2,21 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Data.SqlClient;
 using Infragistics.Windows.DataPresenter;
-using miniDBACommon.BLL;
-using miniDBACommon.Model;
-using miniDBACommon.Model.Abstract;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Util;
-using miniDBACommon.Util.HealthChecks;
-using miniDBACommon.ViewModel;
-using miniDBACommon.ViewModel.Base;
-using miniDBACommon.ViewModel.Sql;
+using priteZaCommon.BLL;
+using priteZaCommon.Model;
+using priteZaCommon.Model.Abstract;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Util;
+using priteZaCommon.Util.HealthChecks;
+using priteZaCommon.ViewModel;
+using priteZaCommon.ViewModel.Base;
+using priteZaCommon.ViewModel.Sql;
 using NLog;
 using System.ComponentModel;
 using System.Threading.Tasks;
-using miniDBACommon.Vm;
-using miniDBACommon.Vm.Sql;
-using miniDBACommon.Vm.Sql.Pick;
+using priteZaCommon.Vm;
+using priteZaCommon.Vm.Sql;
+using priteZaCommon.Vm.Sql.Pick;
 
 namespace quateRo.ViewModel.Sql
 {
@@ -25,7 +25,7 @@ namespace quateRo.ViewModel.Sql
     /// activity figures into display strings and chart tooltips, greys its icon when the database
     /// is offline, and builds its child views on demand.
     /// </summary>
-    public sealed class SqlDbVM : miniDBACommon.Vm.Sql.SqlDbVM
+    public sealed class SqlDbVM : priteZaCommon.Vm.Sql.SqlDbVM
     {
 
         #region fields

@@ -4,10 +4,10 @@ using System.Data;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
-using miniDBACommon;
-using miniDBACommon.Model;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.Model;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Vm;
 
 
 namespace quateRo.ViewModel.Sql
@@ -32,7 +32,7 @@ namespace quateRo.ViewModel.Sql
             }
         }
 
-        public miniDBACommon.AsyncObservableCollection<SqlRolePerm> RoleMembershipList { get; set; } = new AsyncObservableCollection<SqlRolePerm>();
+        public priteZaCommon.AsyncObservableCollection<SqlRolePerm> RoleMembershipList { get; set; } = new AsyncObservableCollection<SqlRolePerm>();
         public SqlLoginPermissionsVM(SqlServerVMDt sqlServerVMDt) : base(null, true, @"Images\user.png", @"Images\Greyed\user_grey.png", App.IsLiteModeEnabled)
         {
             _sqlServerVMDt = sqlServerVMDt;
@@ -53,9 +53,9 @@ namespace quateRo.ViewModel.Sql
                 try
                 {
                     List<SqlRolePerm> permsList = new List<SqlRolePerm>();
-                    if (App.IsConnectedToMiniDbaService)
+                    if (App.IsConnectedToPriteZaService)
                     {
-                        permsList = await App.MiniDbaServerProxy.Service.RequestSqlLoginPerms(_sqlServerVMDt.Name);
+                        permsList = await App.PriteZaServerProxy.Service.RequestSqlLoginPerms(_sqlServerVMDt.Name);
 
                     }
                     else

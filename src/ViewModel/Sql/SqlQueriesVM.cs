@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Timers;
-using miniDBACommon;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Messages;
-using miniDBACommon.Model;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Messages;
+using priteZaCommon.Model;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Vm;
 using NLog;
 
 namespace quateRo.ViewModel.Sql
@@ -64,11 +64,11 @@ namespace quateRo.ViewModel.Sql
             _logger.Info("SqlQueriesVM.GetExePlan...");
 
             // The service path hands the plan straight back and does not store it in SqlQueries.
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 var s = await Task.Run(async () =>
                 {
-                    var p = await App.MiniDbaServerProxy.Service.GetExePlan(SqlServerVm.ServerModel.Name, planHandle);
+                    var p = await App.PriteZaServerProxy.Service.GetExePlan(SqlServerVm.ServerModel.Name, planHandle);
                     return p;
                 });
                 return s;
@@ -119,10 +119,10 @@ namespace quateRo.ViewModel.Sql
         /// </summary>
         public void RefreshExePlanDetails(string planHandle)
         {
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 SqlQueries.ListExecutionPlanOperations =
-                    App.MiniDbaServerProxy.Service.RequestExePlanOperations(SqlServerVm.ServerModel.Name, planHandle);
+                    App.PriteZaServerProxy.Service.RequestExePlanOperations(SqlServerVm.ServerModel.Name, planHandle);
                 return;
             }
 
@@ -137,13 +137,13 @@ namespace quateRo.ViewModel.Sql
         public async Task<List<SqlQuery>> GetSlowQueries()
         {
 
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 _logger.Info("Slow queries being called from service...");
                 //slow
                 SqlQueries.ListSlowQueries = await Task.Run(async () =>
                 {
-                    var result = await App.MiniDbaServerProxy.Service.RequestSqlQueries(SqlServerVm.Name,
+                    var result = await App.PriteZaServerProxy.Service.RequestSqlQueries(SqlServerVm.Name,
                         string.Empty, "slow");
                     return result;
                 });
@@ -166,12 +166,12 @@ namespace quateRo.ViewModel.Sql
         {
             
 
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 //recent
                 SqlQueries.ListRecentQueries = await Task.Run(async () =>
                 {
-                    var result = await App.MiniDbaServerProxy.Service.RequestSqlQueries(SqlServerVm.Name,
+                    var result = await App.PriteZaServerProxy.Service.RequestSqlQueries(SqlServerVm.Name,
                         string.Empty, "recent");
                     return result;
                 });
@@ -187,12 +187,12 @@ namespace quateRo.ViewModel.Sql
 
         public async Task<List<SqlQuery>> GetExpensiveCpu()
         {
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 //expensive cpu
                 SqlQueries.ListCpuQueries = await Task.Run(async () =>
                 {
-                    var result = await App.MiniDbaServerProxy.Service.RequestSqlQueries(SqlServerVm.Name,
+                    var result = await App.PriteZaServerProxy.Service.RequestSqlQueries(SqlServerVm.Name,
                         string.Empty, "expensivecpu");
                     return result;
                 });
@@ -208,12 +208,12 @@ namespace quateRo.ViewModel.Sql
 
         public async Task<List<SqlQuery>> GetExpensiveReads()
         {
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 //expensive reads
                 SqlQueries.ListReadsQueries = await Task.Run(async () =>
                 {
-                    var result = await App.MiniDbaServerProxy.Service.RequestSqlQueries(SqlServerVm.Name,
+                    var result = await App.PriteZaServerProxy.Service.RequestSqlQueries(SqlServerVm.Name,
                         string.Empty, "expensivereads");
                     return result;
                 });

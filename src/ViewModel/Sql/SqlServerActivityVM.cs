@@ -8,10 +8,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using quateRo;
-using miniDBACommon;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model;
+using priteZaCommon.Vm;
 using quateRo.Model.Sql;
 using NLog;
 
@@ -251,7 +251,7 @@ namespace quateRo.ViewModel.Sql
             isRefreshingSessions = true;
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     await Task.Run(async () =>
                     {
@@ -259,7 +259,7 @@ namespace quateRo.ViewModel.Sql
                         {
                             logger.Trace("Calling service GetRefreshedSessions");
                             var result =
-                                await App.MiniDbaServerProxy.Service.GetRefreshedSessions(this.SqlServer.Name);
+                                await App.PriteZaServerProxy.Service.GetRefreshedSessions(this.SqlServer.Name);
                             logger.Trace("Got service GetRefreshedSessions");
                             // A null result from the service leaves the server's current lists
                             // untouched.
@@ -374,13 +374,13 @@ namespace quateRo.ViewModel.Sql
         {
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     await Task.Run(async () =>
                     {
                         logger.Trace("Calling service GetSessionDetail");
                         var result =
-                            await App.MiniDbaServerProxy.Service.GetSessionDetail(
+                            await App.PriteZaServerProxy.Service.GetSessionDetail(
                                 this.SqlServer.Name, spid, planhandle);
                         SessionDetail = result;
                         logger.Trace("Got service GetSessionDetail");
@@ -405,7 +405,7 @@ namespace quateRo.ViewModel.Sql
         {
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
 
 
@@ -413,7 +413,7 @@ namespace quateRo.ViewModel.Sql
                    {
                         logger.Trace("Calling service GetExePlan");
                         string planString =
-                           await App.MiniDbaServerProxy.Service.GetExePlan(this.SqlServer.Name, planhandle);
+                           await App.PriteZaServerProxy.Service.GetExePlan(this.SqlServer.Name, planhandle);
                         logger.Trace("Got service GetExePlan");
                        return planString;
                    });
@@ -445,12 +445,12 @@ namespace quateRo.ViewModel.Sql
                 NewLiveRequestNodes = null;
                 LiveSessionPlanString = null;
                 LiveRequestNodes.Clear();
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     await Task.Run(async () =>
                     {
                         logger.Trace("Calling service GetLiveSessionStats");
-                        var result = await App.MiniDbaServerProxy.Service.GetLiveSessionStats(this.SqlServer.Name, spid, request);
+                        var result = await App.PriteZaServerProxy.Service.GetLiveSessionStats(this.SqlServer.Name, spid, request);
                         NewLiveRequestNodes = result;
                         logger.Trace("Calling service GetLiveSessionStats");
                     });
@@ -497,11 +497,11 @@ namespace quateRo.ViewModel.Sql
             if (!IsSelected)
                 return;
 
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
-                App.MiniDbaServerProxy.Service.SetFlagIncludeQueryFullQueryText(this.SqlServer.Name, true, InstanceType.SqlServer);
+                App.PriteZaServerProxy.Service.SetFlagIncludeQueryFullQueryText(this.SqlServer.Name, true, InstanceType.SqlServer);
                 if (this.SqlServer.IncludeQueryFullQueryText)
-                    App.MiniDbaServerProxy.Service.SetServerFullTextRequest(this.Name, true);
+                    App.PriteZaServerProxy.Service.SetServerFullTextRequest(this.Name, true);
                 
 
                 CopySessionsToLocal();

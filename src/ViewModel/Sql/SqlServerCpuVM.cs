@@ -5,9 +5,9 @@ using System.Data;
 using System.Linq;
 using System.Windows;
 using System.Windows.Threading;
-using miniDBACommon;
-using miniDBACommon.Model;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.Model;
+using priteZaCommon.Vm;
 
 namespace quateRo.ViewModel.Sql
 {
@@ -301,7 +301,7 @@ namespace quateRo.ViewModel.Sql
 
             // Local process counters are refreshed only without the monitoring service; with it,
             // totals come from the server model instead.
-            if (!App.IsConnectedToMiniDbaService)
+            if (!App.IsConnectedToPriteZaService)
             {
                 Processes.Refresh();
             }
@@ -322,7 +322,7 @@ namespace quateRo.ViewModel.Sql
             _controlTitle = SqlServerVM.ServerModel.DisplayName;
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     ProcessCount = SqlServerVM.ServerModel.ListServerProcesses.Count;
                     // Sum over an empty list yields 0, so a server with no processes shows zero
@@ -419,7 +419,7 @@ namespace quateRo.ViewModel.Sql
                 Helper.AddValueToList(ListRunnableTasksTotal, totRunnableTasks, tnow);
 
                 //Cores
-                if (App.IsConnectedToMiniDbaService && SqlServerVM.ServerModel.CpuCores != null)
+                if (App.IsConnectedToPriteZaService && SqlServerVM.ServerModel.CpuCores != null)
                 {
                     ListCoresData = new List<CpuCoreData>();
                     foreach (var row in SqlServerVM.ServerModel.CpuCores)

@@ -4,12 +4,12 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
-using miniDBACommon;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Messages;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Utility;
-using miniDBACommon.Vm.Sql;
+using priteZaCommon;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Messages;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Utility;
+using priteZaCommon.Vm.Sql;
 using NLog;
 
 namespace quateRo.ViewModel.Sql
@@ -83,7 +83,7 @@ namespace quateRo.ViewModel.Sql
 
             //gets existing deadlocks from ring buffer first.
 
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 // The ring-buffer load runs on a BackgroundWorker so the constructor returns
                 // without waiting for the service call.
@@ -100,7 +100,7 @@ namespace quateRo.ViewModel.Sql
         private void bgwExistingDeadlocks_DoWork(object sender, DoWorkEventArgs e)
         {
             var sTime = DateTime.Now;
-            var list = App.MiniDbaServerProxy.Service.RequestExistingRingbufferDeadlocks(SqlServer.Name);
+            var list = App.PriteZaServerProxy.Service.RequestExistingRingbufferDeadlocks(SqlServer.Name);
             AddNewDeadlocksFromList(list);
             App.AddOperationTime("Service.RequestExistingRingbufferDeadlocks", sTime);
         }
@@ -115,7 +115,7 @@ namespace quateRo.ViewModel.Sql
             IsBusy = true;
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     try
                     {
@@ -124,12 +124,12 @@ namespace quateRo.ViewModel.Sql
                         // does, e.g. 120 gives a two-minute proxy timeout.
                         if (commandTimeoutSeconds > 60)
                         {
-                            App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 0, commandTimeoutSeconds));
+                            App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 0, commandTimeoutSeconds));
                         }
 
                         await Task.Run(async () =>
                         {
-                            return DeadLocksList = await App.MiniDbaServerProxy.Service
+                            return DeadLocksList = await App.PriteZaServerProxy.Service
                                 .GetDeadlocks(SqlServer.Name, commandTimeoutSeconds);
                         });
                     }
@@ -140,7 +140,7 @@ namespace quateRo.ViewModel.Sql
 
                     // This sits after the inner catch, so the one-minute proxy timeout is restored
                     // whether or not GetDeadlocks threw.
-                    App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
+                    App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
                 }
                 else
                 {

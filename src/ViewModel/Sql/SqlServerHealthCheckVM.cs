@@ -1,11 +1,11 @@
-using miniDBACommon.Vm;
+using priteZaCommon.Vm;
 using System;
 using Application = System.Windows.Application;
 using Task = System.Threading.Tasks.Task;
-using miniDBACommon;
+using priteZaCommon;
 using swc = System.Windows.Controls;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model.Sql;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model.Sql;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -75,12 +75,12 @@ namespace quateRo.ViewModel.Sql
             List<HealthCheck> customHealthChecksList = new List<HealthCheck>();
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     var returnedRawHc = await Task.Run(async () =>
                     {
                         List<HealthCheck> rawHealthChecks =
-                            await App.MiniDbaServerProxy.Service.GetCustomHealthChecks();
+                            await App.PriteZaServerProxy.Service.GetCustomHealthChecks();
 
                         return rawHealthChecks;
                     });
@@ -129,24 +129,24 @@ namespace quateRo.ViewModel.Sql
             try
             {
                 var st = DateTime.Now;
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     ControlTitle = SqlServerVM.ServerModel.DisplayName + " > Health Checks";
 
                     // The timeout is raised to 3 minutes for this request and set back to 1 minute
                     // afterwards. The inner catch ensures it is set back even when the request
                     // fails.
-                    App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0,3,0));
+                    App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0,3,0));
                     try
                     {
-                        await Task.Run(async () => { return ListRawHealthChecks = await App.MiniDbaServerProxy.Service.RequestSqlServerHealthChecks(SqlServerVM.ServerModel.Name, IncludeBlitzDbObjects); });
+                        await Task.Run(async () => { return ListRawHealthChecks = await App.PriteZaServerProxy.Service.RequestSqlServerHealthChecks(SqlServerVM.ServerModel.Name, IncludeBlitzDbObjects); });
                     }
                     catch (Exception ex)
                     {
                         _logger.Error(ex);
                     }
 
-                    App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
+                    App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
                     // The first results are shown and marked running while the service performs
                     // the actual refresh.
                     SyncUiList();
@@ -155,7 +155,7 @@ namespace quateRo.ViewModel.Sql
                         hc.SetRunning();
                     }
 
-                    ListRawHealthChecks = await App.MiniDbaServerProxy.Service.RefreshHealthChecks(SqlServerVM.ServerModel.Name, IncludeBlitzDbObjects);
+                    ListRawHealthChecks = await App.PriteZaServerProxy.Service.RefreshHealthChecks(SqlServerVM.ServerModel.Name, IncludeBlitzDbObjects);
                 }
                 else
                 {
@@ -224,12 +224,12 @@ namespace quateRo.ViewModel.Sql
             IsTestCustomHealthCheckBusy = true;
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     async Task<HealthCheck> TestCustomHealthCheck()
                     {
                         HealthCheck rawHealthChecks =
-                            await App.MiniDbaServerProxy.Service.TestCustomHealthCheck(
+                            await App.PriteZaServerProxy.Service.TestCustomHealthCheck(
                                 SqlServerVM.Name, custom);
 
                         return rawHealthChecks;

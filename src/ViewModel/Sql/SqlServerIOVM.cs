@@ -1,14 +1,14 @@
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Interfaces;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Vm;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Interfaces;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Vm;
 using NLog;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data;
 using System.Linq;
 using System.Windows.Threading;
-using ConnectionInfo = miniDBACommon.DTO.ConnectionInfo;
+using ConnectionInfo = priteZaCommon.DTO.ConnectionInfo;
 
 namespace quateRo.ViewModel.Sql
 {
@@ -108,7 +108,7 @@ namespace quateRo.ViewModel.Sql
             FileList = new List<File>();
 
             // The file query text is needed only when querying the server directly.
-            if (!App.IsConnectedToMiniDbaService)
+            if (!App.IsConnectedToPriteZaService)
             {
                 PopulateSqlQueries();
             }

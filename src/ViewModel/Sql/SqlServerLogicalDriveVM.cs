@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Vm;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Vm;
 using System.Windows.Threading;
-using miniDBACommon.DTO;
+using priteZaCommon.DTO;
 
 namespace quateRo.ViewModel.Sql
 {
@@ -84,7 +84,7 @@ namespace quateRo.ViewModel.Sql
             // In every history property the setter writes only the service-side field. A list
             // assigned while disconnected is not what the getter returns until the service
             // connection is up. No change notification is raised for any history.
-            get => App.IsConnectedToMiniDbaService ? _listAvgDiskSecRead : DriveCounterInfo.ListAvgDiskSecRead;
+            get => App.IsConnectedToPriteZaService ? _listAvgDiskSecRead : DriveCounterInfo.ListAvgDiskSecRead;
             set
             {
                 if (_listAvgDiskSecRead == value)
@@ -95,7 +95,7 @@ namespace quateRo.ViewModel.Sql
 
         public List<KeyValuePair<DateTime, double>> ListAvgDiskSecWrite
         {
-            get => App.IsConnectedToMiniDbaService ? _listAvgDiskSecWrite : DriveCounterInfo.ListAvgDiskSecWrite;
+            get => App.IsConnectedToPriteZaService ? _listAvgDiskSecWrite : DriveCounterInfo.ListAvgDiskSecWrite;
             set
             {
                 if (_listAvgDiskSecWrite == value)
@@ -106,7 +106,7 @@ namespace quateRo.ViewModel.Sql
 
         public List<KeyValuePair<DateTime, double>> ListAvgDiskBytesRead
         {
-            get => App.IsConnectedToMiniDbaService ? _listAvgDiskBytesRead : DriveCounterInfo.ListAvgDiskBytesRead;
+            get => App.IsConnectedToPriteZaService ? _listAvgDiskBytesRead : DriveCounterInfo.ListAvgDiskBytesRead;
             set
             {
                 if (_listAvgDiskBytesRead == value)
@@ -117,7 +117,7 @@ namespace quateRo.ViewModel.Sql
 
         public List<KeyValuePair<DateTime, double>> ListAvgDiskBytesWrite
         {
-            get => App.IsConnectedToMiniDbaService ? _listAvgDiskBytesWrite : DriveCounterInfo.ListAvgDiskBytesWrite;
+            get => App.IsConnectedToPriteZaService ? _listAvgDiskBytesWrite : DriveCounterInfo.ListAvgDiskBytesWrite;
             set
             {
                 if (_listAvgDiskBytesWrite == value)
@@ -128,7 +128,7 @@ namespace quateRo.ViewModel.Sql
 
         public List<KeyValuePair<DateTime, double>> ListDiskTransfersSec
         {
-            get => App.IsConnectedToMiniDbaService ? _listDiskTransfersSec : DriveCounterInfo.ListDiskTransfersSec;
+            get => App.IsConnectedToPriteZaService ? _listDiskTransfersSec : DriveCounterInfo.ListDiskTransfersSec;
             set
             {
                 if (_listDiskTransfersSec == value)
@@ -139,7 +139,7 @@ namespace quateRo.ViewModel.Sql
 
         public List<KeyValuePair<DateTime, double>> ListDiskReadsSec
         {
-            get => App.IsConnectedToMiniDbaService ? _listDiskReadsSec : DriveCounterInfo.ListDiskReadsSec;
+            get => App.IsConnectedToPriteZaService ? _listDiskReadsSec : DriveCounterInfo.ListDiskReadsSec;
             set
             {
                 if (_listDiskReadsSec == value)
@@ -150,25 +150,25 @@ namespace quateRo.ViewModel.Sql
 
         public List<KeyValuePair<DateTime, double>> ListDiskWritesSec
         {
-            get => App.IsConnectedToMiniDbaService ? _listDiskWritesSec : DriveCounterInfo.ListDiskWritesSec;
+            get => App.IsConnectedToPriteZaService ? _listDiskWritesSec : DriveCounterInfo.ListDiskWritesSec;
             set => _listDiskWritesSec = value;
         }
 
         public List<KeyValuePair<DateTime, double>> ListDiskBytesReadSec
         {
-            get => App.IsConnectedToMiniDbaService ? _listDiskBytesReadSec : DriveCounterInfo.ListDiskBytesReadSec;
+            get => App.IsConnectedToPriteZaService ? _listDiskBytesReadSec : DriveCounterInfo.ListDiskBytesReadSec;
             set => _listDiskBytesReadSec = value;
         }
 
         public List<KeyValuePair<DateTime, double>> ListDiskBytesWriteSec
         {
-            get => App.IsConnectedToMiniDbaService ? _listDiskBytesWriteSec : DriveCounterInfo.ListDiskBytesWriteSec;
+            get => App.IsConnectedToPriteZaService ? _listDiskBytesWriteSec : DriveCounterInfo.ListDiskBytesWriteSec;
             set => _listDiskBytesWriteSec = value;
         }
 
         public List<KeyValuePair<DateTime, double>> ListCurrentDiskQueueLength
         {
-            get => App.IsConnectedToMiniDbaService ? _listCurrentDiskQueueLength : DriveCounterInfo.ListCurrentDiskQueueLength;
+            get => App.IsConnectedToPriteZaService ? _listCurrentDiskQueueLength : DriveCounterInfo.ListCurrentDiskQueueLength;
             set
             {
                 if (_listCurrentDiskQueueLength == value)
@@ -179,7 +179,7 @@ namespace quateRo.ViewModel.Sql
 
         public List<KeyValuePair<DateTime, double>> ListPcDiskTime
         {
-            get => App.IsConnectedToMiniDbaService ? _listPcDiskTime : DriveCounterInfo.ListPcDiskTime;
+            get => App.IsConnectedToPriteZaService ? _listPcDiskTime : DriveCounterInfo.ListPcDiskTime;
             set
             {
                 if (_listPcDiskTime == value)
@@ -190,19 +190,19 @@ namespace quateRo.ViewModel.Sql
 
         public List<KeyValuePair<DateTime, double>> ListPcDiskReadTime
         {
-            get => App.IsConnectedToMiniDbaService ? _listPcDiskReadTime : DriveCounterInfo.ListPcDiskReadTime;
+            get => App.IsConnectedToPriteZaService ? _listPcDiskReadTime : DriveCounterInfo.ListPcDiskReadTime;
             set => _listPcDiskReadTime = value;
         }
 
         public List<KeyValuePair<DateTime, double>> ListPcDiskWriteTime
         {
-            get => App.IsConnectedToMiniDbaService ? _listPcDiskWriteTime : DriveCounterInfo.ListPcDiskWriteTime;
+            get => App.IsConnectedToPriteZaService ? _listPcDiskWriteTime : DriveCounterInfo.ListPcDiskWriteTime;
             set => _listPcDiskWriteTime = value;
         }
 
         public List<KeyValuePair<DateTime, double>> ListPcIdleTime
         {
-            get => App.IsConnectedToMiniDbaService ? _listPcIdleTime : DriveCounterInfo.ListPcIdleTime;
+            get => App.IsConnectedToPriteZaService ? _listPcIdleTime : DriveCounterInfo.ListPcIdleTime;
             set => _listPcIdleTime = value;
         }
 
@@ -831,7 +831,7 @@ namespace quateRo.ViewModel.Sql
         {
             // In service mode, updates arrive through UpdateCollectionsFomService instead, so
             // nothing is read from local counters.
-            if (App.IsConnectedToMiniDbaService == false)
+            if (App.IsConnectedToPriteZaService == false)
             {
                 UpdateCollections();
             }

@@ -8,10 +8,10 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Infragistics.Controls.Charts;
-using miniDBACommon;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model;
+using priteZaCommon.Vm;
 using Microsoft.Data.SqlClient;
 using quateRo.Model.Sql;
 using NLog;
@@ -773,11 +773,11 @@ namespace quateRo.ViewModel.Sql
         /// </summary>
         public void CancelBuffersQuery()
         {
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 try
                 {
-                    App.MiniDbaServerProxy.Service.CancelBuffersWorker(SqlServerVM.ServerModel.Name);
+                    App.PriteZaServerProxy.Service.CancelBuffersWorker(SqlServerVM.ServerModel.Name);
                 }
                 catch (Exception ex)
                 {
@@ -801,10 +801,10 @@ namespace quateRo.ViewModel.Sql
         /// </summary>
         private void bgwCachesOnDoWork(object sender, DoWorkEventArgs e)
         {
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 DateTime st = DateTime.Now;
-                List<MemoryCache> memoryCaches = App.MiniDbaServerProxy.Service.RequestMemoryCaches(SqlServerVM.Name);
+                List<MemoryCache> memoryCaches = App.PriteZaServerProxy.Service.RequestMemoryCaches(SqlServerVM.Name);
                 // The table is cleared before the null check, so a null reply from the service
                 // leaves it empty. The completion handler then keeps the previous Caches list.
                 MemoryCaches.Clear();
@@ -826,7 +826,7 @@ namespace quateRo.ViewModel.Sql
                 App.AddOperationTime("CachesFromService", st);
 
                 st = DateTime.Now;
-                List<MemoryClerk> memoryClerks = App.MiniDbaServerProxy.Service.RequestMemoryClerks(SqlServerVM.Name);
+                List<MemoryClerk> memoryClerks = App.PriteZaServerProxy.Service.RequestMemoryClerks(SqlServerVM.Name);
                 MemoryClerks.Clear();
 
                 if (memoryClerks != null)
@@ -977,7 +977,7 @@ namespace quateRo.ViewModel.Sql
 
 			// Service baselines are used only when the whole chain down to CounterHourlyBaselines
 			// is present. Otherwise the local branch below samples the current values.
-			if (App.IsConnectedToMiniDbaService && thisServer != null && thisServer.ServerResponse != null && thisServer.ServerResponse.CounterHourlyBaselines != null)
+			if (App.IsConnectedToPriteZaService && thisServer != null && thisServer.ServerResponse != null && thisServer.ServerResponse.CounterHourlyBaselines != null)
 			{
 				// On the first refreshes (counter 0 to 2) each service baseline average is added
 				// 100 times rather than once. This weights the RollingAverage toward the service's
@@ -1227,11 +1227,11 @@ namespace quateRo.ViewModel.Sql
 
             try
             {
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     // In service mode the list is replaced by whatever the service returns. The
                     // Clear above applies only to the previous list object.
-                    BufferList = App.MiniDbaServerProxy.Service.RequestBuffers(SqlServerVM.ServerModel.Name);
+                    BufferList = App.PriteZaServerProxy.Service.RequestBuffers(SqlServerVM.ServerModel.Name);
                 }
                 else
                 {
@@ -1267,7 +1267,7 @@ namespace quateRo.ViewModel.Sql
                         }
                         catch (SqlException sx)
                         {
-                            miniDBACommon.SqlDataAccess.ProcessSqlException(sx, SqlServerVM.ServerModel.ConnectionString, _sql);
+                            priteZaCommon.SqlDataAccess.ProcessSqlException(sx, SqlServerVM.ServerModel.ConnectionString, _sql);
                         }
                         finally
                         {

@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Threading;
-using miniDBACommon;
-using miniDBACommon.DTO;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.DTO;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Vm;
 using NLog;
 namespace quateRo.ViewModel.Sql
 {

@@ -1,13 +1,13 @@
 using System;
 using System.Threading.Tasks;
 using quateRo;
-using miniDBACommon;
-using miniDBACommon.Model;
-using miniDBACommon.Vm;
-using miniDBACommon.Model.Sql;
+using priteZaCommon;
+using priteZaCommon.Model;
+using priteZaCommon.Vm;
+using priteZaCommon.Model.Sql;
 using NLog;
 using System.Windows.Threading;
-using miniDBACommon.Interfaces;
+using priteZaCommon.Interfaces;
 
 namespace quateRo.ViewModel.Sql
 {

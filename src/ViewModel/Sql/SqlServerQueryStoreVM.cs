@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using miniDBACommon;
-using miniDBACommon.Model;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.Model;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Vm;
 
 namespace quateRo.ViewModel.Sql
 {
@@ -93,7 +93,7 @@ namespace quateRo.ViewModel.Sql
             }
         }
 
-        public miniDBACommon.Model.Sql.SqlServer SqlServer { get; set; }
+        public priteZaCommon.Model.Sql.SqlServer SqlServer { get; set; }
         public string Name => SqlServer.Name;
         public QSGraphMetricType QSGraphMetricType { get; set; }
 

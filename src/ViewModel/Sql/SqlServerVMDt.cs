@@ -22,15 +22,9 @@ using priteZaCommon.Vm.PriteZaService;
 using priteZaCommon.Vm.Sql;
 using quateRo.Model.Sql;
 using quateRo.Properties;
-using quateRo.UserControls.Alerts;
-using KdSoft.MailSlotListener;
 using Hardcodet.Wpf.TaskbarNotification;
 using System.Windows.Input;
 using LogicNP.CryptoLicensing;
-using quateRo.UserControls.Serverloader;
-using quateRo.Utility;
-using quateRo.ViewModel.Misc;
-using quateRo.Wcf;
 
 namespace quateRo.ViewModel.Sql
 {

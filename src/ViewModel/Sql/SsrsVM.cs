@@ -1,15 +1,15 @@
 using System;
 using System.Diagnostics;
 using System.Runtime.Remoting.Messaging;
-using miniDBACommon;
+using priteZaCommon;
 
 namespace quateRo.ViewModel.Sql
 {
     using NLog;
     using PlantUml.Net;
-    using miniDBACommon.DTO;
-    using miniDBACommon.Model.Sql;
-    using miniDBACommon.Vm;
+    using priteZaCommon.DTO;
+    using priteZaCommon.Model.Sql;
+    using priteZaCommon.Vm;
 
     /// <summary>
     /// Shows whether reporting services can be used on one server. The icon and message are

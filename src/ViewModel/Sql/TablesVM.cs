@@ -1,9 +1,9 @@
-using miniDBACommon;
-using miniDBACommon.DTO;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Helpers;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.DTO;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Helpers;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Vm;
 using NLog;
 using PlantUml.Net;
 using System;
@@ -182,14 +182,14 @@ namespace quateRo.ViewModel.Sql
                 var sw = System.Diagnostics.Stopwatch.StartNew();
 
 
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     try
                     {
                         // The service call gets three minutes. The finally block sets the proxy
                         // back to one minute whether the call succeeds, fails or throws.
-                        App.MiniDbaServerProxy.SetProxyTimeout(TimeSpan.FromMinutes(3));
-                        ServiceResponse<TablesResponse> response = await App.MiniDbaServerProxy.Service.RequestTables(_sqlDb.ParentSqlServer.Name, _sqlDb.Name);
+                        App.PriteZaServerProxy.SetProxyTimeout(TimeSpan.FromMinutes(3));
+                        ServiceResponse<TablesResponse> response = await App.PriteZaServerProxy.Service.RequestTables(_sqlDb.ParentSqlServer.Name, _sqlDb.Name);
                         if (!response.Succeeded)
                         {
                             AddErrorToUi($"Error requesting tables from service: {response.StatusMessage}");
@@ -207,7 +207,7 @@ namespace quateRo.ViewModel.Sql
                     }
                     finally
                     {
-                        App.MiniDbaServerProxy.SetProxyTimeout(TimeSpan.FromMinutes(1));
+                        App.PriteZaServerProxy.SetProxyTimeout(TimeSpan.FromMinutes(1));
                     }
 
                 }

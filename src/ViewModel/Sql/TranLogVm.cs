@@ -1,13 +1,13 @@
-using miniDBACommon.DTO;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Vm;
+using priteZaCommon.DTO;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Vm;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
-using static miniDBACommon.Helper;
-using static miniDBACommon.SqlDataAccess;
+using static priteZaCommon.Helper;
+using static priteZaCommon.SqlDataAccess;
 
 namespace quateRo.ViewModel.Sql
 {
@@ -335,7 +335,7 @@ namespace quateRo.ViewModel.Sql
                 OtherLogsOnDrive = countOfLogFilesOnDrive - 1;
 
                 // get prev drive stats
-                if (App.IsConnectedToMiniDbaService)
+                if (App.IsConnectedToPriteZaService)
                 {
                     // The IO view may be added after this view model was built, so it is looked up
                     // again here.
@@ -429,15 +429,15 @@ namespace quateRo.ViewModel.Sql
         {
             var start = DateTime.Now;
 
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
                 // This call is allowed up to ten minutes. The finally block restores one minute
                 // whether it succeeds or fails.
-                App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 10, 0));
+                App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 10, 0));
                 try
                 {
                     _logger.Info("Calling RequestDbTranLog...");
-                    ListTranLogEntries = App.MiniDbaServerProxy.Service.RequestDbTranLog(SqlDb.ParentSqlServer.Name, SqlDb.Name);
+                    ListTranLogEntries = App.PriteZaServerProxy.Service.RequestDbTranLog(SqlDb.ParentSqlServer.Name, SqlDb.Name);
                     _logger.Info("Complete RequestDbTranLog");
                 }
                 catch (Exception ex)
@@ -450,7 +450,7 @@ namespace quateRo.ViewModel.Sql
                 }
                 finally
                 {
-                    App.MiniDbaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
+                    App.PriteZaServerProxy.SetProxyTimeout(new TimeSpan(0, 1, 0));
                 }
 
             }

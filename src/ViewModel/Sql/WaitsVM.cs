@@ -3,18 +3,18 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
-using miniDBACommon;
-using miniDBACommon.DTO.Sql;
-using miniDBACommon.Interfaces;
-using miniDBACommon.Model.Sql;
-using miniDBACommon.Vm;
+using priteZaCommon;
+using priteZaCommon.DTO.Sql;
+using priteZaCommon.Interfaces;
+using priteZaCommon.Model.Sql;
+using priteZaCommon.Vm;
 using quateRo.Model.Sql;
 
 namespace quateRo.ViewModel.Sql;
 
 public partial class WaitsVM : TreeViewItemVM, IWaitsVM
 {
-    protected miniDBACommon.Model.Sql.SqlDb SqlDb;
+    protected priteZaCommon.Model.Sql.SqlDb SqlDb;
     private bool _busyIndicatorVisible;
     private bool _twoRefreshesBusyIndicatorVisible; // first refresh has no data.
     private string _WaitsAccessibleLabel;
@@ -147,7 +147,7 @@ public partial class WaitsVM : TreeViewItemVM, IWaitsVM
 
             // Fetches total waits from the service only on the first refresh, and only when the
             // server model has none yet.
-            if (App.IsConnectedToMiniDbaService && !HasRefreshed && SqlServer.ListTotalWaits.Count == 0)
+            if (App.IsConnectedToPriteZaService && !HasRefreshed && SqlServer.ListTotalWaits.Count == 0)
             {
                 await GetTotalWaits();
                 BusyIndicatorVisible = false;
@@ -354,14 +354,14 @@ public partial class WaitsVM : TreeViewItemVM, IWaitsVM
     /// </summary>
     public async Task GetTotalWaits()
     {
-        if (App.IsConnectedToMiniDbaService)
+        if (App.IsConnectedToPriteZaService)
         {
             try
             {
                 Debug.WriteLine("GetTotalWaits from server...");
                 // Runs the service call on the thread pool so the caller's thread is not blocked
                 // while it waits.
-                var x = await Task.Run(() => App.MiniDbaServerProxy.Service.GetTotalWaits(SqlServer.Name));
+                var x = await Task.Run(() => App.PriteZaServerProxy.Service.GetTotalWaits(SqlServer.Name));
                 Debug.WriteLine($"GetTotalWaits got {x?.Count} from server...");
 
                 if (x != null)
@@ -387,9 +387,9 @@ public partial class WaitsVM : TreeViewItemVM, IWaitsVM
     {
         try
         {
-            if (App.IsConnectedToMiniDbaService)
+            if (App.IsConnectedToPriteZaService)
             {
-                App.MiniDbaServerProxy.Service.SetServerWaitRequest(SqlServer.Name, true, InstanceType.SqlServer);
+                App.PriteZaServerProxy.Service.SetServerWaitRequest(SqlServer.Name, true, InstanceType.SqlServer);
             }
         }
         catch (Exception ex)

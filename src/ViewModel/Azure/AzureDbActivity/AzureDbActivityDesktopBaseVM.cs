@@ -1,8 +1,8 @@
 using System;
 using System.Linq;
-using miniDBACommon.Model;
-using miniDBACommon.Model.Azure;
-using miniDBACommon.Vm.Azure;
+using priteZaCommon.Model;
+using priteZaCommon.Model.Azure;
+using priteZaCommon.Vm.Azure;
 
 namespace quateRo.ViewModel.Azure.AzureDbActivity
 {
@@ -104,10 +104,10 @@ namespace quateRo.ViewModel.Azure.AzureDbActivity
             // thread until the copy finishes.
             System.Windows.Application.Current.Dispatcher.Invoke((Action)(() =>
                 {
-                    miniDBACommon.Helper.SyncRequestsListToCollection(this.AzureDb.SessionRequests, this.SessionRequests, true);
-                    miniDBACommon.Helper.SyncRequestsListToCollection(this.AzureDb.Requests, this.Requests, true);
-                    miniDBACommon.Helper.SyncRequestsListToCollection(this.AzureDb.BlockedRequests, this.BlockedRequests, true);
-                    miniDBACommon.Helper.SyncRequestsListToCollection(this.AzureDb.BlockingRequests, this.BlockingRequests, true);
+                    priteZaCommon.Helper.SyncRequestsListToCollection(this.AzureDb.SessionRequests, this.SessionRequests, true);
+                    priteZaCommon.Helper.SyncRequestsListToCollection(this.AzureDb.Requests, this.Requests, true);
+                    priteZaCommon.Helper.SyncRequestsListToCollection(this.AzureDb.BlockedRequests, this.BlockedRequests, true);
+                    priteZaCommon.Helper.SyncRequestsListToCollection(this.AzureDb.BlockingRequests, this.BlockingRequests, true);
 
                     // Rebuilt from scratch on every call. It has to run after the syncs above so
                     // that it is checked against the freshly synced Requests.

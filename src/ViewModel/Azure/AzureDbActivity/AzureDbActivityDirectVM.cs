@@ -1,6 +1,6 @@
-using miniDBACommon.Model;
-using miniDBACommon.Model.Azure;
-using miniDBACommon.Vm.Azure;
+using priteZaCommon.Model;
+using priteZaCommon.Model.Azure;
+using priteZaCommon.Vm.Azure;
 
 namespace quateRo.ViewModel.Azure.AzureDbActivity
 {

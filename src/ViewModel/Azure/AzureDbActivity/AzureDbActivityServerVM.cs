@@ -3,8 +3,8 @@ using System.Windows;
 using Infragistics.DataPresenter;
 using Infragistics.Windows.DataPresenter;
 using Microsoft.Extensions.DependencyInjection;
-using miniDBACommon;
-using miniDBACommon.DTO.Sql;
+using priteZaCommon;
+using priteZaCommon.DTO.Sql;
 using quateRo.View.Azure;
 using NLog;
 using System.Threading.Tasks;
@@ -33,7 +33,7 @@ public class AzureDbActivityServerVM : AzureDbActivityDesktopBaseVM
 		try
 		{
 			var sessions =
-				await App.MiniDbaServerProxy.Service.GetRefreshedAzureDbSessionsAsync(
+				await App.PriteZaServerProxy.Service.GetRefreshedAzureDbSessionsAsync(
 					AzureDb.ParentAzureServer.Name, AzureDb.Name, IncludeQueryText);
 			AzureDb.SetSessions(sessions);
 			CopyDbSessionsToLocal();
@@ -48,7 +48,7 @@ public class AzureDbActivityServerVM : AzureDbActivityDesktopBaseVM
 	{
 		try
 		{
-			SessionDetail = await App.MiniDbaServerProxy.Service.GetAzureSessionDetailAsync(AzureDb.ParentAzureServer.Name,AzureDb.Name, spid, planhandle);
+			SessionDetail = await App.PriteZaServerProxy.Service.GetAzureSessionDetailAsync(AzureDb.ParentAzureServer.Name,AzureDb.Name, spid, planhandle);
 		}
 		catch (Exception ex)
 		{
@@ -65,7 +65,7 @@ public class AzureDbActivityServerVM : AzureDbActivityDesktopBaseVM
 			NewLiveRequestNodes = null;
 			LiveSessionPlanString  = null;
 			LiveRequestNodes.Clear();
-			NewLiveRequestNodes = (await App.MiniDbaServerProxy.Service.GetAzureLiveSessionStatsAsync(
+			NewLiveRequestNodes = (await App.PriteZaServerProxy.Service.GetAzureLiveSessionStatsAsync(
 				AzureDb.ParentAzureServer.Name,AzureDb.Name, spid, request));
 			// An interval of 0 means the model's measured time between samples is used, converted
 			// to long.
@@ -83,7 +83,7 @@ public class AzureDbActivityServerVM : AzureDbActivityDesktopBaseVM
 	{
 		try
 		{
-			var returnString = await App.MiniDbaServerProxy.Service.GetExePlan(AzureDb.FullyQualifiedDbName, planhandle);
+			var returnString = await App.PriteZaServerProxy.Service.GetExePlan(AzureDb.FullyQualifiedDbName, planhandle);
 			return returnString;
 		}
 		catch (Exception e)

@@ -1,5 +1,5 @@
-using miniDBACommon.Helper;
-using miniDBACommon.Vm;
+using priteZaCommon.Helper;
+using priteZaCommon.Vm;
 using NLog;
 using System.Windows;
 using System;
@@ -8,13 +8,12 @@ using System.Windows.Controls;
 using Visiblox.Charts;
 using System.Windows.Controls.Primitives;
 using System.Windows.Ink;
-using miniDBACommon.DTO.Sql;
+using priteZaCommon.DTO.Sql;
 using quateRo.View;
-using WPFToolkit.Extended.Input;
 using Screen = System.Windows.Forms.Screen;
 using System.Threading.Tasks;
-using miniDBACommon.Vm.Azure;
-using miniDBACommon.Model.Sql;
+using priteZaCommon.Vm.Azure;
+using priteZaCommon.Model.Sql;
 
 namespace quateRo.ViewModel.Azure.AzureDbQueries;
 
@@ -25,7 +24,7 @@ namespace quateRo.ViewModel.Azure.AzureDbQueries;
 /// IDbQueriesVM members, and subclasses choose between the monitoring service and a direct
 /// connection.
 /// </summary>
-public abstract class AzureDbQueriesDesktopBaseVM : miniDBACommon.Vm.Azure.AzureDbQueriesVM, IDbQueriesVM
+public abstract class AzureDbQueriesDesktopBaseVM : priteZaCommon.Vm.Azure.AzureDbQueriesVM, IDbQueriesVM
 {
 	private string _controlTitle;
 	private bool displayBusyIndicator;
@@ -117,7 +116,7 @@ public class AzureDbQueriesServerVM : AzureDbQueriesDesktopBaseVM
 		try
 		{
 			var xml = await Task.Run(async () =>
-				await App.MiniDbaServerProxy.Service.GetAzureDbExePlanAsync(AzureDb.ParentAzureServer.Name,AzureDb.Name, planHandle).ConfigureAwait(false));
+				await App.PriteZaServerProxy.Service.GetAzureDbExePlanAsync(AzureDb.ParentAzureServer.Name,AzureDb.Name, planHandle).ConfigureAwait(false));
 			return xml;
 		}
 		catch (Exception e)
@@ -135,7 +134,7 @@ public class AzureDbQueriesServerVM : AzureDbQueriesDesktopBaseVM
 		try
 		{
 			returnList = await Task.Run(async () =>
-				await App.MiniDbaServerProxy.Service.GetAzureDbExePlanOperatorsAsync(AzureDb.ParentAzureServer.Name,AzureDb.Name, planHandle).ConfigureAwait(false));
+				await App.PriteZaServerProxy.Service.GetAzureDbExePlanOperatorsAsync(AzureDb.ParentAzureServer.Name,AzureDb.Name, planHandle).ConfigureAwait(false));
 		}
 		catch (Exception e)
 		{
@@ -152,7 +151,7 @@ public class AzureDbQueriesServerVM : AzureDbQueriesDesktopBaseVM
 		try
 		{
 			ListSlowQueries = await Task.Run(async () =>
-				await App.MiniDbaServerProxy.Service.GetAzureDbSlowQueriesAsync(AzureDb.ParentAzureServer.Name,AzureDb.Name).ConfigureAwait(false));
+				await App.PriteZaServerProxy.Service.GetAzureDbSlowQueriesAsync(AzureDb.ParentAzureServer.Name,AzureDb.Name).ConfigureAwait(false));
 		}
 		catch (Exception e)
 		{
@@ -167,7 +166,7 @@ public class AzureDbQueriesServerVM : AzureDbQueriesDesktopBaseVM
 		try
 		{
 			ListRecentQueries = await Task.Run(async () =>
-				await App.MiniDbaServerProxy.Service.GetAzureDbRecentQueriesAsync(AzureDb.ParentAzureServer.Name,AzureDb.Name).ConfigureAwait(false));
+				await App.PriteZaServerProxy.Service.GetAzureDbRecentQueriesAsync(AzureDb.ParentAzureServer.Name,AzureDb.Name).ConfigureAwait(false));
 		}
 		catch (Exception e)
 		{
@@ -182,7 +181,7 @@ public class AzureDbQueriesServerVM : AzureDbQueriesDesktopBaseVM
 		try
 		{
 			ListCpuQueries = await Task.Run(async () =>
-				await App.MiniDbaServerProxy.Service.GetAzureDbExpensiveCpuAsync(AzureDb.ParentAzureServer.Name,AzureDb.Name).ConfigureAwait(false));
+				await App.PriteZaServerProxy.Service.GetAzureDbExpensiveCpuAsync(AzureDb.ParentAzureServer.Name,AzureDb.Name).ConfigureAwait(false));
 		}
 		catch (Exception e)
 		{
@@ -197,7 +196,7 @@ public class AzureDbQueriesServerVM : AzureDbQueriesDesktopBaseVM
 		try
 		{
 			ListReadsQueries = await Task.Run(async () =>
-				await App.MiniDbaServerProxy.Service.GetAzureDbExpensiveReadsAsync(AzureDb.ParentAzureServer.Name,AzureDb.Name).ConfigureAwait(false));
+				await App.PriteZaServerProxy.Service.GetAzureDbExpensiveReadsAsync(AzureDb.ParentAzureServer.Name,AzureDb.Name).ConfigureAwait(false));
 		}
 		catch (Exception e)
 		{
