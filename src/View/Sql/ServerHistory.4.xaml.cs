@@ -21,7 +21,6 @@ using Infragistics.Windows.DataPresenter.Events;
 using Infragistics.Windows.Editors.Events;
 using Infragistics.Windows.Helpers;
 using LogicNP.CryptoLicensing;
-using Infragistics.Controls.Charts.Primitives;
 using Infragistics.Controls.Menus;
 using priteZaCommon;
 using priteZaCommon.DTO.Pg;

@@ -498,10 +498,6 @@ namespace Infragistics.Controls.Charts
 
         internal override bool IsVertical => true;
 
-        internal double ActualMinimum => GetRange().Item1;
-
-        internal double ActualMaximum => GetRange().Item2;
-
         internal double FractionOf(double value)
         {
             var range = GetRange();
