@@ -111,11 +111,18 @@ namespace Infragistics.Controls.Charts
 
         internal virtual void Update()
         {
+            ResetData();
             InvalidateVisual();
         }
 
+        /// <summary>
+        /// Drops what was worked out from the data, so the next use reads it again.
+        /// </summary>
+        internal abstract void ResetData();
+
         internal void OnAxisChanged()
         {
+            ResetData();
             if (Chart != null) Chart.Refresh();
             else Update();
         }
@@ -213,6 +220,7 @@ namespace Infragistics.Controls.Charts
         private const double LabelSpacing = 80;
 
         private readonly HorizontalAxisLabelPanel _labelPanel = new HorizontalAxisLabelPanel();
+        private IList<object> _items;
 
         protected CategoryAxisBase()
         {
@@ -244,9 +252,18 @@ namespace Infragistics.Controls.Charts
         {
             get
             {
-                var source = ItemsSource ?? Chart?.ItemsSource;
-                return source == null ? new List<object>() : source.Cast<object>().ToList();
+                if (_items == null)
+                {
+                    var source = ItemsSource ?? Chart?.ItemsSource;
+                    _items = source == null ? new List<object>() : source.Cast<object>().ToList();
+                }
+                return _items;
             }
+        }
+
+        internal override void ResetData()
+        {
+            _items = null;
         }
 
         /// <summary>
@@ -286,6 +303,7 @@ namespace Infragistics.Controls.Charts
 
         internal override void Update()
         {
+            ResetData();
             _labelPanel.ClearLabels();
             _labelPanel.Visibility = LabelSettings?.Visibility ?? Visibility.Visible;
             var items = Items;
@@ -410,9 +428,17 @@ namespace Infragistics.Controls.Charts
             set => SetValue(IntervalProperty, value);
         }
 
-        public DateTime ActualMinimumValue => GetDates().DefaultIfEmpty(DateTime.MinValue).Min();
+        private Tuple<DateTime, DateTime> _range;
 
-        public DateTime ActualMaximumValue => GetDates().DefaultIfEmpty(DateTime.MinValue).Max();
+        public DateTime ActualMinimumValue => GetRange().Item1;
+
+        public DateTime ActualMaximumValue => GetRange().Item2;
+
+        internal override void ResetData()
+        {
+            base.ResetData();
+            _range = null;
+        }
 
         internal DateTime? GetDate(object item)
         {
@@ -454,9 +480,14 @@ namespace Infragistics.Controls.Charts
             return (object)GetDate(item) ?? item;
         }
 
-        private IEnumerable<DateTime> GetDates()
+        private Tuple<DateTime, DateTime> GetRange()
         {
-            return Items.Select(GetDate).Where(d => d.HasValue).Select(d => d.Value);
+            if (_range == null)
+            {
+                var dates = Items.Select(GetDate).Where(d => d.HasValue).Select(d => d.Value).DefaultIfEmpty(DateTime.MinValue).ToList();
+                _range = Tuple.Create(dates.Min(), dates.Max());
+            }
+            return _range;
         }
     }
 
@@ -477,6 +508,8 @@ namespace Infragistics.Controls.Charts
 
         private const int TickCount = 5;
         private const double LabelWidth = 48;
+
+        private Tuple<double, double> _range;
 
         public double MinimumValue
         {
@@ -543,8 +576,14 @@ namespace Infragistics.Controls.Charts
             }
         }
 
+        internal override void ResetData()
+        {
+            _range = null;
+        }
+
         private Tuple<double, double> GetRange()
         {
+            if (_range != null) return _range;
             double min = MinimumValue, max = MaximumValue;
             if (double.IsNaN(min) || double.IsNaN(max))
             {
@@ -555,7 +594,8 @@ namespace Infragistics.Controls.Charts
                 if (double.IsNaN(max)) max = values.DefaultIfEmpty(min + 1).Max();
             }
             if (max <= min) max = min + 1;
-            return Tuple.Create(min, max);
+            _range = Tuple.Create(min, max);
+            return _range;
         }
     }
 }
