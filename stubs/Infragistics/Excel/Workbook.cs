@@ -2,6 +2,7 @@
 // a Workbook is a ClosedXML XLWorkbook, saved to and loaded from real .xlsx files.
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using ClosedXML.Excel;
 
 namespace Infragistics.Documents.Excel
@@ -45,16 +46,20 @@ namespace Infragistics.Documents.Excel
 
         public WorksheetCollection Worksheets { get; }
 
-        internal XLWorkbook XLWorkbook => _xlWorkbook;
-
         public void SetCurrentFormat(WorkbookFormat format)
         {
             CurrentFormat = format;
         }
 
+        /// <summary>
+        /// Writes the workbook in the current format (.xlsx) whatever the file name's extension.
+        /// </summary>
         public void Save(string fileName)
         {
-            _xlWorkbook.SaveAs(fileName);
+            using (var stream = File.Create(fileName))
+            {
+                _xlWorkbook.SaveAs(stream);
+            }
         }
 
         public static Workbook Load(string fileName)
