@@ -21,7 +21,6 @@ using quateRo.View.Sql;
 using quateRo.ViewModel;
 using quateRo.ViewModel.Azure;
 using quateRo.ViewModel.Sql;
-using SourceCodeEditor;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;

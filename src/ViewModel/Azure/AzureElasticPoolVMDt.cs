@@ -12,7 +12,6 @@ using System.Windows.Threading;
 using System.Threading.Tasks;
 using priteZaCommon.DTO;
 using System.Data.SqlClient;
-using MahApps.Metro.Controls.Dialogs;
 using priteZaCommon.Vm.Azure;
 
 namespace quateRo.ViewModel.Azure
