@@ -1,0 +1,17 @@
+// Stand-in for Atlassian.Jira's IssueType: an issue type of a project; shown by its name.
+using System.Runtime.Serialization;
+
+namespace Atlassian.Jira
+{
+    [DataContract]
+    public class IssueType
+    {
+        [DataMember(Name = "name")]
+        public string Name { get; set; }
+
+        public override string ToString()
+        {
+            return Name;
+        }
+    }
+}
