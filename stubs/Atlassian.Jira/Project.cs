@@ -13,7 +13,7 @@ namespace Atlassian.Jira
         public string Key { get; set; }
 
         [DataMember(Name = "issueTypes")]
-        private IssueType[] _issueTypes;
+        private IssueType[] IssueTypes { get; set; }
 
         internal Jira Jira { get; set; }
 
@@ -24,7 +24,7 @@ namespace Atlassian.Jira
         public async Task<IEnumerable<IssueType>> GetIssueTypesAsync()
         {
             Project detail = await Jira.GetAsync<Project>("rest/api/2/project/" + Uri.EscapeDataString(Key)).ConfigureAwait(false);
-            return detail._issueTypes ?? new IssueType[0];
+            return detail.IssueTypes ?? new IssueType[0];
         }
     }
 }
