@@ -14,8 +14,15 @@ namespace System.Windows.Controls
     {
         public static readonly RoutedEvent SelectionChangedEvent = Selector.SelectionChangedEvent.AddOwner(typeof(MultiSelectTreeView));
 
+        private static readonly ControlTemplate ScrollingTemplate = CreateTemplate();
+
         private readonly ObservableCollection<object> _selectedItems = new ObservableCollection<object>();
         private readonly List<MultiSelectTreeViewItem> _selectedContainers = new List<MultiSelectTreeViewItem>();
+
+        public MultiSelectTreeView()
+        {
+            Template = ScrollingTemplate;
+        }
 
         public event SelectionChangedEventHandler SelectionChanged
         {
@@ -26,6 +33,23 @@ namespace System.Windows.Controls
         public IList SelectedItems
         {
             get { return _selectedItems; }
+        }
+
+        private static ControlTemplate CreateTemplate()
+        {
+            var scroller = new FrameworkElementFactory(typeof(ScrollViewer));
+            scroller.SetValue(ScrollViewer.HorizontalScrollBarVisibilityProperty, ScrollBarVisibility.Auto);
+            scroller.SetValue(ScrollViewer.VerticalScrollBarVisibilityProperty, ScrollBarVisibility.Auto);
+            scroller.SetValue(PaddingProperty, new TemplateBindingExtension(PaddingProperty));
+            scroller.AppendChild(new FrameworkElementFactory(typeof(ItemsPresenter)));
+
+            var border = new FrameworkElementFactory(typeof(Border));
+            border.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(BackgroundProperty));
+            border.SetValue(Border.BorderBrushProperty, new TemplateBindingExtension(BorderBrushProperty));
+            border.SetValue(Border.BorderThicknessProperty, new TemplateBindingExtension(BorderThicknessProperty));
+            border.AppendChild(scroller);
+
+            return new ControlTemplate(typeof(MultiSelectTreeView)) { VisualTree = border };
         }
 
         protected override DependencyObject GetContainerForItemOverride()

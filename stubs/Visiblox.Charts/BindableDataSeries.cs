@@ -65,10 +65,14 @@ namespace Visiblox.Charts
                 }
                 var x = new BindingReader(_xValueBinding);
                 var y = new BindingReader(_yValueBinding);
+                // Copied under a lock on the collection, as the program locks it when binding it.
                 var items = new List<object>();
-                foreach (object item in _itemsSource)
+                lock (_itemsSource)
                 {
-                    items.Add(item);
+                    foreach (object item in _itemsSource)
+                    {
+                        items.Add(item);
+                    }
                 }
                 foreach (object item in items)
                 {

@@ -29,6 +29,7 @@ namespace Visiblox.Charts
 
         public Chart()
         {
+            Background = Brushes.Transparent;
             Series = new ObservableCollection<Series>();
             Series.CollectionChanged += OnSeriesChanged;
             XAxis = new DateTimeAxis();
