@@ -200,7 +200,7 @@ namespace Infragistics.Controls.Schedules
             Activity = activity;
         }
 
-        public ActivityBase Activity { get; private set; }
+        public ActivityBase Activity { get; }
     }
 
     /// <summary>Holds the data connector and settings that schedule views show; it has no look of its own.</summary>

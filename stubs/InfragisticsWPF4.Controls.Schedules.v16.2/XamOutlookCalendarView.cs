@@ -27,7 +27,7 @@ namespace Infragistics.Controls.Schedules
             Date = date;
         }
 
-        public DateTime Date { get; private set; }
+        public DateTime Date { get; }
     }
 
     /// <summary>A calendar whose selected dates set the dates that a calendar view shows.</summary>
@@ -142,7 +142,7 @@ namespace Infragistics.Controls.Schedules
             }
         }
 
-        public ObservableCollection<ActivityBase> SelectedActivities { get; private set; }
+        public ObservableCollection<ActivityBase> SelectedActivities { get; }
 
         private IList<DateTime> VisibleDates
         {

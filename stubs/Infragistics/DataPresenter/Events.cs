@@ -14,7 +14,7 @@ namespace Infragistics.Windows.DataPresenter.Events
             Cell = cell;
         }
 
-        public Cell Cell { get; private set; }
+        public Cell Cell { get; }
     }
 
     public class CellChangedEventArgs : EventArgs

@@ -55,7 +55,7 @@ namespace Infragistics.Windows.DataPresenter
             get { return Items.Cast<object>().Select(GetRecord).Where(r => r != null).ToList(); }
         }
 
-        public new SelectedItemsHolder SelectedItems { get; private set; }
+        public new SelectedItemsHolder SelectedItems { get; }
 
         internal DataRecord GetRecord(object item)
         {
@@ -142,7 +142,7 @@ namespace Infragistics.Windows.DataPresenter
             Fields = fields.ToList();
         }
 
-        public IList<Field> Fields { get; private set; }
+        public IList<Field> Fields { get; }
     }
 
     public class Field
@@ -152,7 +152,7 @@ namespace Infragistics.Windows.DataPresenter
             Column = column;
         }
 
-        internal DataGridColumn Column { get; private set; }
+        internal DataGridColumn Column { get; }
 
         /// <summary>The data property of the field (its header when it has none).</summary>
         public string Name
@@ -171,7 +171,7 @@ namespace Infragistics.Windows.DataPresenter
             DataItem = dataItem;
         }
 
-        public object DataItem { get; private set; }
+        public object DataItem { get; }
 
         /// <summary>Position of the data item in the grid's items.</summary>
         public int DataItemIndex
@@ -211,9 +211,9 @@ namespace Infragistics.Windows.DataPresenter
             Column = column;
         }
 
-        public DataRecord Record { get; private set; }
+        public DataRecord Record { get; }
 
-        internal DataGridColumn Column { get; private set; }
+        internal DataGridColumn Column { get; }
 
         public object Value
         {

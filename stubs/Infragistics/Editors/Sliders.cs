@@ -35,7 +35,7 @@ namespace Infragistics.Controls.Editors
             set { SetValue(MaxValueProperty, value); }
         }
 
-        public ObservableCollection<XamSliderNumericThumb> Thumbs { get; private set; }
+        public ObservableCollection<XamSliderNumericThumb> Thumbs { get; }
 
         protected override void OnValueChanged(double oldValue, double newValue)
         {

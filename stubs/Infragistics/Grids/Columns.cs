@@ -144,7 +144,7 @@ namespace Infragistics.Controls.Grids
             Columns = new ColumnBaseCollection();
         }
 
-        public ColumnBaseCollection Columns { get; private set; }
+        public ColumnBaseCollection Columns { get; }
 
         internal override ColumnBase Copy()
         {

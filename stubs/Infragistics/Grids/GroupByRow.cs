@@ -12,7 +12,7 @@ namespace Infragistics.Controls.Grids.Primitives
         }
 
         /// <summary>The group: its name and the data items in it.</summary>
-        public CollectionViewGroup GroupByData { get; private set; }
+        public CollectionViewGroup GroupByData { get; }
 
         public override RowType RowType
         {

@@ -16,9 +16,9 @@ namespace Infragistics.Controls.Grids
             Data = data;
         }
 
-        internal XamGrid Grid { get; private set; }
+        internal XamGrid Grid { get; }
 
-        public object Data { get; private set; }
+        public object Data { get; }
 
         public abstract RowType RowType { get; }
 
@@ -159,11 +159,11 @@ namespace Infragistics.Controls.Grids
             ChildGrid.RowExpansionChanged += (s, e) => Grid.RaiseRowExpansionChanged(e.Row);
         }
 
-        internal Row ParentRow { get; private set; }
+        internal Row ParentRow { get; }
 
-        internal string Key { get; private set; }
+        internal string Key { get; }
 
-        internal XamGrid ChildGrid { get; private set; }
+        internal XamGrid ChildGrid { get; }
 
         public override RowType RowType
         {
@@ -250,9 +250,9 @@ namespace Infragistics.Controls.Grids
             Column = column;
         }
 
-        public Row Row { get; private set; }
+        public Row Row { get; }
 
-        public ColumnBase Column { get; private set; }
+        public ColumnBase Column { get; }
 
         public bool IsSelected
         {
@@ -333,7 +333,7 @@ namespace Infragistics.Controls.Grids
             VerticalContentAlignment = VerticalAlignment.Center;
         }
 
-        internal ColumnBase Column { get; private set; }
+        internal ColumnBase Column { get; }
 
         public Cell Cell
         {

@@ -132,7 +132,7 @@ namespace Infragistics.Controls.Grids
         /// <summary>Direction a column takes when it is first sorted.</summary>
         public SortDirection FirstSortDirection { get; set; } = SortDirection.Ascending;
 
-        public ObservableCollection<ColumnBase> SortedColumns { get; private set; }
+        public ObservableCollection<ColumnBase> SortedColumns { get; }
 
         internal override void Apply()
         {
@@ -180,6 +180,6 @@ namespace Infragistics.Controls.Grids
             GroupByColumns.CollectionChanged += (s, e) => Grid?.ApplyGrouping();
         }
 
-        public ObservableCollection<ColumnBase> GroupByColumns { get; private set; }
+        public ObservableCollection<ColumnBase> GroupByColumns { get; }
     }
 }

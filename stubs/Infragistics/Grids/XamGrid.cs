@@ -68,10 +68,10 @@ namespace Infragistics.Controls.Grids
         public event EventHandler<RowExpansionChangedEventArgs> RowExpansionChanged;
 
         /// <summary>The grid's columns: data columns and child band layouts.</summary>
-        public new ColumnBaseCollection Columns { get; private set; }
+        public new ColumnBaseCollection Columns { get; }
 
         /// <summary>The rows over the items (or, when grouped, one row per group).</summary>
-        public RowCollection Rows { get; private set; }
+        public RowCollection Rows { get; }
 
         public Style HeaderStyle
         {
@@ -626,7 +626,7 @@ namespace Infragistics.Controls.Grids
             Cell = cell;
         }
 
-        public Cell Cell { get; private set; }
+        public Cell Cell { get; }
     }
 
     public class RowExpansionChangedEventArgs : EventArgs
@@ -636,6 +636,6 @@ namespace Infragistics.Controls.Grids
             Row = row;
         }
 
-        public RowBase Row { get; private set; }
+        public RowBase Row { get; }
     }
 }

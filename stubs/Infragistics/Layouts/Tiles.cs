@@ -24,9 +24,9 @@ namespace Infragistics.Controls.Layouts
             NewState = newState;
         }
 
-        public XamTile Tile { get; private set; }
+        public XamTile Tile { get; }
 
-        public TileState NewState { get; private set; }
+        public TileState NewState { get; }
     }
 
     public class XamTileManager : ItemsControl

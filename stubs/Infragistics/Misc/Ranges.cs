@@ -13,9 +13,9 @@ namespace Infragistics
             End = end;
         }
 
-        public DateTime Start { get; private set; }
+        public DateTime Start { get; }
 
-        public DateTime End { get; private set; }
+        public DateTime End { get; }
     }
 }
 
@@ -30,8 +30,8 @@ namespace Infragistics.Controls
             NewValue = newValue;
         }
 
-        public T? OldValue { get; private set; }
+        public T? OldValue { get; }
 
-        public T? NewValue { get; private set; }
+        public T? NewValue { get; }
     }
 }

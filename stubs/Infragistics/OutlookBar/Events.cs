@@ -11,8 +11,8 @@ namespace Infragistics.Windows.OutlookBar.Events
             NewSelectedOutlookBarGroup = next;
         }
 
-        public OutlookBarGroup CurrentSelectedOutlookBarGroup { get; private set; }
+        public OutlookBarGroup CurrentSelectedOutlookBarGroup { get; }
 
-        public OutlookBarGroup NewSelectedOutlookBarGroup { get; private set; }
+        public OutlookBarGroup NewSelectedOutlookBarGroup { get; }
     }
 }

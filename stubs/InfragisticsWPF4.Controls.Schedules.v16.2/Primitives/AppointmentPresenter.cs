@@ -20,7 +20,7 @@ namespace Infragistics.Controls.Schedules.Primitives
             Padding = new System.Windows.Thickness(2, 0, 2, 0);
         }
 
-        internal ActivityBase Activity { get; private set; }
+        internal ActivityBase Activity { get; }
 
         protected override void OnPreviewMouseLeftButtonDown(MouseButtonEventArgs e)
         {
