@@ -57,6 +57,8 @@ namespace Infragistics.Controls.Editors
             UpdateMargin();
             Loaded += (s, e) => AttachLineNumbers();
             AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((s, e) => lineNumbers?.InvalidateVisual()));
+            IsVisibleChanged += (s, e) => lineNumbers?.InvalidateVisual();
+            SizeChanged += (s, e) => lineNumbers?.InvalidateVisual();
         }
 
         public TextDocument Document

@@ -141,29 +141,43 @@ namespace Infragistics.Controls.Grids
     /// <summary>The rows of one child collection of a parent row, shown in a grid inside the parent row.</summary>
     public class ChildBand : RowBase
     {
-        private bool isExpanded;
+        private readonly ColumnLayout layout;
+        private bool isExpanded = true;
+        private XamGrid childGrid;
 
         internal ChildBand(Row parentRow, string key, IEnumerable items, ColumnLayout layout)
             : base(parentRow.Grid, items)
         {
             ParentRow = parentRow;
             Key = key;
-            ChildGrid = new XamGrid { AutoGenerateColumns = layout == null, ItemsSource = items };
-            if (layout != null)
-            {
-                foreach (var column in layout.Columns)
-                {
-                    ChildGrid.Columns.Add(column.Copy());
-                }
-            }
-            ChildGrid.RowExpansionChanged += (s, e) => Grid.RaiseRowExpansionChanged(e.Row);
+            this.layout = layout;
         }
 
         internal Row ParentRow { get; }
 
         internal string Key { get; }
 
-        internal XamGrid ChildGrid { get; }
+        /// <summary>The grid that shows the band's rows inside the parent row.</summary>
+        internal XamGrid ChildGrid
+        {
+            get
+            {
+                if (childGrid == null)
+                {
+                    childGrid = new XamGrid { AutoGenerateColumns = layout == null, ItemsSource = (IEnumerable)Data };
+                    if (layout != null)
+                    {
+                        foreach (var column in layout.Columns)
+                        {
+                            childGrid.Columns.Add(column.Copy());
+                        }
+                    }
+                    childGrid.Visibility = isExpanded ? Visibility.Visible : Visibility.Collapsed;
+                    childGrid.RowExpansionChanged += (s, e) => Grid.RaiseRowExpansionChanged(e.Row);
+                }
+                return childGrid;
+            }
+        }
 
         public override RowType RowType
         {
@@ -196,7 +210,10 @@ namespace Infragistics.Controls.Grids
                     return;
                 }
                 isExpanded = value;
-                ChildGrid.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
+                if (childGrid != null)
+                {
+                    childGrid.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
+                }
                 if (value)
                 {
                     ParentRow.IsExpanded = true;

@@ -320,7 +320,10 @@ namespace Infragistics.Controls.Grids
             syncingColumns = false;
             rowsByItem.Clear();
             base.OnItemsSourceChanged(oldValue, newValue);
-            ApplySorting();
+            if (SortingSettings.SortedColumns.Count > 0)
+            {
+                ApplySorting();
+            }
             ApplyGrouping();
             ApplyFilters();
         }
@@ -436,7 +439,7 @@ namespace Infragistics.Controls.Grids
 
         internal void ApplySorting()
         {
-            if (SortingSettings == null || SortingSettings.SortedColumns.Count == 0 && !Items.SortDescriptions.Any())
+            if (SortingSettings == null || !Items.CanSort)
             {
                 return;
             }
@@ -479,7 +482,7 @@ namespace Infragistics.Controls.Grids
 
         internal void ApplyGrouping()
         {
-            if (GroupBySettings == null)
+            if (GroupBySettings == null || !Items.CanGroup)
             {
                 return;
             }
@@ -545,7 +548,7 @@ namespace Infragistics.Controls.Grids
         internal void ApplyFilters()
         {
             var filtered = Columns.DataColumns.Where(c => c.FilterColumnSettings.IsActive).ToList();
-            if (ItemsSource == null)
+            if (ItemsSource == null || !Items.CanFilter)
             {
                 return;
             }

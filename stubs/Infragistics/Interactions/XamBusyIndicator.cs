@@ -41,6 +41,7 @@ namespace Infragistics.Controls.Interactions
 
         static XamBusyIndicator()
         {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(XamBusyIndicator), new FrameworkPropertyMetadata(typeof(XamBusyIndicator)));
             TemplateProperty.OverrideMetadata(typeof(XamBusyIndicator), new FrameworkPropertyMetadata(CreateTemplate()));
         }
 

@@ -146,6 +146,7 @@ namespace Infragistics.Controls.Layouts
 
         static XamTile()
         {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(XamTile), new FrameworkPropertyMetadata(typeof(XamTile)));
             TemplateProperty.OverrideMetadata(typeof(XamTile), new FrameworkPropertyMetadata(CreateTemplate()));
         }
 

@@ -1,5 +1,6 @@
 // Stand-in for Infragistics.Controls.Schedules.Primitives.AppointmentPresenter (Infragistics schedules): the
 // element that shows one appointment in a calendar view; pressing it selects the appointment.
+using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 
@@ -8,6 +9,19 @@ namespace Infragistics.Controls.Schedules.Primitives
     public class AppointmentPresenter : ContentControl
     {
         private readonly XamOutlookCalendarView view;
+
+        static AppointmentPresenter()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(AppointmentPresenter), new FrameworkPropertyMetadata(typeof(AppointmentPresenter)));
+            var border = new FrameworkElementFactory(typeof(Border));
+            border.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(BackgroundProperty));
+            border.SetValue(Border.BorderBrushProperty, new TemplateBindingExtension(BorderBrushProperty));
+            border.SetValue(Border.BorderThicknessProperty, new TemplateBindingExtension(BorderThicknessProperty));
+            border.SetValue(Border.PaddingProperty, new TemplateBindingExtension(PaddingProperty));
+            border.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter)));
+            TemplateProperty.OverrideMetadata(typeof(AppointmentPresenter),
+                new FrameworkPropertyMetadata(new ControlTemplate(typeof(AppointmentPresenter)) { VisualTree = border }));
+        }
 
         public AppointmentPresenter()
         {
