@@ -43,10 +43,10 @@ namespace Infragistics.Windows.DataPresenter
             set { SetValue(DataSourceProperty, value); }
         }
 
-        /// <summary>The layout of the records' fields (one layout: the grid's columns).</summary>
+        /// <summary>The layout of the records' fields (one layout: the grid's visible columns, as the record cells).</summary>
         public IList<FieldLayout> FieldLayouts
         {
-            get { return new List<FieldLayout> { new FieldLayout(Columns.OrderBy(c => c.DisplayIndex).Select(c => new Field(c))) }; }
+            get { return new List<FieldLayout> { new FieldLayout(FieldColumns.Select(c => new Field(c))) }; }
         }
 
         /// <summary>One record per data item, in display order.</summary>

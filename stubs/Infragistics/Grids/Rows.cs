@@ -276,6 +276,12 @@ namespace Infragistics.Controls.Grids
             get { return Row.Grid.SelectedCells.Contains(new DataGridCellInfo(Row.Data, Column)); }
             set
             {
+                // A grid that selects whole rows selects the cell's row.
+                if (Row.Grid.SelectionUnit == DataGridSelectionUnit.FullRow)
+                {
+                    Row.IsSelected = value;
+                    return;
+                }
                 var info = new DataGridCellInfo(Row.Data, Column);
                 if (value && !IsSelected)
                 {

@@ -2,7 +2,6 @@
 // selection, sorting, row selectors, clipboard, filtering and group-by, each applied to the grid.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Collections.Specialized;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
