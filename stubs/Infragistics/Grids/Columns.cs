@@ -63,7 +63,65 @@ namespace Infragistics.Controls.Grids
 
         private static void OnHeaderTextChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            ((ColumnBase)d).Header = e.NewValue;
+            var column = (ColumnBase)d;
+            column.Header = e.NewValue;
+            column.Grid?.UpdateFilterMenus();
+        }
+
+        /// <summary>Shows the header text, with a filter menu button when filterMenu is true.</summary>
+        internal void UpdateHeader(bool filterMenu)
+        {
+            if (!filterMenu || string.IsNullOrEmpty(Key))
+            {
+                Header = HeaderText;
+                return;
+            }
+            var button = new Button
+            {
+                Content = "\u25BE",
+                Padding = new Thickness(2, 0, 2, 0),
+                Margin = new Thickness(4, 0, 0, 0),
+                Background = System.Windows.Media.Brushes.Transparent,
+                BorderThickness = new Thickness(0)
+            };
+            button.Click += (s, e) =>
+            {
+                e.Handled = true;
+                ShowFilterMenu(button);
+            };
+            var panel = new DockPanel();
+            DockPanel.SetDock(button, Dock.Right);
+            panel.Children.Add(button);
+            panel.Children.Add(new TextBlock { Text = HeaderText });
+            Header = panel;
+        }
+
+        /// <summary>A menu of "(All)" and the column's distinct values; choosing one filters the rows on it.</summary>
+        private void ShowFilterMenu(Button button)
+        {
+            var menu = new ContextMenu { PlacementTarget = button };
+            var all = new MenuItem { Header = "(All)" };
+            all.Click += (s, e) =>
+            {
+                FilterColumnSettings.FilteringOperand = null;
+                FilterColumnSettings.FilterCellValue = null;
+            };
+            menu.Items.Add(all);
+            var values = (Grid?.ItemsSource ?? new object[0]).Cast<object>()
+                .Select(item => ValueOf(item)?.ToString() ?? string.Empty)
+                .Distinct()
+                .OrderBy(v => v);
+            foreach (var value in values)
+            {
+                var item = new MenuItem { Header = value, IsChecked = FilterColumnSettings.IsActive && Equals(FilterColumnSettings.FilterCellValue, value) };
+                item.Click += (s, e) =>
+                {
+                    FilterColumnSettings.FilterCellValue = value;
+                    FilterColumnSettings.FilteringOperand = new EqualsOperand();
+                };
+                menu.Items.Add(item);
+            }
+            menu.IsOpen = true;
         }
 
         /// <summary>The value of this column for a data item.</summary>

@@ -49,7 +49,7 @@ namespace Infragistics.Controls.Grids
         internal abstract bool Matches(object cellValue, object filterValue);
     }
 
-    /// <summary>Keeps rows whose cell equals the filter value (text compared without case).</summary>
+    /// <summary>Keeps rows whose cell text equals the filter value exactly.</summary>
     public class EqualsOperand : FilterOperand
     {
         internal override bool Matches(object cellValue, object filterValue)
@@ -58,11 +58,8 @@ namespace Infragistics.Controls.Grids
             {
                 return true;
             }
-            if (cellValue == null)
-            {
-                return false;
-            }
-            return string.Equals(cellValue.ToString(), filterValue.ToString(), System.StringComparison.OrdinalIgnoreCase);
+            var text = cellValue == null ? string.Empty : cellValue.ToString();
+            return string.Equals(text, filterValue.ToString(), System.StringComparison.Ordinal);
         }
     }
 

@@ -166,7 +166,18 @@ namespace Infragistics.Controls.Grids
 
     public class FilteringSettings : GridSettingsBase
     {
-        public FilterUIType AllowFiltering { get; set; } = FilterUIType.None;
+        private FilterUIType allowFiltering = FilterUIType.None;
+
+        /// <summary>With FilterMenu, each column header offers a menu of the column's values to filter on.</summary>
+        public FilterUIType AllowFiltering
+        {
+            get { return allowFiltering; }
+            set
+            {
+                allowFiltering = value;
+                Grid?.UpdateFilterMenus();
+            }
+        }
 
         public FilteringScope FilteringScope { get; set; } = FilteringScope.ChildBand;
     }

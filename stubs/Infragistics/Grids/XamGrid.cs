@@ -268,6 +268,7 @@ namespace Infragistics.Controls.Grids
             {
                 column.Grid = this;
             }
+            UpdateFilterMenus();
             rowsByItem.Clear();
             if (syncingColumns)
             {
@@ -543,6 +544,15 @@ namespace Infragistics.Controls.Grids
         {
             var container = ItemContainerGenerator.ContainerFromItem(group) as GroupItem;
             return container == null ? null : Windows.Utilities.GetDescendantFromType(container, typeof(Expander), true) as Expander;
+        }
+
+        internal void UpdateFilterMenus()
+        {
+            bool filterMenu = FilteringSettings != null && FilteringSettings.AllowFiltering == FilterUIType.FilterMenu;
+            foreach (var column in Columns.DataColumns)
+            {
+                column.UpdateHeader(filterMenu);
+            }
         }
 
         internal void ApplyFilters()
