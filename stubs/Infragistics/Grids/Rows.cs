@@ -51,7 +51,6 @@ namespace Infragistics.Controls.Grids
     {
         private bool isExpanded;
         private List<ChildBand> childBands;
-        private CellCollection cells;
 
         internal Row(XamGrid grid, object data) : base(grid, data)
         {
@@ -64,14 +63,7 @@ namespace Infragistics.Controls.Grids
 
         public override CellCollection Cells
         {
-            get
-            {
-                if (cells == null)
-                {
-                    cells = new CellCollection(Grid.Columns.DataColumns.Select(c => new Cell(this, c)).ToList());
-                }
-                return cells;
-            }
+            get { return new CellCollection(Grid.Columns.DataColumns.Select(c => new Cell(this, c)).ToList()); }
         }
 
         /// <summary>The data columns of the row, in display order.</summary>

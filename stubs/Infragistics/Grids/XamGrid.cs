@@ -269,7 +269,6 @@ namespace Infragistics.Controls.Grids
                 column.Grid = this;
             }
             UpdateFilterMenus();
-            rowsByItem.Clear();
             if (syncingColumns)
             {
                 return;
@@ -290,7 +289,7 @@ namespace Infragistics.Controls.Grids
                     base.Columns.Add(column);
                 }
             }
-            hasChildBands = Columns.ColumnLayouts.Any();
+            hasChildBands = hasChildBands || Columns.ColumnLayouts.Any();
             UpdateHeadersVisibility();
         }
 

@@ -71,7 +71,7 @@ namespace Infragistics.Controls.Layouts
         }
 
         /// <summary>Uniform grid of tiles, or the maximized tile beside a column of the others.</summary>
-        private sealed class TilePanel : Panel
+        internal sealed class TilePanel : Panel
         {
             private const double MinimizedWidth = 220;
 
