@@ -298,8 +298,12 @@ namespace Infragistics.Controls.Schedules
 
         private static Brush SlotLines()
         {
-            var line = new GeometryDrawing(null, new Pen(Brushes.Gainsboro, 0.5), new LineGeometry(new Point(0, SlotHeight), new Point(1, SlotHeight)));
-            return new DrawingBrush(line)
+            // A one pixel wide tile per slot, transparent with a line along its bottom.
+            var tile = new DrawingGroup();
+            tile.Children.Add(new GeometryDrawing(Brushes.Transparent, null, new RectangleGeometry(new Rect(0, 0, 1, SlotHeight))));
+            tile.Children.Add(new GeometryDrawing(null, new Pen(Brushes.Gainsboro, 1),
+                new LineGeometry(new Point(0, SlotHeight - 0.5), new Point(1, SlotHeight - 0.5))));
+            return new DrawingBrush(tile)
             {
                 TileMode = TileMode.Tile,
                 Viewport = new Rect(0, 0, 1, SlotHeight),
