@@ -393,7 +393,9 @@ namespace Infragistics.Controls.Grids
             e.Row.DetailsVisibility = row.IsExpanded ? Visibility.Visible : Visibility.Collapsed;
             if (row.HasChildren)
             {
-                var toggle = new ToggleButton { Content = "+", Width = 16, Height = 16, Padding = new Thickness(0), IsChecked = row.IsExpanded };
+                var toggle = new ToggleButton { Content = row.IsExpanded ? "\u2212" : "+", Width = 16, Height = 16, Padding = new Thickness(0), IsChecked = row.IsExpanded };
+                toggle.Checked += (s, a) => toggle.Content = "\u2212";
+                toggle.Unchecked += (s, a) => toggle.Content = "+";
                 toggle.Click += (s, a) => row.IsExpanded = toggle.IsChecked == true;
                 e.Row.Header = toggle;
             }
