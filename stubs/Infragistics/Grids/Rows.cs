@@ -51,7 +51,6 @@ namespace Infragistics.Controls.Grids
     {
         private bool isExpanded;
         private List<ChildBand> childBands;
-        private CellCollection cells;
 
         internal Row(XamGrid grid, object data) : base(grid, data)
         {
@@ -64,14 +63,7 @@ namespace Infragistics.Controls.Grids
 
         public override CellCollection Cells
         {
-            get
-            {
-                if (cells == null)
-                {
-                    cells = new CellCollection(Grid.Columns.DataColumns.Select(c => new Cell(this, c)).ToList());
-                }
-                return cells;
-            }
+            get { return new CellCollection(Grid.Columns.DataColumns.Select(c => new Cell(this, c)).ToList()); }
         }
 
         /// <summary>The data columns of the row, in display order.</summary>
@@ -141,29 +133,43 @@ namespace Infragistics.Controls.Grids
     /// <summary>The rows of one child collection of a parent row, shown in a grid inside the parent row.</summary>
     public class ChildBand : RowBase
     {
-        private bool isExpanded;
+        private readonly ColumnLayout layout;
+        private bool isExpanded = true;
+        private XamGrid childGrid;
 
         internal ChildBand(Row parentRow, string key, IEnumerable items, ColumnLayout layout)
             : base(parentRow.Grid, items)
         {
             ParentRow = parentRow;
             Key = key;
-            ChildGrid = new XamGrid { AutoGenerateColumns = layout == null, ItemsSource = items };
-            if (layout != null)
-            {
-                foreach (var column in layout.Columns)
-                {
-                    ChildGrid.Columns.Add(column.Copy());
-                }
-            }
-            ChildGrid.RowExpansionChanged += (s, e) => Grid.RaiseRowExpansionChanged(e.Row);
+            this.layout = layout;
         }
 
         internal Row ParentRow { get; }
 
         internal string Key { get; }
 
-        internal XamGrid ChildGrid { get; }
+        /// <summary>The grid that shows the band's rows inside the parent row.</summary>
+        internal XamGrid ChildGrid
+        {
+            get
+            {
+                if (childGrid == null)
+                {
+                    childGrid = new XamGrid { AutoGenerateColumns = layout == null, ItemsSource = (IEnumerable)Data };
+                    if (layout != null)
+                    {
+                        foreach (var column in layout.Columns)
+                        {
+                            childGrid.Columns.Add(column.Copy());
+                        }
+                    }
+                    childGrid.Visibility = isExpanded ? Visibility.Visible : Visibility.Collapsed;
+                    childGrid.RowExpansionChanged += (s, e) => Grid.RaiseRowExpansionChanged(e.Row);
+                }
+                return childGrid;
+            }
+        }
 
         public override RowType RowType
         {
@@ -196,7 +202,10 @@ namespace Infragistics.Controls.Grids
                     return;
                 }
                 isExpanded = value;
-                ChildGrid.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
+                if (childGrid != null)
+                {
+                    childGrid.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
+                }
                 if (value)
                 {
                     ParentRow.IsExpanded = true;
@@ -259,6 +268,12 @@ namespace Infragistics.Controls.Grids
             get { return Row.Grid.SelectedCells.Contains(new DataGridCellInfo(Row.Data, Column)); }
             set
             {
+                // A grid that selects whole rows selects the cell's row.
+                if (Row.Grid.SelectionUnit == DataGridSelectionUnit.FullRow)
+                {
+                    Row.IsSelected = value;
+                    return;
+                }
                 var info = new DataGridCellInfo(Row.Data, Column);
                 if (value && !IsSelected)
                 {

@@ -268,7 +268,7 @@ namespace Infragistics.Controls.Grids
             {
                 column.Grid = this;
             }
-            rowsByItem.Clear();
+            UpdateFilterMenus();
             if (syncingColumns)
             {
                 return;
@@ -289,7 +289,7 @@ namespace Infragistics.Controls.Grids
                     base.Columns.Add(column);
                 }
             }
-            hasChildBands = Columns.ColumnLayouts.Any();
+            hasChildBands = hasChildBands || Columns.ColumnLayouts.Any();
             UpdateHeadersVisibility();
         }
 
@@ -320,7 +320,10 @@ namespace Infragistics.Controls.Grids
             syncingColumns = false;
             rowsByItem.Clear();
             base.OnItemsSourceChanged(oldValue, newValue);
-            ApplySorting();
+            if (SortingSettings.SortedColumns.Count > 0)
+            {
+                ApplySorting();
+            }
             ApplyGrouping();
             ApplyFilters();
         }
@@ -390,7 +393,9 @@ namespace Infragistics.Controls.Grids
             e.Row.DetailsVisibility = row.IsExpanded ? Visibility.Visible : Visibility.Collapsed;
             if (row.HasChildren)
             {
-                var toggle = new ToggleButton { Content = "+", Width = 16, Height = 16, Padding = new Thickness(0), IsChecked = row.IsExpanded };
+                var toggle = new ToggleButton { Content = row.IsExpanded ? "\u2212" : "+", Width = 16, Height = 16, Padding = new Thickness(0), IsChecked = row.IsExpanded };
+                toggle.Checked += (s, a) => toggle.Content = "\u2212";
+                toggle.Unchecked += (s, a) => toggle.Content = "+";
                 toggle.Click += (s, a) => row.IsExpanded = toggle.IsChecked == true;
                 e.Row.Header = toggle;
             }
@@ -436,7 +441,7 @@ namespace Infragistics.Controls.Grids
 
         internal void ApplySorting()
         {
-            if (SortingSettings == null || SortingSettings.SortedColumns.Count == 0 && !Items.SortDescriptions.Any())
+            if (SortingSettings == null || !Items.CanSort)
             {
                 return;
             }
@@ -479,7 +484,7 @@ namespace Infragistics.Controls.Grids
 
         internal void ApplyGrouping()
         {
-            if (GroupBySettings == null)
+            if (GroupBySettings == null || !Items.CanGroup)
             {
                 return;
             }
@@ -542,10 +547,19 @@ namespace Infragistics.Controls.Grids
             return container == null ? null : Windows.Utilities.GetDescendantFromType(container, typeof(Expander), true) as Expander;
         }
 
+        internal void UpdateFilterMenus()
+        {
+            bool filterMenu = FilteringSettings != null && FilteringSettings.AllowFiltering == FilterUIType.FilterMenu;
+            foreach (var column in Columns.DataColumns)
+            {
+                column.UpdateHeader(filterMenu);
+            }
+        }
+
         internal void ApplyFilters()
         {
             var filtered = Columns.DataColumns.Where(c => c.FilterColumnSettings.IsActive).ToList();
-            if (ItemsSource == null)
+            if (ItemsSource == null || !Items.CanFilter)
             {
                 return;
             }
