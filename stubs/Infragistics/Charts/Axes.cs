@@ -428,6 +428,30 @@ namespace Infragistics.Controls.Charts
             set => SetValue(IntervalProperty, value);
         }
 
+        public static readonly DependencyProperty MinimumValueProperty = DependencyProperty.Register("MinimumValue", typeof(DateTime?), typeof(CategoryDateTimeXAxis),
+            new PropertyMetadata(null, (o, e) => ((Axis)o).OnAxisChanged()));
+
+        public static readonly DependencyProperty MaximumValueProperty = DependencyProperty.Register("MaximumValue", typeof(DateTime?), typeof(CategoryDateTimeXAxis),
+            new PropertyMetadata(null, (o, e) => ((Axis)o).OnAxisChanged()));
+
+        /// <summary>
+        /// When set, the axis starts here instead of at the earliest date of its items.
+        /// </summary>
+        public DateTime? MinimumValue
+        {
+            get => (DateTime?)GetValue(MinimumValueProperty);
+            set => SetValue(MinimumValueProperty, value);
+        }
+
+        /// <summary>
+        /// When set, the axis ends here instead of at the latest date of its items.
+        /// </summary>
+        public DateTime? MaximumValue
+        {
+            get => (DateTime?)GetValue(MaximumValueProperty);
+            set => SetValue(MaximumValueProperty, value);
+        }
+
         private Tuple<DateTime, DateTime> _range;
 
         public DateTime ActualMinimumValue => GetRange().Item1;
@@ -485,7 +509,7 @@ namespace Infragistics.Controls.Charts
             if (_range == null)
             {
                 var dates = Items.Select(GetDate).Where(d => d.HasValue).Select(d => d.Value).DefaultIfEmpty(DateTime.MinValue).ToList();
-                _range = Tuple.Create(dates.Min(), dates.Max());
+                _range = Tuple.Create(MinimumValue ?? dates.Min(), MaximumValue ?? dates.Max());
             }
             return _range;
         }

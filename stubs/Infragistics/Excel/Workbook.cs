@@ -104,6 +104,7 @@ namespace Infragistics.Documents.Excel
         {
             var worksheet = new Worksheet(_xlWorkbook.Worksheets.Add(name));
             _worksheets.Add(worksheet);
+            Changed?.Invoke();
             return worksheet;
         }
 
@@ -111,7 +112,13 @@ namespace Infragistics.Documents.Excel
         {
             _worksheets[index].XLWorksheet.Delete();
             _worksheets.RemoveAt(index);
+            Changed?.Invoke();
         }
+
+        /// <summary>
+        /// Raised when a sheet is added or removed, so a spreadsheet showing the workbook can follow.
+        /// </summary>
+        internal event System.Action Changed;
 
         public IEnumerator<Worksheet> GetEnumerator() => _worksheets.GetEnumerator();
 
