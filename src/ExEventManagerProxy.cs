@@ -6,7 +6,6 @@ using System.ServiceModel;
 using System.Threading.Tasks;
 using System.Windows;
 using IExEventManager = priteZaCommon.IExEventManager;
-using priteZaCommon.Args;
 using priteZaCommon.Model.Sql;
 
 namespace quateRo

@@ -38,7 +38,7 @@ using Task = System.Threading.Tasks.Task;
 
 namespace quateRo
 {
-    public static class Helper
+    public static partial class Helper
     {
 
         private static NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();

@@ -22,7 +22,7 @@ namespace quateRo
     {
         #region Fields
 
-        static Logger _logger = LogManager.GetCurrentClassLogger();
+        static Logger _logger = NLog.LogManager.GetCurrentClassLogger();
         private bool disposedValue;
 
         #endregion

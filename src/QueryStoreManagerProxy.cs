@@ -172,7 +172,7 @@ namespace quateRo
 
         #region Fields
 
-        private static Logger _logger = LogManager.GetCurrentClassLogger();
+        private static Logger _logger = NLog.LogManager.GetCurrentClassLogger();
 
         #endregion Fields
     }

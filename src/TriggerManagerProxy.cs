@@ -14,7 +14,7 @@ namespace quateRo
     /// </summary>
     public class TriggerManagerProxy : ITriggerManager
     {
-        protected static Logger _logger = LogManager.GetCurrentClassLogger();
+        protected static Logger _logger = NLog.LogManager.GetCurrentClassLogger();
         /// <summary>
         /// Set on each successful GetRecipientGroups call. A failed call leaves the previous list
         /// in place.

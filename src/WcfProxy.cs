@@ -18,7 +18,7 @@ namespace quateRo
     /// </summary>
     public class WcfProxy<TContract> : IDisposable, IServerRefreshCallBack where TContract : class
     {
-        private static Logger _logger = LogManager.GetCurrentClassLogger();
+        private static Logger _logger = NLog.LogManager.GetCurrentClassLogger();
         public bool IsClosingDown;
         public bool IsDisposed;
         public TContract Service { get; private set; }

@@ -98,7 +98,7 @@ namespace quateRo.View
             bgw.RunWorkerCompleted += Bgw_DownloadFilesRunWorkerCompleted;
             bgwPing.DoWork += BgwPing_DoWork;
             DownloadReleaseFiles();
-            if (Settings.Default.UpdateStream == "BETA") ReleaseChannelCombo.SelectedIndex = 1;
+            if (Properties.Settings.Default.UpdateStream == "BETA") ReleaseChannelCombo.SelectedIndex = 1;
         }
 
         private void BgwPing_DoWork(object sender, DoWorkEventArgs e)
@@ -144,7 +144,7 @@ namespace quateRo.View
             string url = "";
             try
             {
-                string instId = Settings.Default.InstallationId;
+                string instId = Properties.Settings.Default.InstallationId;
                 if (string.IsNullOrEmpty(instId)) instId = "?";
                 url = "https://updates.example/meta/pingupgrade"
                       + "?engineversion=" + App.EngineVersion 
@@ -281,7 +281,7 @@ namespace quateRo.View
 
         private void DownloadLatestVersionInfo()
         {
-            OfficialUpdateUrl = Settings.Default.UpdateUrlRelease;
+            OfficialUpdateUrl = Properties.Settings.Default.UpdateUrlRelease;
             string txt;
             try
             {
@@ -299,7 +299,7 @@ namespace quateRo.View
                 ShowError("Error getting official releases file");
             }
 
-            BetaUpdateUrl = Settings.Default.UpdateUrlBeta;
+            BetaUpdateUrl = Properties.Settings.Default.UpdateUrlBeta;
             try
             {
                 using (WebClient wc = new WebClient())
@@ -464,29 +464,29 @@ namespace quateRo.View
 
         private static void SetUpdateUrls(AutoUpdateDialog d)
         {
-            if (Settings.Default.UpdateStream.ToUpper() == "RELEASE")
+            if (Properties.Settings.Default.UpdateStream.ToUpper() == "RELEASE")
             {
                 d.ReleaseVersionCombo.SelectedIndex = 0;
-                d.OfficialUpdateUrl = Settings.Default.UpdateUrlRelease;
+                d.OfficialUpdateUrl = Properties.Settings.Default.UpdateUrlRelease;
             }
             else
             {
                 d.ReleaseVersionCombo.SelectedIndex = 1;
-                d.BetaUpdateUrl = Settings.Default.UpdateUrlBeta;
+                d.BetaUpdateUrl = Properties.Settings.Default.UpdateUrlBeta;
             }
         }
         public static void ShowIfUpdateAvailable()
         {
             AutoUpdateDialog d = new AutoUpdateDialog
             {
-                CheckForProgramUpdates = Settings.Default.CheckForProgramUpdates
+                CheckForProgramUpdates = Properties.Settings.Default.CheckForProgramUpdates
             };
             SetUpdateUrls(d);
             d.UpdateMyVersionInfo();
             d.UpdateUi();
             if (d.IsUpdateAvailable) d.ShowDialog();
-            Settings.Default.CheckForProgramUpdates = d.CheckForProgramUpdates;
-            Settings.Default.Save();
+            Properties.Settings.Default.CheckForProgramUpdates = d.CheckForProgramUpdates;
+            Properties.Settings.Default.Save();
             d.Close();
         }
 
@@ -524,9 +524,9 @@ namespace quateRo.View
                 UpdateButton.Visibility = Visibility.Visible;
                 UpdateButton.IsEnabled = true;
 
-                if (!string.IsNullOrEmpty(Settings.Default.ConnectedServiceVersion))
+                if (!string.IsNullOrEmpty(Properties.Settings.Default.ConnectedServiceVersion))
                 {
-                    var curSrvVer = new Version(Settings.Default.ConnectedServiceVersion);
+                    var curSrvVer = new Version(Properties.Settings.Default.ConnectedServiceVersion);
                     if (SelectedRequiredServerVersion > curSrvVer)
                     {
                         WarningText.Text = " " + App.AppTitleShort + " Server must ALSO be upgraded";
@@ -566,16 +566,16 @@ namespace quateRo.View
             if (strReleaseChannel.ToUpper().Trim() == "OFFICIAL")
             {
                 ReleaseVersionCombo.ItemsSource = _officialReleaseList;
-                Settings.Default.UpdateStream = "OFFICIAL";
+                Properties.Settings.Default.UpdateStream = "OFFICIAL";
             }
             else
             {
                 ReleaseVersionCombo.ItemsSource = _betaReleaseList;
-                Settings.Default.UpdateStream = "BETA";
+                Properties.Settings.Default.UpdateStream = "BETA";
             }
 
             ReleaseVersionCombo.SelectedIndex = 0;
-            Settings.Default.Save();
+            Properties.Settings.Default.Save();
             UpdateUi();
         }
 

@@ -19,7 +19,7 @@ namespace quateRo.View
 
         private MainWindow mw;
 
-        private static Logger logger = LogManager.GetCurrentClassLogger();
+        private static Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
         public bool IsTryingToConnect;
 

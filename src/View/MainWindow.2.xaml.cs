@@ -156,7 +156,7 @@ namespace quateRo.View
         {
             // Both lists are rebuilt in full from the master list on each call. Servers that are
             // not connected, or that have no model yet, are left out.
-            var sqlServers = new List<SqlServer>();
+            var sqlServers = new List<priteZaCommon.Model.Sql.SqlServer>();
             var azureServers = new List<AzureServer>();
             foreach (TreeViewItemVM  vm in EnvVm.ServerVmsMasterList)
             {
@@ -337,12 +337,12 @@ namespace quateRo.View
 
                 // The local XML tree and direct mode are used when the service is disabled, when
                 // no service address is saved, or when the previous run was not in "server" mode.
-                if (dontConnectWcf || Settings.Default.ServiceIpAddress.Length == 0 || Settings.Default.PreviousRunConnMode != "server")
+                if (dontConnectWcf || Properties.Settings.Default.ServiceIpAddress.Length == 0 || Properties.Settings.Default.PreviousRunConnMode != "server")
                 {
                     PopulateTreeViewFromLocalXml();
                     SetTitle("DIRECT SQL");
 
-                    if (Settings.Default.ShowStartupTipsBox && App.IsConnectedToPriteZaService)
+                    if (Properties.Settings.Default.ShowStartupTipsBox && App.IsConnectedToPriteZaService)
                     {
                         // This return also skips the alerts button setup, the enterprise refresh,
                         // dashboard binding and the update check.
@@ -365,7 +365,7 @@ namespace quateRo.View
                 Enterprise1.BindCurrentGrid();
                 BindFirstDashboard();
 
-                if (Settings.Default.CheckForProgramUpdates)
+                if (Properties.Settings.Default.CheckForProgramUpdates)
                 {
                     CheckForUpdate();
                 }
@@ -378,7 +378,7 @@ namespace quateRo.View
 
         public async Task ConnectWcfWithSavedCreds()
         {
-            await ConnectToWcf(Settings.Default.ServiceIpAddress, Settings.Default.ServiceRole, Settings.Default.ServicePw);
+            await ConnectToWcf(Properties.Settings.Default.ServiceIpAddress, Properties.Settings.Default.ServiceRole, Properties.Settings.Default.ServicePw);
         }
 
         #region Add Controls to MainWindow

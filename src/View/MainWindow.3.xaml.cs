@@ -35,8 +35,6 @@ using NLog;
 using Hardcodet.Wpf.TaskbarNotification;
 using Infragistics.Windows.Reporting;
 using Infragistics.Windows.Reports;
-using static priteZaCommon.Models.DataModel;
-using DbQuery = priteZaCommon.Models.DataModel.DbQuery;
 using priteZaCommon.Html;
 using priteZaCommon.Models;
 using priteZaCommon.Pg;
@@ -671,7 +669,7 @@ namespace quateRo.View
         {
             // A new LogManager is built on each call, so the size and threshold settings are
             // re-read every time.
-            _logManager = new LogManager(App.LogFolder, priteZaCommon.Helper.GetTemplateFilePath("logtemplate.db"), quateRo.Properties.Settings.Default.TotalLogsMaxSizeMb, quateRo.Properties.Settings.Default.IndividualLogMaxSizeMb, quateRo.Properties.Settings.Default.LogExePlanThresholdSeconds, App.AITelemetry);
+            _logManager = new priteZaCommon.LogManager(App.LogFolder, priteZaCommon.Helper.GetTemplateFilePath("logtemplate.db"), quateRo.Properties.Settings.Default.TotalLogsMaxSizeMb, quateRo.Properties.Settings.Default.IndividualLogMaxSizeMb, quateRo.Properties.Settings.Default.LogExePlanThresholdSeconds, App.AITelemetry);
             _logManager.PopulateAvailableLogs();
             _logs = _logManager.LogDbs;
             _listLoggedInstances = _logManager.InstanceNames;

@@ -15,7 +15,6 @@ using Infragistics.Windows.Editors;
 using MahApps.Metro.Controls;
 using NLog;
 using priteZaCommon;
-using priteZaCommon.MySql;
 using priteZaCommon.Sql;
 using priteZaCommon.Vm;
 using quateRo.View.Alerts;

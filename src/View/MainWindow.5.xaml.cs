@@ -31,9 +31,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Xml.Linq;
-using static priteZaCommon.Environment;
-using static priteZaCommon.JsonEncoder;
-using static priteZaCommon.SmoApplication;
 
 namespace quateRo.View
 {

@@ -6,7 +6,6 @@ using Infragistics.Windows.Editors.Events;
 using Infragistics.Windows.OutlookBar;
 using Infragistics.Windows.OutlookBar.Events;
 using priteZaCommon;
-using priteZaCommon.Enums;
 using priteZaCommon.Logging;
 using priteZaCommon.Models;
 using priteZaCommon.Models.ServerTiles;

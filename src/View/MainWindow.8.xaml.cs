@@ -35,7 +35,6 @@ using TreeViewItem = System.Windows.Controls.TreeViewItem;
 using MessageBox = System.Windows.MessageBox;
 using Point = System.Windows.Point;
 using Color = System.Windows.Media.Color;
-using QueryType = priteZaCommon.QueryTuner.QueryType;
 using FontAwesome.WPF;
 using System.Windows.Media.Media3D;
 using Cursors = System.Windows.Input.Cursors;
@@ -46,7 +45,6 @@ using TextBox = System.Windows.Controls.TextBox;
 using Orientation = System.Windows.Controls.Orientation;
 using ContextMenu = System.Windows.Controls.ContextMenu;
 using MenuItem = System.Windows.Controls.MenuItem;
-using modRegistry = priteZaCommon.modRegistry;
 using DateTime = System.DateTime;
 
 /**

@@ -24,7 +24,7 @@ namespace quateRo.View
     public partial class Reports : UserControl
     {
 
-        static Logger logger = LogManager.GetCurrentClassLogger();
+        static Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
         private void LoadExistingButton_Click(object sender, RoutedEventArgs e)
         {

@@ -458,7 +458,7 @@ namespace quateRo.View
             {
                 var dlg = new SaveFileDialog();
                 dlg.Filter = "Excel file (*.xlsx)|*.xlsx|CSV file (*.csv)|*.csv";
-                dlg.InitialDirectory = Settings.Default.ExcelOutputFolder;
+                dlg.InitialDirectory = Properties.Settings.Default.ExcelOutputFolder;
                 // When the typed name has no extension, the dialog appends xlsx.
                 dlg.DefaultExt = "xlsx";
                 dlg.Title = "Save Report As";

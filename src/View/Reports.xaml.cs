@@ -42,7 +42,7 @@ namespace quateRo.View
         public MySqlHistory MySqlHistoryData;
         public PgHistory PgHistoryData;
 
-        private static Logger logger = LogManager.GetCurrentClassLogger();
+        private static Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
         private int _timeColWidth = 5120;
         private int _numericColWidth = 4600;

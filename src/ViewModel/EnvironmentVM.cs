@@ -28,7 +28,7 @@ namespace quateRo.ViewModel
     /// </summary>
     public partial class EnvironmentVM : TreeViewItemVM
     {
-        private static Logger _logger = LogManager.GetCurrentClassLogger();
+        private static Logger _logger = NLog.LogManager.GetCurrentClassLogger();
         public EnterpriseVm EntVm { get; set; }
         private string _connectingIndicatorMessage;
         public string ConnectingIndicatorMessage

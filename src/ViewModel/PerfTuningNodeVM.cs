@@ -3,7 +3,6 @@ using priteZaCommon.DAL.Dt;
 using priteZaCommon.DTO.Azure;
 using priteZaCommon.DTO.Sql;
 using priteZaCommon.Model;
-using priteZaCommon.Model.MariaDb;
 using priteZaCommon.Model.MySql;
 using priteZaCommon.Model.Pg;
 using priteZaCommon.Vm;

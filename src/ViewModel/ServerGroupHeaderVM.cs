@@ -5,7 +5,6 @@ using System.Linq;
 using Atlassian.Jira;
 using priteZaCommon;
 using priteZaCommon.DTO;
-using priteZaCommon.Enums;
 using priteZaCommon.Vm;
 
 namespace quateRo.ViewModel

@@ -14,6 +14,17 @@ namespace quateRo.Model.Azure
     {
         public AzureServerStatusResponse ServerResponse;
 
+        public AzureServer()
+        {
+            _serverRefreshBgw.DoWork += _serverRefreshBgw_DoWork;
+        }
+
+        public AzureServer(string name, string userName, string password, int refreshIntervalSecs)
+            : base(name, userName, password, refreshIntervalSecs)
+        {
+            _serverRefreshBgw.DoWork += _serverRefreshBgw_DoWork;
+        }
+
         private void _serverRefreshBgw_DoWork(object sender, DoWorkEventArgs e)
         {
             RefreshServiceData(ServerResponse);

@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Linq;
 using NLog;
 using priteZaCommon;
+using priteZaCommon.Model.Sql;
 
 using System.ComponentModel;
 
@@ -245,7 +246,7 @@ namespace quateRo.Model.Ssas
         private string _userAccessDesc;
         private string _standby;
 
-        private static Logger logger = LogManager.GetCurrentClassLogger();
+        private static Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
         private AsyncObservableCollection<KeyValuePair<DateTime, double>> _listAllSessions;
         private AsyncObservableCollection<KeyValuePair<DateTime, double>> _listActiveSessions;

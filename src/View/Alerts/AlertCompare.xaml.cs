@@ -70,7 +70,7 @@ namespace quateRo.View.Alerts
     /// </summary>
     public partial class AlertCompare : MahApps.Metro.Controls.MetroWindow
     {
-        static NLog.Logger _logger = LogManager.GetCurrentClassLogger();
+        static NLog.Logger _logger = NLog.LogManager.GetCurrentClassLogger();
         List<string> AlertNames = new List<string>();
         List<ComparableTrigger> TriggerList = new List<ComparableTrigger>();
         List<DesktopAlerterVM> AlerterVMList = new List<DesktopAlerterVM>();

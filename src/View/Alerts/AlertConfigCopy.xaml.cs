@@ -23,7 +23,7 @@ namespace quateRo.View.Alerts;
 /// </summary>
 public partial class AlertConfigCopy
 {
-    private static Logger _logger = LogManager.GetCurrentClassLogger();
+    private static Logger _logger = NLog.LogManager.GetCurrentClassLogger();
     private readonly Alerts _alertsWindow;
 
     private TriggerDbFileLite _triggerDb;

@@ -16,6 +16,7 @@ using quateRo.ViewModel.Sql;
 using System.Diagnostics;
 using quateRo.ViewModel.MySql;
 using priteZaCommon.Model.MySql;
+using priteZaCommon.Model.MySql.MySqlServer;
 using System.Windows.Navigation;
 
 namespace quateRo.View.MySql

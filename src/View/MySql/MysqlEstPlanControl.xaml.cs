@@ -21,7 +21,6 @@ using Infragistics.Controls.Interactions;
 using Infragistics.Controls.Menus;
 using quateRo.Model;
 using NLog;
-using static priteZaCommon.Enums;
 
 #pragma warning disable 649
 
@@ -29,7 +28,7 @@ namespace quateRo.View.MySql
 {
     public partial class MySqlEstPlanControl
     {
-        private static Logger _logger = LogManager.GetCurrentClassLogger();
+        private static Logger _logger = NLog.LogManager.GetCurrentClassLogger();
         private Dictionary<string, string> operatorAdviceDic = new Dictionary<string, string>();
         protected bool IsLoadingPlan = false;
         /// <summary>

@@ -6,6 +6,7 @@
 
 using Infragistics.Controls.Grids;
 using priteZaCommon.Model.Pg;
+using priteZaCommon.Model.Pg.PgServer;
 using quateRo.ViewModel.Pg;
 using NLog;
 using System;

@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 
 namespace quateRo.View.Settings;
+using Settings = quateRo.Properties.Settings;
 
 /// <summary>
 /// Interaction logic for JiraSettings.xaml

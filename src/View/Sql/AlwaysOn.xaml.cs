@@ -42,7 +42,7 @@ namespace quateRo.View.Sql
         public BackgroundWorker _bw = new BackgroundWorker();
         public List<AlwaysOnReplica> ListSelectedAlwaysOnReplicas;
         public List<AlwaysOnDatabase> ListSelectedAlwaysOnDatabases;
-        private SqlDb _selectedAlwaysOnDatabase;
+        private priteZaCommon.Model.Sql.SqlDb _selectedAlwaysOnDatabase;
         /// <summary>
         /// Makes LoadUi apply the saved grid layout once per control instance.
         /// </summary>
@@ -561,7 +561,7 @@ namespace quateRo.View.Sql
 
                 UnbindDatabaseCharts();
 
-                foreach (SqlDb sqlDb in VM.SqlServer.ChildSqlDbs)
+                foreach (priteZaCommon.Model.Sql.SqlDb sqlDb in VM.SqlServer.ChildSqlDbs)
                 {
                     if (sqlDb.Name == alwaysOnVmDb.Name)
                     {
@@ -607,7 +607,7 @@ namespace quateRo.View.Sql
 
                 UnbindDatabaseCharts();
 
-                foreach (SqlDb sqlDb in Vm.SqlServer.ChildSqlDbs)
+                foreach (priteZaCommon.Model.Sql.SqlDb sqlDb in Vm.SqlServer.ChildSqlDbs)
                 {
                     if (sqlDb.Name == db.Name)
                     {

@@ -15,7 +15,7 @@ namespace quateRo.View.Sql
         /// Stays null until a caller assigns it, because the parameterless constructor leaves it
         /// unset.
         /// </summary>
-        public SqlDb SourceSqlDb { get; set; }
+        public priteZaCommon.Model.Sql.SqlDb SourceSqlDb { get; set; }
 
         public AlwaysOnDatabaseDesktop()
         {

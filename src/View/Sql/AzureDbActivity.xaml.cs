@@ -35,7 +35,7 @@ namespace quateRo.View.Sql
 {
   public partial class AzureDbActivity : UserControl, IExcelExportable, IDisposable
   {
-    private static Logger _logger = LogManager.GetCurrentClassLogger();
+    private static Logger _logger = NLog.LogManager.GetCurrentClassLogger();
     private AzureDbActivityDesktopBaseVM _vm;
     /// <summary>
     /// Starts true, so HandleServerRefresh ignores server pushes until SetVmRefreshMode has run

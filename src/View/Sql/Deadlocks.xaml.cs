@@ -212,7 +212,7 @@ namespace quateRo.View.Sql
             Helper.HideScriptErrors(WebControlXml, true);
         }
 
-        protected static Logger logger = LogManager.GetCurrentClassLogger();
+        protected static Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
         private void UserControl_Unloaded(object sender, RoutedEventArgs e)
         {

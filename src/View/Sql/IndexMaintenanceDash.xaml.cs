@@ -18,8 +18,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using priteZaCommon;
 using priteZaCommon.DTO;
-using priteZaCommon.Indexes;
-using priteZaCommon.MsSqlInstanceManagement;
 using priteZaCommon.Vm;
 using quateRo.ViewModel;
 using MessageBox = System.Windows.MessageBox;
@@ -33,7 +31,7 @@ namespace quateRo.View.Sql
 {
 	public partial class IndexMaintenanceDash : UserControl
 	{
-		private static Logger _logger = LogManager.GetCurrentClassLogger();
+		private static Logger _logger = NLog.LogManager.GetCurrentClassLogger();
 
 		public IndexMaintenanceVM Vm = new IndexMaintenanceVM();
 		private readonly BackgroundWorker _bwJobs = new BackgroundWorker();

@@ -17,6 +17,7 @@ using quateRo.ViewModel.Sql;
 
 namespace quateRo.View.Sql
 {
+    using Settings = quateRo.Properties.Settings;
     /// <summary>
     ///     Logic for the indexes user control
     /// </summary>

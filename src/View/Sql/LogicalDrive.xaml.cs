@@ -1,6 +1,5 @@
 using Infragistics.Controls.Charts;
 using Infragistics.Controls.Schedules;
-using priteZaCommon.Helper;
 using priteZaCommon.Model.Sql;
 using quateRo.ViewModel.Sql;
 using NLog;

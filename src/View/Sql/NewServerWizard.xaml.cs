@@ -33,6 +33,7 @@ using Visibility = System.Windows.Visibility;
 
 namespace quateRo.View.Sql
 {
+    using Settings = quateRo.Properties.Settings;
     /// <summary>
     /// Interaction logic for NewServerWizard.xaml
     /// </summary>

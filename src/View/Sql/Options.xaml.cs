@@ -11,6 +11,7 @@ using System.Windows.Input;
 
 namespace quateRo.View.Sql
 {
+    using Settings = quateRo.Properties.Settings;
     /// <summary>
     /// Interaction logic for Options.xaml
     /// </summary>

@@ -10,7 +10,6 @@ using NLog;
 using Brush = System.Windows.Media.Brush;
 using priteZaCommon;
 using priteZaCommon.Classes;
-using priteZaCommon.Enums;
 using priteZaCommon.Models;
 using priteZaCommon.Models.AzureDB;
 
@@ -20,7 +19,7 @@ namespace quateRo.View.Sql
     {
         #region Class variables
 
-        private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+        private static readonly Logger Logger = NLog.LogManager.GetCurrentClassLogger();
         
         private bool _isApplicationBusy;
 

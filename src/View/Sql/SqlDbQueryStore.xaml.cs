@@ -21,6 +21,7 @@ using quateRo.ViewModel;
 using quateRo.ViewModel.Sql;
 
 namespace quateRo.View.Sql;
+using Settings = quateRo.Properties.Settings;
 
 /// <summary>
 ///     Interaction logic for SqlDbQueryStore.xaml

@@ -424,7 +424,7 @@ public partial class SqlServerActivity : UserControl, IExcelExportable
 						return;
 					}
 
-					SqlServer sqlServer = null;
+					priteZaCommon.Model.Sql.SqlServer sqlServer = null;
 					// Header counts are set before the _vm check. _vm is only assigned from a
 					// SqlServerActivityVM, so other contexts still get their counts.
 					BindSessionsGrid();

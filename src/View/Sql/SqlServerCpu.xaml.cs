@@ -24,12 +24,13 @@ using System.Drawing;
 
 namespace quateRo.View.Sql
 {
+	using Settings = quateRo.Properties.Settings;
 	/// <summary>
 	/// Interaction logic for SqlServerCpu.xaml
 	/// </summary>
 	public partial class SqlServerCpu : UserControl, IExcelExportable
 	{
-		private static Logger logger = LogManager.GetCurrentClassLogger();
+		private static Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
 		System.Windows.Visibility IExcelExportable.Visibility
 		{

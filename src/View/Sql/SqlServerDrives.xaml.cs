@@ -15,6 +15,7 @@ using quateRo.ViewModel.Sql;
 using quateRo.Properties;
 
 namespace quateRo.View.Sql;
+using Settings = quateRo.Properties.Settings;
 /// <summary>
 /// Interaction logic for SqlServerDrives.xaml
 /// This class is the UI on the 'Drives' tab for instances and databases

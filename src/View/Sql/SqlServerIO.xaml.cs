@@ -19,6 +19,7 @@ using System.Windows.Controls.Primitives;
 
 namespace quateRo.View.Sql
 {
+    using Settings = quateRo.Properties.Settings;
     /// <summary>
     /// Interaction logic for SqlServerIO.xaml
     /// </summary>

@@ -29,7 +29,7 @@ namespace quateRo.View.Sql
         private void Refresh_Click(object sender, RoutedEventArgs e)
         {
             SsrsVM vm = (SsrsVM)this.DataContext;
-            SqlServer server = vm.SqlServer;
+            priteZaCommon.Model.Sql.SqlServer server = vm.SqlServer;
             if (server.HasSsrs)
             {
                 RefreshData();
@@ -191,7 +191,7 @@ namespace quateRo.View.Sql
         private void RefreshSubs_Click(object sender, RoutedEventArgs e)
         {
             SsrsVM vm = (SsrsVM)this.DataContext;
-            SqlServer server = vm.SqlServer;
+            priteZaCommon.Model.Sql.SqlServer server = vm.SqlServer;
             if (server.HasSsrs)
             {
                 RefreshSubsData();

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using priteZaCommon;
-using priteZaCommon.Helper;
 using quateRo.ViewModel.Sql;
 using priteZaCommon.DTO.Sql;
 using priteZaCommon.Vm;

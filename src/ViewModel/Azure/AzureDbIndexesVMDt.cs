@@ -7,7 +7,6 @@ using System.Windows.Documents;
 using System.Threading.Tasks;
 using priteZaCommon;
 using priteZaCommon.Model.Sql;
-using priteZaCommon.Vm.Sql;
 using priteZaCommon.ModelExtended;
 using Infragistics.Windows.DataPresenter.ExcelExporter;
 using priteZaCommon.Model.Azure;

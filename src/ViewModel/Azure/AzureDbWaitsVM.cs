@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using Infragistics.DataPresenter;
 using priteZaCommon;
 using priteZaCommon.DTO.Sql;
-using priteZaCommon.Helper;
 using priteZaCommon.Interfaces;
 using priteZaCommon.Model.Sql;
 using priteZaCommon.Model.Ssh;

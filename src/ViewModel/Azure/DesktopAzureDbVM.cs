@@ -868,7 +868,7 @@ namespace quateRo.ViewModel.Azure
 
             this.ParentAzureServerVM.RefreshDbMeta(this);
 
-            ParentAzureServerVM.PoolsVm?.RefreshPools();
+            _parentDesktopAzureServerVm?.PoolsVm?.RefreshPools();
        
 
             #endregion

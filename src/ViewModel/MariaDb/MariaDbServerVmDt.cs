@@ -1,4 +1,3 @@
-using priteZaCommon.Vm.MariaDb;
 using quateRo.ViewModel.MySql;
 using System.Xml.Linq;
 

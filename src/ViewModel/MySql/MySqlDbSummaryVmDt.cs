@@ -20,7 +20,7 @@ namespace quateRo.ViewModel.MySql
     public class MySqlDbSummaryVmDt : TreeViewItemVM
     {
         bool _showSysDbs;
-        public MySqlServer.MySqlServer ServerModel { get; set; }
+        public priteZaCommon.Model.MySql.MySqlServer.MySqlServer ServerModel { get; set; }
         public AsyncObservableCollection<MySqlDbMetaData> DbMetaDataList { get; set; } = new AsyncObservableCollection<MySqlDbMetaData>();
         string _myServerPerms;
         string _hasViewServerState;
@@ -137,7 +137,7 @@ namespace quateRo.ViewModel.MySql
         {
         }
 
-        static Logger logger = LogManager.GetCurrentClassLogger();
+        static Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
 
     }

@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using CommunityToolkit.Mvvm.Input;
 using priteZaCommon.DTO;
-using priteZaCommon.Helper;
 using priteZaCommon.Model;
 using priteZaCommon.Util;
 using quateRo.ViewModel.MariaDb;

@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using priteZaCommon.DTO;
 using priteZaCommon.DTO.Sql;
-using priteZaCommon.Helper;
 using priteZaCommon.Model.Sql;
 using priteZaCommon.Util;
 using quateRo.Resources.Strings;

@@ -3,7 +3,6 @@ using priteZaCommon.Model;
 using priteZaCommon.Vm;
 using priteZaCommon.Model.Pg;
 using priteZaCommon.Vm.Pg;
-using priteZaCommon.Vm.Sql.SqlResultsVm;
 using NLog;
 
 namespace quateRo.ViewModel.Pg

@@ -8,7 +8,6 @@ using priteZaCommon.Model;
 using priteZaCommon.Vm;
 using priteZaCommon.Model.Pg;
 using priteZaCommon.Vm.Pg;
-using priteZaCommon.Vm.Sql.SqlResultsVm;
 using System.Windows;
 using System.Threading.Tasks;
 using NLog;

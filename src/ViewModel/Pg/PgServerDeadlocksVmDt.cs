@@ -1,7 +1,6 @@
 using priteZaCommon;
 using priteZaCommon.Model;
 using priteZaCommon.Model.Pg;
-using priteZaCommon.Utility;
 using priteZaCommon.Vm;
 using NLog;
 using System;
@@ -20,7 +19,7 @@ namespace quateRo.ViewModel.Pg
     public class PgServerDeadlocksVmDt : TreeViewItemVM
     {
         public PgServerVmDt ParentServerVm;
-        public PgServer.PgServerLog ServerLogModel;
+        public priteZaCommon.Model.Pg.PgServer.PgServerLog ServerLogModel;
         public PgDeadlock SelectedDeadlock { get; set; }
         public ObservableCollection<PgDeadlock> DeadLocksCollection { get; set; } = new ObservableCollection<PgDeadlock>();
         private bool hasRefreshed;

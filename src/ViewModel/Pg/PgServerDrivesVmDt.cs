@@ -1,7 +1,6 @@
 using priteZaCommon.Model;
 using priteZaCommon.Model.HostOs.Linux;
 using priteZaCommon.Model.Pg;
-using priteZaCommon.Utility;
 using priteZaCommon.Vm;
 using priteZaCommon.Vm.Base;
 using priteZaCommon.Vm.Pg;

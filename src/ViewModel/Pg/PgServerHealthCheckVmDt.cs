@@ -1,6 +1,5 @@
 using priteZaCommon.Model.HostOs;
 using priteZaCommon.Model.Pg;
-using priteZaCommon.Utility;
 using priteZaCommon.Vm;
 using System;
 using System.Collections.Generic;
@@ -10,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using priteZaCommon;
 using priteZaCommon.DTO.Sql;
-using priteZaCommon.Model.Pg.Dictionaries;
 using priteZaCommon.Vm.Pg;
 
 namespace quateRo.ViewModel.Pg;

@@ -1,6 +1,4 @@
 using priteZaCommon.Model.Pg;
-using priteZaCommon.Model.Pg.Dictionaries;
-using priteZaCommon.Utility;
 using priteZaCommon.Vm;
 using priteZaCommon.Vm.Abstract;
 using priteZaCommon.Vm.Pg;

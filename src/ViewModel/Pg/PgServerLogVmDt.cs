@@ -1,9 +1,7 @@
 using priteZaCommon;
 using priteZaCommon.DTO.Sql;
 using priteZaCommon.Model.Pg;
-using priteZaCommon.Model.Pg.Dictionaries;
 using priteZaCommon.Model.Pg.PgServer;
-using priteZaCommon.Utility;
 using priteZaCommon.Vm;
 using priteZaCommon.Vm.Pg;
 using NLog;

@@ -58,7 +58,7 @@ public class AlwaysOnVM : TreeViewItemVM
   }
 
 
-  private static Logger logger = LogManager.GetCurrentClassLogger();
+  private static Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
   private void SqlServerDataRefreshed(object? sender, EventArgs e)
   {

@@ -13,7 +13,6 @@ using FontAwesome.WPF;
 using Hardcodet.Wpf.TaskbarNotification;
 using LogicNP.CryptoLicensing;
 using quateRo.View;
-using priteZaCommon.Helper;
 
 
 namespace quateRo.ViewModel.Sql

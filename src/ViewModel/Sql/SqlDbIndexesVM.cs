@@ -12,7 +12,6 @@ using Dasync.Collections;
 using priteZaCommon;
 using priteZaCommon.DTO;
 using priteZaCommon.DTO.Sql;
-using priteZaCommon.LogManager;
 using priteZaCommon.Model;
 using priteZaCommon.Model.Abstract;
 using priteZaCommon.Model.Sql;

@@ -20,7 +20,7 @@ namespace quateRo.ViewModel.Sql
     /// </summary>
     public class SqlQueriesVM : TreeViewItemVM, IDbQueriesVM
     {
-        private static Logger _logger = LogManager.GetCurrentClassLogger();
+        private static Logger _logger = NLog.LogManager.GetCurrentClassLogger();
 
         private string _controlTitle;
 

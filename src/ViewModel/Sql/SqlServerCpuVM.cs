@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Threading;
 using priteZaCommon;
+using priteZaCommon.DTO;
 using priteZaCommon.Model;
 using priteZaCommon.Vm;
 

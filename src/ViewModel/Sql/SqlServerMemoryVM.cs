@@ -468,7 +468,7 @@ namespace quateRo.ViewModel.Sql
 
         private string _planCacheMb;
         private string _sql;
-        private static Logger _logger = LogManager.GetCurrentClassLogger();
+        private static Logger _logger = NLog.LogManager.GetCurrentClassLogger();
 
         private string _queryMemoryClerks;
         private string _queryMemoryCaches;

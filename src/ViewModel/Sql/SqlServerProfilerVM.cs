@@ -13,7 +13,7 @@ namespace quateRo.ViewModel.Sql
 {
     public class SqlServerProfilerVM : TreeViewItemVM
     {
-        protected static Logger _logger = LogManager.GetCurrentClassLogger();
+        protected static Logger _logger = NLog.LogManager.GetCurrentClassLogger();
         public IExEventsProducer ExEventsProducer { get; set; }
         public ExEvents ExEvents { get; set; }
         public SqlServerVMDt SqlServerVM { get; set; }

@@ -69,7 +69,7 @@ namespace quateRo.ViewModel.Sql
             Ssrs = new Ssrs(SqlServer);
             // Example: a display name of SRV1 gives the title "SRV1 - SSRS".
             _controlTitle = SqlServer.DisplayName + " - SSRS";
-            logger = LogManager.GetCurrentClassLogger();
+            logger = NLog.LogManager.GetCurrentClassLogger();
             // The server view model holds this handler until Dispose removes it.
             SqlServerVm.DataRefreshed += HandleSqlServerRefresh;
         }

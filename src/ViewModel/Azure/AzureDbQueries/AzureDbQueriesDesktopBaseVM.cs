@@ -1,4 +1,3 @@
-using priteZaCommon.Helper;
 using priteZaCommon.Vm;
 using NLog;
 using System.Windows;

@@ -1,0 +1,392 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Timers;
+using System.Xml.Linq;
+using priteZaCommon.Model;
+using priteZaCommon.Model.Azure;
+
+namespace priteZaCommon.Vm.Azure
+{
+    /// <summary>One point of the sessions chart of a database dashboard.</summary>
+    public class ConnectionsChartPoint
+    {
+        public DateTime Time { get; set; }
+        public double Sessions { get; set; }
+        public double Requests { get; set; }
+        public double Blocked { get; set; }
+        public double Blocking { get; set; }
+    }
+
+    /// <summary>
+    /// Tree node of one Azure SQL database: its model, the rolling averages of its counters (one
+    /// RollingAverage per counter name in RACountersDic, drawn as the ...RAList series) and its
+    /// settings from the servers file. In direct mode its timer refreshes the model.
+    /// </summary>
+    public class AzureDbVM : TreeViewItemVM, IHistoryLogger
+    {
+        private string _name;
+        private string _errorMessagesText;
+        private string _refreshMenuItemText;
+        private string _serverStatus;
+        private string _treeDisplayedStatus;
+        private bool _displayBusyIndicator;
+        private bool _isStoppedByUser;
+        private bool _isTickBusy;
+        protected string _stoppedIconPath;
+
+        public event EventHandler DataRefreshed;
+
+        public AzureDbVM()
+        {
+        }
+
+        /// <summary>Service mode: the derived node creates the model from the name.</summary>
+        public AzureDbVM(AzureServerVM parentAzureServerVM, string enabledIconPath, string disabledIconPath, bool isLiteMode)
+            : base(null, true, enabledIconPath, disabledIconPath, isLiteMode)
+        {
+            ParentAzureServerVM = parentAzureServerVM;
+            LogManager = parentAzureServerVM?.LogManager;
+            IsLicensed = parentAzureServerVM?.IsLicensed ?? false;
+            StartTimer();
+        }
+
+        /// <summary>Direct mode: wraps a model the server found and refreshes it on a timer.</summary>
+        public AzureDbVM(AzureDb database, AzureServerVM parentAzureServerVM, string localAppDataFolder, LogManager logManager,
+            string enabledIconPath, string disabledIconPath, bool isLiteMode)
+            : base(null, true, enabledIconPath, disabledIconPath, isLiteMode)
+        {
+            AzureDb = database;
+            ParentAzureServerVM = parentAzureServerVM;
+            LocalAppDataFolder = localAppDataFolder;
+            LogManager = logManager;
+            IsLicensed = parentAzureServerVM?.IsLicensed ?? false;
+            _name = database.Name;
+            AzureDb.DataRefreshed -= AzureDbDataRefreshed;
+            AzureDb.DataRefreshed += AzureDbDataRefreshed;
+            StartTimer();
+        }
+
+        private void StartTimer()
+        {
+            int secs = Math.Max(AzureDb?.RefreshIntervalSecs ?? ParentAzureServerVM?.Interval ?? 5, 1);
+            _timer = new Timer(secs * 1000) { AutoReset = true };
+            _timer.Elapsed += (s, e) => ConnectionCheckTimerElapsed(s, e);
+            _timer.Start();
+        }
+
+        #region properties
+
+        public AzureDb AzureDb { get; set; }
+        public AzureServerVM ParentAzureServerVM { get; set; }
+        public AzureDbActivityVM AzureDbActivityVM { get; set; }
+        public LogManager LogManager { get; set; }
+        public string LocalAppDataFolder { get; }
+        public bool IsLicensed { get; protected set; }
+        public MaintenanceWindows MaintenanceWindows { get; set; } = new MaintenanceWindows();
+
+        public string DbName => AzureDb?.Name ?? Name;
+        public string FullyQualifiedDbName => ParentAzureServerVM?.Name + "." + DbName;
+        public string UniqueLoggingName => AzureDb?.InstanceName;
+        public InstanceType InstanceType => InstanceType.AzureSql;
+
+        public Dictionary<string, RollingAverage> RACountersDic { get; } = new Dictionary<string, RollingAverage>();
+
+        public List<ConnectionsChartPoint> ChartDataConnections { get; } = new List<ConnectionsChartPoint>();
+        public double ConnectionMin { get; private set; }
+        public double ConnectionMax { get; private set; } = 10;
+
+        public string Name
+        {
+            get => _name;
+            set
+            {
+                if (_name == value) return;
+                _name = value;
+                OnPropertyChanged(nameof(Name));
+            }
+        }
+
+        public string ErrorMessagesText
+        {
+            get => _errorMessagesText;
+            set
+            {
+                if (_errorMessagesText == value) return;
+                _errorMessagesText = value;
+                OnPropertyChanged(nameof(ErrorMessagesText));
+            }
+        }
+
+        public string RefreshMenuItemText
+        {
+            get => _refreshMenuItemText;
+            set
+            {
+                if (_refreshMenuItemText == value) return;
+                _refreshMenuItemText = value;
+                OnPropertyChanged(nameof(RefreshMenuItemText));
+            }
+        }
+
+        public string ServerStatus
+        {
+            get => _serverStatus;
+            set
+            {
+                if (_serverStatus == value) return;
+                _serverStatus = value;
+                OnPropertyChanged(nameof(ServerStatus));
+            }
+        }
+
+        public string TreeDisplayedStatus
+        {
+            get => _treeDisplayedStatus;
+            set
+            {
+                if (_treeDisplayedStatus == value) return;
+                _treeDisplayedStatus = value;
+                OnPropertyChanged(nameof(TreeDisplayedStatus));
+            }
+        }
+
+        public bool DisplayBusyIndicator
+        {
+            get => _displayBusyIndicator;
+            set
+            {
+                if (_displayBusyIndicator == value) return;
+                _displayBusyIndicator = value;
+                OnPropertyChanged(nameof(DisplayBusyIndicator));
+            }
+        }
+
+        public bool IsStoppedByUser
+        {
+            get => _isStoppedByUser;
+            set
+            {
+                if (_isStoppedByUser == value) return;
+                _isStoppedByUser = value;
+                OnPropertyChanged(nameof(IsStoppedByUser));
+            }
+        }
+
+        public LinkedList<KeyValuePair<DateTime, double>> CpuMsRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> TotalReadsRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> TotalWritesRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> TransactionsSecRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> DtuCpuRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> DtuDataIoRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> DtuLogIoRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> DtuMemoryRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> SessionsTotalRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> SessionsActiveRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> SessionsBlockingRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> SessionsBlockedRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> BufferLazyWritesRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> BufferPageLookupsRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> BufferReadaheadPagesRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> PacketErrorsRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> PacketsReceivedRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> PacketsSentRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> IndexLookupsRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> IndexScansRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> IndexSeeksRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> IndexUpdatesRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> BatchRequestsRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> ReCompilationsRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> CompilationsRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> BulkCopyThroughputRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> BackupRestoreThroughputRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> DeadLocksRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> PhysicalMemoryInUseMbRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> BufferRatioRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> PlanRatioRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> WaitsMsRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> LogSizeRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> LogUsedRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> TempDbLogTotalRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> TempDbLogUsedRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> TempDbTotalRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> TempDbUsedRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> LogFlushWaitsSecRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> BufferTotalMbRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<KeyValuePair<DateTime, double>> ServerLatencyMsSecRAList { get; } = new LinkedList<KeyValuePair<DateTime, double>>();
+
+        #endregion
+
+        public void OnDataRefreshed(EventArgs e)
+        {
+            DataRefreshed?.Invoke(this, e);
+        }
+
+        /// <summary>The model refreshed: update the node and tell the listeners.</summary>
+        protected virtual void AzureDbDataRefreshed(object sender, EventArgs e)
+        {
+            UpdateCollections();
+            OnDataRefreshed(e);
+        }
+
+        protected virtual void ConnectionCheckTimerElapsed(object sender, ElapsedEventArgs e)
+        {
+            HandleDirectConnectionTick();
+        }
+
+        /// <summary>
+        /// One direct-mode tick: refreshes the model unless this database or its server is stopped
+        /// (by the user or disconnected) or unlicensed. Overlapping ticks are skipped.
+        /// </summary>
+        protected void HandleDirectConnectionTick()
+        {
+            if (_isTickBusy || AzureDb == null || IsStoppedByUser || !IsLicensed)
+            {
+                return;
+            }
+            if (ParentAzureServerVM != null && (ParentAzureServerVM.IsStoppedByUser || !ParentAzureServerVM.IsRefreshing))
+            {
+                return;
+            }
+            _isTickBusy = true;
+            try
+            {
+                if (_timer != null && AzureDb.RefreshIntervalSecs > 0 && Math.Abs(_timer.Interval - AzureDb.RefreshIntervalSecs * 1000) > 1)
+                {
+                    _timer.Interval = AzureDb.RefreshIntervalSecs * 1000;
+                }
+                AzureDb.RefreshData();
+                if (!AzureDb.IsConnected)
+                {
+                    SetUiStopped();
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex, "Azure db tick failed: " + AzureDb.InstanceName);
+            }
+            finally
+            {
+                _isTickBusy = false;
+            }
+        }
+
+        /// <summary>Adds the latest sessions sample to the chart (one hour kept) and rescales it.</summary>
+        public virtual void UpdateCollections()
+        {
+            if (AzureDb == null)
+            {
+                return;
+            }
+            var now = DateTime.Now;
+            lock (ChartDataConnections)
+            {
+                ChartDataConnections.Add(new ConnectionsChartPoint
+                {
+                    Time = now,
+                    Sessions = AzureDb.SessionRequests.Count,
+                    Requests = AzureDb.Requests.Count,
+                    Blocked = AzureDb.BlockedRequests.Count,
+                    Blocking = AzureDb.BlockingRequests.Count
+                });
+                ChartDataConnections.RemoveAll(x => x.Time < now.AddHours(-1));
+                ConnectionMin = 0;
+                ConnectionMax = Math.Max(10, Math.Ceiling(ChartDataConnections.Max(x => x.Sessions) * 1.1));
+            }
+        }
+
+        public virtual void CalculateRollingAverages()
+        {
+            foreach (var ra in RACountersDic.Values)
+            {
+                ra.Calculate();
+            }
+        }
+
+        protected virtual void SetUiRunning()
+        {
+            RefreshMenuItemText = "Stop Refreshing";
+            ServerStatus = "Running...";
+            TreeDisplayedStatus = "";
+            IconPath = _enabledIconPath;
+        }
+
+        protected virtual void SetUiStopped()
+        {
+            RefreshMenuItemText = "Start Refreshing";
+            ServerStatus = "Paused";
+            TreeDisplayedStatus = "(Paused)";
+            IconPath = _stoppedIconPath ?? _disabledIconPath;
+        }
+
+        protected virtual void ClearChildren()
+        {
+            Children.Clear();
+        }
+
+        public virtual AlerterVM GetAlerterVm()
+        {
+            return null;
+        }
+
+        /// <summary>Whether session queries return the whole batch text or only the statement.</summary>
+        public virtual void SetIncludeQueryFullQueryText(bool flag)
+        {
+            SetIncludeQueryFullQueryTextDirect(flag);
+        }
+
+        protected void SetIncludeQueryFullQueryTextDirect(bool flag)
+        {
+            if (AzureDb != null)
+            {
+                AzureDb.IncludeQueryFullQueryText = flag;
+            }
+        }
+
+        /// <summary>
+        /// Reads this database's element (Databases/Database[@Name]) of the parent server's
+        /// settings: refresh interval, stopped by user and maintenance windows.
+        /// </summary>
+        public void SetPropertiesFromServerConfigXml()
+        {
+            var dbXml = ParentAzureServerVM?.ServerConfigXml?.Element("Databases")?.Elements("Database")
+                .FirstOrDefault(x => (string)x.Attribute("Name") == DbName);
+            if (dbXml == null)
+            {
+                return;
+            }
+            if (int.TryParse((string)dbXml.Attribute("RefreshInterval"), out var interval) && interval > 0 && AzureDb != null)
+            {
+                AzureDb.RefreshIntervalSecs = interval;
+            }
+            if (bool.TryParse((string)dbXml.Attribute("StoppedByUser"), out var stopped))
+            {
+                IsStoppedByUser = stopped;
+            }
+            MaintenanceWindows = new MaintenanceWindows
+            {
+                DailyStartTime = (string)dbXml.Attribute("MaintWindowDailyStartTime"),
+                DailyDurationHours = ReadInt(dbXml, "MaintWindowDailyDurationHours"),
+                WeeklyDay = (string)dbXml.Attribute("MaintWindowWeeklyDay"),
+                WeeklyStartTime = (string)dbXml.Attribute("MaintWindowWeeklyStartTime"),
+                WeeklyDurationHours = ReadInt(dbXml, "MaintWindowWeeklyDurationHours")
+            };
+        }
+
+        private static int ReadInt(XElement element, string attributeName)
+        {
+            return int.TryParse((string)element.Attribute(attributeName), out var value) ? value : 0;
+        }
+
+        public override void Dispose()
+        {
+            if (AzureDb != null)
+            {
+                AzureDb.DataRefreshed -= AzureDbDataRefreshed;
+            }
+            DataRefreshed = null;
+            base.Dispose();
+        }
+    }
+}
