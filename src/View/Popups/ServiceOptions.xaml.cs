@@ -22,6 +22,7 @@ namespace quateRo.View.Popups
         private static Logger logger = LogManager.GetCurrentClassLogger();
         private MainWindow _mw;
         private string _emailError;
+        private BackgroundWorker _backgroundWorker;
 
 
 

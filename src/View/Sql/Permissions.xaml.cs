@@ -28,6 +28,7 @@ namespace quateRo.View.Sql
         private bool _wmiConnected = false;
 
         private SqlServerDt _sqlServer;
+        private BackgroundWorker _bgwRefresh;
 
         public Permissions()
         {
