@@ -5,7 +5,6 @@ using System.Net.Mail;
 using System.Threading.Tasks;
 using System.Windows;
 using NLog;
-using quateRo.Properties;
 
 namespace quateRo.View
 {
@@ -21,8 +20,8 @@ namespace quateRo.View
         public SendEmail()
         {
             InitializeComponent();
-            ToField.Text = Settings.Default.SMTPTo;
-            CCField.Text = Settings.Default.SMTPCc;
+            ToField.Text = Properties.Settings.Default.SMTPTo;
+            CCField.Text = Properties.Settings.Default.SMTPCc;
         }
 
         public void SetAttachment(string filePath)
@@ -35,7 +34,7 @@ namespace quateRo.View
 
         private async void SendButton_Click(object sender, RoutedEventArgs e)
         {
-            var s = Settings.Default;
+            var s = Properties.Settings.Default;
             if (string.IsNullOrEmpty(s.SMTPServer))
             {
                 ErrorText.Text = "Set up the SMTP server in the email settings first.";

@@ -1,6 +1,6 @@
 using System;
 using System.Windows;
-using priteZaCommon;
+using priteZaCommon.DTO;
 
 namespace quateRo.View
 {

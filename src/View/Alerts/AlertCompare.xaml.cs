@@ -9,6 +9,7 @@ using priteZaCommon.DTO;
 using quateRo.ViewModel;
 using quateRo.ViewModel.Sql;
 using NLog;
+using Trigger = priteZaCommon.DTO.Trigger;
 
 namespace quateRo.View.Alerts
 {
@@ -70,7 +71,7 @@ namespace quateRo.View.Alerts
     /// </summary>
     public partial class AlertCompare : MahApps.Metro.Controls.MetroWindow
     {
-        static NLog.Logger _logger = LogManager.GetCurrentClassLogger();
+        static NLog.Logger _logger = NLog.LogManager.GetCurrentClassLogger();
         List<string> AlertNames = new List<string>();
         List<ComparableTrigger> TriggerList = new List<ComparableTrigger>();
         List<DesktopAlerterVM> AlerterVMList = new List<DesktopAlerterVM>();

@@ -25,7 +25,7 @@ namespace quateRo.View.Alerts
     /// </summary>
     public partial class Alerts : UserControl
     {
-        private static readonly Logger logger = LogManager.GetCurrentClassLogger();
+        private static readonly Logger logger = NLog.LogManager.GetCurrentClassLogger();
         private DesktopAlerterVM _vm;
         private DesktopAlerterVM _historyLoadedFor;
         private string _historyFilter = "";

@@ -7,6 +7,7 @@ using priteZaCommon.DTO;
 using quateRo.View.Alerts;
 using quateRo.ViewModel;
 using quateRo.ViewModel.Sql;
+using Trigger = priteZaCommon.DTO.Trigger;
 
 namespace quateRo.View.Azure
 {

@@ -1,6 +1,5 @@
 using Infragistics.Controls.Charts;
 using Infragistics.Windows.Controls;
-using priteZaCommon.Util;
 using priteZaCommon.Vm;
 using quateRo.ViewModel;
 using NLog;

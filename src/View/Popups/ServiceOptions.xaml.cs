@@ -19,7 +19,7 @@ namespace quateRo.View.Popups
     /// </summary>
     public partial class ServiceOptions : MetroWindow
     {
-        private static Logger logger = LogManager.GetCurrentClassLogger();
+        private static Logger logger = NLog.LogManager.GetCurrentClassLogger();
         private MainWindow _mw;
         private string _emailError;
         private BackgroundWorker _backgroundWorker;

@@ -17,7 +17,7 @@ namespace quateRo.View.Settings
 	/// </summary>
 	public partial class CloudProviders : UserControl
     {
-        private static Logger logger = LogManager.GetCurrentClassLogger();
+        private static Logger logger = NLog.LogManager.GetCurrentClassLogger();
         private bool _loadingControls = true;
         private bool _isLoadingOptions;
         private bool _isTestingLogin;

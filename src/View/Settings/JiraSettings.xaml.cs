@@ -10,6 +10,8 @@ using System.Windows.Controls;
 
 namespace quateRo.View.Settings;
 
+using Settings = quateRo.Properties.Settings;
+
 /// <summary>
 /// Interaction logic for JiraSettings.xaml
 /// </summary>

@@ -10,7 +10,6 @@ using System.Xml.Linq;
 using Infragistics.Controls.Interactions;
 using priteZaCommon;
 using priteZaCommon.DTO;
-using priteZaCommon.Profiler;
 using priteZaCommon.Vm;
 using priteZaCommon.Vm.Azure;
 using quateRo.Properties;
@@ -33,6 +32,8 @@ using Visibility = System.Windows.Visibility;
 
 namespace quateRo.View.Sql
 {
+    using Settings = quateRo.Properties.Settings;
+
     /// <summary>
     /// Interaction logic for NewServerWizard.xaml
     /// </summary>
