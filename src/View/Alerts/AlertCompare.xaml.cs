@@ -9,6 +9,7 @@ using priteZaCommon.DTO;
 using quateRo.ViewModel;
 using quateRo.ViewModel.Sql;
 using NLog;
+using Trigger = priteZaCommon.DTO.Trigger;
 
 namespace quateRo.View.Alerts
 {

@@ -10,7 +10,6 @@ using System.Xml.Linq;
 using Infragistics.Controls.Interactions;
 using priteZaCommon;
 using priteZaCommon.DTO;
-using priteZaCommon.Profiler;
 using priteZaCommon.Vm;
 using priteZaCommon.Vm.Azure;
 using quateRo.Properties;
