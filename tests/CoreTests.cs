@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Xml.Linq;
 using priteZaCommon;
 using priteZaCommon.DTO;
 using priteZaCommon.DTO.Pg;
+using priteZaCommon.Model.Azure;
+using priteZaCommon.Vm;
 using Xunit;
 
 namespace quateRo.Tests
@@ -64,6 +68,56 @@ namespace quateRo.Tests
             Assert.False(new MaintenanceWindows { DailyStartTime = Start(3), DailyDurationHours = 2 }.IsCurrentTimeInWindow());
             Assert.False(new MaintenanceWindows { DailyStartTime = Start(1) }.IsCurrentTimeInWindow());
             Assert.True(new MaintenanceWindows { WeeklyDay = now.AddHours(-1).DayOfWeek.ToString(), WeeklyStartTime = Start(1), WeeklyDurationHours = 2 }.IsCurrentTimeInWindow());
+        }
+
+        [Fact]
+        public void LoggedAzureDatabaseSamplesComeBackAsItsHistory()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            var logs = new LogManager(folder, Path.Combine(folder, "none.db"), 100, 50, 10, null);
+            Exception error = null;
+            logs.ExceptionEmitted += (o, e) => error = e;
+            var db = new AzureDb("srv1/sales", new AzureServer { Name = "srv1" }, true) { AllSessionsCount = 7 };
+
+            logs.WriteAzureDatabaseLogDb(db);
+            logs.PopulateAvailableLogs();
+            var history = logs.GetAzureDatabaseHistory("srv1/sales", null, null, null, null);
+
+            Assert.Null(error);
+            Assert.Contains("srv1/sales (AzureSql)", logs.InstanceNames);
+            Assert.Equal(7, history.ListAllConnections.Single().Value);
+        }
+
+        private class CountingNode : TreeViewItemVM
+        {
+            public int Loads;
+
+            public CountingNode() : base(null, true)
+            {
+            }
+
+            public override System.Threading.Tasks.Task CallLoadChildren()
+            {
+                Loads++;
+                Children.Add(new TreeViewItemVM());
+                return base.CallLoadChildren();
+            }
+        }
+
+        [Fact]
+        public void LazyNodeLoadsItsChildrenOnceOnFirstExpand()
+        {
+            var node = new CountingNode();
+            Assert.Single(node.Children);
+            Assert.Equal(0, node.Loads);
+
+            node.IsExpanded = true;
+            node.IsExpanded = false;
+            node.IsExpanded = true;
+
+            Assert.Equal(1, node.Loads);
+            Assert.False(node.HasDummyChild);
+            Assert.Single(node.Children);
         }
     }
 }

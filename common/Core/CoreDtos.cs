@@ -11,15 +11,6 @@ namespace priteZaCommon
     [DataContract]
     public class MyException
     {
-        public MyException()
-        {
-        }
-
-        public MyException(string message)
-        {
-            Message = message;
-        }
-
         [DataMember] public string Message { get; set; }
     }
 }

@@ -199,6 +199,14 @@ namespace priteZaCommon.DTO
         /// Every metric series of the history, used to find the range the data covers.
         /// </summary>
         [DataMember] public List<List<KeyValuePair<DateTime, double>>> MetricsMasterList { get; set; } = new List<List<KeyValuePair<DateTime, double>>>();
+
+        /// <summary>
+        /// The sessions seen running at each logged minute, and those of them that were blocked.
+        /// (Their contract names differ from the member names, so the MySQL and PostgreSQL histories
+        /// can declare their own lists of these names.)
+        /// </summary>
+        [DataMember(Name = "ActiveQueries")] public List<BlockingQuery> ActiveQueriesList { get; set; } = new List<BlockingQuery>();
+        [DataMember(Name = "BlockingQueries")] public List<BlockingQuery> BlockingQueriesList { get; set; } = new List<BlockingQuery>();
     }
 
     /// <summary>

@@ -69,7 +69,6 @@ namespace priteZaCommon.DTO.Sql
 
     /// <summary>A row of sys.sysprocesses as the database connections view shows it.</summary>
     [DataContract]
-    [KnownType("GetKnownTypes")]
     public class Connection
     {
         [DataMember] public string spid { get; set; }
@@ -90,8 +89,6 @@ namespace priteZaCommon.DTO.Sql
         [DataMember] public long stmt_start { get; set; }
         [DataMember] public long stmt_end { get; set; }
         [DataMember] public string text { get; set; }
-
-        private static Type[] GetKnownTypes() => new Type[0];
     }
 
     /// <summary>A database file with its cumulative I/O (sys.master_files join sys.dm_io_virtual_file_stats).</summary>

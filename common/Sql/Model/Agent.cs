@@ -190,8 +190,8 @@ select ItemPath, UserName, Format, Parameters, TimeStart, TimeEnd, TimeDataRetri
 from dbo.ExecutionLog3 where TimeStart >= dateadd(hour, -@hours, getdate()) order by TimeStart desc",
                     new { hours = 24 }, commandTimeout: _sqlServer.QueryTimeoutSeconds).ToList();
                 SsrsActivesList = conn.Query<SsrsExecution>(@"
-select c.Path ItemPath, r.UserName, r.StartDate TimeStart, 'Running' Status
-from dbo.RunningJobs r left join dbo.Catalog c on c.Path = r.RequestPath",
+select r.RequestPath ItemPath, u.UserName, r.StartDate TimeStart, 'Running' Status
+from dbo.RunningJobs r left join dbo.Users u on u.UserID = r.UserId",
                     commandTimeout: _sqlServer.QueryTimeoutSeconds).ToList();
             }
 

@@ -45,9 +45,6 @@ namespace priteZaCommon.Model.Sql
 
         private QueryStore _queryStore;
         public bool HasRefreshed { get; set; }
-        public bool RequiresHadrData { get; set; }
-        public bool RequiresSummaryData { get; set; }
-        public List<string> Permissions { get; set; } = new List<string>();
 
         /// <summary>The parent's connection string with this database as the initial catalog.</summary>
         public string ConnectionString

@@ -91,7 +91,7 @@ select s.session_id SessionId, isnull(r.request_id, 0) RequestId, cast(isnull(r.
  cast(s.open_transaction_count as nvarchar(10)) SessionOpenTranCount, s.last_request_end_time LastRequestEndTime,
  cast(isnull(r.open_transaction_count, 0) as nvarchar(10)) OpenTranCount, isnull(r.start_time, s.last_request_start_time) StartTime,
  isnull(r.scheduler_id, 0) SchedulerId, cast(isnull(r.cpu_time, 0) as bigint) CpuTime, cast(isnull(r.total_elapsed_time, 0) as bigint) TotalElapsedTime,
- isnull(r.reads, 0) Reads, isnull(r.writes, 0) Writes, isnull(r.logical_reads, 0) LogicalReads, isnull(r.row_count, 0) RowCount,
+ isnull(r.reads, 0) Reads, isnull(r.writes, 0) Writes, isnull(r.logical_reads, 0) LogicalReads, isnull(r.row_count, 0) [RowCount],
  cast(isnull(r.granted_query_memory, 0) as bigint) GrantedQueryMemory, r.wait_type WaitType, cast(isnull(r.wait_time, 0) as bigint) WaitTime,
  r.last_wait_type LastWaitType, convert(nvarchar(130), r.plan_handle, 1) PlanHandle
 from sys.dm_exec_sessions s
@@ -211,6 +211,9 @@ from sys.dm_hadr_database_replica_states ds left join sys.dm_hadr_availability_r
                         await ReadAlwaysOn(conn);
                     if (HasSysJobs)
                         ActiveJobs = await Agent.ReadActiveJobs(conn, QueryTimeoutSeconds);
+                    ReadWindowsCounters();
+                    if (DetectDeadlockDetails && DeadLocksSec > 0)
+                        await Deadlocks.GetDeadLocksFromSql(QueryTimeoutSeconds);
 
                     RefreshCounter++;
                     ProcessIndexActivity(intervalSecs);
@@ -228,6 +231,33 @@ from sys.dm_hadr_database_replica_states ds left join sys.dm_hadr_availability_r
             finally
             {
                 OnDataRefreshed(EventArgs.Empty);
+            }
+        }
+
+        /// <summary>
+        /// Samples the host's disk and processor counters once they are connected (or asked for
+        /// through IncludeDriveCounters). A host without reachable counters just has none.
+        /// </summary>
+        private void ReadWindowsCounters()
+        {
+            try
+            {
+                if (PerfmonCounters == null)
+                    PerfmonCounters = new SqlServerCounters(MachineName, PerfmonInstanceName);
+                if (!PerfmonCounters.ServerCountersConnected && IncludeDriveCounters)
+                    PerfmonCounters.ConnectCounters(ProductYear);
+                if (!PerfmonCounters.ServerCountersConnected)
+                    return;
+                PerfmonCounters.ReadCounters();
+                PerfmonServerCountersConnected = true;
+                LogicalDriveCounters = PerfmonCounters.LogicalDrives.Cast<DriveCounters>().ToList();
+                PhysicalDriveCounters = PerfmonCounters.PhysicalDrives.Cast<DriveCounters>().ToList();
+                CpuCores = PerfmonCounters.Cores;
+            }
+            catch (Exception ex)
+            {
+                PerfmonServerCountersConnected = false;
+                logger.Warn(ex, "Windows counters of " + MachineName);
             }
         }
 
@@ -279,7 +309,8 @@ from sys.dm_hadr_database_replica_states ds left join sys.dm_hadr_availability_r
             DefaultTraceRunning = p.DefaultTraceRunning > 0;
             ProductYear = ProductYearFromVersion(ProductVersion);
             ProductName = "SQL Server " + (ProductYear > 0 ? ProductYear.ToString() : ProductVersion);
-            PerfmonInstanceName = InstanceName == "MSSQLSERVER" ? "SQLServer" : "MSSQL$" + InstanceName;
+            if (string.IsNullOrEmpty(PerfmonInstanceName))
+                PerfmonInstanceName = InstanceName == "MSSQLSERVER" ? "SQLServer" : "MSSQL$" + InstanceName;
             InstanceName = InstanceName.Trim();
 
             if (ProductYear >= 2017)
@@ -730,9 +761,7 @@ from sys.dm_hadr_database_replica_states ds left join sys.dm_hadr_availability_r
         /// <summary>Adds a SqlDb for each online database in DbProperties and drops those that are gone.</summary>
         public void SyncChildDbs()
         {
-            var current = DbProperties.Rows.Cast<DataRow>()
-                .Where(r => r["state_desc"] as string == "ONLINE")
-                .Select(r => r["name"] as string).ToList();
+            var current = OnlineDbNames();
             if (current.Count == 0)
                 return;
             lock (ChildDbsLock)
@@ -742,6 +771,13 @@ from sys.dm_hadr_database_replica_states ds left join sys.dm_hadr_availability_r
                 foreach (var name in current.Where(n => ChildSqlDbs.All(db => db.Name != n)))
                     ChildSqlDbs.Add(CreateSqlDb(name));
             }
+        }
+
+        private List<string> OnlineDbNames()
+        {
+            return DbProperties.Rows.Cast<DataRow>()
+                .Where(r => r["state_desc"] as string == "ONLINE")
+                .Select(r => r["name"] as string).ToList();
         }
 
         /// <summary>Creates the model of one database of this server.</summary>
@@ -817,6 +853,7 @@ from sys.dm_hadr_database_replica_states ds left join sys.dm_hadr_availability_r
 
             lock (DbPermsLock)
                 FillTable(DbPerms, rows, r => new object[] { r.db, r.perm });
+            SyncChildDbMembersFromPerms();
         }
 
         /// <summary>Ends a session with KILL; returns null on success, else the error text.</summary>

@@ -567,41 +567,44 @@ namespace priteZaCommon.Model.Sql
                 list.RemoveFirst();
         }
 
-        /// <summary>Asks every child database to collect its AlwaysOn state on its next refresh.</summary>
+        /// <summary>Makes every child database re-derive its AlwaysOn state on its next refresh.</summary>
         public void SetChildDbsRequireHadrData()
         {
-            lock (ChildDbsLock)
-            {
-                foreach (var db in ChildSqlDbs)
-                    db.RequiresHadrData = true;
-            }
+            MarkChildDbsForRefresh();
         }
 
-        /// <summary>Asks every child database to collect its summary figures on its next refresh.</summary>
+        /// <summary>Makes every child database re-derive its summary figures on its next refresh.</summary>
         public void SetChildDbsRequireSummaryData()
         {
+            MarkChildDbsForRefresh();
+        }
+
+        private void MarkChildDbsForRefresh()
+        {
             lock (ChildDbsLock)
             {
                 foreach (var db in ChildSqlDbs)
-                    db.RequiresSummaryData = true;
+                    db.MarkAsNeedsRefreshing();
             }
         }
 
-        /// <summary>Copies each database's rows of DbPerms into that database's Permissions.</summary>
+        /// <summary>
+        /// Adds a SqlDb for each database named in DbPerms (the databases this login can use)
+        /// that is not a child yet; while database properties are known, only online ones.
+        /// </summary>
         public void SyncChildDbMembersFromPerms()
         {
+            List<string> names;
             lock (DbPermsLock)
+                names = DbPerms.Rows.Cast<DataRow>().Select(r => r[0] as string).Where(n => !string.IsNullOrEmpty(n)).Distinct().ToList();
+            var online = OnlineDbNames();
+            if (online.Count > 0)
+                names = names.Where(online.Contains).ToList();
+            lock (ChildDbsLock)
+            lock (ChildSqlDbs)
             {
-                lock (ChildDbsLock)
-                {
-                    foreach (var db in ChildSqlDbs)
-                    {
-                        db.Permissions = DbPerms.Rows.Cast<DataRow>()
-                            .Where(r => string.Equals(r[0] as string, db.Name, StringComparison.OrdinalIgnoreCase))
-                            .Select(r => r[1] as string)
-                            .ToList();
-                    }
-                }
+                foreach (var name in names.Where(n => ChildSqlDbs.All(db => db.Name != n)))
+                    ChildSqlDbs.Add(CreateSqlDb(name));
             }
         }
 
@@ -609,7 +612,6 @@ namespace priteZaCommon.Model.Sql
 
         public virtual void Dispose()
         {
-            ExEvents = null;
             lock (ChildDbsLock)
             {
                 ChildSqlDbs.Clear();

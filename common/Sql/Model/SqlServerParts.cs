@@ -15,7 +15,7 @@ namespace priteZaCommon.Model.Sql
     /// Deadlocks of one server: those already known (from the service or the error log) and
     /// those read from the system_health session's ring buffer.
     /// </summary>
-    public class Deadlocks
+    public class Deadlocks : DTO.IDeadlocks
     {
         private static readonly Logger logger = NLog.LogManager.GetCurrentClassLogger();
         private readonly SqlServer _sqlServer;
@@ -149,7 +149,7 @@ from sys.dm_exec_session_wait_stats where session_id = @id order by wait_time_ms
             {
                 return conn.Query<LiveQueryNode>(@"
 select session_id SessionId, request_id RequestId, node_id NodeId, thread_id ThreadId, physical_operator_name PhysicalOperator,
- convert(nvarchar(130), plan_handle, 1) PlanHandle, row_count RowCount, estimate_row_count EstimateRowCount, close_time CloseTime
+ convert(nvarchar(130), plan_handle, 1) PlanHandle, row_count [RowCount], estimate_row_count EstimateRowCount, close_time CloseTime
 from sys.dm_exec_query_profiles where session_id = @spid and request_id = @requestId",
                     new { spid, requestId }, commandTimeout: _sqlServer.QueryTimeoutSeconds).ToList();
             }

@@ -70,7 +70,7 @@ namespace priteZaCommon.DTO
         public List<Partition> TablesPartitionList { get; private set; } = new List<Partition>();
 
         private const string Sql = @"
-select t.object_id ObjectId, s.name [Schema], t.name Name, sum(case when p.index_id < 2 then p.row_count else 0 end) Rows,
+select t.object_id ObjectId, s.name [Schema], t.name Name, sum(case when p.index_id < 2 then p.row_count else 0 end) [Rows],
  sum(p.reserved_page_count) * 8 / 1024.0 ReservedMb,
  sum(case when p.index_id < 2 then p.in_row_data_page_count + p.lob_used_page_count + p.row_overflow_used_page_count else 0 end) * 8 / 1024.0 DataMb,
  sum(case when p.index_id > 1 then p.used_page_count else 0 end) * 8 / 1024.0 IndexMb,
@@ -89,7 +89,7 @@ select f.name Constraint_Name, schema_name(ft.schema_id) FK_Schema, ft.name FK_T
 from sys.foreign_keys f join sys.foreign_key_columns k on k.constraint_object_id = f.object_id
 join sys.tables ft on ft.object_id = k.parent_object_id join sys.columns fc on fc.object_id = k.parent_object_id and fc.column_id = k.parent_column_id
 join sys.tables pt on pt.object_id = k.referenced_object_id join sys.columns pc on pc.object_id = k.referenced_object_id and pc.column_id = k.referenced_column_id;
-select p.object_id ObjectId, p.partition_number PartitionNumber, i.name IndexName, p.rows Rows, p.data_compression_desc DataCompression
+select p.object_id ObjectId, p.partition_number PartitionNumber, i.name IndexName, p.rows [Rows], p.data_compression_desc DataCompression
 from sys.partitions p join sys.tables t on t.object_id = p.object_id left join sys.indexes i on i.object_id = p.object_id and i.index_id = p.index_id;";
 
         /// <summary>Reads the tables, columns, foreign keys and partitions of the database, then links them.</summary>

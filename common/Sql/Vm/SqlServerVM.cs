@@ -82,10 +82,34 @@ namespace priteZaCommon.Vm.Sql
         public Timer ConnectionCheckTimer { get; set; }
         public bool IsInBackgroundSleepingMode { get; set; }
         public bool AllowClientHeavyServiceQueries { get; set; } = true;
-        public bool DetectDeadlockDetails { get; set; } = true;
+        private bool _detectDeadlockDetails = true;
+
+        /// <summary>Whether deadlock graphs are read when deadlocks occur; passed on to the model.</summary>
+        public bool DetectDeadlockDetails
+        {
+            get => _detectDeadlockDetails;
+            set
+            {
+                _detectDeadlockDetails = value;
+                if (ServerModel != null)
+                    ServerModel.DetectDeadlockDetails = value;
+            }
+        }
         public bool WriteAlerts { get; set; }
         public bool MasterEnableAlerts { get; set; } = true;
-        public string PerfmonInstanceOveride { get; set; }
+        private string _perfmonInstanceOveride;
+
+        /// <summary>A perfmon object prefix (e.g. "MSSQL$SALES") that replaces the one derived from the instance name.</summary>
+        public string PerfmonInstanceOveride
+        {
+            get => _perfmonInstanceOveride;
+            set
+            {
+                _perfmonInstanceOveride = value;
+                if (ServerModel != null && !string.IsNullOrEmpty(value))
+                    ServerModel.PerfmonInstanceName = value;
+            }
+        }
         public List<int> SampleFrequencyValues { get; set; }
         public Dictionary<string, RollingAverage> RACountersDic { get; protected set; } = new Dictionary<string, RollingAverage>();
 

@@ -74,16 +74,13 @@ namespace priteZaCommon.Vm.Sql
         /// <summary>True when the server's data comes from the service rather than from direct collection.</summary>
         public bool IsService => ParentSqlServerVM?.ServerModel != null && !ParentSqlServerVM.ServerModel.CollectsDirectly;
 
-        public string ExecutionsLabel { get; private set; }
-
         /// <summary>SQL Server 2005 keeps no trigger statistics, so its executions are procedures only.</summary>
         public void SetLabels()
         {
             var year = SqlDb?.ParentSqlServer?.ProductYear ?? 0;
             DisplayExecutionsSql2005Text = year > 0 && year <= 2005;
-            ExecutionsLabel = DisplayExecutionsSql2005Text ? "Procedure executions" : "Procedure and trigger executions";
-            OnPropertyChanged(nameof(ExecutionsLabel));
             OnPropertyChanged(nameof(DisplayExecutionsSql2005Text));
+            OnPropertyChanged(nameof(DisplayExecutionsLabels));
         }
 
         protected virtual void SqlDbDataRefreshed(object sender, EventArgs e)
@@ -157,8 +154,10 @@ namespace priteZaCommon.Vm.Sql
             List<SqlDb> dbs;
             lock (server.ChildSqlDbs)
                 dbs = server.ChildSqlDbs.ToList();
-            var lastBackups = server.Backups.Rows.Cast<DataRow>().ToDictionary(r => r["name"] as string,
-                r => r.IsNull("finish_date") ? (DateTime?)null : (DateTime)r["finish_date"]);
+            Dictionary<string, DateTime?> lastBackups;
+            lock (server.Backups)
+                lastBackups = server.Backups.Rows.Cast<DataRow>().GroupBy(r => r["name"] as string ?? "")
+                    .ToDictionary(g => g.Key, g => g.Where(r => !r.IsNull("finish_date")).Select(r => (DateTime?)(DateTime)r["finish_date"]).Max());
             foreach (var db in dbs.Where(d => ShowSysDbs || !SystemDbs.Contains(d.Name.ToLower())))
             {
                 var meta = DbMetaDataList.FirstOrDefault(x => x.Name == db.Name);

@@ -3,7 +3,6 @@ using System.Windows;
 using priteZaCommon.Model.Sql;
 using priteZaCommon;
 using priteZaCommon.DTO.Sql;
-using priteZaCommon.CustomAttributes;
 
 namespace quateRo.Model.Sql
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using priteZaCommon;
 using System.Xml.Linq;
 using System.Linq;
-using priteZaCommon.CustomAttributes;
 using priteZaCommon.DTO.Sql;
 using priteZaCommon.Model.Sql;
 

@@ -3,7 +3,6 @@ using priteZaCommon.DTO;
 using priteZaCommon.DTO.Sql;
 using priteZaCommon.Model;
 using priteZaCommon.Model.Sql;
-using priteZaCommon.Properties;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -13,7 +12,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Threading.Tasks;
-using priteZaCommon.DTO.Messages;
 using File = priteZaCommon.DTO.Sql.File;
 
 namespace quateRo.Model.Sql
@@ -27,6 +25,11 @@ namespace quateRo.Model.Sql
         public bool FailedGetProcesses;
         public SqlServerStatusResponse ServerResponse;
         private object _refreshServiceDataLock = new object();
+
+        public SqlServerDt(string name, int refreshIntervalSecs, string username, string password)
+            : base(name, refreshIntervalSecs, username, password)
+        {
+        }
 
         /// <summary>
         /// Dispose unhooks this instance from the service proxy so later broadcasts no longer reach

@@ -33,6 +33,7 @@ namespace quateRo.ViewModel.Sql
         public SqlServerVMDt SqlServerVm;
         public DataTable ErrorLog;
         public Dictionary<int, string> ErrorLogs;
+        private BackgroundWorker bgwReadErrorLog;
         public ErrorLogResponse ErrorLogData = new ErrorLogResponse();
         private string _errorFileFolder;
         public bool ErrorLogAccessible { get; set; }

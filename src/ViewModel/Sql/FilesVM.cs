@@ -19,7 +19,7 @@ namespace quateRo.ViewModel.Sql
         public SqlDb SqlDb;
         public SqlDbVM SqlDbVM;
         string _controlTitle;
-        public Files FilesModel;
+        public quateRo.Model.Sql.Files FilesModel;
         public DataTable FileListDt;
         public bool HasRefreshed;
 
@@ -48,7 +48,7 @@ namespace quateRo.ViewModel.Sql
 
             this.SqlDb = sqlDb;
             this.SqlDbVM = sqlDbVM;
-            FilesModel = new Files(sqlDb);
+            FilesModel = new quateRo.Model.Sql.Files(sqlDb);
 
             // The title reads "<database name> > Files" and is set only here, so it does not
             // change if the database is renamed later.

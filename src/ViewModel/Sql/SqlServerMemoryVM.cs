@@ -477,6 +477,9 @@ namespace quateRo.ViewModel.Sql
         /// Filled only by the local buffers query.
         /// </summary>
         public IDataReader BuffersDataReader;
+        public SqlCommand BuffersCommand;
+        private BackgroundWorker bgwBuffers;
+        private BackgroundWorker bgwCaches;
 
         private string _chartWorkSpaceTooltip;
         private string _chartServerMemoryTooltip;
