@@ -44,8 +44,8 @@ namespace quateRo.Tests
         {
             var server = new XElement("Server", new XAttribute("Name", "SRV1"), new XAttribute("DetectDeadlockDetails", "false"));
 
-            Assert.Equal("false", Helper.TryReadServerAttribute(server, "DetectDeadlockDetails", "true"));
-            Assert.Equal("true", Helper.TryReadServerAttribute(server, "Missing", "true"));
+            Assert.Equal("false", priteZaCommon.Helper.TryReadServerAttribute(server, "DetectDeadlockDetails", "true"));
+            Assert.Equal("true", priteZaCommon.Helper.TryReadServerAttribute(server, "Missing", "true"));
         }
 
         [Theory]
@@ -55,7 +55,7 @@ namespace quateRo.Tests
         [InlineData("srv.database.windows.net.db (AzureSql)", InstanceType.AzureSql)]
         public void LoggedInstanceNamesGiveTheirType(string name, InstanceType expected)
         {
-            Assert.Equal(expected, Helper.GetInstanceTypeFromInstanceName(name));
+            Assert.Equal(expected, priteZaCommon.Helper.GetInstanceTypeFromInstanceName(name));
         }
 
         [Fact]
