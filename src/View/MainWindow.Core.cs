@@ -290,6 +290,29 @@ namespace quateRo.View
             GlobalMetricsBar.IsEnabled = enabled;
         }
 
+        private void SlackSettings_Executed(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)
+        {
+            ShowSlackSettings();
+        }
+
+        private void WebHookSettings_Executed(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)
+        {
+            ShowWebHookSettings();
+        }
+
+        /// <summary>
+        /// Leaves the service, if connected, and offers to connect to one again.
+        /// </summary>
+        private async void DisAndConnectService_Executed(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)
+        {
+            if (App.IsConnectedToPriteZaService)
+            {
+                await DisconnectWcfProxy();
+                App.SetDisconnectedFromPritezaServer(null);
+            }
+            ShowConnectToPriteZaService();
+        }
+
         private void ShowStartupTipsBox()
         {
             FirstFlyout.IsOpen = true;
