@@ -12,9 +12,10 @@ using priteZaCommon;
 using priteZaCommon.DTO;
 using priteZaCommon.DTO.MySql;
 using priteZaCommon.DTO.Pg;
+using priteZaCommon.DTO.Sql;
 using priteZaCommon.Model.Sql;
 using priteZaCommon.Vm;
-using priteZaCommon.Vm.Abstract;
+using priteZaCommon.Vm.Base;
 using quateRo.ViewModel;
 using quateRo.ViewModel.Azure;
 using quateRo.ViewModel.Azure.AzureDbActivity;
@@ -89,6 +90,7 @@ namespace quateRo.View
         public DateTime? PerfHistoryRequestedStart;
         public DateTime? PerfHistoryRequestedEnd;
         public DateTime? PerfHistoryRequestedAlertTime;
+        public Alert PerfHistoryRequestedAlert;
         private List<HistoryInstanceDate> InstanceLoggedDaysList = new List<HistoryInstanceDate>();
         private List<string> _listLoggedInstances = new List<string>();
         private priteZaCommon.LogManager _logManager;
@@ -102,7 +104,7 @@ namespace quateRo.View
         public Alerts.Alerts Alerts1;
         public Reports Reports1;
         public SqlServerDashboard SqlServerDashboard1;
-        public NewServerWizard NewServerWizard1;
+        public Sql.NewServerWizard NewServerWizard1;
         public Sql.IndexMaintenanceDash IndexDash1;
         public AutoUpdateDialog AutoUpdateDialog1;
         public Sql.EstPlanPopoutWindow EstPlanPopoutWindow1;
@@ -110,7 +112,7 @@ namespace quateRo.View
         private Sql.AlwaysOn AlwaysOn1;
         private AzureCosts AzureCosts1;
         private Azure.AzureDb AzureDb1;
-        private Sql.AzureDbActivity AzureDbActivity1;
+        public Sql.AzureDbActivity AzureDbActivity1;
         private Sql.Deadlocks AzureDbDeadlocks1;
         private Sql.Indexes AzureDbIndexes1;
         private Azure.AzureDbLocks AzureDbLocks1;
@@ -131,7 +133,7 @@ namespace quateRo.View
         private Sql.IndexSchedules IndexSchedules1;
         private Sql.IndexTasksLive IndexTasksLive1;
         private Sql.IndexTreeDetails IndexTreeDetails1;
-        private Sql.Indexes Indexes1;
+        public Sql.Indexes Indexes1;
         private MetricsHub MetricsHub1;
         private HostDrives HostDrives1;
         private MySql.MySqlActivity MySqlActivity1;
@@ -140,7 +142,7 @@ namespace quateRo.View
         private MySql.MySqlInnoDb MySqlInnoDb1;
         private MySql.MySqlPermissions MySqlPermissions1;
         private MySql.MySqlQueries MySqlQueries1;
-        private MySql.MySqlServerDashboard MySqlServer1;
+        public MySql.MySqlServerDashboard MySqlServer1;
         private MySql.MySqlServerIo MySqlServerIo1;
         private MySql.MySqlServerMemory MySqlServerMemory1;
         private PerfTuningDash PerfTuningDash1;
@@ -151,7 +153,7 @@ namespace quateRo.View
         private Pg.PgDeadlocks PgDeadlocks1;
         private Pg.PgPermissions PgPermissions1;
         private Pg.PgQueries PgQueries1;
-        private Pg.PgServerDashboard PgServer1;
+        public Pg.PgServerDashboard PgServer1;
         private Pg.PgServerIo PgServerIo1;
         private Pg.PgServerLog PgServerLog1;
         private Pg.PgServerSettings PgServerSettings1;
@@ -160,23 +162,23 @@ namespace quateRo.View
         private HealthChecks SqlDbHealthCheck1;
         private Sql.SqlDbLocks SqlDbLocks1;
         private Sql.SqlDbMemory SqlDbMemory1;
-        private Sql.SqlDbQueries SqlDbQueries1;
+        public Sql.SqlDbQueries SqlDbQueries1;
         private Sql.SqlDbQueryStore SqlDbQueryStore1;
         private Sql.SqlDbSummary SqlDbSummary1;
         private Sql.SqlLoginPermissions SqlLoginPermissions1;
-        private Sql.SqlQueries SqlQueries1;
-        private Sql.SqlServerActivity SqlServerActivity1;
-        private Sql.SqlServerCpu SqlServerCpu1;
+        public Sql.SqlQueries SqlQueries1;
+        public Sql.SqlServerActivity SqlServerActivity1;
+        public Sql.SqlServerCpu SqlServerCpu1;
         private HealthChecks SqlServerHealthCheck1;
         private Sql.SqlServerIO SqlServerIO1;
-        private Sql.SqlServerMemory SqlServerMemory1;
+        public Sql.SqlServerMemory SqlServerMemory1;
         private Sql.SqlServerProfiler SqlServerProfiler1;
         private Sql.Ssrs Ssrs1;
         private Sql.Tables Tables1;
         private Sql.TranLog TranLog1;
         private Sql.Waits Waits1;
 
-        private Settings.SettingsContainer SettingsContainer1;
+        public Settings.SettingsContainer SettingsContainer1;
         private Settings.DesktopApplication DesktopApp1;
         private Settings.DesktopEmail DesktopEmail1;
         private Settings.EmailUsers EmailUsers1;
@@ -208,6 +210,11 @@ namespace quateRo.View
 
             _wcfConnectionCheckTimer.Elapsed += HandleMinidbaServiceConnectivity;
         }
+
+        /// <summary>
+        /// True once the window is loaded; views ask before they load history.
+        /// </summary>
+        public bool HasLoaded => IsLoaded;
 
         public string SelectedSqlHistoryTimeFrame
         {
@@ -347,14 +354,14 @@ namespace quateRo.View
             HideDashboards(Enterprise1);
         }
 
-        private void ShowEnterpriseAlerts()
+        public void ShowEnterpriseAlerts()
         {
             SetLiveControlToHide();
             ShowEnterpriseDashboard();
             Enterprise1.TabCurrent.IsSelected = true;
         }
 
-        private async Task ViewConnectivityLog()
+        public async Task ViewConnectivityLog()
         {
             await LauncConnectivityLog_OnClick(this, null);
         }
@@ -375,7 +382,7 @@ namespace quateRo.View
 
         #region SQL Server nodes
 
-        private async void ShowCpu()
+        public async void ShowCpu()
         {
             App.AddFeatureUse("Cpu");
             var vm = (SqlServerCpuVM)GetFirstTreeviewSelectedItem();
@@ -400,7 +407,7 @@ namespace quateRo.View
             await SqlServerCpu1.UpdateYAxis();
         }
 
-        private void ShowServerMemory()
+        public void ShowServerMemory()
         {
             App.AddFeatureUse("ServerMemory");
             var vm = (SqlServerMemoryVM)GetFirstTreeviewSelectedItem();
@@ -425,7 +432,7 @@ namespace quateRo.View
             SqlServerMemory1.LoadUi();
         }
 
-        private async Task ShowServerIo()
+        public async Task ShowServerIo()
         {
             App.AddFeatureUse("ServerIo");
             var vm = (SqlServerIOVM)GetFirstTreeviewSelectedItem();
@@ -474,10 +481,13 @@ namespace quateRo.View
             Drives1.LoadUi();
         }
 
-        private async void ShowSqlActivity()
+        /// <summary>
+        /// Shows the given server's activity, or that of the selected activity node.
+        /// </summary>
+        public async Task ShowSqlActivity(TreeViewItemVM activityVm = null)
         {
             App.AddFeatureUse("SqlActivity");
-            var vm = (SqlServerActivityVM)GetFirstTreeviewSelectedItem();
+            var vm = (SqlServerActivityVM)(activityVm ?? GetFirstTreeviewSelectedItem());
             if (SqlServerActivity1 == null)
             {
                 SqlServerActivity1 = new Sql.SqlServerActivity { DataContext = null };
@@ -504,7 +514,7 @@ namespace quateRo.View
             await SqlServerActivity1.RefreshManualIfRequired();
         }
 
-        private async Task ShowDeadlocks()
+        public async Task ShowDeadlocks()
         {
             App.AddFeatureUse("Deadlocks");
             var vm = (SqlServerDeadlocksVM)GetFirstTreeviewSelectedItem();
@@ -538,7 +548,7 @@ namespace quateRo.View
         /// Shows a database's dashboard, and records the database as clicked so that its server
         /// refreshes it first.
         /// </summary>
-        private void BindSqlDbVmToDashboard(SqlDbVM sqlDbVm)
+        public void BindSqlDbVmToDashboard(SqlDbVM sqlDbVm)
         {
             if (SqlDbDashboard1 == null)
             {
@@ -594,10 +604,13 @@ namespace quateRo.View
 
         #region Azure SQL database nodes
 
-        private async void ShowAzureDbActivity()
+        /// <summary>
+        /// Shows the given Azure database's activity, or that of the selected activity node.
+        /// </summary>
+        public void ShowAzureDbActivity(TreeViewItemVM activityVm = null)
         {
             App.AddFeatureUse("AzureDbActivity");
-            var vm = (AzureDbActivityDesktopBaseVM)GetFirstTreeviewSelectedItem();
+            var vm = (AzureDbActivityDesktopBaseVM)(activityVm ?? GetFirstTreeviewSelectedItem());
             if (AzureDbActivity1 == null)
             {
                 AzureDbActivity1 = new Sql.AzureDbActivity { DataContext = null };
@@ -619,6 +632,27 @@ namespace quateRo.View
             HideDashboards(AzureDbActivity1);
             AzureDbActivity1.LoadUi();
             AzureDbActivity1.RefreshManualIfRequired();
+        }
+
+        public void ShowAzureDbMemory(AzureDbMemoryDesktopVM vm)
+        {
+            App.AddFeatureUse("AzureDbMemoryVM");
+            if (AzureDbMemory1 == null)
+            {
+                AzureDbMemory1 = new Azure.AzureDbMemory { DataContext = null };
+                AddControlToMainWindow(AzureDbMemory1);
+            }
+
+            if (AzureDbMemory1.DataContext != vm)
+            {
+                AzureDbMemory1.DataContext = vm;
+                vm.AzureDb.DataRefreshed += AzureDbMemory1.HandleDbRefresh;
+            }
+
+            vm.DisplayAverages = App.ShowHourBaseline;
+            HideDashboards(AzureDbMemory1);
+            AzureDbMemory1.SetYAxis(false);
+            AzureDbMemory1.LoadUi();
         }
 
         private void ShowAzureDbQueries()
@@ -686,7 +720,7 @@ namespace quateRo.View
 
         #region MySQL, MariaDB and PostgreSQL nodes
 
-        private void BindMySqlServerVmToDashboard(MySqlServerVmDt vm)
+        public void BindMySqlServerVmToDashboard(MySqlServerVmDt vm)
         {
             App.AddFeatureUse("MySqlServerDash");
             if (MySqlServer1 == null)
@@ -745,7 +779,7 @@ namespace quateRo.View
             await vm.RefreshSessionsAsync();
         }
 
-        private void BindPgServerVmToDashboard(PgServerVmDt vm)
+        public void BindPgServerVmToDashboard(PgServerVmDt vm)
         {
             App.AddFeatureUse("PgServerDash");
             if (PgServer1 == null)
