@@ -23,6 +23,8 @@ using priteZaCommon.Vm;
 using quateRo.Infrastructure;
 using quateRo.ViewModel;
 using quateRo.ViewModel.Azure;
+using quateRo.ViewModel.Azure.AzureDbActivity;
+using quateRo.ViewModel.Azure.AzureDbQueries;
 using quateRo.ViewModel.MariaDb;
 using quateRo.ViewModel.MySql;
 using quateRo.ViewModel.Pg;

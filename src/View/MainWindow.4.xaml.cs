@@ -18,6 +18,7 @@ using priteZaCommon;
 using priteZaCommon.MySql;
 using priteZaCommon.Sql;
 using priteZaCommon.Vm;
+using priteZaCommon.Vm.Azure;
 using quateRo.View.Alerts;
 using quateRo.View.Azure;
 using quateRo.View.MySql;
@@ -700,7 +701,7 @@ namespace quateRo.View
         {
             foreach (TreeViewItemVM vmChild in vm.Children)
             {
-                if (vmChild.GetType().Name == nameof(AzureServerHealthCheckVM))
+                if (vmChild.GetType().Name == nameof(AzureDbHealthCheckVMDt))
                 {
                     var vmChild2 = (AzureDbHealthCheckVMDt)vmChild;
 

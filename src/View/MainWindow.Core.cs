@@ -688,10 +688,7 @@ namespace quateRo.View
             if (AzureDbTables1.DataContext != vm)
             {
                 AzureDbTables1.DataContext = vm;
-                if (AzureDbTables1.BgWorker.IsBusy == false)
-                {
-                    AzureDbTables1.Refresh();
-                }
+                AzureDbTables1.Refresh();
             }
 
             HideDashboards(AzureDbTables1);
