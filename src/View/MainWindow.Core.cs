@@ -133,7 +133,6 @@ namespace quateRo.View
         private Sql.IndexSchedules IndexSchedules1;
         private Sql.IndexTasksLive IndexTasksLive1;
         private Sql.IndexTreeDetails IndexTreeDetails1;
-        public Sql.Indexes Indexes1;
         private MetricsHub MetricsHub1;
         private HostDrives HostDrives1;
         private MySql.MySqlActivity MySqlActivity1;
@@ -162,7 +161,6 @@ namespace quateRo.View
         private HealthChecks SqlDbHealthCheck1;
         private Sql.SqlDbLocks SqlDbLocks1;
         private Sql.SqlDbMemory SqlDbMemory1;
-        public Sql.SqlDbQueries SqlDbQueries1;
         private Sql.SqlDbQueryStore SqlDbQueryStore1;
         private Sql.SqlDbSummary SqlDbSummary1;
         private Sql.SqlLoginPermissions SqlLoginPermissions1;
@@ -174,7 +172,6 @@ namespace quateRo.View
         public Sql.SqlServerMemory SqlServerMemory1;
         private Sql.SqlServerProfiler SqlServerProfiler1;
         private Sql.Ssrs Ssrs1;
-        private Sql.Tables Tables1;
         private Sql.TranLog TranLog1;
         private Sql.Waits Waits1;
 
@@ -192,6 +189,52 @@ namespace quateRo.View
         private Settings.JiraSettings JiraSettings1;
         private Settings.WebProxySettings WebProxySettings1;
         private Settings.ServerSecuritySettings ServerSecuritySettings1;
+
+        private Sql.Indexes _indexes1;
+        private Sql.SqlDbQueries _sqlDbQueries1;
+        private Sql.Tables _tables1;
+
+        /// <summary>
+        /// While a database's index scan runs, the explorer keeps that node selected.
+        /// </summary>
+        public Sql.Indexes Indexes1
+        {
+            get { return _indexes1; }
+            set
+            {
+                _indexes1 = value;
+                _indexes1.IndexScanStarted += HandleDisableIndexNodes;
+                _indexes1.IndexScanComplete += HandleEnableIndexNodes;
+            }
+        }
+
+        /// <summary>
+        /// While a database's queries load, the explorer keeps that node selected.
+        /// </summary>
+        public Sql.SqlDbQueries SqlDbQueries1
+        {
+            get { return _sqlDbQueries1; }
+            set
+            {
+                _sqlDbQueries1 = value;
+                _sqlDbQueries1.QueryScanStarted += HandleDisableQueryNodes;
+                _sqlDbQueries1.QueryScanComplete += HandleEnableQueryNodes;
+            }
+        }
+
+        /// <summary>
+        /// While a database's tables load, the explorer keeps that node selected.
+        /// </summary>
+        private Sql.Tables Tables1
+        {
+            get { return _tables1; }
+            set
+            {
+                _tables1 = value;
+                _tables1.QueryScanStarted += HandleDisableTableNodes;
+                _tables1.QueryScanComplete += HandleEnableTableNodes;
+            }
+        }
 
         #endregion
 
