@@ -327,17 +327,12 @@ namespace quateRo.View
         }
 
         /// <summary>
-        /// Enables what the edition allows: without the service, the Lite edition gets no alerts,
-        /// history, index maintenance or tuning.
+        /// What the edition gates without the service (alerts, history, reports, tuning) is reached
+        /// through commands: after a connection change they re-read whether they can run.
         /// </summary>
         private void UpdateNonLiteEditionUi()
         {
-            var enabled = !CheckIsLiteNoService(false);
-            AlertsButton.IsEnabled = enabled && App.EngineVersion != App.EngineVersionEnum.Developer;
-            PerformanceHistoryBar.IsEnabled = enabled;
-            IndexesBar.IsEnabled = enabled;
-            PerformanceTuningBar.IsEnabled = enabled;
-            GlobalMetricsBar.IsEnabled = enabled;
+            System.Windows.Input.CommandManager.InvalidateRequerySuggested();
         }
 
         private void SlackSettings_Executed(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)
