@@ -17,6 +17,7 @@ using NLog;
 using priteZaCommon;
 using priteZaCommon.Sql;
 using priteZaCommon.Vm;
+using priteZaCommon.Vm.Azure;
 using quateRo.View.Alerts;
 using quateRo.View.Azure;
 using quateRo.View.MySql;
@@ -699,7 +700,7 @@ namespace quateRo.View
         {
             foreach (TreeViewItemVM vmChild in vm.Children)
             {
-                if (vmChild.GetType().Name == nameof(AzureServerHealthCheckVM))
+                if (vmChild.GetType().Name == nameof(AzureDbHealthCheckVMDt))
                 {
                     var vmChild2 = (AzureDbHealthCheckVMDt)vmChild;
 
