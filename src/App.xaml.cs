@@ -22,6 +22,7 @@ using Microsoft.ApplicationInsights;
 using NLog;
 using priteZaCommon;
 using priteZaCommon.DTO;
+using priteZaCommon.Interfaces;
 using priteZaCommon.Model.Sql;
 using priteZaCommon.Vm;
 using quateRo.Model;
@@ -178,9 +179,9 @@ namespace quateRo
             priteZaCommon.TriggerManager.DataFolder = LocalAppDataFolder;
             TriggerManager = priteZaCommon.TriggerManager.Instance;
             AlertsDb = AlertsDbFile.Open(LocalAppDataFolder);
-            IndexManager = new priteZaCommon.Sql.IndexManager(LocalAppDataFolder + "\\Index Jobs\\");
+            IndexManager = new priteZaCommon.Sql.IndexManager(LocalAppDataFolder + "\\Index Jobs\\", AITelemetry);
             QueryStoreManager = new priteZaCommon.Sql.QueryStoreManager();
-            ExEventManager = new priteZaCommon.Sql.ExEventManager();
+            ExEventManager = new priteZaCommon.ExEventManager();
 
             SplashWindow.AddMessage("Opening main window");
             Mw = new MainWindow();
@@ -221,9 +222,9 @@ namespace quateRo
             IsConnectedToPriteZaService = false;
             DisconnectedFromPriteZaServiceWithExceptionMessage = message;
             TriggerManager = priteZaCommon.TriggerManager.Instance;
-            IndexManager = new priteZaCommon.Sql.IndexManager(LocalAppDataFolder + "\\Index Jobs\\");
+            IndexManager = new priteZaCommon.Sql.IndexManager(LocalAppDataFolder + "\\Index Jobs\\", AITelemetry);
             QueryStoreManager = new priteZaCommon.Sql.QueryStoreManager();
-            ExEventManager = new priteZaCommon.Sql.ExEventManager();
+            ExEventManager = new priteZaCommon.ExEventManager();
         }
 
         #region Logging and usage
@@ -268,6 +269,26 @@ namespace quateRo
         {
             if (!Settings.Default.ReportAnonymizedMetrics) return;
             AITelemetry.GetMetric(name).TrackValue(value);
+        }
+
+        #endregion
+
+        #region Metrics hub
+        // The SQL metrics hub is the maker's web service, which this program can't reach: these
+        // stand in for it. Nothing is gathered or sent, so the hub reports no usage data.
+
+        public static void GenerateUsageStats()
+        {
+        }
+
+        public static void SubmitSqlUsageStats()
+        {
+            logger.Info("No SQL metrics hub to submit usage statistics to");
+        }
+
+        public static bool HasExistingSqlUsageStats()
+        {
+            return false;
         }
 
         #endregion

@@ -5,7 +5,6 @@ using Infragistics.Controls.Schedules;
 using Infragistics.Documents.Parsing;
 using Microsoft.Win32;
 using priteZaCommon;
-using priteZaCommon.DTO.Lite;
 using priteZaCommon.DTO.Sql;
 using priteZaCommon.Model.MySql;
 using priteZaCommon.Model.Sql;

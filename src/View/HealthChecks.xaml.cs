@@ -14,7 +14,6 @@ using Infragistics.Controls.Grids;
 using Infragistics.Controls.Menus;
 using Infragistics.Windows.Editors;
 using System.Windows.Shapes;
-using priteZaCommon.Util;
 using priteZaCommon.Vm;
 using quateRo.ViewModel.Sql;
 using priteZaCommon.Vm.Azure;

@@ -1,6 +1,5 @@
 using priteZaCommon;
 using priteZaCommon.Model;
-using priteZaCommon.Utility;
 
 namespace quateRo.View
 {

@@ -22,7 +22,6 @@ using Infragistics.Windows.DockManager;
 using MahApps.Metro.Controls;
 using priteZaCommon;
 using priteZaCommon.DTO;
-using priteZaCommon.Report;
 using priteZaCommon.Vm;
 using quateRo.View.Alerts;
 using quateRo.View.Settings;
@@ -35,13 +34,9 @@ using NLog;
 using Hardcodet.Wpf.TaskbarNotification;
 using Infragistics.Windows.Reporting;
 using Infragistics.Windows.Reports;
-using priteZaCommon.Html;
 using priteZaCommon.Models;
-using priteZaCommon.Pg;
 using Path = System.IO.Path;
 using quateRo.View.Pg;
-using priteZaCommon.Mysql;
-using priteZaCommon.Pg.Pg;
 
 namespace quateRo.View
 {

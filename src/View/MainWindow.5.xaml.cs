@@ -1,11 +1,8 @@
 using FontAwesome.WPF;
 using Infragistics.Windows.DataPresenter.Events;
 using priteZaCommon;
-using priteZaCommon.Azure.View;
-using priteZaCommon.Controls;
 using priteZaCommon.DTO;
 using priteZaCommon.Model;
-using priteZaCommon.MsSqlHelpers;
 using priteZaCommon.Vm;
 using priteZaCommon.Vm.Azure;
 using priteZaCommon.Vm.MySql;

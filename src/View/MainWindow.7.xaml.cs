@@ -11,9 +11,6 @@ using Infragistics.Windows.DataPresenter;
 using Infragistics.Windows.OutlookBar;
 using Infragistics.Windows.Themes;
 using priteZaCommon;
-using priteZaCommon.Informant;
-using priteZaCommon.db;
-using priteZaCommon.model;
 using priteZaCommon.Vm;
 using priteZaCommon.Vm.Azure;
 using quateRo.ViewModel;
@@ -23,7 +20,6 @@ using quateRo.ViewModel.Pg;
 using quateRo.ViewModel.Sql;
 using NLog;
 using HistoryInstanceDate = priteZaCommon.DTO.HistoryInstanceDate;
-using ServerGroup = priteZaCommon.ViewModel.server.ServerGroup;
 
 namespace quateRo.View
 {

@@ -13,7 +13,6 @@ using Microsoft.Win32;
 using priteZaCommon;
 using priteZaCommon.DTO.MySql;
 using priteZaCommon.DTO.Pg;
-using priteZaCommon.Model.DbWait;
 using priteZaCommon.Model.Pg;
 using quateRo.Model;
 using NLog;
@@ -24,7 +23,6 @@ namespace quateRo.View
     public partial class Reports : UserControl
     {
 
-        static Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
         private void LoadExistingButton_Click(object sender, RoutedEventArgs e)
         {
@@ -343,7 +341,7 @@ namespace quateRo.View
             await RunReport();
         }
 
-        private async Task RunReport()
+        public async Task RunReport()
         {
 
 

@@ -12,10 +12,8 @@ using System.Windows.Input;
 using Infragistics.Documents.Excel;
 using Infragistics.Windows.DataPresenter;
 using priteZaCommon;
-using priteZaCommon.CollectorService;
 using priteZaCommon.DTO;
 using priteZaCommon.DTO.Sql;
-using priteZaCommon.DTO.Tables;
 using NLog;
 namespace quateRo.View
 {

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using Infragistics.Documents.Excel;
 using quateRo.ViewModel.MySql;
 using NLog;
-using priteZaCommon.Code;
 using System.Drawing;
 
 namespace quateRo.View

@@ -5,7 +5,6 @@ using priteZaCommon.DTO.Sql;
 using priteZaCommon.Model;
 using priteZaCommon.Model.Azure;
 using priteZaCommon.Model.MySql.Dapper;
-using priteZaCommon.Utility;
 using priteZaCommon.Vm;
 using quateRo.ViewModel.Azure;
 using quateRo.ViewModel.Azure.AzureDbQueries;

@@ -1,5 +1,4 @@
 using Infragistics.Documents.Excel;
-using priteZaCommon.Service.Ag;
 using priteZaCommon.DTO;
 using priteZaCommon.DTO.Sql;
 using priteZaCommon.Vm;
@@ -507,14 +506,6 @@ namespace quateRo.View
                 logger.Error(ex);
                 App.EnqueueException(ex);
             }
-        }
-
-        /// <summary>
-        /// async void is needed to match the event handler signature.
-        /// </summary>
-        private async void RunReportButton_Click(object sender, System.Windows.RoutedEventArgs e)
-        {
-            await RunReport();
         }
     }
 }

@@ -15,7 +15,6 @@ using priteZaCommon;
 using priteZaCommon.DTO;
 using priteZaCommon.Interfaces;
 using priteZaCommon.Model;
-using priteZaCommon.ServerProxy;
 using priteZaCommon.Vm;
 using priteZaCommon.Helpers;
 using quateRo.ViewModel;

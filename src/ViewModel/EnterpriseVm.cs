@@ -14,7 +14,6 @@ using priteZaCommon.DTO;
 using priteZaCommon.Helpers;
 using priteZaCommon.Interfaces;
 using priteZaCommon.Model;
-using priteZaCommon.Model.AWS;
 using priteZaCommon.Model.Azure;
 using priteZaCommon.Vm;
 using quateRo.Properties;

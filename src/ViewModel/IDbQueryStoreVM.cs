@@ -1,6 +1,5 @@
 using priteZaCommon;
 using priteZaCommon.Model;
-using priteZaCommon.Utility;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Threading.Tasks;

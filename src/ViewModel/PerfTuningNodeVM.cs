@@ -1,5 +1,4 @@
 using priteZaCommon;
-using priteZaCommon.DAL.Dt;
 using priteZaCommon.DTO.Azure;
 using priteZaCommon.DTO.Sql;
 using priteZaCommon.Model;

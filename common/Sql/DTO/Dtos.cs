@@ -123,13 +123,6 @@ namespace priteZaCommon.DTO
         [DataMember] public string Password { get; set; }
     }
 
-    /// <summary>A text filter on a grid's rows.</summary>
-    public class RowsFilter
-    {
-        public string ColumnName { get; set; }
-        public string Text { get; set; }
-    }
-
     public class GotDbSchemaArgs : EventArgs
     {
         public List<FragmentIndex> Indexes { get; set; }

@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using Infragistics.Controls.Charts;
 using LogicNP;
 using priteZaCommon;
-using priteZaCommon.AzureSql;
 using quateRo.ViewModel.Azure;
 using NLog;
 using System;

@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Windows.Navigation;
 using System.Windows.Controls;
-using priteZaCommon.DataServices;
 
 namespace quateRo.View.Azure
 {

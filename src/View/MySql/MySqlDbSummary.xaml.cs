@@ -7,7 +7,6 @@ using System.Windows.Ink;
 using priteZaCommon.Model;
 using quateRo.ViewModel.MySql;
 using priteZaCommon.Model.MySql;
-using priteZaCommon.Util;
 
 
 namespace quateRo.View.MySql

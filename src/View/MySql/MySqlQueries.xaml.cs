@@ -1,5 +1,4 @@
 using priteZaCommon;
-using priteZaCommon.TableControl;
 using System;
 using System.Diagnostics;
 using System.Threading.Tasks;

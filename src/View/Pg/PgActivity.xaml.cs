@@ -11,7 +11,6 @@ using System.ComponentModel;
 using System.Threading.Tasks;
 using quateRo.ViewModel.Pg;
 using priteZaCommon.DTO.Sql;
-using priteZaCommon.View;
 
 namespace quateRo.View.Pg
 {

@@ -6,7 +6,6 @@ using System.Windows.Documents;
 using Infragistics.Windows.DataPresenter;
 using Infragistics.Windows.Controls;
 using priteZaCommon.DTO;
-using priteZaCommon.Service;
 using priteZaCommon;
 using System.Diagnostics;
 using System.Net.Mail;

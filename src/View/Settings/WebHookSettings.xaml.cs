@@ -8,7 +8,6 @@ using System.Windows.Controls;
 namespace quateRo.View.Settings;
 using Settings = quateRo.Properties.Settings;
 
-using Settings = quateRo.Properties.Settings;
 
 /// <summary>
 /// Interaction logic for WebHookSettings.xaml

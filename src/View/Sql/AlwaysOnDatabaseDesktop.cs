@@ -1,5 +1,4 @@
 using priteZaCommon.DTO.Sql;
-using priteZaCommon.Mvvm;
 using System.Linq;
 
 namespace quateRo.View.Sql

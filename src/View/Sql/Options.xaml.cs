@@ -1,6 +1,5 @@
 using quateRo.Properties;
 using Infragistics.Controls.Interactions;
-using priteZaCommon.Classes;
 using MahApps.Metro.Controls;
 using System;
 using System.ComponentModel;

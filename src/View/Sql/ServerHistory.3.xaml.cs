@@ -10,8 +10,6 @@ using priteZaCommon.DTO.Sql;
 using priteZaCommon.Model;
 using priteZaCommon.Model.MySql;
 using priteZaCommon.Model.Pg;
-using priteZaCommon.ServiceComputerData;
-using priteZaCommon.View.Constant;
 using NLog;
 using SQL_Formatter;
 using System;

@@ -29,7 +29,6 @@ using priteZaCommon.Model;
 using priteZaCommon.Model.MySql;
 using priteZaCommon.Model.Pg;
 using priteZaCommon.Model.Sql;
-using priteZaCommon.Utilities.HelperFunctions;
 using quateRo.ViewModel;
 using quateRo.ViewModel.MySql;
 using quateRo.ViewModel.Pg;

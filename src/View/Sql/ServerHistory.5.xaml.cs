@@ -20,7 +20,6 @@ using quateRo.View;
 using quateRo.View.Sql;
 using System.Windows.Media.TextFormatting;
 using Point = System.Windows.Point;
-using priteZaCommon.Classes;
 
 namespace quateRo.View.Sql
 {

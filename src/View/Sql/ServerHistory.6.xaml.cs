@@ -9,9 +9,7 @@ using Microsoft.ApplicationInsights;
 using NLog;
 using Brush = System.Windows.Media.Brush;
 using priteZaCommon;
-using priteZaCommon.Classes;
 using priteZaCommon.Models;
-using priteZaCommon.Models.AzureDB;
 
 namespace quateRo.View.Sql
 {

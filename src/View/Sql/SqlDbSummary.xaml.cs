@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 
-using priteZaCommon.Exceptions;
 
 namespace quateRo.View.Sql    {
     public partial class SqlDbSummary : priteZaUserControl

@@ -15,7 +15,6 @@ using priteZaCommon;
 using priteZaCommon.Model.Sql;
 using priteZaCommon.Model;
 using System.Windows.Input;
-using DataPoint = quateRo.ViewModel.DataPoint;
 using quateRo.ViewModel.Sql;
 using quateRo.ViewModel;
 using quateRo.Properties;

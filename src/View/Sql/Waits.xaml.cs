@@ -411,7 +411,7 @@ namespace quateRo.View.Sql
                 {
                     foreach(WaitTotal wt in vm.ListTotalWaits)
                     {
-                        WaitStatInfo lookup = App.WaitInfoHelper.LookupWaitDescription(wt.WaitType);
+                        WaitStatInfo lookup = App.WaitInfoHelper.LookupWaitStat(wt.WaitType);
                     }
                     vm.DebugListedUnknownWaits = true; //make it once.
                 }

@@ -1,6 +1,6 @@
 using priteZaCommon;
 using priteZaCommon.DTO;
-using priteZaCommon.Logging;
+using Trigger = priteZaCommon.DTO.Trigger;
 using quateRo.ViewModel.Sql;
 using priteZaCommon.Model.Azure;
 using System;

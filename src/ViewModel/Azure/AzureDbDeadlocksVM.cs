@@ -1,12 +1,10 @@
 using quateRo;
 using quateRo.ViewModel.Sql;
 using priteZaCommon;
-using priteZaCommon.Azure;
 using priteZaCommon.DTO;
 using priteZaCommon.DTO.Sql;
 using priteZaCommon.Interfaces;
 using priteZaCommon.Model;
-using priteZaCommon.Util;
 using priteZaCommon.Vm;
 using NLog;
 using System;

@@ -1,4 +1,3 @@
-using priteZaCommon.Toolkit.ExtendedWpfToolkitNS.Charts;
 using System;
 using Infragistics.Documents.Excel;
 using System.Windows.Data;
@@ -7,10 +6,8 @@ using System.Windows.Documents;
 using System.Threading.Tasks;
 using priteZaCommon;
 using priteZaCommon.Model.Sql;
-using priteZaCommon.ModelExtended;
 using Infragistics.Windows.DataPresenter.ExcelExporter;
 using priteZaCommon.Model.Azure;
-using priteZaCommon.ModelBase;
 using quateRo.ViewModel.Sql;
 
 namespace quateRo.ViewModel.Azure

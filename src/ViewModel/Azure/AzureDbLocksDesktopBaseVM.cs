@@ -1,9 +1,6 @@
 using priteZaCommon;
 using priteZaCommon.Model.Azure;
 using priteZaCommon.Model.Sql;
-using priteZaCommon.ModelBase;
-using priteZaCommon.ModelExtended;
-using priteZaCommon.Toolkit.ExtendedWpfToolkitNS.Charts;
 using priteZaCommon.Vm.Azure;
 using priteZaCommon.Vm.Sql;
 using Task = System.Threading.Tasks.Task;

@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using priteZaCommon;
-using priteZaCommon.AzureCommunication;
 using priteZaCommon.DTO;
 using priteZaCommon.Interfaces;
 using priteZaCommon.Model;
 using priteZaCommon.Model.Azure;
-using priteZaCommon.Util;
 using priteZaCommon.Vm;
 using NLog;
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using priteZaCommon;
 using priteZaCommon.Model.Sql;
-using priteZaCommon.ModelBase;
 using quateRo.ViewModel.Sql;
 using priteZaCommon.Vm.Azure;
 using System.Windows;

@@ -1,5 +1,4 @@
 using priteZaCommon;
-using priteZaCommon.Azure;
 using priteZaCommon.Model.Azure;
 using System;
 using System.Threading.Tasks;

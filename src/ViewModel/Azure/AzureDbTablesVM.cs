@@ -1,4 +1,3 @@
-using priteZaCommon.Azure;
 using priteZaCommon.DTO;
 using priteZaCommon.Model.Azure;
 using priteZaCommon.Vm.Azure;

@@ -11,7 +11,6 @@ using priteZaCommon;
 using priteZaCommon.DTO.Sql;
 using priteZaCommon.Interfaces;
 using priteZaCommon.Model.Sql;
-using priteZaCommon.Model.Ssh;
 using priteZaCommon.Vm;
 using quateRo.ViewModel.Sql;
 using NLog;

@@ -1,7 +1,5 @@
 using priteZaCommon;
-using priteZaCommon.Logging;
 using priteZaCommon.Model.Azure;
-using priteZaCommon.Util;
 using quateRo.ViewModel.Sql;
 using System;
 using System.Diagnostics;

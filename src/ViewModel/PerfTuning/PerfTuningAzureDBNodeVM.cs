@@ -3,7 +3,6 @@ using priteZaCommon.DTO;
 using priteZaCommon.DTO.Sql;
 using priteZaCommon.Model;
 using priteZaCommon.Model.Azure;
-using priteZaCommon.Util;
 using quateRo.ViewModel.Azure;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,4 @@
 using priteZaCommon;
-using priteZaCommon.Code;
-using priteZaCommon.Code.Azure;
 using priteZaCommon.DTO.Sql;
 using priteZaCommon.Model;
 using priteZaCommon.Vm.Azure;

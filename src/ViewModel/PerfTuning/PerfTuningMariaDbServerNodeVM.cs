@@ -4,7 +4,6 @@ using System.Windows;
 using CommunityToolkit.Mvvm.Input;
 using priteZaCommon.DTO;
 using priteZaCommon.Model;
-using priteZaCommon.Util;
 using quateRo.ViewModel.MariaDb;
 using quateRo.ViewModel.MySql;
 

@@ -10,8 +10,6 @@ using System.Windows;
 using priteZaCommon.DTO;
 using priteZaCommon.DTO.Sql;
 using priteZaCommon.Model.Sql;
-using priteZaCommon.Util;
-using quateRo.Resources.Strings;
 using quateRo.ViewModel.MariaDb;
 using quateRo.ViewModel.MySql;
 using quateRo.ViewModel.Sql;

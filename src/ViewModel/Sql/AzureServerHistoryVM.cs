@@ -13,6 +13,7 @@ using priteZaCommon;
 using priteZaCommon.DTO.Azure;
 using priteZaCommon.DTO.Sql;
 using priteZaCommon.Model.Azure;
+using priteZaCommon.Model.Sql;
 // ReSharper disable InconsistentNaming
 // ReSharper disable RedundantThisQualifier
 // ReSharper disable ExplicitCallerInfoArgument

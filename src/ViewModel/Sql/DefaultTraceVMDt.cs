@@ -6,7 +6,6 @@ using System.Windows;
 using Infragistics.Collections;
 using Infragistics.Controls.Grids;
 using priteZaCommon;
-using priteZaCommon.Messages;
 using priteZaCommon.Model.Sql;
 using priteZaCommon.Vm.Sql;
 using NLog;

@@ -1,7 +1,6 @@
 using priteZaCommon;
 using priteZaCommon.DTO;
 using System.ServiceModel;
-using priteZaCommon.Dto.Sql;
 using priteZaCommon.DTO.Sql;
 using Application = System.Windows.Application;
 using Dispatcher = System.Windows.Threading.Dispatcher;

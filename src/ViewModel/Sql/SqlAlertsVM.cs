@@ -6,7 +6,6 @@ using Application = System.Windows.Application;
 using Dispatcher = System.Windows.Threading.Dispatcher;
 using priteZaCommon.Vm;
 using System.Threading.Tasks;
-using priteZaCommon.Dto.Sql;
 
 namespace quateRo.ViewModel.Sql
 {

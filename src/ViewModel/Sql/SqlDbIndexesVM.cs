@@ -15,7 +15,6 @@ using priteZaCommon.DTO.Sql;
 using priteZaCommon.Model;
 using priteZaCommon.Model.Abstract;
 using priteZaCommon.Model.Sql;
-using priteZaCommon.Utility;
 using priteZaCommon.Vm.Sql;
 
 namespace quateRo.ViewModel.Sql

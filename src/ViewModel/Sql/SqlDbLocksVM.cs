@@ -1,5 +1,4 @@
 using priteZaCommon;
-using priteZaCommon.Dto.Sql;
 using priteZaCommon.DTO.Sql;
 using priteZaCommon.Model.Sql;
 using priteZaCommon.Vm;

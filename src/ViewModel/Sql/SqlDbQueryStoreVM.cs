@@ -165,6 +165,22 @@ public class SqlDbQueryStoreVM : TreeViewItemVM, IDbQueryStoreVM, IControllableD
         }
     }
 
+    /// <summary>
+    /// A database's refresh is not cancellable, so this completes at once, as for an Azure database.
+    /// </summary>
+    public Task CancelTopResources()
+    {
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// The server-wide list belongs to the server's Query Store node; a database has none.
+    /// </summary>
+    public Task<List<QueryStoreProperties>> GetServerQueryStoreProperties()
+    {
+        return Task.FromResult(new List<QueryStoreProperties>());
+    }
+
     public async Task RefreshTopResources()
     {
         IsBusy = true;

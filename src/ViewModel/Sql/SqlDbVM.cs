@@ -2,21 +2,14 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Data.SqlClient;
 using Infragistics.Windows.DataPresenter;
-using priteZaCommon.BLL;
 using priteZaCommon.Model;
 using priteZaCommon.Model.Abstract;
 using priteZaCommon.Model.Sql;
-using priteZaCommon.Util;
-using priteZaCommon.Util.HealthChecks;
-using priteZaCommon.ViewModel;
-using priteZaCommon.ViewModel.Base;
-using priteZaCommon.ViewModel.Sql;
 using NLog;
 using System.ComponentModel;
 using System.Threading.Tasks;
 using priteZaCommon.Vm;
 using priteZaCommon.Vm.Sql;
-using priteZaCommon.Vm.Sql.Pick;
 
 namespace quateRo.ViewModel.Sql
 {

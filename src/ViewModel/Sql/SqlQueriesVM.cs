@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Timers;
 using priteZaCommon;
 using priteZaCommon.DTO.Sql;
-using priteZaCommon.Messages;
 using priteZaCommon.Model;
 using priteZaCommon.Model.Sql;
 using priteZaCommon.Vm;

@@ -6,9 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using priteZaCommon;
 using priteZaCommon.DTO.Sql;
-using priteZaCommon.Messages;
 using priteZaCommon.Model.Sql;
-using priteZaCommon.Utility;
 using priteZaCommon.Vm.Sql;
 using NLog;
 
