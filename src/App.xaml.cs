@@ -36,7 +36,7 @@ namespace quateRo
     /// </summary>
     public partial class App : Application
     {
-        private static readonly Logger logger = LogManager.GetCurrentClassLogger();
+        private static readonly Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
         public enum EngineVersionEnum
         {
@@ -181,7 +181,7 @@ namespace quateRo
             AlertsDb = AlertsDbFile.Open(LocalAppDataFolder);
             IndexManager = new priteZaCommon.Sql.IndexManager(LocalAppDataFolder + "\\Index Jobs\\", AITelemetry);
             QueryStoreManager = new priteZaCommon.Sql.QueryStoreManager();
-            ExEventManager = new priteZaCommon.ExEventManager();
+            ExEventManager = new priteZaCommon.Sql.ExEventManager();
 
             SplashWindow.AddMessage("Opening main window");
             Mw = new MainWindow();
@@ -224,7 +224,7 @@ namespace quateRo
             TriggerManager = priteZaCommon.TriggerManager.Instance;
             IndexManager = new priteZaCommon.Sql.IndexManager(LocalAppDataFolder + "\\Index Jobs\\", AITelemetry);
             QueryStoreManager = new priteZaCommon.Sql.QueryStoreManager();
-            ExEventManager = new priteZaCommon.ExEventManager();
+            ExEventManager = new priteZaCommon.Sql.ExEventManager();
         }
 
         #region Logging and usage
@@ -331,15 +331,16 @@ namespace quateRo
         /// Drops every server's collected data by reconnecting the tree's servers, then lets the
         /// garbage collector hand the memory back.
         /// </summary>
-        public static async Task DumpMemoryAndReconnect()
+        public static Task DumpMemoryAndReconnect()
         {
             foreach (var vm in ServerVmsList.OfType<IControllableServerObjectVm>().ToList())
             {
                 vm.UserRequestStopRefreshing();
-                await vm.UserRequestStartRefreshing();
+                vm.UserRequestStartRefreshing();
             }
             GC.Collect();
             GC.WaitForPendingFinalizers();
+            return Task.CompletedTask;
         }
 
         #endregion
@@ -378,7 +379,7 @@ namespace quateRo
 
         #region Grids
 
-        public static void SaveDataGridSettings(Control grid, string key)
+        public static void SaveDataGridSettings(DataGrid grid, string key)
         {
             if (!Settings.Default.PersistGridUi) return;
             try
@@ -395,7 +396,7 @@ namespace quateRo
             }
         }
 
-        public static void LoadDataGridSettings(Control grid, string key)
+        public static void LoadDataGridSettings(DataGrid grid, string key)
         {
             var file = Path.Combine(GridSettingsFolder, key + ".config");
             if (!Settings.Default.PersistGridUi || !File.Exists(file)) return;

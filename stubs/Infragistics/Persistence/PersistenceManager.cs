@@ -1,7 +1,10 @@
 // Stand-in for Infragistics.Persistence.PersistenceManager (Infragistics): saves and restores the layout of a
-// XamTileManager (the order of its tiles and which one is maximized) as XML.
+// XamTileManager (the order of its tiles and which one is maximized), or of a grid (its columns' order,
+// widths and visibility), as XML.
 using System.IO;
 using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
 using System.Xml.Linq;
 using Infragistics.Controls.Layouts;
 
@@ -46,6 +49,40 @@ namespace Infragistics.Persistence
             {
                 tile.IsMaximized = tile == maximized;
             }
+        }
+    
+        public static MemoryStream Save(DataGrid grid)
+        {
+            var layout = new XElement("Columns",
+                grid.Columns.Select((c, i) => new XElement("Column",
+                    new XAttribute("Name", ColumnName(c, i)),
+                    new XAttribute("DisplayIndex", c.DisplayIndex),
+                    new XAttribute("Width", c.ActualWidth),
+                    new XAttribute("Visible", c.Visibility == Visibility.Visible))));
+            var stream = new MemoryStream();
+            layout.Save(stream);
+            stream.Position = 0;
+            return stream;
+        }
+
+        /// <summary>Restores a saved grid layout; columns that the layout does not name keep theirs.</summary>
+        public static void Load(DataGrid grid, Stream stream)
+        {
+            var saved = XElement.Load(stream).Elements("Column").ToDictionary(c => (string)c.Attribute("Name"));
+            for (var i = 0; i < grid.Columns.Count; i++)
+            {
+                var column = grid.Columns[i];
+                if (!saved.TryGetValue(ColumnName(column, i), out var s)) continue;
+                column.Width = new DataGridLength((double)s.Attribute("Width"));
+                column.Visibility = (bool)s.Attribute("Visible") ? Visibility.Visible : Visibility.Collapsed;
+                var displayIndex = (int)s.Attribute("DisplayIndex");
+                if (displayIndex < grid.Columns.Count) column.DisplayIndex = displayIndex;
+            }
+        }
+
+        private static string ColumnName(DataGridColumn column, int index)
+        {
+            return column.Header?.ToString() ?? index.ToString();
         }
     }
 }
