@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Xml.Linq;
 using Dapper;
 using Microsoft.Data.SqlClient;
 using priteZaCommon.DTO.Sql;
@@ -131,52 +129,7 @@ ORDER BY ";
         /// <summary>The operators (RelOp nodes) of the cached plan, each with its parent node.</summary>
         public virtual async Task<List<SqlExecutionPlanOperation>> GetExePlanOperations(string planHandle)
         {
-            var list = new List<SqlExecutionPlanOperation>();
-            string xml = await GetExePlan(planHandle);
-            if (string.IsNullOrEmpty(xml))
-            {
-                return list;
-            }
-            try
-            {
-                var doc = XDocument.Parse(xml);
-                XNamespace ns = doc.Root.Name.Namespace;
-                var relOps = doc.Descendants(ns + "RelOp").ToList();
-                double totalCost = relOps.Select(r => Attr(r, "EstimatedTotalSubtreeCost")).DefaultIfEmpty(0).Max();
-                foreach (var relOp in relOps)
-                {
-                    var parent = relOp.Ancestors(ns + "RelOp").FirstOrDefault();
-                    double subtree = Attr(relOp, "EstimatedTotalSubtreeCost");
-                    double children = relOp.Elements().Descendants(ns + "RelOp")
-                        .Where(c => c.Ancestors(ns + "RelOp").FirstOrDefault() == relOp)
-                        .Sum(c => Attr(c, "EstimatedTotalSubtreeCost"));
-                    list.Add(new SqlExecutionPlanOperation
-                    {
-                        NodeId = (int)Attr(relOp, "NodeId"),
-                        ParentNodeId = parent == null ? -1 : (int)Attr(parent, "NodeId"),
-                        PhysicalOperator = (string)relOp.Attribute("PhysicalOp"),
-                        LogicalOperator = (string)relOp.Attribute("LogicalOp"),
-                        EstimatedRows = Attr(relOp, "EstimateRows"),
-                        EstimatedIO = Attr(relOp, "EstimateIO"),
-                        EstimatedCPU = Attr(relOp, "EstimateCPU"),
-                        EstimateRebinds = Attr(relOp, "EstimateRebinds"),
-                        EstimateRewinds = Attr(relOp, "EstimateRewinds"),
-                        EstimatedExecutionMode = (string)relOp.Attribute("EstimatedExecutionMode"),
-                        EstimatedCostPc = totalCost > 0 ? Math.Max(subtree - children, 0) / totalCost * 100 : 0
-                    });
-                }
-            }
-            catch (Exception ex)
-            {
-                _logger.Error(ex);
-            }
-            return list;
-        }
-
-        private static double Attr(XElement element, string name)
-        {
-            var value = (string)element.Attribute(name);
-            return double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : 0;
+            return SqlQueries.ParsePlanOperations(await GetExePlan(planHandle));
         }
     }
 }
