@@ -51,6 +51,8 @@ namespace priteZaCommon.DTO
         [DataMember] public float DiskWritesSec { get; set; }
         [DataMember] public float DiskBytesReadSec { get; set; }
         [DataMember] public float DiskBytesWriteSec { get; set; }
+        [DataMember] public float DiskSqlInstanceReadsSec { get; set; }
+        [DataMember] public float DiskSqlInstanceWritesSec { get; set; }
         [DataMember] public double AvgDiskSecRead { get; set; }
         [DataMember] public double AvgDiskSecWrite { get; set; }
         [DataMember] public float CurrentDiskQueueLength { get; set; }
@@ -59,7 +61,7 @@ namespace priteZaCommon.DTO
         [DataMember] public float PcDiskWriteTime { get; set; }
         [DataMember] public float PcIdleTime { get; set; }
         [DataMember] public float FreeMegabytes { get; set; }
-        [DataMember] public double PcFreeSpace { get; set; }
+        [DataMember] public float PcFreeSpace { get; set; }
     }
 
     /// <summary>

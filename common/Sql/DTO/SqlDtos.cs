@@ -372,15 +372,14 @@ namespace priteZaCommon.DTO.Sql
         [DataMember] public string InputBuf { get; set; }
     }
 
+    /// <summary>A logged session with what blocked it; Sql is its statement, taken from the history's master list.</summary>
     [DataContract]
-    public class BlockingQuery
+    public class BlockingQuery : priteZaCommon.Model.Session
     {
-        [DataMember] public DateTime Time { get; set; }
-        [DataMember] public string Spid { get; set; }
         [DataMember] public string Blocked { get; set; }
-        [DataMember] public string DbName { get; set; }
         [DataMember] public string Query { get; set; }
         [DataMember] public long WaitTime { get; set; }
+        public string Sql { get; set; }
     }
 
     /// <summary>Buffer pool usage of one object of a database (sys.dm_os_buffer_descriptors).</summary>

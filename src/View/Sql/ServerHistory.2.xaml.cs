@@ -17,6 +17,7 @@ using priteZaCommon;
 using priteZaCommon.DTO.Sql;
 using priteZaCommon.Model;
 using priteZaCommon.Model.MySql;
+using Wait = priteZaCommon.Model.Sql.Wait;
 using NLog;
 using NLog.Targets;
 using Visiblox.Charts;
