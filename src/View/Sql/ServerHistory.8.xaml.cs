@@ -70,6 +70,7 @@ namespace quateRo.View.Sql
         {
             InitializeComponent();
             _selectedTabItem = tabDashboard;
+            Unloaded += (s, e) => UnbindAllControls();
         }
 
         /// <summary>
@@ -81,7 +82,7 @@ namespace quateRo.View.Sql
         {
             App.AddFeatureUse("HistLoad");
             RemoveGraphData();
-            UnbindBaselines();
+            BaselineVm?.Dispose();
             BaselineVm = null;
             LoadedBaselineDataParams = null;
 
@@ -113,8 +114,11 @@ namespace quateRo.View.Sql
         public async Task LoadComparison(string instance, List<int> days, DateTime? start, DateTime? end)
         {
             App.AddFeatureUse("HistLoadComparison");
+            if (_vm != null) _vm.DisplayBusyIndicator = true;
             try
             {
+                BaselineVm?.Dispose();
+                BaselineVm = null;
                 var type = LoadedDataParams?.InstanceType ?? priteZaCommon.Helper.GetInstanceTypeFromInstanceName(instance);
                 var baselineVm = new ServerHistoryVM();
                 if (App.IsConnectedToPriteZaService)
@@ -142,6 +146,10 @@ namespace quateRo.View.Sql
             catch (Exception ex)
             {
                 _logger.Error(ex);
+            }
+            finally
+            {
+                if (_vm != null) _vm.DisplayBusyIndicator = false;
             }
         }
 
@@ -342,20 +350,33 @@ namespace quateRo.View.Sql
 
         private static double ValueAt(List<KeyValuePair<DateTime, double>> list, DateTime time)
         {
-            return list?.FirstOrDefault(x => x.Key == time).Value ?? 0;
+            return list.FirstOrDefault(x => x.Key == time).Value;
         }
 
         /// <summary>
-        /// Clears the data of every chart (series and time axes), main and baseline alike.
+        /// Clears the data of every chart (series and time axes), main and baseline alike, on
+        /// every tab (the logical tree holds the tabs not shown too).
         /// </summary>
         private void RemoveGraphData()
         {
-            foreach (var chart in UIHelper.FindVisualChildren<XamDataChart>(this))
+            foreach (var chart in FindLogicalCharts(this))
             {
                 foreach (var series in chart.Series)
                     series.ItemsSource = null;
                 foreach (var axis in chart.Axes.OfType<CategoryAxisBase>())
                     axis.ItemsSource = null;
+            }
+        }
+
+        private static IEnumerable<XamDataChart> FindLogicalCharts(DependencyObject parent)
+        {
+            foreach (var child in LogicalTreeHelper.GetChildren(parent).OfType<DependencyObject>())
+            {
+                if (child is XamDataChart chart)
+                    yield return chart;
+                else
+                    foreach (var found in FindLogicalCharts(child))
+                        yield return found;
             }
         }
 

@@ -230,6 +230,8 @@ public partial class ServerHistory
     {
         ServerHistoryVM thisVm = LoadedBaselineDataParams.VM;
         BaselineVm = thisVm;
+        // The baseline series below read the baseline's history, not the loaded one.
+        var _vm = thisVm;
 
         try
         {
