@@ -335,6 +335,38 @@ namespace quateRo.View.Sql
             dataGridDrives.ItemsSource = _vm.ListDriveSummary;
             dataGridDriveFiles.ItemsSource = null;
 
+            // Community averages: flat lines at the averages of other servers, shown when chosen.
+            // Hidden ones get an empty list, which leaves the chart's Y range to its own data.
+            BindCommunity(SeriesAllConnsCommunity, _vm.CommunitySessionsList);
+            BindCommunity(SeriesActiveConnsCommunity, _vm.CommunityRequestsList);
+            BindCommunity(SeriesBlockedConnsCommunity, _vm.CommunityBlockedList);
+            BindCommunity(SeriesBlockingConnsCommunity, _vm.CommunityBlockingList);
+            BindCommunity(SeriesCpuCommunity, _vm.CommunityCpuMsList);
+            BindCommunity(SeriesRingBufferSqlCommunity, _vm.CommunityCpuPcSqlList);
+            BindCommunity(SeriesRingBufferTotalCommunity, _vm.CommunityCpuPcTotalList);
+            BindCommunity(SeriesTransSecCommunity, _vm.CommunityTransSecList);
+            BindCommunity(SeriesIoReadsCommunity, _vm.CommunityDiskReadsList);
+            BindCommunity(SeriesIoWritesCommunity, _vm.CommunityDiskWritesList);
+            BindCommunity(SeriesBufferPageLookupsCommunity, _vm.CommunityBufferLookupsList);
+            BindCommunity(SeriesBufferLazyWritesCommunity, _vm.CommunityBufferWritesList);
+            BindCommunity(SeriesBufferReadaheadPagesCommunity, _vm.CommunityBufferReadAheadList);
+            BindCommunity(SeriesBatchRequestsCommunity, _vm.CommunityBatchesList);
+            BindCommunity(SeriesCompilationsCommunity, _vm.CommunityCompilationsList);
+            BindCommunity(SeriesReCompilationsCommunity, _vm.CommunityReCompilationsList);
+            BindCommunity(SeriesTempDbLogTotalCommunity, _vm.CommunityTempDbSizeList);
+            BindCommunity(SeriesTempDbLogUsedCommunity, _vm.CommunityTempDbUsedList);
+            BindCommunity(SeriesNetworkReceivedCommunity, _vm.CommunityNetworkReceivedList);
+            BindCommunity(SeriesNetworkSentCommunity, _vm.CommunityNetworkSentList);
+            BindCommunity(SeriesIndexLookupsCommunity, _vm.CommunityIndexLookupsList);
+            BindCommunity(SeriesIndexScansCommunity, _vm.CommunityIndexScansList);
+            BindCommunity(SeriesIndexSeeksCommunity, _vm.CommunityIndexSeeksList);
+            BindCommunity(SeriesIndexUpdatesCommunity, _vm.CommunityIndexUpdatesList);
+            BindCommunity(SeriesBufferRatioCommunity, _vm.CommunityBufferRatioList);
+            BindCommunity(SeriesPlanRatioCommunity, _vm.CommunityPlanRatioList);
+            BindCommunity(SeriesBulkCopyThroughputCommunity, _vm.CommunityBulkInsertList);
+            BindCommunity(SeriesBackupRestoreThroughputCommunity, _vm.CommunityBackupList);
+            BindCommunity(SeriesPhysicalMemInUseCommunity, _vm.CommunityPhysicalMbUsedList);
+
             // Alerts raised in the range, also counted per hour for the chart.
             _alerts = new ObservableCollection<Alert>(sql.AlertsList ?? new List<Alert>());
             AlertsGrid.ItemsSource = _alerts;
@@ -346,6 +378,13 @@ namespace quateRo.View.Sql
         {
             axis.ItemsSource = list;
             series.ItemsSource = list;
+        }
+
+        private void BindCommunity(Series series, LinkedList<KeyValuePair<DateTime, double>> list)
+        {
+            series.ItemsSource = _vm.DisplayCommunityAverages
+                ? list.ToList()
+                : new List<KeyValuePair<DateTime, double>>();
         }
 
         private static double ValueAt(List<KeyValuePair<DateTime, double>> list, DateTime time)
