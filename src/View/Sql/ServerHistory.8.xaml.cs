@@ -129,6 +129,7 @@ namespace quateRo.View.Sql
                 if (baselineVm.SqlHistoryData == null)
                 {
                     _logger.Info("No SQL Server history to compare for " + instance);
+                    baselineVm.Dispose();
                     return;
                 }
 
