@@ -182,6 +182,7 @@ AddDataGridToWorkBook(XamDataGrid grid, string gridName)
                 wb = new Workbook();
                 wb.SetCurrentFormat(_workBookFormat);
                 wb.Worksheets.RemoveAt(0);
+                SpreadsheetControl.Workbook = wb;
             }
             else
             {
@@ -238,6 +239,7 @@ AddDataGridToWorkBook(XamDataGrid grid, string gridName)
                 wb = new Workbook();
                 wb.SetCurrentFormat(_workBookFormat);
                 wb.Worksheets.RemoveAt(0);
+                SpreadsheetControl.Workbook = wb;
             }
             else
             {
