@@ -144,6 +144,9 @@ namespace priteZaCommon.Vm
             ErrorMessages.Clear();
         }
 
+        /// <summary>The errors shown to the user, one a line.</summary>
+        public string ErrorMessagesText => string.Join(Environment.NewLine, ErrorMessages);
+
         public void OnPropertyChanged(string propertyName)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));

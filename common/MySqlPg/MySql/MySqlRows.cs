@@ -19,11 +19,15 @@ namespace priteZaCommon.Model.MySql.Dapper
         [DataMember] public double avg_latency { get; set; }
         [DataMember] public double lock_latency { get; set; }
         [DataMember] public long rows_sent { get; set; }
+        [DataMember] public decimal rows_sent_avg { get; set; }
         [DataMember] public long rows_examined { get; set; }
+        [DataMember] public decimal rows_examined_avg { get; set; }
         [DataMember] public long rows_affected { get; set; }
+        [DataMember] public decimal rows_affected_avg { get; set; }
         [DataMember] public long tmp_tables { get; set; }
         [DataMember] public long tmp_disk_tables { get; set; }
         [DataMember] public long rows_sorted { get; set; }
+        [DataMember] public long sort_merge_passes { get; set; }
         [DataMember] public string digest { get; set; }
         [DataMember] public DateTime first_seen { get; set; }
         [DataMember] public DateTime last_seen { get; set; }

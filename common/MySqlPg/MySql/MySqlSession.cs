@@ -40,7 +40,7 @@ namespace priteZaCommon.Model.MySql
         /// <summary>The connection this one waits for (0 when it waits for none).</summary>
         [DataMember] public long blocking_connid { get; set; }
         /// <summary>A connection that waits for this one (0 when none does).</summary>
-        [DataMember] public long waiting_pid { get; set; }
+        [DataMember] public long? waiting_pid { get; set; }
         [DataMember] public string QueryPlanJSON { get; set; }
         [DataMember] public string QueryPlanTree { get; set; }
         [DataMember] public List<MySqlPlanOperator> QueryPlanOperators { get; set; } = new List<MySqlPlanOperator>();

@@ -43,7 +43,7 @@ namespace priteZaCommon.Model.MySql.MySqlServer
             ActiveSessions = sessions.Where(x => x.command != "Sleep").ToList();
             IdleSessions = sessions.Where(x => x.command == "Sleep").ToList();
             BlockedSessions = sessions.Where(x => x.blocking_connid != 0).ToList();
-            BlockingSessions = sessions.Where(x => x.waiting_pid != 0).ToList();
+            BlockingSessions = sessions.Where(x => x.waiting_pid != null).ToList();
         }
 
         internal async Task<List<MySqlSession>> ReadSessions(MySqlConnection cn)
@@ -175,8 +175,8 @@ namespace priteZaCommon.Model.MySql.MySqlServer
                 await cn.OpenAsync();
                 StatementAnalysisList = (await cn.QueryAsync<MySqlStatementAnalysis>(
                     @"SELECT query, db, full_scan, exec_count, err_count, warn_count, total_latency, max_latency,
-                        avg_latency, lock_latency, rows_sent, rows_examined, rows_affected, tmp_tables, tmp_disk_tables,
-                        rows_sorted, digest, first_seen, last_seen
+                        avg_latency, lock_latency, rows_sent, rows_sent_avg, rows_examined, rows_examined_avg, rows_affected,
+                        rows_affected_avg, tmp_tables, tmp_disk_tables, rows_sorted, sort_merge_passes, digest, first_seen, last_seen
                       FROM sys.x$statement_analysis ORDER BY total_latency DESC LIMIT @top", new { top })).ToList();
             }
 

@@ -185,6 +185,14 @@ namespace priteZaCommon.Model.Pg
         [DataMember] public long shared_blks_hit { get; set; }
         [DataMember] public long shared_blks_read { get; set; }
         [DataMember] public long temp_blks_written { get; set; }
+        /// <summary>Time spent planning (PostgreSQL 13 and later; 0 before).</summary>
+        [DataMember] public double total_plan_time { get; set; }
+        /// <summary>Whether the statement ran at top level (PostgreSQL 14 and later; true before).</summary>
+        [DataMember] public bool toplevel { get; set; } = true;
+
+        /// <summary>Share of the statement's shared block reads found in the buffer cache.</summary>
+        public double hit_percent => shared_blks_hit + shared_blks_read == 0
+            ? 100 : 100.0 * shared_blks_hit / (shared_blks_hit + shared_blks_read);
     }
 
     /// <summary>A row of pg_stat_database (cumulative counters).</summary>

@@ -134,11 +134,14 @@ namespace priteZaCommon.Model.Pg.PgServer
             using (var cn = _server.NewConnection())
             {
                 await cn.OpenAsync();
-                var time = cn.PostgreSqlVersion.Major >= 13 ? "exec_time" : "time";
+                var major = cn.PostgreSqlVersion.Major;
+                var time = major >= 13 ? "exec_time" : "time";
+                var planTime = major >= 13 ? "s.total_plan_time" : "0";
+                var toplevel = major >= 14 ? "s.toplevel" : "true";
                 StatementAnalysisList = (await cn.QueryAsync<PgStatStatement>(
                     $@"SELECT s.queryid, d.datname, s.query, s.calls, s.total_{time} AS total_exec_time,
                         s.mean_{time} AS mean_exec_time, s.max_{time} AS max_exec_time, s.rows, s.shared_blks_hit,
-                        s.shared_blks_read, s.temp_blks_written
+                        s.shared_blks_read, s.temp_blks_written, {planTime} AS total_plan_time, {toplevel} AS toplevel
                       FROM pg_stat_statements s LEFT JOIN pg_database d ON d.oid = s.dbid
                       ORDER BY s.total_{time} DESC LIMIT @top", new { top })).ToList();
             }
