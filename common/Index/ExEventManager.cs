@@ -17,6 +17,8 @@ namespace priteZaCommon
     public interface IExEventManager
     {
         Task<List<ExEventsSessionEvent>> GetSessionEvents(ExEvents exEvents, string sessionName);
+        /// <summary>Gives the event of its session the event's filter; returns null once saved, else what went wrong.</summary>
+        Task<string> SaveSessionEvent(ExEvents exEvents, ExEventsSessionEvent sessionEvent);
         void SaveSessionDuration(ExEvents exEvents, string sessionName, long microseconds);
         Task SyncServerExEventSessions(ExEvents exEvents);
         Task ConnectExEventSession(ExEvents exEvents, string sessionName);
@@ -117,9 +119,55 @@ namespace priteZaCommon.Sql
             var connString = ConnectionOf(exEvents);
             var scope = Scope(await IsAzure(connString, CancellationToken.None));
             return await IndexQueries.Query<ExEventsSessionEvent>(connString,
-                "SELECT e.package + '.' + e.name AS EventName, CAST(e.predicate AS nvarchar(max)) AS PredicateExpression FROM " + scope.Events +
+                "SELECT e.package + '.' + e.name AS EventName, CAST(e.predicate AS nvarchar(max)) AS PredicateExpression, s.name AS SessionName FROM " + scope.Events +
                 " e JOIN " + scope.Sessions + " s ON s.event_session_id = e.event_session_id WHERE s.name = @sessionName;",
                 new { sessionName }, CancellationToken.None, 60);
+        }
+
+        /// <summary>
+        /// Replaces the event in its session with one filtered by the event's predicate (none when
+        /// empty), keeping the actions the event had.
+        /// </summary>
+        public async Task<string> SaveSessionEvent(ExEvents exEvents, ExEventsSessionEvent sessionEvent)
+        {
+            if (exEvents == null || sessionEvent == null) return null;
+            try
+            {
+                var connString = ConnectionOf(exEvents);
+                bool azure = await IsAzure(connString, CancellationToken.None);
+                var scope = Scope(azure);
+                var args = new { sessionName = sessionEvent.SessionName, eventName = sessionEvent.EventName };
+                var actions = await IndexQueries.Query<string>(connString,
+                    "SELECT a.package + '.' + a.name FROM " + scope.Actions + " a JOIN " + scope.Events +
+                    " e ON e.event_session_id = a.event_session_id AND e.event_id = a.event_id JOIN " + scope.Sessions +
+                    " s ON s.event_session_id = e.event_session_id WHERE s.name = @sessionName AND e.package + '.' + e.name = @eventName;",
+                    args, CancellationToken.None, 60);
+                await IndexQueries.Query<int>(connString, SessionEventSql(sessionEvent, actions, azure), null, CancellationToken.None, 60);
+                return null;
+            }
+            catch (Exception ex)
+            {
+                logger.Warn(ex, "Saving event {0} of session {1}", sessionEvent.EventName, sessionEvent.SessionName);
+                return ex.Message;
+            }
+        }
+
+        /// <summary>
+        /// The batch that drops the event from its session and adds it back with its actions and
+        /// the predicate. The predicate is an expression of the event session DDL, which takes no
+        /// parameters; names are quoted.
+        /// </summary>
+        internal static string SessionEventSql(ExEventsSessionEvent sessionEvent, IEnumerable<string> actions, bool azure)
+        {
+            string QuoteParts(string name) => string.Join(".", (name ?? "").Split('.').Select(Quote));
+            var head = "ALTER EVENT SESSION " + Quote(sessionEvent.SessionName) + " ON " + Scope(azure).On;
+            var eventName = QuoteParts(sessionEvent.EventName);
+            var options = new List<string>();
+            var actionList = actions?.ToList() ?? new List<string>();
+            if (actionList.Count > 0) options.Add("ACTION (" + string.Join(", ", actionList.Select(QuoteParts)) + ")");
+            if (!string.IsNullOrWhiteSpace(sessionEvent.PredicateExpression)) options.Add("WHERE (" + sessionEvent.PredicateExpression + ")");
+            return head + " DROP EVENT " + eventName + ";\n" +
+                   head + " ADD EVENT " + eventName + (options.Count > 0 ? " (" + string.Join(" ", options) + ")" : "") + ";";
         }
 
         /// <summary>

@@ -168,6 +168,7 @@ namespace priteZaCommon.Model.Sql
         /// <summary>"package.event", e.g. "sqlserver.sp_statement_completed".</summary>
         [DataMember] public string EventName { get; set; }
         [DataMember] public string PredicateExpression { get; set; }
+        [DataMember] public string SessionName { get; set; }
     }
 
     /// <summary>The event sessions of one producer, and where their received events go.</summary>

@@ -134,6 +134,11 @@ namespace priteZaCommon.Model.Sql
         [DataMember] public double AvgWaitTime { get; set; }
         [DataMember] public double AvgSignalWaitTime { get; set; }
         [DataMember] public double AvgResourceWaitTime { get; set; }
+        [DataMember] public double MaxWaitTime { get; set; }
+
+        /// <summary>One server's own average and maximum wait of this type, beside the global figures.</summary>
+        public double ThisAvgWaitTime { get; set; }
+        public double ThisMaxWaitTime { get; set; }
 
         public event PropertyChangedEventHandler PropertyChanged;
 
