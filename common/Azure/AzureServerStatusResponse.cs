@@ -12,6 +12,7 @@ namespace priteZaCommon.DTO
     {
         [DataMember] public string Name { get; set; }
         [DataMember] public string ServerGroupName { get; set; }
+        [DataMember] public bool IsConnected { get; set; }
         [DataMember] public string ErrorMessage { get; set; }
         [DataMember] public string ErrorMessageShort { get; set; }
         [DataMember] public bool HasViewServerPerformanceState { get; set; }

@@ -1039,9 +1039,9 @@ public partial class MainWindow : INotifyPropertyChanged
                     HideDashboards();
                     AzureDbWaits1.Visibility = Visibility.Visible;
                     AzureDbWaits1.LoadUi();
-                    // The refresh is started without awaiting, so the panel shows at once. Any
-                    // failure in it is not seen by the catch below.
-                    _ = azureDbWaitsVm.RefreshData(true);
+                    // The waits are copied from the model before the panel's next update. Any
+                    // failure in it is seen by the catch below.
+                    azureDbWaitsVm.RefreshData(true);
 
                     break;
                 case nameof(DesktopAzureServerVM):

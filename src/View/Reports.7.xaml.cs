@@ -217,7 +217,7 @@ namespace quateRo.View
 
                     // The Azure rows share the SQL Server column layout, so the header and width
                     // setup above mirrors that branch cell for cell.
-                    foreach (var sqlQuery in azureDbQueriesVm.SqlQueries.ListSlowQueries)
+                    foreach (var sqlQuery in azureDbQueriesVm.ListSlowQueries)
                     {
                         rowCounter++;
                         ws.Rows[rowCounter].Height = _rowHeight;

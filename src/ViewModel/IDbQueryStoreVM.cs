@@ -37,7 +37,7 @@ namespace quateRo.ViewModel
         /// <summary>
         /// planId may be null and dbName defaults to null, so callers can omit either.
         /// </summary>
-        Task<string> GetExePlan(long queryId, long? planId, string dbName = null);
+        Task<string> GetExePlan(long queryId, long? planId = null, string dbName = null);
         Task RefreshQueryPlanBuckets(long queryId, string dbName = null);
         Task RefreshTopResources();
         Task CancelTopResources();

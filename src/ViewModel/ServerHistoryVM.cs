@@ -33,7 +33,7 @@ namespace quateRo.ViewModel
     /// or through the service proxy, then derives the displayed range, drive and file summaries,
     /// blocking timeline and flat community lines.
     /// </summary>
-    public class ServerHistoryVM : INotifyPropertyChanged, IDisposable
+    public partial class ServerHistoryVM : INotifyPropertyChanged, IDisposable
     {
         #region Properties
 

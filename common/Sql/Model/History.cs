@@ -80,21 +80,21 @@ namespace priteZaCommon.DTO.Sql
 
     public class LogType
     {
-        public long Id { get; set; }
+        public int Id { get; set; }
         public string name { get; set; }
     }
 
     public class LoggedCounter
     {
         public long logtime { get; set; }
-        public long counterid { get; set; }
+        public int counterid { get; set; }
         public string count { get; set; }
     }
 
     public class LoggedWait
     {
         public long logtime { get; set; }
-        public long typeid { get; set; }
+        public int typeid { get; set; }
         public long waittime { get; set; }
     }
 

@@ -7,6 +7,7 @@ using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Navigation;
 using MahApps.Metro.Controls;
+using Infragistics.Controls.Charts;
 using Infragistics.Controls.Grids;
 using priteZaCommon.Models;
 using quateRo.ViewModel.Azure;
@@ -91,6 +92,46 @@ namespace quateRo.View.Azure
                 {
                     vm.AzureDb.DataRefreshed -= HandleDbRefresh;
                 }
+            }
+        }
+
+        /// <summary>
+        /// Binds each hour-baseline series, and its chart's time axis, to the vm's rolling average
+        /// list (Key is the time, Value the average).
+        /// </summary>
+        public void BindControls()
+        {
+            var vm = (AzureDbMemoryDesktopVM)DataContext;
+            BindSeries(SeriesAvgMemPcOfDtu, vm.MemPcOfDtuRAList, XmXAxisMemUse);
+            BindSeries(SeriesAvgInstanceTotal, vm.BufferTotalRAList, XmXAxisInstance);
+            BindSeries(SeriesAvgInstanceTarget, vm.BufferTargetRAList);
+            BindSeries(SeriesAvgBufferFree, vm.BufferFreeRAList, XmXAxisBufferFree);
+            BindSeries(SeriesAvgPlanCache, vm.PlanCacheRAList, XmXAxisPlanCache);
+            BindSeries(SeriesAvgBufferRatio, vm.BufferRatioRAList, XmXAxisHitRatios);
+            BindSeries(SeriesAvgPlanRatio, vm.PlanRatioRAList);
+            BindSeries(SeriesAvgWorkspaceGranted, vm.WorkspaceGrantedRAList, XmXAxisMemGrants);
+            BindSeries(SeriesAvgWorkspaceRequested, vm.WorkspacePendingRAList);
+            BindSeries(SeriesAvgBufferPageLookups, vm.BufferPageLookupsRAList, XmXAxisBufferActivity);
+            BindSeries(SeriesAvgBufferLazyWrites, vm.BufferLazyWritesRAList);
+            BindSeries(SeriesAvgBufferReadAheadPages, vm.BufferReadaheadPagesRAList);
+            BindSeries(SeriesAvgBufferPagePhysicalReads, vm.BufferPagePhysicalReadsSecRAList, XmXAxisBufferPhysicalIo);
+            BindSeries(SeriesAvgBufferPagePhysicalWrites, vm.BufferPagePhysicalWritesSecRAList);
+            BindSeries(SeriesPleAvg, vm.PleRAList, XmXAxisPle);
+            BindSeries(SeriesAvgGrantsOutstanding, vm.GrantsOutstandingRAList, XmXAxisGrants);
+            BindSeries(SeriesAvgGrantsPending, vm.GrantsPendingRAList);
+        }
+
+        /// <summary>
+        /// The axis, when given, takes the series' list for its times.
+        /// </summary>
+        private static void BindSeries(CategorySeries series, System.Collections.IEnumerable list, CategoryDateTimeXAxis axis = null)
+        {
+            series.ValueMemberPath = "Value";
+            series.ItemsSource = list;
+            if (axis != null)
+            {
+                axis.DateTimeMemberPath = "Key";
+                axis.ItemsSource = list;
             }
         }
 

@@ -60,6 +60,12 @@ namespace quateRo.View.Sql
     private bool _currentlyRequestingText;
     private LiveQueryNode _selectedLiveQueryNode;
     private bool _persistedLayoutLoaded;
+    private readonly BackgroundWorker bgwKill;
+    private readonly BackgroundWorker bgwDetails;
+    private readonly BackgroundWorker bgwLiveStats;
+    private readonly BackgroundWorker bgwRefreshProps;
+    private readonly BackgroundWorker bgwFlasher;
+    private readonly BackgroundWorker BgWorkerExePlanOperatorDetails;
 
     public AzureDbActivity()
     {

@@ -148,7 +148,7 @@ namespace quateRo.ViewModel.Azure
 
 
 		public void RefreshData() {
-			AzureServer.RefreshData(true);
+			AzureServer.RefreshData();
 		}
 		
 		/// <summary>

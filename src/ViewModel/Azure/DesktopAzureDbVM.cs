@@ -30,7 +30,7 @@ namespace quateRo.ViewModel.Azure
     /// permission and maintenance-window summaries, and the child views, and it works either
     /// directly or through the monitoring service.
     /// </summary>
-    public class DesktopAzureDbVM : AzureDbVM, IMaintenanceWindows
+    public partial class DesktopAzureDbVM : AzureDbVM, IMaintenanceWindows
     {
 
         private int loadChildrenCount = 0;

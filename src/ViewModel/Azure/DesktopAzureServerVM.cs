@@ -26,7 +26,7 @@ namespace quateRo.ViewModel.Azure {
     /// AlertsCountStatus. Refreshes come through the service proxy when
     /// App.IsConnectedToPriteZaService is true, otherwise from the direct-connection timer.
     /// </summary>
-    public class DesktopAzureServerVM : AzureServerVM {
+    public partial class DesktopAzureServerVM : AzureServerVM {
 
 
 

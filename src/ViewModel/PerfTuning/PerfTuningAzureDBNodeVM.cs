@@ -38,6 +38,7 @@ namespace quateRo.ViewModel.PerfTuning
 		private IndexJob _currentDefragJob;
 		private bool _requestStopDefrag;
 		private PerfTuningAzureServerNodeVM _parentServerNodeVm;
+		private new readonly NLog.Logger _logger = NLog.LogManager.GetCurrentClassLogger();
 
 		public PerfTuningAzureDBNodeVM(DesktopAzureDbVM azDbVM, PerfTuningAzureServerNodeVM parentServerNode)
 		{
@@ -144,12 +145,12 @@ namespace quateRo.ViewModel.PerfTuning
 			Stopwatch sw = Stopwatch.StartNew();
 			try
 			{
-				await LoadQueryStoreQueries();
-				await LoadHealthchecks();
-				await LoadMissingIndexes();
-				await LoadUnusedIndexes();
-				await LoadTotalUsage();
-				await LoadHistory();
+				await RefreshSlowQueries();
+				await RefreshHealthChecks();
+				await RefreshMissingIndexes();
+				await RefreshUnusedIndexes();
+				await RefreshIndexTotalUsage();
+				await RefreshHistory();
 				RefreshOpenQueryStoreTasks();
 			}
 			catch (Exception ex)
@@ -160,6 +161,17 @@ namespace quateRo.ViewModel.PerfTuning
 			}
 			Debug.WriteLine($"Perf DB complete in {sw.Elapsed.Seconds}");
 
+		}
+		/// <summary>
+		/// The database's Query Store view, once it has shown its top resources, reloads them so it
+		/// agrees with the scan. Not awaited: the view fills in when the query returns.
+		/// </summary>
+		private void RefreshOpenQueryStoreTasks()
+		{
+			if (this.QueryStoreVm is AzureDbQueryStoreVM qsVm && qsVm.HasTopResourceQueriesRefreshed)
+			{
+				_ = qsVm.RefreshTopResources();
+			}
 		}
 		public async Task<SqlServerHistory> GetSqlServerHistory()
 		{

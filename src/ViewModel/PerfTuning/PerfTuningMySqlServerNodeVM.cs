@@ -241,8 +241,8 @@ namespace quateRo.ViewModel.PerfTuning
                  Sql = bs.First().SqlText,
                  Database = bs.First().db,
                  Count = bs.Count(),
-                 TotalCpuMs = bs.Sum(c => c.cpu_latency),
-                 TotalMemKb = bs.Sum(c => c.current_memory),
+                 TotalCpuMs = (long)bs.Sum(c => c.cpu_latency),
+                 TotalMemKb = (long)bs.Sum(c => c.current_memory),
              }).OrderByDescending(x => x.TotalWaitMs).Take(10).ToList();
 
                     Debug.WriteLine($"Found Blockers: {Blockers.Count}");
