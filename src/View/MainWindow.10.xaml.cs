@@ -1039,8 +1039,7 @@ public partial class MainWindow : INotifyPropertyChanged
                     HideDashboards();
                     AzureDbWaits1.Visibility = Visibility.Visible;
                     AzureDbWaits1.LoadUi();
-                    // The waits are copied from the model before the panel's next update. Any
-                    // failure in it is seen by the catch below.
+                    // The refresh copies the model's waits into the shown lists at once.
                     azureDbWaitsVm.RefreshData(true);
 
                     break;

@@ -281,7 +281,7 @@ namespace quateRo.ViewModel
                 if (instanceType == priteZaCommon.InstanceType.AzureSql)
                 {
                     AzureDbVM azureDbVm = TVIHelper.GetAzureDbVm(TVIHelper.GetAzServerNameFromInstance(instanceName), TVIHelper.GetAzDbNameFromInstance(instanceName), ServerVmsMasterList.ToList());
-                    return azureDbVm;
+                    return (IControllableServerObjectVm)azureDbVm;
                 }
 
                 foreach (TreeViewItemVM treeViewItemVm in ServerVmsMasterList)
