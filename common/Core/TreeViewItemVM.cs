@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using NLog;
@@ -147,7 +148,7 @@ namespace priteZaCommon.Vm
         /// <summary>The errors shown to the user, one a line.</summary>
         public string ErrorMessagesText => string.Join(Environment.NewLine, ErrorMessages);
 
-        public void OnPropertyChanged(string propertyName)
+        public void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
