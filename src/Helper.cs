@@ -34,6 +34,7 @@ using System.Windows.Input;
 using System.Xml.Linq;
 using Visiblox.Charts;
 using Task = System.Threading.Tasks.Task;
+using File = System.IO.File;
 
 namespace quateRo
 {
@@ -1142,7 +1143,7 @@ namespace quateRo
             }
         }
 
-        public static void InitListRetro<T>(List<KeyValuePair<DateTime, T>> coll, int dataPoints, DateTime dt, int refreshInterval, T initValue)
+        public static void InitListRetro<T>(List<KeyValuePair<DateTime, T>> coll, int dataPoints, DateTime dt, int refreshInterval, T initValue = default)
         {
             // Existing items are kept and the new points are appended after them.
             DateTime t = dt.AddSeconds(-dataPoints * refreshInterval);

@@ -97,7 +97,7 @@ namespace priteZaCommon.Model.Azure
                 using (var conn = new SqlConnection(_azureDb.ConnectionString))
                 {
                     await conn.OpenAsync(token);
-                    using (var cmd = new SqlCommand(hc.Sql, conn) { CommandTimeout = hc.QueryTimeoutSecs })
+                    using (var cmd = new SqlCommand(hc.Sql, conn) { CommandTimeout = hc.QueryTimeoutSecs ?? 30 })
                     using (var rdr = await cmd.ExecuteReaderAsync(token))
                     {
                         while (await rdr.ReadAsync(token))
@@ -108,7 +108,7 @@ namespace priteZaCommon.Model.Azure
                         }
                     }
                 }
-                hc.Details = details;
+                hc.Details = string.Join(Environment.NewLine, details);
                 hc.Result = details.Count == 0 ? "Pass" : failResult;
                 hc.Comment = details.Count == 0 ? "" : details.Count + " finding(s)";
             }

@@ -31,7 +31,7 @@ namespace priteZaCommon.DTO
     [DataContract]
     public class HistoryInstanceDate
     {
-        [DataMember] public string LogDate { get; set; }
+        [DataMember] public int LogDate { get; set; }
         [DataMember] public bool Selected { get; set; }
     }
 }

@@ -27,14 +27,6 @@ namespace priteZaCommon
     public class IgSeriesDataPoint
     {
     }
-
-    public static class MathUtil
-    {
-        public static double Clamp(double value, double min, double max)
-        {
-            return value < min ? min : value > max ? max : value;
-        }
-    }
 }
 
 namespace priteZaCommon.DTO

@@ -11,12 +11,13 @@ namespace priteZaCommon
         string Name { get; }
         InstanceType InstanceType { get; }
         string UniqueLoggingName { get; }
-        string ServerGroupName { get; }
+        string ServerGroupName { get; set; }
         string ServerStatus { get; }
         bool IsStoppedByUser { get; set; }
         bool IsInBackgroundSleepingMode { get; set; }
         bool DisplayBusyIndicator { get; set; }
         AlerterVM GetAlerterVm();
+        TreeViewItemVM GetActivityVm();
         void UserRequestStartRefreshing();
         void UserRequestStopRefreshing();
         void Disconnect();

@@ -369,7 +369,7 @@ namespace priteZaCommon
         void ClearAllEnterpriseAlerts();
 
         [OperationContract]
-        Task<List<Trigger>> RequestTriggers(string instanceName, InstanceType instanceType);
+        Task<System.Collections.ObjectModel.ObservableCollection<Trigger>> RequestTriggers(string instanceName, InstanceType instanceType);
 
         [OperationContract]
         void SaveTrigger(string instanceName, InstanceType instanceType, Trigger trigger);

@@ -23,7 +23,7 @@ namespace priteZaCommon
     /// is a copy of the template when there is one. A day's file stops growing at the individual
     /// limit, and the oldest days are deleted while all logs together exceed the total limit.
     /// </summary>
-    public class LogManager : IDisposable
+    public partial class LogManager : IDisposable
     {
         private static readonly NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
 

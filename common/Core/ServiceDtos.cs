@@ -47,6 +47,10 @@ namespace priteZaCommon.DTO
         [DataMember] public string LogFolder { get; set; }
         [DataMember] public int LogExePlanThresholdSeconds { get; set; }
         [DataMember] public int TotalLogsMaxSizeMb { get; set; }
+        [DataMember] public int DefaultSampleInterval { get; set; }
+        [DataMember] public int DefaultQueryTimeout { get; set; }
+        [DataMember] public int DefaultRetryConnectionMinutes { get; set; }
+        [DataMember] public bool ReportErrors { get; set; }
         [DataMember] public string EmailFrom { get; set; }
         [DataMember] public string SmtpServer { get; set; }
         [DataMember] public string SmtpPort { get; set; }
@@ -121,7 +125,8 @@ namespace priteZaCommon.DTO
     }
 
     /// <summary>
-    /// The servers file. It crosses the service as text, since XDocument is not a data contract.
+    /// The servers file: its root element Servers with one Server element per server. It crosses the
+    /// service as text, since XElement is not a data contract.
     /// </summary>
     [DataContract]
     public class ServersMeta
@@ -129,9 +134,9 @@ namespace priteZaCommon.DTO
         [DataMember]
         private string ServersXml { get; set; }
 
-        public XDocument ServersXMLFile
+        public XElement ServersXMLFile
         {
-            get => string.IsNullOrEmpty(ServersXml) ? null : XDocument.Parse(ServersXml);
+            get => string.IsNullOrEmpty(ServersXml) ? null : XElement.Parse(ServersXml);
             set => ServersXml = value?.ToString(SaveOptions.DisableFormatting);
         }
     }

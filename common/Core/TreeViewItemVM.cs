@@ -34,7 +34,7 @@ namespace priteZaCommon.Vm
             Children = new AsyncObservableCollection<TreeViewItemVM>();
         }
 
-        public TreeViewItemVM(TreeViewItemVM parent, bool lazyLoadChildren, string enabledIconPath = null,
+        public TreeViewItemVM(TreeViewItemVM parent, bool lazyLoadChildren = false, string enabledIconPath = null,
             string disabledIconPath = null, bool isLiteMode = false) : this()
         {
             _parent = parent;

@@ -33,6 +33,8 @@ namespace quateRo.View
 
         private priteZaCommon.DTO.Sql.HealthCheck _rightClickEventHealthCheck;
 
+        public BackgroundWorker BgWorker;
+
         public HealthChecks()
         {
             BgWorker = new BackgroundWorker();

@@ -371,7 +371,7 @@ namespace quateRo.ViewModel
             _emailFrom = Properties.Settings.Default.EmailFrom;
             _groupAlerts = Properties.Settings.Default.GroupAlertsEmail;
 
-            _sendGridApiKey = "YOUR_SENDGRID_API_KEY";
+            _pagerDutyIntegrationKey = Properties.Settings.Default.PagerDutyIntegrationKey;
         }
 
         /// <summary>

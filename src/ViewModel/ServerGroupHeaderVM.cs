@@ -86,7 +86,7 @@ namespace quateRo.ViewModel
                             // update the group
                             svr.ServerGroupName = App.DefaultServerGroupName;
                             // move to the default group
-                            DefaultServerGroupVm.Children.Add(svr);
+                            DefaultServerGroupVm.Children.Add((TreeViewItemVM)svr);
                             
                         }
                         // Its servers are already in the default group; the removed group object
@@ -113,7 +113,7 @@ namespace quateRo.ViewModel
                             var oldGroup = Children.OfType<ServerGroupVM>().FirstOrDefault(x => x.GroupName == server.ServerGroupName);
                             // Must run before ServerGroupName changes, because the old group is
                             // found by the current name.
-                            oldGroup?.Children.Remove(server);
+                            oldGroup?.Children.Remove((TreeViewItemVM)server);
 
                             // update the group
                             server.ServerGroupName = serverGroupInstance.groupname;
@@ -136,7 +136,7 @@ namespace quateRo.ViewModel
                         if (child == null)
                         {
                             Debug.WriteLine("Adding server " + server.Name + " to group " + server.ServerGroupName);
-                            group.Children.Add(server);
+                            group.Children.Add((TreeViewItemVM)server);
                         }
 
                     }
@@ -159,7 +159,7 @@ namespace quateRo.ViewModel
                     
                     foreach (var svr in svrChildrenNotInCorrectGroup)
                     {
-                        groupVm.Children.Remove(svr);
+                        groupVm.Children.Remove((TreeViewItemVM)svr);
                     }
 
                     // for each server in the server group, if it doesn't exist, remove it from the tree
@@ -173,8 +173,8 @@ namespace quateRo.ViewModel
                         var realServerItem = App.Mw.EnvVm.ServerVmsMasterList.OfType<IControllableServerObjectVm>().FirstOrDefault(x => x.Name == child.Name && x.InstanceType==child.InstanceType);
                         if (realServerItem == null)
                         {
-                            serversInView.Add(child);
-                            groupVm.Children.Remove(child);
+                            serversInView.Add((TreeViewItemVM)child);
+                            groupVm.Children.Remove((TreeViewItemVM)child);
                         }
                     }
 
@@ -247,7 +247,7 @@ namespace quateRo.ViewModel
                 foreach (var svr in groupVm.Children.OfType<IControllableServerObjectVm>())
                 {
                     svr.ServerGroupName = group.GroupName;
-                    group.Children.Add(svr);
+                    group.Children.Add((TreeViewItemVM)svr);
 
                     // remove the server group instance
                     var sgi = new ServerGroupInstance();

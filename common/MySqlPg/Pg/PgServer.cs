@@ -89,6 +89,8 @@ namespace priteZaCommon.Model.Pg.PgServer
         public HostOsMetrics HostOsMetrics { get; }
         public SqlErrorManager SqlErrorManager { get; } = new SqlErrorManager();
         public List<PgDb> ChildDbs { get; } = new List<PgDb>();
+        /// <summary>The list itself, so that locking either name guards the same object.</summary>
+        public object ChildDbsLock => ChildDbs;
         public List<PgSettings> PgSettingsList { get; set; } = new List<PgSettings>();
         public List<PgStatDatabase> PgStatDatabaseList { get; set; } = new List<PgStatDatabase>();
         public List<PgStatIo> PgStatIoList { get; set; } = new List<PgStatIo>();

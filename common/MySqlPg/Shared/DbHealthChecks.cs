@@ -56,7 +56,7 @@ namespace priteZaCommon.Model
                     using (var cmd = cn.CreateCommand())
                     {
                         cmd.CommandText = hc.Sql;
-                        cmd.CommandTimeout = hc.QueryTimeoutSecs;
+                        cmd.CommandTimeout = hc.QueryTimeoutSecs ?? 30;
                         using (var r = await cmd.ExecuteReaderAsync(token))
                         {
                             while (await r.ReadAsync(token))
@@ -67,7 +67,7 @@ namespace priteZaCommon.Model
                     }
                 }
 
-                hc.Details = details;
+                hc.Details = string.Join(Environment.NewLine, details);
                 hc.Result = details.Count == 0 ? "Pass" : _failResults.TryGetValue(hc.Name, out var fail) ? fail : "Warning";
                 hc.Comment = details.Count == 0 ? "No issues found" : $"{details.Count} found";
             }

@@ -190,9 +190,11 @@ namespace priteZaCommon.DTO.Sql
         [DataMember] public string Sql { get; set; }
         [DataMember] public bool IsCustom { get; set; }
         [DataMember] public int SortOrder { get; set; }
-        [DataMember] public int QueryTimeoutSecs { get; set; } = 30;
-        [DataMember] public List<string> Details { get; set; } = new List<string>();
-        [DataMember] public List<string> Links { get; set; } = new List<string>();
+        [DataMember] public int? QueryTimeoutSecs { get; set; } = 30;
+        /// <summary>The rows the check found, one line each.</summary>
+        [DataMember] public string Details { get; set; }
+        /// <summary>Related pages: the link text as Key and its address as Value.</summary>
+        [DataMember] public List<KeyValuePair<string, string>> Links { get; set; } = new List<KeyValuePair<string, string>>();
 
         [DataMember]
         public string Result
@@ -221,7 +223,7 @@ namespace priteZaCommon.DTO.Sql
             Result = "Running";
             Comment = "";
             ErrorMessage = null;
-            Details = new List<string>();
+            Details = "";
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -519,6 +521,10 @@ namespace priteZaCommon.DTO.Sql
     {
         [DataMember] public string Name { get; set; }
         [DataMember] public List<KeyValuePair<DateTime, priteZaCommon.Model.LoggedFileData>> ListFileSize { get; set; } = new List<KeyValuePair<DateTime, priteZaCommon.Model.LoggedFileData>>();
+        /// <summary>The largest, smallest and change of the file's size over the loaded range, set by the history view.</summary>
+        [DataMember] public double MaxSizeMb { get; set; }
+        [DataMember] public double MinSizeMb { get; set; }
+        [DataMember] public double ChangeMb { get; set; }
     }
 
     [DataContract]

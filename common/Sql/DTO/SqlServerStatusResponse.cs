@@ -24,6 +24,7 @@ namespace priteZaCommon.DTO
         [DataMember] public bool ExecuteEveryMinuteQueries { get; set; }
         [DataMember] public DateTime AlertsSnoozeTime { get; set; }
         [DataMember] public string priteZaServerMemoryMb { get; set; }
+        [DataMember] public string ServerGroupName { get; set; }
 
         [DataMember] public string MyServerPerms { get; set; }
         [DataMember] public string AccessLevel { get; set; }

@@ -25,7 +25,7 @@ namespace priteZaCommon.Model.Sql
             {
                 var details = new List<string>();
                 using (var conn = new SqlConnection(connectionString))
-                using (var cmd = new SqlCommand(hc.Sql, conn) { CommandTimeout = hc.QueryTimeoutSecs })
+                using (var cmd = new SqlCommand(hc.Sql, conn) { CommandTimeout = hc.QueryTimeoutSecs ?? 30 })
                 {
                     await conn.OpenAsync(token);
                     using (var reader = await cmd.ExecuteReaderAsync(token))
@@ -39,7 +39,7 @@ namespace priteZaCommon.Model.Sql
                     }
                 }
 
-                hc.Details = details;
+                hc.Details = string.Join(Environment.NewLine, details);
                 hc.Result = details.Count == 0 ? "Pass" : "Fail";
                 hc.Comment = details.Count == 0 ? "No findings" : details.Count + " finding(s)";
             }
@@ -171,6 +171,12 @@ namespace priteZaCommon.Model.Sql
             var checks = mode == DbHealthcheckMode.All ? ListDbHealthChecks : ListLogHealthChecks;
             await Task.WhenAll(checks.Where(x => !x.IsCustom || !string.IsNullOrEmpty(x.Sql))
                 .Select(hc => HealthCheckRunner.Run(_sqlDb.ConnectionString, hc, CancellationToken.None)));
+        }
+
+        /// <summary>Runs a custom check against this database; its outcome is left on the check.</summary>
+        public Task TestCustomHealthCheck(HealthCheck custom)
+        {
+            return HealthCheckRunner.Run(_sqlDb.ConnectionString, custom, CancellationToken.None);
         }
     }
 }

@@ -307,7 +307,7 @@ namespace priteZaCommon.Model
     [DataContract]
     public class LoggedFileData
     {
-        [DataMember] public double SizeMb { get; set; }
+        [DataMember] public double FileSize { get; set; }
         [DataMember] public double UsedMb { get; set; }
     }
 

@@ -26,12 +26,11 @@ namespace priteZaCommon.Model.Sql
     public class TableColumn
     {
         [DataMember] public int ObjectId { get; set; }
-        [DataMember] public string Name { get; set; }
-        [DataMember] public string DataType { get; set; }
-        [DataMember] public int MaxLength { get; set; }
-        [DataMember] public bool IsNullable { get; set; }
-        [DataMember] public bool IsIdentity { get; set; }
-        [DataMember] public bool IsPrimaryKey { get; set; }
+        [DataMember] public string Table_Name { get; set; }
+        [DataMember] public string Column_Name { get; set; }
+        /// <summary>The type as declared, with its length or precision: nvarchar(50), decimal(18,2).</summary>
+        [DataMember] public string Full_Data_Type { get; set; }
+        [DataMember] public bool IsPk { get; set; }
     }
 
     /// <summary>One column pair of a foreign key (sys.foreign_key_columns).</summary>
@@ -78,8 +77,12 @@ select t.object_id ObjectId, s.name [Schema], t.name Name, sum(case when p.index
 from sys.tables t join sys.schemas s on s.schema_id = t.schema_id join sys.dm_db_partition_stats p on p.object_id = t.object_id
 group by t.object_id, s.name, t.name order by s.name, t.name;
 select t.object_id Id, s.name [Schema], t.name Name from sys.tables t join sys.schemas s on s.schema_id = t.schema_id;
-select c.object_id ObjectId, c.name Name, ty.name DataType, cast(c.max_length as int) MaxLength, c.is_nullable IsNullable, c.is_identity IsIdentity,
- cast(case when ic.column_id is null then 0 else 1 end as bit) IsPrimaryKey
+select c.object_id ObjectId, t.name Table_Name, c.name Column_Name,
+ ty.name + case when ty.name in ('varchar', 'char', 'varbinary', 'binary') then '(' + case when c.max_length = -1 then 'max' else cast(c.max_length as varchar(10)) end + ')'
+  when ty.name in ('nvarchar', 'nchar') then '(' + case when c.max_length = -1 then 'max' else cast(c.max_length / 2 as varchar(10)) end + ')'
+  when ty.name in ('decimal', 'numeric') then '(' + cast(c.precision as varchar(10)) + ',' + cast(c.scale as varchar(10)) + ')'
+  else '' end Full_Data_Type,
+ cast(case when ic.column_id is null then 0 else 1 end as bit) IsPk
 from sys.columns c join sys.tables t on t.object_id = c.object_id join sys.types ty on ty.user_type_id = c.user_type_id
 left join sys.indexes i on i.object_id = c.object_id and i.is_primary_key = 1
 left join sys.index_columns ic on ic.object_id = i.object_id and ic.index_id = i.index_id and ic.column_id = c.column_id

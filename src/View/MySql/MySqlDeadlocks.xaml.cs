@@ -44,7 +44,7 @@ public partial class MySqlDeadlocks : UserControl, IExcelExportable
     public void UnbindControls()
     {
         //prevents memory leaks
-        foreach (var thisControl in UIHelper.GetChildren(this, tryToStopBindings: true))
+        foreach (var thisControl in UIHelper.GetChildren(this, true))
             UIHelper.UnbindGraphItemSource(thisControl);
 
         // Detaching the handler stops the server's DataRefreshed event from holding a reference to

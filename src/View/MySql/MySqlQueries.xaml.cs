@@ -40,7 +40,7 @@ namespace quateRo.View.MySql
             InitializeComponent();
             // Placeholder prompt shown until a statement row is chosen.
             Helper.ShowQueryText(StatementText, "Click above statement row",
-                        showSelectionPart: true);
+                        true);
         }
 
 
@@ -67,7 +67,7 @@ namespace quateRo.View.MySql
             // the previous statement's plan.
             _currentPlanText = "";
             EstPlanControl1.ClearPlan();
-            Helper.ShowQueryText(StatementText, "", showSelectionPart: true);
+            Helper.ShowQueryText(StatementText, "", true);
 
             // ActiveItem is null when no row is active; the earlier selection is then kept.
             var x = (priteZaCommon.Model.MySql.Dapper.MySqlStatementAnalysis)dataGrid.ActiveItem;
@@ -80,7 +80,7 @@ namespace quateRo.View.MySql
             {
                 try
                 {
-                    Helper.ShowQueryText(StatementText, row.query, showSelectionPart: true);
+                    Helper.ShowQueryText(StatementText, row.query, true);
 
                     var act = vm.ParentServerVm.ActivityVm;
 

@@ -50,6 +50,7 @@ namespace quateRo.View.MySql
         private static bool _hasCurrentPlanBeenLoaded;
         private List<SqlExecutionPlanStatement> _sqlExecutionPlanStatements;
         public bool IsPoppedOut = false;
+        private BackgroundWorker BgwLoadPlan;
 
 #pragma warning restore 169
         
@@ -309,6 +310,23 @@ namespace quateRo.View.MySql
 
         }
         #region event-handlers
+
+        /// <summary>
+        /// The worker is given the session; the plan itself is shown on the UI thread once it
+        /// completes.
+        /// </summary>
+        private void BgwLoadPlan_DoWork(object sender, DoWorkEventArgs e)
+        {
+            e.Result = e.Argument;
+        }
+
+        private async void BgwLoadPlan_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            if (e.Error == null && e.Result is MySqlSession session)
+            {
+                await LoadPlan(session);
+            }
+        }
 
         private void DataGrid_Copy_Click(object sender, EventArgs e)
         {

@@ -17,6 +17,7 @@ namespace quateRo.View.Settings
         private string _emailTestError = string.Empty;
         private bool isGettingOptions;
         private bool _hasLoadedOptions;
+        private BackgroundWorker _bwTestEmail;
 
         public DesktopEmail()
         {
@@ -115,13 +116,13 @@ namespace quateRo.View.Settings
                 {
                     try
                     {
-                        Task<SendGrid.Response> mailResult = Helper.SendEmailSendGrid(args.SendGridKey, args.ToField,
+                        Task<SendGrid.Response> mailResult = AlertSender.SendEmailSendGrid(args.SendGridKey, args.ToField,
                             args.CCField, "Testing " + App.AppTitleShort + " email setup",
                             "Testing " + App.AppTitleShort + " email setup", args.EmailFrom);
                         // Reading Result blocks this worker thread until the SendGrid call
                         // finishes. A non-OK status is appended, so an earlier SMTP error is kept,
                         // but an exception below replaces the whole message.
-                        if (!Helper.IsSendGridResponseOk(mailResult.Result))
+                        if (!AlertSender.IsSendGridResponseOk(mailResult.Result))
                         {
                             _emailTestError += "\nSendGrid error, HTTP result = " + mailResult.Result.StatusCode;
                         }

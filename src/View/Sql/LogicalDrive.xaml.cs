@@ -87,7 +87,7 @@ public partial class LogicalDrive : UserControl
                 largests.Add(Helper.GetLargest(driveVm.ListAvgDiskSecWrite) * c_MAX_ADJUSTMENT_FACTOR);
                 largest = largests.Max();
                 // Only the latency chart asks for a log scale in this view.
-                UIHelper.SetChartYaxisRange(0, largest, ChartLogicalAvgIOMs, logScale: true);
+                UIHelper.SetChartYaxisRange(0, largest, ChartLogicalAvgIOMs, allowTinyMaxY: true);
                 largests.Clear();
                 largests.Add(Helper.GetLargest(driveVm.ListDiskBytesReadSec) * c_MAX_ADJUSTMENT_FACTOR);
                 largests.Add(Helper.GetLargest(driveVm.ListDiskBytesWriteSec) * c_MAX_ADJUSTMENT_FACTOR);
@@ -133,7 +133,7 @@ public partial class LogicalDrive : UserControl
                     largests.Add(Helper.GetLargest(driveCounterInfo.ListAvgDiskSecRead) * c_MAX_ADJUSTMENT_FACTOR);
                     largests.Add(Helper.GetLargest(driveCounterInfo.ListAvgDiskSecWrite) * c_MAX_ADJUSTMENT_FACTOR);
                     largest = largests.Max();
-                    UIHelper.SetChartYaxisRange(0, largest, ChartLogicalAvgIOMs, logScale: true);
+                    UIHelper.SetChartYaxisRange(0, largest, ChartLogicalAvgIOMs, allowTinyMaxY: true);
                     largests.Clear();
                     largests.Add(Helper.GetLargest(driveCounterInfo.ListDiskBytesReadSec) * c_MAX_ADJUSTMENT_FACTOR);
                     largests.Add(Helper.GetLargest(driveCounterInfo.ListDiskBytesWriteSec) * c_MAX_ADJUSTMENT_FACTOR);

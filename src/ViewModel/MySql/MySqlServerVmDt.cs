@@ -201,6 +201,11 @@ namespace quateRo.ViewModel.MySql
             return AlerterVm;
         }
 
+        public TreeViewItemVM GetActivityVm()
+        {
+            return ActivityVm;
+        }
+
         private void ServerVmDataRefreshed(object sender, EventArgs e)
         {
             try

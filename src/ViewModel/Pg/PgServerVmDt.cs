@@ -212,6 +212,11 @@ namespace quateRo.ViewModel.Pg
             return AlerterVm;
         }
 
+        public TreeViewItemVM GetActivityVm()
+        {
+            return ActivityVm;
+        }
+
         private void ServerVmDataRefreshed(object sender, EventArgs e)
         {
             try
