@@ -21,7 +21,6 @@ namespace priteZaCommon.Vm
     {
         private readonly string _localAppDataFolder;
         private readonly List<Alert> _pendingNotifications = new List<Alert>();
-        private string _controlTitle;
         private string _currentAlertsTitle;
         private bool _isBusy;
         private bool _isSnoozed;
@@ -100,16 +99,6 @@ namespace priteZaCommon.Vm
         public string EventLogPerms { get; set; }
         public bool ProductAllowsSendNotifications { get; set; } = true;
         public DateTime? SnoozeEndDt { get; set; }
-
-        public string ControlTitle
-        {
-            get => _controlTitle;
-            set
-            {
-                _controlTitle = value;
-                OnPropertyChanged(nameof(ControlTitle));
-            }
-        }
 
         public string CurrentAlertsTitle
         {

@@ -15,7 +15,6 @@ namespace priteZaCommon.Vm
         protected CancellationTokenSource _testCustomCancelTS;
         private bool _isTestHealthChecksBusy;
         private bool _isTestCustomHealthCheckBusy;
-        private string _controlTitle;
 
         protected HealthCheckBaseVM(TreeViewItemVM parent, bool lazyLoadChildren, string enabledIconPath = null,
             string disabledIconPath = null, bool isLiteMode = false)
@@ -28,16 +27,6 @@ namespace priteZaCommon.Vm
         public List<HealthCheck> ListRawHealthChecks { get; set; } = new List<HealthCheck>();
 
         public bool HasRefreshed { get; set; }
-
-        public string ControlTitle
-        {
-            get => _controlTitle;
-            set
-            {
-                _controlTitle = value;
-                OnPropertyChanged(nameof(ControlTitle));
-            }
-        }
 
         public bool IsTestHealthChecksBusy
         {

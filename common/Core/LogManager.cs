@@ -32,7 +32,11 @@ namespace priteZaCommon
             "create table if not exists countertypes (id integer primary key, name text not null unique);" +
             "create table if not exists waittypes (id integer primary key, name text not null unique);" +
             "create table if not exists counters (instanceid integer not null, logtime integer not null, counterid integer not null, count real);" +
-            "create table if not exists waits (instanceid integer not null, logtime integer not null, typeid integer not null, waittime integer);";
+            "create table if not exists waits (instanceid integer not null, logtime integer not null, typeid integer not null, waittime integer);" +
+            "create table if not exists exeplans (instanceid integer not null, logtime integer not null, spid text, plan text);" +
+            "create table if not exists fileio (instanceid integer not null, logtime integer not null, dbid integer, fileid integer, name text, " +
+            "databasename text, physicalname text, typedesc text, sizemb real, numofreads integer, numofwrites integer, ioreadstallms integer, iowritestallms integer);" +
+            "create table if not exists mysqlplans (instanceid integer not null, logtime integer not null, connid integer not null, plantree text, planjson text);";
 
         private readonly string _logFolder;
         private readonly string _logTemplateFilePath;

@@ -26,6 +26,7 @@ namespace priteZaCommon.Vm
         private bool _isExpanded;
         private bool _isSelected;
         private string _iconPath;
+        private string _controlTitle;
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -34,13 +35,13 @@ namespace priteZaCommon.Vm
             Children = new AsyncObservableCollection<TreeViewItemVM>();
         }
 
-        public TreeViewItemVM(TreeViewItemVM parent, bool lazyLoadChildren = false, string enabledIconPath = null,
-            string disabledIconPath = null, bool isLiteMode = false) : this()
+        public TreeViewItemVM(TreeViewItemVM parentVm, bool lazyLoadChildren = false, string enabledIconPath = null,
+            string disabledIconPath = null, bool isLiteModeOpen = false) : this()
         {
-            _parent = parent;
+            _parent = parentVm;
             _enabledIconPath = enabledIconPath;
             _disabledIconPath = disabledIconPath;
-            _iconPath = isLiteMode ? disabledIconPath : enabledIconPath;
+            _iconPath = isLiteModeOpen ? disabledIconPath : enabledIconPath;
             if (lazyLoadChildren)
             {
                 Children.Add(DummyChild);
@@ -93,6 +94,20 @@ namespace priteZaCommon.Vm
                 {
                     _isSelected = value;
                     OnPropertyChanged(nameof(IsSelected));
+                }
+            }
+        }
+
+        /// <summary>The heading that the node's view shows.</summary>
+        public string ControlTitle
+        {
+            get => _controlTitle;
+            set
+            {
+                if (value != _controlTitle)
+                {
+                    _controlTitle = value;
+                    OnPropertyChanged(nameof(ControlTitle));
                 }
             }
         }

@@ -10,20 +10,8 @@ namespace priteZaCommon.Vm.Abstract
     /// </summary>
     public abstract class AbstractIoVm : TreeViewItemVM
     {
-        private string _controlTitle;
-
         protected AbstractIoVm(TreeViewItemVM parent, bool lazyLoadChildren) : base(parent, lazyLoadChildren)
         {
-        }
-
-        public string ControlTitle
-        {
-            get => _controlTitle;
-            set
-            {
-                _controlTitle = value;
-                OnPropertyChanged(nameof(ControlTitle));
-            }
         }
     }
 
@@ -47,7 +35,6 @@ namespace priteZaCommon.Vm.Base
     /// </summary>
     public abstract class DrivesVmDtBase : TreeViewItemVM
     {
-        private string _controlTitle;
         private string _errorMessagesText;
 
         protected DrivesVmDtBase(TreeViewItemVM parent, bool lazyLoadChildren)
@@ -58,16 +45,6 @@ namespace priteZaCommon.Vm.Base
         public AsyncObservableCollection<DiskFileSystem> DiskFileSystems { get; } = new AsyncObservableCollection<DiskFileSystem>();
 
         public List<DiskFileSystemUIMetrics> ListDiskFileSystemMetrics { get; } = new List<DiskFileSystemUIMetrics>();
-
-        public string ControlTitle
-        {
-            get => _controlTitle;
-            set
-            {
-                _controlTitle = value;
-                OnPropertyChanged(nameof(ControlTitle));
-            }
-        }
 
         /// <summary>
         /// Why no disk data can be shown; empty when there is none.

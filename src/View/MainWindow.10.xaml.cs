@@ -1039,9 +1039,8 @@ public partial class MainWindow : INotifyPropertyChanged
                     HideDashboards();
                     AzureDbWaits1.Visibility = Visibility.Visible;
                     AzureDbWaits1.LoadUi();
-                    // The refresh is started without awaiting, so the panel shows at once. Any
-                    // failure in it is not seen by the catch below.
-                    _ = azureDbWaitsVm.RefreshData(true);
+                    // The refresh copies the model's waits into the shown lists at once.
+                    azureDbWaitsVm.RefreshData(true);
 
                     break;
                 case nameof(DesktopAzureServerVM):
