@@ -85,6 +85,7 @@ namespace quateRo.Tests
 
             Assert.Null(error);
             Assert.Contains("srv1/sales (AzureSql)", logs.InstanceNames);
+            Assert.Equal(int.Parse(DateTime.Now.ToString("yyyyMMdd")), logs.GetInstanceDates("srv1/sales (AzureSql)").Single().LogDate);
             Assert.Equal(7, history.ListAllConnections.Single().Value);
         }
 
