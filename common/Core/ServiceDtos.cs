@@ -125,8 +125,7 @@ namespace priteZaCommon.DTO
     }
 
     /// <summary>
-    /// The servers file: its root element Servers with one Server element per server. It crosses the
-    /// service as text, since XElement is not a data contract.
+    /// The servers file. It crosses the service as text, since XElement is not a data contract.
     /// </summary>
     [DataContract]
     public class ServersMeta
