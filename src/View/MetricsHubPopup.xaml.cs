@@ -18,6 +18,7 @@ namespace quateRo.View
 		/// Until SetGuid is called this is null, which gives an empty guid parameter in the URL.
 		/// </summary>
 		private string serverGuid;
+		private BackgroundWorker _bgwSubmit;
 
 		public MetricsHubPopup()
 		{
