@@ -43,6 +43,9 @@ namespace priteZaCommon.DTO
         [DataMember] public float DiskWritesSec { get; set; }
         [DataMember] public float DiskBytesReadSec { get; set; }
         [DataMember] public float DiskBytesWriteSec { get; set; }
+        [DataMember] public float AvgDiskBytesRead { get; set; }
+        [DataMember] public float AvgDiskBytesWrite { get; set; }
+        [DataMember] public float AvgDiskQueueLength { get; set; }
         [DataMember] public float DiskSqlInstanceReadsSec { get; set; }
         [DataMember] public float DiskSqlInstanceWritesSec { get; set; }
         [DataMember] public double AvgDiskSecRead { get; set; }

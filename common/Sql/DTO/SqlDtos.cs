@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using System.Runtime.Serialization;
 
 namespace priteZaCommon.DTO.Sql
@@ -364,6 +365,9 @@ namespace priteZaCommon.DTO.Sql
         [DataMember] public string Database { get; set; }
         [DataMember] public string ResourceObjects { get; set; }
         [DataMember] public List<DlProcess> Processes { get; set; } = new List<DlProcess>();
+
+        /// <summary>The processes that the deadlock graph names as victims.</summary>
+        public int VictimCount => string.IsNullOrEmpty(Graph) ? 0 : Regex.Matches(Graph, "<victimProcess\\b").Count;
     }
 
     [DataContract]
@@ -381,7 +385,8 @@ namespace priteZaCommon.DTO.Sql
         [DataMember] public string Blocked { get; set; }
         [DataMember] public string Query { get; set; }
         [DataMember] public long WaitTime { get; set; }
-        public string Sql { get; set; }
+        [DataMember] public string Sql { get; set; }
+        [DataMember] public string EstimatedPlan { get; set; }
     }
 
     /// <summary>Buffer pool usage of one object of a database (sys.dm_os_buffer_descriptors).</summary>

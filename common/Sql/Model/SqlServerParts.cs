@@ -287,9 +287,16 @@ namespace priteZaCommon.Model
         [DataMember] public string Spid { get; set; }
         [DataMember] public string DbName { get; set; }
         [DataMember] public string Status { get; set; }
-        [DataMember] public long CpuTime { get; set; }
+        [DataMember] public long CpuMs { get; set; }
         [DataMember] public long Reads { get; set; }
         [DataMember] public long Writes { get; set; }
+        [DataMember] public long PhysicalIo { get; set; }
+        [DataMember] public long MemUsage { get; set; }
+        [DataMember] public int OpenTran { get; set; }
+        [DataMember] public string LoginName { get; set; }
+        [DataMember] public string HostName { get; set; }
+        [DataMember] public string LastWaitType { get; set; }
+        [DataMember] public DateTime LastBatch { get; set; }
         [DataMember] public int SqlIndex { get; set; } = -1;
         [DataMember] public int EstimatedPlanIndex { get; set; } = -1;
     }

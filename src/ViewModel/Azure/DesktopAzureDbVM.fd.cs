@@ -19,7 +19,11 @@ namespace quateRo.ViewModel.Azure
         /// <summary>
         /// The group saved for this database, else its server's group.
         /// </summary>
-        public string ServerGroupName => _serverGroupName ?? ParentAzureServerVM?.ServerGroupName;
+        public string ServerGroupName
+        {
+            get => _serverGroupName ?? ParentAzureServerVM?.ServerGroupName;
+            set => _serverGroupName = value;
+        }
 
         public bool IsInBackgroundSleepingMode { get; set; }
 
