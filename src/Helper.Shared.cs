@@ -49,7 +49,7 @@ namespace quateRo
         /// An attribute of the servers file entry with this type and name, or null when the entry or
         /// the attribute is missing.
         /// </summary>
-        public static string GetConfServerAttribute(XDocument serversFile, string serverType, string serverName, string attributeName)
+        public static string GetConfServerAttribute(XElement serversFile, string serverType, string serverName, string attributeName)
         {
             var server = serversFile?.Descendants("Server").FirstOrDefault(s =>
                 (string)s.Attribute("Type") == serverType && (string)s.Attribute("Name") == serverName);

@@ -28,7 +28,7 @@ using PixelFormat = System.Drawing.Imaging.PixelFormat;
 
 namespace quateRo
 {
-    public static class UIHelper
+    public static partial class UIHelper
     {
         [DllImport("user32.dll")]
         public static extern IntPtr WindowFromPoint(System.Drawing.Point lpPoint);
@@ -671,7 +671,7 @@ namespace quateRo
 
         }
 
-        public static Brush SetBrightness(this Brush original, double brightness)
+        public static Brush SetBrightness(Brush original, double brightness)
         {
             if (original == null) return null;
             if (brightness < 0 || brightness > 1) throw new ArgumentOutOfRangeException("brightness", "brightness should be between 0 and 1");

@@ -14,7 +14,7 @@ namespace priteZaCommon
     /// An observable collection that may be changed from any thread: its change events are raised
     /// on the SynchronizationContext of the thread that created it (when it had one).
     /// </summary>
-    public class AsyncObservableCollection<T> : ObservableCollection<T>
+    public partial class AsyncObservableCollection<T> : ObservableCollection<T>
     {
         private readonly SynchronizationContext _synchronizationContext = SynchronizationContext.Current;
 

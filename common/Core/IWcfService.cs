@@ -30,7 +30,7 @@ namespace priteZaCommon
     /// arguments are the monitored instance's name as the service knows it.
     /// </summary>
     [ServiceContract(CallbackContract = typeof(IServerRefreshCallBack))]
-    public interface IWcfService
+    public partial interface IWcfService
     {
         #region Session, service and licence
 

@@ -121,7 +121,7 @@ namespace priteZaCommon.DTO
     }
 
     /// <summary>
-    /// The servers file. It crosses the service as text, since XDocument is not a data contract.
+    /// The servers file. It crosses the service as text, since XElement is not a data contract.
     /// </summary>
     [DataContract]
     public class ServersMeta
@@ -129,9 +129,9 @@ namespace priteZaCommon.DTO
         [DataMember]
         private string ServersXml { get; set; }
 
-        public XDocument ServersXMLFile
+        public XElement ServersXMLFile
         {
-            get => string.IsNullOrEmpty(ServersXml) ? null : XDocument.Parse(ServersXml);
+            get => string.IsNullOrEmpty(ServersXml) ? null : XElement.Parse(ServersXml);
             set => ServersXml = value?.ToString(SaveOptions.DisableFormatting);
         }
     }

@@ -144,7 +144,7 @@ namespace priteZaCommon.Vm
             ErrorMessages.Clear();
         }
 
-        public void OnPropertyChanged(string propertyName)
+        public void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }

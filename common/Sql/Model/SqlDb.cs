@@ -13,7 +13,7 @@ namespace priteZaCommon.Model.Sql
     /// server's latest pass (database properties, per-database counters, sessions, storage and
     /// activity), so it costs no extra query; DataRefreshed is raised after each refresh.
     /// </summary>
-    public class SqlDb : IDisposable
+    public class SqlDb : Abstract.AbstractDb, IDisposable
     {
         protected static Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
@@ -38,7 +38,8 @@ namespace priteZaCommon.Model.Sql
             Name = name;
         }
 
-        public string Name { get; set; }
+        public override string Name { get; set; }
+        public override string ServerName => ParentSqlServer?.Name;
         public SqlServer ParentSqlServer { get; set; }
         /// <summary>The database's Query Store, read through its own connection string.</summary>
         public QueryStore QueryStore => _queryStore ?? (_queryStore = new QueryStore(ConnectionString));

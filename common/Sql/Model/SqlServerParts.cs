@@ -87,7 +87,7 @@ cross apply x.target_data.nodes('RingBufferTarget/event[@name=""xml_deadlock_rep
     }
 
     /// <summary>Detail of one session for the activity view: text, plan, locks, waits and live plan progress.</summary>
-    public class SqlSessionActivity
+    public partial class SqlSessionActivity
     {
         private readonly SqlServer _sqlServer;
 

@@ -34,6 +34,8 @@ namespace quateRo.View.Sql
 
         #region Properties
         protected static Logger _logger = LogManager.GetCurrentClassLogger();
+        private BackgroundWorker _bw;
+        private BackgroundWorker _bwLogs;
         #endregion
 
         #region Constructor

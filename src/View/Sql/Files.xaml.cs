@@ -15,6 +15,7 @@ namespace quateRo.View.Sql
     public partial class Files : UserControl, IExcelExportable
     {
         private FilesVM _vm;
+        private System.ComponentModel.BackgroundWorker _bgw;
 
         System.Windows.Visibility IExcelExportable.Visibility
         

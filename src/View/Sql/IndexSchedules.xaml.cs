@@ -6,6 +6,8 @@ namespace quateRo.View.Sql
 {
     public partial class IndexSchedules : UserControl
     {
+        private BackgroundWorker _bw;
+
         /// <summary>
         /// Creates the background worker and attaches its work and completion handlers; nothing in
         /// this class starts it.

@@ -341,7 +341,7 @@ namespace quateRo.View.Sql
         }
 
         //set axis range for current graph area
-        public void SetYAxisProperties(NumericYAxis axis, double min, double max, int minInterval)
+        public void SetYAxisProperties(NumericYAxis axis, double min, double max, double minInterval)
         {
             axis.MaximumValue = max;
             axis.MinimumValue = min;

@@ -13,6 +13,7 @@ namespace quateRo.View.Sql
     public partial class SqlDbMemory : UserControl, IExcelExportable
     {
         public SqlDbMemoryVM viewModel;
+        private BackgroundWorker _bw_buffers;
         #region Constructor
         public SqlDbMemory()
         {

@@ -25,6 +25,7 @@ namespace quateRo.View.Sql
         public event EventHandler QueryScanStarted;
         public event EventHandler QueryScanComplete;
         private bool _persistedLayoutLoaded;
+        private System.ComponentModel.BackgroundWorker BgWorkerCanceller;
         Visibility IExcelExportable.Visibility { get => Visibility; set => Visibility = value; }
 
         public SqlDbQueries()

@@ -403,7 +403,7 @@ public partial class SqlDbQueryStore : UserControl, IExcelExportable
                     // which loads the plan for that id. Nothing is raised if the value is already
                     // selected.
                     SelectPlan(fb.PlanId);
-                    var planText = await _vm.GetExePlan(qsq.QueryId);
+                    var planText = await _vm.GetExePlan(qsq.QueryId, fb.PlanId);
                     _currentPlanText = planText;
                 }
                 Debug.WriteLine("plan got: " + _currentPlanText);

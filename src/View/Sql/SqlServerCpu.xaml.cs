@@ -179,6 +179,35 @@ namespace quateRo.View.Sql
 			}
 		}
 
+		/// <summary>
+		/// Percentage charts run 0..100; the worker, task and IO totals get 10% headroom above
+		/// their largest point, and at least 1.
+		/// </summary>
+		private void ApplyYAxisRanges()
+		{
+			XmYAxisCpu.MinimumValue = 0;
+			XmYAxisCpu.MaximumValue = 100;
+			XmYAxisRingBuffer.MinimumValue = 0;
+			XmYAxisRingBuffer.MaximumValue = 100;
+			XmYAxisCores.MinimumValue = 0;
+			XmYAxisCores.MaximumValue = 100;
+
+			var cpuModel = this.DataContext as SqlServerCpuVM;
+			if (cpuModel == null)
+				return;
+
+			SetTotalsAxis(XmYAxisAllActiveWorkers, cpuModel.ListActiveWorkersTotal);
+			SetTotalsAxis(XmYAxisAllRunnableTasks, cpuModel.ListRunnableTasksTotal);
+			SetTotalsAxis(XmYAxisAllPendingIo, cpuModel.ListPendingIoTotal);
+		}
+
+		private static void SetTotalsAxis(NumericYAxis axis, List<KeyValuePair<DateTime, double>> values)
+		{
+			var largest = values == null || values.Count == 0 ? 0 : values.Max(x => x.Value);
+			axis.MinimumValue = 0;
+			axis.MaximumValue = Math.Max(1, largest * 1.1);
+		}
+
 		private void TabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
 		}
@@ -240,7 +269,7 @@ namespace quateRo.View.Sql
 			}
 			else
 			{
-				var proc = rv.Item as priteZaCommon.Model.ServerProcess;
+				var proc = rv.Item as priteZaCommon.DTO.ServerProcess;
 				if (proc != null)
 					procName = proc.ProcessName;
 			}

@@ -76,7 +76,7 @@ namespace quateRo.View.Sql
         /// </summary>
         public void UnbindControls()
         {
-            foreach (Visual child in UIHelper.GetChildren(this, useVisualTreeHelper:true))
+            foreach (Visual child in UIHelper.GetChildren(this, true))
             {
                 UIHelper.UnbindGraphItemSource(child);
                 

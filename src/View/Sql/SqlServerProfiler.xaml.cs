@@ -21,6 +21,7 @@ namespace quateRo.View.Sql
     public partial class SqlServerProfiler : UserControl, IExcelExportable
     {
         private static NLog.Logger _logger = NLog.LogManager.GetCurrentClassLogger();
+        private System.Timers.Timer SessionCheckTimer;
         public SqlServerProfiler()
         {
             InitializeComponent();

@@ -29,6 +29,7 @@ namespace quateRo.View.Sql
         private bool _persistedLayoutLoaded;
 
         protected Logger _logger;
+        private BackgroundWorker BgWorker;
 
         public TranLog()
         {
@@ -171,6 +172,36 @@ namespace quateRo.View.Sql
             {
                 System.Diagnostics.Debug.WriteLine(e.Message);
             }
+        }
+
+        /// <summary>
+        /// Redraws the graphs: the view model's lists are not observable, so each series is bound
+        /// again, and the log charts take their ranges from the database's maxima.
+        /// </summary>
+        private void eot()
+        {
+            var vmt = this.DataContext as TranLogVM;
+            if (vmt == null)
+            {
+                return;
+            }
+
+            Rebind(SeriesFileWrites, vmt.ListFileWriteOpsSec);
+            Rebind(SeriesWriteStalls, vmt.ListWriteStalls);
+            Rebind(SeriesDriveTotalWrites, vmt.ListDriveWriteOpsSec);
+            Rebind(SeriesDriveLatency, vmt.ListDriveWriteAvgWriteLatency);
+
+            SetYAxisProperties(XmYAxisLog, 0, vmt.SqlDb.MaximumLogFileSizeMb, 5);
+            SetYAxisProperties(XmYAxisLogActivity, 0, vmt.SqlDb.MaximumLogActivity, 5);
+            SetYAxisProperties(XmYAxisLogBytesFlushed, 0, vmt.SqlDb.MaximumLogBytesFlushed, 5);
+            SetYAxisProperties(XmYAxisAvgLogBytesPerFlush, 0, vmt.SqlDb.MaximumAvgLogBytesPerFlush, 5);
+            SetYAxisProperties(XmYAxisLogFlushWaits, 0, vmt.SqlDb.MaximumLogFlushWaits, 5);
+        }
+
+        private static void Rebind(Series series, System.Collections.IEnumerable values)
+        {
+            series.ItemsSource = null;
+            series.ItemsSource = values == null ? null : values.Cast<object>().ToList();
         }
 
         public void SetYAxisProperties(NumericYAxis axis, double min, double max, int minInterval)

@@ -23,7 +23,7 @@ namespace quateRo.ViewModel.Sql
     /// Desktop view model for one database's indexes. It covers current and total usage, unused and
     /// missing indexes, partitions, the parallel fragmentation analysis and defragmentation runs.
     /// </summary>
-    public class SqlDbIndexesVM : priteZaCommon.Vm.Sql.SqlDbIndexesVM
+    public partial class SqlDbIndexesVM : priteZaCommon.Vm.Sql.SqlDbIndexesVM
     {
         public priteZaCommon.Vm.Sql.SqlServerVM ParentSqlServerVM;
         protected DateTime _lastRefreshTotalUsage;

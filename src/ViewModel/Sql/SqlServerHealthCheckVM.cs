@@ -226,7 +226,7 @@ namespace quateRo.ViewModel.Sql
             {
                 if (App.IsConnectedToPriteZaService)
                 {
-                    async Task<HealthCheck> TestCustomHealthCheck()
+                    async System.Threading.Tasks.Task<HealthCheck> TestCustomHealthCheck()
                     {
                         HealthCheck rawHealthChecks =
                             await App.PriteZaServerProxy.Service.TestCustomHealthCheck(
