@@ -13,7 +13,7 @@ namespace priteZaCommon.Model.Sql
     /// server's latest pass (database properties, per-database counters, sessions, storage and
     /// activity), so it costs no extra query; DataRefreshed is raised after each refresh.
     /// </summary>
-    public class SqlDb : Abstract.AbstractDb, IDisposable
+    public partial class SqlDb : Abstract.AbstractDb, IDisposable
     {
         protected static Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
@@ -306,6 +306,7 @@ namespace priteZaCommon.Model.Sql
             BulkCopyThroughputSec = set.Value("Databases", "Bulk Copy Throughput/sec", Name);
             BackupRestoreThroughputSec = set.Value("Databases", "Backup/Restore Throughput/sec", Name);
             ShrinkDataMovementBytesSec = set.Value("Databases", "Shrink Data Movement Bytes/sec", Name);
+            ReadReplicaCounters(set, counters);
         }
 
         private void ReadStorageAndActivity(SqlServer server, double seconds)

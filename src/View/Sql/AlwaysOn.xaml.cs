@@ -543,6 +543,41 @@ namespace quateRo.View.Sql
         }
 
         /// <summary>
+        /// Binds the database charts to the database's replica figures. Each source is a copy, so
+        /// every call shows the points collected so far; axes get 10% headroom, and at least 3.
+        /// </summary>
+        private void BindDbCharts(priteZaCommon.Model.Sql.SqlDb sqlDb)
+        {
+            BindDbChart(sqlDb.ListTransactionDelay, XmXAxisTransactionDelay, XmXAxisTransactionDelayTicks, XmYAxisTransactionDelay, SeriesTransactionDelay);
+            BindDbChart(sqlDb.ListMirroredWriteTransactionsSec, XmXAxisMirroredWriteTransSec, XmXAxisMirroredWriteTransSecTicks, XmYAxisMirroredWriteTransSec, SeriesMirroredWriteTransSec);
+            BindDbChart(sqlDb.ListLogSendQueueKb, XmXAxisLogSendQueue, XmXAxisLogSendQueueTicks, XmYAxisLogSendQueue, SeriesLogSendQueue);
+            BindDbChart(sqlDb.ListLogKbReceivedSec, XmXAxisDbKbReceived, XmXAxisDbKbReceivedTicks, XmYAxisDbKbReceived, SeriesDbKbReceivedLog);
+            BindDbChart(sqlDb.ListRecoveryQueueKb, XmXAxisRecoveryQueue, XmXAxisRecoveryQueueTicks, XmYAxisRecoveryQueue, SeriesRecoveryQueue);
+            BindDbChart(sqlDb.ListRedoneKbSec, XmXAxisRedoneKBSec, XmXAxisRedoneKBSecTicks, XmYAxisRedoneKBSec, SeriesRedoneKBSec);
+
+            // File bytes share the log bytes' chart and X axis.
+            List<KeyValuePair<DateTime, double>> files;
+            lock (sqlDb.ListFileKbReceivedSec)
+                files = sqlDb.ListFileKbReceivedSec.ToList();
+            SeriesDbKbReceivedFile.ItemsSource = files;
+            if (files.Count > 0)
+                XmYAxisDbKbReceived.MaximumValue = Math.Max(XmYAxisDbKbReceived.MaximumValue, files.Max(x => x.Value) * 1.1);
+        }
+
+        private static void BindDbChart(List<KeyValuePair<DateTime, double>> source, CategoryDateTimeXAxis xAxis, CategoryDateTimeXAxis ticks,
+            NumericYAxis yAxis, Series series)
+        {
+            List<KeyValuePair<DateTime, double>> points;
+            lock (source)
+                points = source.ToList();
+            xAxis.ItemsSource = points;
+            ticks.ItemsSource = points;
+            series.ItemsSource = points;
+            yAxis.MinimumValue = 0;
+            yAxis.MaximumValue = Math.Max(3, points.Count == 0 ? 0 : points.Max(x => x.Value) * 1.1);
+        }
+
+        /// <summary>
         /// Finds the server database with the same name as the active row; if several share the
         /// name, the last one wins. The primary or secondary panel is shown only while the
         /// not-available panel is not visible, i.e. only for a local replica.
