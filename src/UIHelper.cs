@@ -797,8 +797,10 @@ namespace quateRo
         /// Super stupid problem - when Maximum is set to 0, the chart has a ridiculously low yaxis so
         /// we need this method
         /// </remarks>
-        public static void SetChartYaxisRange(double min, double max, Visiblox.Charts.Chart chart, bool allowTinyMaxY = false)
+        public static void SetChartYaxisRange(double min, double max, Visiblox.Charts.Chart chart, bool allowTinyMaxY = false, bool logScale = false)
         {
+            if (logScale && !(chart.YAxis is Visiblox.Charts.LogarithmicAxis))
+                chart.YAxis = new Visiblox.Charts.LogarithmicAxis();
             var yrange = chart.YAxis.Range == null ? new Visiblox.Charts.DoubleRange() : (Visiblox.Charts.DoubleRange)chart.YAxis.Range;
             yrange.Minimum = 0;
 
@@ -813,6 +815,9 @@ namespace quateRo
             {
                 yrange.Maximum = max;
             }
+            // A log scale has no zero: it starts three decades below the maximum.
+            if (logScale)
+                yrange.Minimum = yrange.Maximum / 1000;
             chart.YAxis.Range = yrange;
         }
     }
