@@ -48,6 +48,20 @@ namespace quateRo.Tests
             Assert.Equal("true", priteZaCommon.Helper.TryReadServerAttribute(server, "Missing", "true"));
         }
 
+        [Fact]
+        public void ServersFileCrossesTheServiceAndGivesItsServersAttributes()
+        {
+            var meta = new ServersMeta { ServersXMLFile = XElement.Parse("<Servers><Server Type=\"SqlServer\" Name=\"SRV1\" AlertsSnoozeTime=\"30\" /></Servers>") };
+            var serializer = new System.Runtime.Serialization.DataContractSerializer(typeof(ServersMeta));
+            var stream = new MemoryStream();
+            serializer.WriteObject(stream, meta);
+            stream.Position = 0;
+            var servers = ((ServersMeta)serializer.ReadObject(stream)).ServersXMLFile;
+
+            Assert.Equal("30", quateRo.Helper.GetConfServerAttribute(servers, "SqlServer", "SRV1", "AlertsSnoozeTime"));
+            Assert.Null(quateRo.Helper.GetConfServerAttribute(servers, "SqlServer", "SRV2", "AlertsSnoozeTime"));
+        }
+
         [Theory]
         [InlineData("SRV1", InstanceType.SqlServer)]
         [InlineData("PG1 (Pg)", InstanceType.Postgres)]

@@ -67,6 +67,24 @@ namespace quateRo.Tests
             Assert.Equal("sales", other.ChildSqlDbs.Single().Name);
         }
 
+        [Fact]
+        public void ReplicaCountersOfADatabaseBecomeItsAlwaysOnSeries()
+        {
+            var server = new SqlServer("DBHOST", 5, "", "");
+            var sales = new SqlDb(server, "sales");
+            var hr = new SqlDb(server, "hr");
+            server.DatabasePerfCountersList.Add(new PCntr { Obj = "SQLServer:Databases", Cntr = "Active Transactions", Inst = "hr", Val = "1", Type = 65792 });
+            server.DatabasePerfCountersList.Add(new PCntr { Obj = "SQLServer:Database Replica", Cntr = "Log Send Queue", Inst = "sales", Val = "2048", Type = 65792 });
+            server.DatabasePerfCountersList.Add(new PCntr { Obj = "SQLServer:Database Replica", Cntr = "Recovery Queue", Inst = "sales", Val = "64", Type = 65792 });
+
+            sales.RefreshData();
+            hr.RefreshData();
+
+            Assert.Equal(2048, sales.ListLogSendQueueKb.Single().Value);
+            Assert.Equal(64, sales.ListRecoveryQueueKb.Single().Value);
+            Assert.Empty(hr.ListLogSendQueueKb);
+        }
+
         [Theory]
         [InlineData("16.0.4135.4", 2022)]
         [InlineData("13.0.5026.0", 2016)]
