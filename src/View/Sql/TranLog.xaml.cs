@@ -186,10 +186,11 @@ namespace quateRo.View.Sql
                 return;
             }
 
-            Rebind(SeriesFileWrites, vmt.ListFileWriteOpsSec);
-            Rebind(SeriesWriteStalls, vmt.ListWriteStalls);
-            Rebind(SeriesDriveTotalWrites, vmt.ListDriveWriteOpsSec);
-            Rebind(SeriesDriveLatency, vmt.ListDriveWriteAvgWriteLatency);
+            // The file write series share the drive writes' time axis.
+            Rebind(SeriesFileWrites, null, null, vmt.ListFileWriteOpsSec);
+            Rebind(SeriesDriveTotalWrites, XmXAxisWrites, XmXAxisWritesTicks, vmt.ListDriveWriteOpsSec);
+            Rebind(SeriesWriteStalls, XmXAxisFileStalls, XmXAxisFileStallsTicks, vmt.ListWriteStalls);
+            Rebind(SeriesDriveLatency, XmXAxisDriveLatency, XmXAxisDriveLatencyTicks, vmt.ListDriveWriteAvgWriteLatency);
 
             SetYAxisProperties(XmYAxisLog, 0, vmt.SqlDb.MaximumLogFileSizeMb, 5);
             SetYAxisProperties(XmYAxisLogActivity, 0, vmt.SqlDb.MaximumLogActivity, 5);
@@ -198,10 +199,15 @@ namespace quateRo.View.Sql
             SetYAxisProperties(XmYAxisLogFlushWaits, 0, vmt.SqlDb.MaximumLogFlushWaits, 5);
         }
 
-        private static void Rebind(Series series, System.Collections.IEnumerable values)
+        private static void Rebind(Series series, CategoryDateTimeXAxis xAxis, CategoryDateTimeXAxis ticks, System.Collections.IEnumerable values)
         {
-            series.ItemsSource = null;
-            series.ItemsSource = values == null ? null : values.Cast<object>().ToList();
+            var points = values == null ? null : values.Cast<object>().ToList();
+            series.ItemsSource = points;
+            if (xAxis != null)
+            {
+                xAxis.ItemsSource = points;
+                ticks.ItemsSource = points;
+            }
         }
 
         public void SetYAxisProperties(NumericYAxis axis, double min, double max, int minInterval)
