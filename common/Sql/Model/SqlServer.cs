@@ -314,7 +314,7 @@ namespace priteZaCommon.Model.Sql
         public List<Alert> CurrentlyDisplayedAlerts { get; set; } = new List<Alert>();
         public Dictionary<string, ReplicaPerformance> DbReplicaPerfDictionary { get; set; } = new Dictionary<string, ReplicaPerformance>();
 
-        public AsyncObservableCollection<SessionRequest> SessionRequests { get; } = new AsyncObservableCollection<SessionRequest>();
+        public AsyncObservableCollection<SessionRequest> SessionRequests { get; set; } = new AsyncObservableCollection<SessionRequest>();
         public AsyncObservableCollection<SessionRequest> Requests { get; } = new AsyncObservableCollection<SessionRequest>();
         public AsyncObservableCollection<SessionRequest> BlockingRequests { get; } = new AsyncObservableCollection<SessionRequest>();
         public AsyncObservableCollection<SessionRequest> BlockedRequests { get; } = new AsyncObservableCollection<SessionRequest>();

@@ -23,7 +23,7 @@ namespace quateRo.View.Sql
 		public event EventHandler QueryScanComplete;
 
 		private ITablesVM _vm;
-		private System.ComponentModel.BackgroundWorker BgWorker;
+		public System.ComponentModel.BackgroundWorker BgWorker { get; }
 		private static Logger _logger = LogManager.GetCurrentClassLogger();
 		private bool _persistedLayoutLoaded;
 		private string _diagramOutputFolder;
