@@ -28,7 +28,7 @@ using PixelFormat = System.Drawing.Imaging.PixelFormat;
 
 namespace quateRo
 {
-    public static class UIHelper
+    public static partial class UIHelper
     {
         [DllImport("user32.dll")]
         public static extern IntPtr WindowFromPoint(System.Drawing.Point lpPoint);
@@ -671,7 +671,7 @@ namespace quateRo
 
         }
 
-        public static Brush SetBrightness(this Brush original, double brightness)
+        public static Brush SetBrightness(Brush original, double brightness)
         {
             if (original == null) return null;
             if (brightness < 0 || brightness > 1) throw new ArgumentOutOfRangeException("brightness", "brightness should be between 0 and 1");
@@ -797,8 +797,10 @@ namespace quateRo
         /// Super stupid problem - when Maximum is set to 0, the chart has a ridiculously low yaxis so
         /// we need this method
         /// </remarks>
-        public static void SetChartYaxisRange(double min, double max, Visiblox.Charts.Chart chart, bool allowTinyMaxY = false)
+        public static void SetChartYaxisRange(double min, double max, Visiblox.Charts.Chart chart, bool allowTinyMaxY = false, bool logScale = false)
         {
+            if (logScale && !(chart.YAxis is Visiblox.Charts.LogarithmicAxis))
+                chart.YAxis = new Visiblox.Charts.LogarithmicAxis();
             var yrange = chart.YAxis.Range == null ? new Visiblox.Charts.DoubleRange() : (Visiblox.Charts.DoubleRange)chart.YAxis.Range;
             yrange.Minimum = 0;
 
@@ -813,6 +815,9 @@ namespace quateRo
             {
                 yrange.Maximum = max;
             }
+            // A log scale has no zero: it starts three decades below the maximum.
+            if (logScale)
+                yrange.Minimum = yrange.Maximum / 1000;
             chart.YAxis.Range = yrange;
         }
     }

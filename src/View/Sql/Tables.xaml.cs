@@ -23,6 +23,7 @@ namespace quateRo.View.Sql
 		public event EventHandler QueryScanComplete;
 
 		private ITablesVM _vm;
+		public System.ComponentModel.BackgroundWorker BgWorker { get; }
 		private static Logger _logger = LogManager.GetCurrentClassLogger();
 		private bool _persistedLayoutLoaded;
 		private string _diagramOutputFolder;

@@ -29,6 +29,7 @@ namespace quateRo.View.Sql
         private bool _persistedLayoutLoaded;
 
         protected Logger _logger;
+        private BackgroundWorker BgWorker;
 
         public TranLog()
         {
@@ -170,6 +171,42 @@ namespace quateRo.View.Sql
             catch (Exception e)
             {
                 System.Diagnostics.Debug.WriteLine(e.Message);
+            }
+        }
+
+        /// <summary>
+        /// Redraws the graphs: the view model's lists are not observable, so each series is bound
+        /// again, and the log charts take their ranges from the database's maxima.
+        /// </summary>
+        private void eot()
+        {
+            var vmt = this.DataContext as TranLogVM;
+            if (vmt == null)
+            {
+                return;
+            }
+
+            // The file write series share the drive writes' time axis.
+            Rebind(SeriesFileWrites, null, null, vmt.ListFileWriteOpsSec);
+            Rebind(SeriesDriveTotalWrites, XmXAxisWrites, XmXAxisWritesTicks, vmt.ListDriveWriteOpsSec);
+            Rebind(SeriesWriteStalls, XmXAxisFileStalls, XmXAxisFileStallsTicks, vmt.ListWriteStalls);
+            Rebind(SeriesDriveLatency, XmXAxisDriveLatency, XmXAxisDriveLatencyTicks, vmt.ListDriveWriteAvgWriteLatency);
+
+            SetYAxisProperties(XmYAxisLog, 0, vmt.SqlDb.MaximumLogFileSizeMb, 5);
+            SetYAxisProperties(XmYAxisLogActivity, 0, vmt.SqlDb.MaximumLogActivity, 5);
+            SetYAxisProperties(XmYAxisLogBytesFlushed, 0, vmt.SqlDb.MaximumLogBytesFlushed, 5);
+            SetYAxisProperties(XmYAxisAvgLogBytesPerFlush, 0, vmt.SqlDb.MaximumAvgLogBytesPerFlush, 5);
+            SetYAxisProperties(XmYAxisLogFlushWaits, 0, vmt.SqlDb.MaximumLogFlushWaits, 5);
+        }
+
+        private static void Rebind(Series series, CategoryDateTimeXAxis xAxis, CategoryDateTimeXAxis ticks, System.Collections.IEnumerable values)
+        {
+            var points = values == null ? null : values.Cast<object>().ToList();
+            series.ItemsSource = points;
+            if (xAxis != null)
+            {
+                xAxis.ItemsSource = points;
+                ticks.ItemsSource = points;
             }
         }
 
