@@ -22,10 +22,12 @@ namespace priteZaCommon
     }
 
     /// <summary>
-    /// A point of a chart series (the views only declare lists of them).
+    /// A point of a chart series: its time (X) and value (Y).
     /// </summary>
     public class IgSeriesDataPoint
     {
+        public DateTime X { get; set; }
+        public double Y { get; set; }
     }
 }
 

@@ -16,7 +16,7 @@ using File = priteZaCommon.DTO.Sql.File;
 
 namespace quateRo.Model.Sql
 {
-    public class SqlServerDt : priteZaCommon.Model.Sql.SqlServer
+    public partial class SqlServerDt : priteZaCommon.Model.Sql.SqlServer
     {
         public DateTime ModelCreatedTime;
         public bool UpdatingFromServerSuspendReUpdating;
