@@ -238,9 +238,14 @@ namespace quateRo.View
 
         #endregion
 
+        internal Enterprise Enterprise1;
+
         public MainWindow()
         {
             InitializeComponent();
+            // The estate dashboard takes the window in its constructor, so it is made here.
+            Enterprise1 = new Enterprise(this);
+            AddControlToMainWindow(Enterprise1);
             EnvVm = new EnvironmentVM();
             DataContext = EnvVm;
             GlobalMetricsVm = new GlobalMetricsVM();
