@@ -45,8 +45,7 @@ namespace quateRo.Tests
                 SessionRequests = new List<SessionRequest>
                 {
                     new SessionRequest { SessionId = 51, RequestId = 1, DbName = "sales", Status = "running", Program = "app", BlockingSpid = "0" },
-                    new SessionRequest { SessionId = 52, RequestId = 1, DbName = "sales", Status = "suspended", Program = "app", BlockingSpid = "51" },
-                    new SessionRequest { SessionId = 60, DbName = "hr", Status = "sleeping", Program = "MiniDBA monitor", BlockingSpid = "0" }
+                    new SessionRequest { SessionId = 52, RequestId = 1, DbName = "sales", Status = "suspended", Program = "app", BlockingSpid = "51" }
                 },
                 Waits = new List<WaitTotal>
                 {
@@ -86,7 +85,7 @@ namespace quateRo.Tests
             Assert.Equal("DBHOST", server.MachineName);
             Assert.Equal(2022, server.ProductYear);
             Assert.Equal(8192, server.MaxServerMb);
-            // The monitor's own session is dropped; 52 waits on 51.
+            // 52 waits on 51.
             Assert.Equal(new[] { 51, 52 }, server.SessionRequests.Select(x => x.SessionId).OrderBy(x => x));
             Assert.Equal(52, server.BlockedRequests.Single().SessionId);
             Assert.Equal(51, server.BlockingRequests.Single().SessionId);

@@ -553,7 +553,7 @@ from sys.dm_hadr_database_replica_states ds left join sys.dm_hadr_availability_r
         {
             var list = (await conn.QueryAsync<SessionRequest>(SessionsSql, commandTimeout: QueryTimeoutSeconds)).ToList();
             if (!IncludeMiniDbaSessions)
-                list.RemoveAll(x => x.Program != null && x.Program.ToUpper().Contains("MINIDBA"));
+                list.RemoveAll(x => x.Program == new SqlConnectionStringBuilder(ConnectionString).ApplicationName);
             lock (SessionRequests)
             {
                 SessionRequests.Clear();
