@@ -177,11 +177,8 @@ namespace quateRo
 
             SplashWindow.AddMessage("Starting local managers");
             priteZaCommon.TriggerManager.DataFolder = LocalAppDataFolder;
-            TriggerManager = priteZaCommon.TriggerManager.Instance;
             AlertsDb = AlertsDbFile.Open(LocalAppDataFolder);
-            IndexManager = new priteZaCommon.Sql.IndexManager(LocalAppDataFolder + "\\Index Jobs\\", AITelemetry);
-            QueryStoreManager = new priteZaCommon.Sql.QueryStoreManager();
-            ExEventManager = new priteZaCommon.Sql.ExEventManager();
+            UseLocalManagers();
 
             SplashWindow.AddMessage("Opening main window");
             Mw = new MainWindow();
@@ -221,6 +218,14 @@ namespace quateRo
         {
             IsConnectedToPriteZaService = false;
             DisconnectedFromPriteZaServiceWithExceptionMessage = message;
+            UseLocalManagers();
+        }
+
+        /// <summary>
+        /// The managers that work directly against the servers, used whenever no service is connected.
+        /// </summary>
+        private static void UseLocalManagers()
+        {
             TriggerManager = priteZaCommon.TriggerManager.Instance;
             IndexManager = new priteZaCommon.Sql.IndexManager(LocalAppDataFolder + "\\Index Jobs\\", AITelemetry);
             QueryStoreManager = new priteZaCommon.Sql.QueryStoreManager();
