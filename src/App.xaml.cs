@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
@@ -108,8 +107,6 @@ namespace quateRo
         public static int MostRowsInPrevMinErrorLog;
         public static TimeSpan LongestPrevMinuteErrorLogRead;
 
-        private static readonly ConcurrentDictionary<string, int> FeatureUses = new ConcurrentDictionary<string, int>();
-        private static readonly ConcurrentDictionary<string, List<double>> OperationTimes = new ConcurrentDictionary<string, List<double>>();
         private static TaskbarIcon _taskbarIcon;
 
         public static string EngineVersionName => EngineVersion.ToString();
@@ -251,17 +248,12 @@ namespace quateRo
 
         public static void AddFeatureUse(string feature, string detail = null)
         {
-            FeatureUses.AddOrUpdate(feature, 1, (k, v) => v + 1);
             logger.Trace(detail == null ? feature : feature + ": " + detail);
         }
 
         public static void AddOperationTime(string operation, DateTime started)
         {
-            var list = OperationTimes.GetOrAdd(operation, k => new List<double>());
-            lock (list)
-            {
-                list.Add((DateTime.Now - started).TotalMilliseconds);
-            }
+            logger.Trace(operation + " took " + (DateTime.Now - started).TotalMilliseconds + " ms");
         }
 
         public static void TrackEvent(string name, Dictionary<string, string> properties = null, Dictionary<string, double> metrics = null)
