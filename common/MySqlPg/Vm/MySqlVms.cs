@@ -103,46 +103,15 @@ namespace priteZaCommon.Vm.MySql
     }
 
     /// <summary>Health checks of a MySQL/MariaDB server, run directly against it.</summary>
-    public class MySqlServerHealthCheckVm : HealthCheckBaseVM
+    public class MySqlServerHealthCheckVm : DbHealthChecksVm
     {
-        private CancellationTokenSource _refreshCancelTS;
-
         public MySqlServerHealthCheckVm(MySqlServerVm mySqlServerVm, bool lazyLoadChildren)
-            : base(mySqlServerVm, lazyLoadChildren, "Images\\database_healthcheck.png", "Images\\Greyed\\database_healthcheck_grey.png")
+            : base(mySqlServerVm, lazyLoadChildren, MySqlHealthChecks.Create(mySqlServerVm.ServerModel))
         {
             MySqlServerVm = mySqlServerVm;
-            HealthChecksModel = MySqlHealthChecks.Create(mySqlServerVm.ServerModel);
         }
 
         public MySqlServerVm MySqlServerVm { get; }
-        public DbHealthChecks HealthChecksModel { get; }
-
-        public override async Task RefreshHealthChecks()
-        {
-            _refreshCancelTS = new CancellationTokenSource();
-            await HealthChecksModel.RunAll(_refreshCancelTS.Token);
-            ListRawHealthChecks = HealthChecksModel.HealthChecksList.ToList();
-        }
-
-        public override Task CancelRefreshHealthChecks()
-        {
-            _refreshCancelTS?.Cancel();
-            return Task.CompletedTask;
-        }
-
-        public override async Task TestCustomHealthCheckAsync(HealthCheck custom)
-        {
-            _testCustomCancelTS = new CancellationTokenSource();
-            IsTestCustomHealthCheckBusy = true;
-            try
-            {
-                await HealthChecksModel.Run(custom, _testCustomCancelTS.Token);
-            }
-            finally
-            {
-                IsTestCustomHealthCheckBusy = false;
-            }
-        }
     }
 
     /// <summary>A schema node under a MySQL/MariaDB server.</summary>

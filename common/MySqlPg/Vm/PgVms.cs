@@ -142,46 +142,15 @@ namespace priteZaCommon.Vm.Pg
     }
 
     /// <summary>Health checks of a PostgreSQL server, run directly against it.</summary>
-    public class PgServerHealthCheckVm : HealthCheckBaseVM
+    public class PgServerHealthCheckVm : DbHealthChecksVm
     {
-        private CancellationTokenSource _refreshCancelTS;
-
         public PgServerHealthCheckVm(PgServerVm pgServerVm, bool lazyLoadChildren)
-            : base(pgServerVm, lazyLoadChildren, "Images\\database_healthcheck.png", "Images\\Greyed\\database_healthcheck_grey.png")
+            : base(pgServerVm, lazyLoadChildren, PgHealthChecks.Create(pgServerVm.ServerModel))
         {
             PgServerVm = pgServerVm;
-            HealthChecksModel = PgHealthChecks.Create(pgServerVm.ServerModel);
         }
 
         public PgServerVm PgServerVm { get; }
-        public DbHealthChecks HealthChecksModel { get; }
-
-        public override async Task RefreshHealthChecks()
-        {
-            _refreshCancelTS = new CancellationTokenSource();
-            await HealthChecksModel.RunAll(_refreshCancelTS.Token);
-            ListRawHealthChecks = HealthChecksModel.HealthChecksList.ToList();
-        }
-
-        public override Task CancelRefreshHealthChecks()
-        {
-            _refreshCancelTS?.Cancel();
-            return Task.CompletedTask;
-        }
-
-        public override async Task TestCustomHealthCheckAsync(HealthCheck custom)
-        {
-            _testCustomCancelTS = new CancellationTokenSource();
-            IsTestCustomHealthCheckBusy = true;
-            try
-            {
-                await HealthChecksModel.Run(custom, _testCustomCancelTS.Token);
-            }
-            finally
-            {
-                IsTestCustomHealthCheckBusy = false;
-            }
-        }
     }
 
     /// <summary>A database node under a PostgreSQL server.</summary>
