@@ -149,6 +149,33 @@ namespace priteZaCommon
         }
 
         /// <summary>
+        /// A server's connectivity log, ConnectivityLogs\{logName}.log under the app data folder;
+        /// logName is the server's file name (MapServerNameToFileName) or an Azure database's
+        /// fully qualified name.
+        /// </summary>
+        public static string ConnectivityLogFile(string localAppDataFolder, string logName)
+        {
+            return Path.Combine(localAppDataFolder, "ConnectivityLogs", logName + ".log");
+        }
+
+        /// <summary>Adds a timed line to a server's connectivity log; a failed write is only traced.</summary>
+        public static void WriteConnectivityLog(string localAppDataFolder, string logName, string message)
+        {
+            if (string.IsNullOrEmpty(localAppDataFolder))
+                return;
+            try
+            {
+                var file = ConnectivityLogFile(localAppDataFolder, logName);
+                Directory.CreateDirectory(Path.GetDirectoryName(file));
+                System.IO.File.AppendAllText(file, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + message + Environment.NewLine);
+            }
+            catch (Exception ex)
+            {
+                Trace.TraceWarning("Connectivity log of " + logName + ": " + ex.Message);
+            }
+        }
+
+        /// <summary>
         /// The SHA-256 hash of the text (UTF-8) as lower-case hex; the service compares these hashes
         /// and never receives the password itself.
         /// </summary>

@@ -567,7 +567,7 @@ public partial class MainWindow : INotifyPropertyChanged
                     App.AddFeatureUse("Tables");
                     if (Tables1 == null)
                     {
-                        Tables1 = new Sql.Tables();
+                        Tables1 = new Sql.Tables { DataContext = null };
                         AddControlToMainWindow(Tables1);
                     }
 
@@ -1103,7 +1103,7 @@ public partial class MainWindow : INotifyPropertyChanged
                     App.AddFeatureUse("AzureDbDeadlocks");
                     if (AzureDbDeadlocks1 == null)
                     {
-                        AzureDbDeadlocks1 = new Sql.Deadlocks();
+                        AzureDbDeadlocks1 = new Sql.Deadlocks { DataContext = null };
                         AddControlToMainWindow(AzureDbDeadlocks1);
                     }
 

@@ -68,7 +68,7 @@ namespace quateRo.View
 				else
 				{
 					//read the connectivity log from the local appdata folder
-					var logPath = $"{App.LocalAppDataFolder}\\ConnectivityLogs\\{selectedName}.log";
+					var logPath = priteZaCommon.Helper.ConnectivityLogFile(App.LocalAppDataFolder, selectedName);
 					if (System.IO.File.Exists(logPath) == false)
 					{
 						MessageBox.Show("No connectivity log file found", "Info", MessageBoxButton.OK);

@@ -471,16 +471,19 @@ namespace quateRo.View
             {
                 azureDbVm.CurrentlyDatabound = true;
                 azureDbVm.UpdateCollections();
-                var currentVm = (DesktopAzureDbVM)AzureDb1.DataContext;
-                // ReSharper disable once ConditionIsAlwaysTrueOrFalse
-                if (currentVm.AzureDb != null)
+                // The first time, the view holds the window's EnvironmentVM, not a database.
+                if (AzureDb1.DataContext is DesktopAzureDbVM currentVm)
                 {
-                    // The handler is moved from the old database VM to the new one, so only the
-                    // displayed database raises refreshes into the control. The CurrentlyDatabound
-                    // flags follow the same swap.
-                    currentVm.DataRefreshed -= AzureDb1.HandleDbRefresh;
+                    // ReSharper disable once ConditionIsAlwaysTrueOrFalse
+                    if (currentVm.AzureDb != null)
+                    {
+                        // The handler is moved from the old database VM to the new one, so only the
+                        // displayed database raises refreshes into the control. The CurrentlyDatabound
+                        // flags follow the same swap.
+                        currentVm.DataRefreshed -= AzureDb1.HandleDbRefresh;
+                    }
+                    currentVm.CurrentlyDatabound = false;
                 }
-                currentVm.CurrentlyDatabound = false;
                 azureDbVm.DataRefreshed += AzureDb1.HandleDbRefresh;
                 azureDbVm.AzureDb.RefreshDataFromParent();
                 azureDbVm.DisplayAverages = App.ShowHourBaseline;

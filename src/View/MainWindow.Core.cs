@@ -243,11 +243,15 @@ namespace quateRo.View
         public MainWindow()
         {
             InitializeComponent();
-            // The estate dashboard takes the window in its constructor, so it is made here.
-            Enterprise1 = new Enterprise(this);
-            AddControlToMainWindow(Enterprise1);
             EnvVm = new EnvironmentVM();
             DataContext = EnvVm;
+            // The estate dashboard takes the window in its constructor and reads App.Mw's
+            // DataContext, so it is made once both exist.
+            App.Mw = this;
+            Enterprise1 = new Enterprise(this);
+            AddControlToMainWindow(Enterprise1);
+            SqlServerDashboard1 = new SqlServerDashboard();
+            AddControlToMainWindow(SqlServerDashboard1);
             GlobalMetricsVm = new GlobalMetricsVM();
             EnvVm.EntVm.DataRefreshed += HandleEnterpriseRefresh;
 
@@ -256,7 +260,9 @@ namespace quateRo.View
             _bwPopulateLogDaysList.DoWork += bwPopulateLogDaysList_DoWork;
             _bwPopulateLogDaysList.RunWorkerCompleted += bwPopulateLogDaysList_RunWorkerCompleted;
 
-            _wcfConnectionCheckTimer.Elapsed += HandleMinidbaServiceConnectivity;
+            // Started once connected to the service; the live servers are shown once, on the UI thread.
+            _wcfConnectionCheckTimer.AutoReset = false;
+            _wcfConnectionCheckTimer.Elapsed += (s, e) => Dispatcher.BeginInvoke(new Action(() => HandleMinidbaServiceConnectivity(s, e)));
         }
 
         /// <summary>

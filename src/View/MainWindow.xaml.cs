@@ -423,7 +423,7 @@ namespace quateRo.View
                     if (osPassword.Length > 0) osPassword = Helper.UnprotectPw(osPassword);
                     vm = new MariaDbServerVmDt(serverName, username,
                          pw, osUsername, osPassword, refreshInterval, server,
-                         IsLicenseValidForNewServer(), false);                    
+                         true, IsLicenseValidForNewServer());
                     ConfigServerFromXml(server, vm);
                 }
                 else

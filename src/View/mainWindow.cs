@@ -305,6 +305,7 @@ public async Task ConnectToWcf(string ip, string u, string encodedPassword)
                 Properties.Settings.Default.Save();
 
                 await InitializeMinidbaServiceWhereEnabled();
+                _wcfConnectionCheckTimer.Start();
                 if (EnvVm.EntVm != null)
                     {
                     await EnvVm.EntVm.GetAlertsHistory();

@@ -314,13 +314,6 @@ namespace quateRo.ViewModel
             EntVm.SyncServerMasterListToChildren();
         }
 
-        public event PropertyChangedEventHandler PropertyChanged;
-        private void OnPropertyChanged(string fieldName)
-        {
-            PropertyChangedEventHandler handler = PropertyChanged;
-            handler?.Invoke(this, new PropertyChangedEventArgs(fieldName));
-        }
-
         private void _gcTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             Stopwatch sw = new Stopwatch();

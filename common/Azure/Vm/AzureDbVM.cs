@@ -65,6 +65,8 @@ namespace priteZaCommon.Vm.Azure
             _name = database.Name;
             AzureDb.DataRefreshed -= AzureDbDataRefreshed;
             AzureDb.DataRefreshed += AzureDbDataRefreshed;
+            AzureDb.ExceptionEmitted += (s, ex) =>
+                Helper.WriteConnectivityLog(LocalAppDataFolder, FullyQualifiedDbName, FullyQualifiedDbName + ": " + ex.Message);
             StartTimer();
         }
 

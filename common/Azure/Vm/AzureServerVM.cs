@@ -222,6 +222,7 @@ namespace priteZaCommon.Vm.Azure
         /// <summary>The server model lost its connection: show the error and pause the node.</summary>
         protected void ConnectivityException(object sender, Exception exception)
         {
+            Helper.WriteConnectivityLog(LocalAppDataFolder, Helper.MapServerNameToFileName(Name), Name + ": " + exception.Message);
             ErrorMessage = exception.Message;
             ErrorMessageShort = exception.Message.Split('\n')[0].Trim();
             ShowErrorPanel = true;

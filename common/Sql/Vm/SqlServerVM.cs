@@ -281,23 +281,11 @@ namespace priteZaCommon.Vm.Sql
             DisableIcon();
         }
 
-        /// <summary>Writes a line to the connectivity log (%LocalAppData%\ConnectivityLogs\yyyyMMdd.log).</summary>
+        /// <summary>Writes a line to the server's connectivity log (Helper.ConnectivityLogFile).</summary>
         public void LogConnectivityMessage(string message)
         {
             _logger.Info(message);
-            if (string.IsNullOrEmpty(LocalAppDataFolder))
-                return;
-            try
-            {
-                var folder = System.IO.Path.Combine(LocalAppDataFolder, "ConnectivityLogs");
-                System.IO.Directory.CreateDirectory(folder);
-                System.IO.File.AppendAllText(System.IO.Path.Combine(folder, DateTime.Now.ToString("yyyyMMdd") + ".log"),
-                    DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + message + Environment.NewLine);
-            }
-            catch (Exception ex)
-            {
-                _logger.Warn(ex, "LogConnectivityMessage");
-            }
+            Helper.WriteConnectivityLog(LocalAppDataFolder, Helper.MapServerNameToFileName(Name), message);
         }
 
         /// <summary>Runs after each model pass: error state and status first, then OnDataRefreshed.</summary>

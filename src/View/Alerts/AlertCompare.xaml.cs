@@ -100,8 +100,9 @@ namespace quateRo.View.Alerts
                 {
                     if (item is IControllableServerObjectVm itemz)
                     {
-                        var alerter = itemz.GetAlerterVm();
-                        AlerterVMList.Add((DesktopAlerterVM)alerter);
+                        // An Azure server has none: its databases hold the alerters.
+                        if (itemz.GetAlerterVm() is DesktopAlerterVM alerter)
+                            AlerterVMList.Add(alerter);
                     }
                     else if (item is SqlServerVMDt svr)
                     {

@@ -146,7 +146,8 @@ namespace quateRo.View.Azure
         /// </summary>
         private void UserControl_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            UpdateYAxis();
+            if (e.NewValue is DesktopAzureDbVM)
+                UpdateYAxis();
         }
 
         /// <summary>

@@ -225,6 +225,7 @@ namespace quateRo.ViewModel.Pg
                 ServerStatus = ServerModel.IsConnected ? "" : ServerModel.SqlConnectionErrorMessage;
                 if (!ServerModel.IsConnected)
                 {
+                    priteZaCommon.Helper.WriteConnectivityLog(App.LocalAppDataFolder, priteZaCommon.Helper.MapServerNameToFileName(Name), Name + ": " + ServerModel.SqlConnectionErrorMessage);
                     if (!IsStoppedByUser) SetUiStopped();
                     return;
                 }
