@@ -124,6 +124,8 @@ namespace quateRo
             LogFolder = string.IsNullOrEmpty(Settings.Default.LogFolder)
                 ? Path.Combine(LocalAppDataFolder, "logs")
                 : Settings.Default.LogFolder;
+            if (string.IsNullOrEmpty(Settings.Default.ExcelOutputFolder))
+                Settings.Default.ExcelOutputFolder = Path.Combine(LocalAppDataFolder, "Exports");
             DispatcherUnhandledException += (s, args) =>
             {
                 EnqueueException(args.Exception, "DispatcherUnhandledException");
@@ -164,6 +166,7 @@ namespace quateRo
                 Settings.Default.Save();
             }
             LoadVolatileProperties();
+            UseWebProxy();
             var serversFile = Path.Combine(LocalAppDataFolder, "conf.xml");
             Properties["ServersFile"] = serversFile;
             if (!File.Exists(serversFile))
@@ -181,6 +184,28 @@ namespace quateRo
             Mw = new MainWindow();
             MainWindow = Mw;
             Mw.Show();
+        }
+
+        /// <summary>
+        /// The program's own web calls (HttpClient, WebClient, WebRequest) go through the proxy
+        /// saved in the web proxy settings, if one is set.
+        /// </summary>
+        private static void UseWebProxy()
+        {
+            if (string.IsNullOrEmpty(Settings.Default.WebProxyUrl))
+                return;
+            try
+            {
+                System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy(Settings.Default.WebProxyUrl)
+                {
+                    Credentials = string.IsNullOrEmpty(Settings.Default.WebProxyUserName) ? null
+                        : new System.Net.NetworkCredential(Settings.Default.WebProxyUserName, Settings.Default.WebProxyPassword)
+                };
+            }
+            catch (Exception ex)
+            {
+                logger.Error(ex, "Web proxy " + Settings.Default.WebProxyUrl);
+            }
         }
 
         /// <summary>

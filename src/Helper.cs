@@ -418,6 +418,7 @@ namespace quateRo
 
         public static void ViewExportFileFolder()
         {
+            System.IO.Directory.CreateDirectory(quateRo.Properties.Settings.Default.ExcelOutputFolder);
             Process.Start(quateRo.Properties.Settings.Default.ExcelOutputFolder);
         }
 

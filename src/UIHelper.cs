@@ -270,8 +270,9 @@ namespace quateRo
             try
             {
                 var menuItem = (XamMenuItem)sender;
-                var contextMenu = (XamContextMenu)menuItem.Parent;
-                dg = (XamGrid)contextMenu.PlacementTargetResolved;
+                // A XamContextMenu, or a plain ContextMenu set as the grid's ContextMenu.
+                var contextMenu = (ContextMenu)menuItem.Parent;
+                dg = (XamGrid)contextMenu.PlacementTarget;
             }
             catch (Exception ex)
             {
@@ -335,8 +336,7 @@ namespace quateRo
         }
 
         /// <summary>
-        /// Here the clicked item sits in a submenu, so the context menu is two parents up. This is
-        /// one level more than GetXamGridFromXamMenuItem expects.
+        /// The clicked item sits at the top of the grid's context menu, as for the copy items.
         /// </summary>
         public static void CopyGridToCsvFile(object sender, string title, string extension)
         {
@@ -344,10 +344,7 @@ namespace quateRo
 
             try
             {
-                var menuItem = (XamMenuItem)sender;
-                var parentMenu = (XamMenuItem)menuItem.Parent;
-                var contextMenu = (XamContextMenu)parentMenu.Parent;
-                var grid = (XamGrid)contextMenu.PlacementTargetResolved;
+                var grid = GetXamGridFromXamMenuItem(sender);
                 var outputCsv = "";
 
                 // Selected rows take precedence over selected cells. The header then lists every

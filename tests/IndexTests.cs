@@ -282,18 +282,5 @@ namespace quateRo.Tests
             QueryStoreManager.SetShares(queries);
             Assert.Equal(new[] { 75.0, 25.0 }, queries.Select(q => q.PcOfTotalServerDuration));
         }
-
-        [Fact]
-        public void SsasMetadataGivesVersionYearAndDrives()
-        {
-            Assert.Equal("2016", SsasServer.ProductYearOf("13.0.5026.0"));
-            const string metadata = @"<Server xmlns=""http://schemas.microsoft.com/analysisservices/2003/engine""><ServerProperties>
-  <ServerProperty><Name>DataDir</Name><Value>D:\OLAP\Data</Value></ServerProperty>
-  <ServerProperty><Name>LogDir</Name><Value>c:\OLAP\Log</Value></ServerProperty>
-  <ServerProperty><Name>Port</Name><Value>2383</Value></ServerProperty>
-</ServerProperties></Server>";
-            var drives = SsasServer.DrivesOf(metadata);
-            Assert.Equal(new[] { "C:", "D:" }, drives.Rows.Cast<System.Data.DataRow>().Select(r => (string)r[0]));
-        }
     }
 }

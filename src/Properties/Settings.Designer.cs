@@ -115,6 +115,15 @@ namespace quateRo.Properties
 
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("True")]
+        public bool CheckStatusList
+        {
+            get { return ((bool)(this["CheckStatusList"])); }
+            set { this["CheckStatusList"] = value; }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("")]
         public string ConnectedServiceVersion
         {
@@ -273,6 +282,15 @@ namespace quateRo.Properties
         {
             get { return ((string)(this["JiraUser"])); }
             set { this["JiraUser"] = value; }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("2000-01-01")]
+        public global::System.DateTime LastStatusCheck
+        {
+            get { return ((global::System.DateTime)(this["LastStatusCheck"])); }
+            set { this["LastStatusCheck"] = value; }
         }
 
         [global::System.Configuration.UserScopedSettingAttribute()]
@@ -516,6 +534,15 @@ namespace quateRo.Properties
         {
             get { return ((string)(this["SlackUserName"])); }
             set { this["SlackUserName"] = value; }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string StatusListUrl
+        {
+            get { return ((string)(this["StatusListUrl"])); }
+            set { this["StatusListUrl"] = value; }
         }
 
         [global::System.Configuration.UserScopedSettingAttribute()]

@@ -369,6 +369,12 @@ namespace quateRo.View
                 {
                     CheckForUpdate();
                 }
+                // The release notes open when the feed has items newer than the last look.
+                if (Properties.Settings.Default.CheckStatusList && Properties.Settings.Default.StatusListUrl.Length > 0)
+                {
+                    StatusDialog.ShowIfUpdated(Properties.Settings.Default, Properties.Settings.Default.StatusListUrl);
+                    Properties.Settings.Default.Save();
+                }
             }
             catch (Exception exception)
             {

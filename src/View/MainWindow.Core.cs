@@ -243,17 +243,24 @@ namespace quateRo.View
         public MainWindow()
         {
             InitializeComponent();
+            // The window's view models and the estate dashboard (which reads App.Mw's DataContext
+            // in its constructor) reach the window through App.Mw.
+            App.Mw = this;
             EnvVm = new EnvironmentVM();
             DataContext = EnvVm;
-            // The estate dashboard takes the window in its constructor and reads App.Mw's
-            // DataContext, so it is made once both exist.
-            App.Mw = this;
             Enterprise1 = new Enterprise(this);
             AddControlToMainWindow(Enterprise1);
             SqlServerDashboard1 = new SqlServerDashboard();
             AddControlToMainWindow(SqlServerDashboard1);
             GlobalMetricsVm = new GlobalMetricsVM();
             EnvVm.EntVm.DataRefreshed += HandleEnterpriseRefresh;
+
+            // SourceInitialized restores what is saved here.
+            Closing += (s, e) =>
+            {
+                Properties.Settings.Default.MainWindowPlacement = WindowPlacement.GetPlacement(this);
+                Properties.Settings.Default.Save();
+            };
 
             _bwInitLogOpenUi.DoWork += bwInitLogOpenUi_DoWork;
             _bwInitLogOpenUi.RunWorkerCompleted += bwInitLogOpenUi_RunWorkerCompleted;

@@ -45,7 +45,9 @@ namespace quateRo.View
 
                 App.AddFeatureUse("NewServerGroup");
                 await App.TriggerManager.UpsertServerGroup(new ServerGroup { name = name });
-                App.RefreshTreeViewServerGroups();
+                // The tree builds its groups from their servers, so the new empty one is added to it.
+                await App.RefreshTreeViewServerGroups();
+                App.Mw.EnvVm.EntVm.ServerGroupHeaderVM.TryAddGroup(name);
                 DialogResult = true;
             }
             catch (Exception ex)

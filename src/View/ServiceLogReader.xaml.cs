@@ -12,6 +12,8 @@ namespace quateRo.View
         public ServiceLogReader()
         {
             InitializeComponent();
+            // Owned by the main window, it closes with it instead of keeping the process alive.
+            Owner = App.Mw;
         }
 
         public void SetText(string title, string content, LogReaderType logReaderType)

@@ -10,6 +10,18 @@ namespace quateRo.View
     public static class WindowPlacement
     {
         /// <summary>
+        /// The window's placement as SetPlacement reads it; a maximized or minimized window gives
+        /// its normal bounds.
+        /// </summary>
+        public static string GetPlacement(Window window)
+        {
+            var r = window.WindowState == WindowState.Normal
+                ? new Rect(window.Left, window.Top, window.Width, window.Height)
+                : window.RestoreBounds;
+            return string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3},{4}", r.Left, r.Top, r.Width, r.Height, window.WindowState);
+        }
+
+        /// <summary>
         /// Puts the window where the placement says, if it is one and still lies on the screen;
         /// otherwise the window keeps its own position.
         /// </summary>
