@@ -146,7 +146,7 @@ namespace quateRo
                 }
                 
 
-                if (alert.InstanceType == InstanceType.Sql)
+                if (alert.InstanceType == InstanceType.SqlServer)
                 {
                     App.Mw.ShowSqlActivity(controlServerVm);
                     App.Mw.SqlServerActivity1.tabActive.IsSelected = true;

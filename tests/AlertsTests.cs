@@ -11,8 +11,14 @@ using System.Xml.Linq;
 using priteZaCommon;
 using priteZaCommon.DTO;
 using priteZaCommon.Model;
+using priteZaCommon.Model.Azure;
+using priteZaCommon.Model.MySql.MySqlServer;
+using priteZaCommon.Model.Pg.PgServer;
+using priteZaCommon.Model.Sql;
 using priteZaCommon.Vm;
 using Xunit;
+using SessionRequest = priteZaCommon.DTO.Sql.SessionRequest;
+using SqlFile = priteZaCommon.DTO.Sql.File;
 
 namespace quateRo.Tests
 {
@@ -28,24 +34,17 @@ namespace quateRo.Tests
             }
         }
 
-        private class CpuModel : IAlertingModel
-        {
-            public bool ExecuteEveryMinuteQueries { get; set; } = true;
-            public List<Alert> CurrentlyDisplayedAlerts { get; set; }
-            public int? RingBufferCurrentSqlCpuPc { get; set; }
-        }
-
         /// <summary>
         /// Reads its notification settings the way the program's alerters do, from fields it sets.
         /// </summary>
         private class TestAlerter : AlerterVM
         {
-            public string SmtpServer, SmtpPort, SlackUrl, TeamsUrl;
+            public string SmtpServer, SmtpPort, SlackUrl, TeamsUrl, JiraUrl;
 
-            public TestAlerter(string folder, XElement config, CpuModel model)
-                : base(folder, InstanceType.SqlServer, config, "on.png", "off.png", false)
+            public TestAlerter(string folder, XElement config, IAlertingModel model, InstanceType type = InstanceType.SqlServer, string name = "SRV1")
+                : base(folder, type, config, "on.png", "off.png", false)
             {
-                InstanceName = "SRV1";
+                InstanceName = name;
                 DbModel = model;
             }
 
@@ -56,12 +55,18 @@ namespace quateRo.Tests
                 _emailFrom = "monitor@example.test";
                 _slackWebHookUrl = SlackUrl;
                 _teamsMajorUrl = TeamsUrl;
+                _jiraServerUrl = JiraUrl;
+                _jiraProject = "OPS";
+                _jiraIssueType = "Bug";
+                _jiraAutoComplete = true;
             }
         }
 
-        private TestAlerter NewAlerter(CpuModel model, XElement config = null)
+        private static SqlServer Cpu(double pc) => new SqlServer("SRV1", 5, "", "") { RingBufferCurrentSqlCpuPc = pc };
+
+        private TestAlerter NewAlerter(IAlertingModel model, XElement config = null, InstanceType type = InstanceType.SqlServer, string name = "SRV1")
         {
-            var alerter = new TestAlerter(_folder, config, model);
+            var alerter = new TestAlerter(_folder, config, model, type, name);
             alerter.PopulateTriggerList();
             return alerter;
         }
@@ -71,7 +76,7 @@ namespace quateRo.Tests
         [Fact]
         public async Task TriggerRaisesAlertOverItsThresholdEndsItUnderAndUserClearsIt()
         {
-            var model = new CpuModel { RingBufferCurrentSqlCpuPc = 95 };
+            var model = Cpu(95);
             var alerter = NewAlerter(model);
 
             await alerter.Refresh(true);
@@ -95,32 +100,45 @@ namespace quateRo.Tests
             Assert.Equal(AlertStatus.Cleared, alert.Status);
             Assert.Empty(alerter.UnclearedAlertsCollection);
 
-            var quiet = NewAlerter(new CpuModel { RingBufferCurrentSqlCpuPc = 80 });
+            var quiet = NewAlerter(Cpu(80));
             Cpu(quiet).MinorThreshold = 85;
             await quiet.Refresh(true);
             Assert.Empty(quiet.Alerts.CurrentDisplayedAlerts);
         }
 
         [Fact]
-        public async Task NoAlertInsideMaintenanceWindowOrWhileSnoozed()
+        public async Task NoAlertInsideMaintenanceWindowOrWhileSnoozedUntilEitherEnds()
         {
-            var config = new XElement("Server",
-                new XAttribute("MaintWindowDailyStartTime", DateTime.Now.AddMinutes(-30).ToString("HH:mm")),
-                new XAttribute("MaintWindowDailyDurationHours", "2"));
-            var inWindow = NewAlerter(new CpuModel { RingBufferCurrentSqlCpuPc = 99 }, config);
+            var start = DateTime.Now.AddMinutes(-30).ToString("HH:mm");
+            var config = new XElement("Server", new XAttribute("MaintWindowDailyStartTime", start), new XAttribute("MaintWindowDailyDurationHours", "2"));
+            var inWindow = NewAlerter(Cpu(99), config);
             await inWindow.Refresh(true);
             Assert.Empty(inWindow.Alerts.CurrentDisplayedAlerts);
 
-            var snoozed = NewAlerter(new CpuModel { RingBufferCurrentSqlCpuPc = 99 });
-            snoozed.SetSnoozeEndTime(DateTime.Now.AddHours(1).ToString("yyyyMMddHHmmss"));
+            // The server's options change the window object it shares with its alerter.
+            var windows = new MaintenanceWindows { DailyStartTime = start, DailyDurationHours = 2 };
+            inWindow.MaintenanceWindows = windows;
+            await inWindow.Refresh(true);
+            Assert.Empty(inWindow.Alerts.CurrentDisplayedAlerts);
+            windows.DailyDurationHours = 0;
+            await inWindow.Refresh(true);
+            Assert.Single(inWindow.Alerts.CurrentDisplayedAlerts);
+
+            var snoozed = NewAlerter(Cpu(99), name: "SRV2");
+            snoozed.Snooze(4);
             await snoozed.Refresh(true);
             Assert.Empty(snoozed.Alerts.CurrentDisplayedAlerts);
+            var restarted = NewAlerter(Cpu(99), name: "SRV2");
+            Assert.True(restarted.IsSnoozed);
+            restarted.Snooze(0);
+            await restarted.Refresh(true);
+            Assert.Single(restarted.Alerts.CurrentDisplayedAlerts);
         }
 
         [Fact]
         public async Task ReoccurringAlertIsNotRaisedAgainWithinTheInterval()
         {
-            var model = new CpuModel { RingBufferCurrentSqlCpuPc = 99 };
+            var model = Cpu(99);
             var alerter = NewAlerter(model);
             Cpu(alerter).Frequency = 60;
 
@@ -141,7 +159,7 @@ namespace quateRo.Tests
         [Fact]
         public async Task TriggersRecipientsAndServerGroupsRoundTripThroughTheTriggerFile()
         {
-            var alerter = NewAlerter(new CpuModel());
+            var alerter = NewAlerter(Cpu(0));
             var custom = new Trigger { Name = "Queue", Category = TriggerCategory.Custom, SqlQuery = "SELECT 1", CustomQueryType = CustomAlertQueryType.Boolean };
             custom.MajorRecipients.Add(new Recipient { Id = 3, Email = "dba@example.test" });
             alerter.TriggerDb.WriteTrigger("SRV1", InstanceType.SqlServer, custom);
@@ -172,7 +190,7 @@ namespace quateRo.Tests
         {
             var smtp = new SmtpListener();
             var hooks = new HookListener();
-            var model = new CpuModel { RingBufferCurrentSqlCpuPc = 97 };
+            var model = Cpu(97);
             var alerter = NewAlerter(model);
             alerter.SmtpServer = "127.0.0.1";
             alerter.SmtpPort = smtp.Port.ToString();
@@ -206,6 +224,141 @@ namespace quateRo.Tests
             hooks.Status = 500;
             await Assert.ThrowsAsync<HttpRequestException>(() => AlertSender.PostSlack(hooks.Url + "slack", null, null, "x"));
             hooks.Stop();
+        }
+
+        [Fact]
+        public async Task BuiltInRulesMeasureTheModelOfEachServerType()
+        {
+            var sql = new SqlServer("SRV1", 5, "", "")
+            {
+                BufferCacheHitRatio = 80, BufferPageLifeExpectancy = 250, SystemMemoryStateDesc = "Available physical memory is low",
+                IsHadrEnabled = "1", HadrManagerStatus = "2", FailedJobs = new List<string> { "Backup failed at 2024-01-01 02:00:00" }
+            };
+            sql.Requests.Add(new SessionRequest { SessionId = 60, TotalElapsedTime = 700000, Query = "select 1" });
+            sql.BlockedRequests.Add(new SessionRequest { SessionId = 61, BlockingSpid = "60" });
+            sql.Files.Add(new SqlFile { TypeDesc = "LOG", AvgWriteStallMs = 30 });
+            sql.LogicalDriveCounters.Add(new DriveCounters { DriveName = "C:", PcFreeSpace = 3 });
+            var errorLog = new System.Data.DataTable();
+            errorLog.Columns.Add("LogDate", typeof(DateTime));
+            errorLog.Columns.Add("ProcessInfo");
+            errorLog.Columns.Add("Text");
+            errorLog.Rows.Add(DateTime.Now, "spid60", "Error: 824, Severity: 24, State: 2.");
+            errorLog.Rows.Add(DateTime.Now, "spid61", "There is insufficient system memory in resource pool 'default' to run this query.");
+
+            var engine = new AlertEngine(null);
+            var fired = new List<string>();
+            foreach (var t in AlertEngine.CreateDefaultTriggers(InstanceType.SqlServer).Where(x => x.Enabled || x.Name == "Failed Job"))
+            {
+                if (await engine.TestAlert(t, "Major", sql, errorLog))
+                {
+                    fired.Add(t.Name);
+                }
+            }
+            Assert.Equal(new[] { "IO Error", "Insufficient System Memory", "Long Running Queries", "Free Disk Space", "Average Log Write Time",
+                "Buffer Hit Ratio", "OS Memory State", "Always On Failed To Start", "Failed Job" }, fired);
+            Assert.StartsWith("Session: 60\n", engine.GetLastDetail("Long Running Queries"));
+            var sqlTriggers = AlertEngine.CreateDefaultTriggers(InstanceType.SqlServer);
+            Assert.True(await engine.TestAlert(sqlTriggers.Single(x => x.Name == "Blocking Processes"), "Minor", sql));
+            Assert.Equal("Session: 61\nIs Blocked By Session 60", engine.GetLastDetail("Blocking Processes"));
+            Assert.True(await engine.TestAlert(sqlTriggers.Single(x => x.Name == "Page Life Expectancy"), "Minor", sql));
+            Assert.False(await engine.TestAlert(sqlTriggers.Single(x => x.Name == "Plan Hit Ratio"), "Major", sql));
+
+            var azure = new AzureDb("srv1/sales", new AzureServer { Name = "srv1" }, true) { DbAvgCpuPc = 95, DbMaxSessionsPc = 80 };
+            var azureTriggers = AlertEngine.CreateDefaultTriggers(InstanceType.AzureSql);
+            Assert.True(await engine.TestAlert(azureTriggers.Single(x => x.Name == "Cpu %"), "Major", azure));
+            Assert.True(await engine.TestAlert(azureTriggers.Single(x => x.Name == "Maximum Connections"), "Minor", azure));
+            Assert.False(await engine.TestAlert(azureTriggers.Single(x => x.Name == "Long Running Queries"), "Minor", azure));
+            Assert.Subset(new HashSet<string>(azureTriggers.Select(x => x.Name)), new HashSet<string> { "Data IO %", "Write Log %", "Memory %", "Buffer Hit Ratio", "Plan Hit Ratio", "Blocking Processes" });
+        }
+
+        [Fact]
+        public async Task PostgresAndMySqlServersRaiseStoreShowAndSendTheirAlerts()
+        {
+            var hooks = new HookListener();
+            var pg = new PgServer(Env("PG_HOST") + ":" + Env("PG_PORT"), 2, Env("PG_USER"), Env("PG_PASSWORD"));
+            using (var session = new Npgsql.NpgsqlConnection(pg.ConnectionString))
+            {
+                session.Open();
+                await pg.RefreshData();
+            }
+            var pgAlerter = NewAlerter(pg, type: InstanceType.Postgres, name: "PG1");
+            pgAlerter.SlackUrl = hooks.Url + "slack";
+            var connections = pgAlerter.Triggers.ListTriggers.Single(x => x.Name == "Maximum Connections");
+            connections.MajorThreshold = 0;
+            connections.SendSlack = true;
+            pgAlerter.Triggers.ListTriggers.Add(new Trigger { Name = "Answer", Category = TriggerCategory.Custom, Enabled = true,
+                CustomQueryType = CustomAlertQueryType.Numeric, SqlQuery = "SELECT 42", ThresholdUsed = true, MajorThreshold = 41, MinorThreshold = 10 });
+            await pgAlerter.Refresh(true);
+            Assert.Contains(pgAlerter.Alerts.CurrentDisplayedAlerts, x => x.Name == "Maximum Connections");
+            Assert.Equal("42", pgAlerter.Alerts.CurrentDisplayedAlerts.Single(x => x.Name == "Answer").DetectedValue);
+            pgAlerter.UpdateUiLists();
+            Assert.Contains(pgAlerter.CurrentDisplayedAlertsCollection, x => x.Name == "Answer");
+            Assert.Contains("Answer", File.ReadAllText(Path.Combine(_folder, AlertsDbFile.FileName)));
+            Assert.Contains(hooks.Bodies, x => x.StartsWith("/slack ") && x.Contains("Maximum Connections on PG1"));
+            hooks.Stop();
+
+            var my = new MySqlServer(Env("MYSQL_HOST") + ":" + Env("MYSQL_PORT"), 2, Env("MYSQL_USER"), Env("MYSQL_PASSWORD"));
+            using (var session = new MySqlConnector.MySqlConnection(my.ConnectionString))
+            {
+                session.Open();
+                var sleeping = new MySqlConnector.MySqlCommand("SELECT SLEEP(3)", session).ExecuteScalarAsync();
+                await Task.Delay(1500);
+                await my.RefreshData();
+                await sleeping;
+            }
+            var myAlerter = NewAlerter(my, type: InstanceType.MySql, name: "MY1");
+            myAlerter.Triggers.ListTriggers.Single(x => x.Name == "Long Running Queries").MajorThreshold = 0.5;
+            await myAlerter.Refresh(true);
+            Assert.Contains("\nSession: ", myAlerter.Alerts.CurrentDisplayedAlerts.Single(x => x.Name == "Long Running Queries").Description);
+        }
+
+        [Fact]
+        public async Task PresetsAndCopiedConfigurationReachTheirAlerters()
+        {
+            var target = NewAlerter(Cpu(0), name: "SRV2");
+            var source = NewAlerter(Cpu(0));
+            await source.CopyLocalConfigFromServer(AlertEngine.PresetDevelopment);
+            Assert.All(source.Triggers.ListTriggers, x => Assert.Null(x.MinorThreshold));
+
+            Cpu(source).MajorThreshold = 50;
+            await source.CopyLocalConfigToServers(new List<string> { "SRV2" }, new AlerterVM[] { source, target });
+            Assert.Equal(50, Cpu(target).MajorThreshold);
+            Cpu(target).MajorThreshold = 60;
+            Assert.Equal(50, Cpu(source).MajorThreshold);
+
+            await target.CopyLocalConfigFromServer(AlertEngine.PresetProduction);
+            Assert.True(target.Triggers.ListTriggers.Single(x => x.Name == "Failed Job").Enabled);
+        }
+
+        [Fact]
+        public async Task RaisedAlertOpensAJiraIssueWhichIsDoneWhenTheAlertEnds()
+        {
+            var jira = new HookListener
+            {
+                Reply = r => r == "POST /rest/api/2/issue" ? "{\"id\":\"1\",\"key\":\"OPS-7\"}"
+                    : r == "GET /rest/api/2/issue/OPS-7" ? "{\"key\":\"OPS-7\",\"fields\":{}}"
+                    : r == "GET /rest/api/2/issue/OPS-7/transitions" ? "{\"transitions\":[{\"id\":\"11\",\"name\":\"In Progress\"},{\"id\":\"31\",\"name\":\"Done\"}]}" : ""
+            };
+            var model = Cpu(97);
+            var alerter = NewAlerter(model);
+            alerter.JiraUrl = jira.Url;
+            await alerter.Refresh(true);
+            var alert = alerter.Alerts.CurrentDisplayedAlerts.Single();
+            Assert.Equal(jira.Url + "browse/OPS-7", alert.JiraUrl);
+            Assert.Contains(jira.Bodies, x => x.StartsWith("/rest/api/2/issue ") && x.Contains("\"key\":\"OPS\"") && x.Contains("\"name\":\"Bug\""));
+            Assert.Contains("OPS-7", File.ReadAllText(Path.Combine(_folder, AlertsDbFile.FileName)));
+
+            model.RingBufferCurrentSqlCpuPc = 5;
+            await alerter.Refresh(true);
+            Assert.Contains(jira.Bodies, x => x == "/rest/api/2/issue/OPS-7/transitions {\"transition\":{\"id\":\"31\"}}");
+            jira.Stop();
+        }
+
+        private static string Env(string name)
+        {
+            var v = Environment.GetEnvironmentVariable("QUATERO_" + name);
+            Assert.False(string.IsNullOrEmpty(v), $"QUATERO_{name} is not set: start the servers with .ci/databases.sh");
+            return v;
         }
 
         private static int FreePort()
@@ -279,6 +432,8 @@ namespace quateRo.Tests
             private readonly HttpListener _listener = new HttpListener();
             public string Url { get; }
             public int Status { get; set; } = 200;
+            /// <summary>The answer to "METHOD path", if any.</summary>
+            public Func<string, string> Reply { get; set; }
             public List<string> Bodies { get; } = new List<string>();
 
             public HookListener()
@@ -311,6 +466,12 @@ namespace quateRo.Tests
                         }
                     }
                     context.Response.StatusCode = Status;
+                    var reply = Reply?.Invoke(context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath);
+                    if (!string.IsNullOrEmpty(reply))
+                    {
+                        var bytes = Encoding.UTF8.GetBytes(reply);
+                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    }
                     context.Response.Close();
                 }
             }

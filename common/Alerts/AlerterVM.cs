@@ -7,6 +7,7 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using Atlassian.Jira;
 using priteZaCommon.DTO;
 using priteZaCommon.Model;
 
@@ -21,6 +22,7 @@ namespace priteZaCommon.Vm
     {
         private readonly string _localAppDataFolder;
         private readonly List<Alert> _pendingNotifications = new List<Alert>();
+        private readonly List<Alert> _stoppedAlerts = new List<Alert>();
         private string _currentAlertsTitle;
         private bool _isBusy;
         private bool _isSnoozed;
@@ -69,6 +71,13 @@ namespace priteZaCommon.Vm
                     _pendingNotifications.Add(alert);
                 }
             };
+            Alerts.AlertStopped += (s, alert) =>
+            {
+                lock (_pendingNotifications)
+                {
+                    _stoppedAlerts.Add(alert);
+                }
+            };
         }
 
         public AlertEngine Alerts { get; }
@@ -79,7 +88,11 @@ namespace priteZaCommon.Vm
         public string InstanceName { get; set; }
         public InstanceType InstanceType { get; }
         public string GroupName { get; set; }
-        protected MaintenanceWindows MaintenanceWindows { get; set; }
+        /// <summary>
+        /// Read on each refresh: the server's options change the object the server view model
+        /// shares with its alerter.
+        /// </summary>
+        public MaintenanceWindows MaintenanceWindows { get; set; }
 
         public AsyncObservableCollection<Alert> CurrentDisplayedAlertsCollection { get; } = new AsyncObservableCollection<Alert>();
         public AsyncObservableCollection<Alert> AlertHistoryCollection { get; } = new AsyncObservableCollection<Alert>();
@@ -209,6 +222,11 @@ namespace priteZaCommon.Vm
                 TriggerDb.WriteTriggers(InstanceName, InstanceType, triggers);
             }
             Triggers.ListTriggers = new AsyncObservableCollection<Trigger>(triggers);
+            var snoozeTime = TriggerDb.GetSnoozeEndTime(InstanceName, InstanceType);
+            if (snoozeTime != null)
+            {
+                SetSnoozeEndTime(snoozeTime);
+            }
         }
 
         /// <summary>
@@ -256,16 +274,24 @@ namespace priteZaCommon.Vm
             }
 
             UpdateAlertsLocal();
-            List<Alert> raised;
+            List<Alert> raised, stopped;
             lock (_pendingNotifications)
             {
                 raised = _pendingNotifications.ToList();
                 _pendingNotifications.Clear();
+                stopped = _stoppedAlerts.ToList();
+                _stoppedAlerts.Clear();
             }
             if (raised.Count > 0)
             {
                 await SendNotifications(raised);
             }
+            if (stopped.Any(x => !string.IsNullOrEmpty(x.JiraId)))
+            {
+                await ResolveJiraIssues(stopped);
+            }
+            // The Jira issues of the alerts are stored with them.
+            UpdateAlertsLocal();
         }
 
         private string FormatValue(Trigger trigger)
@@ -286,7 +312,9 @@ namespace priteZaCommon.Vm
                 return trigger.Description;
             }
             var direction = trigger.LessThanMoreThan == "under" ? "under" : "over";
-            return $"{trigger.Name} is {FormatValue(trigger)}, {direction} the {priority} threshold of {FormatThreshold(threshold)}";
+            var detail = Alerts.GetLastDetail(trigger.Name);
+            return $"{trigger.Name} is {FormatValue(trigger)}, {direction} the {priority} threshold of {FormatThreshold(threshold)}" +
+                   (string.IsNullOrEmpty(detail) ? "" : "\n" + detail);
         }
 
         protected virtual Task<bool> TestTrigger(Trigger trigger, string priority)
@@ -482,6 +510,30 @@ namespace priteZaCommon.Vm
             UpdateSnoozeStatus();
         }
 
+        /// <summary>
+        /// Snoozes the instance's alerts for the hours given (0 ends the snooze). The end is kept
+        /// in the trigger store, so it lasts over a restart.
+        /// </summary>
+        public void Snooze(int hours)
+        {
+            var end = hours > 0 ? DateTime.Now.AddHours(hours) : DateTime.MinValue;
+            var snoozeTime = end.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture);
+            SetSnoozeEndTime(snoozeTime);
+            if (TriggerDb == null)
+            {
+                OpenTriggerFile();
+            }
+            TriggerDb?.WriteSnoozeEndTime(InstanceName, InstanceType, snoozeTime);
+            SaveSnoozeTime(snoozeTime);
+        }
+
+        /// <summary>
+        /// Where the program keeps the snooze end beside the trigger store.
+        /// </summary>
+        protected virtual void SaveSnoozeTime(string snoozeTime)
+        {
+        }
+
         public void UpdateSnoozeStatus()
         {
             IsSnoozed = SnoozeEndDt > DateTime.Now;
@@ -499,6 +551,10 @@ namespace priteZaCommon.Vm
                 OpenTriggerFile();
             }
             var triggers = await TriggerDb.GetTriggers(sourceInstanceName, InstanceType);
+            if (triggers.Count == 0)
+            {
+                triggers = AlertEngine.CreatePresetTriggers(sourceInstanceName, InstanceType) ?? triggers;
+            }
             await CopyLocalConfigFromTriggers(triggers);
         }
 
@@ -517,9 +573,10 @@ namespace priteZaCommon.Vm
         }
 
         /// <summary>
-        /// Gives each named instance of the same type this instance's triggers.
+        /// Gives each named instance of the same type this instance's triggers; those of the given
+        /// alerters reload them.
         /// </summary>
-        public Task CopyLocalConfigToServers(List<string> serverNames)
+        public Task CopyLocalConfigToServers(List<string> serverNames, IEnumerable<AlerterVM> alerters = null)
         {
             if (TriggerDb == null)
             {
@@ -528,6 +585,11 @@ namespace priteZaCommon.Vm
             foreach (var server in serverNames)
             {
                 TriggerDb.WriteTriggers(server, InstanceType, Triggers.ListTriggers.ToList());
+            }
+            foreach (var alerter in (alerters ?? Enumerable.Empty<AlerterVM>()).Where(x => x != this && x.InstanceType == InstanceType &&
+                         serverNames.Contains(x.InstanceName, StringComparer.OrdinalIgnoreCase)))
+            {
+                alerter.PopulateTriggerList();
             }
             return Task.CompletedTask;
         }
@@ -565,6 +627,14 @@ namespace priteZaCommon.Vm
                 }
             }
 
+            if (!string.IsNullOrEmpty(_jiraServerUrl) && !string.IsNullOrEmpty(_jiraProject))
+            {
+                foreach (var alert in alerts.Where(x => string.IsNullOrEmpty(x.JiraId)))
+                {
+                    await Try("Jira", () => CreateJiraIssue(alert));
+                }
+            }
+
             foreach (var alert in alerts)
             {
                 var teamsUrl = IsMajor(alert) ? _teamsMajorUrl : _teamsMinorUrl;
@@ -584,6 +654,35 @@ namespace priteZaCommon.Vm
                 {
                     WriteEventLog(alert);
                 }
+            }
+        }
+
+        private async Task CreateJiraIssue(Alert alert)
+        {
+            var issue = Jira.CreateRestClient(_jiraServerUrl, _jiraUser, _jiraKey).CreateIssue(_jiraProject);
+            issue.Type = _jiraIssueType;
+            issue.Summary = Subject(alert);
+            issue.Description = alert.Description;
+            await issue.SaveChangesAsync();
+            alert.JiraId = issue.Key.Value;
+            alert.JiraUrl = _jiraServerUrl.TrimEnd('/') + "/browse/" + alert.JiraId;
+            Alerts.QueueForDb(alert);
+        }
+
+        /// <summary>
+        /// With Jira's auto-complete chosen, the issues of alerts that ended are moved to Done.
+        /// </summary>
+        private async Task ResolveJiraIssues(List<Alert> stopped)
+        {
+            RefreshAppSettings();
+            if (!ProductAllowsSendNotifications || !_jiraAutoComplete || string.IsNullOrEmpty(_jiraServerUrl))
+            {
+                return;
+            }
+            var jira = Jira.CreateRestClient(_jiraServerUrl, _jiraUser, _jiraKey);
+            foreach (var alert in stopped.Where(x => !string.IsNullOrEmpty(x.JiraId)))
+            {
+                await Try("Jira", async () => await (await jira.Issues.GetIssueAsync(alert.JiraId)).WorkflowTransitionAsync("Done"));
             }
         }
 

@@ -36,6 +36,9 @@ namespace priteZaCommon
         [DataMember] public InstanceType InstanceType { get; set; }
         [DataMember] public List<Trigger> Triggers { get; set; } = new List<Trigger>();
         [DataMember] public List<string> DbFilters { get; set; } = new List<string>();
+
+        /// <summary>End of the instance's alert snooze, "yyyyMMddHHmmss".</summary>
+        [DataMember] public string SnoozeEndTime { get; set; }
     }
 
     /// <summary>
@@ -201,11 +204,29 @@ namespace priteZaCommon
         }
 
         /// <summary>
-        /// Replaces all of the instance's triggers.
+        /// Replaces all of the instance's triggers with copies, so instances given the same
+        /// triggers don't share them.
         /// </summary>
         public void WriteTriggers(string instance, InstanceType instanceType, IEnumerable<Trigger> triggers)
         {
-            Update(d => GetOrAdd(d, instance, instanceType).Triggers = triggers.ToList());
+            var copier = new DataContractSerializer(typeof(List<Trigger>));
+            using (var stream = new MemoryStream())
+            {
+                copier.WriteObject(stream, triggers.ToList());
+                stream.Position = 0;
+                var copies = (List<Trigger>)copier.ReadObject(stream);
+                Update(d => GetOrAdd(d, instance, instanceType).Triggers = copies);
+            }
+        }
+
+        public string GetSnoozeEndTime(string instance, InstanceType instanceType)
+        {
+            return Read(d => Find(instance, instanceType)?.SnoozeEndTime);
+        }
+
+        public void WriteSnoozeEndTime(string instance, InstanceType instanceType, string snoozeTime)
+        {
+            Update(d => GetOrAdd(d, instance, instanceType).SnoozeEndTime = snoozeTime);
         }
 
         public void DeleteTrigger(string instance, InstanceType instanceType, string name)

@@ -12,7 +12,6 @@ namespace priteZaCommon
         Postgres,
         MySql,
         MariaDb,
-        Oracle,
-        Sql
+        Oracle
     }
 }

@@ -132,7 +132,7 @@ namespace quateRo.View
             ReportTypeCombo.Items.Add("Server History");
             // Best Practice Analyzer is offered only for SQL Server and Azure SQL instances. Agent
             // Jobs also needs enterprise features.
-            if ((sn == InstanceType.Sql) | (sn == InstanceType.AzureSql))
+            if ((sn == InstanceType.SqlServer) | (sn == InstanceType.AzureSql))
             {
                 ReportTypeCombo.Items.Add("Best Practice Analyzer");
                 if (Helper.HasEnterpriseFeatures(App.EngineVersion))

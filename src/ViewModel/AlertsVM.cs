@@ -852,8 +852,24 @@ namespace quateRo.ViewModel
             }
             else
             {
-                await base.CopyLocalConfigToServers(serverNames);
+                await base.CopyLocalConfigToServers(serverNames, FindAlerters(App.Mw.EnvVm.ServerVmsMasterList));
             }
+        }
+
+        /// <summary>
+        /// The alerters in the tree under the given nodes.
+        /// </summary>
+        private static IEnumerable<AlerterVM> FindAlerters(IEnumerable<TreeViewItemVM> vms)
+        {
+            return vms.SelectMany(vm => vm is AlerterVM alerter ? new[] { alerter } : FindAlerters(vm.Children.ToList()));
+        }
+
+        /// <summary>
+        /// The servers file keeps the snooze end too, where the SQL Server alerts read it.
+        /// </summary>
+        protected override void SaveSnoozeTime(string snoozeTime)
+        {
+            Helper.WriteServersFileAttribute(InstanceName, InstanceType.ToString(), "AlertsSnoozeTime", snoozeTime);
         }
     }
 }

@@ -33,8 +33,9 @@ namespace quateRo.ViewModel
         /// TreeViewItemVM reads the base member, not this list.
         /// </summary>
         public new ObservableCollection<HourlyAlertCount> HourlyAlertCountList { get; set; } = new ObservableCollection<HourlyAlertCount>();
-        public AWSMetricMonitor AWSMetricMonitor;
-        public AzureMetricMonitor AzureMetricMonitor;
+        // Each refresh loads the cloud-provider settings into them; without settings they read nothing.
+        public AWSMetricMonitor AWSMetricMonitor = new AWSMetricMonitor();
+        public AzureMetricMonitor AzureMetricMonitor = new AzureMetricMonitor();
         public ServerGroupHeaderVM ServerGroupHeaderVM;
         private bool _isGettingAlertsHistory;
         private DateTime _lastAlertHistoryFetchTime;
@@ -699,9 +700,8 @@ namespace quateRo.ViewModel
 
         /// <summary>
         /// History entries are matched on Description and StartedTime. The instance-level copy is
-        /// only queued in ListAlertsToUpdateOnServer, not sent, unlike SaveAlert, which flushes at
-        /// once. Only SQL Server instances resolve through GetSqlAlertsVm; for other types only the
-        /// enterprise collections change.
+        /// only queued for the service or the local alerts file, not sent, unlike SaveAlert, which
+        /// flushes at once. The alert's own alerter is used, else the SQL Server one of that name.
         /// </summary>
         public void ClearAlert(Alert al)
         {
@@ -712,10 +712,10 @@ namespace quateRo.ViewModel
                 if (enterpriseAlert != null)
                     enterpriseAlert.Status = AlertStatus.Cleared;
 
-                var instanceAlertsVm = GetSqlAlertsVm(al.Instance);
+                var instanceAlertsVm = al.Alerter as DesktopAlerterVM ?? GetSqlAlertsVm(al.Instance);
                 if (instanceAlertsVm != null)
                 {
-                    instanceAlertsVm.ListAlertsToUpdateOnServer.Add(al);
+                    instanceAlertsVm.AddAlertToUpdateList(al);
                     lock (instanceAlertsVm.UnclearedAlertsCollection)
                         instanceAlertsVm.UnclearedAlertsCollection.Remove(al);
                     var alert = instanceAlertsVm.AlertHistoryCollection.FirstOrDefault(x => x.Description == al.Description && x.StartedTime == al.StartedTime);
@@ -731,14 +731,14 @@ namespace quateRo.ViewModel
             }
         }
         /// <summary>
-        /// Queues the alert on its SQL Server instance and flushes right away. Nothing happens when
-        /// GetSqlAlertsVm finds no match.
+        /// Queues the alert on its alerter (else the SQL Server one of that name) and flushes right
+        /// away. Nothing happens when neither is found.
         /// </summary>
         public void SaveAlert(Alert al)
         {
             try
             {
-                var instanceAlertsVm = GetSqlAlertsVm(al.Instance);
+                var instanceAlertsVm = al.Alerter as DesktopAlerterVM ?? GetSqlAlertsVm(al.Instance);
                 if (instanceAlertsVm != null)
                 {
                     instanceAlertsVm.AddAlertToUpdateList(al);

@@ -9,6 +9,11 @@ namespace Atlassian.Jira
         [DataMember(Name = "name")]
         public string Name { get; set; }
 
+        public static implicit operator IssueType(string name)
+        {
+            return new IssueType { Name = name };
+        }
+
         public override string ToString()
         {
             return Name;

@@ -1,5 +1,5 @@
 // Stand-in for Atlassian.Jira's Jira client: a REST client for a Jira server, signing in with
-// basic authentication (user name and API token).
+// basic authentication (user name and API token): projects, and issues to create, read and move on.
 using System;
 using System.IO;
 using System.Net.Http;
@@ -21,9 +21,20 @@ namespace Atlassian.Jira
             _client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", credentials);
             _client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             Projects = new ProjectService(this);
+            Issues = new IssueService(this);
         }
 
         public ProjectService Projects { get; }
+
+        public IssueService Issues { get; }
+
+        /// <summary>
+        /// A new issue of the project (by key), created on the server by its SaveChangesAsync.
+        /// </summary>
+        public Issue CreateIssue(string project)
+        {
+            return new Issue(this, project);
+        }
 
         public static Jira CreateRestClient(string url, string username, string password)
         {
@@ -32,19 +43,46 @@ namespace Atlassian.Jira
 
         /// <summary>
         /// GETs a path relative to the server's URL and reads the JSON answer as T. A status other
-        /// than success throws with the status and the server's message.
+        /// than success throws with the status and the server's message (as does PostAsync).
         /// </summary>
-        internal async Task<T> GetAsync<T>(string resource)
+        internal Task<T> GetAsync<T>(string resource)
         {
-            using (HttpResponseMessage response = await _client.GetAsync(resource).ConfigureAwait(false))
+            return SendAsync<T>(HttpMethod.Get, resource, null);
+        }
+
+        /// <summary>
+        /// POSTs the body as JSON and reads the answer as T (default when the answer is empty).
+        /// </summary>
+        internal Task<T> PostAsync<T>(string resource, object body)
+        {
+            return SendAsync<T>(HttpMethod.Post, resource, body);
+        }
+
+        private async Task<T> SendAsync<T>(HttpMethod method, string resource, object body)
+        {
+            var request = new HttpRequestMessage(method, resource);
+            if (body != null)
             {
-                byte[] body = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+                using (var json = new MemoryStream())
+                {
+                    new DataContractJsonSerializer(body.GetType()).WriteObject(json, body);
+                    request.Content = new StringContent(Encoding.UTF8.GetString(json.ToArray()), Encoding.UTF8, "application/json");
+                }
+            }
+            using (request)
+            using (HttpResponseMessage response = await _client.SendAsync(request).ConfigureAwait(false))
+            {
+                byte[] answer = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
                 if (!response.IsSuccessStatusCode)
                 {
                     throw new InvalidOperationException(
-                        $"Jira answered {(int)response.StatusCode} {response.ReasonPhrase}: {Encoding.UTF8.GetString(body)}");
+                        $"Jira answered {(int)response.StatusCode} {response.ReasonPhrase}: {Encoding.UTF8.GetString(answer)}");
                 }
-                using (var stream = new MemoryStream(body))
+                if (answer.Length == 0)
+                {
+                    return default(T);
+                }
+                using (var stream = new MemoryStream(answer))
                 {
                     return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(stream);
                 }

@@ -25,6 +25,20 @@ namespace priteZaCommon.Model.Sql
         /// <summary>True once this model has collected its own data (direct mode).</summary>
         public bool CollectsDirectly { get; private set; }
         private bool _propsRead;
+        private DateTime _lastEveryMinuteQueries = DateTime.MinValue;
+        private long? _lastFailedJobId;
+        private DateTime? _lastTraceEventTime;
+
+        private const string FailedJobsSql = @"
+select h.instance_id Id, j.name + ' failed at ' + convert(nvarchar(19), msdb.dbo.agent_datetime(h.run_date, h.run_time), 120) Text
+from msdb.dbo.sysjobhistory h join msdb.dbo.sysjobs j on j.job_id = h.job_id
+where h.step_id = 0 and h.run_status = 0 and h.instance_id > @lastId";
+
+        private const string AlertTraceEventsSql = @"
+declare @file nvarchar(260) = (select path from sys.traces where is_default = 1);
+select t.StartTime, e.name EventName, t.DatabaseName, t.FileName
+from sys.fn_trace_gettable(@file, default) t join sys.trace_events e on e.trace_event_id = t.EventClass
+where t.EventClass in (69, 92, 93, 167) and t.StartTime > isnull(@since, dateadd(minute, -1, getdate()))";
 
         private const string ServerPropsSql = @"
 select cast(SERVERPROPERTY('MachineName') as nvarchar(128)) MachineName, cast(SERVERPROPERTY('InstanceName') as nvarchar(128)) InstanceName,
@@ -201,6 +215,14 @@ from sys.dm_hadr_database_replica_states ds left join sys.dm_hadr_availability_r
                         _propsRead = true;
                     }
 
+                    // Alerts are tested on the passes that run the every-minute queries.
+                    ExecuteEveryMinuteQueries = (DateTime.Now - _lastEveryMinuteQueries).TotalSeconds >= 60;
+                    if (ExecuteEveryMinuteQueries)
+                    {
+                        _lastEveryMinuteQueries = DateTime.Now;
+                        await ReadAlertEvents(conn);
+                    }
+
                     await ReadCounters(conn);
                     await ReadRingBufferCpu(conn);
                     await ReadSessions(conn);
@@ -231,6 +253,41 @@ from sys.dm_hadr_database_replica_states ds left join sys.dm_hadr_availability_r
             finally
             {
                 OnDataRefreshed(EventArgs.Empty);
+            }
+        }
+
+        /// <summary>
+        /// The failed jobs (agent history after the last one seen; the first pass only notes where
+        /// the history ends) and the default trace events that the event triggers test, each only
+        /// while its switch is on.
+        /// </summary>
+        private async Task ReadAlertEvents(SqlConnection conn)
+        {
+            try
+            {
+                FailedJobs = null;
+                if (IncludeQueryFailedJobs && HasSysJobs)
+                {
+                    if (_lastFailedJobId == null)
+                        _lastFailedJobId = await conn.ExecuteScalarAsync<long?>("select max(instance_id) from msdb.dbo.sysjobhistory", commandTimeout: QueryTimeoutSeconds) ?? 0;
+                    var failed = (await conn.QueryAsync<(long Id, string Text)>(FailedJobsSql, new { lastId = _lastFailedJobId }, commandTimeout: QueryTimeoutSeconds)).ToList();
+                    if (failed.Count > 0)
+                        _lastFailedJobId = failed.Max(x => x.Id);
+                    FailedJobs = failed.Select(x => x.Text).ToList();
+                }
+
+                DefaultTraceEvents = null;
+                if (IncludeDefaultTrace && DefaultTraceRunning)
+                {
+                    DefaultTraceEvents = (await conn.QueryAsync<DefaultTraceEvent>(AlertTraceEventsSql, new { since = _lastTraceEventTime },
+                        commandTimeout: QueryTimeoutSeconds)).ToList();
+                    if (DefaultTraceEvents.Count > 0)
+                        _lastTraceEventTime = DefaultTraceEvents.Max(x => x.StartTime);
+                }
+            }
+            catch (Exception ex)
+            {
+                logger.Warn(ex, "Reading failed jobs and default trace events of " + Name);
             }
         }
 

@@ -84,6 +84,12 @@ namespace priteZaCommon.Model.Sql
         public bool IncludeDefaultTrace { get; set; }
         public bool IncludeDriveCounters { get; set; }
         public bool IncludeQueryFailedJobs { get; set; }
+
+        /// <summary>Agent jobs that failed since the last every-minute pass, read while IncludeQueryFailedJobs.</summary>
+        public List<string> FailedJobs { get; set; }
+
+        /// <summary>Default trace events that alerts test, since the last every-minute pass, read while IncludeDefaultTrace.</summary>
+        public List<DefaultTraceEvent> DefaultTraceEvents { get; set; }
         public bool IncludeQueryFullQueryText { get; set; }
         public bool IncludeQueryWaits { get; set; }
         public bool WaitsBeingSkipped { get; set; }

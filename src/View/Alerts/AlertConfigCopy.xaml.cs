@@ -44,8 +44,8 @@ public partial class AlertConfigCopy
         _logInstanceType = logInstanceType;
         var instanceList = new ObservableCollection<string>
         {
-            "PRESET_Production",
-            "PRESET_Development"
+            "PRESET-Production",
+            "PRESET-Development"
         };
         try
         {
@@ -60,12 +60,13 @@ public partial class AlertConfigCopy
                         if (logInstanceType == InstanceType.AzureSql)
                         {
                             var vm = ((AzureServerVM)item);
+                            // A database's alerts are kept under its unique name ("server/db").
                             foreach (AzureDb azureServerEtlLiteCurrentDb in vm.AzureServer.ChildAzureDbs)
                             {
-                                instanceList.Add(azureServerEtlLiteCurrentDb.DisplayName);
+                                instanceList.Add(azureServerEtlLiteCurrentDb.InstanceName);
                                 _listCopyToServers.Add(new SelectableServer
                                 {
-                                    ServerName = azureServerEtlLiteCurrentDb.DisplayName,
+                                    ServerName = azureServerEtlLiteCurrentDb.InstanceName,
                                     ServerGroup = vm.ServerGroupName,
                                     IsChecked = false
                                 });

@@ -238,6 +238,7 @@ namespace quateRo.View.Alerts
 
         private void SetAdminContent()
         {
+            AdminCheckBox.IsChecked = _adminContentEnabled;
             AdminButtonsPanel.IsEnabled = _adminContentEnabled;
             ClearAllButton.IsEnabled = _adminContentEnabled;
             ClearSelectedButton.IsEnabled = _adminContentEnabled;
@@ -473,12 +474,75 @@ namespace quateRo.View.Alerts
             }
         }
 
-        private void AddCustomAlertButton_Click(object sender, RoutedEventArgs e)
+        /// <summary>
+        /// Opens the custom alert on show to change or delete it.
+        /// </summary>
+        private void EditCustomAlertButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (_vm == null || !(TriggerPropertyPanel.DataContext is Trigger trigger) || trigger.Category != TriggerCategory.Custom)
+            {
+                MessageBox.Show("Select a custom alert first.", App.AppTitleShort, MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+
+            var dlg = new CustomAlert(_vm);
+            dlg.SetExistingTrigger(trigger);
+            dlg.UpdateUi();
+            dlg.ShowDialog();
+            BindTriggerPropertyPanel(FindTrigger(trigger.Name));
+        }
+
+        private void HasAlerter_CanExecute(object sender, CanExecuteRoutedEventArgs e)
+        {
+            e.CanExecute = _vm != null;
+        }
+
+        private void UnSnooze_CanExecute(object sender, CanExecuteRoutedEventArgs e)
+        {
+            e.CanExecute = _vm?.IsSnoozed == true;
+        }
+
+        private void Admin_CanExecute(object sender, CanExecuteRoutedEventArgs e)
+        {
+            e.CanExecute = _vm != null && _adminContentEnabled;
+        }
+
+        /// <summary>
+        /// A reader of the service may not change the alerts.
+        /// </summary>
+        private void AdminEnabled_CanExecute(object sender, CanExecuteRoutedEventArgs e)
+        {
+            e.CanExecute = !App.ServiceRoleIsReader;
+        }
+
+        private void AdminEnabled_Executed(object sender, ExecutedRoutedEventArgs e)
+        {
+            if (_adminContentEnabled)
+            {
+                DisableAdminContent();
+            }
+            else
+            {
+                EnableAdminContent();
+            }
+        }
+
+        private void Snooze_Executed(object sender, ExecutedRoutedEventArgs e)
+        {
+            var hours = e.Command == AlertsCommands.SnoozeHour ? 1
+                : e.Command == AlertsCommands.Snooze4Hour ? 4
+                : e.Command == AlertsCommands.Snooze12Hour ? 12
+                : e.Command == AlertsCommands.Snooze24Hour ? 24 : 0;
+            _vm?.Snooze(hours);
+            App.AddFeatureUse(hours == 0 ? "AlertsUnSnooze" : "AlertsSnooze");
+        }
+
+        private void CreateCustomAlert_Executed(object sender, ExecutedRoutedEventArgs e)
         {
             ShowNewCustomAlertWindow();
         }
 
-        private void CopySettingsButton_Click(object sender, RoutedEventArgs e)
+        private void CopyConfig_Executed(object sender, ExecutedRoutedEventArgs e)
         {
             ShowCopySettingsWindow();
         }

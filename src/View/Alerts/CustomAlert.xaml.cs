@@ -206,11 +206,14 @@ namespace quateRo.View.Alerts
                 Trigger1.SqlQuery = "SELECT ";
             }
 
-            // Custom alerts do not use the threshold fields, so those fields are cleared on every
-            // save.
-            Trigger1.ThresholdUsed = false;
-            Trigger1.MajorThreshold = null;
-            Trigger1.MinorThreshold = null;
+            // Only a numeric custom alert is compared with thresholds (set in the alerts view);
+            // the others have theirs cleared.
+            Trigger1.ThresholdUsed = RadioButtonNumeric.IsChecked == true;
+            if (!Trigger1.ThresholdUsed)
+            {
+                Trigger1.MajorThreshold = null;
+                Trigger1.MinorThreshold = null;
+            }
             
             if (RadioButtonBoolean.IsChecked == true)
             {
@@ -257,6 +260,8 @@ namespace quateRo.View.Alerts
                 existingTrigger.QueryTimeoutSecs = Trigger1.QueryTimeoutSecs;
                 existingTrigger.SqlQuery = Trigger1.SqlQuery;
                 existingTrigger.ThresholdUsed = Trigger1.ThresholdUsed;
+                existingTrigger.MajorThreshold = Trigger1.MajorThreshold;
+                existingTrigger.MinorThreshold = Trigger1.MinorThreshold;
                 existingTrigger.LessThanMoreThan = Trigger1.LessThanMoreThan;
                 trigger1 = existingTrigger;
             }

@@ -23,6 +23,8 @@ namespace quateRo.ViewModel.Sql
             SqlServerVM = sqlServerVM;
             GroupName = sqlServerVM.ServerGroupName;
             WriteToEventLogFlag = SqlServerVM.WriteAlerts;
+            // The server's options change this object, so the refreshes see a changed window.
+            MaintenanceWindows = sqlServerVM.MaintenanceWindows;
 
             var snoozeTime = Helper.GetConfServerAttribute(App.ServersXMLFile, InstanceType.SqlServer.ToString(),
                 sqlServerVM.Name,
