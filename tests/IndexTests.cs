@@ -62,11 +62,14 @@ namespace quateRo.Tests
         public void DueJobRunsOnceAndItsHistoryAndLogAreKept()
         {
             var job = DailyJob(2, 30);
+            job.SelectedDatabases += "ss:localhost,1:dbHR;";
             var disabled = DailyJob(2, 30);
             disabled.Enabled = false;
             var statuses = new List<IndexJobStatus>();
             using (var manager = new IndexManager(_folder, null))
             {
+                // The main window hands over its servers while they are still connecting.
+                manager.SetSqlServerList(new List<SqlServer> { new SqlServer("localhost,1", 5, "", "") { ConnectionString = "Data Source=localhost,1;Connect Timeout=1" } });
                 manager.SaveJob(job);
                 manager.SaveJob(disabled);
                 manager.OnJobStatusChange += (s, e) => statuses.Add(e.Job.Status);
@@ -76,7 +79,7 @@ namespace quateRo.Tests
                 Assert.Empty(statuses);
 
                 manager.RunDueJobs(due.AddMinutes(1)).Wait();
-                Assert.Equal(new[] { IndexJobStatus.Running, IndexJobStatus.Complete }, statuses.ToArray());
+                Assert.Equal(new[] { IndexJobStatus.Running, IndexJobStatus.Stopped }, statuses.ToArray());
                 Assert.Equal(due.AddDays(1), manager.GetNextRun(job.Id));
                 Assert.Null(manager.GetNextRun(disabled.Id));
             }
@@ -90,10 +93,12 @@ namespace quateRo.Tests
 
                 Assert.Same(loadedJob, historyEventJob);
                 var run = Assert.Single(loadedJob.HistoricExecutions);
-                Assert.Equal(IndexJobStatus.Complete, run.Status);
+                Assert.Equal(IndexJobStatus.Stopped, run.Status);
                 Assert.Equal(1, loadedJob.HistoricExecutionsCount);
                 var log = reloaded.GetJobExecutionLogContent(job.Id, run.FileName);
                 Assert.Contains("Server NOSUCHSERVER is not monitored here; database Sales skipped.", log);
+                Assert.Contains("Database localhost,1.HR: reading indexes.", log);
+                Assert.Contains("Stopped by an error", log);
                 Assert.Null(reloaded.GetJobExecutionLogContent(job.Id, "missing.log"));
                 Assert.Empty(reloaded.LoadIndexJobs().Single(j => j.Id == disabled.Id).HistoricExecutions);
             }

@@ -147,15 +147,16 @@ namespace quateRo.View
         public void AddNewServerVm(TreeViewItemVM vm)
         {
             EnvVm.InsertMasterListServer(vm);
-            // The index manager is resynced after every insert so that it sees the new server once
-            // that server is connected.
+            // The index manager is resynced after every insert so that its jobs reach the new server
+            // once that server is connected.
             SyncSqlServersToIndexManager();
         }
 
         public void SyncSqlServersToIndexManager()
         {
-            // Both lists are rebuilt in full from the master list on each call. Servers that are
-            // not connected, or that have no model yet, are left out.
+            // Both lists are rebuilt in full from the master list on each call. Servers that have no
+            // model yet are left out; the others are kept while still connecting, since the servers
+            // are added at start before they connect and scheduled index jobs need them.
             var sqlServers = new List<priteZaCommon.Model.Sql.SqlServer>();
             var azureServers = new List<AzureServer>();
             foreach (TreeViewItemVM  vm in EnvVm.ServerVmsMasterList)
@@ -163,13 +164,13 @@ namespace quateRo.View
                 if (vm is SqlServerVMDt)
                 {
                     SqlServerVMDt serverVm = vm as SqlServerVMDt;
-                    if (serverVm != null && serverVm.ServerModel != null && serverVm.ServerModel.IsConnected)
+                    if (serverVm != null && serverVm.ServerModel != null)
                         sqlServers.Add(serverVm.ServerModel);
                 }
                 if (vm is DesktopAzureServerVM)
                 {
                     DesktopAzureServerVM serverVm = vm as DesktopAzureServerVM;
-                    if (serverVm != null && serverVm.AzureServer != null && serverVm.AzureServer.IsConnected)
+                    if (serverVm != null && serverVm.AzureServer != null)
                         azureServers.Add(serverVm.AzureServer);
                 }
             }

@@ -130,7 +130,10 @@ namespace quateRo.View.Sql
 
 		private void _bwJobHistory_DoWork(object sender, DoWorkEventArgs e)
 		{
-			App.IndexManager.LoadJobHistory(Vm.CurrentJob);
+			// In service mode the history comes back on a copy of the job.
+			var job = Vm.CurrentJob;
+			var loaded = App.IndexManager.LoadJobHistory(job);
+			if (loaded != null) job.HistoricExecutions = loaded.HistoricExecutions;
 		}
 
 		private void _bwJobHistory_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
@@ -673,8 +676,8 @@ namespace quateRo.View.Sql
 		private static bool _currentlyBindingJobToControls;
 
 		/// <summary>
-		/// Copies the schedule controls into the current job, refreshes the hint texts and queues a
-		/// save. Zero sizes, zero minutes and zero duration show the "no limit" hints.
+		/// Copies the job controls (enabled, schedule, pause limits, defrag action) into the current
+		/// job, refreshes the hint texts and queues a save. Zero sizes, zero minutes and zero duration show the "no limit" hints.
 		/// </summary>
 		private void UpdateJobFromProps()
 		{
@@ -691,6 +694,23 @@ namespace quateRo.View.Sql
 			Vm.CurrentJob.MonthlyDate = ((ComboBoxItem)MonthlyStartDateCombo.SelectedItem).Content.ToString();
 			Vm.CurrentJob.MonthlyDay = ((ComboBoxItem)MonthlyStartDayCombo.SelectedItem).Content.ToString();
 			Vm.CurrentJob.MonthlyUseDate = RbMonthDate.IsChecked.Value;
+			Vm.CurrentJob.ScheduleType = RBWeekly.IsChecked == true ? IndexJobScheduleEnum.Weekly
+				: RBMonthly.IsChecked == true ? IndexJobScheduleEnum.Monthly : IndexJobScheduleEnum.Daily;
+			Vm.CurrentJob.Enabled = JobEnabledCheck.IsChecked == true;
+			Vm.CurrentJob.StopInstanceCpuOverPc = JobIndexCpuPc.Value ?? 0;
+			Vm.CurrentJob.StopInstanceCpuOverMinutes = JobIndexCpuMinutes.Value ?? 0;
+			Vm.CurrentJob.StopServerCpuOverPc = JobIndexTotalCpuPc.Value ?? 0;
+			Vm.CurrentJob.StopServerCpuOverMinutes = JobIndexTotalCpuMinutes.Value ?? 0;
+			Vm.CurrentJob.StopActiveRequests = JobRequestsCount.Value ?? 0;
+			Vm.CurrentJob.StopConnectedSessions = JobSessionsCount.Value ?? 0;
+			Vm.CurrentJob.StopActiveTransactions = JobTransactionsCount.Value ?? 0;
+			Vm.CurrentJob.StopTranLogFillPc = JobTranLogPc.Value ?? 0;
+			Vm.CurrentJob.PausePeriodMinutes = PausePeriodMinutes.Value ?? 0;
+			Vm.CurrentJob.ReorganizeThreshold = ReorganizeThreshold.Value ?? 0;
+			Vm.CurrentJob.RebuildThreshold = RebuildThreshold.Value ?? 0;
+			Vm.CurrentJob.SortInTempDb = SortInTempDB.IsChecked == true;
+			Vm.CurrentJob.OnlineRebuild = OnlineRebuild.IsChecked == true;
+			Vm.CurrentJob.IgnoreNoUserOperations = IndexIgnoreNoUserOpsCheck.IsChecked == true;
 			Vm.CurrentJob.UpdateDescFields();
 
 			if (IndexIgnoreNoUserOpsCheck.IsChecked == false)
@@ -790,6 +810,21 @@ namespace quateRo.View.Sql
 				if (job.MaxDurationMinutes == 0) { JobMaxDurationMinutesUnlimitedText.Visibility = Visibility.Visible; }
 				else { JobMaxDurationMinutesUnlimitedText.Visibility = Visibility.Hidden; }
 				JobStartTime.Value = job.StartDateTime;
+				JobEnabledCheck.IsChecked = job.Enabled;
+				JobIndexCpuPc.Value = job.StopInstanceCpuOverPc;
+				JobIndexCpuMinutes.Value = job.StopInstanceCpuOverMinutes;
+				JobIndexTotalCpuPc.Value = job.StopServerCpuOverPc;
+				JobIndexTotalCpuMinutes.Value = job.StopServerCpuOverMinutes;
+				JobRequestsCount.Value = job.StopActiveRequests;
+				JobSessionsCount.Value = job.StopConnectedSessions;
+				JobTransactionsCount.Value = job.StopActiveTransactions;
+				JobTranLogPc.Value = job.StopTranLogFillPc;
+				PausePeriodMinutes.Value = job.PausePeriodMinutes;
+				ReorganizeThreshold.Value = job.ReorganizeThreshold;
+				RebuildThreshold.Value = job.RebuildThreshold;
+				SortInTempDB.IsChecked = job.SortInTempDb;
+				OnlineRebuild.IsChecked = job.OnlineRebuild;
+				IndexIgnoreNoUserOpsCheck.IsChecked = job.IgnoreNoUserOperations;
 				if (job.ScheduleType == IndexJobScheduleEnum.Daily)
 				{
 					RBDaily.IsChecked = true;
@@ -821,6 +856,7 @@ namespace quateRo.View.Sql
 					else
 					{
 						Debug.WriteLine("Binding monthly DAY, " + job.MonthlyDay);
+						RbFirstDay.IsChecked = true;
 						foreach (var obj in (MonthlyStartDayCombo.Items))
 						{
 							var comboBoxItem = (ComboBoxItem)obj;
@@ -1274,6 +1310,12 @@ namespace quateRo.View.Sql
 
 		private void ReorganizeThreshold_ValueChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
 		{
+			UpdateJobFromProps();
+		}
+
+		private void JobEnabledCheck_Changed(object sender, RoutedEventArgs e)
+		{
+			UpdateJobFromProps();
 		}
 
 		private void RebuildThreshold_ValueChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
@@ -1342,13 +1384,13 @@ namespace quateRo.View.Sql
 		}
 
 		/// <summary>
-		/// The new job gets a Guid id and analysis after defrag is turned on. It is not saved here;
-		/// BindJob writes it from the controls and queues the save.
+		/// The new job gets a Guid id and is enabled, with analysis after defrag turned on. It is not
+		/// saved here; BindJob writes it from the controls and queues the save.
 		/// </summary>
 		private void NewJobButton_Click(object sender, RoutedEventArgs e)
 		{
 			App.AddFeatureUse("IndexNewJob");
-			var job = new IndexJob(Guid.NewGuid().ToString()) { Name = "New Job", RunPostDefragAnalysis = true };
+			var job = new IndexJob(Guid.NewGuid().ToString()) { Name = "New Job", Enabled = true, RunPostDefragAnalysis = true };
 			job.UpdateDescFields();
 
 			Vm.JobList.Add(job);
@@ -1523,11 +1565,13 @@ namespace quateRo.View.Sql
 
 		private void ManualRebuildThreshold_ValueChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
 		{
+			Vm.ManualRebuildthreshold = ManualRebuildThreshold1.Value ?? 0;
 			SyncFragThresholdsToList();
 		}
 
 		private void ManualReorganizeThreshold_ValueChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
 		{
+			Vm.ManualReorganizethreshold = ManualReorganizeThreshold1.Value ?? 0;
 			SyncFragThresholdsToList();
 		}
 
