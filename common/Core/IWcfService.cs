@@ -697,7 +697,7 @@ namespace priteZaCommon
         Task<List<MySqlStatementAnalysis>> GetMySqlServerStatementAnalysis(string serverName);
 
         [OperationContract]
-        Task GetMySqlUnusedIndexes(string serverName);
+        Task<List<MySqlIndex>> GetMySqlUnusedIndexes(string serverName);
 
         [OperationContract]
         Task<Dictionary<MySqlServerModel.MySqlPermissionType, bool>> GetMySqlServerPerms(string serverName);

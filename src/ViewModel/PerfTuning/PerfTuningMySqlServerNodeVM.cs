@@ -155,7 +155,7 @@ namespace quateRo.ViewModel.PerfTuning
             {
                 if (App.IsConnectedToPriteZaService)
                 {
-                    await App.PriteZaServerProxy.Service.GetMySqlUnusedIndexes(_mySqlServerVm.Name);
+                    UnusedIndexes = await App.PriteZaServerProxy.Service.GetMySqlUnusedIndexes(_mySqlServerVm.Name);
                 }
                 else
                 {
