@@ -7,6 +7,7 @@ using NLog;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -212,6 +213,7 @@ namespace quateRo.View
                 if (ws != null)
                 {
                     TotalWaitsDescriptionTextBlock.Text = ws.Description;
+                    UpdateWaitsDescriptionData(vm.SelectedSqlServer?.ServerModel?.ListTotalWaits.ToList().FirstOrDefault(w => w.WaitType == ws.WaitType));
                 }
             }
             catch (Exception ex)
