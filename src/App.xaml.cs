@@ -171,6 +171,7 @@ namespace quateRo
                 new XElement("Servers").Save(serversFile);
             }
             ServersXMLFile = XElement.Load(serversFile);
+            Helper.CopyTemplateGraphicalPlanFiles();
 
             SplashWindow.AddMessage("Starting local managers");
             priteZaCommon.TriggerManager.DataFolder = LocalAppDataFolder;
