@@ -609,6 +609,7 @@ namespace quateRo.View
                 }
 
                 sqlDbVm.CurrentlyDatabound = true;
+                sqlDbVm.UpdateUIData();
                 sqlDbVm.SqlDb.DataRefreshed += SqlDbDashboard1.HandleDbRefresh;
                 SqlDbDashboard1.DataContext = sqlDbVm;
                 SqlDbDashboard1.SetServiceDbMetricsFlag();

@@ -11,14 +11,16 @@ namespace priteZaCommon.Model.Sql
     /// <summary>
     /// One database of a monitored server. RefreshData derives its figures from the parent
     /// server's latest pass (database properties, per-database counters, sessions, storage and
-    /// activity), so it costs no extra query; DataRefreshed is raised after each refresh.
+    /// activity), so it costs no extra query; each refresh adds one timed point per charted figure
+    /// (SqlDb.Charts.cs), and DataRefreshed is raised after it.
     /// </summary>
     public partial class SqlDb : Abstract.AbstractDb, IDisposable
     {
         protected static Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
         private readonly Dictionary<string, long> _previousRaw = new Dictionary<string, long>();
-        private readonly Dictionary<string, LinkedList<double>> _history = new Dictionary<string, LinkedList<double>>();
+        private readonly Dictionary<string, LinkedList<KeyValuePair<DateTime, double>>> _history =
+            new Dictionary<string, LinkedList<KeyValuePair<DateTime, double>>>();
         private DateTime _previousRefresh = DateTime.MinValue;
         private bool _needsRefreshing = true;
 
@@ -229,13 +231,33 @@ namespace priteZaCommon.Model.Sql
             ReadSessions(server);
 
             AddHistory("Connections", AllProcessesCount);
+            AddHistory("ActiveConns", ActiveProcessesCount);
+            AddHistory("BlockedConns", BlockedProcessesCount);
+            AddHistory("BlockingConns", BlockingProcessesCount);
             AddHistory("Executions", ProcedureExecutions + TriggerExecutions);
+            AddHistory("ProcedureExecutions", ProcedureExecutions);
+            AddHistory("TriggerExecutions", TriggerExecutions);
             AddHistory("DiskIo", FileReads + FileWrites);
+            AddHistory("FileReads", FileReads);
+            AddHistory("FileWrites", FileWrites);
             AddHistory("IndexActivity", IndexSeeks + IndexScans + IndexLookups + IndexUpdates);
+            AddHistory("IndexSeeks", IndexSeeks);
+            AddHistory("IndexScans", IndexScans);
+            AddHistory("IndexLookups", IndexLookups);
+            AddHistory("IndexUpdates", IndexUpdates);
             AddHistory("StorageSize", StorageSize);
+            AddHistory("StorageData", StorageData);
+            AddHistory("StorageIndex", StorageIndex);
+            AddHistory("StorageUnused", StorageUnused);
+            AddHistory("StorageUnallocated", StorageUnallocated);
             AddHistory("DataMovement", BulkCopyThroughputSec + BackupRestoreThroughputSec + ShrinkDataMovementBytesSec / 1048576d);
+            AddHistory("BulkCopy", BulkCopyThroughputSec);
+            AddHistory("Backup", BackupRestoreThroughputSec);
+            AddHistory("Shrink", ShrinkDataMovementBytesSec / 1048576d);
             AddHistory("LogActivity", LogFlushesSec + LogTruncations + LogGrowths + LogShrinks);
+            AddHistory("LogFlushes", LogFlushesSec);
             AddHistory("LogFileSizeMb", LogFilesSizeKb / 1024);
+            AddHistory("LogUsedMb", LogFilesUsedSizeKb / 1024);
             AddHistory("TransactionsSec", TransactionsSec);
             AddHistory("LogFlushWaits", LogFlushWaitsSec);
             AddHistory("LogBytesFlushed", LogBytesFlushedSec);
@@ -381,19 +403,24 @@ namespace priteZaCommon.Model.Sql
             }
         }
 
+        /// <summary>Adds the value at this pass's time, keeping CollectionDataPoints points.</summary>
         private void AddHistory(string key, double value)
         {
-            if (!_history.TryGetValue(key, out var list))
-                _history[key] = list = new LinkedList<double>();
-            list.AddLast(value);
-            var max = ParentSqlServer?.CollectionDataPoints ?? 720;
-            while (list.Count > max)
-                list.RemoveFirst();
+            lock (_history)
+            {
+                if (!_history.TryGetValue(key, out var list))
+                    _history[key] = list = new LinkedList<KeyValuePair<DateTime, double>>();
+                list.AddLast(new KeyValuePair<DateTime, double>(_previousRefresh, value));
+                var max = ParentSqlServer?.CollectionDataPoints ?? 720;
+                while (list.Count > max)
+                    list.RemoveFirst();
+            }
         }
 
         private double Max(string key)
         {
-            return _history.TryGetValue(key, out var list) && list.Count > 0 ? list.Max() : 0;
+            lock (_history)
+                return _history.TryGetValue(key, out var list) && list.Count > 0 ? list.Max(x => x.Value) : 0;
         }
 
         public virtual void Dispose()

@@ -193,6 +193,8 @@ namespace quateRo.View.Sql
                 Dispatcher.BeginInvoke(new Action(
                     () =>
                     {
+                        BindGraphs(((SqlDbVM)DataContext).SqlDb);
+
                         #region database_connections_chart
 
                         // The queued work casts DataContext to SqlDbVM on every line. It requires
@@ -313,6 +315,48 @@ namespace quateRo.View.Sql
             }
 
             #endregion // update_graphs
+        }
+
+        /// <summary>
+        /// Gives every series and time axis a copy of the database's timed points. This runs on each
+        /// update, since UnbindControls clears the sources and the model's lists are not observable.
+        /// </summary>
+        private void BindGraphs(priteZaCommon.Model.Sql.SqlDb db)
+        {
+            Rebind(SeriesAllConns, XmXAxisConnections, XmXAxisConnectionsTicks, db.AllConnsPoints);
+            Rebind(SeriesActiveConns, null, null, db.ActiveConnsPoints);
+            Rebind(SeriesBlockedConns, null, null, db.BlockedConnsPoints);
+            Rebind(SeriesBlockingConns, null, null, db.BlockingConnsPoints);
+            Rebind(SeriesProcedureExecutions, XmXAxisExecutions, XmXAxisExecutionsTicks, db.ProcedureExecutionsPoints);
+            Rebind(SeriesTriggerExecutions, null, null, db.TriggerExecutionsPoints);
+            Rebind(SeriesIoReads, XmXAxisDiskIo, XmXAxisDiskIoTicks, db.FileReadsPoints);
+            Rebind(SeriesIoWrites, null, null, db.FileWritesPoints);
+            Rebind(SeriesIndexLookups, XmXAxisIndexActivity, XmXAxisIndexActivityTicks, db.IndexLookupsPoints);
+            Rebind(SeriesIndexScans, null, null, db.IndexScansPoints);
+            Rebind(SeriesIndexSeeks, null, null, db.IndexSeeksPoints);
+            Rebind(SeriesIndexUpdates, null, null, db.IndexUpdatesPoints);
+            Rebind(SeriesStorage, XmXAxisStorage, XmXAxisStorageTicks, db.StoragePoints);
+            Rebind(SeriesBulkCopy, XmXAxisDataMovement, XmXAxisDataMovementTicks, db.BulkCopyPoints);
+            Rebind(SeriesBackup, null, null, db.BackupPoints);
+            Rebind(SeriesShrink, null, null, db.ShrinkPoints);
+            Rebind(SeriesLogTotal, XmXAxisLog, XmXAxisLogTicks, db.LogSizeMbPoints);
+            Rebind(SeriesLogUsed, null, null, db.LogUsedMbPoints);
+            Rebind(AreaSeriesTransSec, XmXAxisTransactionsSec, XmXAxisTransactionsSecTicks, db.TransactionsSecPoints);
+            Rebind(SeriesLogFlushes, XmXAxisLogActivity, XmXAxisLogActivityTicks, db.LogFlushesPoints);
+            Rebind(SeriesLogBytesFlushed, XmXAxisLogBytesFlushed, XmXAxisLogBytesFlushedTicks, db.LogBytesFlushedPoints);
+            Rebind(SeriesAvgLogBytesPerFlush, XmXAxisAvgLogBytesPerFlush, XmXAxisAvgLogBytesPerFlushTicks, db.AvgLogBytesPerFlushPoints);
+            Rebind(SeriesMaxLogBytesPerFlush, null, null, db.MaxLogBytesPerFlushPoints);
+            Rebind(SeriesLogFlushWaits, XmXAxisLogFlushWaits, XmXAxisLogFlushWaitsTicks, db.LogFlushWaitsPoints);
+        }
+
+        private static void Rebind(Infragistics.Controls.Charts.Series series, CategoryDateTimeXAxis xAxis, CategoryDateTimeXAxis ticks, System.Collections.IEnumerable points)
+        {
+            series.ItemsSource = points;
+            if (xAxis != null)
+            {
+                xAxis.ItemsSource = points;
+                ticks.ItemsSource = points;
+            }
         }
 
         /// <summary>
