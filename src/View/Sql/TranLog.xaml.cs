@@ -175,8 +175,9 @@ namespace quateRo.View.Sql
         }
 
         /// <summary>
-        /// Redraws the graphs: the view model's lists are not observable, so each series is bound
-        /// again, and the log charts take their ranges from the database's maxima.
+        /// Redraws the graphs: the view model's lists and the database's log points are not
+        /// observable, so each series is bound again, and the log charts take their ranges from
+        /// the database's maxima.
         /// </summary>
         private void eot()
         {
@@ -191,6 +192,13 @@ namespace quateRo.View.Sql
             Rebind(SeriesDriveTotalWrites, XmXAxisWrites, XmXAxisWritesTicks, vmt.ListDriveWriteOpsSec);
             Rebind(SeriesWriteStalls, XmXAxisFileStalls, XmXAxisFileStallsTicks, vmt.ListWriteStalls);
             Rebind(SeriesDriveLatency, XmXAxisDriveLatency, XmXAxisDriveLatencyTicks, vmt.ListDriveWriteAvgWriteLatency);
+            Rebind(SeriesLogTotal, XmXAxisLog, XmXAxisLogTicks, vmt.SqlDb.LogSizeMbPoints);
+            Rebind(SeriesLogUsed, null, null, vmt.SqlDb.LogUsedMbPoints);
+            Rebind(SeriesLogFlushes, XmXAxisLogActivity, XmXAxisLogActivityTicks, vmt.SqlDb.LogFlushesPoints);
+            Rebind(SeriesLogBytesFlushed, XmXAxisLogBytesFlushed, XmXAxisLogBytesFlushedTicks, vmt.SqlDb.LogBytesFlushedPoints);
+            Rebind(SeriesAvgLogBytesPerFlush, XmXAxisAvgLogBytesPerFlush, XmXAxisAvgLogBytesPerFlushTicks, vmt.SqlDb.AvgLogBytesPerFlushPoints);
+            Rebind(SeriesMaxLogBytesPerFlush, null, null, vmt.SqlDb.MaxLogBytesPerFlushPoints);
+            Rebind(SeriesLogFlushWaits, XmXAxisLogFlushWaits, XmXAxisLogFlushWaitsTicks, vmt.SqlDb.LogFlushWaitsPoints);
 
             SetYAxisProperties(XmYAxisLog, 0, vmt.SqlDb.MaximumLogFileSizeMb, 5);
             SetYAxisProperties(XmYAxisLogActivity, 0, vmt.SqlDb.MaximumLogActivity, 5);
