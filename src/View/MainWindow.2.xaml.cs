@@ -448,8 +448,10 @@ namespace quateRo.View
             SqlDbSummary1.SetServerDbsToRequireSummaryData();
             SqlDbSummary1.Visibility = Visibility.Visible;
             SqlDbSummary1.LoadUi();
-            // A second collection update runs after the UI loads, but only once the service has
-            // delivered data.
+            // In service mode the summaries come from the service; a second collection update runs
+            // after the UI loads, but only once the service has delivered data.
+            if (App.IsConnectedToPriteZaService)
+                await sqlDbSummaryVM.GetServiceDbMetaData();
             if (sqlDbSummaryVM.HasEverRefreshedService && App.IsConnectedToPriteZaService)
                 sqlDbSummaryVM.UpdateCollections();
 

@@ -90,6 +90,10 @@ namespace quateRo.View.Sql    {
                     SetServerDbsToRequireSummaryData();
                 }
             }));
+            if (App.IsConnectedToPriteZaService && _vm != null)
+            {
+                await _vm.GetServiceDbMetaData();
+            }
         }
 
         private void FilterButton_OnClick(object sender, RoutedEventArgs e)
