@@ -166,10 +166,12 @@ public class SqlDbQueryStoreVM : TreeViewItemVM, IDbQueryStoreVM, IControllableD
     }
 
     /// <summary>
-    /// A database's refresh is not cancellable, so this completes at once, as for an Azure database.
+    /// Cancels the Query Store queries running on the database's server; the refresh that was
+    /// waiting on them then ends with no rows.
     /// </summary>
     public Task CancelTopResources()
     {
+        App.QueryStoreManager.CancelServerQsQueries(SqlDb.ParentSqlServer);
         return Task.CompletedTask;
     }
 
