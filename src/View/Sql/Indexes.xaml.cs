@@ -217,6 +217,7 @@ namespace quateRo.View.Sql
                 dataGridUnused.DataSource = null;
                 DataGridMissingIndexes.ItemsSource = null;
                 dataGridCurrentUsage.DataSource = null;
+                dataGridTotalUsage.ItemsSource = null;
 
                 // The treemap and DataGridFrag both show this collection; the grid gets it through
                 // its XAML binding.
@@ -230,6 +231,7 @@ namespace quateRo.View.Sql
                     IndexesTreemap.ItemsSource = avc;
                 }
 
+                dataGridTotalUsage.ItemsSource = Vm.TotalUsageStats;
                 dataGridUnused.DataSource = Vm.GetListUnused();
                 DataGridMissingIndexes.ItemsSource = Vm.GetListMissing();
                 // While the grid is paused, this rebind replaces the frozen snapshot with the live
