@@ -36,7 +36,7 @@ namespace quateRo.Tests
             return new quateRo.Model.Azure.AzureDb(server.Name + "/sales", server);
         }
 
-        private static AzureDbStatusResponse Snapshot(string serverName, long waitTime)
+        internal static AzureDbStatusResponse Snapshot(string serverName, long waitTime)
         {
             var response = new AzureDbStatusResponse
             {

@@ -1072,10 +1072,9 @@ public partial class MainWindow : INotifyPropertyChanged
                     var mem = (AzureDbMemoryDesktopVM)TreeViewDbExplorer.SelectedItems[0];
                     if (AzureDbMemory1.DataContext != mem)
                     {
-                        AzureDbMemory1.DataContext = mem;
-                        // The refresh handler is attached only when the panel switches to a
-                        // different memory VM.
-                        mem.AzureDb.DataRefreshed += AzureDbMemory1.HandleDbRefresh;
+                        // Binds the charts and attaches the refresh handler only when the panel
+                        // switches to a different memory VM.
+                        AzureDbMemory1.SetDataContext(mem);
                     }
 
                     // The current hour-baseline setting is reapplied on every visit, so a change

@@ -688,8 +688,7 @@ namespace quateRo.View
 
             if (AzureDbMemory1.DataContext != vm)
             {
-                AzureDbMemory1.DataContext = vm;
-                vm.AzureDb.DataRefreshed += AzureDbMemory1.HandleDbRefresh;
+                AzureDbMemory1.SetDataContext(vm);
             }
 
             vm.DisplayAverages = App.ShowHourBaseline;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Timers;
@@ -34,6 +35,7 @@ namespace priteZaCommon.Vm.Azure
         private bool _displayBusyIndicator;
         private bool _isStoppedByUser;
         private bool _isTickBusy;
+        private DateTime _lastChartSampleTime = DateTime.MinValue;
         protected string _stoppedIconPath;
 
         public event EventHandler DataRefreshed;
@@ -93,9 +95,56 @@ namespace priteZaCommon.Vm.Azure
 
         public Dictionary<string, RollingAverage> RACountersDic { get; } = new Dictionary<string, RollingAverage>();
 
-        public List<ConnectionsChartPoint> ChartDataConnections { get; } = new List<ConnectionsChartPoint>();
+        public ObservableCollection<ConnectionsChartPoint> ChartDataConnections { get; } = new ObservableCollection<ConnectionsChartPoint>();
         public double ConnectionMin { get; private set; }
         public double ConnectionMax { get; private set; } = 10;
+
+        // The timed points of the dashboard's and the memory page's charts, one list per series.
+        public ObservableCollection<IgSeriesDataPoint> TransSecPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> CpuPcPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> DataIoPcPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> LogWritePcPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> MemoryPcPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> BufferRatioPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> PlanRatioPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> WaitsMsPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> BatchesPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> CompilationsPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> RecompilationsPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> LogFlushWaitsPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> LogTotalPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> LogUsedPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> IndexLookupsPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> IndexScansPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> IndexSeeksPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> IndexUpdatesPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> DeadlocksPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> TempDbTotalPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> TempDbUsedPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> TempDbLogTotalPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> TempDbLogUsedPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> IoReadsPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> IoWritesPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> NetworkSentPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> NetworkReceivedPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> NetworkErrorPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> ServerLatencyMsPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> BackupPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> InstanceTargetPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> InstanceTotalPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> BufferFreePoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> PlanCachePoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> WorkspaceGrantedPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> FreeListStallsPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> BufferPageLookupsPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> BufferLazyWritesPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> BufferReadAheadPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> BufferPagePhysicalReadsPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> BufferPagePhysicalWritesPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> PlePoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> GrantsOutstandingPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> GrantsPendingPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> AvgGrantWaitMsPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
 
         public string Name
         {
@@ -272,28 +321,109 @@ namespace priteZaCommon.Vm.Azure
             }
         }
 
-        /// <summary>Adds the latest sessions sample to the chart (one hour kept) and rescales it.</summary>
+        /// <summary>
+        /// Each sample the model took (the time of its last ListCpu entry) adds one point to the
+        /// sessions chart and to every charted counter; points older than an hour go. A refresh
+        /// that took no new sample adds nothing.
+        /// </summary>
         public virtual void UpdateCollections()
         {
             if (AzureDb == null)
             {
                 return;
             }
-            var now = DateTime.Now;
+            DateTime sampleTime;
+            lock (AzureDb.ListCpu)
+            {
+                if (AzureDb.ListCpu.Count == 0)
+                {
+                    return;
+                }
+                sampleTime = AzureDb.ListCpu[AzureDb.ListCpu.Count - 1].Key;
+            }
+            if (sampleTime <= _lastChartSampleTime)
+            {
+                return;
+            }
+            _lastChartSampleTime = sampleTime;
+            var oldest = sampleTime.AddHours(-1);
             lock (ChartDataConnections)
             {
                 ChartDataConnections.Add(new ConnectionsChartPoint
                 {
-                    Time = now,
+                    Time = sampleTime,
                     Sessions = AzureDb.SessionRequests.Count,
                     Requests = AzureDb.Requests.Count,
                     Blocked = AzureDb.BlockedRequests.Count,
                     Blocking = AzureDb.BlockingRequests.Count
                 });
-                ChartDataConnections.RemoveAll(x => x.Time < now.AddHours(-1));
+                while (ChartDataConnections[0].Time < oldest)
+                {
+                    ChartDataConnections.RemoveAt(0);
+                }
                 ConnectionMin = 0;
                 ConnectionMax = Math.Max(10, Math.Ceiling(ChartDataConnections.Max(x => x.Sessions) * 1.1));
             }
+            foreach (var (points, value) in ChartCounters(AzureDb))
+            {
+                points.Add(new IgSeriesDataPoint { X = sampleTime, Y = value });
+                while (points[0].X < oldest)
+                {
+                    points.RemoveAt(0);
+                }
+            }
+        }
+
+        private (ObservableCollection<IgSeriesDataPoint> Points, double Value)[] ChartCounters(AzureDb db)
+        {
+            return new[]
+            {
+                (TransSecPoints, db.TransactionsSec),
+                (CpuPcPoints, db.DbAvgCpuPc),
+                (DataIoPcPoints, db.DbAvgDataIoPc),
+                (LogWritePcPoints, db.DbAvgLogIoPc),
+                (MemoryPcPoints, db.DbAvgMemoryPc),
+                (BufferRatioPoints, db.BufferHitRatio),
+                (PlanRatioPoints, db.PlanHitRatio),
+                (WaitsMsPoints, db.WaitMs),
+                (BatchesPoints, db.BatchRequestsSec),
+                (CompilationsPoints, db.SQLCompilationsSec),
+                (RecompilationsPoints, db.SQLReCompilationsSec),
+                (LogFlushWaitsPoints, db.LogFlushWaitsSec),
+                (LogTotalPoints, db.LogFilesSizeMb),
+                (LogUsedPoints, db.LogFilesUsedSizeMb),
+                (IndexLookupsPoints, db.IndexLookups),
+                (IndexScansPoints, db.IndexScans),
+                (IndexSeeksPoints, db.IndexSeeks),
+                (IndexUpdatesPoints, db.IndexUpdates),
+                (DeadlocksPoints, db.CurrentDeadlockCount),
+                (TempDbTotalPoints, db.TempDbSizeMb),
+                (TempDbUsedPoints, db.TempDbUsedMb),
+                (TempDbLogTotalPoints, db.TempDbLogFilesSizeMb),
+                (TempDbLogUsedPoints, db.TempDbLogFilesUsedMb),
+                (IoReadsPoints, db.TotalReads),
+                (IoWritesPoints, db.TotalWrites),
+                (NetworkSentPoints, db.TotalPacketsSent),
+                (NetworkReceivedPoints, db.TotalPacketsReceived),
+                (NetworkErrorPoints, db.TotalPacketErrors),
+                (ServerLatencyMsPoints, db.ParentAzureServer?.ServerLatencyMs ?? 0),
+                (BackupPoints, db.BackupRestoreThroughputSec),
+                (InstanceTargetPoints, db.InstanceTargetMb),
+                (InstanceTotalPoints, db.InstanceTotalMb),
+                (BufferFreePoints, db.FreeMb),
+                (PlanCachePoints, db.PlanCacheMb),
+                (WorkspaceGrantedPoints, db.GrantedWorkspaceMemoryMb),
+                (FreeListStallsPoints, db.FreeListStallsSec),
+                (BufferPageLookupsPoints, db.BufferPageLookupsSec),
+                (BufferLazyWritesPoints, db.BufferLazyWritesSec),
+                (BufferReadAheadPoints, db.BufferReadaheadPagesSec),
+                (BufferPagePhysicalReadsPoints, db.BufferPagePhysicalReadsSec),
+                (BufferPagePhysicalWritesPoints, db.BufferPagePhysicalWritesSec),
+                (PlePoints, db.PageLifeExpectancy),
+                (GrantsOutstandingPoints, db.MemoryGrantsOutstanding),
+                (GrantsPendingPoints, db.MemoryGrantsPending),
+                (AvgGrantWaitMsPoints, db.AvgMemoryGrantWaitMs)
+            };
         }
 
         public virtual void CalculateRollingAverages()

@@ -11,6 +11,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Navigation;
+using System.Windows.Threading;
 
 namespace quateRo.View.Azure
 {
@@ -71,18 +72,11 @@ namespace quateRo.View.Azure
 				// Nothing happens while DataBinding is true.
 				if (!DataBinding)
 				{
-					// The first call, or a forced one, binds the connections chart, its category
-					// axis and the Sessions series to the view model's list. Later calls only
-					// reset the Y range.
+					// The charts take their lists from the view model through the XAML bindings;
+					// each call resets the connections chart's Y range.
 					if (forceRedraw || hasEverHadGraphsBound == false)
 					{
-						// The flag is set before binding, so a second call already queued takes
-						// the Y-range-only branch.
 						hasEverHadGraphsBound = true;
-
-						ChartConnections.ItemsSource = ((DesktopAzureDbVM)DataContext).ChartDataConnections;
-						XmXAxisConnections.ItemsSource = ((DesktopAzureDbVM)DataContext).ChartDataConnections;
-						SeriesAllConns.ItemsSource = ((DesktopAzureDbVM)DataContext).ChartDataConnections;
 
 						XmYAxisConnections.MinimumValue = ((DesktopAzureDbVM)DataContext).ConnectionMin;
 						XmYAxisConnections.MaximumValue = ((DesktopAzureDbVM)DataContext).ConnectionMax;
@@ -103,12 +97,16 @@ namespace quateRo.View.Azure
         }
 
         /// <summary>
-        /// Hidden panels skip the axis update. The handler is detached in UnbindControls.
+        /// Raised on the refreshing thread, so visibility is read on the UI thread; hidden panels
+        /// skip the axis update. The handler is detached in UnbindControls.
         /// </summary>
         public void HandleDbRefresh(object sender, EventArgs e)
         {
-            if (IsVisible)
-                UpdateYAxis();
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                if (IsVisible)
+                    UpdateYAxis();
+            }), DispatcherPriority.Background);
         }
 
         /// <summary>
@@ -141,8 +139,7 @@ namespace quateRo.View.Azure
         }
 
         /// <summary>
-        /// After the first bind, a new DataContext only refreshes the Y range. The chart keeps the
-        /// earlier ItemsSource unless forceRedraw is passed.
+        /// A new DataContext rebinds the charts through XAML; here only the Y range is refreshed.
         /// </summary>
         private void UserControl_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {

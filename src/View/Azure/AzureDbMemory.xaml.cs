@@ -50,17 +50,16 @@ namespace quateRo.View.Azure
         }
 
         /// <summary>
-        /// Order matters. DataContext is assigned before UnbindControls, so the unsubscribe there
-        /// acts on this vm's AzureDb. That keeps the += below from adding a second handler when the
-        /// same vm is set again.
+        /// The previous vm is unbound (and its refresh handler detached) before the new one is
+        /// bound, so setting the same vm again still leaves one handler.
         /// </summary>
         public void SetDataContext(AzureDbMemoryDesktopVM vm)
         {
             // Set before DataContext so the bound baseline checkbox starts from the app-wide
             // setting.
             vm.DisplayAverages = App.ShowHourBaseline;
-            DataContext = vm;
             UnbindControls();
+            DataContext = vm;
             BindControls();
             vm.AzureDb.DataRefreshed += HandleDbRefresh;
             // Forced so the instance axis maximum is reset for the new vm even if it is already
@@ -96,41 +95,63 @@ namespace quateRo.View.Azure
         }
 
         /// <summary>
-        /// Binds each hour-baseline series, and its chart's time axis, to the vm's rolling average
-        /// list (Key is the time, Value the average).
+        /// Binds each chart's series, and its time axis, to the database node's timed points (X is
+        /// the time, Y the value), and each hour-baseline series to the vm's rolling average list
+        /// (Key is the time, Value the average).
         /// </summary>
         public void BindControls()
         {
             var vm = (AzureDbMemoryDesktopVM)DataContext;
-            BindSeries(SeriesAvgMemPcOfDtu, vm.MemPcOfDtuRAList, XmXAxisMemUse);
-            BindSeries(SeriesAvgInstanceTotal, vm.BufferTotalRAList, XmXAxisInstance);
+            var db = vm.AzureDbVM;
+            BindSeries(SeriesMemPcOfDtu, db.MemoryPcPoints, XmXAxisMemUse, "Y", "X");
+            BindSeries(SeriesInstanceTarget, db.InstanceTargetPoints, XmXAxisInstance, "Y", "X");
+            BindSeries(SeriesInstanceTotal, db.InstanceTotalPoints, null, "Y");
+            BindSeries(SeriesBufferFree, db.BufferFreePoints, XmXAxisBufferFree, "Y", "X");
+            BindSeries(SeriesPlanCache, db.PlanCachePoints, XmXAxisPlanCache, "Y", "X");
+            BindSeries(SeriesBufferRatio, db.BufferRatioPoints, XmXAxisHitRatios, "Y", "X");
+            BindSeries(SeriesPlanRatio, db.PlanRatioPoints, null, "Y");
+            BindSeries(SeriesMemGrantsGranted, db.WorkspaceGrantedPoints, XmXAxisMemGrants, "Y", "X");
+            BindSeries(SeriesFreeListStalls, db.FreeListStallsPoints, XmXAxisFreeListStalls, "Y", "X");
+            BindSeries(SeriesBufferPageLookups, db.BufferPageLookupsPoints, XmXAxisBufferActivity, "Y", "X");
+            BindSeries(SeriesBufferLazyWrites, db.BufferLazyWritesPoints, null, "Y");
+            BindSeries(SeriesBufferReadAheadPages, db.BufferReadAheadPoints, null, "Y");
+            BindSeries(SeriesBufferPagePhysicalReads, db.BufferPagePhysicalReadsPoints, XmXAxisBufferPhysicalIo, "Y", "X");
+            BindSeries(SeriesBufferPagePhysicalWrites, db.BufferPagePhysicalWritesPoints, null, "Y");
+            BindSeries(SeriesPle, db.PlePoints, XmXAxisPle, "Y", "X");
+            BindSeries(SeriesGrantGranted, db.GrantsOutstandingPoints, XmXAxisGrants, "Y", "X");
+            BindSeries(SeriesGrantsPending, db.GrantsPendingPoints, null, "Y");
+            BindSeries(SeriesAvgGrantWaitMs, db.AvgGrantWaitMsPoints, XmXAxisAvgGrantWaitMs, "Y", "X");
+
+            BindSeries(SeriesAvgMemPcOfDtu, vm.MemPcOfDtuRAList);
+            BindSeries(SeriesAvgInstanceTotal, vm.BufferTotalRAList);
             BindSeries(SeriesAvgInstanceTarget, vm.BufferTargetRAList);
-            BindSeries(SeriesAvgBufferFree, vm.BufferFreeRAList, XmXAxisBufferFree);
-            BindSeries(SeriesAvgPlanCache, vm.PlanCacheRAList, XmXAxisPlanCache);
-            BindSeries(SeriesAvgBufferRatio, vm.BufferRatioRAList, XmXAxisHitRatios);
+            BindSeries(SeriesAvgBufferFree, vm.BufferFreeRAList);
+            BindSeries(SeriesAvgPlanCache, vm.PlanCacheRAList);
+            BindSeries(SeriesAvgBufferRatio, vm.BufferRatioRAList);
             BindSeries(SeriesAvgPlanRatio, vm.PlanRatioRAList);
-            BindSeries(SeriesAvgWorkspaceGranted, vm.WorkspaceGrantedRAList, XmXAxisMemGrants);
+            BindSeries(SeriesAvgWorkspaceGranted, vm.WorkspaceGrantedRAList);
             BindSeries(SeriesAvgWorkspaceRequested, vm.WorkspacePendingRAList);
-            BindSeries(SeriesAvgBufferPageLookups, vm.BufferPageLookupsRAList, XmXAxisBufferActivity);
+            BindSeries(SeriesAvgBufferPageLookups, vm.BufferPageLookupsRAList);
             BindSeries(SeriesAvgBufferLazyWrites, vm.BufferLazyWritesRAList);
             BindSeries(SeriesAvgBufferReadAheadPages, vm.BufferReadaheadPagesRAList);
-            BindSeries(SeriesAvgBufferPagePhysicalReads, vm.BufferPagePhysicalReadsSecRAList, XmXAxisBufferPhysicalIo);
+            BindSeries(SeriesAvgBufferPagePhysicalReads, vm.BufferPagePhysicalReadsSecRAList);
             BindSeries(SeriesAvgBufferPagePhysicalWrites, vm.BufferPagePhysicalWritesSecRAList);
-            BindSeries(SeriesPleAvg, vm.PleRAList, XmXAxisPle);
-            BindSeries(SeriesAvgGrantsOutstanding, vm.GrantsOutstandingRAList, XmXAxisGrants);
+            BindSeries(SeriesPleAvg, vm.PleRAList);
+            BindSeries(SeriesAvgGrantsOutstanding, vm.GrantsOutstandingRAList);
             BindSeries(SeriesAvgGrantsPending, vm.GrantsPendingRAList);
         }
 
         /// <summary>
         /// The axis, when given, takes the series' list for its times.
         /// </summary>
-        private static void BindSeries(CategorySeries series, System.Collections.IEnumerable list, CategoryDateTimeXAxis axis = null)
+        private static void BindSeries(CategorySeries series, System.Collections.IEnumerable list, CategoryDateTimeXAxis axis = null,
+            string valuePath = "Value", string timePath = "Key")
         {
-            series.ValueMemberPath = "Value";
+            series.ValueMemberPath = valuePath;
             series.ItemsSource = list;
             if (axis != null)
             {
-                axis.DateTimeMemberPath = "Key";
+                axis.DateTimeMemberPath = timePath;
                 axis.ItemsSource = list;
             }
         }
@@ -156,13 +177,21 @@ namespace quateRo.View.Azure
 
         #region Events
 
+        /// <summary>
+        /// Raised on the refreshing thread: on the UI thread the baselines are rebuilt from the
+        /// rolling averages and the axis rescaled. A hidden panel skips both.
+        /// </summary>
         public void HandleDbRefresh(object sender, EventArgs e)
         {
-            // A hidden panel skips the rescale on refresh.
-            if (IsVisible)
+            Dispatcher.BeginInvoke((Action)(() =>
             {
-                SetYAxis();
-            }
+                if (IsVisible && DataContext is AzureDbMemoryDesktopVM vm)
+                {
+                    vm.CalculateRollingAverages();
+                    vm.PopulateAvgSeriesdata();
+                    SetYAxis();
+                }
+            }));
         }
         #endregion
 

@@ -190,14 +190,14 @@ namespace quateRo.View.Sql
       {
         var vm = (AzureDbActivityDesktopBaseVM)e.Argument;
 
-        vm.GetLiveSessionStatsAsync(_liveStatSessionId, _liveStatRequestId);
+        vm.GetLiveSessionStatsAsync(_liveStatSessionId, _liveStatRequestId).GetAwaiter().GetResult();
         if (vm.LiveRequestNodes.Count > 0)
         {
           var nextHandle = vm.LiveRequestNodes[0].PlanHandle;
           if (nextHandle != _liveStatPlanHandle)
           {
             _liveStatPlanHandle = nextHandle;
-            vm.GetLiveSessionStatsAsync(_liveStatSessionId, _liveStatRequestId,  1);
+            vm.GetLiveSessionStatsAsync(_liveStatSessionId, _liveStatRequestId,  1).GetAwaiter().GetResult();
             Debug.WriteLine("New plan - getting 2nd sample...");
           }
         }
@@ -274,8 +274,9 @@ namespace quateRo.View.Sql
     }
 
     /// <summary>
-    /// Handler for AzureDb.DataRefreshed; UpdateUi marshals to the UI thread. The flash runs only
-    /// when the view model is also in automatic mode.
+    /// Handler for AzureDb.DataRefreshed: the view model copies the model's refreshed session
+    /// lists, and UpdateUi marshals to the UI thread. The flash runs only when the view model is
+    /// also in automatic mode.
     /// </summary>
     public void HandleServerRefresh(object sender, EventArgs e)
     {
@@ -284,6 +285,7 @@ namespace quateRo.View.Sql
         return;
       }
 
+      _vm?.RefreshData();
       UpdateUi();
 
       if (_vm == null)
@@ -584,7 +586,7 @@ namespace quateRo.View.Sql
     {
       var vm = (AzureDbActivityDesktopBaseVM)e.Argument;
 
-      vm.GetSessionDetailAsync(_detailSpid, _queryPlanHandle);
+      vm.GetSessionDetailAsync(_detailSpid, _queryPlanHandle).GetAwaiter().GetResult();
     }
 
     /// <summary>

@@ -225,9 +225,9 @@ namespace quateRo.View.Sql
         }
         private void Cancel_Click(object sender, RoutedEventArgs e)
         {
-            // Assumes the concrete SqlDbQueriesVM, not just the interface that Refresh checks.
-            var vm = (SqlDbQueriesVM)DataContext;
-            vm.SqlQueries.CancelQuery();
+            // The SQL Server and the Azure database query view models each cancel through their SqlQueries.
+            var vm = (IDbQueriesVM)DataContext;
+            ((vm as SqlDbQueriesVM)?.SqlQueries ?? (vm as priteZaCommon.Vm.Azure.AzureDbQueriesVM)?.SqlQueries)?.CancelQuery();
             BusyIndicator1.IsBusy = false;
             // Marks only the slowest tab as loaded, so a later switch to Slowest does not restart
             // the scan on its own. The other tabs' flags are left as they were.

@@ -174,6 +174,8 @@ namespace quateRo.ViewModel.Azure
         public AzureDbQueryStoreVM(DesktopAzureDbVM dbVm) : base(null, true, "Images\\query_store.png", "Images\\Greyed\\script_code_grey.png", App.IsLiteModeEnabled)
         {
             this.AzDb = dbVm.AzureDb;
+            // The database's query store, which every QueryStoreManager call here is handed.
+            this.AzDb?.CreateQueryStore();
             this.QueryStore = this.AzDb?.QueryStore;
             _controlTitle = this.AzDb.Name + " > Query Store";
 

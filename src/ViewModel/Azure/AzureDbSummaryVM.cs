@@ -38,7 +38,11 @@ namespace quateRo.ViewModel.Azure
         {
         }
 
-		public AzureDbSummaryVM(DesktopAzureServerVM azureServerVM) : base(null, true)
+		/// <summary>
+		/// A leaf under each database node. The server node holds the database nodes already, so
+		/// this one loads none of its own: they would refresh the same models a second time.
+		/// </summary>
+		public AzureDbSummaryVM(DesktopAzureServerVM azureServerVM) : base(null, false)
 		{
 			// Keeps the dispatcher of the constructing thread, so refresh events raised on other
 			// threads can be posted back to it.
@@ -58,9 +62,6 @@ namespace quateRo.ViewModel.Azure
 
 			if (App.EngineVersion == App.EngineVersionEnum.Lite || App.EngineVersion == App.EngineVersionEnum.Developer)
 				IsExpanded = true;
-
-			// Not awaited, so the constructor returns before the children have loaded.
-			CallLoadChildren();
 
 			// Subscribed last, after _dispatcher and DbMetaDataList are set, because the handler
 			// uses both.

@@ -858,6 +858,9 @@ namespace quateRo.ViewModel.Azure
                 return;
             }
 
+            // The sessions chart and the timed points of the dashboard's and memory page's charts.
+            base.UpdateCollections();
+
             // A node paused by the user keeps its paused look through refreshes.
             if (this.IsStoppedByUser == false)
             {
@@ -1284,6 +1287,7 @@ namespace quateRo.ViewModel.Azure
                     this.Children.Add(AzureDbHealthCheckVM);
                 }
 
+                this.Children.Add(new AzureDbSummaryVM(_parentDesktopAzureServerVm));
                 this.Children.Add(AzureDbAlertsVM);
 
                 
