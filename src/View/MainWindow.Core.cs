@@ -622,6 +622,7 @@ namespace quateRo.View
                 }
 
                 sqlDbVm.CurrentlyDatabound = true;
+                sqlDbVm.UpdateUIData();
                 sqlDbVm.SqlDb.DataRefreshed += SqlDbDashboard1.HandleDbRefresh;
                 SqlDbDashboard1.DataContext = sqlDbVm;
                 SqlDbDashboard1.SetServiceDbMetricsFlag();
@@ -701,8 +702,7 @@ namespace quateRo.View
 
             if (AzureDbMemory1.DataContext != vm)
             {
-                AzureDbMemory1.DataContext = vm;
-                vm.AzureDb.DataRefreshed += AzureDbMemory1.HandleDbRefresh;
+                AzureDbMemory1.SetDataContext(vm);
             }
 
             vm.DisplayAverages = App.ShowHourBaseline;
