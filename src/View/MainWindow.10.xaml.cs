@@ -289,6 +289,7 @@ public partial class MainWindow : INotifyPropertyChanged
 
                     // The panel is subscribed to the parent server's DataRefreshed event, so it is
                     // told when that server's data refreshes.
+                    postgresDb.ParentServerVM.DataRefreshed -= PgDb1.HandleDbRefresh;
                     postgresDb.ParentServerVM.DataRefreshed += PgDb1.HandleDbRefresh;
                     break;
                 case nameof(PgServerIoVmDt):

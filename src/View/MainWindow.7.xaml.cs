@@ -485,7 +485,7 @@ namespace quateRo.View
 
         private void PgServerPermissions_Executed(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)
         {
-            
+            XamMenuItem_PgServerPermissions_Click(sender, e);
         }
 
         private void XamMenuItem_PgServerPermissions_Click(object sender, EventArgs e)

@@ -18,6 +18,7 @@ namespace priteZaCommon.Model.MySql.MySqlServer
     public class MySqlSessions
     {
         private readonly MySqlServer _server;
+        private bool? _hasCpuLatency;
 
         public MySqlSessions(MySqlServer server)
         {
@@ -50,11 +51,15 @@ namespace priteZaCommon.Model.MySql.MySqlServer
         {
             var sessions = new List<MySqlSession>();
             var now = DateTime.Now;
+            // sys.x$session times CPU from MySQL 8.0.28; MariaDB and older servers leave cpu_latency 0.
+            _hasCpuLatency = _hasCpuLatency ?? await cn.ExecuteScalarAsync<long>(
+                "SELECT COUNT(*) FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = 'sys' AND TABLE_NAME = @t AND COLUMN_NAME = 'cpu_latency'",
+                new { t = "x$session" }) > 0;
             using (var cmd = new MySqlCommand(
                        @"SELECT thd_id, conn_id, user, db, command, state, time, current_statement, statement_latency,
                            lock_latency, rows_examined, rows_sent, rows_affected, tmp_tables, tmp_disk_tables, full_scan,
                            last_statement, last_statement_latency, current_memory, last_wait, last_wait_latency,
-                           trx_state, program_name
+                           trx_state, program_name" + (_hasCpuLatency == true ? ", cpu_latency" : "") + @"
                          FROM sys.x$session", cn))
             using (var r = await cmd.ExecuteReaderAsync())
             {
@@ -72,6 +77,7 @@ namespace priteZaCommon.Model.MySql.MySqlServer
                         current_statement = Str(r["current_statement"]),
                         statement_latency_ms = Num(r["statement_latency"]) / 1e9,
                         lock_latency_ms = Num(r["lock_latency"]) / 1e9,
+                        cpu_latency = _hasCpuLatency == true ? Num(r["cpu_latency"]) / 1e9 : 0,
                         rows_examined = Long(r["rows_examined"]),
                         rows_sent = Long(r["rows_sent"]),
                         rows_affected = Long(r["rows_affected"]),

@@ -43,6 +43,7 @@ namespace priteZaCommon.Model.Pg.Db
             }
 
             Metrics.Calc(_previous == null ? null : new List<PgStatDatabase> { _previous }, new List<PgStatDatabase> { _current });
+            Metrics.NotifyChanged();
             NeedsRefreshing = false;
         }
     }

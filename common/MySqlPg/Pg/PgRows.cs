@@ -136,7 +136,7 @@ namespace priteZaCommon.Model.Pg
         [DataMember] public bool pending_restart { get; set; }
     }
 
-    /// <summary>A row of pg_stat_io (PostgreSQL 16 and later).</summary>
+    /// <summary>A row of pg_stat_io (PostgreSQL 16 and later), or of pg_stat_bgwriter's counters before.</summary>
     [DataContract]
     public class PgStatIo : INotifyPropertyChanged
     {

@@ -179,7 +179,15 @@ namespace priteZaCommon.Model.Pg.PgServer
                                 COALESCE(write_time, 0) AS write_time, COALESCE(extends, 0) AS extends,
                                 COALESCE(hits, 0) AS hits, COALESCE(evictions, 0) AS evictions,
                                 COALESCE(reuses, 0) AS reuses, COALESCE(fsyncs, 0) AS fsyncs FROM pg_stat_io")).ToList()
-                        : new List<PgStatIo>();
+                        : (await cn.QueryAsync<PgStatIo>(
+                            // Before 16 pg_stat_bgwriter counts the buffers each writer wrote; buffers_alloc
+                            // (buffers taken for new pages) stands for the evictions.
+                            @"SELECT 'checkpointer' AS backend_type, 'relation' AS obj, 'normal' AS context,
+                                buffers_checkpoint AS writes, checkpoint_write_time AS write_time, 0::bigint AS evictions,
+                                0::bigint AS fsyncs FROM pg_stat_bgwriter
+                              UNION ALL SELECT 'background writer', 'relation', 'normal', buffers_clean, 0, 0, 0 FROM pg_stat_bgwriter
+                              UNION ALL SELECT 'client backend', 'relation', 'normal', buffers_backend, 0, buffers_alloc,
+                                buffers_backend_fsync FROM pg_stat_bgwriter")).ToList();
                     PgStatReplicationList = (await cn.QueryAsync<PgStatReplication>(
                         @"SELECT pid, application_name, client_addr::text AS client_addr, state, sync_state,
                             COALESCE(EXTRACT(EPOCH FROM replay_lag), 0)::float8 AS replay_lag_sec FROM pg_stat_replication")).ToList();

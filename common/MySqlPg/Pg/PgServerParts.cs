@@ -90,8 +90,16 @@ namespace priteZaCommon.Model.Pg.PgServer
     /// Per-second rates between two pg_stat_database samples, summed over the given databases.
     /// </summary>
     [DataContract]
-    public class PgDbStatMetrics
+    public class PgDbStatMetrics : System.ComponentModel.INotifyPropertyChanged
     {
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+
+        /// <summary>Tells the views bound to these figures that all of them may have changed.</summary>
+        public void NotifyChanged()
+        {
+            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(string.Empty));
+        }
+
         [DataMember] public double XactCommitsSec { get; set; }
         [DataMember] public double TransactionsSec { get; set; }
         [DataMember] public double BlksHitSec { get; set; }

@@ -78,14 +78,24 @@ namespace priteZaCommon.Model.Pg.PgServer
         }
 
         /// <summary>
-        /// Explains the statement (text and XML) in the given database, or the server's
-        /// maintenance database, and lists the locks and waits of the backends running it. A
-        /// statement that can't be explained leaves the plan empty.
+        /// Explains the statement (text and XML) in the given database, or else in the database of
+        /// a session running it, or the server's maintenance database, and lists the locks and
+        /// waits of the backends running it. A statement that can't be explained leaves the plan empty.
         /// </summary>
         public async Task<PgSessionDetail> GetQueryPlan(string query, string database = null)
         {
             var detail = new PgSessionDetail { SqlText = query };
             if (string.IsNullOrWhiteSpace(query)) return detail;
+
+            if (string.IsNullOrEmpty(database))
+            {
+                using (var cn = _server.NewConnection())
+                {
+                    await cn.OpenAsync();
+                    database = await cn.ExecuteScalarAsync<string>(
+                        "SELECT datname FROM pg_stat_activity WHERE query = @query AND datname IS NOT NULL LIMIT 1", new { query });
+                }
+            }
 
             using (var cn = _server.NewConnection(database))
             {

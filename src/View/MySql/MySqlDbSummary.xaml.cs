@@ -44,10 +44,30 @@ namespace quateRo.View.MySql
         {
             if (e.NewValue is MySqlDbSummaryVmDt)
             {
+                if (_vm != null)
+                    _vm.ServerModel.DataRefreshed -= ServerModel_DataRefreshed;
                 _vm = (MySqlDbSummaryVmDt)e.NewValue;
+                _vm.ServerModel.DataRefreshed += ServerModel_DataRefreshed;
+                ShowStatus();
                 _vm.UpdateCollections();
             }
 
+        }
+
+        void ServerModel_DataRefreshed(object sender, System.EventArgs e)
+        {
+            Dispatcher.BeginInvoke(new System.Action(ShowStatus));
+        }
+
+        /// <summary>
+        /// The status bar tells whether the server answered its last sample, and how often it is sampled.
+        /// </summary>
+        void ShowStatus()
+        {
+            UpdateStatusLabel.Text = "Status:";
+            ServerStatusText.Text = _vm.ServerModel.IsConnected ? "Connected" : "Disconnected " + _vm.ServerModel.SqlConnectionErrorMessage;
+            UpdatePeriodLabel.Text = "Update Period (secs):";
+            UpdatePeriodValue.Text = _vm.ServerModel.RefreshIntervalSecs.ToString();
         }
 
         /// <summary>

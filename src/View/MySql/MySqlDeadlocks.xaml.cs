@@ -65,7 +65,7 @@ public partial class MySqlDeadlocks : UserControl, IExcelExportable
 
     public async Task RefreshDeadlocks()
     {
-        Vm.Refresh();
+        await Vm.Refresh();
         // Runs after Refresh so the first row of the refreshed list is the one selected.
         SetDefaultSelectedDeadlock();
     }

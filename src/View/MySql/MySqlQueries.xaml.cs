@@ -84,11 +84,12 @@ namespace quateRo.View.MySql
 
                     var act = vm.ParentServerVm.ActivityVm;
 
-                    // Only the statement text is set, so the session-detail lookup is driven by
-                    // the analysed query rather than by a live session.
+                    // Only the statement text and its database are set, so the session-detail
+                    // lookup is driven by the analysed query rather than by a live session.
                     var ss = new priteZaCommon.Model.MySql.MySqlSession()
                     {
-                        current_statement = row.query
+                        current_statement = row.query,
+                        db = row.db
                     };
                     var plan = await act.GetSessionDetailAsync(ss);
                     EstPlanControl1.LoadPlan(plan);
@@ -142,10 +143,10 @@ namespace quateRo.View.MySql
         private void Cancel_Click(object sender, RoutedEventArgs e)
         {
             Cursor = System.Windows.Input.Cursors.Arrow;
-            var vm = (ViewModel.Sql.SqlQueriesVM)this.DataContext;
-            vm.SqlQueries.CancelQuery();
-            BusyIndicator1.IsBusy = false;
-            vm.HasSlowestRefreshed = true;
+            // The statement analysis has no cancel: the indicator is dropped and the fetch's rows
+            // still arrive when it ends.
+            if (vm != null)
+                vm.IsBusy = false;
         }
 
         private void TabControlSqlStatements_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -157,10 +158,9 @@ namespace quateRo.View.MySql
 
         private void DisplayNameText_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            var vm = (ViewModel.Sql.SqlQueriesVM)this.DataContext; if (vm != null)
+            if (vm != null)
             {
-                ViewModel.Sql.SqlServerVMDt sqlServerViewModel = vm.SqlServerVm;
-                sqlServerViewModel.IsSelected = true;
+                vm.ParentServerVm.IsSelected = true;
             }
         }
 

@@ -808,14 +808,14 @@ namespace quateRo.View.Pg
         public void SelectBlockingSession()
         {
             // With no blocking rows, nothing is selected and the detail panes stay unchanged.
-            if ((_vm?.BlockingRequests?.Count ?? 0) == 0)
+            if ((_vm?.BlockingSessions?.Count ?? 0) == 0)
             {
                 return;
             }
             BindSessionsGrid();
             // The first blocking row is made active and selected before loading its details, so
             // the grid highlight matches the detail shown.
-            dataGridBlockingSessions.ActiveItem = _vm.BlockingRequests[0];
+            dataGridBlockingSessions.ActiveItem = _vm.BlockingSessions[0];
             dataGridBlockingSessions.Rows[0].IsSelected = true;
             BlockingSessionRowSelect();
         }

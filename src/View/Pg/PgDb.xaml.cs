@@ -70,7 +70,14 @@ namespace quateRo.View.Pg
 		public void UpdateYAxis(bool forceRedraw = false)
 		{
 			Dispatcher.BeginInvoke((Action)(() => {
-
+				if (this.Vm == null)
+					return;
+				// The chart gets a copy, so the sampling thread can keep adding to the list.
+				System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<DateTime, double>> copy;
+				lock (this.Vm.Connections)
+					copy = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<DateTime, double>>(this.Vm.Connections);
+				XmXAxisConnections.ItemsSource = copy;
+				SeriesConnections.ItemsSource = copy;
 			}));
 		}
 
@@ -82,11 +89,12 @@ namespace quateRo.View.Pg
 
 		public void HandleDbRefresh(Object sender, EventArgs e)
 		{
-			// Refreshes are ignored while the page is hidden.
-			if (!this.IsVisible)
-				return;
-
-			UpdateYAxis(); // dont need to force because rebind will trigger bleed if we are going to need it
+			// Raised on the sampling thread; refreshes are ignored while the page is hidden.
+			Dispatcher.BeginInvoke((Action)(() =>
+			{
+				if (this.IsVisible)
+					UpdateYAxis(); // dont need to force because rebind will trigger bleed if we are going to need it
+			}));
 		}
 
 		/// <summary>

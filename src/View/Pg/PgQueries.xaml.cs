@@ -51,7 +51,7 @@ namespace quateRo.View.Pg
                 Helper.ShowQueryText(StatementText, row.query, true);
                 // The plan is explained in the statement's own database.
                 var detail = await vm.GetSessionDetailAsync(row.query, row.datname);
-                EstPlanControl1.SetQueryPlanText(detail.QueryPlan);
+                await EstPlanControl1.LoadPlan(detail.QueryPlan, detail.QueryPlanXml);
             }
             catch (Exception ex)
             {

@@ -31,8 +31,17 @@ public partial class PgServerIo : IExcelExportable
         await Refresh();
     }
 
+    /// <summary>
+    /// Shows the server's latest I/O counters; later samples update the rows in place while the node is selected.
+    /// </summary>
     public async Task Refresh()
     {
+        _vm = DataContext as PgServerIoVmDt;
+        FilesTreemap.ItemsSource = null;
+        if (_vm == null)
+            return;
+        _vm.SyncModelDataToVmCollection();
+        FilesTreemap.ItemsSource = _vm.PgStatIos;
     }
 
 

@@ -23,13 +23,14 @@ namespace quateRo.ViewModel.MySql
                 IconPath = _disabledIconPath;
         }
         /// <summary>
-        /// Each completed check is appended on the UI thread, with no check for duplicates.
+        /// Each completed check is shown on the UI thread, added only if the list lacks it.
         /// </summary>
         private void HealthChecksModel_CompleteHealthCheck(object sender, CompleteHealthCheckArgs e)
         {
             App.Current.Dispatcher.Invoke(()=>
             {
-                HealthChecksCollection.Add(e.HealthCheck);
+                if (!HealthChecksCollection.Contains(e.HealthCheck))
+                    HealthChecksCollection.Add(e.HealthCheck);
             });
             
         }
@@ -44,10 +45,7 @@ namespace quateRo.ViewModel.MySql
             Debug.WriteLine("mysql healthchecks running...");
 
             //load existing healthchecks list
-            foreach (var dsHC in HealthChecksModel.HealthChecksList)
-            {
-                HealthChecksCollection.Add(dsHC);
-            }
+            SyncHcListToCollection(HealthChecksModel.HealthChecksList);
             App.AddFeatureUse("RefreshMySqlServerHealthChecks");
             try
             {

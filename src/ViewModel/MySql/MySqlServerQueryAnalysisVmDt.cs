@@ -27,9 +27,19 @@ namespace quateRo.ViewModel.MySql
             }
         }
 
+        /// <summary>True while a refresh is pending; the view shows its busy indicator from it.</summary>
+        public bool IsBusy
+        {
+            get => _isRefreshingAnalysis;
+            set
+            {
+                _isRefreshingAnalysis = value;
+                OnPropertyChanged(nameof(IsBusy));
+            }
+        }
+
         /// <summary>
-        /// Calls made while a refresh is pending return at once. This flag raises no change
-        /// notification, so the view cannot show progress from it.
+        /// Calls made while a refresh is pending return at once.
         /// </summary>
         public async Task RefreshAnalysis()
         {
@@ -38,7 +48,7 @@ namespace quateRo.ViewModel.MySql
                 return;
             }
 
-            _isRefreshingAnalysis = true;
+            IsBusy = true;
             try
             {
                 if (App.IsConnectedToPriteZaService)
@@ -68,7 +78,7 @@ namespace quateRo.ViewModel.MySql
 
             // Also reached after an exception, because the catch takes every exception. Without
             // this reset, later refreshes would always return early.
-            _isRefreshingAnalysis = false;
+            IsBusy = false;
         }
     }
 }

@@ -60,6 +60,13 @@ namespace quateRo.ViewModel.Pg
             // on the UI thread.
             await Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
+                // The database nodes are rebuilt when the sample's databases differ from them (the
+                // first sample finds them all).
+                bool changed;
+                lock (ServerModel.ChildDbs)
+                    changed = !Children.OfType<PgDbVmDt>().Select(x => x.DbModel).SequenceEqual(ServerModel.ChildDbs);
+                if (changed)
+                    CallLoadChildren();
                 UpdateCollections();
 
             }));
@@ -141,6 +148,8 @@ namespace quateRo.ViewModel.Pg
                 // order. The count is read once under the ChildDbs lock.
                 lock (Children)
                 {
+                    foreach (var child in Children)
+                        child.Dispose();
                     Children.Clear();
                     try
                     {

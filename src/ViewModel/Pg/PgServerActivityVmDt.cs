@@ -68,13 +68,14 @@ namespace quateRo.ViewModel.Pg
                 }
                 else
                 {
-                    SessionDetail = await ServerModel.Sessions.GetQueryPlan(session.query);
+                    SessionDetail = await ServerModel.Sessions.GetQueryPlan(session.query, session.datname);
                 }
          
                 // SqlText and pid always come from the session passed in, not from the fetched
                 // detail.
                 SessionDetail.SqlText = session.query;
                 SessionDetail.pid = session.pid;
+                SessionDetail.SessionId = session.pid;
                 return SessionDetail;
             }
             catch (Exception ex)

@@ -21,7 +21,7 @@ namespace quateRo.ViewModel.Pg
     public class PgServerVmDt : PgServerVm, IControllableServerObjectVm, IHistoryLogger
     {
         private static readonly Logger logger = NLog.LogManager.GetCurrentClassLogger();
-        private const int DataPoints = 120;
+        public const int DataPoints = 120;
         private readonly RollingAverage _avgAll = new RollingAverage();
         private readonly RollingAverage _avgActive = new RollingAverage();
         private readonly RollingAverage _avgBlocked = new RollingAverage();
@@ -127,8 +127,6 @@ namespace quateRo.ViewModel.Pg
             Children.Add(QueryAnalVmDt);
             Children.Add(new PgServerIoVmDt(this, false));
             Children.Add(new PgServerDrivesVmDt(this, false));
-            Children.Add(new PgServerCpuVmDt(this, false));
-            Children.Add(new PgServerMemoryVmDt(this, false));
             Children.Add(LogVmDt);
             Children.Add(DeadlocksVm);
             Children.Add(new PgServerSettingsVmDt(this, false));
