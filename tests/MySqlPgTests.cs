@@ -136,6 +136,15 @@ namespace quateRo.Tests
                 { current_statement = "SELECT * FROM information_schema.TABLES WHERE TABLE_SCHEMA = 'mysql'" });
             Assert.False(string.IsNullOrEmpty(plan.QueryPlanJSON));
             Assert.False(string.IsNullOrEmpty(plan.QueryPlanTree));
+            using (var cn = MyTestDb())
+            {
+                Exec(cn, "CREATE TABLE IF NOT EXISTS plans (id INT PRIMARY KEY)");
+            }
+
+            // A statement-analysis row is explained in its own database (row.db).
+            var dbPlan = await server.Sessions.GetQueryPlan(new priteZaCommon.Model.MySql.MySqlSession
+                { current_statement = "SELECT * FROM plans", db = Env("QUATERO_MYSQL_DB") });
+            Assert.Contains("plans", dbPlan.QueryPlanTree);
 
             Assert.Contains("BUFFER POOL AND MEMORY", await server.GetInnoDbStatus());
 
@@ -158,8 +167,16 @@ namespace quateRo.Tests
             Assert.False(perms[MySqlServer.MySqlPermissionType.SUPER]);
             Assert.False(server.HasKillDatabaseConnection);
 
+            // Each run reports each check once and the list keeps one entry per check.
             var checks = MySqlHealthChecks.Create(server);
+            var count = checks.HealthChecksList.Count;
+            var completed = new List<string>();
+            checks.CompleteHealthCheck += (s, e) => completed.Add(e.HealthCheck.Name);
             await checks.RunAll();
+            await checks.RunAll();
+            Assert.Equal(count, checks.HealthChecksList.Select(x => x.Name).Distinct().Count());
+            Assert.Equal(checks.HealthChecksList.Count * 2, completed.Count);
+            Assert.All(completed.GroupBy(x => x), g => Assert.Equal(2, g.Count()));
             Assert.All(checks.HealthChecksList, x => Assert.NotEqual("Error", x.Result));
             Assert.Equal("Pass", checks.HealthChecksList.Single(x => x.Name == "Performance Schema Disabled").Result);
         }
@@ -168,11 +185,13 @@ namespace quateRo.Tests
         public async Task Pg_sample_collects_sessions_databases_settings_and_rates()
         {
             var server = NewPg();
+            var notified = 0;
             using (var busy = PgTestDb())
             {
                 var sleeping = Task.Run(() => Exec(busy, "SELECT pg_sleep(3)"));
                 await Task.Delay(500);
                 await server.RefreshData();
+                server.ChildDbs.Single(x => x.Name == Env("QUATERO_PG_DB")).Metrics.PropertyChanged += (s, e) => notified++;
                 using (var other = PgTestDb())
                 {
                     Exec(other, "CREATE TABLE IF NOT EXISTS rates (v int); INSERT INTO rates SELECT generate_series(1, 100)");
@@ -193,6 +212,10 @@ namespace quateRo.Tests
             Assert.False(server.IsSuperUser);
             Assert.True(server.Metrics.TransactionsSec > 0);
             Assert.True(server.ChildDbs.Single(x => x.Name == Env("QUATERO_PG_DB")).Metrics.TupInsertedSec > 0);
+            Assert.True(notified > 0);
+            // pg_stat_io from 16, the writers' counters of pg_stat_bgwriter before.
+            Assert.Contains(server.PgStatIoList, x => x.backend_type == "checkpointer");
+            Assert.True(server.PgStatIoList.Sum(x => x.writes + x.evictions) > 0);
         }
 
         [Fact]
@@ -211,6 +234,11 @@ namespace quateRo.Tests
 
                 Assert.Contains(server.Sessions.BlockedSessions, x => x.pid == b.ProcessID && x.blocking_pid == a.ProcessID);
                 Assert.Contains(server.Sessions.BlockingSessions, x => x.pid == a.ProcessID && x.blockedspids == b.ProcessID.ToString());
+
+                // Asked by its text alone (as the service asks), the plan is explained in the session's database.
+                var detail = await server.Sessions.GetQueryPlan("UPDATE locks SET v = v + 1 WHERE id = 1");
+                Assert.Contains("locks", detail.QueryPlan);
+                Assert.Contains(detail.LocksList, x => x.pid == b.ProcessID && x.relation == "locks");
 
                 var aWaits = Task.Run(() => Exec(a, "UPDATE locks SET v = v + 1 WHERE id = 2"));
                 var failed = 0;
