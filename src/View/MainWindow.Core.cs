@@ -609,6 +609,7 @@ namespace quateRo.View
                 }
 
                 sqlDbVm.CurrentlyDatabound = true;
+                sqlDbVm.UpdateUIData();
                 sqlDbVm.SqlDb.DataRefreshed += SqlDbDashboard1.HandleDbRefresh;
                 SqlDbDashboard1.DataContext = sqlDbVm;
                 SqlDbDashboard1.SetServiceDbMetricsFlag();
@@ -688,8 +689,7 @@ namespace quateRo.View
 
             if (AzureDbMemory1.DataContext != vm)
             {
-                AzureDbMemory1.DataContext = vm;
-                vm.AzureDb.DataRefreshed += AzureDbMemory1.HandleDbRefresh;
+                AzureDbMemory1.SetDataContext(vm);
             }
 
             vm.DisplayAverages = App.ShowHourBaseline;
