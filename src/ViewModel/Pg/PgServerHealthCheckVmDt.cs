@@ -63,7 +63,7 @@ public class PgServerHealthCheckVmDt : PgServerHealthCheckVm
             }
             else
             {
-                base.RefreshHealthChecks();
+                await base.RefreshHealthChecks();
                 SyncHcListToCollection(HealthChecksModel.HealthChecksList);
             }
 
