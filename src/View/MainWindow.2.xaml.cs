@@ -692,6 +692,8 @@ namespace quateRo.View
                 SqlServerDashboard1.MonitoringSlider.Maximum = sqlServerVm.ServerModel.MaximumDataPoints;
                 if (SqlServerDashboard1.DataContext != sqlServerVm.SqlServerDashboardVm)
                     SqlServerDashboard1.DataContext = sqlServerVm.SqlServerDashboardVm;
+                // Shown before binding: the charts draw only while visible.
+                HideDashboards(SqlServerDashboard1);
                 await SqlServerDashboard1.BindControls();
                 SqlServerDashboard1.RefreshIntervalSecs = sqlServerVm.ServerModel.RefreshIntervalSecs;
             }

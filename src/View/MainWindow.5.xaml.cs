@@ -561,10 +561,8 @@ namespace quateRo.View
       #region Dev Actions
       private void LockThreadMenuItem_Click(object sender, EventArgs e)
       {
-         if (SqlServerDashboard1.DataContext != null)
+         if (SqlServerDashboard1.DataContext is SqlServerDashboardVM { ParentSqlServerVM: SqlServerVMDt vm })
          {
-            // The dashboard's DataContext must be a SqlServerVMDt, or this cast throws.
-            SqlServerVMDt vm = (SqlServerVMDt)SqlServerDashboard1.DataContext;
             vm.DebugLock = true;
          }
       }

@@ -217,7 +217,7 @@ namespace quateRo.View
 						// type, the Counters sheet is produced without a screenshot.
 						if (App.Mw.SqlServerDashboard1 != null)
 						{
-							if (App.Mw.SqlServerDashboard1.DataContext is SqlServerVMDt svm)
+							if (App.Mw.SqlServerDashboard1.DataContext is priteZaCommon.Vm.SqlServerDashboardVM)
 							{
 								screenShotYPixelsPerf += 10 + InsertScreenshot(App.Mw.SqlServerDashboard1.GraphsGrid, wsCounters, screenShotYPixelsPerf);
 							}

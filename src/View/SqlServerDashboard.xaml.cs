@@ -76,6 +76,7 @@ namespace quateRo.View
                 SqlServer1.DataContext = serverVm;
                 serverVm.DataRefreshed += SqlServer1.HandleSqlServerRefresh;
             }
+            SqlServer1.RebindGraphs();
             await SqlServer1.SetYaxis(true);
             ApplyDataPointWindow();
         }

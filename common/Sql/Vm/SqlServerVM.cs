@@ -47,6 +47,7 @@ namespace priteZaCommon.Vm.Sql
         protected SqlServerVM(bool isLicensed)
         {
             IsLicensed = isLicensed;
+            SqlServerDashboardVm = new SqlServerDashboardVM(this);
         }
 
         protected SqlServerVM(string name, string guid, string username, string password, int interval, string localAppDataFolder,
@@ -58,6 +59,7 @@ namespace priteZaCommon.Vm.Sql
             LogManager = logManager;
             ServerConfigXml = serverConfigXml;
             IsLicensed = isLicensed;
+            SqlServerDashboardVm = new SqlServerDashboardVM(this);
             _refreshIntervalSecs = Math.Max(1, interval);
             foreach (var key in RACounterNames)
                 RACountersDic[key] = new RollingAverage();

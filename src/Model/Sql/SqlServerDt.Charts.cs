@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using Infragistics.Controls.Charts;
 using priteZaCommon;
+using priteZaCommon.Model.Sql;
 
 namespace quateRo.Model.Sql
 {
@@ -61,7 +62,17 @@ namespace quateRo.Model.Sql
             ("PhysicalMemInUse", s => s.PhysicalMemoryInUseMb),
             ("BufferPagePhysicalReads", s => s.BufferPagePhysicalReadsSec),
             ("BufferPagePhysicalWrites", s => s.BufferPagePhysicalWritesSec),
+            ("TempDbLogTotal", s => (s.TempDb()?.LogFilesSizeKb ?? 0) / 1024),
+            ("TempDbLogUsed", s => (s.TempDb()?.LogFilesUsedSizeKb ?? 0) / 1024),
         };
+
+        private SqlDb TempDb()
+        {
+            lock (ChildSqlDbs)
+            {
+                return ChildSqlDbs.FirstOrDefault(x => string.Equals(x.Name, "tempdb", StringComparison.OrdinalIgnoreCase));
+            }
+        }
 
         public ObservableCollection<IgSeriesDataPoint> AllConnsPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
         public ObservableCollection<IgSeriesDataPoint> ActiveConnsPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
@@ -97,6 +108,8 @@ namespace quateRo.Model.Sql
         public ObservableCollection<IgSeriesDataPoint> BufferPagePhysicalReadsPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
         public ObservableCollection<IgSeriesDataPoint> BufferPagePhysicalWritesPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
         public ObservableCollection<IgSeriesDataPoint> RingBufferSqlCpuPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> TempDbLogTotalPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> TempDbLogUsedPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
         public ObservableCollection<IgSeriesDataPoint> CommunityAllConnsPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
         public ObservableCollection<IgSeriesDataPoint> CommunityRequestsPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
         public ObservableCollection<IgSeriesDataPoint> CommunityBlockedPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
@@ -278,12 +291,13 @@ namespace quateRo.Model.Sql
         }
 
         /// <summary>
-        /// The community tempdb size and used lines, across the dashboard's sample times (every
-        /// counter is sampled at the same times). The dashboard's own tempdb log series have no
-        /// values: the model collects no tempdb log size.
+        /// The tempdb log's size and used MB, with the community tempdb size and used lines across
+        /// the same sample times (every counter is sampled at the same times).
         /// </summary>
         public void SetSpaceUsedSeries(bool showComm)
         {
+            Fill(TempDbLogTotalPoints, "TempDbLogTotal");
+            Fill(TempDbLogUsedPoints, "TempDbLogUsed");
             var community = App.CommunitySqlMetrics;
             FillCommunity(CommunityTempDbSizePoints, showComm, "AllConns", community.AvgTempDbFree + community.AvgTempDbUsed);
             FillCommunity(CommunityTempDbUsedPoints, showComm, "AllConns", community.AvgTempDbUsed);

@@ -10,6 +10,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Navigation;
 using System.Windows.Threading;
+using System.Windows.Data;
 using System.Windows.Documents;
 using quateRo.ViewModel.Sql;
 using Infragistics.Controls.Charts;
@@ -38,6 +39,8 @@ namespace quateRo.View.Sql
         public bool PageLoaded;
         public List<IgSeriesDataPoint> StackedBufferPagesList;
         private DateTime _currentBufferHistoryOldestTime;
+        private readonly Dictionary<DependencyObject, KeyValuePair<DependencyProperty, BindingBase>> _graphBindings =
+            new Dictionary<DependencyObject, KeyValuePair<DependencyProperty, BindingBase>>();
 
         public bool DataBinding { get; set; }
         #endregion
@@ -529,7 +532,24 @@ namespace quateRo.View.Sql
 
             foreach (var visual in graphAreasList)
             {
+                // The {Binding} sources of the XAML are kept, for RebindGraphs to set again.
+                var property = visual is Series ? Series.ItemsSourceProperty
+                    : visual is CategoryAxisBase ? CategoryAxisBase.ItemsSourceProperty : null;
+                var binding = property == null ? null : BindingOperations.GetBindingBase(visual, property);
+                if (binding != null)
+                    _graphBindings[visual] = new KeyValuePair<DependencyProperty, BindingBase>(property, binding);
                 UIHelper.UnbindGraphItemSource(visual);
+            }
+        }
+
+        /// <summary>
+        /// Sets again the chart sources that UnbindGraphs cleared.
+        /// </summary>
+        public void RebindGraphs()
+        {
+            foreach (var pair in _graphBindings)
+            {
+                BindingOperations.SetBinding(pair.Key, pair.Value.Key, pair.Value.Value);
             }
         }
 
