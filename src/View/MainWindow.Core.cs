@@ -446,6 +446,7 @@ namespace quateRo.View
 
             HideDashboards(SqlServerCpu1);
             SqlServerCpu1.SetExecuteProcessesRefresh();
+            SqlServerCpu1.RefreshWmi();
             SqlServerCpu1.LoadUi();
             await SqlServerCpu1.UpdateYAxis();
         }

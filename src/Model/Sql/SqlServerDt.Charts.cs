@@ -227,7 +227,7 @@ namespace quateRo.Model.Sql
 
         /// <summary>
         /// Builds the series that no Set*Series method names: sessions, disk IO, the CPU ring
-        /// buffer, deadlocks and index updates.
+        /// buffer, deadlocks, index updates and the tempdb log.
         /// </summary>
         public void InitGrids()
         {
@@ -241,6 +241,8 @@ namespace quateRo.Model.Sql
             Fill(IoWritesPoints, "IoWrites");
             Fill(DeadlocksPoints, "Deadlocks");
             Fill(IndexUpdatesPoints, "IndexUpdates");
+            Fill(TempDbLogTotalPoints, "TempDbLogTotal");
+            Fill(TempDbLogUsedPoints, "TempDbLogUsed");
             List<KeyValuePair<DateTime, double>> ringBuffer;
             lock (_chartSamplesLock)
             {
@@ -291,13 +293,11 @@ namespace quateRo.Model.Sql
         }
 
         /// <summary>
-        /// The tempdb log's size and used MB, with the community tempdb size and used lines across
-        /// the same sample times (every counter is sampled at the same times).
+        /// The community tempdb size and used lines, across the dashboard's sample times (every
+        /// counter is sampled at the same times). The tempdb log's own series are built by InitGrids.
         /// </summary>
         public void SetSpaceUsedSeries(bool showComm)
         {
-            Fill(TempDbLogTotalPoints, "TempDbLogTotal");
-            Fill(TempDbLogUsedPoints, "TempDbLogUsed");
             var community = App.CommunitySqlMetrics;
             FillCommunity(CommunityTempDbSizePoints, showComm, "AllConns", community.AvgTempDbFree + community.AvgTempDbUsed);
             FillCommunity(CommunityTempDbUsedPoints, showComm, "AllConns", community.AvgTempDbUsed);

@@ -15,6 +15,7 @@ using priteZaCommon;
 using priteZaCommon.Model.Sql;
 using priteZaCommon.Model;
 using System.Windows.Input;
+using quateRo.Model.Sql;
 using quateRo.ViewModel.Sql;
 using quateRo.ViewModel;
 using quateRo.Properties;
@@ -196,9 +197,43 @@ namespace quateRo.View.Sql
 			if (cpuModel == null)
 				return;
 
+			BindCharts(cpuModel);
 			SetTotalsAxis(XmYAxisAllActiveWorkers, cpuModel.ListActiveWorkersTotal);
 			SetTotalsAxis(XmYAxisAllRunnableTasks, cpuModel.ListRunnableTasksTotal);
 			SetTotalsAxis(XmYAxisAllPendingIo, cpuModel.ListPendingIoTotal);
+		}
+
+		/// <summary>
+		/// Gives the charts, the processes grid and the status bars what the view model and its
+		/// server model hold. Lists that raise no change events go over as new copies, so the
+		/// charts redraw.
+		/// </summary>
+		private void BindCharts(SqlServerCpuVM cpuModel)
+		{
+			var server = (SqlServerDt)cpuModel.SqlServerVM.ServerModel;
+			server.ResetGridInitialized();
+			server.InitGrids();
+			SeriesCpuMs.ItemsSource = XmXAxisCpu.ItemsSource = Points(server.ListCpu);
+			SeriesRingBuffer.ItemsSource = XmXAxisRingBuffer.ItemsSource = server.RingBufferSqlCpuPoints;
+			CoresSeries.ItemsSource = XmXAxisCores.ItemsSource = cpuModel.ListCoresData;
+			SchedulersSeries.ItemsSource = XmXAxisSchedulers.ItemsSource = cpuModel.ocSchedulersDataSeries;
+			RunnableSeries.ItemsSource = XmXAxisRunnable.ItemsSource = cpuModel.ocSchedulersDataSeries;
+			PendingIoSeries.ItemsSource = XmXAxisPendingIo.ItemsSource = cpuModel.ocSchedulersDataSeries;
+			SeriesAllActiveWorkers.ItemsSource = XmXAxisAllActiveWorkers.ItemsSource = Points(cpuModel.ListActiveWorkersTotal);
+			SeriesAllRunnableTasks.ItemsSource = XmXAxisAllRunnableTasks.ItemsSource = Points(cpuModel.ListRunnableTasksTotal);
+			SeriesAllPendingIo.ItemsSource = XmXAxisAllPendingIo.ItemsSource = Points(cpuModel.ListPendingIoTotal);
+			dataGridProcesses.ItemsSource = server.ListServerProcesses.ToList();
+
+			ServerStatusText.Text = ServerStatusTextProcesses.Text = cpuModel.SqlServerVM.ServerStatus;
+			UpdatePeriodValue.Text = UpdatePeriodValue1.Text = cpuModel.SqlServerVM.RefreshIntervalSecs + "s";
+			PhysicalCpusValue.Text = PhysicalCpusValue1.Text = server.PhysicalCpus;
+			LogicalCpusValue.Text = LogicalCpusValue1.Text = server.LogicalCpus;
+			HTRatioValue.Text = HTRatioValue1.Text = server.HyperthreadRatio;
+		}
+
+		private static List<IgSeriesDataPoint> Points(IEnumerable<KeyValuePair<DateTime, double>> values)
+		{
+			return values?.Select(x => new IgSeriesDataPoint { X = x.Key, Y = x.Value }).ToList();
 		}
 
 		private static void SetTotalsAxis(NumericYAxis axis, List<KeyValuePair<DateTime, double>> values)

@@ -302,10 +302,11 @@ namespace quateRo.ViewModel.Sql
 
         
         /// <summary>
-        /// Fills target from source, skipping rows with a null Command. Rows whose whole Query or
-        /// Program text equals MINIDBA, MINI DBA or WFS, ignoring case, are also skipped unless
-        /// IncludeMiniDbaSessions is on. This is an exact match, not a substring test. Target is
-        /// cleared before the lock on source is taken.
+        /// Fills target from source; a session without a request (null Command, Query and
+        /// Program may be null too) is kept. Rows whose whole Query or Program text equals
+        /// MINIDBA, MINI DBA or WFS, ignoring case, are skipped unless IncludeMiniDbaSessions is
+        /// on. This is an exact match, not a substring test. Target is cleared before the lock on
+        /// source is taken.
         /// </summary>
         protected void CopyRequestsList(IList<SessionRequest> source, IList<SessionRequest> target)
         {
@@ -320,19 +321,15 @@ namespace quateRo.ViewModel.Sql
                 foreach (var sessionRequest in source)
                 {
 
-                    if (sessionRequest.Command != null)
+                    // && binds tighter than ||, so this reads (query not internal AND program
+                    // not internal) OR IncludeMiniDbaSessions. A row is dropped only when
+                    // either field matches a listed name and the toggle is off.
+                    if (!internalStatements.Contains((sessionRequest.Query ?? "").ToUpper())
+                        && !internalStatements.Contains((sessionRequest.Program ?? "").ToUpper())
+                        || this.IncludeMiniDbaSessions
+                        )
                     {
-                        
-                        // && binds tighter than ||, so this reads (query not internal AND program
-                        // not internal) OR IncludeMiniDbaSessions. A row is dropped only when
-                        // either field matches a listed name and the toggle is off.
-                        if (!internalStatements.Contains(sessionRequest.Query.ToUpper())
-                            && !internalStatements.Contains(sessionRequest.Program.ToUpper())
-                            || this.IncludeMiniDbaSessions
-                            )
-                        {
-                            target.Add(sessionRequest);
-                        }
+                        target.Add(sessionRequest);
                     }
 
                 }
