@@ -64,6 +64,19 @@ namespace quateRo.Model.Sql
             ("BufferPagePhysicalWrites", s => s.BufferPagePhysicalWritesSec),
             ("TempDbLogTotal", s => (s.TempDb()?.LogFilesSizeKb ?? 0) / 1024),
             ("TempDbLogUsed", s => (s.TempDb()?.LogFilesUsedSizeKb ?? 0) / 1024),
+            ("InstanceTotalMb", s => s.InstanceTotalKB / 1024d),
+            ("InstanceTargetMb", s => s.InstanceTargetKB / 1024d),
+            ("InstanceMaxMb", s => s.MaxServerMb),
+            ("OtherMemoryMb", s => Math.Max(0, s.PhysicalMemoryInUseMb - s.InstanceTotalKB / 1024d)),
+            ("OsAvailableMb", s => s.OsAvailableMb),
+            ("PlanCacheMb", s => s.PlanCachePages * 8 / 1024d),
+            ("WorkspaceMaxMb", s => s.MaximumWorkspaceMemoryKB / 1024d),
+            ("WorkspaceGrantedMb", s => s.GrantedWorkspaceMemoryKB / 1024d),
+            ("FreeListStalls", s => s.FreeListStallsSec),
+            ("Ple", s => s.BufferPageLifeExpectancy),
+            ("GrantsOutstanding", s => s.MemoryGrantsOutstanding),
+            ("GrantsPending", s => s.MemoryGrantsPending),
+            ("HardFaults", s => s.MemoryPagesSec),
         };
 
         private SqlDb TempDb()
@@ -110,6 +123,21 @@ namespace quateRo.Model.Sql
         public ObservableCollection<IgSeriesDataPoint> RingBufferSqlCpuPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
         public ObservableCollection<IgSeriesDataPoint> TempDbLogTotalPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
         public ObservableCollection<IgSeriesDataPoint> TempDbLogUsedPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        // The server memory page's own series (View/Sql/SqlServerMemory.xaml).
+        public ObservableCollection<StackedSeriesDataPoint> MemUsePoints { get; } = new ObservableCollection<StackedSeriesDataPoint>();
+        public ObservableCollection<StackedSeriesDataPoint> BufferPagesPoints { get; } = new ObservableCollection<StackedSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> InstanceTotalPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> InstanceTargetPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> InstanceMaxPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> PlanCacheMbPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> WorkspaceMaxPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> WorkspaceGrantedPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> FreeListStallsPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> PlePoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> PleAvgPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> GrantsOutstandingPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> GrantsPendingPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        public ObservableCollection<IgSeriesDataPoint> HardFaultsPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
         public ObservableCollection<IgSeriesDataPoint> CommunityAllConnsPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
         public ObservableCollection<IgSeriesDataPoint> CommunityRequestsPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
         public ObservableCollection<IgSeriesDataPoint> CommunityBlockedPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
@@ -266,6 +294,52 @@ namespace quateRo.Model.Sql
             FillCommunity(CommunityCpuPcSqlPoints, showComm, RingBufferSqlCpuPoints.Select(p => new KeyValuePair<DateTime, double>(p.X, p.Y)), community.AvgCpuPcSql);
             FillCommunity(CommunityCpuPcTotalPoints, showComm, RingBufferSqlCpuPoints.Select(p => new KeyValuePair<DateTime, double>(p.X, p.Y)),
                 community.AvgCpuPcOther + community.AvgCpuPcSql);
+        }
+
+        /// <summary>
+        /// The server memory page's series: memory use (instance, other, OS available) and buffer
+        /// pages (database, stolen, free) stacked bottom first, the instance's total, target and
+        /// max, plan cache, hit ratios, workspace, free list stalls, buffer activity and physical
+        /// IO, page life expectancy and its average, memory grants and hard faults.
+        /// </summary>
+        public void SetServerMemorySeries()
+        {
+            FillStacked(MemUsePoints, "InstanceTotalMb", "OtherMemoryMb", "OsAvailableMb");
+            FillStacked(BufferPagesPoints, "BufferDatabaseMb", "BufferStolenMb", "BufferFreeMb");
+            Fill(InstanceTotalPoints, "InstanceTotalMb");
+            Fill(InstanceTargetPoints, "InstanceTargetMb");
+            Fill(InstanceMaxPoints, "InstanceMaxMb");
+            Fill(PlanCacheMbPoints, "PlanCacheMb");
+            Fill(BufferRatioPoints, "BufferRatio");
+            Fill(PlanRatioPoints, "PlanRatio");
+            Fill(WorkspaceMaxPoints, "WorkspaceMaxMb");
+            Fill(WorkspaceGrantedPoints, "WorkspaceGrantedMb");
+            Fill(FreeListStallsPoints, "FreeListStalls");
+            Fill(BufferPageLookupsPoints, "BufferPageLookups");
+            Fill(BufferLazyWritesPoints, "BufferLazyWrites");
+            Fill(BufferReadAheadPoints, "BufferReadAhead");
+            Fill(BufferPagePhysicalReadsPoints, "BufferPagePhysicalReads");
+            Fill(BufferPagePhysicalWritesPoints, "BufferPagePhysicalWrites");
+            var ple = Samples("Ple");
+            Fill(PlePoints, ple);
+            var pleAvg = ple.Count == 0 ? 0 : ple.Average(x => x.Value);
+            Fill(PleAvgPoints, ple.Select(x => new KeyValuePair<DateTime, double>(x.Key, pleAvg)));
+            Fill(GrantsOutstandingPoints, "GrantsOutstanding");
+            Fill(GrantsPendingPoints, "GrantsPending");
+            Fill(HardFaultsPoints, "HardFaults");
+        }
+
+        /// <summary>
+        /// One point per sample time with the three counters' values (they are sampled together).
+        /// </summary>
+        private void FillStacked(ObservableCollection<StackedSeriesDataPoint> points, string bottom, string middle, string top)
+        {
+            var y1 = Samples(bottom);
+            var y2 = Samples(middle);
+            var y3 = Samples(top);
+            points.Clear();
+            for (var i = 0; i < Math.Min(y1.Count, Math.Min(y2.Count, y3.Count)); i++)
+                points.Add(new StackedSeriesDataPoint { X = y1[i].Key, Y1 = y1[i].Value, Y2 = y2[i].Value, Y3 = y3[i].Value });
         }
 
         public void SetMemorySeries(bool showComm)
@@ -452,5 +526,16 @@ namespace quateRo.Model.Sql
         {
             Fill(NetworkErrorPoints, "NetworkError");
         }
+    }
+
+    /// <summary>
+    /// A point of a stacked chart: its time (X) and its layers' values, bottom (Y1) first.
+    /// </summary>
+    public class StackedSeriesDataPoint
+    {
+        public DateTime X { get; set; }
+        public double Y1 { get; set; }
+        public double Y2 { get; set; }
+        public double Y3 { get; set; }
     }
 }

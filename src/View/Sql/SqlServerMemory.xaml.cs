@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
 using System.Diagnostics;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -12,6 +13,8 @@ using System.Windows.Navigation;
 using System.Windows.Threading;
 using priteZaCommon;
 using priteZaCommon.DTO.Sql;
+using Infragistics.Controls.Charts;
+using quateRo.Model.Sql;
 using Action = System.Action;
 
 namespace quateRo.View.Sql
@@ -144,6 +147,11 @@ namespace quateRo.View.Sql
             // refresh.
             Dispatcher.BeginInvoke(new Action(() =>
             {
+                if (DataContext is ViewModel.Sql.SqlServerMemoryVM memoryVm && memoryVm.SqlServerVM?.ServerModel is SqlServerDt server)
+                {
+                    BindCharts(memoryVm, server);
+                }
+
                 var dims = UIHelper.GetChartDimensions(ChartMemUse, "main");
                 // Nothing is done until the chart reports its dimensions.
                 if (dims == null)
@@ -157,6 +165,89 @@ namespace quateRo.View.Sql
 
             } ));
         }
+        /// <summary>
+        /// Gives each chart the model's points and the view models' averages (lists that raise no
+        /// change events go over as new copies, so the charts redraw), and the caches and clerks
+        /// grids their lists.
+        /// </summary>
+        private void BindCharts(ViewModel.Sql.SqlServerMemoryVM vm, SqlServerDt server)
+        {
+            server.SetServerMemorySeries();
+            var serverVm = vm.SqlServerVM;
+            BindStacked(SeriesMemUse, server.MemUsePoints, XmXAxisMemUse, "Instance", "Other", "OS available");
+            BindSeries(SeriesAvgInstanceMb, Points(vm.StackedInstanceMbRAList));
+            BindSeries(SeriesAvgOtherMb, Points(vm.StackedOtherMbRAList));
+            BindSeries(SeriesAvgOsAvailableMb, Points(vm.StackedOsAvailableMbRAList));
+            BindSeries(SeriesInstanceTotal, server.InstanceTotalPoints, XmXAxisInstance);
+            BindSeries(SeriesInstanceTarget, server.InstanceTargetPoints);
+            BindSeries(SeriesInstanceMax, server.InstanceMaxPoints);
+            BindStacked(SeriesBufferPages, server.BufferPagesPoints, XmXAxisBufferPages, "Database", "Stolen", "Free");
+            BindSeries(SeriesAvgBufferTotalMb, serverVm.BufferTotalMbRAList.ToList());
+            BindSeries(SeriesPlanCache, server.PlanCacheMbPoints, XmXAxisPlanCache);
+            BindSeries(SeriesAvgPlanCache, Points(vm.PlanCacheRAList));
+            BindSeries(SeriesBufferRatio, server.BufferRatioPoints, XmXAxisHitRatios);
+            BindSeries(SeriesPlanRatio, server.PlanRatioPoints);
+            BindSeries(SeriesAvgBufferRatio, serverVm.BufferRatioRAList.ToList());
+            BindSeries(SeriesAvgPlanRatio, serverVm.PlanRatioRAList.ToList());
+            BindSeries(SeriesWorkspaceMax, server.WorkspaceMaxPoints, XmXAxisWorkspace);
+            BindSeries(SeriesWorkspaceGranted, server.WorkspaceGrantedPoints);
+            BindSeries(SeriesAvgWorkspaceGranted, Points(vm.WorkspaceGrantedRAList));
+            BindSeries(SeriesFreeListStalls, server.FreeListStallsPoints, XmXAxisFreeListStalls);
+            BindSeries(SeriesAvgFreeListStalls, Points(vm.FreeListStallsRAList));
+            BindSeries(SeriesBufferPageLookups, server.BufferPageLookupsPoints, XmXAxisBufferActivity);
+            BindSeries(SeriesBufferLazyWrites, server.BufferLazyWritesPoints);
+            BindSeries(SeriesBufferReadAheadPages, server.BufferReadAheadPoints);
+            BindSeries(SeriesAvgBufferPageLookups, serverVm.BufferPageLookupsRAList.ToList());
+            BindSeries(SeriesAvgBufferLazyWrites, serverVm.BufferLazyWritesRAList.ToList());
+            BindSeries(SeriesAvgBufferReadAheadPages, serverVm.BufferReadaheadPagesRAList.ToList());
+            BindSeries(SeriesBufferPagePhysicalReads, server.BufferPagePhysicalReadsPoints, XmXAxisBufferPhysicalIo);
+            BindSeries(SeriesBufferPagePhysicalWrites, server.BufferPagePhysicalWritesPoints);
+            BindSeries(SeriesAvgBufferPagePhysicalReads, Points(vm.BufferPagePhysicalReadsSecRAList));
+            BindSeries(SeriesAvgBufferPagePhysicalWrites, Points(vm.BufferPagePhysicalWritesSecRAList));
+            BindSeries(SeriesPle, server.PlePoints, XmXAxisPle);
+            BindSeries(SeriesPleAvg, server.PleAvgPoints);
+            BindSeries(SeriesGrantsOutstanding, server.GrantsOutstandingPoints, XmXAxisGrants);
+            BindSeries(SeriesGrantsPending, server.GrantsPendingPoints);
+            BindSeries(SeriesAvgGrantsOutstanding, Points(vm.GrantsOutstandingRAList));
+            BindSeries(SeriesAvgGrantsPending, Points(vm.GrantsPendingRAList));
+            BindSeries(SeriesHardFaults, server.HardFaultsPoints, XmXAxisHardFaults);
+            BindSeries(SeriesAvgHardFaults, Points(vm.OsPagesSecRAList));
+            dataGridMemoryCaches.ItemsSource = vm.Caches;
+            dataGridMemoryClerks.ItemsSource = vm.Clerks;
+        }
+
+        /// <summary>
+        /// The axis, when given, takes the series' points for its times.
+        /// </summary>
+        private static void BindSeries(CategorySeries series, IEnumerable points, CategoryDateTimeXAxis axis = null)
+        {
+            series.ValueMemberPath = "Y";
+            series.ItemsSource = points;
+            if (axis != null)
+            {
+                axis.DateTimeMemberPath = "X";
+                axis.ItemsSource = points;
+            }
+        }
+
+        private static void BindStacked(StackedAreaSeries series, IEnumerable points, CategoryDateTimeXAxis axis, params string[] layers)
+        {
+            if (series.Series.Count == 0)
+            {
+                for (var i = 0; i < layers.Length; i++)
+                {
+                    series.Series.Add(new StackedFragmentSeries { ValueMemberPath = "Y" + (i + 1), Title = layers[i] });
+                }
+            }
+
+            BindSeries(series, points, axis);
+        }
+
+        private static List<IgSeriesDataPoint> Points(IEnumerable<KeyValuePair<DateTime, double>> values)
+        {
+            return values.Select(x => new IgSeriesDataPoint { X = x.Key, Y = x.Value }).ToList();
+        }
+
         /// <summary>
         /// Runs on a worker thread, so it must not touch controls or DataContext. The VM comes in
         /// through e.Argument for that reason.
