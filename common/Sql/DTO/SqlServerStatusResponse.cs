@@ -75,6 +75,7 @@ namespace priteZaCommon.DTO
         [DataMember] public List<AlwaysOnGroup> ListAlwaysOnGroups { get; set; }
         [DataMember] public List<AlwaysOnReplica> ListAlwaysOnReplicas { get; set; }
         [DataMember] public List<AlwaysOnDatabase> ListAlwaysOnDatabases { get; set; }
+        [DataMember] public List<Model.LoggedSqlError> LoggedSqlErrors { get; set; }
     }
 
     /// <summary>Hourly average of one counter, from the service's history.</summary>

@@ -183,6 +183,7 @@ from sys.dm_hadr_database_replica_states ds left join sys.dm_hadr_availability_r
                         IsConnected = false;
                         SqlConnectionErrorMessage = ex.Message;
                         logger.Warn(ex, "Connecting to " + Name);
+                        SqlErrorManager.Add(Name, ex);
                         OnConnectivityExceptionEmitted(ex);
                         return;
                     }
@@ -226,6 +227,7 @@ from sys.dm_hadr_database_replica_states ds left join sys.dm_hadr_availability_r
             {
                 ErrorMessage = ex.Message;
                 logger.Error(ex, "RefreshSqlData for " + Name);
+                SqlErrorManager.Add(Name, ex);
                 OnExceptionEmitted(ex);
             }
             finally

@@ -74,6 +74,9 @@ namespace priteZaCommon.Model.Sql
         public bool IsConnected { get; set; }
         public string ErrorMessage { get; set; }
         public string SqlConnectionErrorMessage { get; set; }
+
+        /// <summary>The errors the data collection has met, for the errors summary.</summary>
+        public SqlErrorManager SqlErrorManager { get; } = new SqlErrorManager();
         public int QueryTimeoutSeconds { get; set; } = 30;
         public int RetryConnectionMinutes { get; set; } = 5;
         public int BackgroundSamplingIntervalMinutes { get; set; }

@@ -805,6 +805,10 @@ namespace quateRo.Model.Sql
                         }
 
                         CpuCores = response.Cores;
+                        if (response.LoggedSqlErrors != null && response.LoggedSqlErrors.Count > 0)
+                        {
+                            SqlErrorManager.LoggedSqlErrors = response.LoggedSqlErrors;
+                        }
 
                         /* List all the SQL files to throw on the db canvas */
                         ServerFiles.Clear();

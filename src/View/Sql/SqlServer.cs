@@ -119,6 +119,8 @@ namespace quateRo.View.Sql
                         // the series are rebuilt below. Only the community-average checkbox
                         // handlers pass true.
                         if(forceRedraw) vm.ServerModel.ForceRedrawOnDataRefresh = true;
+                        var errorCount = vm.ServerModel.SqlErrorManager.LoggedSqlErrors.Count;
+                        ErrorText.Text = errorCount == 0 ? "No Errors" : errorCount + " Errors";
                         ((SqlServerDt)vm.ServerModel).ResetGridInitialized();
                         ((SqlServerDt)vm.ServerModel).InitGrids();
                         ((SqlServerDt)vm.ServerModel).SetMemorySeries(showComm);
@@ -190,6 +192,17 @@ namespace quateRo.View.Sql
             // Marks the request processed so it is not routed further after the process has been
             // started.
             e.Handled = true;
+        }
+
+        /// <summary>
+        /// Opens the summary of the errors the instance's data collection has met.
+        /// </summary>
+        private void ErrorStatusPanel_MouseDown(object sender, MouseButtonEventArgs e)
+        {
+            if (DataContext is SqlServerVMDt vm && vm.ServerModel != null)
+            {
+                App.Mw.ShowSqlErrorsSummaryPopup(vm.ServerModel.SqlErrorManager.LoggedSqlErrors.ToList());
+            }
         }
 
         private void Expander_MouseEnter(object sender, MouseEventArgs e)

@@ -18,7 +18,7 @@ namespace quateRo.ViewModel.Sql;
 public class AlwaysOnVM : TreeViewItemVM
 {
   private string _controlTitle;
-  public SqlServerVMDt SqlServerVm;
+  public SqlServerVMDt SqlServerVm { get; set; }
   public AlwaysOnGroup SelectedGroup { get; set; }
 
   public bool HasRefreshed;
