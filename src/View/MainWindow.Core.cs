@@ -510,6 +510,13 @@ namespace quateRo.View
                 AddControlToMainWindow(Drives1);
             }
 
+            // Direct mode reads the host's drive counters only once they are asked for.
+            vm.SqlServerVM.ServerModel.IncludeDriveCounters = true;
+            if (App.IsConnectedToPriteZaService)
+            {
+                App.PriteZaServerProxy.Service.SetFlagIncludeDriveCounters(vm.SqlServerVM.ServerModel.Name, true);
+            }
+
             if (Drives1.DataContext != vm)
             {
                 Drives1.DataContext = vm;

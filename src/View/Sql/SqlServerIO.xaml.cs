@@ -77,6 +77,9 @@ namespace quateRo.View.Sql
             await Dispatcher.BeginInvoke(new Action(delegate
             {
                 UpdatePermissionWarning();
+                var files = (DataContext as SqlServerIOVM)?.FilesCollection ?? (DataContext as FilesVM)?.FilesCollection;
+                if (DataGridFiles.ItemsSource != files)
+                    DataGridFiles.ItemsSource = files;
 
                 if (DataContext is FilesVM)
                 {
