@@ -27,7 +27,7 @@ namespace quateRo.Tests
             "HadrManagerStatus", "IsAgentRunning", "HasSsrs", "HostOsPlatform", "HostOsDistribution", "HostOsRelease", "SqlServerStartTime"
         };
 
-        private static SqlServerStatusResponse Snapshot(string name, long pageIoWait, long reads)
+        internal static SqlServerStatusResponse Snapshot(string name, long pageIoWait, long reads)
         {
             var props = PropertyKeys.ToDictionary(k => k, k => "");
             props["MachineName"] = "DBHOST";
@@ -60,7 +60,7 @@ namespace quateRo.Tests
             };
         }
 
-        private static void Apply(SqlServerDt server, SqlServerStatusResponse response)
+        internal static void Apply(SqlServerDt server, SqlServerStatusResponse response)
         {
             using (var refreshed = new ManualResetEventSlim())
             {
