@@ -243,20 +243,33 @@ namespace quateRo.View
         public MainWindow()
         {
             InitializeComponent();
-            // The estate dashboard takes the window in its constructor, so it is made here.
-            Enterprise1 = new Enterprise(this);
-            AddControlToMainWindow(Enterprise1);
+            // The window's view models and the estate dashboard (which reads App.Mw's DataContext
+            // in its constructor) reach the window through App.Mw.
+            App.Mw = this;
             EnvVm = new EnvironmentVM();
             DataContext = EnvVm;
+            Enterprise1 = new Enterprise(this);
+            AddControlToMainWindow(Enterprise1);
+            SqlServerDashboard1 = new SqlServerDashboard();
+            AddControlToMainWindow(SqlServerDashboard1);
             GlobalMetricsVm = new GlobalMetricsVM();
             EnvVm.EntVm.DataRefreshed += HandleEnterpriseRefresh;
+
+            // SourceInitialized restores what is saved here.
+            Closing += (s, e) =>
+            {
+                Properties.Settings.Default.MainWindowPlacement = WindowPlacement.GetPlacement(this);
+                Properties.Settings.Default.Save();
+            };
 
             _bwInitLogOpenUi.DoWork += bwInitLogOpenUi_DoWork;
             _bwInitLogOpenUi.RunWorkerCompleted += bwInitLogOpenUi_RunWorkerCompleted;
             _bwPopulateLogDaysList.DoWork += bwPopulateLogDaysList_DoWork;
             _bwPopulateLogDaysList.RunWorkerCompleted += bwPopulateLogDaysList_RunWorkerCompleted;
 
-            _wcfConnectionCheckTimer.Elapsed += HandleMinidbaServiceConnectivity;
+            // Started once connected to the service; the live servers are shown once, on the UI thread.
+            _wcfConnectionCheckTimer.AutoReset = false;
+            _wcfConnectionCheckTimer.Elapsed += (s, e) => Dispatcher.BeginInvoke(new Action(() => HandleMinidbaServiceConnectivity(s, e)));
         }
 
         /// <summary>
@@ -617,6 +630,7 @@ namespace quateRo.View
                 }
 
                 sqlDbVm.CurrentlyDatabound = true;
+                sqlDbVm.UpdateUIData();
                 sqlDbVm.SqlDb.DataRefreshed += SqlDbDashboard1.HandleDbRefresh;
                 SqlDbDashboard1.DataContext = sqlDbVm;
                 SqlDbDashboard1.SetServiceDbMetricsFlag();
@@ -696,8 +710,7 @@ namespace quateRo.View
 
             if (AzureDbMemory1.DataContext != vm)
             {
-                AzureDbMemory1.DataContext = vm;
-                vm.AzureDb.DataRefreshed += AzureDbMemory1.HandleDbRefresh;
+                AzureDbMemory1.SetDataContext(vm);
             }
 
             vm.DisplayAverages = App.ShowHourBaseline;
