@@ -459,6 +459,7 @@ namespace quateRo.View
 
             HideDashboards(SqlServerCpu1);
             SqlServerCpu1.SetExecuteProcessesRefresh();
+            SqlServerCpu1.RefreshWmi();
             SqlServerCpu1.LoadUi();
             await SqlServerCpu1.UpdateYAxis();
         }
@@ -520,6 +521,13 @@ namespace quateRo.View
             {
                 Drives1 = new Sql.SqlServerDrives { DataContext = null };
                 AddControlToMainWindow(Drives1);
+            }
+
+            // Direct mode reads the host's drive counters only once they are asked for.
+            vm.SqlServerVM.ServerModel.IncludeDriveCounters = true;
+            if (App.IsConnectedToPriteZaService)
+            {
+                App.PriteZaServerProxy.Service.SetFlagIncludeDriveCounters(vm.SqlServerVM.ServerModel.Name, true);
             }
 
             if (Drives1.DataContext != vm)
