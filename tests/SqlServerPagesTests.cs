@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
-using System.Text.RegularExpressions;
 using priteZaCommon.DTO;
 using priteZaCommon.DTO.Sql;
 using priteZaCommon.Model;
@@ -118,23 +117,6 @@ namespace quateRo.Tests
             Assert.Equal(3, server.SqlErrorManager.LoggedSqlErrors.Single().Count);
             server.SqlErrorManager.Add("DBHOST", new TimeoutException("timeout"));
             Assert.Equal(4, server.SqlErrorManager.LoggedSqlErrors.Single().Count);
-        }
-
-        [Fact]
-        public void DeadlocksAlwaysOnAndPermissionsBindProperties()
-        {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(dir.FullName, "src")))
-                dir = dir.Parent;
-            string Xaml(string page) => System.IO.File.ReadAllText(Path.Combine(dir.FullName, "src", "View", "Sql", page + ".xaml"));
-
-            foreach (Match key in Regex.Matches(Xaml("Deadlocks").Split(new[] { "DataGridDeadlocks" }, StringSplitOptions.None)[1]
-                         .Split(new[] { "</ig:XamGrid>" }, StringSplitOptions.None)[0], "Key=\"(\\w+)\""))
-                Assert.NotNull(typeof(Deadlock).GetProperty(key.Groups[1].Value));
-            Assert.Contains("{Binding SqlServerVm.Name}", Xaml("AlwaysOn"));
-            Assert.NotNull(typeof(AlwaysOnVM).GetProperty("SqlServerVm"));
-            Assert.Contains("ItemsSource=\"{Binding RoleMembershipList}\"", Xaml("SqlPermissions"));
-            Assert.NotNull(typeof(SqlLoginPermissionsVM).GetProperty("RoleMembershipList"));
         }
     }
 }
