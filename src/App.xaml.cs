@@ -318,10 +318,15 @@ namespace quateRo
             return Mw.EnvVm.SyncServerMasterListToTreeVms();
         }
 
+        /// <summary>
+        /// The servers offered to reports; Azure SQL is offered per database, by its instance name.
+        /// </summary>
         public static IEnumerable<UIInstance> GetUIServerInstances()
         {
-            return ServerVmsList.OfType<IControllableServerObjectVm>()
-                .Select(vm => new UIInstance { Name = vm.Name, Type = vm.InstanceType });
+            return ServerVmsList.OfType<IControllableServerObjectVm>().Where(vm => !(vm is ViewModel.Azure.DesktopAzureServerVM))
+                .Select(vm => new UIInstance { Name = vm.Name, Type = vm.InstanceType })
+                .Concat(ServerVmsList.OfType<ViewModel.Azure.DesktopAzureServerVM>().SelectMany(s => s.Children.OfType<ViewModel.Azure.DesktopAzureDbVM>())
+                    .Select(db => new UIInstance { Name = db.AzureDb.InstanceName, Type = InstanceType.AzureSql }));
         }
 
         /// <summary>

@@ -136,7 +136,7 @@ namespace quateRo
                     {
                         if (c is DesktopAzureDbVM azDb)
                         {
-                            if (azDb.AzureDb.InstanceName == serverName)
+                            if ($"{azDb.AzureDb.InstanceName} ({InstanceType.AzureSql})" == serverName)
                             {
                                 return azDb;
                             }

@@ -565,10 +565,10 @@ namespace quateRo.View
                 //if a specific date was requested, select that date... otherwise select first item
                 if (string.IsNullOrEmpty(PerfHistoryRequestedInstance) == false)
                 {
-                    // Instance list entries display as "name (type)" and are matched
-                    // case-insensitively. The last match wins, and no match leaves the selection
-                    // unchanged.
-                    var i = string.Format("{0} ({1})", PerfHistoryRequestedInstance, PerfHistoryRequestedInstanceType);
+                    // Instance list entries are in the log's one form (a SQL Server by name, others
+                    // as "name (Type)") and are matched case-insensitively. The last match wins,
+                    // and no match leaves the selection unchanged.
+                    var i = priteZaCommon.LogManager.DisplayName(PerfHistoryRequestedInstance, PerfHistoryRequestedInstanceType);
                     int? index = null;
                     foreach (var item in ListInstances.Items)
                     {

@@ -961,8 +961,9 @@ namespace quateRo.View
         }
 
         /// <summary>
-        /// SQL Server, MySQL and PostgreSQL servers supply their own Name, while an Azure database
-        /// supplies its underlying InstanceName.
+        /// Runs the Performance Snapshot report for the selected server, named as the reports'
+        /// instance list names it: "Name (Type)" for SQL Server, MySQL and PostgreSQL servers and
+        /// "InstanceName (AzureSql)" for an Azure database.
         /// </summary>
         private async Task ShowSnapshotReport()
         {
@@ -974,15 +975,15 @@ namespace quateRo.View
 
                 if (selectedTreeObject is SqlServerVMDt || selectedTreeObject is MySqlServerVmDt || selectedTreeObject is quateRo.ViewModel.Pg.PgServerVmDt)
                 {
-                    AbstractServerVm vm = (AbstractServerVm)TreeViewDbExplorer.SelectedItems[0];
-                    instanceName = vm.Name;
+                    var vm = (IControllableServerObjectVm)TreeViewDbExplorer.SelectedItems[0];
+                    instanceName = $"{vm.Name} ({vm.InstanceType})";
                     App.AddFeatureUse("SqlSnapshotRpt");
                 }
 
                 if (selectedTreeObject is DesktopAzureDbVM)
                 {
                     DesktopAzureDbVM vm = (DesktopAzureDbVM)TreeViewDbExplorer.SelectedItems[0];
-                    instanceName = vm.AzureDb.InstanceName;
+                    instanceName = $"{vm.AzureDb.InstanceName} ({InstanceType.AzureSql})";
                     App.AddFeatureUse("AzureDbSnapshotRpt");
                 }
 
@@ -990,6 +991,7 @@ namespace quateRo.View
                 // is set.
                 await ShowReports();
                 Reports1.SetInstanceCombo(instanceName);
+                Reports1.ReportTypeCombo.SelectedItem = "Performance Snapshot";
                 await Reports1.RunReport();
             }
             catch (Exception ex)

@@ -451,6 +451,11 @@ namespace quateRo.ViewModel
                     HistoryData = PgHistoryData;
                 }
 
+                // Alerts come from the local alerts store, for the range the loaded samples cover.
+                if (SqlHistoryData != null && App.AlertsDb != null)
+                    SqlHistoryData.AlertsList = await App.AlertsDb.GetAlertsHistory(priteZaCommon.LogManager.StripTypeSuffix(instanceName, instanceType),
+                        instanceType, SqlHistoryData.LoadedStartTime, SqlHistoryData.LoadedEndTime);
+
                 // Diagnostic count only. It prints empty for non-MySQL loads.
                 Debug.WriteLine(
                     "gethistoryfromlocal. ListAllConnections.cnt: " +
@@ -924,6 +929,7 @@ namespace quateRo.ViewModel
                     }
                 }
 
+                _masterDeadlockCount = (HistoryData as SqlHistory)?.DeadlocksGraphList.Count ?? (HistoryData as MySqlHistory)?.DeadlockList.Count ?? 0;
                 DeadLockTabHeader = string.Format("Deadlocks ({0})", _masterDeadlockCount);
                 // AlertTime is cleared only after SetTimeRange has read it above. Later
                 // SetTimeRange calls therefore show no "Alert @" prefix until a new load sets

@@ -489,7 +489,6 @@ namespace quateRo.View.Sql
         private void BtnDeadlockGraphExport_Click(object sender, RoutedEventArgs e)
         {
             if (DataContext == null) return;
-            RemoveGraphData();
             try
             {
                 var sb = new StringBuilder();
@@ -509,13 +508,8 @@ namespace quateRo.View.Sql
                 }
 
                 // The timestamp in the name keeps repeated exports from overwriting each other.
-                var fileName = "DeadlockGraphs_" + _vm.ServerName + "_" + 
+                var fileName = "DeadlockGraphs_" + priteZaCommon.Helper.MapServerNameToFileName(_vm.ServerName) + "_" +
                                DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".xml";
-                string docPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-                string outputFile = Path.Combine(docPath, fileName);
-                // A copy is always written to Documents before the dialog opens, whether or not
-                // the user then saves.
-                File.WriteAllText(outputFile, sb.ToString());
 
                 var saveFileDialog = new SaveFileDialog
                 {

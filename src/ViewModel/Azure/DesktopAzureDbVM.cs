@@ -677,8 +677,8 @@ namespace quateRo.ViewModel.Azure
             }));
 
             // In service mode the service gathers data, and a selected node asks it to include
-            // database metrics. In direct mode this process writes the local log, but only for
-            // refreshes that ran the every-minute queries.
+            // database metrics. In direct mode this process writes the local log for a server
+            // chosen for logging, but only for refreshes that ran the every-minute queries.
             if (App.IsConnectedToPriteZaService)
             {
                 if (IsSelected)
@@ -688,7 +688,7 @@ namespace quateRo.ViewModel.Azure
             }
             else
             {
-                if (AzureDb.ExecuteEveryMinuteQueries)
+                if (AzureDb.ExecuteEveryMinuteQueries && _parentDesktopAzureServerVm.WriteToLog)
                 {
                     LogManager.WriteAzureDatabaseLogDb(AzureDb);
                 }

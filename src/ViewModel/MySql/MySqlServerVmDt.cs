@@ -25,6 +25,9 @@ namespace quateRo.ViewModel.MySql
         private readonly RollingAverage _avgAll = new RollingAverage();
         private readonly RollingAverage _avgActive = new RollingAverage();
         private string _serverStatus = "";
+        private readonly priteZaCommon.LogManager _logManager = new priteZaCommon.LogManager(App.LogFolder,
+            priteZaCommon.Helper.GetTemplateFilePath("logtemplate.db"), Properties.Settings.Default.TotalLogsMaxSizeMb,
+            Properties.Settings.Default.IndividualLogMaxSizeMb, Properties.Settings.Default.LogExePlanThresholdSeconds, App.AITelemetry);
         private bool _displayBusyIndicator;
 
         public MySqlServerVmDt(string name, string username, string password, string osUsername, string osPassword,
@@ -219,6 +222,8 @@ namespace quateRo.ViewModel.MySql
                 }
 
                 SetUiRunning();
+                if (!App.IsConnectedToPriteZaService && WriteToLog)
+                    _ = _logManager.WriteMySqlServerLogDb(ServerModel, InstanceType);
                 var m = ServerModel.Metrics;
                 var now = DateTime.Now;
                 priteZaCommon.Helper.AddValueToList(StatementsSec, m.statements_sec, now);

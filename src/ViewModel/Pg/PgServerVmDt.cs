@@ -27,6 +27,9 @@ namespace quateRo.ViewModel.Pg
         private readonly RollingAverage _avgBlocked = new RollingAverage();
         private readonly RollingAverage _avgBlocking = new RollingAverage();
         private string _serverStatus = "";
+        private readonly priteZaCommon.LogManager _logManager = new priteZaCommon.LogManager(App.LogFolder,
+            priteZaCommon.Helper.GetTemplateFilePath("logtemplate.db"), Properties.Settings.Default.TotalLogsMaxSizeMb,
+            Properties.Settings.Default.IndividualLogMaxSizeMb, Properties.Settings.Default.LogExePlanThresholdSeconds, App.AITelemetry);
         private bool _displayBusyIndicator;
 
         public PgServerVmDt(string name, string username, string password, string osUsername, string osPassword,
@@ -230,6 +233,8 @@ namespace quateRo.ViewModel.Pg
                 }
 
                 SetUiRunning();
+                if (!App.IsConnectedToPriteZaService && WriteToLog)
+                    _logManager.WritePgServerLogDb(ServerModel);
                 var m = ServerModel.Metrics;
                 var now = DateTime.Now;
                 priteZaCommon.Helper.AddValueToList(ReadsSec, m.ReadsSec, now);

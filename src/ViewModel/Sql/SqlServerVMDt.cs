@@ -1189,6 +1189,10 @@ namespace quateRo.ViewModel.Sql
                 base.ModelDataRefreshed(sender, e);
             else
                 OnDataRefreshed(new EventArgs());
+
+            // In direct mode each sample of a server chosen for logging goes to the history log.
+            if (!App.IsConnectedToPriteZaService && WriteToLog && ServerModel.IsConnected)
+                _ = LogManager.WriteSqlServerLogDb(ServerModel);
             
             // While in service mode and connected, each refresh re-sends the query wait request,
             // the full-text request and the metrics flag for each selected database. Each call
