@@ -289,6 +289,7 @@ public partial class MainWindow : INotifyPropertyChanged
 
                     // The panel is subscribed to the parent server's DataRefreshed event, so it is
                     // told when that server's data refreshes.
+                    postgresDb.ParentServerVM.DataRefreshed -= PgDb1.HandleDbRefresh;
                     postgresDb.ParentServerVM.DataRefreshed += PgDb1.HandleDbRefresh;
                     break;
                 case nameof(PgServerIoVmDt):
@@ -567,7 +568,7 @@ public partial class MainWindow : INotifyPropertyChanged
                     App.AddFeatureUse("Tables");
                     if (Tables1 == null)
                     {
-                        Tables1 = new Sql.Tables();
+                        Tables1 = new Sql.Tables { DataContext = null };
                         AddControlToMainWindow(Tables1);
                     }
 
@@ -1072,10 +1073,9 @@ public partial class MainWindow : INotifyPropertyChanged
                     var mem = (AzureDbMemoryDesktopVM)TreeViewDbExplorer.SelectedItems[0];
                     if (AzureDbMemory1.DataContext != mem)
                     {
-                        AzureDbMemory1.DataContext = mem;
-                        // The refresh handler is attached only when the panel switches to a
-                        // different memory VM.
-                        mem.AzureDb.DataRefreshed += AzureDbMemory1.HandleDbRefresh;
+                        // Binds the charts and attaches the refresh handler only when the panel
+                        // switches to a different memory VM.
+                        AzureDbMemory1.SetDataContext(mem);
                     }
 
                     // The current hour-baseline setting is reapplied on every visit, so a change
@@ -1103,7 +1103,7 @@ public partial class MainWindow : INotifyPropertyChanged
                     App.AddFeatureUse("AzureDbDeadlocks");
                     if (AzureDbDeadlocks1 == null)
                     {
-                        AzureDbDeadlocks1 = new Sql.Deadlocks();
+                        AzureDbDeadlocks1 = new Sql.Deadlocks { DataContext = null };
                         AddControlToMainWindow(AzureDbDeadlocks1);
                     }
 
