@@ -12,6 +12,7 @@ using Xunit;
 
 namespace quateRo.Tests
 {
+    [Collection("LogFolder")]
     public class CoreTests
     {
         [Fact]

@@ -23,6 +23,7 @@ namespace quateRo.Tests
     /// Direct-mode history: samples written through the models and LogManager, read back as the
     /// history view and reports read them.
     /// </summary>
+    [Collection("LogFolder")] // LogManager sets the static Helper.LogFolder that the log readers use
     public class HistoryTests
     {
         private static LogManager NewLog(List<Exception> errors, int planSeconds = 10)
