@@ -114,6 +114,9 @@ namespace priteZaCommon.Vm.Azure
         public ObservableCollection<IgSeriesDataPoint> CompilationsPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
         public ObservableCollection<IgSeriesDataPoint> RecompilationsPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
         public ObservableCollection<IgSeriesDataPoint> LogFlushWaitsPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
+        // The resource nearest its limit (CPU, data IO, log write, sessions, workers), in percent:
+        // at 100 the database is throttled on it.
+        public ObservableCollection<IgSeriesDataPoint> ThrottlingPcPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
         public ObservableCollection<IgSeriesDataPoint> LogTotalPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
         public ObservableCollection<IgSeriesDataPoint> LogUsedPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
         public ObservableCollection<IgSeriesDataPoint> IndexLookupsPoints { get; } = new ObservableCollection<IgSeriesDataPoint>();
@@ -392,6 +395,7 @@ namespace priteZaCommon.Vm.Azure
                 (CompilationsPoints, db.SQLCompilationsSec),
                 (RecompilationsPoints, db.SQLReCompilationsSec),
                 (LogFlushWaitsPoints, db.LogFlushWaitsSec),
+                (ThrottlingPcPoints, new[] { db.DbAvgCpuPc, db.DbAvgDataIoPc, db.DbAvgLogIoPc, db.DbMaxSessionsPc, db.DbMaxRequestsPc }.Max()),
                 (LogTotalPoints, db.LogFilesSizeMb),
                 (LogUsedPoints, db.LogFilesUsedSizeMb),
                 (IndexLookupsPoints, db.IndexLookups),

@@ -114,6 +114,18 @@ order by RunDate";
             return job;
         }
 
+        /// <summary>
+        /// The steps a running job has finished so far: the history step rows of that job since its
+        /// run started (history times are whole seconds).
+        /// </summary>
+        public List<AgentJobStepExecution> GetActiveJobSteps(ActiveAgentJob job)
+        {
+            return AgentJobStepExecutionList
+                .Where(s => s.JobId == job.JobId && s.RunDate > job.StartTime.AddSeconds(-1))
+                .OrderBy(s => s.StepId)
+                .ToList();
+        }
+
         public async Task GetJobSchedules()
         {
             try

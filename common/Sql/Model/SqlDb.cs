@@ -90,6 +90,8 @@ namespace priteZaCommon.Model.Sql
         public string MergePublished { get; set; }
         public string Distributor { get; set; }
         public string SyncWithBackup { get; set; }
+        /// <summary>The latest full backup's finish time in msdb, null when there is none.</summary>
+        public DateTime? LastFullBackup { get; set; }
         public string BrokerEnabled { get; set; }
         public string Encrypted { get; set; }
 
@@ -269,6 +271,9 @@ namespace priteZaCommon.Model.Sql
 
         private void ReadProperties(SqlServer server)
         {
+            lock (server.Backups)
+                LastFullBackup = server.Backups.Rows.Cast<DataRow>().Where(r => r["name"] as string == Name && !r.IsNull("finish_date"))
+                    .Select(r => (DateTime?)(DateTime)r["finish_date"]).Max();
             var row = server.DbProperties.Rows.Cast<DataRow>().FirstOrDefault(r => r["name"] as string == Name);
             if (row == null)
                 return;

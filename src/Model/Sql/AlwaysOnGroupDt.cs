@@ -12,6 +12,9 @@ namespace quateRo.Model.Sql
     {
         public List<AlwaysOnReplicaDt> Replicas { get; set; } = new List<AlwaysOnReplicaDt>();
         public List<AlwaysOnReplicaDt> LocalReplicasDt { get; set; } = new List<AlwaysOnReplicaDt>();
+
+        /// <summary>The group's databases as this server's replica sees them: the treemap's child nodes.</summary>
+        public List<AlwaysOnDatabaseDt> Databases => LocalReplicasDt.SelectMany(r => r.DatabasesDt).ToList();
         public AlwaysOnGroupDt(AlwaysOnGroup g)
         {
             GroupId = g.GroupId;

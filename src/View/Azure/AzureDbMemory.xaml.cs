@@ -111,6 +111,8 @@ namespace quateRo.View.Azure
             BindSeries(SeriesBufferRatio, db.BufferRatioPoints, XmXAxisHitRatios, "Y", "X");
             BindSeries(SeriesPlanRatio, db.PlanRatioPoints, null, "Y");
             BindSeries(SeriesMemGrantsGranted, db.WorkspaceGrantedPoints, XmXAxisMemGrants, "Y", "X");
+            // Requested is the pending grants, as its baseline (WorkspacePendingRAList) is.
+            BindSeries(SeriesMemGrantsRequested, db.GrantsPendingPoints, null, "Y");
             BindSeries(SeriesFreeListStalls, db.FreeListStallsPoints, XmXAxisFreeListStalls, "Y", "X");
             BindSeries(SeriesBufferPageLookups, db.BufferPageLookupsPoints, XmXAxisBufferActivity, "Y", "X");
             BindSeries(SeriesBufferLazyWrites, db.BufferLazyWritesPoints, null, "Y");
@@ -139,6 +141,8 @@ namespace quateRo.View.Azure
             BindSeries(SeriesPleAvg, vm.PleRAList);
             BindSeries(SeriesAvgGrantsOutstanding, vm.GrantsOutstandingRAList);
             BindSeries(SeriesAvgGrantsPending, vm.GrantsPendingRAList);
+            BindSeries(SeriesAvgFreeListStalls, vm.FreeListStallsRAList);
+            BindSeries(SeriesAvgAvgGrantWaitMs, vm.AvgGrantWaitMsRAList);
         }
 
         /// <summary>

@@ -717,13 +717,24 @@ namespace quateRo.View.Sql
         private void DgJobHistorySteps_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             App.GridCopyType = GridClipboardCopyType.SelectedCells;
-            UpdateJobDetails();
+            UpdateActiveStepDetails();
         }
 
         private void DgJobHistorySteps_KeyUp(object sender, KeyEventArgs e)
         {
             App.GridCopyType = GridClipboardCopyType.SelectedCells;
-            UpdateJobDetails();
+            UpdateActiveStepDetails();
+        }
+
+        /// <summary>These handlers serve the active job's steps grid, so its boxes show the step.</summary>
+        private void UpdateActiveStepDetails()
+        {
+            if (DgJobActiveSteps.ActiveItem is AgentJobStepExecution step)
+            {
+                ActiveStepCommandTextBox.Text = step.Command;
+                ActiveStepMessageTextBox.Text = step.Message;
+                ActiveSubSystemTitle.Text = step.SubSystem;
+            }
         }
 
         private void RefreshHistoryButton_Click(object sender, RoutedEventArgs e)
@@ -1192,7 +1203,7 @@ namespace quateRo.View.Sql
                 DgJobActive.ActiveItem = vm.SqlServer.ActiveJobs[0];
                 vm.SelectedActiveJob = DgJobActive.ActiveItem as ActiveAgentJob;
                 DgJobActive.Rows[0].IsSelected = true;
-                this.ActiveStepCommandTextBox.Text = vm.SelectedActiveJob.Command;
+                this.BindActiveJob(vm.SelectedActiveJob);
             }
 
         }
@@ -1220,6 +1231,8 @@ namespace quateRo.View.Sql
         {
             ActiveStepCommandTextBox.Text = job.Command;
             ActiveSubSystemTitle.Text = job.SubSystem;
+            // The steps the run has finished, from the job history the view model loads.
+            DgJobActiveSteps.ItemsSource = ((AgentVM)DataContext).Agent.GetActiveJobSteps(job);
 
         }
 

@@ -113,6 +113,7 @@ namespace quateRo.View.Sql
             DataGridDatabases.ItemsSource = null;
             DataGridGroups.ItemsSource = null;
             DataGridReplicas.ItemsSource = null;
+            DataGridGroupDatabases.ItemsSource = null;
             DataContext = null;
         }
 
@@ -157,6 +158,7 @@ namespace quateRo.View.Sql
                 // collection instance is assigned on every refresh.
                 AoGroupsTreemap.ItemsSource = null;
                 AoGroupsTreemap.ItemsSource = VM.AlwaysOnGroupsCollection;
+                DataGridGroupDatabases.ItemsSource = VM.AlwaysOnGroupsCollection.SelectMany(g => g.Databases).ToList();
                 var root = AoGroupsTreemap.RootNode;
 
                 if (VM.SqlServer.ListAlwaysOnGroups.Count > 0)

@@ -36,6 +36,8 @@ namespace quateRo.ViewModel.Azure
         public LinkedList<KeyValuePair<System.DateTime, double>> BufferTotalRAList { get; set; } = new LinkedList<KeyValuePair<System.DateTime, double>>();
         public LinkedList<KeyValuePair<System.DateTime, double>> BufferFreeRAList { get; set; } = new LinkedList<KeyValuePair<System.DateTime, double>>();
         public LinkedList<KeyValuePair<System.DateTime, double>> PleRAList { get; set; } = new LinkedList<KeyValuePair<System.DateTime, double>>();
+        public LinkedList<KeyValuePair<System.DateTime, double>> AvgGrantWaitMsRAList { get; set; } = new LinkedList<KeyValuePair<System.DateTime, double>>();
+        public LinkedList<KeyValuePair<System.DateTime, double>> FreeListStallsRAList { get; set; } = new LinkedList<KeyValuePair<System.DateTime, double>>();
 
 
         public bool DisplayAverages
@@ -154,6 +156,8 @@ namespace quateRo.ViewModel.Azure
                 BufferTotalRAList.Clear();
                 BufferFreeRAList.Clear();
                 PleRAList.Clear();
+                AvgGrantWaitMsRAList.Clear();
+                FreeListStallsRAList.Clear();
 
                 foreach (var kv in AzureDb.ListCpu)
                 {
@@ -176,6 +180,8 @@ namespace quateRo.ViewModel.Azure
                     BufferTotalRAList.AddLast(new KeyValuePair<System.DateTime, double>(kv.Key, AzureDbVM.RACountersDic["InstanceTotalMb"].Avg));
                     BufferFreeRAList.AddLast(new KeyValuePair<System.DateTime, double>(kv.Key, AzureDbVM.RACountersDic["BufferFreeMb"].Avg));
                     PleRAList.AddLast(new KeyValuePair<System.DateTime, double>(kv.Key, AzureDbVM.RACountersDic["BufferPle"].Avg));
+                    AvgGrantWaitMsRAList.AddLast(new KeyValuePair<System.DateTime, double>(kv.Key, AzureDbVM.RACountersDic["AvgGrantWaitMs"].Avg));
+                    FreeListStallsRAList.AddLast(new KeyValuePair<System.DateTime, double>(kv.Key, AzureDbVM.RACountersDic["FreeListStalls"].Avg));
                 }
             }
         }

@@ -39,8 +39,9 @@ namespace quateRo.ViewModel.Azure
         }
 
 		/// <summary>
-		/// A leaf under each database node. The server node holds the database nodes already, so
-		/// this one loads none of its own: they would refresh the same models a second time.
+		/// One leaf under the server node, beside its databases. The server node holds the database
+		/// nodes already, so this one loads none of its own: they would refresh the same models a
+		/// second time.
 		/// </summary>
 		public AzureDbSummaryVM(DesktopAzureServerVM azureServerVM) : base(null, false)
 		{

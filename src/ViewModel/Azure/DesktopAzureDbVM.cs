@@ -623,6 +623,8 @@ namespace quateRo.ViewModel.Azure
             RACountersDic.Add("GrantsOutstanding", new RollingAverage());
             RACountersDic.Add("GrantsPending", new RollingAverage());
             RACountersDic.Add("WorkspaceGranted", new RollingAverage());
+            RACountersDic.Add("AvgGrantWaitMs", new RollingAverage());
+            RACountersDic.Add("FreeListStalls", new RollingAverage());
 
             RACountersDic.Add("BufferPagePhysicalReadsSec", new RollingAverage());
             RACountersDic.Add("BufferPagePhysicalWritesSec", new RollingAverage());
@@ -981,6 +983,8 @@ namespace quateRo.ViewModel.Azure
             RACountersDic["GrantsOutstanding"].Add(AzureDb.MemoryGrantsOutstanding);
             RACountersDic["GrantsPending"].Add(AzureDb.MemoryGrantsPending);
             RACountersDic["WorkspaceGranted"].Add(AzureDb.GrantedWorkspaceMemoryMb);
+            RACountersDic["AvgGrantWaitMs"].Add(AzureDb.AvgMemoryGrantWaitMs);
+            RACountersDic["FreeListStalls"].Add(AzureDb.FreeListStallsSec);
 
             RACountersDic["BufferPagePhysicalReadsSec"].Add(AzureDb.BufferPagePhysicalReadsSec);
             RACountersDic["BufferPagePhysicalWritesSec"].Add(AzureDb.BufferPagePhysicalWritesSec);
@@ -1287,7 +1291,6 @@ namespace quateRo.ViewModel.Azure
                     this.Children.Add(AzureDbHealthCheckVM);
                 }
 
-                this.Children.Add(new AzureDbSummaryVM(_parentDesktopAzureServerVm));
                 this.Children.Add(AzureDbAlertsVM);
 
                 

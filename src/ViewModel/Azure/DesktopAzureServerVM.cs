@@ -36,6 +36,7 @@ namespace quateRo.ViewModel.Azure {
         protected bool _isPopulatingChildren;
 
         public AzureElasticPoolSummaryVM PoolsVm;
+        public AzureDbSummaryVM DbSummaryVm;
         private string _userName;
         private string _passWord;
         private int _alertsCount;
@@ -718,6 +719,11 @@ namespace quateRo.ViewModel.Azure {
                             PoolsVm = new AzureElasticPoolSummaryVM(this);
                         }
 
+                        if (DbSummaryVm == null)
+                        {
+                            DbSummaryVm = new AzureDbSummaryVM(this);
+                        }
+
                         #endregion Azure
 
                         try
@@ -831,13 +837,18 @@ namespace quateRo.ViewModel.Azure {
                         }
 
                         #region Azure
-                        // AddNewChildDb reorders through OrderChildren, which takes PoolsVm out,
-                        // so it is added back here, after the sorted database nodes; the check
-                        // keeps it from appearing twice.
+                        // AddNewChildDb reorders through OrderChildren, which takes PoolsVm and
+                        // DbSummaryVm out, so they are added back here, after the sorted database
+                        // nodes; the checks keep them from appearing twice.
                         if (!Children.Contains(PoolsVm))
                         {
                             // sometimes we might get another load while already populating due to device change message etc
                             Children.Add(PoolsVm);
+                        }
+
+                        if (!Children.Contains(DbSummaryVm))
+                        {
+                            Children.Add(DbSummaryVm);
                         }
 
                         #endregion Azure

@@ -95,6 +95,7 @@ namespace quateRo.ViewModel.Sql
         private string _mergePublished;
         private string _distributor;
         private string _syncWithBackup;
+        private string _lastFullBackup;
         private string _brokerEnabled;
         private string _encrypted;
         private string _logFilesSizeMb;
@@ -273,6 +274,7 @@ namespace quateRo.ViewModel.Sql
                 MergePublished = SqlDb.MergePublished;
                 Distributor = SqlDb.Distributor;
                 SyncWithBackup = SqlDb.SyncWithBackup;
+                LastFullBackup = SqlDb.LastFullBackup?.ToString();
                 BrokerEnabled = SqlDb.BrokerEnabled;
                 Encrypted = SqlDb.Encrypted;
 
@@ -766,6 +768,17 @@ namespace quateRo.ViewModel.Sql
                 if (_syncWithBackup == value) return;
                 _syncWithBackup = value;
                 OnPropertyChanged("SyncWithBackup");
+            }
+        }
+
+        public string LastFullBackup
+        {
+            get => _lastFullBackup;
+            set
+            {
+                if (_lastFullBackup == value) return;
+                _lastFullBackup = value;
+                OnPropertyChanged("LastFullBackup");
             }
         }
 
