@@ -486,6 +486,16 @@ namespace quateRo.ViewModel.Azure {
                     {
                         PoolsVm.RefreshPools();
                     }
+
+                    // AddNewChildDb's reorder took the pools and summary nodes out: put them back.
+                    if (PoolsVm != null && !Children.Contains(PoolsVm))
+                    {
+                        Children.Add(PoolsVm);
+                    }
+                    if (DbSummaryVm != null && !Children.Contains(DbSummaryVm))
+                    {
+                        Children.Add(DbSummaryVm);
+                    }
                 }
 
                 RefreshDbMetaData();
