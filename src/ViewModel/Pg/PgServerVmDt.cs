@@ -21,12 +21,15 @@ namespace quateRo.ViewModel.Pg
     public class PgServerVmDt : PgServerVm, IControllableServerObjectVm, IHistoryLogger
     {
         private static readonly Logger logger = NLog.LogManager.GetCurrentClassLogger();
-        private const int DataPoints = 120;
+        public const int DataPoints = 120;
         private readonly RollingAverage _avgAll = new RollingAverage();
         private readonly RollingAverage _avgActive = new RollingAverage();
         private readonly RollingAverage _avgBlocked = new RollingAverage();
         private readonly RollingAverage _avgBlocking = new RollingAverage();
         private string _serverStatus = "";
+        private readonly priteZaCommon.LogManager _logManager = new priteZaCommon.LogManager(App.LogFolder,
+            priteZaCommon.Helper.GetTemplateFilePath("logtemplate.db"), Properties.Settings.Default.TotalLogsMaxSizeMb,
+            Properties.Settings.Default.IndividualLogMaxSizeMb, Properties.Settings.Default.LogExePlanThresholdSeconds, App.AITelemetry);
         private bool _displayBusyIndicator;
 
         public PgServerVmDt(string name, string username, string password, string osUsername, string osPassword,
@@ -127,8 +130,6 @@ namespace quateRo.ViewModel.Pg
             Children.Add(QueryAnalVmDt);
             Children.Add(new PgServerIoVmDt(this, false));
             Children.Add(new PgServerDrivesVmDt(this, false));
-            Children.Add(new PgServerCpuVmDt(this, false));
-            Children.Add(new PgServerMemoryVmDt(this, false));
             Children.Add(LogVmDt);
             Children.Add(DeadlocksVm);
             Children.Add(new PgServerSettingsVmDt(this, false));
@@ -231,6 +232,8 @@ namespace quateRo.ViewModel.Pg
                 }
 
                 SetUiRunning();
+                if (!App.IsConnectedToPriteZaService && WriteToLog)
+                    _logManager.WritePgServerLogDb(ServerModel);
                 var m = ServerModel.Metrics;
                 var now = DateTime.Now;
                 priteZaCommon.Helper.AddValueToList(ReadsSec, m.ReadsSec, now);

@@ -74,40 +74,40 @@ namespace quateRo.ViewModel.Sql
         private DateTime _createdTime = DateTime.Now;
         private bool _isCreatedAsServerMode;
         private bool _isLoadingChildren;
-        public LinkedList<KeyValuePair<DateTime, double>> CpuMsRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> TotalReadsRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> TotalWritesRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> BufferRatioRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> PlanRatioRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> TransactionsSecRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> SessionsTotalRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> SessionsActiveRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> SessionsBlockingRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> SessionsBlockedRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> BufferLazyWritesRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> BufferPageLookupsRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> BufferReadaheadPagesRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> PacketErrorsRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> PacketsReceivedRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> PacketsSentRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> IndexLookupsRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> IndexScansRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> IndexSeeksRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> IndexUpdatesRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> BatchRequestsRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> ReCompilationsRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> CompilationsRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> BulkCopyThroughputRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> BackupRestoreThroughputRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> ShrinkDataMovementMBytesRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> DeadLocksRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> OsAvailableMbRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> PhysicalMemoryInUseMbRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> TempDbLogTotalRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> TempDbLogUsedRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> BufferTotalMbRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> BufferPagePhysicalReadsSecRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
-        public LinkedList<KeyValuePair<DateTime, double>> BufferPagePhysicalWritesSecRAList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
+        public LinkedList<IgSeriesDataPoint> CpuMsRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> TotalReadsRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> TotalWritesRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> BufferRatioRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> PlanRatioRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> TransactionsSecRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> SessionsTotalRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> SessionsActiveRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> SessionsBlockingRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> SessionsBlockedRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> BufferLazyWritesRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> BufferPageLookupsRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> BufferReadaheadPagesRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> PacketErrorsRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> PacketsReceivedRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> PacketsSentRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> IndexLookupsRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> IndexScansRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> IndexSeeksRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> IndexUpdatesRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> BatchRequestsRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> ReCompilationsRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> CompilationsRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> BulkCopyThroughputRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> BackupRestoreThroughputRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> ShrinkDataMovementMBytesRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> DeadLocksRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> OsAvailableMbRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> PhysicalMemoryInUseMbRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> TempDbLogTotalRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> TempDbLogUsedRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> BufferTotalMbRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> BufferPagePhysicalReadsSecRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
+        public LinkedList<IgSeriesDataPoint> BufferPagePhysicalWritesSecRAList { get; set; } = new LinkedList<IgSeriesDataPoint>();
 
 
         public LinkedList<KeyValuePair<DateTime, double>> CommunitySessionsList { get; set; } = new LinkedList<KeyValuePair<DateTime, double>>();
@@ -1189,6 +1189,10 @@ namespace quateRo.ViewModel.Sql
                 base.ModelDataRefreshed(sender, e);
             else
                 OnDataRefreshed(new EventArgs());
+
+            // In direct mode each sample of a server chosen for logging goes to the history log.
+            if (!App.IsConnectedToPriteZaService && WriteToLog && ServerModel.IsConnected)
+                _ = LogManager.WriteSqlServerLogDb(ServerModel);
             
             // While in service mode and connected, each refresh re-sends the query wait request,
             // the full-text request and the metrics flag for each selected database. Each call
@@ -1447,40 +1451,40 @@ namespace quateRo.ViewModel.Sql
                     // exist in it, or a KeyNotFoundException ends the refresh before
                     // base.OnDataRefreshed runs. Adding a list here means adding its key to the
                     // counters as well.
-                    CpuMsRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["TotalCpuMs"].Avg));
-                    TotalReadsRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["TotalReads"].Avg));
-                    TotalWritesRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["TotalWrites"].Avg));
-                    TransactionsSecRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["TransactionsSec"].Avg));
-                    SessionsTotalRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["SessionsTotal"].Avg));
-                    SessionsActiveRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["SessionsActive"].Avg));
-                    SessionsBlockingRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["SessionsBlocking"].Avg));
-                    SessionsBlockedRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["SessionsBlocked"].Avg));
-                    BufferLazyWritesRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["BufferLazyWrites"].Avg));
-                    BufferPageLookupsRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["BufferPageLookups"].Avg));
-                    BufferReadaheadPagesRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["BufferReadaheadPages"].Avg));
-                    PacketErrorsRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["PacketErrors"].Avg));
-                    PacketsReceivedRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["PacketsReceived"].Avg));
-                    PacketsSentRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["PacketsSent"].Avg));
-                    IndexLookupsRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["IndexLookups"].Avg));
-                    IndexScansRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["IndexScans"].Avg));
-                    IndexSeeksRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["IndexSeeks"].Avg));
-                    IndexUpdatesRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["IndexUpdates"].Avg));
-                    BatchRequestsRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["BatchRequests"].Avg));
-                    ReCompilationsRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["ReCompilations"].Avg));
-                    CompilationsRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["Compilations"].Avg));
-                    BulkCopyThroughputRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["BulkCopyThroughput"].Avg));
-                    BackupRestoreThroughputRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["BackupRestoreThroughput"].Avg));
-                    ShrinkDataMovementMBytesRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["ShrinkDataMovementMBytes"].Avg));
-                    DeadLocksRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["DeadLocks"].Avg));
-                    OsAvailableMbRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["OsAvailableMb"].Avg));
-                    PhysicalMemoryInUseMbRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["PhysicalMemoryInUseMb"].Avg));
-                    BufferRatioRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["BufferRatio"].Avg));
-                    PlanRatioRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["PlanRatio"].Avg));
-                    TempDbLogTotalRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["TempDbLogTotal"].Avg));
-                    TempDbLogUsedRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["TempDbLogUsed"].Avg));
-                    BufferTotalMbRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["BufferTotalMb"].Avg));
-                    BufferPagePhysicalReadsSecRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["BufferPagePhysicalReadsSec"].Avg));
-                    BufferPagePhysicalWritesSecRAList.AddLast(new KeyValuePair<DateTime, double>(datum.Key, RACountersDic["BufferPagePhysicalWritesSec"].Avg));
+                    CpuMsRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["TotalCpuMs"].Avg });
+                    TotalReadsRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["TotalReads"].Avg });
+                    TotalWritesRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["TotalWrites"].Avg });
+                    TransactionsSecRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["TransactionsSec"].Avg });
+                    SessionsTotalRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["SessionsTotal"].Avg });
+                    SessionsActiveRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["SessionsActive"].Avg });
+                    SessionsBlockingRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["SessionsBlocking"].Avg });
+                    SessionsBlockedRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["SessionsBlocked"].Avg });
+                    BufferLazyWritesRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["BufferLazyWrites"].Avg });
+                    BufferPageLookupsRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["BufferPageLookups"].Avg });
+                    BufferReadaheadPagesRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["BufferReadaheadPages"].Avg });
+                    PacketErrorsRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["PacketErrors"].Avg });
+                    PacketsReceivedRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["PacketsReceived"].Avg });
+                    PacketsSentRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["PacketsSent"].Avg });
+                    IndexLookupsRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["IndexLookups"].Avg });
+                    IndexScansRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["IndexScans"].Avg });
+                    IndexSeeksRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["IndexSeeks"].Avg });
+                    IndexUpdatesRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["IndexUpdates"].Avg });
+                    BatchRequestsRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["BatchRequests"].Avg });
+                    ReCompilationsRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["ReCompilations"].Avg });
+                    CompilationsRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["Compilations"].Avg });
+                    BulkCopyThroughputRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["BulkCopyThroughput"].Avg });
+                    BackupRestoreThroughputRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["BackupRestoreThroughput"].Avg });
+                    ShrinkDataMovementMBytesRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["ShrinkDataMovementMBytes"].Avg });
+                    DeadLocksRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["DeadLocks"].Avg });
+                    OsAvailableMbRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["OsAvailableMb"].Avg });
+                    PhysicalMemoryInUseMbRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["PhysicalMemoryInUseMb"].Avg });
+                    BufferRatioRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["BufferRatio"].Avg });
+                    PlanRatioRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["PlanRatio"].Avg });
+                    TempDbLogTotalRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["TempDbLogTotal"].Avg });
+                    TempDbLogUsedRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["TempDbLogUsed"].Avg });
+                    BufferTotalMbRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["BufferTotalMb"].Avg });
+                    BufferPagePhysicalReadsSecRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["BufferPagePhysicalReadsSec"].Avg });
+                    BufferPagePhysicalWritesSecRAList.AddLast(new IgSeriesDataPoint { X = datum.Key, Y = RACountersDic["BufferPagePhysicalWritesSec"].Avg });
 
 
 
