@@ -574,7 +574,7 @@ namespace quateRo.View
                         lineSeriesTotalDurationMs.MouseLeftButtonDown += PlanSeries_MouseLeftButtonDown;
                         lineSeriesTotalDurationMs.Cursor = Cursors.Hand;
 
-                        var itemTemplate = ChartBuckets.Resources[0] as DataTemplate;
+                        var itemTemplate = ChartBuckets.Resources["PlanToolTipTemplate"] as DataTemplate;
                         if (itemTemplate != null)
                         {
                             var tooltip = new ToolTip();

@@ -381,8 +381,7 @@ public partial class SqlDbQueryStore : UserControl, IExcelExportable
                     series.Legend = BucketsLegend;
                     series.MouseLeftButtonDown += PlanSeries_MouseLeftButtonDown;
                     series.Cursor = Cursors.Hand;
-                    // Index 0 is PlanToolTipTemplate, the only resource declared on the chart.
-                    if (ChartBuckets.Resources[0] is DataTemplate template)
+                    if (ChartBuckets.Resources["PlanToolTipTemplate"] is DataTemplate template)
                     {
                         var tip = new ToolTip();
                         tip.ContentTemplate = template;
