@@ -118,5 +118,17 @@ namespace quateRo.Tests
             server.SqlErrorManager.Add("DBHOST", new TimeoutException("timeout"));
             Assert.Equal(4, server.SqlErrorManager.LoggedSqlErrors.Single().Count);
         }
+
+        [Fact]
+        public void IoPageDriveNodesKeepTheServiceDriveCounters()
+        {
+            var snapshot = Snapshot();
+            snapshot.PhysicalDriveCounters = new List<DriveCounters> { new DriveCounters { DriveName = "0 C:", DiskReadsSec = 7 } };
+            snapshot.LogicalDriveCounters = new List<DriveCounters> { new DriveCounters { DriveName = "C:", PcFreeSpace = 40 } };
+            var server = Server(s => { }, snapshot, Snapshot());
+
+            Assert.Equal(7, server.PhysicalDriveCounters.Single(d => d.DriveName == "0 C:").DiskReadsSec);
+            Assert.Equal(40, server.LogicalDriveCounters.Single().PcFreeSpace);
+        }
     }
 }

@@ -314,6 +314,10 @@ public partial class MainWindow : INotifyPropertyChanged
                 case nameof(DrivesVM):
                     await ShowServerDrives();
                     break;
+                case nameof(SqlServerLogicalDriveVM):
+                case nameof(SqlServerPhysicalDriveVM):
+                    ShowDrive((TreeViewItemVM)selectedItem);
+                    break;
                 case nameof(SqlLoginPermissionsVM):
                     App.AddFeatureUse(nameof(SqlLoginPermissionsVM));
                     if (SqlLoginPermissions1 == null)

@@ -133,6 +133,7 @@ namespace quateRo.View
         private Sql.IndexSchedules IndexSchedules1;
         private Sql.IndexTasksLive IndexTasksLive1;
         private Sql.IndexTreeDetails IndexTreeDetails1;
+        private Sql.LogicalDrive LogicalDrive1;
         private MetricsHub MetricsHub1;
         private HostDrives HostDrives1;
         private MySql.MySqlActivity MySqlActivity1;
@@ -146,6 +147,7 @@ namespace quateRo.View
         private MySql.MySqlServerMemory MySqlServerMemory1;
         private PerfTuningDash PerfTuningDash1;
         private Sql.Permissions Permissions1;
+        private Sql.PhysicalDrive PhysicalDrive1;
         private Pg.PgActivity PgActivity1;
         private Pg.PgDb PgDb1;
         private Pg.PgDbSummary PgDbSummary1;
@@ -499,6 +501,13 @@ namespace quateRo.View
                 AddControlToMainWindow(SqlServerIO1);
             }
 
+            // The drive nodes under this page come from the host's drive counters.
+            vm.SqlServerVM.ServerModel.IncludeDriveCounters = true;
+            if (App.IsConnectedToPriteZaService)
+            {
+                App.PriteZaServerProxy.Service.SetFlagIncludeDriveCounters(vm.SqlServerVM.ServerModel.Name, true);
+            }
+
             if (SqlServerIO1.DataContext != vm)
             {
                 SqlServerIO1.DataContext = vm;
@@ -511,6 +520,40 @@ namespace quateRo.View
             HideDashboards(SqlServerIO1);
             await SqlServerIO1.BindControls();
             SqlServerIO1.LoadUi();
+        }
+
+        /// <summary>
+        /// Shows a drive node of a server's I/O page, redrawn on each refresh of that server.
+        /// </summary>
+        private void ShowDrive(TreeViewItemVM vm)
+        {
+            App.AddFeatureUse("ServerDrive");
+            var model = EnvVm.ServerVmsMasterList.OfType<SqlServerVMDt>().First(s => s.SqlIoVm?.Children.Contains(vm) == true).ServerModel;
+            if (vm is SqlServerLogicalDriveVM)
+            {
+                if (LogicalDrive1 == null)
+                {
+                    LogicalDrive1 = new Sql.LogicalDrive();
+                    AddControlToMainWindow(LogicalDrive1);
+                }
+
+                model.DataRefreshed -= LogicalDrive1.HandleSqlServerRefresh;
+                model.DataRefreshed += LogicalDrive1.HandleSqlServerRefresh;
+                LogicalDrive1.DataContext = vm;
+                HideDashboards(LogicalDrive1);
+                return;
+            }
+
+            if (PhysicalDrive1 == null)
+            {
+                PhysicalDrive1 = new Sql.PhysicalDrive();
+                AddControlToMainWindow(PhysicalDrive1);
+            }
+
+            model.DataRefreshed -= PhysicalDrive1.HandleSqlServerRefresh;
+            model.DataRefreshed += PhysicalDrive1.HandleSqlServerRefresh;
+            PhysicalDrive1.DataContext = vm;
+            HideDashboards(PhysicalDrive1);
         }
 
         private async Task ShowServerDrives()

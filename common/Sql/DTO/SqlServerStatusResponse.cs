@@ -60,6 +60,7 @@ namespace priteZaCommon.DTO
         [DataMember] public List<BackupRow> Backups { get; set; }
         [DataMember] public List<DbPermRow> DbPerms { get; set; }
         [DataMember] public List<DriveCounters> LogicalDriveCounters { get; set; }
+        [DataMember] public List<DriveCounters> PhysicalDriveCounters { get; set; }
         [DataMember] public List<CpuCoreCounterInfo> Cores { get; set; }
         [DataMember] public List<SchedulerRow> Schedulers { get; set; }
         [DataMember] public List<TraceRow> Traces { get; set; }

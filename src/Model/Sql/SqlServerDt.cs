@@ -803,6 +803,10 @@ namespace quateRo.Model.Sql
                         {
                             LogicalDriveCounters = response.LogicalDriveCounters;
                         }
+                        if (response.PhysicalDriveCounters?.Count > 0)
+                        {
+                            PhysicalDriveCounters = response.PhysicalDriveCounters;
+                        }
 
                         CpuCores = response.Cores;
                         if (response.LoggedSqlErrors != null && response.LoggedSqlErrors.Count > 0)

@@ -116,33 +116,75 @@ namespace quateRo.ViewModel.Sql
 
         public override void Dispose()
         {
+            RemoveDrives();
+            this.SqlServerVM = null;
+        }
+
+        /// <summary>
+        /// Disposes the drive nodes and takes them out of Children, where they are the only nodes.
+        /// </summary>
+        private void RemoveDrives()
+        {
             // Null entries are skipped.
             foreach (SqlServerPhysicalDriveVM d in PhysicalDriveVMs)
             {
-                if (d != null) { d.Dispose(); }
+                if (d != null) { SqlServerVM.DataRefreshed -= d.UpdateCollectionsFomService; d.Dispose(); }
             }
 
             while (PhysicalDriveVMs.Count > 0)
             {
                 var tvi = Children[0];
                 Children.Remove(tvi);
+                PhysicalDriveVMs.RemoveAt(0);
                 tvi = null;
             }
 
             foreach (SqlServerLogicalDriveVM d in LogicalDriveVMs)
             {
                 if (d != null)
+                {
+                    SqlServerVM.DataRefreshed -= d.UpdateCollectionsFomService;
                     d.Dispose();
+                }
             }
 
             while (LogicalDriveVMs.Count > 0)
             {
                 TreeViewItemVM tvi = Children[0];
                 Children.Remove(tvi);
+                LogicalDriveVMs.RemoveAt(0);
                 tvi = null;
             }
+        }
 
-            this.SqlServerVM = null;
+        /// <summary>
+        /// Keeps one child node per host drive, physical drives first, from the drive counters the
+        /// server model holds: perfmon's when direct, the service's when connected. The nodes are
+        /// rebuilt when the number of drives changes; in service mode each then updates itself on
+        /// every refresh of the server.
+        /// </summary>
+        private void SyncDrives()
+        {
+            var physical = SqlServerVM.ServerModel.PhysicalDriveCounters.Where(x => !x.DriveName.Contains("Total")).ToList();
+            var logical = SqlServerVM.ServerModel.LogicalDriveCounters.Where(x => !x.DriveName.Contains("Total")).ToList();
+            if (physical.Count == PhysicalDriveVMs.Count && logical.Count == LogicalDriveVMs.Count)
+                return;
+
+            RemoveDrives();
+            Children.Clear();
+            bool service = App.IsConnectedToPriteZaService;
+            foreach (var d in physical)
+                PhysicalDriveVMs.Add(service ? new SqlServerPhysicalDriveVM(this, d.DriveName) : new SqlServerPhysicalDriveVM((PhysicalDriveCounterInfo)d));
+            foreach (var d in logical)
+                LogicalDriveVMs.Add(service ? new SqlServerLogicalDriveVM(SqlServerVM.SqlDrivesVm, d.DriveName) : new SqlServerLogicalDriveVM((LogicalDriveCounterInfo)d));
+            if (service)
+            {
+                PhysicalDriveVMs.ForEach(d => SqlServerVM.DataRefreshed += d.UpdateCollectionsFomService);
+                LogicalDriveVMs.ForEach(d => SqlServerVM.DataRefreshed += d.UpdateCollectionsFomService);
+            }
+
+            Children.AddRange(PhysicalDriveVMs);
+            Children.AddRange(LogicalDriveVMs);
         }
 
         public void ReSetDriveGroupButton()
@@ -186,6 +228,8 @@ namespace quateRo.ViewModel.Sql
 
                 FileTreeNodes.Add(file);
             }
+
+            SyncDrives();
         }
 
         private void PopulateSqlQueries()
