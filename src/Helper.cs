@@ -153,7 +153,7 @@ namespace quateRo
                 }
                 if (tvi is MySqlServerVmDt msql)
                 {
-                    if ($"{msql.Name} ({InstanceType.MySql})" == serverName)
+                    if ($"{msql.Name} ({msql.InstanceType})" == serverName)
                     {
                         return msql;
                     }

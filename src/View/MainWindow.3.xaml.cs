@@ -154,6 +154,7 @@ namespace quateRo.View
 
         private async void TextBlock_Live_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
+            await ShowLiveServers();
         }
 
         private void TextBlock_History_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)

@@ -152,8 +152,9 @@ namespace quateRo.View
         }
 
         #region droppable server group header
-        private void MenuItem_ServerGroupHeader_Refresh_Click(object sender, RoutedEventArgs e)
+        private async void MenuItem_ServerGroupHeader_Refresh_Click(object sender, RoutedEventArgs e)
         {
+            await App.RefreshTreeViewServerGroups();
         }
 
         #endregion
@@ -184,8 +185,9 @@ namespace quateRo.View
             ctl.ShowDialog();
         }
 
-        private void MenuItem_ServerGroup_Refresh_Click(object sender, RoutedEventArgs e)
+        private async void MenuItem_ServerGroup_Refresh_Click(object sender, RoutedEventArgs e)
         {
+            await App.RefreshTreeViewServerGroups();
         }
 
         private void MenuItem_ServerGroup_Delete_Click(object sender, RoutedEventArgs e)
@@ -476,11 +478,12 @@ namespace quateRo.View
         #region postgres
         private void PgServerVMNode_PreviewMouseMove(object sender, System.Windows.Input.MouseEventArgs e)
         {
+            DraggableServerPreviewMouseMove(sender, e);
         }
 
         private void PgServerVMNode_PreviewMouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            
+            _mouseStartPoint = e.GetPosition(null);
         }
 
         private void PgServerPermissions_Executed(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)

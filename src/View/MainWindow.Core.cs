@@ -450,6 +450,13 @@ namespace quateRo.View
                 AddControlToMainWindow(SqlServerCpu1);
             }
 
+            // The Cores chart comes from the host's processor counters.
+            vm.SqlServerVM.ServerModel.IncludeDriveCounters = true;
+            if (App.IsConnectedToPriteZaService)
+            {
+                App.PriteZaServerProxy.Service.SetFlagIncludeDriveCounters(vm.SqlServerVM.ServerModel.Name, true);
+            }
+
             if (SqlServerCpu1.DataContext != vm)
             {
                 SqlServerCpu1.DataContext = vm;

@@ -402,8 +402,7 @@ namespace quateRo.View
                 Debug.WriteLine("MW AddMariaDbServer() " + server.Attribute("Name").Value);
 
                 var serverName = server.Attribute("Name").Value;
-                // This MariaDB entry is checked against vms of InstanceType.MySql.
-                if (EnvVm.ServerVmsMasterList.OfType<IControllableServerObjectVm>().ToList().FirstOrDefault(x => x.Name == serverName.ToUpper() && x.InstanceType == InstanceType.MySql) != null) return;
+                if (EnvVm.ServerVmsMasterList.OfType<IControllableServerObjectVm>().ToList().FirstOrDefault(x => x.Name == serverName.ToUpper() && x.InstanceType == InstanceType.MariaDb) != null) return;
 
                 var refreshInterval = int.Parse(server.Attribute("RefreshInterval").Value);
                 if (refreshInterval < 2)

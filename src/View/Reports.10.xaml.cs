@@ -383,7 +383,7 @@ namespace quateRo.View
                             await RunPerformanceSnapshotReport();
 
                         }
-                        else if (instanceTypeFilter == InstanceType.MySql)
+                        else if (instanceTypeFilter == InstanceType.MySql || instanceTypeFilter == InstanceType.MariaDb)
                         {
                             await RunMySqlPerformanceSnapshotReport();
                         }
@@ -398,7 +398,7 @@ namespace quateRo.View
                             await RunSlowSqlReport();
 
                         }
-                        else if (instanceTypeFilter == InstanceType.MySql)
+                        else if (instanceTypeFilter == InstanceType.MySql || instanceTypeFilter == InstanceType.MariaDb)
                         {
                             await RunSlowMySqlReport();
                         }
@@ -413,7 +413,7 @@ namespace quateRo.View
                             await RunHealthcheckReport();
 
                         }
-                        else if (instanceTypeFilter == InstanceType.MySql)
+                        else if (instanceTypeFilter == InstanceType.MySql || instanceTypeFilter == InstanceType.MariaDb)
                         {
                             await RunMySqlHealthcheckReport();
                         }

@@ -434,7 +434,7 @@ namespace quateRo.ViewModel
                     SqlHistoryData = (SqlHistory)data;
                     HistoryData = SqlHistoryData;
                 }
-                else if (instanceType == InstanceType.MySql)
+                else if (instanceType == InstanceType.MySql || instanceType == InstanceType.MariaDb)
                 {
                     var data = await LogManager.GetSqlHistory(instanceName, instanceType, requiredDates, startTime,
                         endTime,
@@ -558,7 +558,7 @@ namespace quateRo.ViewModel
                     SqlHistoryData = (SqlHistory)data;
                     HistoryData = SqlHistoryData;
                 }
-                else if (instanceType == InstanceType.MySql)
+                else if (instanceType == InstanceType.MySql || instanceType == InstanceType.MariaDb)
                 {
                     var data = await App.PriteZaServerProxy.Service.RequestHistoryData(instanceName, instanceType,
                         requiredDates,

@@ -2,10 +2,15 @@
 // ShowCustomBalloon shows a control in a popup at the bottom right of the work area and raises
 // BalloonShowing on it; the balloon finds its icon through ParentTaskbarIcon. On timeout or
 // CloseBalloon, BalloonClosing is raised on the balloon; if no handler marks it handled the popup
-// closes at once, otherwise the balloon closes its popup itself.
+// closes at once, otherwise the balloon closes its popup itself. While visible with an IconSource,
+// it shows that image in the notification area (a Windows Forms NotifyIcon), with ToolTip as its
+// text and its ContextMenu opened by a right click.
 using System;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls.Primitives;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 
 namespace Hardcodet.Wpf.TaskbarNotification
@@ -22,13 +27,67 @@ namespace Hardcodet.Wpf.TaskbarNotification
             "ParentTaskbarIcon", typeof(TaskbarIcon), typeof(TaskbarIcon),
             new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.Inherits));
 
+        public static readonly DependencyProperty IconSourceProperty = DependencyProperty.Register(
+            "IconSource", typeof(ImageSource), typeof(TaskbarIcon),
+            new PropertyMetadata(null, (d, e) => ((TaskbarIcon)d).UpdateTrayIcon()));
+
         private readonly DispatcherTimer _balloonCloseTimer;
         private Popup _balloonPopup;
+        private System.Windows.Forms.NotifyIcon _notifyIcon;
 
         public TaskbarIcon()
         {
             _balloonCloseTimer = new DispatcherTimer();
             _balloonCloseTimer.Tick += (s, e) => CloseBalloon();
+        }
+
+        public ImageSource IconSource
+        {
+            get { return (ImageSource)GetValue(IconSourceProperty); }
+            set { SetValue(IconSourceProperty, value); }
+        }
+
+        protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
+        {
+            base.OnPropertyChanged(e);
+            if (e.Property == VisibilityProperty || e.Property == ToolTipProperty)
+            {
+                UpdateTrayIcon();
+            }
+        }
+
+        private void UpdateTrayIcon()
+        {
+            if (!(IconSource is BitmapSource image) || Visibility != Visibility.Visible)
+            {
+                if (_notifyIcon != null) _notifyIcon.Visible = false;
+                return;
+            }
+            if (_notifyIcon == null)
+            {
+                _notifyIcon = new System.Windows.Forms.NotifyIcon();
+                _notifyIcon.MouseUp += (s, e) =>
+                {
+                    if (e.Button == System.Windows.Forms.MouseButtons.Right && ContextMenu != null)
+                    {
+                        ContextMenu.Placement = PlacementMode.MousePoint;
+                        ContextMenu.IsOpen = true;
+                    }
+                };
+                Dispatcher.ShutdownStarted += (s, e) => _notifyIcon.Dispose();
+            }
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(image));
+            using (var stream = new MemoryStream())
+            {
+                encoder.Save(stream);
+                using (var bitmap = new System.Drawing.Bitmap(stream))
+                {
+                    _notifyIcon.Icon = System.Drawing.Icon.FromHandle(bitmap.GetHicon());
+                }
+            }
+            _notifyIcon.Text = ToolTip as string ?? "";
+            _notifyIcon.Visible = true;
         }
 
         public static void AddBalloonClosingHandler(DependencyObject element, RoutedEventHandler handler)

@@ -78,16 +78,14 @@ namespace quateRo.View.Sql
                 dgSecurity.ItemsSource = null;
                 dgSecurity.ItemsSource = _vm.ListSecurity;
 
-                // The standard DataGrids bind ItemsSource to their own DataContext in XAML, so
-                // they are fed through DataContext rather than ItemsSource.
-                dgGrowths.DataContext = null;
-                dgGrowths.DataContext = _vm.ListGrowths;
+                dgGrowths.ItemsSource = null;
+                dgGrowths.ItemsSource = _vm.ListGrowths;
 
-                dgErrors.DataContext = null;
-                dgErrors.DataContext = _vm.ListErrors;
+                dgErrors.ItemsSource = null;
+                dgErrors.ItemsSource = _vm.ListErrors;
 
-                dgFullText.DataContext = null;
-                dgFullText.DataContext = _vm.ListFullText;
+                dgFullText.ItemsSource = null;
+                dgFullText.ItemsSource = _vm.ListFullText;
 
              
             }

@@ -88,6 +88,7 @@ namespace quateRo.View.Sql    {
                 if (DataContext != null)
                 {
                     SetServerDbsToRequireSummaryData();
+                    ShowStatus();
                 }
             }));
             if (App.IsConnectedToPriteZaService && _vm != null)
@@ -220,8 +221,20 @@ namespace quateRo.View.Sql    {
                 {
                     _vm = newContext;
                     newContext.UpdateCollections();
+                    ShowStatus();
                 }
             }
+        }
+
+        /// <summary>
+        /// The status bar tells whether the server answered its last sample, and how often it is sampled.
+        /// </summary>
+        void ShowStatus()
+        {
+            var server = _vm?.SqlServerVM?.ServerModel;
+            if (server == null) return;
+            ServerStatusText.Text = server.IsConnected ? "Connected" : "Disconnected " + server.SqlConnectionErrorMessage;
+            UpdatePeriodValue.Text = server.RefreshIntervalSecs.ToString();
         }
     }
 

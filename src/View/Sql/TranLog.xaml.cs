@@ -67,6 +67,7 @@ namespace quateRo.View.Sql
 
             this.dataGridDbHealthchecks.DataSource = null;
             this.dataGridTranLog.ItemsSource = null;
+            HasRunHealthchecks = false;
 
             if (this.DataContext != null)
             {
@@ -132,8 +133,8 @@ namespace quateRo.View.Sql
 
                 // Nulling first forces the grid to rebind even when the same list instance comes
                 // back.
-                dataGridDbHealthchecks.DataContext = null;
-                this.dataGridDbHealthchecks.DataContext = this.vmHc.Healthchecks.ListLogHealthChecks;
+                dataGridDbHealthchecks.DataSource = null;
+                this.dataGridDbHealthchecks.DataSource = this.vmHc.Healthchecks.ListLogHealthChecks;
 
                 HasRunHealthchecks = true;
             }

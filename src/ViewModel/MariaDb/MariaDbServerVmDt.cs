@@ -1,3 +1,4 @@
+using priteZaCommon;
 using quateRo.ViewModel.MySql;
 using System.Xml.Linq;
 
@@ -18,6 +19,7 @@ namespace quateRo.ViewModel.MariaDb
             // flag's earlier value.
             ServerModel.IsMariaDb = true;
         }
+        public override InstanceType InstanceType => InstanceType.MariaDb;
         protected override void SetupDesktopUi()
         {
             // Base setup runs first, so these icon paths replace the ones it set.

@@ -66,8 +66,8 @@ namespace quateRo.ViewModel.MySql
         public bool IsDirect { get; }
         public bool IsLicensed { get; }
         public string ServerGroupName { get; set; }
-        public InstanceType InstanceType => InstanceType.MySql;
-        public string UniqueLoggingName => $"{Name} ({InstanceType.MySql})";
+        public virtual InstanceType InstanceType => InstanceType.MySql;
+        public string UniqueLoggingName => $"{Name} ({InstanceType})";
         public bool IsInBackgroundSleepingMode { get; set; }
 
         public string ServerStatus

@@ -285,6 +285,8 @@ namespace quateRo.ViewModel.Pg
                         ServerLogModel.Settings.FileFdwExtensionEnabled = ls.FileFdwExtensionEnabled;
                         ServerLogModel.Settings.FileServerCreated = ls.FileServerCreated;
                     }
+                    var settings = await App.PriteZaServerProxy.Service.GetPgServerSettings(ParentPgServerVm.ServerModel.Name);
+                    if (settings != null) ParentPgServerVm.ServerModel.PgSettingsList = settings;
                 }
                 else
                 {

@@ -1190,9 +1190,13 @@ namespace quateRo.ViewModel.Sql
             else
                 OnDataRefreshed(new EventArgs());
 
-            // In direct mode each sample of a server chosen for logging goes to the history log.
+            // In direct mode each sample of a server chosen for logging goes to the history log,
+            // with the host's drive counters for its drives tab.
             if (!App.IsConnectedToPriteZaService && WriteToLog && ServerModel.IsConnected)
+            {
+                ServerModel.IncludeDriveCounters = true;
                 _ = LogManager.WriteSqlServerLogDb(ServerModel);
+            }
             
             // While in service mode and connected, each refresh re-sends the query wait request,
             // the full-text request and the metrics flag for each selected database. Each call
