@@ -11,8 +11,8 @@ namespace quateRo.ViewModel.MySql
     /// </summary>
     public class MySqlServerAlertsVmDt : DesktopAlerterVM
     {
-        public MySqlServerAlertsVmDt(MySqlServerVm parent, XElement serverConfigXml) 
-            : base(InstanceType.MySql, parent.ServerModel, parent.ServerModel.Name, serverConfigXml)
+        public MySqlServerAlertsVmDt(MySqlServerVmDt parent, XElement serverConfigXml) 
+            : base(parent.InstanceType, parent.ServerModel, parent.ServerModel.Name, serverConfigXml)
         {
             // Hooks the base handler to every data refresh of the server model.
             parent.ServerModel.DataRefreshed += Model_DataRefreshed;
