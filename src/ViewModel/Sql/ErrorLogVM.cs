@@ -201,11 +201,8 @@ namespace quateRo.ViewModel.Sql
             }
         }
 
-        private async void bgwReadErrorLog_DoWork(object sender, DoWorkEventArgs e)
+        private void bgwReadErrorLog_DoWork(object sender, DoWorkEventArgs e)
         {
-            // XpReadErrorLogAccessible starts as "", so polling runs until that text mentions a
-            // permission problem, after which it never retries.
-            if (XpReadErrorLogAccessible.ToUpper().Contains("PERMISSION")) return; //--no access , no need to retry
             var query =
                 $@" SET TRANSACTION ISOLATION LEVEL READ UNCOMMITTED  
                 SET LOCK_TIMEOUT 8000
@@ -226,9 +223,13 @@ namespace quateRo.ViewModel.Sql
 
             try
             {
-                // Fill and read CurrentMinuteErrorLogDt only while holding this lock; the finally
-                // block releases it, including on the early return below.
-                await CurrentMinuteErrorLogDtLock.WaitAsync();
+                // GetPrevMinuteLogEntries took the lock for this read, so CurrentMinuteErrorLogDt is
+                // filled and read only while it is held; the finally block releases it, including
+                // on the early returns below.
+                // XpReadErrorLogAccessible starts as "", so polling runs until that text mentions a
+                // permission problem, after which it never retries.
+                if (XpReadErrorLogAccessible.ToUpper().Contains("PERMISSION")) return; //--no access , no need to retry
+                CurrentMinuteErrorLogDt.Clear();
                 CallXpReadErrorLog(CurrentMinuteErrorLogDt, query, true);
                 //set longest  time
 
@@ -297,9 +298,10 @@ namespace quateRo.ViewModel.Sql
 
         public void GetPrevMinuteLogEntries()
         {
-            // A still-running read is not queued behind; this tick's read is skipped and
-            // cancellation is requested.
-            if (!bgwReadErrorLog.IsBusy)
+            // A still-running read (or a trigger test holding the table) is not queued behind; this
+            // tick's read is skipped and cancellation is requested. A started read holds the lock
+            // from here, so the triggers tested after this call wait for its rows.
+            if (!bgwReadErrorLog.IsBusy && CurrentMinuteErrorLogDtLock.Wait(0))
                 bgwReadErrorLog.RunWorkerAsync();
             else
             {

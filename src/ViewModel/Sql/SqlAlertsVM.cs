@@ -131,6 +131,8 @@ namespace quateRo.ViewModel.Sql
                             if (SqlServerVM.MaintenanceWindows.IsCurrentTimeInWindow())
                                 return;
 
+                            // The error log triggers test the previous minute's rows, read first.
+                            SqlServerVM.ErrorLogVm?.GetPrevMinuteLogEntries();
                             await Refresh(true);
                         }
                     }
