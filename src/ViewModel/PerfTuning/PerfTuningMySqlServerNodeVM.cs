@@ -88,6 +88,17 @@ namespace quateRo.ViewModel.PerfTuning
             base.CancelRefresh();
         }
 
+        public override async Task RefreshData()
+        {
+            // Each step catches its own errors and appends to the lists ClearUi has emptied.
+            ClearUi();
+            await RefreshHealthChecksFromService();
+            await RefreshUnusedIndexesFromService();
+            await RefreshHistory();
+            await RefreshSlowQueries();
+            IsBusyRefreshing = false;
+        }
+
         private async Task RefreshHealthChecksFromService()
         {
             // The busy flag makes an overlapping call return at once instead of adding duplicate
