@@ -623,10 +623,10 @@ namespace quateRo.View
                         var datetimeLog = priteZaCommon.Helper.GetDateTimeFromIsoString(i.LogDate + "000000");
                         var timeRequested = PerfHistoryRequestedStart.Value;
 
-                        // Only days whose midnight falls strictly after the requested start are
-                        // ticked. With a start at 10:00 on day D, day D itself (midnight before
-                        // 10:00) is skipped and D+1 onward is selected.
-                        if (datetimeLog > timeRequested) i.Selected = true;
+                        // Every day that ends after the requested start holds part of the range
+                        // and is ticked. With a start at 10:00 on day D, day D and D+1 onward are
+                        // selected.
+                        if (datetimeLog.AddDays(1) > timeRequested) i.Selected = true;
                     }
                 }
 
