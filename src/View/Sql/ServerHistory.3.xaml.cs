@@ -244,7 +244,7 @@ namespace quateRo.View.Sql
         /// MySQL variant. The editor is cleared before each load, and a plan is looked up only for
         /// sessions that lack one.
         /// </summary>
-        private void UpdateActiveMySqlText()
+        private async void UpdateActiveMySqlText()
         {
             App.AddFeatureUse("HistMySqlActStmtShow");
 
@@ -281,7 +281,7 @@ namespace quateRo.View.Sql
                     if (session.QueryPlanTree == null)
                     {
                         // look up ex plan
-                        _vm.GetMySqlSessionExecutionPlan(_instance, session);
+                        await _vm.GetMySqlSessionExecutionPlan(_instance, session);
 
                     }
 
@@ -507,7 +507,7 @@ namespace quateRo.View.Sql
             }
         }
 
-        private void UpdateBlockingMySqlText()
+        private async void UpdateBlockingMySqlText()
         {
             App.AddFeatureUse("HistMySqlBlkStmtShow");
 
@@ -531,7 +531,7 @@ namespace quateRo.View.Sql
                     if (session.QueryPlanTree == null)
                     {
                         // look up ex plan
-                        _vm.GetMySqlSessionExecutionPlan(_instance, session);
+                        await _vm.GetMySqlSessionExecutionPlan(_instance, session);
 
                     }
 
