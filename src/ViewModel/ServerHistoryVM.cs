@@ -409,9 +409,11 @@ namespace quateRo.ViewModel
 
                 ServerName = instanceName;
                 AlertTime = alertTime;
-                // SqlHistoryData is reset so that FinaliseLogDaysLoading skips its SQL-only steps
-                // for MySQL and Postgres data, instead of reusing a previous SQL server's history.
+                // Every type's data is reset, so FinaliseLogDaysLoading skips its SQL-only steps for
+                // MySQL and Postgres data and a report reads only this load's history.
                 SqlHistoryData = null;
+                MySqlHistoryData = null;
+                PgHistoryData = null;
 
                 // The SqlServer test is separate from the chain below. For SqlServer none of the
                 // later branches match, so drive summaries are only built for SqlServer.
@@ -532,6 +534,8 @@ namespace quateRo.ViewModel
             ServerName = instanceName;
             AlertTime = alertTime;
             SqlHistoryData = null;
+            MySqlHistoryData = null;
+            PgHistoryData = null;
             try
             {
                 // The history request can be large, so the proxy timeout is raised for it. It is
