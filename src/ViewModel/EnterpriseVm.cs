@@ -732,7 +732,7 @@ namespace quateRo.ViewModel
         }
         /// <summary>
         /// Queues the alert on its alerter (else the SQL Server one of that name) and flushes right
-        /// away. Nothing happens when neither is found.
+        /// away. In direct mode an alert with neither is written to the local alerts store.
         /// </summary>
         public void SaveAlert(Alert al)
         {
@@ -743,6 +743,10 @@ namespace quateRo.ViewModel
                 {
                     instanceAlertsVm.AddAlertToUpdateList(al);
                     instanceAlertsVm.FlushAlertUpdates();
+                }
+                else if (!App.IsConnectedToPriteZaService)
+                {
+                    App.AlertsDb.SaveAlerts(new[] { al });
                 }
             }
             catch (Exception ex)
