@@ -189,9 +189,9 @@ namespace priteZaCommon
             ErrorLog("Insufficient System Memory", "Insufficient system memory errors written to the error log in the last minute", s => s.IndexOf("insufficient system memory", StringComparison.OrdinalIgnoreCase) >= 0, 0, null),
             B<SqlServer>(SqlServerType, "Long Running Queries", "Seconds the longest running user request has run", s => LongestSecs(s.Requests), 600, 300, detail: s => LongestDetail(s.Requests)),
             B<SqlServer>(SqlServerType, "Blocking Processes", "Number of blocked sessions", s => Snapshot(s.BlockedRequests).Count, 5, 0, detail: s => BlockedDetail(s.BlockedRequests)),
-            B<SqlServer>(SqlServerType, "Free Disk Space", "Least free space % of the server's drives (Windows counters)", s => Min(Snapshot(s.LogicalDriveCounters), x => x.PcFreeSpace), 5, 10, under: true,
+            B<SqlServer>(SqlServerType, AlertTriggers.FreeDiskSpace, "Least free space % of the server's drives (Windows counters)", s => Min(Snapshot(s.LogicalDriveCounters), x => x.PcFreeSpace), 5, 10, under: true,
                 detail: s => Snapshot(s.LogicalDriveCounters).OrderBy(x => x.PcFreeSpace).Select(x => $"Drive {x.DriveName}: {x.PcFreeSpace:0.#}% free").FirstOrDefault()),
-            B<SqlServer>(SqlServerType, "Disk Queue Length", "Longest current disk queue of the server's drives (Windows counters)", s => Max(Snapshot(s.LogicalDriveCounters), x => x.CurrentDiskQueueLength), 10, 5),
+            B<SqlServer>(SqlServerType, AlertTriggers.DiskQueueLength, "Longest current disk queue of the server's drives (Windows counters)", s => Max(Snapshot(s.LogicalDriveCounters), x => x.CurrentDiskQueueLength), 10, 5),
             B<SqlServer>(SqlServerType, "Log Write Time", "Slowest log file write in the last sample (ms per write)", s => FileWriteMs(s, "LOG", x => x.IoWriteStallCurrent), 50, 20),
             B<SqlServer>(SqlServerType, "Average Log Write Time", "Slowest log file average write since start (ms per write)", s => FileWriteMs(s, "LOG", x => x.AvgWriteStallMs), 20, 10),
             B<SqlServer>(SqlServerType, "Data File Write Time", "Slowest data file write in the last sample (ms per write)", s => FileWriteMs(s, "ROWS", x => x.IoWriteStallCurrent), 100, 50),
@@ -573,6 +573,8 @@ namespace priteZaCommon
         public const string SortWarnings = "Sort Warnings";
         public const string FileAutoGrowths = "File Auto Growths";
         public const string DatabaseMirroringStateChange = "Database Mirroring State Change";
+        public const string FreeDiskSpace = "Free Disk Space";
+        public const string DiskQueueLength = "Disk Queue Length";
 
         public ObservableCollection<Trigger> ListTriggers { get; set; } = new AsyncObservableCollection<Trigger>();
 
@@ -580,6 +582,8 @@ namespace priteZaCommon
         public Trigger TrigSortWarnings => Find(SortWarnings);
         public Trigger TrigFileAutoGrowths => Find(FileAutoGrowths);
         public Trigger TrigDatabaseMirroringStateChange => Find(DatabaseMirroringStateChange);
+        public Trigger TrigFreeDiskSpace => Find(FreeDiskSpace);
+        public Trigger TrigDiskQueueLength => Find(DiskQueueLength);
 
         private Trigger Find(string name)
         {

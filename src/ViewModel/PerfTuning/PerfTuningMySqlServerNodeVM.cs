@@ -49,15 +49,15 @@ namespace quateRo.ViewModel.PerfTuning
                 List<int> listDates = new List<int> { int.Parse(DateTime.Now.AddDays(-2).ToString("yyyyMMdd")), 
                         int.Parse(DateTime.Now.AddDays(-1).ToString("yyyyMMdd")), 
                         int.Parse(DateTime.Now.ToString("yyyyMMdd")) };
-                // Both sources are queried with the same key: the server name plus " (MySql)" and
-                // the MySql instance type.
+                // Both sources are queried with the same key: the server's logged name and type
+                // (MySql or MariaDb).
                 if (App.IsConnectedToPriteZaService)
                 {
-                    await ServerHistoryVM.GetHistoryFromService(_mySqlServerVm.Name + " (MySql)", InstanceType.MySql, listDates);
+                    await ServerHistoryVM.GetHistoryFromService(_mySqlServerVm.UniqueLoggingName, _mySqlServerVm.InstanceType, listDates);
                 }
                 else
                 {
-                    await ServerHistoryVM.GetHistoryFromLocal(_mySqlServerVm.Name + " (MySql)", InstanceType.MySql, listDates);
+                    await ServerHistoryVM.GetHistoryFromLocal(_mySqlServerVm.UniqueLoggingName, _mySqlServerVm.InstanceType, listDates);
                 }
                 Debug.WriteLine($"Complete mysql tune 2.");
                 // This is set only when the load finished without throwing.

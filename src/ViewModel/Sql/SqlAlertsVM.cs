@@ -86,6 +86,12 @@ namespace quateRo.ViewModel.Sql
                 SqlServerVM.ServerModel.IncludeDefaultTrace = false;
             }
 
+            // The drive triggers read the host's counters, which connect once asked for.
+            if (Triggers.TrigFreeDiskSpace?.Enabled == true || Triggers.TrigDiskQueueLength?.Enabled == true)
+            {
+                SqlServerVM.ServerModel.IncludeDriveCounters = true;
+            }
+
             // The rest runs on the UI thread at DataBind priority.
             await Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.DataBind, new Action(async () =>
             {
