@@ -17,6 +17,7 @@ using priteZaCommon.Model.Pg.PgServer;
 using priteZaCommon.Model.Sql;
 using priteZaCommon.Vm;
 using Xunit;
+using DefaultTraceEvent = priteZaCommon.DTO.Sql.DefaultTraceEvent;
 using SessionRequest = priteZaCommon.DTO.Sql.SessionRequest;
 using SqlFile = priteZaCommon.DTO.Sql.File;
 
@@ -231,12 +232,14 @@ namespace quateRo.Tests
         {
             var sql = new SqlServer("SRV1", 5, "", "")
             {
-                BufferCacheHitRatio = 80, BufferPageLifeExpectancy = 250, SystemMemoryStateDesc = "Available physical memory is low",
-                IsHadrEnabled = "1", HadrManagerStatus = "2", FailedJobs = new List<string> { "Backup failed at 2024-01-01 02:00:00" }
+                BufferCacheHitRatio = 80, PlanCacheHitRatio = 60, BufferPageLifeExpectancy = 250, SystemMemoryStateDesc = "Available physical memory is low",
+                IsHadrEnabled = "1", HadrManagerStatus = "2", FailedJobs = new List<string> { "Backup failed at 2024-01-01 02:00:00" },
+                DefaultTraceEvents = new List<DefaultTraceEvent> { new DefaultTraceEvent { EventName = "Sort Warnings" }, new DefaultTraceEvent { EventName = "Log File Auto Grow" } }
             };
             sql.Requests.Add(new SessionRequest { SessionId = 60, TotalElapsedTime = 700000, Query = "select 1" });
             sql.BlockedRequests.Add(new SessionRequest { SessionId = 61, BlockingSpid = "60" });
-            sql.Files.Add(new SqlFile { TypeDesc = "LOG", AvgWriteStallMs = 30 });
+            sql.Files.Add(new SqlFile { TypeDesc = "LOG", AvgWriteStallMs = 30, IoWriteStallCurrent = 5 });
+            sql.Files.Add(new SqlFile { TypeDesc = "ROWS", AvgWriteStallMs = 10, IoWriteStallCurrent = 150 });
             sql.LogicalDriveCounters.Add(new DriveCounters { DriveName = "C:", PcFreeSpace = 3 });
             var errorLog = new System.Data.DataTable();
             errorLog.Columns.Add("LogDate", typeof(DateTime));
@@ -246,29 +249,38 @@ namespace quateRo.Tests
             errorLog.Rows.Add(DateTime.Now, "spid61", "There is insufficient system memory in resource pool 'default' to run this query.");
 
             var engine = new AlertEngine(null);
-            var fired = new List<string>();
-            foreach (var t in AlertEngine.CreateDefaultTriggers(InstanceType.SqlServer).Where(x => x.Enabled || x.Name == "Failed Job"))
+            async Task<List<string>> Fired(InstanceType type, string priority, IAlertingModel model, System.Data.DataTable log = null)
             {
-                if (await engine.TestAlert(t, "Major", sql, errorLog))
+                var names = new List<string>();
+                foreach (var t in AlertEngine.CreateDefaultTriggers(type))
                 {
-                    fired.Add(t.Name);
+                    if (await engine.TestAlert(t, priority, model, log))
+                    {
+                        names.Add(t.Name);
+                    }
                 }
+                return names;
             }
-            Assert.Equal(new[] { "IO Error", "Insufficient System Memory", "Long Running Queries", "Free Disk Space", "Average Log Write Time",
-                "Buffer Hit Ratio", "OS Memory State", "Always On Failed To Start", "Failed Job" }, fired);
-            Assert.StartsWith("Session: 60\n", engine.GetLastDetail("Long Running Queries"));
-            var sqlTriggers = AlertEngine.CreateDefaultTriggers(InstanceType.SqlServer);
-            Assert.True(await engine.TestAlert(sqlTriggers.Single(x => x.Name == "Blocking Processes"), "Minor", sql));
-            Assert.Equal("Session: 61\nIs Blocked By Session 60", engine.GetLastDetail("Blocking Processes"));
-            Assert.True(await engine.TestAlert(sqlTriggers.Single(x => x.Name == "Page Life Expectancy"), "Minor", sql));
-            Assert.False(await engine.TestAlert(sqlTriggers.Single(x => x.Name == "Plan Hit Ratio"), "Major", sql));
 
-            var azure = new AzureDb("srv1/sales", new AzureServer { Name = "srv1" }, true) { DbAvgCpuPc = 95, DbMaxSessionsPc = 80 };
-            var azureTriggers = AlertEngine.CreateDefaultTriggers(InstanceType.AzureSql);
-            Assert.True(await engine.TestAlert(azureTriggers.Single(x => x.Name == "Cpu %"), "Major", azure));
-            Assert.True(await engine.TestAlert(azureTriggers.Single(x => x.Name == "Maximum Connections"), "Minor", azure));
-            Assert.False(await engine.TestAlert(azureTriggers.Single(x => x.Name == "Long Running Queries"), "Minor", azure));
-            Assert.Subset(new HashSet<string>(azureTriggers.Select(x => x.Name)), new HashSet<string> { "Data IO %", "Write Log %", "Memory %", "Buffer Hit Ratio", "Plan Hit Ratio", "Blocking Processes" });
+            Assert.Equal(new[] { "IO Error", "Insufficient System Memory", "Long Running Queries", "Free Disk Space", "Average Log Write Time",
+                "Data File Write Time", "Buffer Hit Ratio", "Plan Hit Ratio", "OS Memory State", "Always On Failed To Start", "Failed Job",
+                "Sort Warnings", "File Auto Growths" }, await Fired(InstanceType.SqlServer, "Major", sql, errorLog));
+            Assert.StartsWith("Session: 60\n", engine.GetLastDetail("Long Running Queries"));
+            Assert.Contains("Blocking Processes", await Fired(InstanceType.SqlServer, "Minor", sql));
+            Assert.Equal("Session: 61\nIs Blocked By Session 60", engine.GetLastDetail("Blocking Processes"));
+            Assert.Contains("Page Life Expectancy", await Fired(InstanceType.SqlServer, "Minor", sql));
+
+            var azure = new AzureDb("srv1/sales", new AzureServer { Name = "srv1" }, true)
+            {
+                DbAvgCpuPc = 95, DbAvgDataIoPc = 10, DbAvgLogIoPc = 92, DbAvgMemoryPc = 97, DbMaxSessionsPc = 80, BufferHitRatio = 85, PlanHitRatio = 75
+            };
+            azure.Requests.Add(new SessionRequest { SessionId = 70, TotalElapsedTime = 400000, Query = "select 2" });
+            azure.Requests.Add(new SessionRequest { SessionId = 12, TotalElapsedTime = 9000000 });
+            azure.BlockedRequests.Add(new SessionRequest { SessionId = 71, BlockingSpid = "70" });
+            Assert.Equal(new[] { "Cpu %", "Write Log %", "Memory %", "Buffer Hit Ratio" }, await Fired(InstanceType.AzureSql, "Major", azure));
+            Assert.Equal(new[] { "Cpu %", "Write Log %", "Memory %", "Maximum Connections", "Buffer Hit Ratio", "Plan Hit Ratio", "Long Running Queries",
+                "Blocking Processes" }, await Fired(InstanceType.AzureSql, "Minor", azure));
+            Assert.StartsWith("Session: 70\n", engine.GetLastDetail("Long Running Queries"));
         }
 
         [Fact]

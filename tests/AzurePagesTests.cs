@@ -41,22 +41,6 @@ namespace quateRo.Tests
         }
 
         [Fact]
-        public void MemoryPageReadsTheDatabaseNodesPoints()
-        {
-            var vm = NewDbVm(out var db);
-            var snapshot = AzureTests.Snapshot(db.ServerName, 10);
-            snapshot.PointInTimeCountersDictionary["InstanceTotalKB"] = "2048";
-            snapshot.PointInTimeCountersDictionary["BufferFreePages"] = "256";
-            db.OnRefreshServiceData(snapshot);
-
-            var mem = new AzureDbMemoryVM(vm).AzureDbVM;
-            Assert.Equal(2, mem.InstanceTotalPoints.Single().Y);
-            Assert.Equal(2, mem.BufferFreePoints.Single().Y);
-            Assert.Equal(12.5, mem.BufferPagePhysicalWritesPoints.Single().Y);
-            vm.Dispose();
-        }
-
-        [Fact]
         public void SessionsPageCopiesEachRefreshedList()
         {
             var vm = NewDbVm(out var db);

@@ -54,7 +54,7 @@ namespace quateRo.Tests
             var h = (SqlServerHistory)await logs.GetSqlHistory("DBHOST", InstanceType.SqlServer, null, null, null, null);
 
             Assert.Empty(errors);
-            Assert.All(h.ListBatchRequests, p => Assert.Equal(12, p.Value));
+            Assert.Equal(new double[] { 12, 12 }, h.ListBatchRequests.Select(p => p.Value));
             Assert.StartsWith("LCK_M_X: 50", h.WaitsList.First().Details);
             Assert.Equal("update t set a = 1", h.SqlStatementMasterList[h.ActiveQueriesList.First(q => q.Spid == "51").SqlIndex]);
             Assert.Equal("51", h.BlockingQueriesList.First().Blocked);
@@ -73,6 +73,21 @@ namespace quateRo.Tests
             var my = new MySqlServer(Env("QUATERO_MYSQL_HOST") + ":" + Env("QUATERO_MYSQL_PORT"), 2, Env("QUATERO_MYSQL_USER"),
                 Env("QUATERO_MYSQL_PASSWORD"));
             await my.RefreshData();
+            // a deadlock today, which the first sample (it runs the every-minute queries) logs
+            var table = Env("QUATERO_MYSQL_DB") + ".history_locks";
+            using (var a = my.NewConnection())
+            using (var b = my.NewConnection())
+            {
+                await a.OpenAsync();
+                await b.OpenAsync();
+                Task Exec(MySqlConnector.MySqlConnection c, string sql) => new MySqlConnector.MySqlCommand(sql, c).ExecuteNonQueryAsync();
+                await Exec(a, $"CREATE TABLE IF NOT EXISTS {table} (id INT PRIMARY KEY) ENGINE=InnoDB; REPLACE INTO {table} VALUES (1), (2)");
+                await Exec(a, $"START TRANSACTION; SELECT * FROM {table} WHERE id = 1 FOR UPDATE");
+                await Exec(b, $"START TRANSACTION; SELECT * FROM {table} WHERE id = 2 FOR UPDATE");
+                var bWaits = Exec(b, $"SELECT * FROM {table} WHERE id = 1 FOR UPDATE");
+                await Task.Delay(500);
+                await Assert.ThrowsAsync<MySqlConnector.MySqlException>(() => Task.WhenAll(Exec(a, $"SELECT * FROM {table} WHERE id = 2 FOR UPDATE"), bWaits));
+            }
             my.Sessions.Refresh(new List<MySqlSession>
             {
                 new MySqlSession { conn_id = 7, command = "Query", time = 30, current_statement = "select 1" },
@@ -93,6 +108,8 @@ namespace quateRo.Tests
             var longRunning = myH.ActiveQueriesList.Single(s => s.conn_id == 7);
             Assert.NotNull((await logs.GetMySqlSessionExecutionPlan(myName, longRunning)).QueryPlanTree);
             Assert.Null((await logs.GetMySqlSessionExecutionPlan(myName, myH.ActiveQueriesList.Single(s => s.conn_id == 8))).QueryPlanTree);
+            Assert.Contains("WE ROLL BACK TRANSACTION", myH.DeadlockList.Single().DeadlockInfo);
+            Assert.Equal(9, pgH.ActiveQueriesList.Single().pid);
             Assert.Equal("select 3", pgH.SqlStatementMasterList[pgH.BlockingQueriesList.Single().SqlIndex]);
             Assert.Equal(1, pgH.ListAllConnections.Single().Value);
         }

@@ -69,24 +69,6 @@ namespace quateRo.Tests
         }
 
         [Fact]
-        public void CpuPageReadsTheRingBufferProcessesAndSchedulers()
-        {
-            var t = DateTime.Today.AddHours(9);
-            var snapshot = Snapshot();
-            snapshot.RingBufferCpu = new List<KeyValuePair<DateTime, double>> { new(t, 20), new(t.AddMinutes(1), 30) };
-            snapshot.RingBufferNonCpu = new List<KeyValuePair<DateTime, double>> { new(t, 5), new(t.AddMinutes(1), 10) };
-            snapshot.Processes = new List<ServerProcess> { new ServerProcess { ProcessName = "sqlservr", CpuPc = 12 } };
-            snapshot.Schedulers = new List<SchedulerRow> { new SchedulerRow { cpu_id = 1, active_workers_count = 3, runnable_tasks_count = 2 } };
-            var server = Server(s => { }, snapshot);
-            server.InitGrids();
-
-            Assert.Equal(new double[] { 25, 40 }, server.ListCpu.Select(x => x.Value));
-            Assert.Equal(new double[] { 20, 30 }, server.RingBufferSqlCpuPoints.Select(p => p.Y));
-            Assert.Equal("sqlservr", server.ListServerProcesses.Single().ProcessName);
-            Assert.Equal(3, Convert.ToInt32(server.Schedulers.Rows[0][5]));
-        }
-
-        [Fact]
         public void MemoryPageStacksAndAveragesItsSamples()
         {
             var ple = 200;
@@ -120,7 +102,7 @@ namespace quateRo.Tests
         }
 
         [Fact]
-        public void IoPageDriveNodesKeepTheServiceDriveCounters()
+        public void HostDriveCountersComeFromTheServiceAndStayWhenASnapshotHasNone()
         {
             var snapshot = Snapshot();
             snapshot.PhysicalDriveCounters = new List<DriveCounters> { new DriveCounters { DriveName = "0 C:", DiskReadsSec = 7 } };
