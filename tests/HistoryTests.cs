@@ -96,11 +96,12 @@ namespace quateRo.Tests
             var pg = new PgServer("pghost", 2);
             pg.Sessions.Refresh(new List<PgStatActivity> { new PgStatActivity { pid = 9, state = "active", query = "select 3", blocking_pid = 4 } });
 
-            await logs.WriteMySqlServerLogDb(my, InstanceType.MySql);
+            // the test server is MariaDB, whose history the program logs under its own type
+            await logs.WriteMySqlServerLogDb(my, InstanceType.MariaDb);
             logs.WritePgServerLogDb(pg);
             logs.PopulateAvailableLogs();
-            var myName = logs.InstanceNames.Single(n => n.EndsWith("(MySql)"));
-            var myH = (MySqlHistory)await logs.GetSqlHistory(myName, InstanceType.MySql, null, null, null, null);
+            var myName = logs.InstanceNames.Single(n => n.EndsWith("(MariaDb)"));
+            var myH = (MySqlHistory)await logs.GetSqlHistory(myName, InstanceType.MariaDb, null, null, null, null);
             var pgH = (PgHistory)await logs.GetSqlHistory("pghost (Pg)", InstanceType.Postgres, null, null, null, null);
 
             Assert.Empty(errors);
