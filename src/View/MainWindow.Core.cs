@@ -440,6 +440,19 @@ namespace quateRo.View
 
         #region SQL Server nodes
 
+        /// <summary>
+        /// The host's drive and processor counters are connected once a page asks for them, here and,
+        /// when connected, on the service.
+        /// </summary>
+        private static void AskForHostCounters(priteZaCommon.Model.Sql.SqlServer server)
+        {
+            server.IncludeDriveCounters = true;
+            if (App.IsConnectedToPriteZaService)
+            {
+                App.PriteZaServerProxy.Service.SetFlagIncludeDriveCounters(server.Name, true);
+            }
+        }
+
         public async void ShowCpu()
         {
             App.AddFeatureUse("Cpu");
@@ -451,11 +464,7 @@ namespace quateRo.View
             }
 
             // The Cores chart comes from the host's processor counters.
-            vm.SqlServerVM.ServerModel.IncludeDriveCounters = true;
-            if (App.IsConnectedToPriteZaService)
-            {
-                App.PriteZaServerProxy.Service.SetFlagIncludeDriveCounters(vm.SqlServerVM.ServerModel.Name, true);
-            }
+            AskForHostCounters(vm.SqlServerVM.ServerModel);
 
             if (SqlServerCpu1.DataContext != vm)
             {
@@ -509,11 +518,7 @@ namespace quateRo.View
             }
 
             // The drive nodes under this page come from the host's drive counters.
-            vm.SqlServerVM.ServerModel.IncludeDriveCounters = true;
-            if (App.IsConnectedToPriteZaService)
-            {
-                App.PriteZaServerProxy.Service.SetFlagIncludeDriveCounters(vm.SqlServerVM.ServerModel.Name, true);
-            }
+            AskForHostCounters(vm.SqlServerVM.ServerModel);
 
             if (SqlServerIO1.DataContext != vm)
             {
@@ -574,11 +579,7 @@ namespace quateRo.View
             }
 
             // Direct mode reads the host's drive counters only once they are asked for.
-            vm.SqlServerVM.ServerModel.IncludeDriveCounters = true;
-            if (App.IsConnectedToPriteZaService)
-            {
-                App.PriteZaServerProxy.Service.SetFlagIncludeDriveCounters(vm.SqlServerVM.ServerModel.Name, true);
-            }
+            AskForHostCounters(vm.SqlServerVM.ServerModel);
 
             if (Drives1.DataContext != vm)
             {

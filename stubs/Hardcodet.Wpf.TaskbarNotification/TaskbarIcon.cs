@@ -29,11 +29,12 @@ namespace Hardcodet.Wpf.TaskbarNotification
 
         public static readonly DependencyProperty IconSourceProperty = DependencyProperty.Register(
             "IconSource", typeof(ImageSource), typeof(TaskbarIcon),
-            new PropertyMetadata(null, (d, e) => ((TaskbarIcon)d).UpdateTrayIcon()));
+            new PropertyMetadata(null, (d, e) => ((TaskbarIcon)d).IconSourceChanged()));
 
         private readonly DispatcherTimer _balloonCloseTimer;
         private Popup _balloonPopup;
         private System.Windows.Forms.NotifyIcon _notifyIcon;
+        private System.Drawing.Icon _icon;
 
         public TaskbarIcon()
         {
@@ -56,9 +57,31 @@ namespace Hardcodet.Wpf.TaskbarNotification
             }
         }
 
+        /// <summary>
+        /// The image as an icon, made once for each IconSource.
+        /// </summary>
+        private void IconSourceChanged()
+        {
+            _icon = null;
+            if (IconSource is BitmapSource image)
+            {
+                var encoder = new PngBitmapEncoder();
+                encoder.Frames.Add(BitmapFrame.Create(image));
+                using (var stream = new MemoryStream())
+                {
+                    encoder.Save(stream);
+                    using (var bitmap = new System.Drawing.Bitmap(stream))
+                    {
+                        _icon = System.Drawing.Icon.FromHandle(bitmap.GetHicon());
+                    }
+                }
+            }
+            UpdateTrayIcon();
+        }
+
         private void UpdateTrayIcon()
         {
-            if (!(IconSource is BitmapSource image) || Visibility != Visibility.Visible)
+            if (_icon == null || Visibility != Visibility.Visible)
             {
                 if (_notifyIcon != null) _notifyIcon.Visible = false;
                 return;
@@ -76,16 +99,7 @@ namespace Hardcodet.Wpf.TaskbarNotification
                 };
                 Dispatcher.ShutdownStarted += (s, e) => _notifyIcon.Dispose();
             }
-            var encoder = new PngBitmapEncoder();
-            encoder.Frames.Add(BitmapFrame.Create(image));
-            using (var stream = new MemoryStream())
-            {
-                encoder.Save(stream);
-                using (var bitmap = new System.Drawing.Bitmap(stream))
-                {
-                    _notifyIcon.Icon = System.Drawing.Icon.FromHandle(bitmap.GetHicon());
-                }
-            }
+            _notifyIcon.Icon = _icon;
             _notifyIcon.Text = ToolTip as string ?? "";
             _notifyIcon.Visible = true;
         }
