@@ -130,7 +130,7 @@ public class MySqlServerDt : MySqlServer
                     Metrics.os_data_reads = response.Metrics.os_data_reads;
                     Metrics.os_data_writes = response.Metrics.os_data_writes;
                     Metrics.os_log_bytes_written = response.Metrics.os_log_bytes_written;
-                    Metrics.pc_open_files_of_limit = Metrics.pc_open_files_of_limit;
+                    Metrics.pc_open_files_of_limit = response.Metrics.pc_open_files_of_limit;
                     Metrics.pc_selects_scanning = response.Metrics.pc_selects_scanning;
                     Metrics.pc_total_queries_slow_queries = response.Metrics.pc_total_queries_slow_queries;
                     Metrics.qcache_hits = response.Metrics.qcache_hits;
