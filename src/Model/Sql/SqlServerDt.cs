@@ -541,7 +541,7 @@ namespace quateRo.Model.Sql
                                     // A file first seen through basic I/O holds only its raw
                                     // counters. No rates are produced until the next snapshot
                                     // gives a second reading.
-                                    var newFile = new File { Id = f.Id, DbId = f.DbId, NumOfReads = f.Reads };
+                                    var newFile = new File { Id = f.Id, DbId = f.DbId, NumOfReads = f.Reads, NumOfWrites = f.Writes, IoReadStallMs = f.RSM, IoWriteStallMs = f.WSM, IoStallMs = f.RSM + f.WSM };
                                     // Files is locked for the add because other threads may
                                     // enumerate it while the refresh runs.
                                     lock (Files)
@@ -974,12 +974,11 @@ namespace quateRo.Model.Sql
                         {
                             // This removes entries from the response's own list, and
                             // ServerResponse is the same object, so they are gone from the stored
-                            // snapshot too. A session with a null Program throws here, and the
-                            // outer catch then ends the rest of this pass.
+                            // snapshot too. A session with a null Program is kept.
                             if (response.SessionRequests != null)
                             {
                                 List<SessionRequest> toRemoveList = response.SessionRequests
-                                    .Where(x => x.Program.ToUpper().Contains("MINIDBA")).ToList();
+                                    .Where(x => x.Program != null && x.Program.ToUpper().Contains("MINIDBA")).ToList();
                                 foreach (SessionRequest toRemove in toRemoveList)
                                     response.SessionRequests.Remove(toRemove);
                             }
