@@ -135,7 +135,7 @@ namespace quateRo.Model.Ssas
             {
                 if (_sessions == value) return;
                 _sessions = value;
-                OnPropertyChanged("Connections");
+                OnPropertyChanged(nameof(Sessions));
             }
         }
 
@@ -259,8 +259,8 @@ namespace quateRo.Model.Ssas
 
         public SsasServer ParentSsasServer { get; set; }
 
-        public List<SsasDim> ChildSsasDims;
-        public List<SsasCube> ChildSsasCubes;
+        public List<SsasDim> ChildSsasDims = new List<SsasDim>();
+        public List<SsasCube> ChildSsasCubes = new List<SsasCube>();
 
         public string UniqueName { get; set; }
         public string ServerName { get; set; }
@@ -310,7 +310,7 @@ namespace quateRo.Model.Ssas
             {
                 if (_nonShrinkableMemMb == value) return;
                 _nonShrinkableMemMb = value;
-                onPropertyChanged("NonShrinkableMemKb");
+                onPropertyChanged(nameof(NonShrinkableMemMb));
             }
         }
 
@@ -322,7 +322,7 @@ namespace quateRo.Model.Ssas
             {
                 if (_shrinkableMemMb == value) return;
                 _shrinkableMemMb = value;
-                onPropertyChanged("ShrinkableMemKb");
+                onPropertyChanged(nameof(ShrinkableMemMb));
             }
         }
 
@@ -608,14 +608,14 @@ namespace quateRo.Model.Ssas
         /// </summary>
         public void RefreshDataFromParent(object sender, EventArgs eventArgs)
         {
-            _allSessionsCount = 0;
-            _activeSessionsCount = 0;
-            _blockedSessionsCount = 0;
+            double allSessionsCount = 0;
+            double activeSessionsCount = 0;
+            double blockedSessionsCount = 0;
 
             foreach (DataRow dr in ParentSsasServer.SessionsDt.Rows)
             {
                 if (dr[2].ToString() != Name) continue;
-                _allSessionsCount++;
+                allSessionsCount++;
                 // When ProductYear is "2005", a row adds to the total only and never to active or
                 // blocked. So on that product year, active and blocked always end at 0.
                 if (ParentSsasServer.ProductYear == "2005") continue;
@@ -623,14 +623,14 @@ namespace quateRo.Model.Ssas
                 // other value, including DBNull (which becomes an empty string), counts only
                 // toward the total.
                 if (dr[10].ToString() == "1")
-                    _activeSessionsCount++;
+                    activeSessionsCount++;
                 else if (dr[10].ToString() == "2")
-                    _blockedSessionsCount++;
+                    blockedSessionsCount++;
             }
 
-            AllSessionsCount = _allSessionsCount;
-            ActiveSessionsCount = _activeSessionsCount;
-            BlockedSessionsCount = _blockedSessionsCount;
+            AllSessionsCount = allSessionsCount;
+            ActiveSessionsCount = activeSessionsCount;
+            BlockedSessionsCount = blockedSessionsCount;
         }
 
         /// <summary>
