@@ -209,7 +209,7 @@ namespace quateRo
             {
                 var x = $"Calling GetServerGroupName from proxy for {serverName}";
                 Debug.WriteLine(x);
-                await App.PriteZaServerProxy.Service.GetServerGroupName(serverName);
+                return await App.PriteZaServerProxy.Service.GetServerGroupName(serverName);
             }
             catch (Exception ex)
             {
