@@ -295,18 +295,18 @@ namespace quateRo
                 if (outputString == null)
                 {
                     prevDataItemIndex = cell.Record.DataItemIndex;
-                    outputString = cell.Value.ToString();
+                    outputString = cell.Value?.ToString() ?? "";
                 }
                 else
                 {
                     if (cell.Record.DataItemIndex == prevDataItemIndex)
                     {
-                        outputString += ("\t" + cell.Value.ToString());
+                        outputString += ("\t" + (cell.Value?.ToString() ?? ""));
                     }
                     else
                     {
                         prevDataItemIndex = cell.Record.DataItemIndex;
-                        outputString += ("\r\n" + cell.Value.ToString());
+                        outputString += ("\r\n" + (cell.Value?.ToString() ?? ""));
                     }
                 }
             }
@@ -419,8 +419,8 @@ namespace quateRo
                             {
                                 outputCsv += ",";
                             }
-                            lastValue += FormatCsvData(cell.Value.ToString());
-                            outputCsv += FormatCsvData(cell.Value.ToString());
+                            lastValue += FormatCsvData(cell.Value?.ToString() ?? "");
+                            outputCsv += FormatCsvData(cell.Value?.ToString() ?? "");
                         }
                     }
                 }
