@@ -104,7 +104,7 @@ public partial class AlertConfigCopy
         if (TabDashboard.IsSelected)
         {
             // A source must be chosen before the overwrite warning is shown.
-            if (AlertCopyInstances.SelectedValue == null)
+            if (AlertCopyInstances.SelectedValue == null || (RBFile.IsChecked.GetValueOrDefault() && _triggerDb == null))
             {
                 //error
                 ErrorGrid.Visibility = Visibility.Visible;
