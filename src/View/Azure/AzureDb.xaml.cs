@@ -62,15 +62,14 @@ namespace quateRo.View.Azure
 
         public void UpdateYAxis(bool forceRedraw = false)
         {
-			// The work is queued on the dispatcher, so it runs after the caller returns. The casts
-			// below need DataContext to be a DesktopAzureDbVM at the moment the queued action
-			// runs, not when it was queued.
+			// The work is queued on the dispatcher, so it runs after the caller returns, and does
+			// nothing unless DataContext is still a DesktopAzureDbVM by then.
 			_ = Dispatcher.BeginInvoke(new Action(() =>
 			{
 
 
 				// Nothing happens while DataBinding is true.
-				if (!DataBinding)
+				if (!DataBinding && DataContext is DesktopAzureDbVM)
 				{
 					// The charts take their lists from the view model through the XAML bindings;
 					// each call resets the connections chart's Y range.
