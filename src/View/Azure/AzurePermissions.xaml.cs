@@ -151,7 +151,7 @@ namespace quateRo.View.Azure
         {
             // add sqlserver to dashboard and select it
 
-            var model = (quateRo.ViewModel.Sql.SqlServerVMDt)DataContext;
+            var model = DataContext as quateRo.ViewModel.Sql.SqlServerVMDt;
             if (model != null)
             {
                 model.IsSelected = true;
