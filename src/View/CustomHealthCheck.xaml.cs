@@ -176,7 +176,7 @@ namespace quateRo.View
                     // nothing is written.
                     if (this.DialogModeNewHealthCheck)
                     {
-                        healthCheckToUpdate.ErrorMessage =
+                        this.HealthCheck.ErrorMessage =
                             "Error - alert name already exists, choose another";
                         return;
                     }
