@@ -36,8 +36,10 @@ namespace quateRo.View
 
             // Parses with the invariant culture and outputs day.month.four-digit year. Non-string
             // values or targets give null.
-            return DateTime.Parse(value.ToString(),
-											 System.Globalization.CultureInfo.InvariantCulture).ToString("dd.MM.yyyy");
+            DateTime date;
+            if (!DateTime.TryParse(value.ToString(),
+											 System.Globalization.CultureInfo.InvariantCulture, DateTimeStyles.None, out date)) return null;
+            return date.ToString("dd.MM.yyyy");
         }
 
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
