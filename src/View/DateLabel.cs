@@ -45,9 +45,9 @@ namespace quateRo.View
         {
             if (oldValue != null)
             {
-                (this as DateLabel).CleanupEvents();
+                ((XamDataChart)oldValue).RefreshCompleted -= new Infragistics.Controls.RefreshCompletedEventHandler(Chart_RefreshCompleted);
             }
-            else
+            if (newValue != null)
             {
                 (this as DateLabel).SetupEvents();
             }
@@ -114,6 +114,8 @@ namespace quateRo.View
         /// <returns>False if the labels/dates are not set properly, which precludes any formatting or evaluation. True if labels/dates are valid.</returns>
         private bool AreLabelsValid()
         {
+            if (!GetDateLabels().Any())
+                return false;
             if (GetDateLabels().Any(d => d == null))
                 return false;
             return true;
@@ -164,11 +166,10 @@ namespace quateRo.View
                 case AxisScale.Days:
                     return "dd";
                 case AxisScale.Hours:
-                    // "hh" is the 12-hour clock with no AM/PM designator, so 01:00 and 13:00 print
-                    // alike.
-                    return "hh:mm";
+                    // "HH" is the 24-hour clock, so 01:00 and 13:00 print differently.
+                    return "HH:mm";
                 case AxisScale.Minutes:
-                    return "hh:mm:ss";
+                    return "HH:mm:ss";
                 default:
                     return "";
             }
@@ -238,6 +239,8 @@ namespace quateRo.View
             // One candidate per ContentControl child of the panel. The search does not recurse
             // into nested children.
             var labelPanel = (Infragistics.Windows.Utilities.GetDescendantFromType(Chart, typeof(HorizontalAxisLabelPanel), false) as HorizontalAxisLabelPanel);
+            if (labelPanel == null)
+                return Enumerable.Empty<DateLabel>();
             var stackItems = from item in labelPanel.Children.OfType<ContentControl>()
                              select (DateLabel)Infragistics.Windows.Utilities.GetDescendantFromType(item, typeof(DateLabel), false);
             return stackItems;
