@@ -582,7 +582,7 @@ namespace quateRo.View
         {
             if (HistoricAlertPropertyGrid.DataContext != null)
             {
-                if (HistoricAlertPropertyGrid.DataContext.GetType().ToString() == "quateRo.ViewModel.Alert")
+                if (HistoricAlertPropertyGrid.DataContext.GetType().ToString() == "priteZaCommon.Alert")
                 {
                     App.Mw.ShowTriggerConfigForAlert((Alert)HistoricAlertPropertyGrid.DataContext);
                 }
