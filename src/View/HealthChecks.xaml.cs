@@ -392,7 +392,7 @@ namespace quateRo.View
         private void ShowCustomDialog()
         {
             // Readers cannot open the editor by any route, including a double-click.
-            if (App.ServiceRoleIsReader)
+            if (App.ServiceRoleIsReader || !(DataContext is SqlServerHealthCheckVM))
             {
                 return;
             }
