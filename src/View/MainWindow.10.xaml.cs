@@ -731,8 +731,12 @@ public partial class MainWindow : INotifyPropertyChanged
                         }
                     }
 
-                    SqlServerActivity1.Visibility = Visibility.Visible;
-                    await SqlServerActivity1.RefreshManualIfRequired();
+                    if (SqlServerActivity1 != null)
+                    {
+                        SqlServerActivity1.Visibility = Visibility.Visible;
+                        await SqlServerActivity1.RefreshManualIfRequired();
+                    }
+
                     break;
                 case nameof(SqlServerProfilerVM):
                     if (SqlServerProfiler1 == null)
