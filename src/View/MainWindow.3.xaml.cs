@@ -590,6 +590,7 @@ namespace quateRo.View
         }
 
         BackgroundWorker _bwPopulateLogDaysList = new BackgroundWorker();
+        private string _logDaysRequestedInstance;
 
         private void bwPopulateLogDaysList_DoWork(object sender, DoWorkEventArgs e)
         {
@@ -599,6 +600,12 @@ namespace quateRo.View
 
         private void bwPopulateLogDaysList_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (ListInstances.SelectedItem != null && ListInstances.SelectedItem.ToString() != _logDaysRequestedInstance)
+            {
+                _logDaysRequestedInstance = ListInstances.SelectedItem.ToString();
+                _bwPopulateLogDaysList.RunWorkerAsync(_logDaysRequestedInstance);
+                return;
+            }
             // ItemsSource is set to null first so the grid regenerates its rows even when
             // InstanceLoggedDaysList is the same list instance as before; assigning an equal
             // reference raises no change.
@@ -650,9 +657,11 @@ namespace quateRo.View
             if (ListInstances.SelectedItem != null)
             {
                 Cursor = Cursors.Wait;
-                // RunWorkerAsync requires an idle worker; it throws InvalidOperationException if a
-                // previous days lookup is still running.
-                _bwPopulateLogDaysList.RunWorkerAsync(ListInstances.SelectedItem.ToString());
+                // While a days lookup is still running, RunWorkerCompleted starts the lookup for the
+                // instance selected by then.
+                if (_bwPopulateLogDaysList.IsBusy) return;
+                _logDaysRequestedInstance = ListInstances.SelectedItem.ToString();
+                _bwPopulateLogDaysList.RunWorkerAsync(_logDaysRequestedInstance);
             }
         }
 
@@ -865,16 +874,16 @@ namespace quateRo.View
                         case "Live":
                             break;
                         case "Last Hour":
-                            ShowHistory(serverName, DateTime.Now.AddHours(-1), DateTime.Now, InstanceType.SqlServer, historyTab);
+                            ShowHistory(serverName, DateTime.Now.AddHours(-1), DateTime.Now, logInstanceType, historyTab);
                             break;
                         case "Last 12 Hours":
-                            ShowHistory(serverName, DateTime.Now.AddHours(-12), DateTime.Now, InstanceType.SqlServer,historyTab);
+                            ShowHistory(serverName, DateTime.Now.AddHours(-12), DateTime.Now, logInstanceType,historyTab);
                             break;
                         case "Last Day":
-                            ShowHistory(serverName, DateTime.Now.AddDays(-1), DateTime.Now, InstanceType.SqlServer, historyTab);
+                            ShowHistory(serverName, DateTime.Now.AddDays(-1), DateTime.Now, logInstanceType, historyTab);
                             break;
                         case "Last Week":
-                            ShowHistory(serverName, DateTime.Now.AddDays(-7), DateTime.Now, InstanceType.SqlServer, historyTab);
+                            ShowHistory(serverName, DateTime.Now.AddDays(-7), DateTime.Now, logInstanceType, historyTab);
                             break;
                         case "Custom":
                             ShowHistory();
