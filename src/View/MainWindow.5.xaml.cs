@@ -704,7 +704,7 @@ namespace quateRo.View
                var groupVm = (ServerGroupVM)gvm;
                foreach (var svm in groupVm.Children)
                {
-                  alerter = SelectServerAlerterNodeFromAlert(svm, alert);
+                  alerter = SelectServerAlerterNodeFromAlert(svm, alert) ?? alerter;
                }
             }
          }
@@ -712,7 +712,7 @@ namespace quateRo.View
          {
             for (int i = 0; i < rootvm.Children.Count; i++)
             {
-               alerter = SelectServerAlerterNodeFromAlert(rootvm.Children[i], alert);
+               alerter = SelectServerAlerterNodeFromAlert(rootvm.Children[i], alert) ?? alerter;
             }
          }
          rootvm.IsSelected = false;
