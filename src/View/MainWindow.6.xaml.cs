@@ -697,6 +697,8 @@ namespace quateRo.View
             // ShowIndexMaintIfAllowed, so any group change made during that await is ignored.
             if (_processingShowHistory) return;
             _processingShowHistory = true;
+            try
+            {
             // Groups are matched by their x:Name text, so renaming a bar in XAML means changing
             // the strings below too. A missing group compares as "null" and matches none of them.
             string selGroup = e.CurrentSelectedOutlookBarGroup == null ? "null" : e.CurrentSelectedOutlookBarGroup.Name;
@@ -731,8 +733,11 @@ namespace quateRo.View
             {
                 ShowPerfTuningDashboard(true);
             }
-
-            _processingShowHistory = false;
+            }
+            finally
+            {
+                _processingShowHistory = false;
+            }
         }
 
         private void DataSourceComboContainer_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
