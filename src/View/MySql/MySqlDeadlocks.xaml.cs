@@ -87,7 +87,7 @@ public partial class MySqlDeadlocks : UserControl, IExcelExportable
 
     public void ExportExcel()
     {
-        var vm = (ErrorLogVM) DataContext;
+        var vm = DataContext as MySqlDeadlocksVmDt;
     }
 
     private void dataGridDeadLocks_KeyDown(object sender, KeyEventArgs e)
