@@ -266,8 +266,9 @@ namespace quateRo.View.MySql
                       app.mount(""#app"")
                     </script> ";
 
-                // The plan goes unescaped inside a JavaScript template literal. It must contain no
-                // backtick and no "${" sequence, or the script is cut short or interpolates.
+                // The plan goes inside a JavaScript template literal, so backslashes, backticks
+                // and "${" sequences are escaped to keep the text literal.
+                plan = plan.Replace("\\", "\\\\").Replace("`", "\\`").Replace("${", "\\${");
                 html = html.Replace("<<single-line-plan>>", plan);
             }
             else
@@ -735,7 +736,7 @@ namespace quateRo.View.MySql
                         if (double.TryParse(Helper.TryGetAttributeValue(operatorNode, "EstimateCPU", "0"), out dResult))
                             estPlanOperation.EstimatedCPU = dResult;
 
-                        estPlanOperation.EstimatedOperatorCost = estPlanOperation.EstimatedCostPc + estPlanOperation.EstimatedCPU;
+                        estPlanOperation.EstimatedOperatorCost = estPlanOperation.EstimatedIO + estPlanOperation.EstimatedCPU;
 
                         newRequest.Operations.Add(estPlanOperation);
                     }
