@@ -65,6 +65,8 @@ namespace quateRo.View.Oracle
         {
             Dispatcher.BeginInvoke(new Action(() =>
             {
+                if (Vm == null)
+                    return;
                 var maxTransaction = GetYAxisMax(Vm.ExecutionHistoryCol);
                 var maxTransSec = GetYAxisMax(Vm.TransactionsSec);
                 var maxSessTmIdle = GetYAxisMax(Vm.HistoryCol);
