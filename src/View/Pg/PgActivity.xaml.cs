@@ -110,7 +110,7 @@ namespace quateRo.View.Pg
 
         public void UnbindControls()
         {
-            if (DataContext != null)
+            if (_vm != null)
             {
                 // Detach before clearing DataContext so the view model's event no longer holds a
                 // reference to this control.
@@ -607,6 +607,7 @@ namespace quateRo.View.Pg
             // select item under mouse to enable right click   
             var cellControl = Infragistics.Windows.Utilities.GetAncestorFromType(e.OriginalSource as System.Windows.DependencyObject,
                 typeof(CellControl), true) as CellControl;
+            if (cellControl == null) return;
             var tbval = cellControl.Cell.Value;
             _selectedLiveQueryNode = null;
             _selectedLiveQueryNode = (LiveQueryNode)cellControl.DataContext;
