@@ -973,7 +973,7 @@ namespace quateRo.View.Pg
                             dt.EstimatedCPU = estRows;
                         }
 
-                        dt.EstimatedOperatorCost = dt.EstimatedCostPc + dt.EstimatedCPU;
+                        dt.EstimatedOperatorCost = dt.EstimatedIO + dt.EstimatedCPU;
 
                         stmt.Operations.Add(dt);
                     }
