@@ -102,6 +102,11 @@ public partial class PgServerSettings : UserControl, IExcelExportable
             {
                 await Refresh();
             }
+            else
+            {
+                dataGridSettings.ItemsSource = null;
+                dataGridSettings.ItemsSource = _vm.SettingsCollection;
+            }
 
         }
     }
