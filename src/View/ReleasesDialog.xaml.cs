@@ -195,7 +195,8 @@ namespace quateRo.View
             if (item == null)
                 return;
 
-            var link = item["link"].InnerText;
+            var linkNode = item["link"];
+            var link = linkNode != null ? linkNode.InnerText : null;
             Uri uri;
             // Only absolute http or https links are launched.
             if (link != null
