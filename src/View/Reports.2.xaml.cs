@@ -576,6 +576,11 @@ public partial class Reports : UserControl
                     {
                         //find drive with matching date to date above so dates line up
                         var driveCounter = driveCounters.Value.FirstOrDefault(x => x.Key == entryTime).Value;
+                        if (driveCounter == null)
+                        {
+                            col += 21;
+                            continue;
+                        }
                         targetWs.Worksheet.Rows[targetWs.RowCounter].Cells[col].Value = driveCounter.DriveName;
                         // The drive-name cell gets the header background so each drive's block is
                         // easy to pick out in every row.
