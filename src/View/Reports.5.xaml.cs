@@ -179,8 +179,9 @@ namespace quateRo.View
                 wsSessions.Rows[1].Cells[0].Value = "Server: " + mySqlServer.Name;
                 wsSessions.Rows[2].Cells[0].Value = "Executed: " + DateTime.Now.ToLongDateString() + " @ " + DateTime.Now.ToShortTimeString();
 
-                // These pairs go to wsCounters columns 3 and 4, which were sized at the top, using
-                // rowCounter as left after the Databases loop.
+                // These pairs go to wsCounters columns 3 and 4, which were sized at the top, starting
+                // level with the General block.
+                rowCounter = 5;
                 PopulateCellPair("All Sessions", mySqlServer.Sessions.SessionsMasterList.Count.ToString(), countersBackground, _right, 3, wsCounters);
                 PopulateCellPair("Active Sessions", mySqlServer.Sessions.ActiveSessions.Count.ToString(), countersBackground, _right, 3, wsCounters);
                 PopulateCellPair("Blocking Sessions", mySqlServer.Sessions.BlockingSessions.Count.ToString(), countersBackground, _right, 3, wsCounters);
