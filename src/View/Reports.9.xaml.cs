@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
+using System.Text;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -415,7 +417,7 @@ namespace quateRo.View
                 // later columns unset.
                 cellNumber = 0;
                 //split out the comma-separated
-                var splitforcells = row.Split(',');
+                var splitforcells = SplitCsvLine(row);
                 foreach (var cell in splitforcells)
                 {
                     ws.Rows[rowNumber].Cells[cellNumber].Value = cell;
@@ -465,7 +467,14 @@ namespace quateRo.View
 
                 if (dlg.ShowDialog().GetValueOrDefault())
                 {
-                    SpreadsheetControl.Workbook.Save(dlg.FileName);
+                    if (string.Equals(Path.GetExtension(dlg.FileName), ".csv", StringComparison.OrdinalIgnoreCase))
+                    {
+                        SaveCsv(SpreadsheetControl.Workbook.Worksheets[0], dlg.FileName);
+                    }
+                    else
+                    {
+                        SpreadsheetControl.Workbook.Save(dlg.FileName);
+                    }
 
                     // The file name is recorded only after Save returns. A failed save keeps the
                     // previous name.
@@ -494,6 +503,86 @@ namespace quateRo.View
                 color.R.ToString("X2"),
                 color.G.ToString("X2"),
                 color.B.ToString("X2"));
+        }
+
+        private static List<string> SplitCsvLine(string line)
+        {
+            var cells = new List<string>();
+            var sb = new StringBuilder();
+            var inQuotes = false;
+            for (var i = 0; i < line.Length; i++)
+            {
+                var ch = line[i];
+                if (inQuotes)
+                {
+                    if (ch == '"')
+                    {
+                        if (i + 1 < line.Length && line[i + 1] == '"')
+                        {
+                            sb.Append('"');
+                            i++;
+                        }
+                        else
+                        {
+                            inQuotes = false;
+                        }
+                    }
+                    else
+                    {
+                        sb.Append(ch);
+                    }
+                }
+                else if (ch == '"')
+                {
+                    inQuotes = true;
+                }
+                else if (ch == ',')
+                {
+                    cells.Add(sb.ToString());
+                    sb.Clear();
+                }
+                else
+                {
+                    sb.Append(ch);
+                }
+            }
+            cells.Add(sb.ToString());
+            return cells;
+        }
+
+        private static void SaveCsv(Worksheet ws, string path)
+        {
+            var sb = new StringBuilder();
+            var next = 0;
+            foreach (WorksheetRow row in ws.Rows)
+            {
+                while (next < row.Index)
+                {
+                    sb.AppendLine();
+                    next++;
+                }
+                var last = -1;
+                foreach (WorksheetCell cell in row.Cells)
+                {
+                    last = Math.Max(last, cell.ColumnIndex);
+                }
+                for (var c = 0; c <= last; c++)
+                {
+                    if (c > 0)
+                    {
+                        sb.Append(',');
+                    }
+                    var text = Convert.ToString(row.Cells[c].Value);
+                    if (text.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0)
+                    {
+                        text = "\"" + text.Replace("\"", "\"\"") + "\"";
+                    }
+                    sb.Append(text);
+                }
+                sb.AppendLine();
+                next++;
+            }
+            System.IO.File.WriteAllText(path, sb.ToString());
         }
 
 

@@ -82,6 +82,8 @@ namespace Infragistics.Documents.Excel
             }
         }
 
+        public Worksheet this[int index] => _worksheets[index];
+
         /// <summary>
         /// The sheet with the given name (compared as Excel does, ignoring case).
         /// </summary>

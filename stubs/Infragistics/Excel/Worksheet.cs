@@ -2,7 +2,10 @@
 // options: each hands on to the ClosedXML worksheet it wraps. Indexes are 0-based here and
 // 1-based in ClosedXML.
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using ClosedXML.Excel;
 
 namespace Infragistics.Documents.Excel
@@ -37,7 +40,7 @@ namespace Infragistics.Documents.Excel
         public WorksheetShapeCollection Shapes { get; }
     }
 
-    public class WorksheetRowCollection
+    public class WorksheetRowCollection : IEnumerable<WorksheetRow>
     {
         private readonly IXLWorksheet _xlWorksheet;
 
@@ -47,6 +50,14 @@ namespace Infragistics.Documents.Excel
         }
 
         public WorksheetRow this[int index] => new WorksheetRow(_xlWorksheet.Row(index + 1));
+
+        /// <summary>
+        /// The rows that hold a value, in order.
+        /// </summary>
+        public IEnumerator<WorksheetRow> GetEnumerator() =>
+            _xlWorksheet.RowsUsed().Select(xlRow => new WorksheetRow(xlRow)).GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class WorksheetRow
@@ -64,6 +75,8 @@ namespace Infragistics.Documents.Excel
 
         public WorksheetCellFormat CellFormat { get; }
 
+        public int Index => _xlRow.RowNumber() - 1;
+
         /// <summary>
         /// Height in twips (1/20 point).
         /// </summary>
@@ -74,7 +87,7 @@ namespace Infragistics.Documents.Excel
         }
     }
 
-    public class WorksheetCellCollection
+    public class WorksheetCellCollection : IEnumerable<WorksheetCell>
     {
         private readonly IXLRow _xlRow;
 
@@ -84,6 +97,14 @@ namespace Infragistics.Documents.Excel
         }
 
         public WorksheetCell this[int index] => new WorksheetCell(_xlRow.Cell(index + 1));
+
+        /// <summary>
+        /// The cells that hold a value, in order.
+        /// </summary>
+        public IEnumerator<WorksheetCell> GetEnumerator() =>
+            _xlRow.CellsUsed().Select(xlCell => new WorksheetCell(xlCell)).GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class WorksheetCell
@@ -97,6 +118,8 @@ namespace Infragistics.Documents.Excel
         }
 
         public WorksheetCellFormat CellFormat { get; }
+
+        public int ColumnIndex => _xlCell.Address.ColumnNumber - 1;
 
         /// <summary>
         /// Numbers, text, dates, times and booleans are stored as such; other values as their text.
