@@ -40,12 +40,11 @@ namespace quateRo.View.Settings
                 return;
             }
             App.AddFeatureUse("DefltSqlSetngsSve");
-            // An empty picker has a null Value, so reading .Value throws and Settings.Save is
-            // never reached.
-            Properties.Settings.Default.DefaultRefreshInterval = refreshIntervalSeconds.Value.Value;
-            Properties.Settings.Default.QueryTimeoutSeconds = queryTimeoutSecondsPicker.Value.Value;
-            Properties.Settings.Default.RetryConnectionMinutes = retryConnectionMinutes.Value.Value;
-            Properties.Settings.Default.DefaultExEventSlowThresholdMs = ExEventSlowThresholdMs.Value.Value;
+            // An empty picker has a null Value, so the stored setting is kept for it.
+            Properties.Settings.Default.DefaultRefreshInterval = refreshIntervalSeconds.Value ?? Properties.Settings.Default.DefaultRefreshInterval;
+            Properties.Settings.Default.QueryTimeoutSeconds = queryTimeoutSecondsPicker.Value ?? Properties.Settings.Default.QueryTimeoutSeconds;
+            Properties.Settings.Default.RetryConnectionMinutes = retryConnectionMinutes.Value ?? Properties.Settings.Default.RetryConnectionMinutes;
+            Properties.Settings.Default.DefaultExEventSlowThresholdMs = ExEventSlowThresholdMs.Value ?? Properties.Settings.Default.DefaultExEventSlowThresholdMs;
             Properties.Settings.Default.Save();
             App.Mw.SettingsContainer1.ShowSaveUi();
 
