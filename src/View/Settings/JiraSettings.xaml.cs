@@ -36,6 +36,7 @@ public partial class JiraSettings : UserControl, IDisposable
         }
     
         _isLoadingOptions = true;
+        _loadingControls = true;
         try {
             if (App.IsConnectedToPriteZaService)
             {
@@ -80,6 +81,7 @@ public partial class JiraSettings : UserControl, IDisposable
 
         // This is reset after the catch, so a logged failure does not leave later loads blocked.
         _isLoadingOptions = false;
+        _loadingControls = false;
     }
 
     private void Save()
@@ -98,6 +100,11 @@ public partial class JiraSettings : UserControl, IDisposable
             // This edits the shared App.ServiceOptionsData in place and sends the whole object.
             // Values that other settings pages put there are saved along with it.
             ServiceOptions options = App.ServiceOptionsData;
+            if (null == options)
+            {
+                Debug.WriteLine("ServiceOptionsData is null");
+                return;
+            }
             options.JiraKey = JiraKey.Text;
             options.JiraProject = JiraProject.Text;
             options.JiraServerUrl = JiraServerUrl.Text;
