@@ -89,6 +89,11 @@ namespace quateRo.View.Settings
             if (App.IsConnectedToPriteZaService)
             {
                 var options = App.ServiceOptionsData;
+                if (options == null)
+                {
+                    logger.Error("ServiceOptionsData is null");
+                    return;
+                }
                 options.PagerDutyIntegrationKey = PagerDutyIntegrationKey.Text;
                 // The whole App.ServiceOptionsData object is sent, not only the key.
                 App.PriteZaServerProxy.Service.SaveServiceOptions(App.ServiceOptionsData);
