@@ -71,10 +71,12 @@ namespace quateRo.View.Settings
 		void Save()
 		{
 			if (_loadingControls) return;
+			if (!exePlanQuerySecondsPicker.Value.HasValue || !maxTotalLogsMbPicker.Value.HasValue) return;
 			App.AddFeatureUse("SlackSetngsSve");
 			if (App.IsConnectedToPriteZaService)
 			{
 				var data = App.ServiceOptionsData;
+				if (data == null) return;
 				// Both pickers must hold a value, because .Value on an empty IntegerUpDown throws.
 				// Edits go into the shared options object, and the whole object is sent.
 				data.LogExePlanThresholdSeconds = exePlanQuerySecondsPicker.Value.Value;
