@@ -84,6 +84,11 @@ public partial class WebHookSettings : UserControl
             // This edits the shared options object in place and sends it whole, so values set by
             // other pages go with it.
             var opts = App.ServiceOptionsData;
+            if (null == opts)
+            {
+                logger.Error("ServiceOptionsData is null");
+                return;
+            }
             opts.TeamsMajorAlertWebHookUrl = MajorAlertWebHookUrl.Text;
             opts.TeamsMinorAlertWebHookUrl = MinorAlertWebHookUrl.Text;
             App.PriteZaServerProxy.Service.SaveServiceOptions(App.ServiceOptionsData);
