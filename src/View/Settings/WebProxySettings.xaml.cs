@@ -49,8 +49,9 @@ namespace quateRo.View.Settings
                     WebProxyUserName.Text = Properties.Settings.Default.WebProxyUserName;
                     WebProxyPassword.Password = Properties.Settings.Default.WebProxyPassword;
                 }
-                // Save stays a no-op until a load reaches this point without an exception.
-                _loadingControls = false;
+                // Save stays a no-op until a load reaches this point without an exception
+                // and with options data available when connected.
+                _loadingControls = App.IsConnectedToPriteZaService && App.ServiceOptionsData == null;
             }
             catch (Exception ex)
             {
