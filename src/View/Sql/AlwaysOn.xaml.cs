@@ -439,12 +439,11 @@ namespace quateRo.View.Sql
                         if (alwaysOnVM != null)
                         {
                             SelectedReplicaCounters = alwaysOnVM.ReplicaPerformanceInstances.FirstOrDefault(x => x.InstanceName == replica.ReplicaServerName && x.Group == groupName);
-                            if (SelectedReplicaCounters == null)
+                            if (SelectedReplicaCounters != null)
                             {
-                                logger.Info("SelectedReplicaCounters == null");
+                                Debug.WriteLine("Got other sql servers ReplicaPerformanceInstances!");
                                 return;
                             }
-                            Debug.WriteLine("Got other sql servers ReplicaPerformanceInstances!");
                         }
                     }
 
