@@ -15,7 +15,7 @@ namespace quateRo.View.Sql
         {
             // The bound value must be a bool. Any other type, or null, makes the cast throw.
             bool flag = (bool)value;
-            string colorString = "Whitey";
+            string colorString = "White";
             if (flag)
             {
                 colorString = "BlanchedAlmond";
