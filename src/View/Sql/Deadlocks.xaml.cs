@@ -91,7 +91,7 @@ namespace quateRo.View.Sql
 
         public void ExportExcel()
         {
-            var vm = (quateRo.ViewModel.Sql.ErrorLogVM)DataContext;
+            var vm = DataContext as IDeadlocksVM;
         }
 
         private void dataGridDeadLocks_KeyDown(object sender, KeyEventArgs e)
