@@ -188,6 +188,8 @@ namespace quateRo.View.Sql
        
         private void tabControlTrace_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (!ReferenceEquals(e.OriginalSource, tabControlTrace)) return;
+
             // The task is not awaited, and Refresh catches and logs its own exceptions.
             Refresh(false);
         }
