@@ -164,8 +164,8 @@ namespace quateRo.Model.Sql
         public double EstimatedOperatorCost { get; set; }
 
         /// <summary>
-        /// Adds only the IO and CPU estimates, unlike the EstimatedOperatorCost that CalcCosts
-        /// uses, so 0.003 plus 0.0001 gives 0.0031.
+        /// Adds the IO and CPU estimates, the same sum the plan parser stores in
+        /// EstimatedOperatorCost, so 0.003 plus 0.0001 gives 0.0031.
         /// </summary>
         public double TotalEstCost => this.EstimatedIO + this.EstimatedCPU;
 

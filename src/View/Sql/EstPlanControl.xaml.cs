@@ -376,15 +376,18 @@ namespace quateRo.View.Sql
 
         public void SelectExePlanOpByNodeId(int nodeId)
         {
-            var op = ExePlanGrid.ItemsSource;
-
             try
             {
-                foreach (SqlExecutionPlanOperationDt exePlanOpEx in op)
+                // Operators are child rows of their statement row, so the operator's cell is made
+                // active, as a click on it would, and UpdateExePlanOperator reads its row.
+                foreach (Row statementRow in ExePlanGrid.Rows)
+                foreach (ChildBand band in statementRow.ChildBands)
+                foreach (Row opRow in band.Rows)
                 {
-                    if (nodeId == exePlanOpEx.NodeId)
+                    if (nodeId == ((SqlExecutionPlanOperationDt)opRow.Data).NodeId)
                     {
-                        ExePlanGrid.ActiveItem = exePlanOpEx;
+                        statementRow.IsExpanded = true;
+                        ExePlanGrid.ActiveCell = opRow.Cells[0];
                         UpdateExePlanOperator();
                     }
                 }
@@ -1133,7 +1136,7 @@ namespace quateRo.View.Sql
                             sqlOperation.EstimatedCPU = doubleAttribute;
                         }
 
-                        sqlOperation.EstimatedOperatorCost = sqlOperation.EstimatedCostPc + sqlOperation.EstimatedCPU;
+                        sqlOperation.EstimatedOperatorCost = sqlOperation.EstimatedIO + sqlOperation.EstimatedCPU;
 
                         sqlListEntry.Operations.Add(sqlOperation);
                     }
