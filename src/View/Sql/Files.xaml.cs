@@ -40,6 +40,13 @@ namespace quateRo.View.Sql
             // Setting null first makes both views rebind even when FileList is the same instance.
             _bgw.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler((a, b) =>
             {
+                if (b.Error != null)
+                {
+                    BusyIndicator1.IsBusy = false;
+                    this.Cursor = Cursors.Arrow;
+                    MessageBox.Show(b.Error.Message, "Files", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
                 FilesTreemap.ItemsSource = null;
                 dataGridFiles.ItemsSource = null;
                 FilesTreemap.ItemsSource = _vm.FilesModel.FileList;
