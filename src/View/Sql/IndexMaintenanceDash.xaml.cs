@@ -642,7 +642,7 @@ namespace quateRo.View.Sql
 					}
 				}
 
-			desc += " @ " + JobStartTime.Value.Value.TimeOfDay.ToString();
+			if (JobStartTime?.Value != null) desc += " @ " + JobStartTime.Value.Value.TimeOfDay.ToString();
 			Vm.CurrentJob.ObjectsDesc = desc;
 			return desc;
 		}
@@ -1407,7 +1407,7 @@ namespace quateRo.View.Sql
 		private void GridIndexJobsMenu_Opening(object sender, OpeningEventArgs e)
 		{
 			_clickedCellControl = e.GetClickedElements<CellControl>().FirstOrDefault();
-			_clickedIndexJob = (IndexJob)_clickedCellControl.DataContext;
+			_clickedIndexJob = (IndexJob)_clickedCellControl?.DataContext;
 		}
 
 		/// <summary>
@@ -1416,6 +1416,7 @@ namespace quateRo.View.Sql
 		/// </summary>
 		private void DeleteJob_Click(object sender, EventArgs e)
 		{
+			if (_clickedIndexJob == null) return;
 			App.AddFeatureUse("IndexDeleteJob");
 			var dlgResult = MessageBox.Show("Are you sure you want to delete job: "
 				 + _clickedIndexJob.Name + " ?", "Delete Warning", MessageBoxButton.YesNo, MessageBoxImage.Question);
@@ -1439,7 +1440,7 @@ namespace quateRo.View.Sql
 		/// </summary>
 		private void StartJob(IndexJob job)
 		{
-			if (job.SelectedDatabases.Count() == 0) return;
+			if (job == null || job.SelectedDatabases == null || job.SelectedDatabases.Count() == 0) return;
 
 			App.AddFeatureUse("IndexRunJob");
 			if (job != null && !job.IsRunning)
@@ -1483,11 +1484,11 @@ namespace quateRo.View.Sql
 				{
 					var t = new Thread(() =>
 					{
-						var text = App.IndexManager.GetJobExecutionLogContent(Vm.CurrentJob.Id, jobExe.FileName);
-						Debug.WriteLine(text);
-						Directory.CreateDirectory(App.LocalAppDataFolder + "\\Index Jobs\\Server\\");
 						try
 						{
+							var text = App.IndexManager.GetJobExecutionLogContent(Vm.CurrentJob.Id, jobExe.FileName);
+							Debug.WriteLine(text);
+							Directory.CreateDirectory(App.LocalAppDataFolder + "\\Index Jobs\\Server\\");
 							// Only the file name part of the server's value is used, so the copy
 							// is always written inside the "Index Jobs\Server" folder.
 							var fileName = Path.GetFileName(jobExe.FileName);
@@ -1559,6 +1560,7 @@ namespace quateRo.View.Sql
 
 		private void CancelJobMenuItem_Click(object sender, EventArgs e)
 		{
+			if (_clickedIndexJob == null) return;
 			App.AddFeatureUse("IndexCancelJob");
 			Vm.CancelJob(_clickedIndexJob);
 		}
