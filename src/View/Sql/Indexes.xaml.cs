@@ -985,7 +985,7 @@ namespace quateRo.View.Sql
                     else if (App.ServiceRoleIsReader)
                     {
                         // The service is reader, so check the heavy query setting
-                        if (!Vm.ParentSqlServerVM.AllowClientHeavyServiceQueries)
+                        if (Vm.ParentSqlServerVM.AllowClientHeavyServiceQueries)
                         {
                             await RefreshFragmentationAsync();
                         }
@@ -1008,7 +1008,7 @@ namespace quateRo.View.Sql
 
             if (tabUnused.IsSelected && !Vm.HasRefreshedUnused)
             {
-                Vm.RefreshUnused();
+                await Vm.RefreshUnused();
             }
 
             if (tabCurrentUsage.IsSelected)
