@@ -238,7 +238,7 @@ namespace quateRo.View.Sql
                 // tests on this text, so a combo item's text must contain its type's keyword.
                 connectionType = ServerTypeCombo.Text;
                                 
-                VerifyConnection(dict);
+                await VerifyConnection(dict);
                 
             }
             else
@@ -345,6 +345,7 @@ namespace quateRo.View.Sql
                 // The exception is logged and not rethrown, so the cursor, buttons and busy state
                 // below are still restored.
                 logger.Error(ex, "Problem around VerifyConnection.");
+                _connectionErrorMessage = ex.Message;
             }
 
             // The UI is restored on every path before the result is examined.
@@ -766,9 +767,9 @@ namespace quateRo.View.Sql
             }
         }
 
-        private void wizConnectButton_Click(object sender, RoutedEventArgs e)
+        private async void wizConnectButton_Click(object sender, RoutedEventArgs e)
         {
-            TryAddServer();
+            await TryAddServer();
         }
 
         /// <summary>
