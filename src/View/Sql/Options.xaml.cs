@@ -106,16 +106,16 @@ namespace quateRo.View.Sql
 
             if (err == string.Empty)
             {
-                // Every picker and check box is read through .Value, so each must hold a value
-                // when OK is pressed.
-                Settings.Default.DefaultRefreshInterval = refreshIntervalSeconds.Value.Value;
+                // Every check box is read through .Value, so each must hold a value when OK is
+                // pressed. An empty numeric picker keeps its stored setting.
+                Settings.Default.DefaultRefreshInterval = refreshIntervalSeconds.Value ?? Settings.Default.DefaultRefreshInterval;
                 Settings.Default.DisplayPopupNotifications = popups.IsChecked.Value;
                 Settings.Default.ShowStartupTipsBox = tips.IsChecked.Value;
                 Settings.Default.CheckForProgramUpdates = checkForUpdates.IsChecked.Value;
-                Settings.Default.QueryTimeoutSeconds = queryTimeoutSecondsPicker.Value.Value;
-                Settings.Default.RetryConnectionMinutes = retryConnectionMinutes.Value.Value;
+                Settings.Default.QueryTimeoutSeconds = queryTimeoutSecondsPicker.Value ?? Settings.Default.QueryTimeoutSeconds;
+                Settings.Default.RetryConnectionMinutes = retryConnectionMinutes.Value ?? Settings.Default.RetryConnectionMinutes;
                 Settings.Default.ExcelOutputFolder = ExcelOutputFolder.Text;
-                Settings.Default.LogExePlanThresholdSeconds = exePlanQuerySecondsPicker.Value.Value;
+                Settings.Default.LogExePlanThresholdSeconds = exePlanQuerySecondsPicker.Value ?? Settings.Default.LogExePlanThresholdSeconds;
                 Settings.Default.PersistGridUi = persistUi.IsChecked.Value;
 
                 Settings.Default.SMTPServer = SMTPServer.Text;
@@ -137,7 +137,7 @@ namespace quateRo.View.Sql
                 Settings.Default.WebProxyUserName = WebProxyUserName.Text;
                 Settings.Default.WebProxyPassword = WebProxyPassword.Password;
 
-                Settings.Default.TotalLogsMaxSizeMb = maxTotalLogsMbPicker.Value.Value;
+                Settings.Default.TotalLogsMaxSizeMb = maxTotalLogsMbPicker.Value ?? Settings.Default.TotalLogsMaxSizeMb;
                 Settings.Default.LogFolder = LogFolder.Text;
                 // LoadOptions fills LogFolder from App.LogFolder, not from Settings, so both are
                 // kept in step here.
