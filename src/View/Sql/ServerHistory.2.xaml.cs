@@ -649,6 +649,7 @@ namespace quateRo.View.Sql
         {
             // Unboxing requires ActiveItem to be a non-null KeyValuePair<string, double>.
             // UpdateWaitsTimeGrid sets it just before calling this.
+            if (dataGridWaitTime.ActiveItem == null) return;
             var obj = (KeyValuePair<string, double>)dataGridWaitTime.ActiveItem;
             WaitDesctiptionText.Text = App.WaitInfoHelper.LookupWaitDescription(obj.Key);
             UpdateWaitsDescriptionData();
