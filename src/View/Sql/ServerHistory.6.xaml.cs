@@ -109,11 +109,6 @@ namespace quateRo.View.Sql
             // get the rest of the data async
             IsBusy = true;
 
-            // This runs first because it fills the error log, query and blocking collections. It
-            // also sets FullRangeStart/End and DashboardSampleTimeMin/Max on the same DataContext
-            // object, and all of these are read by the steps below.
-            await SetDashboardTimeline();
-
             tabDashboard.IsSelected = true;
 
             // Note: if this object is null when trying to set visibility then a null exception is thrown on eventvwr
@@ -137,7 +132,18 @@ namespace quateRo.View.Sql
                     .AddText($"{SelectedConnection.ConnectionName}")
                     .AddText($"AzWebServiceSqlPerfMonRdgSelect returned an error: {exception.Message}")
                     .ShowError(parentWindow, Brushes.EmbossedFire);
+                if (item.SqlServerMetricsCollection is null)
+                {
+                    IsBusy = false;
+                    return;
+                }
             }
+
+            // This runs after the server metrics fetch because it reads SqlServerMetricsCollection.
+            // It fills the error log, query and blocking collections. It
+            // also sets FullRangeStart/End and DashboardSampleTimeMin/Max on the same DataContext
+            // object, and all of these are read by the steps below.
+            await SetDashboardTimeline();
 
             // ********************************************************
             // Set unexpected shutdown information
@@ -264,9 +270,9 @@ namespace quateRo.View.Sql
                 ? Visibility.Collapsed
                 : Visibility.Visible;
 
-            // The block is shown only when at least two unexpected shutdowns were counted; a count
-            // of 0 or 1 collapses it.
-            ServerMaintenance.Visibility = 1 >= item.MaintenanceUnexpectedShutdowns
+            // The block is also shown when at least two unexpected shutdowns were counted.
+            ServerMaintenance.Visibility = ServerMaintenance.Visibility == Visibility.Collapsed &&
+                                           1 >= item.MaintenanceUnexpectedShutdowns
                 ? Visibility.Collapsed
                 : Visibility.Visible;
             #endregion
@@ -306,7 +312,7 @@ namespace quateRo.View.Sql
                 ? item.AzureDbWaitStatsCollection.Any(q =>
                 q.EventInfo > item.DashboardSampleTimeMin && q.EventInfo < item.DashboardSampleTimeMax)
                     ? item.AzureDbWaitStatsCollection.Where(q =>
-                        q.EventInfo > item.DashboardSampleTimeMin && q.EventInfo < item.DashboardSampleTimeMax)
+                        q.EventInfo > item.DashboardSampleTimeMin && q.EventInfo < item.DashboardSampleTimeMax).ToList()
                     : item.AzureDbWaitStatsCollection
                 : null!;
 
@@ -669,6 +675,17 @@ namespace quateRo.View.Sql
             // ********************************************************
             // Completed waits
             #region waits completed
+            item.SqlServerLoginCounters.Clear();
+            item.SqlServerSampleUserCounters.Clear();
+            item.SqlServerMetricsCpuSystemTime.Clear();
+            item.SqlServerMetricsCpuSystemIdleTime.Clear();
+            item.SqlServerMetricsCpuUserIdleTime.Clear();
+            item.SqlServerMetricsDdlDmlStmtCounts.Clear();
+            item.ClassRules.Clear();
+            item.ErrorCountMetrics.Clear();
+            item.ClrActivityMetrics.Clear();
+            item.ApplicationPartitionsMetrics.Clear();
+            item.ClrMaintenanceMetrics.Clear();
             // rate of logins
             if (item.SqlServerMetricsCollection is { Count: > 0 })
                 foreach (var sqlServerMetricsDto in item.SqlServerMetricsCollection
