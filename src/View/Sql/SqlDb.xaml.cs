@@ -193,13 +193,14 @@ namespace quateRo.View.Sql
                 Dispatcher.BeginInvoke(new Action(
                     () =>
                     {
+                        // The queued work casts DataContext to SqlDbVM on every line. It returns
+                        // early when UnbindControls has cleared DataContext before the dispatcher
+                        // runs it.
+                        if (DataContext == null) return;
                         BindGraphs(((SqlDbVM)DataContext).SqlDb);
 
                         #region database_connections_chart
 
-                        // The queued work casts DataContext to SqlDbVM on every line. It requires
-                        // a SqlDbVM with a non-null SqlDb to still be set when the dispatcher runs
-                        // it, which can be after UnbindControls has cleared it.
                         SetYAxisProperties(XmYAxisConnections, 0, ((SqlDbVM)DataContext).SqlDb.MaximumConnections, 5);
 
                         #endregion
