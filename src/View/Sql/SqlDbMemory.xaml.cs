@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Threading;
 
 namespace quateRo.View.Sql
 {
@@ -148,6 +149,10 @@ namespace quateRo.View.Sql
             {
                 Mouse.OverrideCursor = Cursors.Wait;
             }));
+            this.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                Mouse.OverrideCursor = null;
+            }), DispatcherPriority.ApplicationIdle);
         }
 
         /// <summary>
