@@ -795,7 +795,7 @@ namespace quateRo.View.Sql
             if (App.Mw.WarnEnterpriseNotEnabled()) return;
             ShowSqlAlerts();
             App.Mw.Alerts1.TabHistory.IsSelected = true;
-            App.Mw.Alerts1.FilterHistory("");
+            App.Mw.Alerts1.FilterHistory(name);
         }
 
         private void MenuItemLongRunningHistory_Click(object sender, EventArgs e)
