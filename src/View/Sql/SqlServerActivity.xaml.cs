@@ -1637,7 +1637,11 @@ public partial class SqlServerActivity : UserControl, IExcelExportable
 		}
 
 		grid.ActiveItem = session;
-		grid.Rows[0].IsSelected = true;
+		var sessionRow = grid.Rows.FirstOrDefault(r => ReferenceEquals(r.Data, session));
+		if(sessionRow != null)
+		{
+			sessionRow.IsSelected = true;
+		}
 
 		if(!ReferenceEquals(_selectedSession, session))
 		{
