@@ -27,11 +27,11 @@ namespace quateRo.View.Sql
     {
         public int RefreshIntervalSecs;
         /// <summary>
-        /// Static, so every instance of this view shares one selected file, and it survives a
+        /// Per instance, so each view keeps its own selected file, and it survives a
         /// DataContext change. BindControls picks the first row only while the reads series is
         /// still unbound.
         /// </summary>
-        private static File _currentlySelectedFile;
+        private File _currentlySelectedFile;
 
         private readonly BackgroundWorker _bw_files = new BackgroundWorker();
 
@@ -308,7 +308,7 @@ namespace quateRo.View.Sql
 
         private void ServerNameText_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            var vm = (SqlServerIOVM)DataContext;
+            var vm = DataContext as SqlServerIOVM;
             if (vm != null)
             {
                 var serverVM = vm.SqlServerVM;
@@ -443,7 +443,7 @@ namespace quateRo.View.Sql
 
         private void TimeViewSelection_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            var vm = (SqlServerIOVM)DataContext;
+            var vm = DataContext as SqlServerIOVM;
             if (vm != null)
             {
                 // History selection is keyed by server name, so nothing is forwarded until the
