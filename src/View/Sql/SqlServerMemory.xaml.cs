@@ -265,6 +265,13 @@ namespace quateRo.View.Sql
         private void bw_Buffers_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             var vm = (ViewModel.Sql.SqlServerMemoryVM)DataContext;
+            if (e.Error != null)
+            {
+                BusyIndicatorBuffers.IsBusy = false;
+                vm.HasRefreshedBuffers = false;
+                MessageBox.Show(e.Error.Message);
+                return;
+            }
             // The service fills BufferList and the table is rebuilt from it. A direct connection
             // fills a data reader instead, and the list is rebuilt from the table.
             if (App.IsConnectedToPriteZaService)
