@@ -140,7 +140,7 @@ namespace quateRo.View.Sql
 
         public void ExportExcel()
         {
-            var vm = (ErrorLogVM)this.DataContext;
+            var vm = this.DataContext as SqlServerProfilerVM;
 
         }
 
@@ -508,7 +508,11 @@ namespace quateRo.View.Sql
             {
                 // The millisecond entry is scaled by 1000 before saving, so 250 becomes 250000.
                 // The text must parse as an int, and the product must stay within int range.
-                int timeInMs = Int32.Parse(DurationShortcutText.Text) * 1000;
+                int enteredMs;
+                if (!Int32.TryParse(DurationShortcutText.Text, out enteredMs)
+                    || enteredMs > Int32.MaxValue / 1000 || enteredMs < Int32.MinValue / 1000)
+                    return;
+                int timeInMs = enteredMs * 1000;
                 var sessionName = _vm.CurrentlyDisplayedExSession.Name;
                 App.ExEventManager.SaveSessionDuration(_vm.ExEventsProducer.ExEvents, sessionName, timeInMs);
             }
