@@ -115,7 +115,7 @@ namespace quateRo.View.Sql
 
         private void DisplayNameText_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            ErrorLogVM vm = (ErrorLogVM)this.DataContext;
+            SsrsVM vm = (SsrsVM)this.DataContext;
             if (vm != null)
             {
                 SqlServerVMDt serverVm = vm.SqlServerVm;
