@@ -28,7 +28,7 @@ namespace quateRo.View.Sql
         public double OutlineBrightness = .4;
         private bool _persistedLayoutLoaded;
 
-        protected Logger _logger;
+        protected Logger _logger = NLog.LogManager.GetCurrentClassLogger();
         private BackgroundWorker BgWorker;
 
         public TranLog()
