@@ -122,8 +122,8 @@ namespace quateRo.View.Sql
                 foreach (WaitTotal wait in vm.ListTotalWaits)
                 {
                     // Rows are rebuilt as new objects so the frozen grids show the values at pause
-                    // time. CalcTotals is run on each copy here; the copies made by GetWaitTotal
-                    // skip it.
+                    // time. CalcTotals is run on each copy here, as it is on the copies made by
+                    // GetWaitTotal.
                     WaitTotal totalWait = new WaitTotal(wait.WaitType, wait.PcOfAllWaitTypes, wait.WaitTime, wait.SignalWaitTime, wait.MaxWaitTime, wait.WaitingTasksCount, wait.PcOfMonitoredWaitTypes);
                     totalWait.CalcTotals();
                     StaticListTotalWaits.Add(totalWait);
@@ -193,6 +193,7 @@ namespace quateRo.View.Sql
             {
                 Mouse.OverrideCursor = Cursors.Wait;
             }));
+            this.Dispatcher.BeginInvoke(new Action(() => Mouse.OverrideCursor = null), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
 
         }
         #endregion
@@ -304,7 +305,9 @@ namespace quateRo.View.Sql
             {
                 if (wt.WaitType == type)
                 {
-                    return new WaitTotal(wt.WaitType, wt.PcOfAllWaitTypes, wt.WaitTime, wt.SignalWaitTime, wt.MaxWaitTime, wt.WaitingTasksCount, wt.PcOfMonitoredWaitTypes);
+                    WaitTotal copy = new WaitTotal(wt.WaitType, wt.PcOfAllWaitTypes, wt.WaitTime, wt.SignalWaitTime, wt.MaxWaitTime, wt.WaitingTasksCount, wt.PcOfMonitoredWaitTypes);
+                    copy.CalcTotals();
+                    return copy;
                 }
             }
 
