@@ -343,6 +343,9 @@ public async Task ConnectToWcf(string ip, string u, string encodedPassword)
                         NewServerWizard1 = null;
                     }
 
+                    // The modal dialog blocks here, so the busy flag is cleared first to let its
+                    // connect attempts run.
+                    _isBusyConnectingWcf = false;
                     if (this._connectServiceDialog == null)
                     {
                         ShowConnectToPriteZaService();
@@ -418,7 +421,7 @@ public async Task SyncServiceServersToTree()
         }
 
         // Based on group membership exclude servers not in list of allowed servers.
-        if (App.ServiceRoleIsReader && App.ServiceOptionsData.RequireExplicitGroupMembership)
+        if (App.ServiceRoleIsReader && (App.ServiceOptionsData == null || App.ServiceOptionsData.RequireExplicitGroupMembership))
         {
             List<ServerGroupInstance> g = await App.PriteZaServerProxy.Service.GetServerGroupsInstances();
             var allowedInstances = g.Where(x => App.AllowedServerGroups.Contains(x.groupname)).Select(x => x.instancename).ToList();
