@@ -13,6 +13,7 @@ using System.Windows.Threading;
 using priteZaCommon.Model.Sql;
 using priteZaCommon.Model.Azure;
 using System.Collections.Generic;
+using System.Linq;
 using Task = System.Threading.Tasks.Task;
 
 namespace quateRo.ViewModel.Azure
@@ -146,7 +147,16 @@ namespace quateRo.ViewModel.Azure
 		/// <summary>
 		/// Expose collection as read-only
 		/// </summary>
-		public ReadOnlyCollection<DesktopAzureDbVM> AzureDataBases { get { return AzureDataBases; } }
+		public ReadOnlyCollection<DesktopAzureDbVM> AzureDataBases
+		{
+			get
+			{
+				lock (Children)
+				{
+					return new ReadOnlyCollection<DesktopAzureDbVM>(Children.OfType<DesktopAzureDbVM>().ToList());
+				}
+			}
+		}
 
 
 		public void RefreshData() {
