@@ -221,19 +221,21 @@ entity ""<b>$name</b>"" as $slug << (V, Aquamarine) view >>
 
 				// For example, server s1, database db1 and table dbo.Orders give
 				// "s1.db1.dbo.Orders.png".
-				selectedTable.DiagramFileName = $"{AzureDb.ParentAzureServer.Name}.{AzureDb.Name}.{selectedTable.Schema}.{selectedTable.Name}.png";
+				string diagramFileName = $"{AzureDb.ParentAzureServer.Name}.{AzureDb.Name}.{selectedTable.Schema}.{selectedTable.Name}.png";
 
-				returnPath = _outputFolder + selectedTable.DiagramFileName;
+				returnPath = _outputFolder + diagramFileName;
 				
 				var renderedData = await renderer.RenderAsync(plantUmlCode, OutputFormat.Png);
 				// WriteAllBytes replaces any existing file at the path.
 				File.WriteAllBytes(returnPath, renderedData);
+				selectedTable.DiagramFileName = diagramFileName;
 			}
 			catch (Exception ex)
 			{
-				// Failures are only logged, so execution still reaches the reset of the busy flag
-				// below.
+				// Failures are logged and give back "", and execution still reaches the reset of
+				// the busy flag below.
 				Console.WriteLine(ex);
+				returnPath = "";
 			}
 
 			GraphGenIsBusy = false;
