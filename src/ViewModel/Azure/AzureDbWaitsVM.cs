@@ -160,11 +160,20 @@ public class AzureDbWaitsVM : TreeViewItemVM, IWaitsVM
 			SignalWaitTime = m.SignalWaitTime,
 			WaitingTasksCount = m.WaitingTasksCount,
 		};
-		// Only WaitTime is refreshed on an existing item. The other fields keep the values copied
-		// when that wait type first appeared.
+		// Every field except WaitType is refreshed on an existing item.
 		Action<WaitTotal, WaitTotal> update = (vm, model) =>
 		{
 			vm.WaitTime = model.WaitTime;
+			vm.AvgResourceWaitTime = model.AvgResourceWaitTime;
+			vm.AvgSignalWaitTime = model.AvgSignalWaitTime;
+			vm.AvgWaitTime = model.AvgWaitTime;
+			vm.PcOfAllWaitTypes = model.PcOfAllWaitTypes;
+			vm.HasChanged = model.HasChanged;
+			vm.MaxWaitTime = model.MaxWaitTime;
+			vm.PcOfMonitoredWaitTypes = model.PcOfMonitoredWaitTypes;
+			vm.ResourceWaitTime = model.ResourceWaitTime;
+			vm.SignalWaitTime = model.SignalWaitTime;
+			vm.WaitingTasksCount = model.WaitingTasksCount;
 		};
 		// Locks the model list while copying. The copy is consistent only against writers that
 		// lock the same list object.
