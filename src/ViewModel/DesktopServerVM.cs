@@ -380,7 +380,7 @@ public class DesktopServerVM : TreeViewItemVM
     /// <param name="lazyLoadChildren"></param>
     public DesktopServerVM(TreeViewItemVM parent,
         bool lazyLoadChildren)
-        : base(null, true, null, null, false)
+        : base(parent, lazyLoadChildren, null, null, false)
     {
 
 
