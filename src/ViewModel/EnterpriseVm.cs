@@ -766,7 +766,7 @@ namespace quateRo.ViewModel
         {
             UnclearedAlertsCollection.Clear();
             UpdateUnclearedTabHeader();
-            foreach (TreeViewItemVM child in Children)
+            foreach (TreeViewItemVM child in _environmentVM.ServerVmsMasterList)
             {
                 if (child is AbstractServerVm)
                 {
@@ -786,15 +786,15 @@ namespace quateRo.ViewModel
         }
 
         /// <summary>
-        /// Finds the SqlAlertsVM of a direct child whose runtime type is exactly SqlServerVMDt (a
-        /// subclass fails the name test) and whose Name equals instanceName. Servers nested under
-        /// the group header are not searched. The loop never breaks, so the last match wins; the
+        /// Finds the SqlAlertsVM of a master-list server whose runtime type is exactly SqlServerVMDt (a
+        /// subclass fails the name test) and whose Name equals instanceName. Servers are searched
+        /// whether or not group mode is on. The loop never breaks, so the last match wins; the
         /// result is null when there is none.
         /// </summary>
         public ViewModel.Sql.SqlAlertsVM GetSqlAlertsVm(string instanceName)
         {
             Sql.SqlAlertsVM result = null;
-            foreach (TreeViewItemVM child in Children)
+            foreach (TreeViewItemVM child in _environmentVM.ServerVmsMasterList)
             {
 
 
@@ -1126,10 +1126,7 @@ namespace quateRo.ViewModel
                 {
                     if (child.Children != null)
                     {
-                        foreach (var childChild in child.Children)
-                        {
-                            ProcessTviChildrenAlertsCounts(UnsortedListCurrentAlerts, childChild);
-                        }
+                        ProcessTviChildrenAlertsCounts(UnsortedListCurrentAlerts, child);
                     }
                 }
             }
