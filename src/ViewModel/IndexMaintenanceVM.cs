@@ -684,8 +684,10 @@ namespace quateRo.ViewModel
                 // At most six indexes are analysed at the same time. Each iteration blocks its
                 // worker on .Result until the manager returns that index's result.
                 System.Threading.Tasks.Parallel.ForEach(CurrentDetailsList,
-                new ParallelOptions { MaxDegreeOfParallelism = 6 }, async (i, state) =>
+                new ParallelOptions { MaxDegreeOfParallelism = 6 }, (i, state) =>
                  {
+                   try
+                   {
                      // Stop only prevents new iterations from starting. This iteration still
                      // analyses its own index, and the following code runs as usual.
                      if (_requestStopAnal)
@@ -724,7 +726,11 @@ namespace quateRo.ViewModel
                          i.TaskStatus = "Analyzed";
                          PutIndexIntoFragList(i);
                      });
-
+                   }
+                   catch (Exception e)
+                   {
+                       _logger.Error(e);
+                   }
                  });
 
 
@@ -749,9 +755,10 @@ namespace quateRo.ViewModel
             await Task.Run(() =>
             {
                 System.Threading.Tasks.Parallel.ForEach(indexes,
-                 new ParallelOptions { MaxDegreeOfParallelism = 6 }, async (i, state) =>
+                 new ParallelOptions { MaxDegreeOfParallelism = 6 }, (i, state) =>
                 {
-
+                  try
+                  {
                     if (_requestStopAnal)
                     {
                         state.Stop();
@@ -781,8 +788,11 @@ namespace quateRo.ViewModel
                     i.SizeMb = fragi.SizeMb;
                     i.TaskStatus = "Analyzed";
                     PutIndexIntoFragList(i);
-
-
+                  }
+                  catch (Exception e)
+                  {
+                      _logger.Error(e);
+                  }
                 });
 
             });
@@ -796,8 +806,7 @@ namespace quateRo.ViewModel
         {
             // The parallel analysis loops call this from several worker threads at once, so the
             // whole check-and-add is done under a lock on the list.
-            // DefragCurrentFragmentedListAsync holds the same lock for its whole run, so any call
-            // made during that run waits until the run ends.
+            // DefragCurrentFragmentedListAsync takes the same lock only while it copies the list.
             lock (CurrentFragmentedList)
             {
                 // Strictly greater than: with the defaults of 30 and 10, 31% gives Rebuild, 30%
@@ -973,12 +982,15 @@ namespace quateRo.ViewModel
 
             managerJob.RebuildThreshold = ManualRebuildthreshold;
 
-            // Nothing in this method is awaited, and every manager call blocks on .Result. The
-            // whole run therefore executes on the caller's thread, with the list locked from the
-            // first index to the last.
+            // The list is copied under its lock, and the run then works through the copy,
+            // awaiting each manager call.
+            List<FragmentIndex> fragmentedSnapshot;
             lock (CurrentFragmentedList)
             {
-                foreach (var i in CurrentFragmentedList)
+                fragmentedSnapshot = CurrentFragmentedList.ToList();
+            }
+            {
+                foreach (var i in fragmentedSnapshot)
                 {
                     try
                     {
@@ -989,7 +1001,7 @@ namespace quateRo.ViewModel
                         if (_requestStopDefrag) return;
                         System.Diagnostics.Debug.WriteLine("defragging " + i.IndexName);
                         i.TaskStatus = "defragging...";
-                        var repi = App.IndexManager.ManualDefragSqlServerIndex(i, managerState).Result;
+                        var repi = await App.IndexManager.ManualDefragSqlServerIndex(i, managerState);
 
                         IndexCompleteCount++;
 
@@ -1018,7 +1030,7 @@ namespace quateRo.ViewModel
                         // and PostDefragFragPc show the before and after figures side by side.
                         var beforeFrag = i.AvgFragPc;
                         System.Diagnostics.Debug.WriteLine(i.IndexName + " before frag: " + beforeFrag);
-                        var fragi = App.IndexManager.AnalSqlServerIndex(i, managerState.Job.Id).Result;
+                        var fragi = await App.IndexManager.AnalSqlServerIndex(i, managerState.Job.Id);
 
                         if (_requestStopDefrag)
                         {
@@ -1417,7 +1429,8 @@ namespace quateRo.ViewModel
                     serverVm = new IndexServerVM
                     {
                         Name = ind.Server,
-                        IsExpanded = true
+                        IsExpanded = true,
+                        InstanceType = InstanceType.Postgres
                     };
                     ServersVmsList.Add(serverVm);
                 }
