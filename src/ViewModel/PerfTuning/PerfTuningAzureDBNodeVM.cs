@@ -73,6 +73,7 @@ namespace quateRo.ViewModel.PerfTuning
 		}
 		public override void CancelFrag()
 		{
+			this._requestStopDefrag = true;
 			this.IsBusyFrag = false;
 			App.IndexManager.CancelQueries(); // for now, going to cancel all server queries
 		}
@@ -237,6 +238,7 @@ namespace quateRo.ViewModel.PerfTuning
 							}
 							if (frag == null)
 							{
+								this.IsBusyFrag = false;
 								return;
 							}
 							i.TaskStatus = "Defragged";
@@ -252,6 +254,7 @@ namespace quateRo.ViewModel.PerfTuning
 							}
 							if (fiPost == null)
 							{
+								this.IsBusyFrag = false;
 								return;
 							}
 							i.PostDefragFragPc = fiPost.AvgFragPc;
