@@ -337,6 +337,7 @@ namespace quateRo.ViewModel.PerfTuning
                 if (results == null)
                 {
                     _logger.Error(new Exception(), "QueryStoreManager returned null for slow queries");
+                    IsBusySlowQueries = false;
                     return;
                 }
 
@@ -398,7 +399,7 @@ namespace quateRo.ViewModel.PerfTuning
             try
             {
                 //Execute on UI thread as SqlDbHealthCheckVM is a UI element
-                Application.Current.Dispatcher.Invoke(new Action(async () =>
+                await Application.Current.Dispatcher.InvokeAsync(new Func<Task>(async () =>
                 {
                     var hcVm = SqlDbVM.SqlDbHealthCheckVM;
                     
@@ -434,7 +435,7 @@ namespace quateRo.ViewModel.PerfTuning
 
                     TabHeaderGeneralWarnings = "(" + HealthChecks.Count.ToString() + ")";
                     TabHeaderNumberSummary = "(" + TuningSuggestions.Count.ToString() + ")";
-                }));
+                })).Task.Unwrap();
             }
             catch (Exception ex)
             {
