@@ -84,12 +84,18 @@ namespace quateRo.ViewModel
                 }
                 else if (value is PerfTuningAzureServerNodeVM)
                 {
-                    // This branch sets no typed reference and leaves CurrentDatabaseName as the
-                    // previous selection left it.
+                    // This branch sets no typed reference and clears CurrentDatabaseName.
                     PerfTuningAzureServerNodeVM svm = (PerfTuningAzureServerNodeVM)value;
 
                     CurrentServerName = svm.Name;
+                    CurrentDatabaseName = string.Empty;
                     // Appending "" turns a null name into an empty summary instead of null.
+                    SelectedObjectSummary = CurrentServerName + "";
+                }
+                else if (value is PerfTuningPgServerNodeVM)
+                {
+                    CurrentServerName = ((PerfTuningPgServerNodeVM)value).Name;
+                    CurrentDatabaseName = string.Empty;
                     SelectedObjectSummary = CurrentServerName + "";
                 }                
             }
