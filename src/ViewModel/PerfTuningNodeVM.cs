@@ -550,7 +550,7 @@ namespace quateRo.ViewModel
                 return null;
 
             IsBusyUnusedIndexDetails = true;
-            SelectedMissingIndexName = "Selected: " + index?.Table + "." + index?.Index;
+            SelectedUnusedIndexName = "Selected: " + index?.Table + "." + index?.Index;
 
             List<IndexUsageStat> usageStatList = new List<IndexUsageStat>();
 
