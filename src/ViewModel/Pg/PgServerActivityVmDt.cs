@@ -49,7 +49,7 @@ namespace quateRo.ViewModel.Pg
            
             HasEverRefreshed = true;
 
-            return null;
+            return Task.CompletedTask;
         }
 
         public async Task<PgSessionDetail> GetSessionDetailAsync(PgStatActivity session)
