@@ -92,7 +92,7 @@ namespace quateRo.ViewModel
         {
             get
             {
-                double diff = ThisServerAvgPc;
+                double diff = 0.0;
                 if (ThisServerAvgPc > 100.0) { diff = ThisServerAvgPc - 100.0; }
                 if (ThisServerAvgPc < 100.0) { diff = (100.0 - ThisServerAvgPc) * -1; }
                 return diff;
