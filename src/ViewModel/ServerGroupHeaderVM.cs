@@ -106,8 +106,11 @@ namespace quateRo.ViewModel
                     // elsewhere, the prune pass below removes that entry.
                     if (serverGroupInstance != null)
                     {
+                        // an empty stored group name means the default group
+                        var targetGroupName = string.IsNullOrEmpty(serverGroupInstance.groupname) ? App.DefaultServerGroupName : serverGroupInstance.groupname;
+
                         // if the server group is not the same as the server vm group
-                        if (server.ServerGroupName != serverGroupInstance.groupname)
+                        if (server.ServerGroupName != targetGroupName)
                         {
                             // remove the server from the old group
                             var oldGroup = Children.OfType<ServerGroupVM>().FirstOrDefault(x => x.GroupName == server.ServerGroupName);
@@ -116,7 +119,7 @@ namespace quateRo.ViewModel
                             oldGroup?.Children.Remove((TreeViewItemVM)server);
 
                             // update the group
-                            server.ServerGroupName = serverGroupInstance.groupname;
+                            server.ServerGroupName = targetGroupName;
                         }
                     }
                     else
