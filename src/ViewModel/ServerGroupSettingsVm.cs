@@ -192,8 +192,10 @@ namespace quateRo.ViewModel
             {
                 _logger.Error(e, "Failed to load server groups");
             }
-
-            _isLoading = false;
+            finally
+            {
+                _isLoading = false;
+            }
 
         }
 
