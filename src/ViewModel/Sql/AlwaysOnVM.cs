@@ -150,10 +150,9 @@ public class AlwaysOnVM : TreeViewItemVM
               v.GroupPrimaryRecoveryHealthDesc = group.PrimaryRecoveryHealthDesc;
               v.GroupSecondaryRecoveryHealthDesc = group.SecondaryRecoveryHealthDesc;
               v.GroupSynchronizationHealthDesc = group.SynchronizationHealthDesc;
-              // Entries are matched on name, replica and primary flag together and are never
-              // removed here. A database whose IsPrimaryReplica changes therefore gets a separate
-              // entry.
-              var match = this.DatabaseFullMetaList.FirstOrDefault(x => x.Name == db.Name && x.ReplicaId == db.ReplicaId && x.IsPrimaryReplica == db.IsPrimaryReplica);
+              // Entries are matched on name and replica together and are never removed here. A
+              // database whose IsPrimaryReplica changes therefore updates its existing entry.
+              var match = this.DatabaseFullMetaList.FirstOrDefault(x => x.Name == db.Name && x.ReplicaId == db.ReplicaId);
               if (match == null)
               {
                 this.DatabaseFullMetaList.Add(v);
