@@ -668,7 +668,7 @@ namespace quateRo.ViewModel.Sql
                     if (requiredDates.Contains(log.IsoDate))
                     {
                         Debug.WriteLine("Found a file with required data! " + log.FileName);
-                        LoadLogDbDay(log, log.IsoDate, numDates);
+                        Task.Run(() => LoadLogDbDay(log, log.IsoDate, numDates)).GetAwaiter().GetResult();
                     }
                 }
 
@@ -944,6 +944,17 @@ namespace quateRo.ViewModel.Sql
                     subList.Add(new KeyValuePair<string, long>(GetWaitTypeName(wait.typeid), (long)wait.waittime));
                     
                 }
+            }
+            if (prevTime > 0)
+            {
+                subList.Sort((firstPair, nextPair) => nextPair.Value.CompareTo(firstPair.Value));
+                var actualWaits = "";
+                foreach (var item in subList)
+                {
+                    actualWaits += item.Key + ": " + item.Value + "   ";
+                }
+                WaitsList.Add(new Wait { Details = actualWaits, TotalWaits = totalWaits, Time = priteZaCommon.Helper.GetDateTimeFromIsoLong(prevTime) });
+                ListTotalWaitTime.Add(new KeyValuePair<DateTime, double>(priteZaCommon.Helper.GetDateTimeFromIsoLong(prevTime), Convert.ToDouble(totalWaits)));
             }
             Debug.WriteLine("wait list size: " + WaitsList.Count);
         }
