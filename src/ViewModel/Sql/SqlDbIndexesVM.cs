@@ -353,7 +353,7 @@ namespace quateRo.ViewModel.Sql
                         }
                         if (defragmentedIndex == null)
                         {
-                            return;
+                            break;
                         }
 
                         i.TaskStatus = "Defragged";
@@ -374,7 +374,7 @@ namespace quateRo.ViewModel.Sql
                         }
                         if (analResult == null)
                         {
-                            return;
+                            break;
                         }
                         // The new result overwrites AvgFragPc, so the earlier percentage survives
                         // only in the debug line.
