@@ -265,10 +265,13 @@ namespace quateRo.ViewModel.Sql
                             // untouched.
                             if (result != null)
                             {
-                                SqlServer.SessionRequests.Clear();
-                                foreach (var sessionRequest in result)
+                                lock (SqlServer.SessionRequests)
                                 {
-                                    SqlServer.SessionRequests.Add(sessionRequest);
+                                    SqlServer.SessionRequests.Clear();
+                                    foreach (var sessionRequest in result)
+                                    {
+                                        SqlServer.SessionRequests.Add(sessionRequest);
+                                    }
                                 }
 
                                 SqlServer.BuildRequestsFromMainList();
