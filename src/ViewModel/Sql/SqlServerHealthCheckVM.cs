@@ -168,7 +168,7 @@ namespace quateRo.ViewModel.Sql
                     ListRawHealthChecks = await _sqlServerHealthchecks.RefreshHealthChecks(IncludeBlitzDbObjects);
                 }
 
-                LoadCustomHealthChecks();
+                await LoadCustomHealthChecks();
 
                 foreach (var x in ListRawHealthChecks
                     .Where(x => x.IsCustom).ToList())
