@@ -520,14 +520,14 @@ namespace quateRo.ViewModel.Sql
 
             MemoryCaches = new DataTable();
             MemoryCaches.Columns.Add("name", typeof(string));
-            MemoryCaches.Columns.Add("pages_mb", typeof(string));
+            MemoryCaches.Columns.Add("pages_mb", typeof(double));
             MemoryCaches.Columns.Add("pages_used_mb", typeof(string));
             MemoryCaches.Columns.Add("entries", typeof(string));
 
             MemoryClerks = new DataTable();
             MemoryClerks.Columns.Add("type", typeof(string));
             MemoryClerks.Columns.Add("name", typeof(string));
-            MemoryClerks.Columns.Add("pages_mb", typeof(string));
+            MemoryClerks.Columns.Add("pages_mb", typeof(double));
 
             Clerks = new ObservableCollection<clerk>();
             Caches = new ObservableCollection<cache>();
@@ -712,11 +712,12 @@ namespace quateRo.ViewModel.Sql
                         FROM sys.dm_os_memory_clerks (nolock)
                         GROUP BY [type], [name]
                         HAVING SUM(single_pages_kb) > 0
+                        ORDER BY pages_mb DESC
                         ; ";
 
             _queryMemoryCaches = @" select name
-                            , convert(decimal(10,2),isnull(sum(single_pages_kb)+sum(multi_pages_kb) /1024.0, 0)) pages_mb 
-                            , convert(decimal(10,2),isnull(sum(single_pages_in_use_kb)+sum(multi_pages_in_use_kb) /1024.0, 0)) pages_used_mb 
+                            , convert(decimal(10,2),isnull((sum(single_pages_kb)+sum(multi_pages_kb)) /1024.0, 0)) pages_mb 
+                            , convert(decimal(10,2),isnull((sum(single_pages_in_use_kb)+sum(multi_pages_in_use_kb)) /1024.0, 0)) pages_used_mb 
                             , SUM(entries_count) entries
                         from sys.dm_os_memory_cache_counters (nolock)
                         GROUP BY name
@@ -732,11 +733,12 @@ namespace quateRo.ViewModel.Sql
                         FROM sys.dm_os_memory_clerks (nolock)
                         GROUP BY [type], [name]
                         HAVING SUM(single_pages_kb) > 0
+                        ORDER BY pages_mb DESC
                         ; ";
 
                     _queryMemoryCaches = @" select name
-                            , convert(decimal(10,2),isnull(sum(single_pages_kb)+sum(multi_pages_kb) /1024.0, 0)) pages_mb 
-                            , convert(decimal(10,2),isnull(sum(single_pages_in_use_kb)+sum(multi_pages_in_use_kb) /1024.0, 0)) pages_used_mb 
+                            , convert(decimal(10,2),isnull((sum(single_pages_kb)+sum(multi_pages_kb)) /1024.0, 0)) pages_mb 
+                            , convert(decimal(10,2),isnull((sum(single_pages_in_use_kb)+sum(multi_pages_in_use_kb)) /1024.0, 0)) pages_used_mb 
                             , SUM(entries_count) entries
                         from sys.dm_os_memory_cache_counters (nolock)
                         GROUP BY name
@@ -748,6 +750,7 @@ namespace quateRo.ViewModel.Sql
                             FROM sys.dm_os_memory_clerks (nolock)
                             GROUP BY [type], [name]
                             HAVING SUM(pages_kb) > 0
+                            ORDER BY pages_mb DESC
                             ; ";
 
                     _queryMemoryCaches = @" select name
@@ -883,7 +886,7 @@ namespace quateRo.ViewModel.Sql
                         float pages_mb = 0;
                         Single.TryParse(finding[2].ToString(), out pages_mb);
                         Clerks.Add(new clerk()
-                        { name = finding[0].ToString(), type = finding[1].ToString(), pages_mb = pages_mb });
+                        { name = finding[1].ToString(), type = finding[0].ToString(), pages_mb = pages_mb });
                     }
                     catch (Exception ex)
                     {
