@@ -228,7 +228,7 @@ namespace quateRo.ViewModel.Sql
         {
             var st = DateTime.Now;
             var targetDb = SqlServer.ChildSqlDbs.FirstOrDefault(x => x.Name == dbName);
-            var planBuckets = await App.QueryStoreManager.RefreshQueryPlanBuckets(SqlServer.Name, dbName, targetDb.QueryStore, queryId, DtDtpStart, DtDtpEnd);
+            var planBuckets = targetDb == null ? new List<QueryStoreQueryPlanBucket>() : await App.QueryStoreManager.RefreshQueryPlanBuckets(SqlServer.Name, dbName, targetDb.QueryStore, queryId, DtDtpStart, DtDtpEnd);
            
             ListAllQueriesPlanBuckets.Clear();
             // Both lists are cleared before the empty check, so a query with no buckets shows
@@ -263,6 +263,7 @@ namespace quateRo.ViewModel.Sql
 
             var st = DateTime.Now;
             var targetDb = SqlServer.ChildSqlDbs.FirstOrDefault(x => x.Name == dbName);
+            if (targetDb == null) return null;
             var exePlan = await App.QueryStoreManager.GetExePlan(SqlServer.Name, dbName, targetDb.QueryStore, queryId, planId);
             
             
