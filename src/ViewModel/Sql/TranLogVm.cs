@@ -361,7 +361,7 @@ namespace quateRo.ViewModel.Sql
                                     // producing Infinity or NaN text.
                                     if (dc.DiskWritesSec > 0 && this._fileWritesSec > 0)
                                     {
-                                        var pc = dc.DiskWritesSec / _fileWritesSec;
+                                        var pc = 100 * _fileWritesSec / dc.DiskWritesSec;
                                         // "N0" rounds to a whole number with group separators.
                                         PcWritesFileOfDrive = pc.ToString("N0") + "%";
                                     }
@@ -394,7 +394,7 @@ namespace quateRo.ViewModel.Sql
                                 Debug.WriteLine("drive writes: " + info.DiskWritesSec.ToString() + ", DiskBytesWriteSec: " + info.DiskBytesWriteSec);
                                 if (info.DiskWritesSec > 0 && this._fileWritesSec > 0)
                                 {
-                                    var pc = info.DiskWritesSec / _fileWritesSec;
+                                    var pc = 100 * _fileWritesSec / info.DiskWritesSec;
                                     PcWritesFileOfDrive = pc.ToString("N0") + "%";
                                 }
                                 else
