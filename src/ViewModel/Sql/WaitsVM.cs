@@ -281,7 +281,9 @@ public partial class WaitsVM : TreeViewItemVM, IWaitsVM
             WaitsOverTimeList.RemoveAt(0); // trim first item
             // Reached only if there was a point to remove; on an empty list RemoveAt throws, and
             // the catch skips the rest of this section.
-            var totalWaitMs = SqlServer.ListCurrentWaits.Sum(x => x.WaitTime);
+            // Read from the copy made in step 2, not the server's list, which the refresh thread
+            // may be changing.
+            var totalWaitMs = ListCurrentWaits.Sum(x => x.WaitTime);
 
             if (totalWaitMs > 50000)
             {
@@ -291,7 +293,7 @@ public partial class WaitsVM : TreeViewItemVM, IWaitsVM
             var tt = "";
 
             // One tooltip line per current wait type, with leading spaces trimmed from the name.
-            foreach (var w in SqlServer.ListCurrentWaits)
+            foreach (var w in ListCurrentWaits)
             {
                 tt += $"{w.WaitType.TrimStart()}: {w.WaitTime}\n";
             }
