@@ -336,6 +336,11 @@ namespace quateRo.View.Settings
             App.AddFeatureUse("EmailSetngsSve");
             if (App.IsConnectedToPriteZaService)
             {
+                if (App.ServiceOptionsData == null)
+                {
+                    _logger.Error("ServiceOptionsData is null");
+                    return;
+                }
                 CopyOptionsToApp();
                 // Runs the blocking service call off the UI thread.
                 await Task.Run(() => SaveServerOptions());

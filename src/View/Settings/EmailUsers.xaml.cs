@@ -805,6 +805,11 @@ namespace quateRo.View.Settings
             {
                 // Changes the shared options object, then sends the whole object to the service.
                 ServiceOptions o = App.ServiceOptionsData;
+                if (o == null)
+                {
+                    _logger.Error("ServiceOptionsData is null");
+                    return;
+                }
                 o.GroupAlertsEmail = this.GroupEmailAlertsCheck.IsChecked.Value;
                 App.PriteZaServerProxy.Service.SaveServiceOptions(App.ServiceOptionsData);
             }

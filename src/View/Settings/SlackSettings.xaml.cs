@@ -80,6 +80,11 @@ namespace quateRo.View.Settings
                 // Fields are written into the shared options object and the whole object is sent,
                 // so settings held for other panels go with it.
                 var data = App.ServiceOptionsData;
+                if (data == null)
+                {
+                    logger.Error("ServiceOptionsData is null");
+                    return;
+                }
                 data.SlackChannel = SlackChannel.Text;
                 data.SlackUrl = SlackUrl.Text;
                 data.SlackUserName = SlackUserName.Text;
