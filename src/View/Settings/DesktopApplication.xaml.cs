@@ -48,9 +48,8 @@ namespace quateRo.View.Settings
             Properties.Settings.Default.PersistGridUi = persistUi.IsChecked.Value;
             // Every keystroke saves and shows the save UI. The text is not checked as a path.
             Properties.Settings.Default.ExcelOutputFolder = ExcelOutputFolder.Text;
-            // If the picker is empty, reading .Value throws here. The fields above are then
-            // changed in memory but never written to disk.
-            Properties.Settings.Default.BalloonPopupMinIntervalSeconds = PopupSecondsPicker.Value.Value;
+            // An empty picker keeps the stored interval.
+            Properties.Settings.Default.BalloonPopupMinIntervalSeconds = PopupSecondsPicker.Value ?? Properties.Settings.Default.BalloonPopupMinIntervalSeconds;
             Properties.Settings.Default.ReportAnonymizedMetrics = ReportMetrics.IsChecked.Value;
             // All seven values are written together, so any single change persists the current
             // state of every control.

@@ -488,9 +488,9 @@ namespace quateRo.View.Sql
                 Settings.Default.DefaultRefreshInterval,
                 App.PriteZaServerProxy, serverConfigXml, true);
             // The pickers override the defaults passed to the constructor.
-            sqlServerVm.QueryTimeoutSeconds = (int) queryTimeoutSecondsPicker.Value;
-            sqlServerVm.RefreshIntervalSecs = (int) refreshIntervalSeconds.Value;
-            sqlServerVm.RetryConnectionMinutes = (int) retryConnectionMinutes.Value;
+            sqlServerVm.QueryTimeoutSeconds = queryTimeoutSecondsPicker.Value ?? Settings.Default.QueryTimeoutSeconds;
+            sqlServerVm.RefreshIntervalSecs = refreshIntervalSeconds.Value ?? Settings.Default.DefaultRefreshInterval;
+            sqlServerVm.RetryConnectionMinutes = retryConnectionMinutes.Value ?? Settings.Default.RetryConnectionMinutes;
             // the engine will not have this explosing in the settings GUI, so don't make it overide to false
             if (App.EngineVersion != App.EngineVersionEnum.Lite)
                 sqlServerVm.WriteToLog = (bool) checkWriteToLog.IsChecked;
@@ -522,8 +522,8 @@ namespace quateRo.View.Sql
             var azureServerVm = new quateRo.ViewModel.Azure.DesktopAzureServerVM(serverNameTextBox.Text, 
                 userNameTextBox.Text, passwordTextBox.Password,
                 Settings.Default.DefaultRefreshInterval, null, true);
-            azureServerVm.QueryTimeoutSeconds = (int) queryTimeoutSecondsPicker.Value;
-            azureServerVm.RetryConnectionMinutes = (int) retryConnectionMinutes.Value;
+            azureServerVm.QueryTimeoutSeconds = queryTimeoutSecondsPicker.Value ?? Settings.Default.QueryTimeoutSeconds;
+            azureServerVm.RetryConnectionMinutes = retryConnectionMinutes.Value ?? Settings.Default.RetryConnectionMinutes;
             // the engine will not have this explosing in the settings GUI, so don't make it overide to false
             if (App.EngineVersion != App.EngineVersionEnum.Lite)
                 azureServerVm.WriteToLog = (bool) checkWriteToLog.IsChecked;
@@ -575,8 +575,8 @@ namespace quateRo.View.Sql
                     throw new ArgumentOutOfRangeException(nameof(instanceType), instanceType, null);
             }
             
-            serverVm.QueryTimeoutSeconds = (int) queryTimeoutSecondsPicker.Value;
-            serverVm.RetryConnectionMinutes = (int) retryConnectionMinutes.Value;
+            serverVm.QueryTimeoutSeconds = queryTimeoutSecondsPicker.Value ?? Settings.Default.QueryTimeoutSeconds;
+            serverVm.RetryConnectionMinutes = retryConnectionMinutes.Value ?? Settings.Default.RetryConnectionMinutes;
             // the engine will not have this explosing in the settings GUI, so don't make it overide to false
             if (App.EngineVersion != App.EngineVersionEnum.Lite)
                 serverVm.WriteToLog = (bool) checkWriteToLog.IsChecked;
