@@ -138,9 +138,10 @@ namespace quateRo.View.Popups
 
             if (err == string.Empty)
             {
-                PopulateOptionsObject();
                 try
                 {
+                    // Options that never arrived are null, so filling them throws into the catch.
+                    PopulateOptionsObject();
                     App.PriteZaServerProxy.Service.SaveServiceOptions(App.ServiceOptionsData);
                     // The window is hidden, not closed, and only after the save succeeds. On
                     // failure it stays open with no message shown.
@@ -164,19 +165,19 @@ namespace quateRo.View.Popups
         }
 
         /// <summary>
-        /// Writes into the shared App.ServiceOptionsData object in place. Every picker and checkbox
-        /// must hold a value, or .Value throws.
+        /// Writes into the shared App.ServiceOptionsData object in place. Every checkbox must hold
+        /// a value, or .Value throws; an empty picker keeps the stored option.
         /// </summary>
         private void PopulateOptionsObject()
         {
             
             
                 var o = App.ServiceOptionsData;
-                o.DefaultSampleInterval = refreshIntervalSeconds.Value.Value;
+                o.DefaultSampleInterval = refreshIntervalSeconds.Value ?? o.DefaultSampleInterval;
                 o.ReportErrors = errorReporting.IsChecked.Value;
-                o.DefaultQueryTimeout = queryTimeoutSecondsPicker.Value.Value;
-                o.DefaultRetryConnectionMinutes = retryConnectionMinutes.Value.Value;
-                o.LogExePlanThresholdSeconds = exePlanQuerySecondsPicker.Value.Value;
+                o.DefaultQueryTimeout = queryTimeoutSecondsPicker.Value ?? o.DefaultQueryTimeout;
+                o.DefaultRetryConnectionMinutes = retryConnectionMinutes.Value ?? o.DefaultRetryConnectionMinutes;
+                o.LogExePlanThresholdSeconds = exePlanQuerySecondsPicker.Value ?? o.LogExePlanThresholdSeconds;
                 o.SmtpServer = SMTPServer.Text;
                 o.SmtpPort = SMTPPort.Text;
                 o.SmtpUser = UserName.Text;
@@ -190,7 +191,7 @@ namespace quateRo.View.Popups
                 o.SlackUserName = SlackUserName.Text;
                 o.SlackIncludeMinor = SlackIncludeMinorCheck.IsChecked.Value;
                 o.SlackSendSummary = SlackSendSummary.IsChecked.Value;
-                o.TotalLogsMaxSizeMb = maxTotalLogsMbPicker.Value.Value;
+                o.TotalLogsMaxSizeMb = maxTotalLogsMbPicker.Value ?? o.TotalLogsMaxSizeMb;
                 o.LogFolder = LogFolder.Text;
             
 
