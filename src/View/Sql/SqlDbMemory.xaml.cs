@@ -79,6 +79,13 @@ namespace quateRo.View.Sql
             SqlDbMemoryVM vm = (SqlDbMemoryVM)DataContext;
             if (vm == null)
                 return;
+            if (e.Error != null)
+            {
+                BusyIndicatorBuffers.IsBusy = false;
+                this.Cursor = Cursors.Arrow;
+                MessageBox.Show(e.Error.Message);
+                return;
+            }
 
             // Clearing ItemsSource first makes both controls re-read BuffersList even when the
             // view model returns the same list instance.
