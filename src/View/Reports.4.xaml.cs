@@ -201,10 +201,11 @@ namespace quateRo.View
 					PopulateCellPair("SQL Cache Kb", sqlServer.SQLCacheMemoryKB.ToString(), countersBackground, _right, 3, wsCounters);
 					PopulateCellPair("Cursor Kb", sqlServer.CursorsKB.ToString(), countersBackground, _right, 3, wsCounters);
 					
-					// Worked from the row reached after the last Memory pair: at rowCounter 30
-					// this is 30 * 21 + 40 = 670. It has to be taken here because rowCounter is
-					// reassigned for the Databases and Sessions sheets right after.
-					var screenShotYPixelsPerf = rowCounter * 21 + 40;
+					// The four session pairs follow the last Memory pair, and the screenshot goes
+					// below them: at rowCounter 30 this is (30 + 4) * 21 + 40 = 754. Both are taken
+					// here because rowCounter is reassigned for the Databases sheet right after.
+					var sessionsRow = rowCounter;
+					var screenShotYPixelsPerf = (rowCounter + 4) * 21 + 40;
 				
 					await Task.Delay(500);
 					// Queued, not awaited: the sheets below are built before it runs. It is queued
@@ -309,6 +310,7 @@ namespace quateRo.View
 					wsSessions.Rows[1].Cells[0].Value = "Server: " + sqlServer.Name;
 					wsSessions.Rows[2].Cells[0].Value = "Executed: " + DateTime.Now.ToLongDateString() + " @ " + DateTime.Now.ToShortTimeString();
 
+					rowCounter = sessionsRow;
 					PopulateCellPair("All Sessions", sqlServer.SessionRequests.Count.ToString(), countersBackground, _right, 3,wsCounters);
 					PopulateCellPair("Active Sessions", sqlServer.Requests.Count.ToString(), countersBackground, _right, 3,wsCounters);
 					PopulateCellPair("Blocking Sessions", sqlServer.BlockingRequests.Count.ToString(), countersBackground, _right, 3, wsCounters);

@@ -174,7 +174,8 @@ namespace quateRo.View
 				wsSessions.Rows[2].Cells[0].Value = "Executed: " + DateTime.Now.ToLongDateString() + " @ " + DateTime.Now.ToShortTimeString();
 
 				// These pairs go to the Counters sheet, columns 3 and 4, not to wsSessions. They
-				// start from whatever row the Databases loop left in rowCounter.
+				// start level with the General block.
+				rowCounter = 5;
 				PopulateCellPair("Idle Sessions", serverModel.Sessions.IdleSessions.Count.ToString(), countersBackground, _right, 3, wsCounters);
 				PopulateCellPair("Active Sessions", serverModel.Sessions.ActiveSessions.Count.ToString(), countersBackground, _right, 3, wsCounters);
 				PopulateCellPair("Blocking Sessions", serverModel.Sessions.BlockingSessions.Count.ToString(), countersBackground, _right, 3, wsCounters);
