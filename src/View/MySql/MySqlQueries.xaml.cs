@@ -108,7 +108,7 @@ namespace quateRo.View.MySql
 
         public void ExportExcel()
         {
-            ViewModel.Sql.SqlQueriesVM vm = (ViewModel.Sql.SqlQueriesVM)this.DataContext;
+            var vm = this.DataContext as ViewModel.MySql.MySqlServerQueryAnalysisVmDt;
         }
 
 

@@ -449,7 +449,7 @@ public partial class SqlDbQueryStore : UserControl, IExcelExportable
 
     public void ExportExcel()
     {
-        var vm = (SqlDbQueriesVM)DataContext;
+        var vm = DataContext as IDbQueryStoreVM;
     }
 
     #endregion Private Methods

@@ -175,10 +175,11 @@ namespace quateRo.View.Sql
 
         private void DisplayNameText_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            var viewModel = (ErrorLogVM)this.DataContext;
-            if (viewModel != null)
+            // An Azure database's profiler has no server view model to select.
+            var viewModel = this.DataContext as SqlServerProfilerVM;
+            if (viewModel?.SqlServerVM != null)
             {
-                var sqlVm = viewModel.SqlServerVm;
+                var sqlVm = viewModel.SqlServerVM;
                 sqlVm.IsSelected = true;
             }
         }
