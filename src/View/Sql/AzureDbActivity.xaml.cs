@@ -1449,7 +1449,11 @@ namespace quateRo.View.Sql
       }
 
       grid.ActiveItem = item;
-      grid.Rows[0].IsSelected = true;
+      var itemRow = grid.Rows.FirstOrDefault(r => ReferenceEquals(r.Data, item));
+      if (itemRow != null)
+      {
+        itemRow.IsSelected = true;
+      }
 
       // The plan is cleared only when the session changes.
       if (_selectedSession != item)
