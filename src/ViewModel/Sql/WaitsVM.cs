@@ -174,8 +174,7 @@ public partial class WaitsVM : TreeViewItemVM, IWaitsVM
                     Debug.WriteLine($"SqlServer.ListTotalWaits.Count > 0; ExecuteEveryMinuteQueries: {SqlServer.ExecuteEveryMinuteQueries}");
                 }
 
-                // A row that already exists only gets its WaitTime updated. Its other fields keep
-                // the values copied when the row was created.
+                // A row that already exists gets every field but WaitType updated.
                 ListTotalWaits.UpdateItems(
                     SqlServer.ListTotalWaits,
                     (vm, model) => vm.WaitType == model.WaitType,
@@ -198,6 +197,16 @@ public partial class WaitsVM : TreeViewItemVM, IWaitsVM
                     (vm, model) =>
                     {
                         vm.WaitTime = model.WaitTime;
+                        vm.AvgResourceWaitTime = model.AvgResourceWaitTime;
+                        vm.AvgSignalWaitTime = model.AvgSignalWaitTime;
+                        vm.AvgWaitTime = model.AvgWaitTime;
+                        vm.PcOfAllWaitTypes = model.PcOfAllWaitTypes;
+                        vm.HasChanged = model.HasChanged;
+                        vm.MaxWaitTime = model.MaxWaitTime;
+                        vm.PcOfMonitoredWaitTypes = model.PcOfMonitoredWaitTypes;
+                        vm.ResourceWaitTime = model.ResourceWaitTime;
+                        vm.SignalWaitTime = model.SignalWaitTime;
+                        vm.WaitingTasksCount = model.WaitingTasksCount;
                     }
                 );
 
