@@ -91,11 +91,12 @@ namespace quateRo.ViewModel.PerfTuning
         }
 
         /// <summary>
-        /// Clears the busy flag at once, so a new RefreshFrag or ProcessIndexes can start without
-        /// waiting for cancelled queries to return.
+        /// Stops a running defrag before its next index and clears the busy flag at once, so a new
+        /// RefreshFrag or ProcessIndexes can start without waiting for cancelled queries to return.
         /// </summary>
         public override void CancelFrag()
         {
+            _requestStopDefrag = true;
             IsBusyFrag = false;
             App.IndexManager.CancelQueries();
         }
