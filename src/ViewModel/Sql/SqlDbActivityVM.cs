@@ -68,10 +68,13 @@ namespace quateRo.ViewModel.Sql
 
                             if (result != null)
                             {
-                                SqlServer.SessionRequests.Clear();
-                                foreach (SessionRequest sessionRequest in result)
+                                lock (SqlServer.SessionRequests)
                                 {
-                                    SqlServer.SessionRequests.Add(sessionRequest);
+                                    SqlServer.SessionRequests.Clear();
+                                    foreach (SessionRequest sessionRequest in result)
+                                    {
+                                        SqlServer.SessionRequests.Add(sessionRequest);
+                                    }
                                 }
 
                                 SqlServer.BuildRequestsFromMainList();
