@@ -122,7 +122,7 @@ namespace quateRo.View
             }
         }
 
-        private void okButton_Click(object sender, RoutedEventArgs e)
+        private async void okButton_Click(object sender, RoutedEventArgs e)
         {
             this.HealthCheck = new HealthCheck(this.NameText.Text,
                 HealthCheckCategory.Custom);
@@ -206,7 +206,7 @@ namespace quateRo.View
 
                 // Load these custom HCs, and merge them with the live ones
                 // re-load the list - it can do a deep copy now
-                ServerVm.LoadCustomHealthChecks();
+                await ServerVm.LoadCustomHealthChecks();
 
                 ServerVm.SyncUiList();
 
@@ -254,7 +254,7 @@ namespace quateRo.View
                 }
 
                 // Load these custom HCs, and merge them with the live ones
-                DbVm.LoadCustomHealthChecksAsync();
+                await DbVm.LoadCustomHealthChecksAsync();
                 DbVm.SyncLists();
             }
 
@@ -271,7 +271,7 @@ namespace quateRo.View
         /// was loaded. With an empty name nothing is deleted, but the lists are still reloaded and
         /// the window hides.
         /// </summary>
-        private void DeleteButton_Click(object sender, RoutedEventArgs e)
+        private async void DeleteButton_Click(object sender, RoutedEventArgs e)
         {
             // Remove from basic health check properties for Servers
             if (ServerVm != null)
@@ -291,7 +291,7 @@ namespace quateRo.View
                 }
 
                 // Load these custom HCs, and merge them with the live ones
-                ServerVm.LoadCustomHealthChecks();
+                await ServerVm.LoadCustomHealthChecks();
 
                 ServerVm.SyncUiList();
 
@@ -312,7 +312,7 @@ namespace quateRo.View
                 }
 
                 // Load these custom HCs, and merge them with the live ones
-                DbVm.LoadCustomHealthChecksAsync();
+                await DbVm.LoadCustomHealthChecksAsync();
                 DbVm.SyncLists();
             }
 
