@@ -336,6 +336,8 @@ namespace quateRo.Tests
             Assert.Equal(7, dt.RefreshIntervalSecs);
             Assert.Same(source.Sessions, dt.Sessions);
             Assert.Equal(source.Metrics.queries, dt.Metrics.queries);
+            Assert.NotEqual(0, source.Metrics.pc_open_files_of_limit);
+            Assert.Equal(source.Metrics.pc_open_files_of_limit, dt.Metrics.pc_open_files_of_limit);
             Assert.Equal(source.ChildDbs.Select(x => x.Name).OrderBy(x => x), dt.ChildDbs.Select(x => x.Name).OrderBy(x => x));
         }
 

@@ -81,7 +81,10 @@ namespace quateRo.Tests
             Assert.Null(server.ServerResponse);
             Assert.Null(server.MachineName);
 
-            Apply(server, Snapshot("DBHOST\\PROD", 4000, 100));
+            var first = Snapshot("DBHOST\\PROD", 4000, 100);
+            // A background session has no program name.
+            first.SessionRequests[1].Program = null;
+            Apply(server, first);
             Assert.Equal("DBHOST", server.MachineName);
             Assert.Equal(2022, server.ProductYear);
             Assert.Equal(8192, server.MaxServerMb);
@@ -103,6 +106,29 @@ namespace quateRo.Tests
             Assert.Equal("PAGEIOLATCH_SH", current.WaitType);
             Assert.Equal(500, current.WaitTime);
             Assert.Equal(100f, server.Files.Single().NumOfReadsChange);
+        }
+
+        [Fact]
+        public void QuickFileIoRatesCountFromTheFileFirstReading()
+        {
+            var server = new SqlServerDt("DBHOST\\PROD", 5, "", "");
+            SqlServerStatusResponse QuickSnapshot(long reads, long writes, long readStallMs, long writeStallMs)
+            {
+                var snapshot = Snapshot("DBHOST\\PROD", 4000, 0);
+                snapshot.FileIo = null;
+                snapshot.BasicFileIo = new List<BasicFileIo> { new BasicFileIo { Id = 1, DbId = 5, Reads = reads, Writes = writes, RSM = readStallMs, WSM = writeStallMs } };
+                return snapshot;
+            }
+
+            Apply(server, QuickSnapshot(100, 1000, 200, 3000));
+            Apply(server, QuickSnapshot(600, 1500, 1200, 3500));
+
+            // Five seconds apart: 500 more of each operation and 1000 and 500 ms more stall.
+            var file = server.Files.Single();
+            Assert.Equal(100f, file.NumOfReadsChange);
+            Assert.Equal(100f, file.NumOfWritesChange);
+            Assert.Equal(200f, file.IoReadStallMsChange);
+            Assert.Equal(100f, file.IoWriteStallMsChange);
         }
     }
 }
