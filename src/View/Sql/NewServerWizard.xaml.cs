@@ -238,7 +238,7 @@ namespace quateRo.View.Sql
                 // tests on this text, so a combo item's text must contain its type's keyword.
                 connectionType = ServerTypeCombo.Text;
                                 
-                VerifyConnection(dict);
+                await VerifyConnection(dict);
                 
             }
             else
@@ -345,6 +345,7 @@ namespace quateRo.View.Sql
                 // The exception is logged and not rethrown, so the cursor, buttons and busy state
                 // below are still restored.
                 logger.Error(ex, "Problem around VerifyConnection.");
+                _connectionErrorMessage = ex.Message;
             }
 
             // The UI is restored on every path before the result is examined.
@@ -487,9 +488,9 @@ namespace quateRo.View.Sql
                 Settings.Default.DefaultRefreshInterval,
                 App.PriteZaServerProxy, serverConfigXml, true);
             // The pickers override the defaults passed to the constructor.
-            sqlServerVm.QueryTimeoutSeconds = (int) queryTimeoutSecondsPicker.Value;
-            sqlServerVm.RefreshIntervalSecs = (int) refreshIntervalSeconds.Value;
-            sqlServerVm.RetryConnectionMinutes = (int) retryConnectionMinutes.Value;
+            sqlServerVm.QueryTimeoutSeconds = queryTimeoutSecondsPicker.Value ?? Settings.Default.QueryTimeoutSeconds;
+            sqlServerVm.RefreshIntervalSecs = refreshIntervalSeconds.Value ?? Settings.Default.DefaultRefreshInterval;
+            sqlServerVm.RetryConnectionMinutes = retryConnectionMinutes.Value ?? Settings.Default.RetryConnectionMinutes;
             // the engine will not have this explosing in the settings GUI, so don't make it overide to false
             if (App.EngineVersion != App.EngineVersionEnum.Lite)
                 sqlServerVm.WriteToLog = (bool) checkWriteToLog.IsChecked;
@@ -521,8 +522,8 @@ namespace quateRo.View.Sql
             var azureServerVm = new quateRo.ViewModel.Azure.DesktopAzureServerVM(serverNameTextBox.Text, 
                 userNameTextBox.Text, passwordTextBox.Password,
                 Settings.Default.DefaultRefreshInterval, null, true);
-            azureServerVm.QueryTimeoutSeconds = (int) queryTimeoutSecondsPicker.Value;
-            azureServerVm.RetryConnectionMinutes = (int) retryConnectionMinutes.Value;
+            azureServerVm.QueryTimeoutSeconds = queryTimeoutSecondsPicker.Value ?? Settings.Default.QueryTimeoutSeconds;
+            azureServerVm.RetryConnectionMinutes = retryConnectionMinutes.Value ?? Settings.Default.RetryConnectionMinutes;
             // the engine will not have this explosing in the settings GUI, so don't make it overide to false
             if (App.EngineVersion != App.EngineVersionEnum.Lite)
                 azureServerVm.WriteToLog = (bool) checkWriteToLog.IsChecked;
@@ -574,8 +575,8 @@ namespace quateRo.View.Sql
                     throw new ArgumentOutOfRangeException(nameof(instanceType), instanceType, null);
             }
             
-            serverVm.QueryTimeoutSeconds = (int) queryTimeoutSecondsPicker.Value;
-            serverVm.RetryConnectionMinutes = (int) retryConnectionMinutes.Value;
+            serverVm.QueryTimeoutSeconds = queryTimeoutSecondsPicker.Value ?? Settings.Default.QueryTimeoutSeconds;
+            serverVm.RetryConnectionMinutes = retryConnectionMinutes.Value ?? Settings.Default.RetryConnectionMinutes;
             // the engine will not have this explosing in the settings GUI, so don't make it overide to false
             if (App.EngineVersion != App.EngineVersionEnum.Lite)
                 serverVm.WriteToLog = (bool) checkWriteToLog.IsChecked;
@@ -766,9 +767,9 @@ namespace quateRo.View.Sql
             }
         }
 
-        private void wizConnectButton_Click(object sender, RoutedEventArgs e)
+        private async void wizConnectButton_Click(object sender, RoutedEventArgs e)
         {
-            TryAddServer();
+            await TryAddServer();
         }
 
         /// <summary>

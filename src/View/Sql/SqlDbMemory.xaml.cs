@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Threading;
 
 namespace quateRo.View.Sql
 {
@@ -78,6 +79,13 @@ namespace quateRo.View.Sql
             SqlDbMemoryVM vm = (SqlDbMemoryVM)DataContext;
             if (vm == null)
                 return;
+            if (e.Error != null)
+            {
+                BusyIndicatorBuffers.IsBusy = false;
+                this.Cursor = Cursors.Arrow;
+                MessageBox.Show(e.Error.Message);
+                return;
+            }
 
             // Clearing ItemsSource first makes both controls re-read BuffersList even when the
             // view model returns the same list instance.
@@ -148,6 +156,10 @@ namespace quateRo.View.Sql
             {
                 Mouse.OverrideCursor = Cursors.Wait;
             }));
+            this.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                Mouse.OverrideCursor = null;
+            }), DispatcherPriority.ApplicationIdle);
         }
 
         /// <summary>

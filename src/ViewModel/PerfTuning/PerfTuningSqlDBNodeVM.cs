@@ -91,11 +91,12 @@ namespace quateRo.ViewModel.PerfTuning
         }
 
         /// <summary>
-        /// Clears the busy flag at once, so a new RefreshFrag or ProcessIndexes can start without
-        /// waiting for cancelled queries to return.
+        /// Stops a running defrag before its next index and clears the busy flag at once, so a new
+        /// RefreshFrag or ProcessIndexes can start without waiting for cancelled queries to return.
         /// </summary>
         public override void CancelFrag()
         {
+            _requestStopDefrag = true;
             IsBusyFrag = false;
             App.IndexManager.CancelQueries();
         }
@@ -337,6 +338,7 @@ namespace quateRo.ViewModel.PerfTuning
                 if (results == null)
                 {
                     _logger.Error(new Exception(), "QueryStoreManager returned null for slow queries");
+                    IsBusySlowQueries = false;
                     return;
                 }
 
@@ -398,7 +400,7 @@ namespace quateRo.ViewModel.PerfTuning
             try
             {
                 //Execute on UI thread as SqlDbHealthCheckVM is a UI element
-                Application.Current.Dispatcher.Invoke(new Action(async () =>
+                await Application.Current.Dispatcher.InvokeAsync(new Func<Task>(async () =>
                 {
                     var hcVm = SqlDbVM.SqlDbHealthCheckVM;
                     
@@ -434,7 +436,7 @@ namespace quateRo.ViewModel.PerfTuning
 
                     TabHeaderGeneralWarnings = "(" + HealthChecks.Count.ToString() + ")";
                     TabHeaderNumberSummary = "(" + TuningSuggestions.Count.ToString() + ")";
-                }));
+                })).Task.Unwrap();
             }
             catch (Exception ex)
             {

@@ -174,8 +174,7 @@ public partial class WaitsVM : TreeViewItemVM, IWaitsVM
                     Debug.WriteLine($"SqlServer.ListTotalWaits.Count > 0; ExecuteEveryMinuteQueries: {SqlServer.ExecuteEveryMinuteQueries}");
                 }
 
-                // A row that already exists only gets its WaitTime updated. Its other fields keep
-                // the values copied when the row was created.
+                // A row that already exists gets every field but WaitType updated.
                 ListTotalWaits.UpdateItems(
                     SqlServer.ListTotalWaits,
                     (vm, model) => vm.WaitType == model.WaitType,
@@ -198,6 +197,16 @@ public partial class WaitsVM : TreeViewItemVM, IWaitsVM
                     (vm, model) =>
                     {
                         vm.WaitTime = model.WaitTime;
+                        vm.AvgResourceWaitTime = model.AvgResourceWaitTime;
+                        vm.AvgSignalWaitTime = model.AvgSignalWaitTime;
+                        vm.AvgWaitTime = model.AvgWaitTime;
+                        vm.PcOfAllWaitTypes = model.PcOfAllWaitTypes;
+                        vm.HasChanged = model.HasChanged;
+                        vm.MaxWaitTime = model.MaxWaitTime;
+                        vm.PcOfMonitoredWaitTypes = model.PcOfMonitoredWaitTypes;
+                        vm.ResourceWaitTime = model.ResourceWaitTime;
+                        vm.SignalWaitTime = model.SignalWaitTime;
+                        vm.WaitingTasksCount = model.WaitingTasksCount;
                     }
                 );
 
@@ -281,7 +290,9 @@ public partial class WaitsVM : TreeViewItemVM, IWaitsVM
             WaitsOverTimeList.RemoveAt(0); // trim first item
             // Reached only if there was a point to remove; on an empty list RemoveAt throws, and
             // the catch skips the rest of this section.
-            var totalWaitMs = SqlServer.ListCurrentWaits.Sum(x => x.WaitTime);
+            // Read from the copy made in step 2, not the server's list, which the refresh thread
+            // may be changing.
+            var totalWaitMs = ListCurrentWaits.Sum(x => x.WaitTime);
 
             if (totalWaitMs > 50000)
             {
@@ -291,7 +302,7 @@ public partial class WaitsVM : TreeViewItemVM, IWaitsVM
             var tt = "";
 
             // One tooltip line per current wait type, with leading spaces trimmed from the name.
-            foreach (var w in SqlServer.ListCurrentWaits)
+            foreach (var w in ListCurrentWaits)
             {
                 tt += $"{w.WaitType.TrimStart()}: {w.WaitTime}\n";
             }
