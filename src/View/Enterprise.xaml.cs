@@ -1660,7 +1660,7 @@ namespace quateRo.View
         {
         }
 
-        private void EsatetDataGridViewSource_Filter(object sender, System.Windows.Data.FilterEventArgs e)
+        private void EstateDataGridViewSource_Filter(object sender, System.Windows.Data.FilterEventArgs e)
         {
         }
 

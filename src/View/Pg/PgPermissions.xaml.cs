@@ -465,13 +465,13 @@ namespace quateRo.View.Pg
             if (_tabChangeCount == 1)
                 return;
 
-            var atem = (System.Windows.Controls.TabItem)SideTabs.SelectedItem;
+            var tabItem = (System.Windows.Controls.TabItem)SideTabs.SelectedItem;
 
-            if (atem == null)
+            if (tabItem == null)
                 return;
 
             // Logs the tab's x:Name, so renaming a tab in XAML changes the feature key.
-            App.AddFeatureUse(@"AzPermsPageTab:" + atem.Name);
+            App.AddFeatureUse(@"AzPermsPageTab:" + tabItem.Name);
         }
 
         private void Cancel_Click(object sender, System.Windows.RoutedEventArgs e)
