@@ -10,8 +10,8 @@ using Xunit;
 
 namespace quateRo.Tests
 {
-    /// <summary>Lists joined late to their pages: Azure throttling, AlwaysOn group databases, active job steps, last backup.</summary>
-    public class LeftoverPagesTests
+    /// <summary>Lists that feed their pages: Azure throttling, AlwaysOn group databases, active job steps, last backup.</summary>
+    public class PageListsTests
     {
         [Fact]
         public void AzureThrottlingChartTakesTheResourceNearestItsLimit()
