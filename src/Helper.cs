@@ -1195,7 +1195,7 @@ namespace quateRo
                 //Encrypt the data using DataProtectionScope.CurrentUser. The result can be decrypted
                 //only by the same current user.
                 UnicodeEncoding ByteConverter = new UnicodeEncoding();
-                byte[] secret = ByteConverter.GetBytes((string)password);
+                byte[] secret = ByteConverter.GetBytes(password);
                 // DPAPI with CurrentUser scope, so only the same Windows user can unprotect the
                 // result. The text is stored as UTF-16 bytes and returned as Base64.
                 string encoded = Convert.ToBase64String(ProtectedData.Protect(secret, _aditionalEntropy, DataProtectionScope.CurrentUser));

@@ -90,8 +90,7 @@ namespace quateRo.View
         /// </summary>
         private void SqlServerVMNode_PreviewMouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            var p = (Point)e.GetPosition(null);
-            _mouseStartPoint = p;
+            _mouseStartPoint = e.GetPosition(null);
         }
 
         private void SqlServerVMNode_PreviewMouseMove(object sender, System.Windows.Input.MouseEventArgs e)
@@ -141,8 +140,7 @@ namespace quateRo.View
 
         private void AzureServerVMNode_PreviewMouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            var p = (Point)e.GetPosition(null);
-            _mouseStartPoint = p;
+            _mouseStartPoint = e.GetPosition(null);
         }
 
         private void AzureServerVMNode_PreviewMouseMove(object sender, System.Windows.Input.MouseEventArgs e)

@@ -282,7 +282,7 @@ public partial class Reports : UserControl
             // refers to it by SqlIndex. An index outside that list throws, the outer catch takes
             // it, and no report is shown. The blocking tab below reads session.Sql directly
             // instead.
-            var sql = history.SqlStatementMasterList[(int)session.SqlIndex];
+            var sql = history.SqlStatementMasterList[session.SqlIndex];
             targetWs.Worksheet.Rows[targetWs.RowCounter].Cells[col + 3].Value = sql;
             targetWs.Worksheet.Rows[targetWs.RowCounter].Cells[col + 4].Value = session.Blocked;
             targetWs.Worksheet.Rows[targetWs.RowCounter].Cells[col + 5].Value = session.OpenTran;

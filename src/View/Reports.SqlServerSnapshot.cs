@@ -436,8 +436,7 @@ namespace quateRo.View
 				if (targetVm is DesktopAzureDbVM avm)
 				{
 			
-					var sqlDb = (AzureDb)avm.AzureDb;
-					var sqlServer = (AzureDb)avm.AzureDb;
+					var sqlDb = avm.AzureDb;
 					var countersBackground = Color.LightGray;
 
 					var wsCounters = wbSnapshot.Worksheets.Add("Counters");
@@ -451,7 +450,7 @@ namespace quateRo.View
 					wsCounters.Rows[0].Height = 400;
 					wsCounters.Rows[0].Cells[0].CellFormat.Font.Height = 300;
 
-					wsCounters.Rows[1].Cells[0].Value = "Server: " + sqlServer.Name;
+					wsCounters.Rows[1].Cells[0].Value = "Server: " + sqlDb.Name;
 					wsCounters.Rows[2].Cells[0].Value = "Executed: " + DateTime.Now.ToLongDateString() + " @ " + DateTime.Now.ToShortTimeString();
 					wsCounters.Rows[5].Cells[0].Value = "General";
 					wsCounters.Rows[5].Cells[0].CellFormat.Fill =
@@ -538,7 +537,7 @@ namespace quateRo.View
 					wsSessions.Rows[0].Height = 400;
 					wsSessions.Rows[0].Cells[0].CellFormat.Font.Height = 300;
 
-					wsSessions.Rows[1].Cells[0].Value = "Server: " + sqlServer.Name;
+					wsSessions.Rows[1].Cells[0].Value = "Server: " + sqlDb.Name;
 					wsSessions.Rows[2].Cells[0].Value = "Executed: " + DateTime.Now.ToLongDateString() + " @ " + DateTime.Now.ToShortTimeString();
 
 					// Same layout as the SQL Server Sessions sheet: sections begin below row 4,

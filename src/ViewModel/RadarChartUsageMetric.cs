@@ -109,7 +109,7 @@ namespace quateRo.ViewModel
                 double diff = ThisServerAvgPc;
                 if(ThisServerAvg < GlobalAvg)
                 {
-                    diff = ((double)GlobalAvg - (double)ThisServerAvg) / (double)GlobalAvg;
+                    diff = (GlobalAvg - ThisServerAvg) / GlobalAvg;
                     return diff;
                 }
                 return 0.0;
@@ -140,7 +140,7 @@ namespace quateRo.ViewModel
                 double diff = ThisServerAvgPc;
                 if (ThisServerAvg > GlobalAvg)
                 {
-                    diff = ((double)ThisServerAvg - (double)GlobalAvg) / (double)ThisServerAvg;
+                    diff = (ThisServerAvg - GlobalAvg) / ThisServerAvg;
                     return diff;
                 }
                 return 0.0;
@@ -176,7 +176,7 @@ namespace quateRo.ViewModel
         {
             get
             {
-                return ((double)ThisServerMax / (double)GlobalMax) * 100.0;
+                return (ThisServerMax / GlobalMax) * 100.0;
             }
         }
         /// <summary>
@@ -187,7 +187,7 @@ namespace quateRo.ViewModel
         {
             get
             {
-                return ((double)ThisServerMax - (double)GlobalMax) / (double)ThisServerMax;
+                return (ThisServerMax - GlobalMax) / ThisServerMax;
             }
         }
 
@@ -225,7 +225,7 @@ namespace quateRo.ViewModel
         {
             get
             {
-                return ((double)ThisServerAvg / (double)GlobalAvg) * 100.0;
+                return (ThisServerAvg / GlobalAvg) * 100.0;
             }
         }
     }

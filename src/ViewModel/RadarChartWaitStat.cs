@@ -39,7 +39,7 @@ namespace quateRo.ViewModel
             {
                 // A wait of 30 against an average of 20 plots at 150. A zero average yields NaN or
                 // infinity.
-                return ((double)ThisServerAvgWaitTime / (double)AvgWaitTime) * 100.0;
+                return (ThisServerAvgWaitTime / AvgWaitTime) * 100.0;
             }
         }
         public double ThisServerAvgResourceWaitTime { get; set; }
@@ -47,7 +47,7 @@ namespace quateRo.ViewModel
         {
             get
             {
-                return ((double)ThisServerAvgResourceWaitTime / (double)AvgResourceWaitTime) * 100.0;
+                return (ThisServerAvgResourceWaitTime / AvgResourceWaitTime) * 100.0;
             }
         }
         public double ThisServerAvgSignalWaitTime { get; set; }
@@ -55,7 +55,7 @@ namespace quateRo.ViewModel
         {
             get
             {
-                return ((double)ThisServerAvgSignalWaitTime / (double)AvgSignalWaitTime) * 100.0;
+                return (ThisServerAvgSignalWaitTime / AvgSignalWaitTime) * 100.0;
             }
         }
     }

@@ -131,8 +131,7 @@ namespace Ab2d.Controls
                 Rect box = _pendingViewbox.Value;
                 _pendingViewbox = null;
                 double scale = Math.Min(finalSize.Width / (box.Width * content.Width), finalSize.Height / (box.Height * content.Height));
-                var m = new Matrix(scale, 0, 0, scale, -box.X * content.Width * scale, -box.Y * content.Height * scale);
-                _transform.Matrix = m;
+                _transform.Matrix = new Matrix(scale, 0, 0, scale, -box.X * content.Width * scale, -box.Y * content.Height * scale);
             }
             SetMatrix(_transform.Matrix, finalSize);
             return finalSize;

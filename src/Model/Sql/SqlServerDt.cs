@@ -603,12 +603,12 @@ namespace quateRo.Model.Sql
                                     existing.ListWrites.Dequeue();
                                     existing.ListReadStalls.Enqueue(
                                         new KeyValuePair<DateTime, float>(now,
-                                            (float)existing.IoReadStallMsChange));
+                                            existing.IoReadStallMsChange));
 
                                     existing.ListReadStalls.Dequeue();
                                     existing.ListWriteStalls.Enqueue(
                                         new KeyValuePair<DateTime, float>(now,
-                                            (float)existing.IoWriteStallMsChange));
+                                            existing.IoWriteStallMsChange));
 
                                     existing.ListWriteStalls.Dequeue();
 

@@ -215,7 +215,7 @@ namespace quateRo.View.Sql
                     {
                         return;
                     }
-                    string sql = _vm.SqlHistoryData.SqlStatementMasterList[(int)session.SqlIndex];
+                    string sql = _vm.SqlHistoryData.SqlStatementMasterList[session.SqlIndex];
                     dbgStep += ",2";
                     // A blank statement leaves the editor as it was, so the previous session's
                     // text stays visible.
@@ -259,7 +259,7 @@ namespace quateRo.View.Sql
                     {
                         return;
                     }
-                    string sql = _vm.MySqlHistoryData.SqlStatementMasterList[(int)session.SqlIndex];
+                    string sql = _vm.MySqlHistoryData.SqlStatementMasterList[session.SqlIndex];
 
                     dbgStep += ",2";
 
@@ -387,7 +387,7 @@ namespace quateRo.View.Sql
             Session session = (Session)dg.ActiveItem;
             if (session != null)
             {
-                sqlTb.Text = _vm.SqlHistoryData.SqlStatementMasterList[(int)session.SqlIndex];
+                sqlTb.Text = _vm.SqlHistoryData.SqlStatementMasterList[session.SqlIndex];
             }
         }
 
@@ -406,7 +406,7 @@ namespace quateRo.View.Sql
                     {
                         return;
                     }
-                    string sql = _vm.MySqlHistoryData.SqlStatementMasterList[(int)session.SqlIndex];
+                    string sql = _vm.MySqlHistoryData.SqlStatementMasterList[session.SqlIndex];
                     if (!string.IsNullOrEmpty(sql) && !string.IsNullOrWhiteSpace(sql))
                     {
                         BlockingSqlText.Document.InitializeText(sql);
@@ -437,7 +437,7 @@ namespace quateRo.View.Sql
                     {
                         return;
                     }
-                    string sql = _vm.SqlHistoryData.SqlStatementMasterList[(int)session.SqlIndex];
+                    string sql = _vm.SqlHistoryData.SqlStatementMasterList[session.SqlIndex];
                     if (!string.IsNullOrEmpty(sql) && !string.IsNullOrWhiteSpace(sql))
                     {
                         BlockingSqlText.Document.InitializeText(sql);
@@ -474,7 +474,7 @@ namespace quateRo.View.Sql
                     }
                     // SqlIndex is the position of the statement in the Postgres master list, which
                     // is separate from the SQL Server and MySQL lists.
-                    string sql = _vm.PgHistoryData.SqlStatementMasterList[(int)pg.SqlIndex];
+                    string sql = _vm.PgHistoryData.SqlStatementMasterList[pg.SqlIndex];
 
                     // Cleared first so a blank statement shows nothing rather than the previous
                     // text.
@@ -520,7 +520,7 @@ namespace quateRo.View.Sql
                     {
                         return;
                     }
-                    string sql = _vm.MySqlHistoryData.SqlStatementMasterList[(int)session.SqlIndex];
+                    string sql = _vm.MySqlHistoryData.SqlStatementMasterList[session.SqlIndex];
 
                     BlockingSqlText.Document.InitializeText("");
                     if (!string.IsNullOrEmpty(sql) && !string.IsNullOrWhiteSpace(sql))
@@ -842,7 +842,7 @@ namespace quateRo.View.Sql
 
             foreach (var item in _vm.SqlHistoryData.BlockingQueriesList)
             {
-                item.Sql = _vm.SqlHistoryData.SqlStatementMasterList[(int)item.SqlIndex];
+                item.Sql = _vm.SqlHistoryData.SqlStatementMasterList[item.SqlIndex];
             }
         }
 

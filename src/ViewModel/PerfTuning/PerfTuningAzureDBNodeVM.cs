@@ -246,7 +246,7 @@ namespace quateRo.ViewModel.PerfTuning
 						if (defragType == DefragActionType.Analyze || postDefragAnal == true)
 						{
 							i.TaskStatus = "Analyzing Fragmentation...";
-							int originalPc = (int)i.AvgFragPc;
+							int originalPc = i.AvgFragPc;
 							FragmentIndex fiPost = await App.IndexManager.AnalSqlServerIndex(i, state.Job.Id);
 							if (this._requestStopDefrag)
 							{

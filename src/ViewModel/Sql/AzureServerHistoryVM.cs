@@ -941,7 +941,7 @@ namespace quateRo.ViewModel.Sql
                     // The current row always joins the group for logTime, including the row that
                     // opened it.
                     totalWaits += wait.waittime;
-                    subList.Add(new KeyValuePair<string, long>(GetWaitTypeName(wait.typeid), (long)wait.waittime));
+                    subList.Add(new KeyValuePair<string, long>(GetWaitTypeName(wait.typeid), wait.waittime));
                     
                 }
             }
