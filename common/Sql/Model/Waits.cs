@@ -103,6 +103,25 @@ namespace priteZaCommon.Model.Sql
             }
         }
 
+        /// <summary>
+        /// Takes every figure of another reading of the same wait type: all but WaitType,
+        /// PcNormalness and Category.
+        /// </summary>
+        public void CopyFiguresFrom(WaitTotal other)
+        {
+            WaitTime = other.WaitTime;
+            AvgResourceWaitTime = other.AvgResourceWaitTime;
+            AvgSignalWaitTime = other.AvgSignalWaitTime;
+            AvgWaitTime = other.AvgWaitTime;
+            PcOfAllWaitTypes = other.PcOfAllWaitTypes;
+            HasChanged = other.HasChanged;
+            MaxWaitTime = other.MaxWaitTime;
+            PcOfMonitoredWaitTypes = other.PcOfMonitoredWaitTypes;
+            ResourceWaitTime = other.ResourceWaitTime;
+            SignalWaitTime = other.SignalWaitTime;
+            WaitingTasksCount = other.WaitingTasksCount;
+        }
+
         public event PropertyChangedEventHandler PropertyChanged;
 
         private void Set<T>(ref T field, T value, [CallerMemberName] string name = null)

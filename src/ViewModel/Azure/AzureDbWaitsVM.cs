@@ -161,20 +161,7 @@ public class AzureDbWaitsVM : TreeViewItemVM, IWaitsVM
 			WaitingTasksCount = m.WaitingTasksCount,
 		};
 		// Every field except WaitType is refreshed on an existing item.
-		Action<WaitTotal, WaitTotal> update = (vm, model) =>
-		{
-			vm.WaitTime = model.WaitTime;
-			vm.AvgResourceWaitTime = model.AvgResourceWaitTime;
-			vm.AvgSignalWaitTime = model.AvgSignalWaitTime;
-			vm.AvgWaitTime = model.AvgWaitTime;
-			vm.PcOfAllWaitTypes = model.PcOfAllWaitTypes;
-			vm.HasChanged = model.HasChanged;
-			vm.MaxWaitTime = model.MaxWaitTime;
-			vm.PcOfMonitoredWaitTypes = model.PcOfMonitoredWaitTypes;
-			vm.ResourceWaitTime = model.ResourceWaitTime;
-			vm.SignalWaitTime = model.SignalWaitTime;
-			vm.WaitingTasksCount = model.WaitingTasksCount;
-		};
+		Action<WaitTotal, WaitTotal> update = (vm, model) => vm.CopyFiguresFrom(model);
 		// Locks the model list while copying. The copy is consistent only against writers that
 		// lock the same list object.
 		lock (AzureDbVM.AzureDb.ListTotalWaits)

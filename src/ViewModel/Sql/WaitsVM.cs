@@ -194,20 +194,7 @@ public partial class WaitsVM : TreeViewItemVM, IWaitsVM
                         WaitingTasksCount = m.WaitingTasksCount,
                         PcNormalness = m.PcNormalness
                     },
-                    (vm, model) =>
-                    {
-                        vm.WaitTime = model.WaitTime;
-                        vm.AvgResourceWaitTime = model.AvgResourceWaitTime;
-                        vm.AvgSignalWaitTime = model.AvgSignalWaitTime;
-                        vm.AvgWaitTime = model.AvgWaitTime;
-                        vm.PcOfAllWaitTypes = model.PcOfAllWaitTypes;
-                        vm.HasChanged = model.HasChanged;
-                        vm.MaxWaitTime = model.MaxWaitTime;
-                        vm.PcOfMonitoredWaitTypes = model.PcOfMonitoredWaitTypes;
-                        vm.ResourceWaitTime = model.ResourceWaitTime;
-                        vm.SignalWaitTime = model.SignalWaitTime;
-                        vm.WaitingTasksCount = model.WaitingTasksCount;
-                    }
+                    (vm, model) => vm.CopyFiguresFrom(model)
                 );
 
                 // Only entries without a Category are looked up. On a lookup miss, Category stays
