@@ -905,32 +905,7 @@ namespace quateRo.ViewModel.Sql
                         
                         if (prevTime > 0)
                         {
-                            // Sorts largest wait first. For example, A 300 and B 500 at the same
-                            // time give Details "B: 500   A: 300   " and TotalWaits 800.
-                            subList.Sort(
-                               (firstPair, nextPair) =>
-                               {
-                                   return nextPair.Value.CompareTo(firstPair.Value);
-                               }
-                           );
-                            var actualWaits = "";
-
-                            foreach (var item in subList)
-                            {
-                                actualWaits += item.Key + ": " + item.Value + "   ";
-                            }
-
-                            Wait itm = new Wait 
-                            { 
-                                Details = actualWaits,
-                                TotalWaits = totalWaits,
-                                Time = priteZaCommon.Helper.GetDateTimeFromIsoLong(prevTime)
-                            };
-                            WaitsList.Add(itm);
-
-                            // The chart point uses the same time and total as the Wait added just
-                            // above, so both series share their x values.
-                            ListTotalWaitTime.Add(new KeyValuePair<DateTime, double>(priteZaCommon.Helper.GetDateTimeFromIsoLong(prevTime), Convert.ToDouble(totalWaits)));
+                            AddWaitGroup();
                         }
                        
                         prevTime = logTime;
@@ -945,18 +920,43 @@ namespace quateRo.ViewModel.Sql
                     
                 }
             }
+            // The last group has no later timestamp to close it.
             if (prevTime > 0)
             {
-                subList.Sort((firstPair, nextPair) => nextPair.Value.CompareTo(firstPair.Value));
+                AddWaitGroup();
+            }
+            Debug.WriteLine("wait list size: " + WaitsList.Count);
+
+            // Adds the waits logged at prevTime as one Wait and one chart point.
+            void AddWaitGroup()
+            {
+                // Sorts largest wait first. For example, A 300 and B 500 at the same
+                // time give Details "B: 500   A: 300   " and TotalWaits 800.
+                subList.Sort(
+                   (firstPair, nextPair) =>
+                   {
+                       return nextPair.Value.CompareTo(firstPair.Value);
+                   }
+               );
                 var actualWaits = "";
+
                 foreach (var item in subList)
                 {
                     actualWaits += item.Key + ": " + item.Value + "   ";
                 }
-                WaitsList.Add(new Wait { Details = actualWaits, TotalWaits = totalWaits, Time = priteZaCommon.Helper.GetDateTimeFromIsoLong(prevTime) });
+
+                Wait itm = new Wait 
+                { 
+                    Details = actualWaits,
+                    TotalWaits = totalWaits,
+                    Time = priteZaCommon.Helper.GetDateTimeFromIsoLong(prevTime)
+                };
+                WaitsList.Add(itm);
+
+                // The chart point uses the same time and total as the Wait added just
+                // above, so both series share their x values.
                 ListTotalWaitTime.Add(new KeyValuePair<DateTime, double>(priteZaCommon.Helper.GetDateTimeFromIsoLong(prevTime), Convert.ToDouble(totalWaits)));
             }
-            Debug.WriteLine("wait list size: " + WaitsList.Count);
         }
 
         /// <summary>
