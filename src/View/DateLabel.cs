@@ -114,9 +114,9 @@ namespace quateRo.View
         /// <returns>False if the labels/dates are not set properly, which precludes any formatting or evaluation. True if labels/dates are valid.</returns>
         private bool AreLabelsValid()
         {
-            if (!GetDateLabels().Any())
-                return false;
-            if (GetDateLabels().Any(d => d == null))
+            // The labels are read from the chart's visual tree once.
+            var labels = GetDateLabels().ToList();
+            if (labels.Count == 0 || labels.Any(d => d == null))
                 return false;
             return true;
         }
