@@ -989,71 +989,69 @@ namespace quateRo.ViewModel
             {
                 fragmentedSnapshot = CurrentFragmentedList.ToList();
             }
+            foreach (var i in fragmentedSnapshot)
             {
-                foreach (var i in fragmentedSnapshot)
+                try
                 {
-                    try
+                    // A null entry or a stop request ends the whole run, not just this item. A
+                    // null result from the manager (below) only skips to the next index.
+                    if (i == null) return;
+                    UpdateDefragCompleteLabel(IndexCompleteCount);
+                    if (_requestStopDefrag) return;
+                    System.Diagnostics.Debug.WriteLine("defragging " + i.IndexName);
+                    i.TaskStatus = "defragging...";
+                    var repi = await App.IndexManager.ManualDefragSqlServerIndex(i, managerState);
+
+                    IndexCompleteCount++;
+
+                    if (_requestStopDefrag)
                     {
-                        // A null entry or a stop request ends the whole run, not just this item. A
-                        // null result from the manager (below) only skips to the next index.
-                        if (i == null) return;
-                        UpdateDefragCompleteLabel(IndexCompleteCount);
-                        if (_requestStopDefrag) return;
-                        System.Diagnostics.Debug.WriteLine("defragging " + i.IndexName);
-                        i.TaskStatus = "defragging...";
-                        var repi = await App.IndexManager.ManualDefragSqlServerIndex(i, managerState);
-
-                        IndexCompleteCount++;
-
-                        if (_requestStopDefrag)
-                        {
-                            i.TaskStatus = "Cancelled";
-                        }
-
-                        if (repi == null)
-                        {
-                            UpdateDefragCompleteLabel(IndexCompleteCount);
-                            continue;
-                        }
-
-                        i.DefragSeconds = repi.DefragSeconds;
-                        i.TaskStatus = "Defragged";
-
-                        if (!postDefragAnal)
-                        {
-                            UpdateDefragCompleteLabel(IndexCompleteCount);
-                            continue;
-                        }
-
-                        i.TaskStatus = "Analyzing Defrag...";
-                        // The pre-defrag value is kept and put back after analysis, so AvgFragPc
-                        // and PostDefragFragPc show the before and after figures side by side.
-                        var beforeFrag = i.AvgFragPc;
-                        System.Diagnostics.Debug.WriteLine(i.IndexName + " before frag: " + beforeFrag);
-                        var fragi = await App.IndexManager.AnalSqlServerIndex(i, managerState.Job.Id);
-
-                        if (_requestStopDefrag)
-                        {
-                            i.TaskStatus = "Cancelled";
-                        }
-
-                        if (fragi == null)
-                        {
-                            UpdateDefragCompleteLabel(IndexCompleteCount);
-                            continue;
-                        }
-
-                        System.Diagnostics.Debug.WriteLine(i.IndexName + " post frag: " + fragi.AvgFragPc);
-                        i.PostDefragFragPc = fragi.AvgFragPc;
-                        i.PostDefragFragPcDesc = fragi.AvgFragPc.ToString();
-                        i.AvgFragPc = beforeFrag;
-                        i.TaskStatus = "Defragged & Analyzed";
-                        UpdateDefragCompleteLabel(IndexCompleteCount);
+                        i.TaskStatus = "Cancelled";
                     }
-                    catch (Exception e)
+
+                    if (repi == null)
                     {
-                        _logger.Error(e);
+                        UpdateDefragCompleteLabel(IndexCompleteCount);
+                        continue;
                     }
+
+                    i.DefragSeconds = repi.DefragSeconds;
+                    i.TaskStatus = "Defragged";
+
+                    if (!postDefragAnal)
+                    {
+                        UpdateDefragCompleteLabel(IndexCompleteCount);
+                        continue;
+                    }
+
+                    i.TaskStatus = "Analyzing Defrag...";
+                    // The pre-defrag value is kept and put back after analysis, so AvgFragPc
+                    // and PostDefragFragPc show the before and after figures side by side.
+                    var beforeFrag = i.AvgFragPc;
+                    System.Diagnostics.Debug.WriteLine(i.IndexName + " before frag: " + beforeFrag);
+                    var fragi = await App.IndexManager.AnalSqlServerIndex(i, managerState.Job.Id);
+
+                    if (_requestStopDefrag)
+                    {
+                        i.TaskStatus = "Cancelled";
+                    }
+
+                    if (fragi == null)
+                    {
+                        UpdateDefragCompleteLabel(IndexCompleteCount);
+                        continue;
+                    }
+
+                    System.Diagnostics.Debug.WriteLine(i.IndexName + " post frag: " + fragi.AvgFragPc);
+                    i.PostDefragFragPc = fragi.AvgFragPc;
+                    i.PostDefragFragPcDesc = fragi.AvgFragPc.ToString();
+                    i.AvgFragPc = beforeFrag;
+                    i.TaskStatus = "Defragged & Analyzed";
+                    UpdateDefragCompleteLabel(IndexCompleteCount);
+                }
+                catch (Exception e)
+                {
+                    _logger.Error(e);
                 }
             }
         }
