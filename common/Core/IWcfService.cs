@@ -319,6 +319,9 @@ namespace priteZaCommon
         void WriteCustomHealthCheck(HealthCheck healthCheck);
 
         [OperationContract]
+        void WriteCustomDbHealthCheck(HealthCheck healthCheck);
+
+        [OperationContract]
         void DeleteCustomHealthCheck(string name);
 
         [OperationContract]

@@ -246,7 +246,7 @@ namespace quateRo.View
 
                 if (App.IsConnectedToPriteZaService)
                 {
-                    App.PriteZaServerProxy.Service.WriteCustomHealthCheck(healthcheckToSave);
+                    App.PriteZaServerProxy.Service.WriteCustomDbHealthCheck(healthcheckToSave);
                 }
                 else
                 {
