@@ -948,7 +948,7 @@ namespace quateRo.View
             // The fragmentation refresh runs only on its tab, when that refresh has not run yet,
             // is not already running, and the service role and server settings allow it.
             if (!Indexes1.Vm.IsRefreshingFrag && Indexes1.tabFrag.IsSelected && !indexesVm.HasRefreshedFragmentation 
-                && App.ServiceRoleIsReader && App.IsConnectedToPriteZaService && indexesVm.ParentSqlServerVM.AllowClientHeavyServiceQueries)
+                && !(App.ServiceRoleIsReader && App.IsConnectedToPriteZaService && !indexesVm.ParentSqlServerVM.AllowClientHeavyServiceQueries))
             {
                 await Indexes1.RefreshFragmentationAsync();
             } 
