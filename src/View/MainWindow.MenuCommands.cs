@@ -558,7 +558,7 @@ namespace quateRo.View
                 }
                 if (vm.GetType().Name == nameof(DesktopAzureDbVM))
                 {
-                    ShowAzureDbHealthcheck((DesktopAzureDbVM)vm.Parent);
+                    ShowAzureDbHealthcheck((DesktopAzureDbVM)vm);
                     return;
                 }
                 if (vm.GetType().Name == nameof(SqlDbVM))
@@ -761,7 +761,7 @@ namespace quateRo.View
 
                 if (vm.GetType().Name == nameof(DesktopAzureDbVM))
                 {
-                    ShowAzureDbHealthcheck((DesktopAzureDbVM)vm.Parent);
+                    ShowAzureDbHealthcheck((DesktopAzureDbVM)vm);
                     return;
                 }
 
