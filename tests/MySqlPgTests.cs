@@ -276,6 +276,25 @@ namespace quateRo.Tests
         }
 
         [Fact]
+        public async Task Pg_kill_ends_the_chosen_session_and_reports_one_that_is_gone()
+        {
+            using (var victim = PgTestDb())
+            {
+                int pid;
+                using (var cmd = victim.CreateCommand())
+                {
+                    cmd.CommandText = "SELECT pg_backend_pid()";
+                    pid = (int)cmd.ExecuteScalar();
+                }
+
+                Assert.Null(await NewPg().KillSession(pid));
+                await Task.Delay(500);
+                Assert.ThrowsAny<Exception>(() => Exec(victim, "SELECT 1"));
+                Assert.NotNull(await NewPg().KillSession(pid));
+            }
+        }
+
+        [Fact]
         public async Task Connection_test_returns_the_error_for_a_wrong_password()
         {
             Assert.Null(await MySqlDataAccess.VerifyConnectionAsync(MyServer, Env("QUATERO_MYSQL_USER"), Env("QUATERO_MYSQL_PASSWORD")));

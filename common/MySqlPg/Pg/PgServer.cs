@@ -248,6 +248,25 @@ namespace priteZaCommon.Model.Pg.PgServer
             HasPgSignalBackend = Has("pg_signal_backend");
         }
 
+        /// <summary>Ends a session with pg_terminate_backend; returns null on success, else the error text.</summary>
+        public async Task<string> KillSession(int pid)
+        {
+            try
+            {
+                using (var cn = NewConnection())
+                {
+                    await cn.OpenAsync();
+                    var ended = await cn.ExecuteScalarAsync<bool>("SELECT pg_terminate_backend(@pid)", new { pid });
+                    return ended ? null : "Session " + pid + " was not ended";
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex, "KillSession " + pid);
+                return ex.Message;
+            }
+        }
+
         /// <summary>Reads the login's role memberships and sets the Has* flags.</summary>
         public async Task<PgRoleDto> GetPermissions()
         {

@@ -945,6 +945,26 @@ namespace quateRo.View.Pg
             {
                 try
                 {
+                    if (App.IsConnectedToPriteZaService)
+                    {
+                        var result = await Task.Run(() => App.PriteZaServerProxy.Service.KillSession(_vm.ParentServerVm.Name, null, spids));
+                        if (!string.IsNullOrEmpty(result))
+                        {
+                            _logger.Info(result);
+                        }
+                    }
+                    else
+                    {
+                        foreach (var spid in spids)
+                        {
+                            var result = await _vm.ServerModel.KillSession(spid);
+                            if (!string.IsNullOrEmpty(result))
+                            {
+                                _logger.Info(result);
+                            }
+                        }
+                    }
+
                     // Details are cleared before the refresh so the panes do not keep showing the
                     // session that was chosen.
                     ClearSessionDetails();
