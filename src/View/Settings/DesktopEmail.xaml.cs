@@ -181,6 +181,7 @@ namespace quateRo.View.Settings
                     if (App.ServiceOptionsData == null)
                     {
                         _logger.Info("Failed to GetServiceOptions for email settings");
+                        isGettingOptions = false;
                         return;
                     }
                     SMTPServer.Text = App.ServiceOptionsData.SmtpServer;
