@@ -1455,10 +1455,10 @@ namespace quateRo.View.Sql
         itemRow.IsSelected = true;
       }
 
-      // The plan is cleared only when the session changes.
+      // The plan is cleared only when the session changes. SetActiveQuery then takes the new
+      // session as _selectedSession.
       if (_selectedSession != item)
       {
-        _selectedSession = item;
         EstPlanControl1.ClearPlan();
       }
 
