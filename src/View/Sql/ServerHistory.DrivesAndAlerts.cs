@@ -178,21 +178,20 @@ namespace quateRo.View.Sql
                             // kept out of every series.
                             if (dic.Key == DateTime.MinValue) continue;
 
-                            // Plots the larger of the total and instance read rates, so the line
-                            // never drops below what the instance itself read.
+                            // Plots the larger of the total and instance rates, so the line never
+                            // drops below what the instance itself read or wrote.
                             if (dic.Value.DiskSqlInstanceReadsSec < dic.Value.DiskReadsSec)
                                 _listDiskReadsSec.Add(new KeyValuePair<DateTime, float>(dic.Key, dic.Value.DiskReadsSec));
                             else
                                 _listDiskReadsSec.Add(new KeyValuePair<DateTime, float>(dic.Key, dic.Value.DiskSqlInstanceReadsSec));
 
                             if (dic.Value.DiskSqlInstanceWritesSec < dic.Value.DiskWritesSec)
-                                _listDiskReadsSec.Add(new KeyValuePair<DateTime, float>(dic.Key, dic.Value.DiskWritesSec));
+                                listDiskWritesSec.Add(new KeyValuePair<DateTime, float>(dic.Key, dic.Value.DiskWritesSec));
                             else
-                                _listDiskReadsSec.Add(new KeyValuePair<DateTime, float>(dic.Key, dic.Value.DiskSqlInstanceWritesSec));
+                                listDiskWritesSec.Add(new KeyValuePair<DateTime, float>(dic.Key, dic.Value.DiskSqlInstanceWritesSec));
 
-                            listDiskWritesSec.Add(new KeyValuePair<DateTime, float>(dic.Key, dic.Value.DiskWritesSec));
-                            listDiskSqlReadsSec.Add(new KeyValuePair<DateTime, float>(dic.Key, 200f));
-                            listDiskSqlWritesSec.Add(new KeyValuePair<DateTime, float>(dic.Key, 300f));
+                            listDiskSqlReadsSec.Add(new KeyValuePair<DateTime, float>(dic.Key, dic.Value.DiskSqlInstanceReadsSec));
+                            listDiskSqlWritesSec.Add(new KeyValuePair<DateTime, float>(dic.Key, dic.Value.DiskSqlInstanceWritesSec));
                             listDiskBytesReadsSec.Add(new KeyValuePair<DateTime, float>(dic.Key, dic.Value.DiskBytesReadSec));
                             listDiskBytesWritesSec.Add(new KeyValuePair<DateTime, float>(dic.Key, dic.Value.DiskBytesWriteSec));
                             listDiskQueueLength.Add(new KeyValuePair<DateTime, float>(dic.Key, dic.Value.CurrentDiskQueueLength));
