@@ -115,6 +115,14 @@ namespace quateRo.View
             SampleFrequencyValues = new List<int> { 60, 30, 10, 5, 2 };
             ComboBoxSampleSeconds.ItemsSource = SampleFrequencyValues;
 
+            // The local values come first; the service's settings for this server replace them.
+            ComboBoxSampleSeconds.SelectedValue = SqlServerVm.ServerModel.RefreshIntervalSecs;
+            queryTimeoutSecondsPicker.Value = SqlServerVm.ServerModel.QueryTimeoutSeconds;
+            retryConnectionMinutes.Value = SqlServerVm.ServerModel.RetryConnectionMinutes;
+            checkWriteToLog.IsChecked = SqlServerVm.WriteToLog;
+            backgroundIntervalMinutes.Value = SqlServerVm.ServerModel.BackgroundSamplingIntervalMinutes;
+            checkDeadlockDetection.IsChecked = SqlServerVm.ServerModel.DetectDeadlockDetails;
+
             // The heavy-queries option is shown and loaded only while connected to the service.
             if (App.IsConnectedToPriteZaService)
             {
@@ -128,13 +136,6 @@ namespace quateRo.View
                 checkServiceHeavyQueries.Visibility = Visibility.Collapsed;
                 labelServiceHeavyQueries.Visibility = Visibility.Collapsed;
             }
-
-            ComboBoxSampleSeconds.SelectedValue = SqlServerVm.ServerModel.RefreshIntervalSecs;
-            queryTimeoutSecondsPicker.Value = SqlServerVm.ServerModel.QueryTimeoutSeconds;
-            retryConnectionMinutes.Value = SqlServerVm.ServerModel.RetryConnectionMinutes;
-            checkWriteToLog.IsChecked = SqlServerVm.WriteToLog;
-            backgroundIntervalMinutes.Value = SqlServerVm.ServerModel.BackgroundSamplingIntervalMinutes;
-            checkDeadlockDetection.IsChecked = SqlServerVm.ServerModel.DetectDeadlockDetails;
 
             // set wind combos 
             foreach (ComboBoxItem item in WeeklyStartDayCombo.Items)
