@@ -559,7 +559,7 @@ namespace quateRo.ViewModel.Azure {
             // Subscriptions are made only in service mode; in direct mode Connect only refreshes
             // the server group.
             if (App.IsConnectedToPriteZaService) {
-                // Removing then adding keeps one AzureServerRefreshed subscription across repeated
+                // Removing then adding keeps one subscription of each handler across repeated
                 // Connect calls.
                 App.PriteZaServerProxy.AzureServerRefreshed -= ((Model.Azure.AzureServer)AzureServer).OnRefreshServiceData;
                 App.PriteZaServerProxy.AzureServerRefreshed += ((Model.Azure.AzureServer)AzureServer).OnRefreshServiceData;
@@ -567,6 +567,7 @@ namespace quateRo.ViewModel.Azure {
                 foreach (TreeViewItemVM child in Children) {
                     if (child is DesktopAzureDbVM) {
                         DesktopAzureDbVM childVm = (DesktopAzureDbVM)child;
+                        App.PriteZaServerProxy.ExEventRaised -= childVm.AzureDb.ExEvents.OnExEventReceived;
                         App.PriteZaServerProxy.ExEventRaised += childVm.AzureDb.ExEvents.OnExEventReceived;
                     }
                 }
