@@ -255,6 +255,15 @@ namespace priteZaCommon
         Task<List<DefaultTraceEvent>> RequestDbDefaultTraceSecurity(string serverName, string dbName);
 
         [OperationContract]
+        Task<List<DefaultTraceEvent>> RequestDbDefaultTraceGrowths(string serverName, string dbName);
+
+        [OperationContract]
+        Task<List<DefaultTraceEvent>> RequestDbDefaultTraceErrors(string serverName, string dbName);
+
+        [OperationContract]
+        Task<List<DefaultTraceEvent>> RequestDbDefaultTraceFullText(string serverName, string dbName);
+
+        [OperationContract]
         List<ErrorLogFile> RequestErrorLogs(string serverName);
 
         [OperationContract]

@@ -155,7 +155,7 @@ namespace quateRo.ViewModel.Sql
                     var sTime = DateTime.Now;
                     if (App.IsConnectedToPriteZaService)
                     {
-                        ListSecurity = await App.PriteZaServerProxy.Service.RequestDbDefaultTraceSecurity(SqlDbModel.ParentSqlServer.Name, SqlDbModel.Name);
+                        ListGrowths = await App.PriteZaServerProxy.Service.RequestDbDefaultTraceGrowths(SqlDbModel.ParentSqlServer.Name, SqlDbModel.Name);
                         
                     }
                     else
@@ -190,7 +190,7 @@ namespace quateRo.ViewModel.Sql
                     var sTime = DateTime.Now;
                     if (App.IsConnectedToPriteZaService)
                     {
-                        ListSecurity = await App.PriteZaServerProxy.Service.RequestDbDefaultTraceSecurity(SqlDbModel.ParentSqlServer.Name, SqlDbModel.Name);
+                        ListErrors = await App.PriteZaServerProxy.Service.RequestDbDefaultTraceErrors(SqlDbModel.ParentSqlServer.Name, SqlDbModel.Name);
                         
                     }
                     else
@@ -225,7 +225,7 @@ namespace quateRo.ViewModel.Sql
                     var sTime = DateTime.Now;
                     if (App.IsConnectedToPriteZaService)
                     {
-                        ListSecurity = await App.PriteZaServerProxy.Service.RequestDbDefaultTraceSecurity(SqlDbModel.ParentSqlServer.Name, SqlDbModel.Name);
+                        ListFullText = await App.PriteZaServerProxy.Service.RequestDbDefaultTraceFullText(SqlDbModel.ParentSqlServer.Name, SqlDbModel.Name);
                         
                     }
                     else
