@@ -131,16 +131,19 @@ namespace quateRo.ViewModel.Sql
             XpReadErrorLogAccessible = "";
 
             // The same worker is reused for both jobs: when not connected to the service it starts
-            // the one-off log-folder lookup, and after this block only bgwReadErrorLog_DoWork
-            // stays attached, which GetPrevMinuteLogEntries then starts on each tick.
+            // the one-off log-folder lookup, which hands the worker over to bgwReadErrorLog_DoWork
+            // once it runs; GetPrevMinuteLogEntries then starts that on each tick.
             bgwReadErrorLog = new BackgroundWorker {WorkerSupportsCancellation = true};
             bgwReadErrorLog.DoWork += bgwReadErrorLogForLogFolder_DoWork;
             if (!App.IsConnectedToPriteZaService)
             {
                 bgwReadErrorLog.RunWorkerAsync();
             }
-            bgwReadErrorLog.DoWork -= bgwReadErrorLogForLogFolder_DoWork;
-            bgwReadErrorLog.DoWork += bgwReadErrorLog_DoWork;
+            else
+            {
+                bgwReadErrorLog.DoWork -= bgwReadErrorLogForLogFolder_DoWork;
+                bgwReadErrorLog.DoWork += bgwReadErrorLog_DoWork;
+            }
         }
 
         public override void Dispose()
@@ -182,6 +185,10 @@ namespace quateRo.ViewModel.Sql
         ///</summary>
         private void bgwReadErrorLogForLogFolder_DoWork(object sender, DoWorkEventArgs e)
         {
+            // The worker has already read its handlers for this run, so the swap is safe here.
+            ((BackgroundWorker)sender).DoWork -= bgwReadErrorLogForLogFolder_DoWork;
+            ((BackgroundWorker)sender).DoWork += bgwReadErrorLog_DoWork;
+
             string sqlQueryToGetCurrentErrorLogFile =
                 "EXEC xp_readerrorlog 0, 1, N'Logging SQL Server messages'";
 
