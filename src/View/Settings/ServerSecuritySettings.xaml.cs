@@ -87,10 +87,6 @@ namespace quateRo.View.Settings
                 return;
             }
             App.AddFeatureUse("SvrSecSetngsSve");
-            // This is shown before the service call and before it is known whether anything
-            // changed.
-            App.Mw.SettingsContainer1.ShowSaveUi();
-
 
             try
             {
@@ -132,6 +128,8 @@ namespace quateRo.View.Settings
 
 
                 App.PriteZaServerProxy.Service.SaveServiceOptions(App.ServiceOptionsData);
+                // Shown only once the service has taken the save.
+                App.Mw.SettingsContainer1.ShowSaveUi();
             }
             catch (Exception err)
             {
