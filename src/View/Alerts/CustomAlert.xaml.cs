@@ -133,6 +133,7 @@ namespace quateRo.View.Alerts
         {
             // OK writes the edited values back onto this same object.
             this.PassedInTrigger = trigger;
+            this.Trigger1 = null;
             this.DialogModeNewTrigger = false;
             NameText.Text = trigger.Name;
             DescriptionText.Text = trigger.Description;
@@ -311,9 +312,9 @@ namespace quateRo.View.Alerts
 
         private void DeleteButton_Click(object sender, RoutedEventArgs e)
         {
-            // The match uses the name currently in the text box. If nothing matches, nothing is
-            // deleted, but the dialog still hides.
-            var existingTrigger = Vm.Triggers.ListTriggers.FirstOrDefault(x => x.Name == NameText.Text);
+            // The match uses the name of the trigger being edited, whatever the text box now holds.
+            // If nothing matches, nothing is deleted, but the dialog still hides.
+            var existingTrigger = Vm.Triggers.ListTriggers.FirstOrDefault(x => x.Name == PassedInTrigger.Name);
             if (existingTrigger != null)
             {
                 Vm.Triggers.ListTriggers.Remove(existingTrigger);                
@@ -321,11 +322,11 @@ namespace quateRo.View.Alerts
                 if (App.IsConnectedToPriteZaService)
                 {
                     // The service and the local store both delete by instance and name.
-                    App.PriteZaServerProxy.Service.DeleteTrigger(Vm.InstanceName, Vm.InstanceType, NameText.Text);
+                    App.PriteZaServerProxy.Service.DeleteTrigger(Vm.InstanceName, Vm.InstanceType, existingTrigger.Name);
                 }
                 else
                 {
-                    Vm.TriggerDb.DeleteTrigger(Vm.InstanceName, Vm.InstanceType, NameText.Text);
+                    Vm.TriggerDb.DeleteTrigger(Vm.InstanceName, Vm.InstanceType, existingTrigger.Name);
                 }
             }
             Hide();
