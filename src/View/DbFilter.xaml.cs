@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using quateRo.ViewModel.Sql;
 
@@ -27,13 +29,13 @@ namespace quateRo.View
         #region Methods
 
         /// <summary>
-        /// The grid edits SummaryVm.DbFilter directly. OK then calls SyncFilteredDbs to apply the
-        /// choice.
+        /// The grid edits a copy of SummaryVm.DbFilter. OK puts the copy in its place and calls
+        /// SyncFilteredDbs to apply the choice; Cancel drops it.
         /// </summary>
         public void LoadData(SqlDbSummaryVM vm)
         {
             SummaryVm = vm;
-            DatagridFilteredDbs.ItemsSource = SummaryVm.DbFilter;
+            DatagridFilteredDbs.ItemsSource = SummaryVm.DbFilter.Select(x => new priteZaCommon.DbIgnore { Name = x.Name, IsIncluded = x.IsIncluded }).ToList();
         }
 
 
@@ -50,6 +52,7 @@ namespace quateRo.View
         private void OkButton_OnClick(object sender, RoutedEventArgs e)
         {
             this.Visibility = Visibility.Hidden;
+            SummaryVm.DbFilter = (List<priteZaCommon.DbIgnore>)DatagridFilteredDbs.ItemsSource;
             SummaryVm.SyncFilteredDbs();
         }
 
