@@ -487,6 +487,8 @@ namespace quateRo.View
             if (d.IsUpdateAvailable) d.ShowDialog();
             Properties.Settings.Default.CheckForProgramUpdates = d.CheckForProgramUpdates;
             Properties.Settings.Default.Save();
+            // A download still running must not come back to show the closed dialog.
+            d.bgw.RunWorkerCompleted -= d.Bgw_DownloadFilesRunWorkerCompleted;
             d.Close();
         }
 
