@@ -251,7 +251,7 @@ namespace quateRo.View.Oracle
                     // view opens.
                     App.Mw.SelectedSqlHistoryTimeFrame = item.Content.ToString();
                     App.Mw.SelectedSqlHistoryTimeFrameIndex = TimeViewSelectionCombo.SelectedIndex;
-                    var iType = priteZaCommon.InstanceType.AzureSql;
+                    var iType = Vm.InstanceType;
                     var serverName = Vm.ServerModel.Name;
 
                     // Matched against the ComboBoxItem text in the XAML. Text that matches no case
