@@ -529,6 +529,7 @@ namespace quateRo.ViewModel.PerfTuning
 					TotalCpuMs = bs.Sum(c => c.CpuMs),
 					TotalMemKb = bs.Sum(c => c.MemUsage),
 					TotalIo = bs.Sum(c => c.PhysicalIo),
+					TotalWaitMs = bs.Sum(c => c.WaitTime),
 				})
 				.OrderByDescending(x => x.TotalWaitMs)
 				.Take(10)

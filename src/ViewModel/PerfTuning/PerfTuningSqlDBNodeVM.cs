@@ -613,7 +613,8 @@ namespace quateRo.ViewModel.PerfTuning
                         Count = bs.Count(),
                         TotalCpuMs = bs.Sum(c => c.CpuMs),
                         TotalMemKb = bs.Sum(c => c.MemUsage),
-                        TotalIo = bs.Sum(c => c.PhysicalIo)
+                        TotalIo = bs.Sum(c => c.PhysicalIo),
+                        TotalWaitMs = bs.Sum(c => c.WaitTime)
                     })
                 .OrderByDescending(x => x.TotalWaitMs)
                 .Take(10)

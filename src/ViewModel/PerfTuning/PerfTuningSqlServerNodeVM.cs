@@ -347,7 +347,7 @@ namespace quateRo.ViewModel.PerfTuning
                         }
 
                         // One summary per distinct SQL text. Plan and database come from the first
-                        // occurrence, and count, CPU, memory and IO are summed across every
+                        // occurrence, and count, CPU, memory, IO and wait time are summed across every
                         // occurrence.
                         Blockers =
                             (from bs in history.BlockingQueriesList
@@ -360,7 +360,8 @@ namespace quateRo.ViewModel.PerfTuning
                                     Count = bs.Count(),
                                     TotalCpuMs = bs.Sum(c => c.CpuMs),
                                     TotalMemKb = bs.Sum(c => c.MemUsage),
-                                    TotalIo = bs.Sum(c => c.PhysicalIo)
+                                    TotalIo = bs.Sum(c => c.PhysicalIo),
+                                    TotalWaitMs = bs.Sum(c => c.WaitTime)
                                 } into x
                                 orderby x.TotalWaitMs descending
                                 select x).Take(10).ToList();
