@@ -228,6 +228,13 @@ namespace quateRo.View.Settings
         private void ButtonTestEmail_Click(object sender, RoutedEventArgs e)
         {
             App.AddFeatureUse("TestEmail");
+            // The service test sends the service's options, so without them there is nothing to
+            // send, as in Save_Click.
+            if (App.IsConnectedToPriteZaService && App.ServiceOptionsData == null)
+            {
+                _logger.Error("ServiceOptionsData is null");
+                return;
+            }
             string strError = string.Empty;
             EmailSendResultText.Text = "";
 
