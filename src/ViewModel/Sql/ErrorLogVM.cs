@@ -134,14 +134,13 @@ namespace quateRo.ViewModel.Sql
             // the one-off log-folder lookup, which hands the worker over to bgwReadErrorLog_DoWork
             // once it runs; GetPrevMinuteLogEntries then starts that on each tick.
             bgwReadErrorLog = new BackgroundWorker {WorkerSupportsCancellation = true};
-            bgwReadErrorLog.DoWork += bgwReadErrorLogForLogFolder_DoWork;
             if (!App.IsConnectedToPriteZaService)
             {
+                bgwReadErrorLog.DoWork += bgwReadErrorLogForLogFolder_DoWork;
                 bgwReadErrorLog.RunWorkerAsync();
             }
             else
             {
-                bgwReadErrorLog.DoWork -= bgwReadErrorLogForLogFolder_DoWork;
                 bgwReadErrorLog.DoWork += bgwReadErrorLog_DoWork;
             }
         }
