@@ -45,9 +45,9 @@ namespace quateRo.View.Alerts
             TestQueryReturnText.Visibility = Visibility.Hidden;
 
             customQuery = this.QueryText.Document.CurrentSnapshot.GetText();
-            queryTimeout = int.Parse(queryTimeoutSecondsPicker.Value.ToString());
             try
             {
+                queryTimeout = int.Parse(queryTimeoutSecondsPicker.Value.ToString());
                 // In edit mode Trigger1 stays null until the first test or OK. The passed-in
                 // trigger is adopted here so the query type below has an object to be written to.
                 if (Trigger1 == null && PassedInTrigger != null)
