@@ -52,29 +52,37 @@ namespace quateRo.View.Sql
                     var vm = (IDbQueriesVM)DataContext;
                     // Only the selected tab loads, and only once unless forced. Switching back to
                     // a tab that already loaded keeps its rows until Refresh is clicked.
-                    if (TabRecent.IsSelected && (!vm.HasRecentRefreshed | forceRefresh))
+                    try
                     {
-                        QueryScanStarted?.Invoke(this, null);
-                        SetUiBusy();
-                        await vm.GetRecentQueries();
+                        if (TabRecent.IsSelected && (!vm.HasRecentRefreshed | forceRefresh))
+                        {
+                            QueryScanStarted?.Invoke(this, null);
+                            SetUiBusy();
+                            await vm.GetRecentQueries();
+                        }
+                        else if (TabSlowest.IsSelected && (!vm.HasSlowestRefreshed || forceRefresh))
+                        {
+                            QueryScanStarted?.Invoke(this, null);
+                            SetUiBusy();
+                            await vm.GetSlowQueries();
+                        }
+                        else if (TabExpensiveCpu.IsSelected && (!vm.HasExpensiveCpuRefreshed || forceRefresh))
+                        {
+                            QueryScanStarted?.Invoke(this, null);
+                            SetUiBusy();
+                            await vm.GetExpensiveCpu();
+                        }
+                        else if (TabExpensiveReads.IsSelected && (!vm.HasExpensiveReadsRefreshed || forceRefresh))
+                        {
+                            QueryScanStarted?.Invoke(this, null);
+                            SetUiBusy();
+                            await vm.GetExpensiveReads();
+                        }
                     }
-                    else if (TabSlowest.IsSelected && (!vm.HasSlowestRefreshed || forceRefresh))
+                    catch (Exception ex)
                     {
-                        QueryScanStarted?.Invoke(this, null);
-                        SetUiBusy();
-                        await vm.GetSlowQueries();
-                    }
-                    else if (TabExpensiveCpu.IsSelected && (!vm.HasExpensiveCpuRefreshed || forceRefresh))
-                    {
-                        QueryScanStarted?.Invoke(this, null);
-                        SetUiBusy();
-                        await vm.GetExpensiveCpu();
-                    }
-                    else if (TabExpensiveReads.IsSelected && (!vm.HasExpensiveReadsRefreshed || forceRefresh))
-                    {
-                        QueryScanStarted?.Invoke(this, null);
-                        SetUiBusy();
-                        await vm.GetExpensiveReads();
+                        // A failed fetch is logged, and the grids and busy indicator are still reset below.
+                        _logger.Error(ex);
                     }
                     // Runs even when no branch fetched anything, so QueryScanComplete can fire
                     // without a matching QueryScanStarted, and all four grids are rebound every
