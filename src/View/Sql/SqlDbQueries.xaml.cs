@@ -138,7 +138,10 @@ namespace quateRo.View.Sql
                     if (!String.IsNullOrEmpty(_planHandle))
                     {
                         var vm = (IDbQueriesVM)DataContext;
-                        _currentPlanText = await vm.GetExePlan(_planHandle);
+                        var plan = await vm.GetExePlan(_planHandle);
+                        // A click on another row while this fetch ran has moved on, so this plan is not shown over it.
+                        if (_planHandle != item.plan_handle) return;
+                        _currentPlanText = plan;
                     }
                     EstPlanControl1.LoadPlan(_currentPlanText);
                     App.Mw.LoadEstPlanPopoutWindowIfVisible(_currentPlanText);

@@ -109,12 +109,15 @@ namespace quateRo.View.Sql
             BusyIndicator1.IsBusy = false;
         }
 
+        private SqlQuery _shownQuery;
+
         private async Task ShowQueryDetails(XamGrid dg)
         {
             App.GridCopyType = GridClipboardCopyType.SelectedCells;
             _currentPlanText = "";
             EstPlanControl1.ClearPlan();
             Helper.ShowQueryText(StatementText, "", true);
+            _shownQuery = dg.ActiveItem as SqlQuery;
             if (!(dg.ActiveItem is SqlQuery item))
             {
                 return;
@@ -125,7 +128,10 @@ namespace quateRo.View.Sql
                 Helper.ShowQueryText(StatementText, item.query_text, true);
                 if (!string.IsNullOrEmpty(item.plan_handle) && DataContext is SqlQueriesVM vm)
                 {
-                    _currentPlanText = await vm.GetExePlan(item.plan_handle);
+                    var plan = await vm.GetExePlan(item.plan_handle);
+                    // A click on another row while this fetch ran has moved on, so this plan is not shown over it.
+                    if (_shownQuery != item) return;
+                    _currentPlanText = plan;
                 }
                 EstPlanControl1.LoadPlan(_currentPlanText);
                 App.Mw.LoadEstPlanPopoutWindowIfVisible(_currentPlanText);
