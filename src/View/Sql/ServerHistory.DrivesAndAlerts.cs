@@ -382,42 +382,42 @@ namespace quateRo.View.Sql
         {
             App.AddFeatureUse("DrivePcDiskTimeCntxtMnu");
             _chartPositionDateTime =
-                GetChartPointInTime(ChartDriveIoSec, new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Right));
+                GetChartPointInTime(ChartDrivePcIdle, new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Right));
         }
 
         private void DrivePcDiskFreeContextMenu_Opening(object sender, OpeningEventArgs e)
         {
             App.AddFeatureUse("DrivePcDiskFreeCntxtMnu");
             _chartPositionDateTime =
-                GetChartPointInTime(ChartDriveIoSec, new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Right));
+                GetChartPointInTime(ChartDrivePcDiskFree, new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Right));
         }
 
         private void DriveBytesSecContextMenu_Opening(object sender, OpeningEventArgs e)
         {
             App.AddFeatureUse("DriveBytesSecCntxtMnu");
             _chartPositionDateTime =
-                GetChartPointInTime(ChartDriveIoSec, new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Right));
+                GetChartPointInTime(ChartDriveBytesSec, new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Right));
         }
 
         private void DriveAvgBytesPerIoContextMenu_Opening(object sender, OpeningEventArgs e)
         {
             App.AddFeatureUse("DriveAvgBytesPerIoCntxtMnu");
             _chartPositionDateTime =
-                GetChartPointInTime(ChartDriveIoSec, new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Right));
+                GetChartPointInTime(ChartDriveAvgBytesPerIo, new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Right));
         }
 
         private void DriveDiskQueueLengthContextMenu_Opening(object sender, OpeningEventArgs e)
         {
             App.AddFeatureUse("DriveDiskQueueLengthCntxtMnu");
             _chartPositionDateTime =
-                GetChartPointInTime(ChartDriveIoSec, new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Right));
+                GetChartPointInTime(ChartDriveDiskQueueLength, new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Right));
         }
 
         private void DriveMBFreeContextMenu_Opening(object sender, OpeningEventArgs e)
         {
             App.AddFeatureUse("DriveMBFreeCntxtMnu");
             _chartPositionDateTime =
-                GetChartPointInTime(ChartDriveIoSec, new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Right));
+                GetChartPointInTime(ChartDriveMBFree, new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Right));
         }
 
         private void WebControlXml_Navigating(object sender, NavigatingCancelEventArgs e)
