@@ -432,9 +432,9 @@ namespace quateRo.ViewModel.Sql
         }
 
         /// <summary>
-        /// Clears the previous nodes and plan first, so stats for a different session or request
-        /// are never merged with old ones. In service mode only the nodes are fetched, and
-        /// LiveSessionPlanString stays null.
+        /// Drops the previous plan and the nodes of any other session or request first, so only
+        /// the same request's nodes are merged with the new sample. In service mode only the
+        /// nodes are fetched, and LiveSessionPlanString stays null.
         /// </summary>
         public async Task GetLiveSessionStats(int spid, int request, long interval = 0)
         {
@@ -444,7 +444,7 @@ namespace quateRo.ViewModel.Sql
             {
                 NewLiveRequestNodes = null;
                 LiveSessionPlanString = null;
-                LiveRequestNodes.Clear();
+                LiveRequestNodes.RemoveAll(x => x.SessionId != spid || x.RequestId != request);
                 if (App.IsConnectedToPriteZaService)
                 {
                     await Task.Run(async () =>

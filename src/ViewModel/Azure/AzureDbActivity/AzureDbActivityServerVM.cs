@@ -60,11 +60,11 @@ public class AzureDbActivityServerVM : AzureDbActivityDesktopBaseVM
 	{
 		try
 		{
-			// Previous live results are cleared before the call, so after a failure the nodes stay
-			// empty.
+			// The previous plan and the nodes of any other session or request are dropped before the
+			// call; the same request's nodes stay, so the new sample's row rates are measured from them.
 			NewLiveRequestNodes = null;
 			LiveSessionPlanString  = null;
-			LiveRequestNodes.Clear();
+			LiveRequestNodes.RemoveAll(x => x.SessionId != spid || x.RequestId != request);
 			NewLiveRequestNodes = (await App.PriteZaServerProxy.Service.GetAzureLiveSessionStatsAsync(
 				AzureDb.ParentAzureServer.Name,AzureDb.Name, spid, request));
 			// An interval of 0 means the model's measured time between samples is used, converted
