@@ -809,13 +809,13 @@ namespace quateRo.View.Sql
             // must be changed here too, or it falls through to the default branch.
             switch (selectedItem.Content.ToString())
             {
-                case "Last 30 months":
+                case "Last 30 days":
                     UserSettings.PerformanceTimeWindow = 43200;
                     break;
-                case "Last 28 months":
+                case "Last 28 days":
                     UserSettings.PerformanceTimeWindow = 40320;
                     break;
-                case "Last 26 months":
+                case "Last 26 days":
                     UserSettings.PerformanceTimeWindow = 37440;
                     break;
                 case "Last 3 months":
